@@ -1,0 +1,36 @@
+using System; 
+namespace WorkspaceAdminTools.Models.History; 
+
+/// <summary>
+/// One logged administrative action with its command, exit code and captured output.
+/// </summary>
+public sealed class AdministrativeHistoryRecord 
+{ 
+    public long Id { get; set; } 
+    public string EventId { get; set; } = ""; 
+    public DateTimeOffset Timestamp { get; set; } 
+    public string Organization { get; set; } = ""; 
+    public string OrganizationId { get; set; } = ""; 
+    public string ActorUserId { get; set; } = ""; 
+    public string ActorDisplayName { get; set; } = ""; 
+    public string ActorEmail { get; set; } = ""; 
+    public string Action { get; set; } = ""; 
+    public string Target { get; set; } = ""; 
+    public string SecondaryTarget { get; set; } = ""; 
+    public string Connector { get; set; } = ""; 
+    public bool Success { get; set; } 
+    public int ExitCode { get; set; } 
+    public string Summary { get; set; } = ""; 
+    public string Command { get; set; } = ""; 
+    public string StandardOutput { get; set; } = ""; 
+    public string StandardError { get; set; } = ""; 
+    /// <summary>
+    /// Falls back to ActorEmail when the display name is blank.
+    /// </summary>
+    public string PerformedByDisplay => string.IsNullOrWhiteSpace(ActorDisplayName) ? ActorEmail : ActorDisplayName; 
+    /// <summary>
+    /// Shown in local time using the current culture's short date and time format.
+    /// </summary>
+    public string TimestampDisplay => Timestamp.ToLocalTime().ToString("g");
+    public string ResultDisplay => Success ? "Success" : "Failed";
+}

@@ -1,0 +1,46 @@
+using System;
+using Avalonia;
+using Avalonia.Platform;
+using Avalonia.Rendering;
+
+namespace WorkspaceAdminTools.Services;
+
+// On macOS, render on a managed 60 fps timer source instead of the platform's own render loop.
+// Other platforms keep their default.
+internal static class MacManagedRenderTimer
+{
+    internal static AppBuilder UseManagedMacRenderTimer(this AppBuilder builder)
+    {
+        if (!OperatingSystem.IsMacOS())
+        {
+            return builder;
+        }
+
+        // Reads the initializer already configured, so a platform must be chosen before this call
+        // or it throws.
+        Action initialize = builder.WindowingSubsystemInitializer
+            ?? throw new InvalidOperationException("Configure the platform before its render timer.");
+        string subsystemName = builder.WindowingSubsystemName ?? "Avalonia.Native";
+        // The replacement initializer swaps in the resolver before the platform's own initializer
+        // runs, so the platform's lookups of the render loop are answered by the managed timer.
+        return builder.UseWindowingSubsystem(() =>
+        {
+            IAvaloniaDependencyResolver inner = AvaloniaLocator.Current;
+            AvaloniaLocator.Current = new Resolver(inner);
+            initialize();
+        }, subsystemName);
+    }
+
+    internal sealed class Resolver(IAvaloniaDependencyResolver inner) : IAvaloniaDependencyResolver
+    {
+        private IRenderLoop? _loop;
+
+        /// <summary>
+        /// Builds the loop once on first request and returns that same instance afterwards; every
+        /// other service passes through unchanged.
+        /// </summary>
+        public object? GetService(Type type) => type == typeof(IRenderLoop)
+            ? _loop ??= RenderLoop.FromTimer(new DefaultRenderTimer(60))
+            : inner.GetService(type);
+    }
+}

@@ -1,0 +1,400 @@
+using CommunityToolkit.Mvvm.Input;
+using WorkspaceAdminTools.Models.Identity;
+using WorkspaceAdminTools.Models.Organizations;
+using WorkspaceAdminTools.Services.Audit;
+using WorkspaceAdminTools.Services.Authorization;
+using WorkspaceAdminTools.Services.Configuration;
+using WorkspaceAdminTools.Services.DirectorySync;
+using WorkspaceAdminTools.Services.Demo;
+using WorkspaceAdminTools.Services.Google;
+using WorkspaceAdminTools.Services.Identity;
+using WorkspaceAdminTools.Services.Logging;
+using WorkspaceAdminTools.Services.Navigation;
+using WorkspaceAdminTools.Services.Notifications;
+using WorkspaceAdminTools.Services.Security;
+using WorkspaceAdminTools.Services.Licensing;
+using WorkspaceAdminTools.Services.Onboarding;
+using WorkspaceAdminTools.Services.Organizations;
+using WorkspaceAdminTools.Services;
+using WorkspaceAdminTools.Services.Cloud;
+using WorkspaceAdminTools.ViewModels.Pages;
+using WorkspaceAdminTools.Models.Onboarding;
+using System.Reflection;
+
+namespace WorkspaceAdminTools.ViewModels;
+
+public partial class MainViewModel : ViewModelBase
+{
+    /// <summary>
+    /// Google sign-in and startup can wait on a
+    /// user, network, browser, or hosted service. This command claims the
+    /// newest identity attempt, does not block the Avalonia dispatcher, and
+    /// applies every completed result through the current organization gate.
+    /// </summary>
+    [RelayCommand]
+    private async Task SignInWithGoogle()
+    {
+        if (IsSigningIn || _endingSession)
+        {
+            return;
+        }
+
+        // Each attempt claims a new generation number; later checks compare against it so only the
+        // most recent attempt applies its result.
+        var signInGeneration = ++_identitySessionGeneration;
+        try
+        {
+            IsSigningIn = true;
+            IdentityStatus = "Opening Google sign-in...";
+            // Yields once so the status and IsSigningIn changes reach the dispatcher before the
+            // sign-in work starts.
+            await Task.Yield();
+            // Disposes any token source left by an earlier attempt before replacing it, so
+            // CancelGoogleSignIn always targets the current attempt.
+            _googleSignInCancellation?.Dispose();
+            var timeout = TimeSpan.FromSeconds(45);
+            // The 45-second timeout covers sign-in, validation and session loading; when it
+            // elapses the awaits throw OperationCanceledException and the cancel branch runs.
+            _googleSignInCancellation = new CancellationTokenSource(timeout);
+            StartGoogleSignInCountdown(timeout);
+            var cancellationToken = _googleSignInCancellation.Token;
+
+            IdentityStatus = "Signing in...";
+            var user = await _googleIdentityService.SignInAsync(cancellationToken);
+            IdentityStatus = "Verifying identity...";
+            user = await _googleIdentityService.ValidateWithAuditApiAsync(ApplicationEndpoints.AuditApiBaseUri.ToString(), cancellationToken);
+            IdentityStatus = "Loading organizations...";
+            var sessionClient = new WorkspaceAdminTools.Services.Cloud.WorkspaceAuditApiClient(_googleIdentityService);
+            // GetSessionAsync takes no token, so cancellation is checked right after it returns.
+            var session = await sessionClient.GetSessionAsync();
+            cancellationToken.ThrowIfCancellationRequested();
+            // A newer sign-in or an ending session may have started while the awaits ran; a stale
+            // attempt must not install its session over the newer one.
+            if (signInGeneration != _identitySessionGeneration || _endingSession)
+            {
+                return;
+            }
+            _cloudSession = session;
+            NotifyInactivityPolicyChanged();
+            cancellationToken.ThrowIfCancellationRequested();
+
+            AuthenticatedUser = user;
+            // A license admin with zero organizations still gets main access, so these two flags
+            // are complementary only through IsLicenseAdmin.
+            HasNoOrganizationAccess = _cloudSession.Organizations.Count == 0 && !IsLicenseAdmin;
+            HasMainAccess = _cloudSession.Organizations.Count > 0 || IsLicenseAdmin;
+            if (IsLicenseOnlyMode)
+            {
+                SelectedOrganization = null;
+            }
+            // These are computed properties that depend on the session, so they are raised by hand
+            // after it is replaced.
+            OnPropertyChanged(nameof(IsLicenseAdmin));
+            OnPropertyChanged(nameof(HasOrganizationAccess));
+            OnPropertyChanged(nameof(IsLicenseOnlyMode));
+            OnPropertyChanged(nameof(IsOrganizationSelectorVisible));
+            _organizations.RefreshCloudPermissionState();
+            ShowOrganizationEntryGateIfNeeded();
+            IsStartupInitializing = true;
+            StartupInitializationMessage = "Loading application settings...";
+            await Task.Yield();
+            await _settings.EnsureInitialLoadAsync();
+            cancellationToken.ThrowIfCancellationRequested();
+            // Settings loading is awaited, so ownership of the session is checked again before
+            // applying settings and navigating.
+            if (signInGeneration != _identitySessionGeneration || _endingSession)
+            {
+                return;
+            }
+            ApplicationTitle = _settings.HeaderApplicationTitle;
+            _calendar.ShowResourceCalendars = _settings.ShowResourceCalendars;
+            IsSidebarVisible = _settings.IsNavigationSidebarVisible;
+            StartupInitializationMessage = "Loading organizations...";
+            var snapshot = _organizationContext.Current;
+            ApplyOrganizationContext(snapshot);
+            NavigateToRoleDefault();
+            ShowOrganizationEntryGateIfNeeded();
+            StartupInitializationMessage = "Preparing Workspace Admin Tools...";
+            // The background loops start once per process; a later sign-in reuses them rather than
+            // starting duplicates.
+            if (!_permissionsRefreshLoopStarted)
+            {
+                _permissionsRefreshLoopStarted = true;
+                _ = RefreshPermissionsPeriodicallyAsync();
+            }
+            if (!_auditCommentNotificationLoopStarted)
+            {
+                _auditCommentNotificationLoopStarted = true;
+                _ = PollAuditCommentNotificationsAsync();
+            }
+            // Fire-and-forget: these run without awaiting so startup finishes without waiting for
+            // them.
+            _ = CheckAuditCommentNotificationsAsync();
+            _ = _administrativeCloudAudit.SyncNowAsync(CancellationToken.None);
+            IdentityStatus = HasMainAccess ? "Signed in" : "No organization access";
+            StartupInitializationMessage = "Ready";
+        }
+        catch (OperationCanceledException)
+        {
+            // Only the attempt that still owns the generation may clear state; an older attempt
+            // cancelled by a newer one returns without touching the newer session.
+            if (signInGeneration != _identitySessionGeneration)
+            {
+                return;
+            }
+            AuthenticatedUser = null;
+            _cloudSession = null;
+            HasMainAccess = false;
+            _organizationEntryConfirmedForSession = false;
+            IsOrganizationEntryGateVisible = false;
+            HasNoOrganizationAccess = false;
+            IdentityStatus = "Sign-in timed out or was cancelled. Please try again.";
+        }
+        catch (Exception ex)
+        {
+            if (signInGeneration != _identitySessionGeneration)
+            {
+                return;
+            }
+            IdentityStatus = "Sign-in failed";
+            AuthenticatedUser = null;
+            _cloudSession = null;
+            HasMainAccess = false;
+            HasNoOrganizationAccess = false;
+            _organizationEntryConfirmedForSession = false;
+            IsOrganizationEntryGateVisible = false;
+            await DialogService.ShowAsync("Google Sign-In", $"Unable to sign in with Google.\n\n{ex.Message}");
+        }
+        finally
+        {
+            // Only the newest attempt resets the busy flags and disposes the token source, because
+            // a newer attempt has already replaced _googleSignInCancellation with its own.
+            if (signInGeneration == _identitySessionGeneration)
+            {
+                IsStartupInitializing = false;
+                IsSigningIn = false;
+                StopGoogleSignInCountdown();
+                _googleSignInCancellation?.Dispose();
+                _googleSignInCancellation = null;
+            }
+        }
+    }
+    [RelayCommand]
+    private async Task LaunchIndependentDemo()
+    {
+        try
+        {
+            await IndependentDemoLauncher.LaunchAsync();
+        }
+        catch (Exception ex)
+        {
+            await DialogService.ShowAsync("Demo Mode", SensitiveDataSanitizer.Redact(ex.Message));
+        }
+    }
+
+    [RelayCommand]
+    private void CancelGoogleSignIn()
+    {
+        _googleSignInCancellation?.Cancel();
+    }
+
+
+    [RelayCommand]
+    public async Task EnterDemoMode()
+    {
+        // Entering twice would rebuild the demo session and reset the selection, so a second call
+        // is ignored.
+        if (IsDemoMode) return;
+        HasMainAccess = false;
+        HasNoOrganizationAccess = false;
+        IsWelcomeSetupVisible = false;
+        IsExpiredLicenseGateVisible = false;
+        IsOverSeatLicenseGateVisible = false;
+        IsDemoMode = true;
+        DemoRole = "Owner";
+        DemoModeRuntime.Start(DemoRole, "demo.example");
+        BuildDemoSession();
+        // Suppresses organization context handling while the collections are replaced, so
+        // intermediate selections are not treated as user choices; the finally restores it even if
+        // a step throws.
+        _isApplyingOrganizationContext = true;
+        try
+        {
+            Organizations.Clear();
+            Organizations.Add(new OrganizationProfile { Id = Guid.Parse("D3BFC60A-AF1A-4A62-80D1-000000000001"), Name = "Demo Mode", Domain = "demo.example", IsEnabled = true, LicenseStatusDisplay = "Demo" });
+            Organizations.Add(new OrganizationProfile { Id = Guid.Parse("D3BFC60A-AF1A-4A62-80D1-000000000002"), Name = "Demo 2", Domain = "demo2.example", IsEnabled = true, LicenseStatusDisplay = "Demo" });
+            // The selection is set before the choices are rebuilt, because
+            // RebuildDemoOrganizationChoices matches the selected choice by SelectedOrganization's
+            // Id.
+            SelectedOrganization = Organizations[0];
+            RebuildDemoOrganizationChoices();
+        }
+        finally { _isApplyingOrganizationContext = false; }
+        HasMainAccess = true;
+        IdentityStatus = "Demo Mode";
+        IsSidebarVisible = true;
+        NotifyDemoState();
+        Navigation.Navigate(_dashboard, "Overview", "Demo Mode — simulated local data only");
+        NotificationService.ShowSuccess("Demo Mode", "No Google Workspace or WAT cloud changes are made.");
+        await Task.CompletedTask;
+    }
+    private void BuildDemoSession()
+    {
+        // A License Admin demo user gets Auditor's read-only permission set, while the display
+        // name and IsLicenseAdmin still use the License Admin role.
+        var role = DemoRole == "License Admin" ? "Auditor" : DemoRole;
+        var effectivePermissions = DemoPermissionsForRole(role);
+        _cloudSession = new CloudSession
+        {
+            User = new CloudSessionUser
+            {
+                GoogleSubject = "DEMO-USER",
+                Email = "demo.admin@demo.invalid",
+                DisplayName = "Demo " + DemoRole,
+                IsLicenseAdmin = DemoRole == "License Admin"
+            },
+            Organizations =
+            [
+                DemoMembership("DEMO-ORG-1", "DEMO1", "Demo Mode", "demo.example", role, effectivePermissions),
+                DemoMembership("DEMO-ORG-2", "DEMO2", "Demo 2", "demo2.example", role, effectivePermissions)
+            ]
+        };
+    }
+    private static CloudSessionOrganization DemoMembership(string id, string code, string name, string domain, string role, List<string> permissions)
+        => new()
+        {
+            OrganizationId = id,
+            OrganizationCode = code,
+            DisplayName = name,
+            PrimaryDomain = domain,
+            Role = role,
+            InactivityTimeoutMinutes = 15,
+            Permissions = permissions.ToList()
+        };
+    /// <summary>
+    /// Owner gets every permission, Administrator all but ownership, recovery and deletion, and any
+    /// other role the fixed view-only set.
+    /// </summary>
+    private static List<string> DemoPermissionsForRole(string role)
+        => role switch
+        {
+            "Owner" => Enum.GetNames<OrganizationPermission>().ToList(),
+            "Administrator" => Enum.GetValues<OrganizationPermission>().Where(p => p != OrganizationPermission.ManageOwnership && p != OrganizationPermission.ManageRecovery && p != OrganizationPermission.DeleteOrganization).Select(p => p.ToString()).ToList(),
+            _ => new List<string> { OrganizationPermission.ViewAudit.ToString(), OrganizationPermission.ViewReports.ToString(),
+                OrganizationPermission.UsersView.ToString(), OrganizationPermission.GmailDelegationView.ToString(), OrganizationPermission.GmailVacationView.ToString(), OrganizationPermission.GmailForwardingView.ToString(), OrganizationPermission.GmailSendAsView.ToString(), OrganizationPermission.GmailSignatureView.ToString(), OrganizationPermission.GmailFiltersView.ToString(), OrganizationPermission.GmailProtocolsView.ToString(),
+                OrganizationPermission.GroupsView.ToString(), OrganizationPermission.GroupMembershipView.ToString(), OrganizationPermission.GroupSettingsView.ToString(),
+                OrganizationPermission.CalendarView.ToString(), OrganizationPermission.CalendarPermissionsView.ToString(), OrganizationPermission.CalendarResourcesView.ToString(), OrganizationPermission.CalendarEventsView.ToString(),
+                OrganizationPermission.DriveFilesView.ToString(), OrganizationPermission.DrivePermissionsView.ToString(), OrganizationPermission.DriveLimitedAccessView.ToString(), OrganizationPermission.SharedDrivesView.ToString(), OrganizationPermission.DirectorySyncView.ToString() }
+        };
+    private void RebuildDemoOrganizationChoices()
+    {
+        if (!IsDemoMode || _cloudSession is null) return;
+        OrganizationChoices.Clear();
+        foreach (var org in Organizations)
+        {
+            // First throws if an organization has no membership with the same domain; the demo
+            // organizations and demo memberships share their domains so each matches.
+            var membership = _cloudSession.Organizations.First(x => string.Equals(x.PrimaryDomain, org.Domain, StringComparison.OrdinalIgnoreCase));
+            OrganizationChoices.Add(new OrganizationSelectorItem(membership, org, "Demo"));
+        }
+        // Keeps the current selection when it has a choice, otherwise falls back to the first
+        // choice, or null when there are none.
+        SelectedOrganizationChoice = OrganizationChoices.FirstOrDefault(x => x.LocalProfile?.Id == SelectedOrganization?.Id) ?? OrganizationChoices.FirstOrDefault();
+    }
+    private void NotifyDemoState()
+    {
+        OnPropertyChanged(nameof(IsSignedIn));
+        OnPropertyChanged(nameof(IsSignedOut));
+        OnPropertyChanged(nameof(SignedInDisplayName));
+        OnPropertyChanged(nameof(SignedInEmail));
+        OnPropertyChanged(nameof(IsLicenseAdmin));
+        OnPropertyChanged(nameof(HasOrganizationAccess));
+        OnPropertyChanged(nameof(ActiveLicenseDisplay));
+        OnPropertyChanged(nameof(IsLicenseOnlyMode));
+        NotifyPermissionState();
+    }
+
+    private void ResetDemoMode()
+    {
+        if (!IsDemoMode) return;
+        DemoModeRuntime.Reset();
+        IsDemoMode = false;
+        _cloudSession = null;
+        // Same suppression as on entry, so clearing the selection and collections is not handled
+        // as an organization change.
+        _isApplyingOrganizationContext = true;
+        try
+        {
+            SelectedOrganizationChoice = null;
+            SelectedOrganization = null;
+            OrganizationChoices.Clear();
+            Organizations.Clear();
+        }
+        finally { _isApplyingOrganizationContext = false; }
+        NotifyDemoState();
+    }
+
+
+
+    [RelayCommand]
+    private async Task ProtectGoogleKeys()
+    {
+        if (!HasMainAccess || !RequirePermission(OrganizationPermission.ManageOrganization)) return;
+        var context = _organizationContext.Current;
+        var selected = context.ActiveOrganization;
+        // Runs only when the context, the selected profile and the view isolation all point to the
+        // same organization.
+        if (selected is null || selected.Id != SelectedOrganization?.Id || OrganizationViewIsolation.SelectedId != selected.Id) return;
+        // Captured before the confirmation dialog so a switch of organization during or after the
+        // dialog can be detected.
+        var generation = OrganizationViewIsolation.Generation;
+        if (!await DialogService.ConfirmAsync("Protect configured Google keys?",
+            $"Protect service-account keys configured for {selected.DisplayName} in OS-backed encrypted storage and update this organization's saved paths. Original external files remain available for reviewed cleanup.",
+            "Protect keys"))
+        {
+            return;
+        }
+        try
+        {
+            var document = await _welcomeOrganizationProfiles.LoadAsync();
+            var count = 0;
+            // The organization must still be in the cloud session and the view generation and
+            // selection unchanged; otherwise the work stops without saving.
+            bool StillVisible() => _cloudSession?.Organizations.Any(x => x.OrganizationId == selected.Id.ToString()) == true
+                && OrganizationViewIsolation.Generation == generation
+                && OrganizationViewIsolation.SelectedId == selected.Id;
+            if (!StillVisible()) return;
+            foreach (var org in document.Organizations.Where(x => x.Id == selected.Id))
+            {
+                if (org.ConnectorType != OrganizationConnectorType.GoogleDirectApi) continue;
+                // Every string property whose name ends in ServiceAccountPath is treated as a key
+                // path, so a new property following that naming is picked up without changes here.
+                foreach (var property in typeof(GoogleApiConnectorSettings).GetProperties().Where(p => p.PropertyType == typeof(string) && p.Name.EndsWith("ServiceAccountPath", StringComparison.Ordinal)))
+                {
+                    var configured = property.GetValue(org.GoogleApi) as string;
+                    if (string.IsNullOrWhiteSpace(configured)) continue;
+                    var security = ServiceAccountFileSecurityService.EnsureSafeForUse(configured, ManagedResourcePathService.IsManagedPath(configured));
+                    // An unsafe file aborts the whole run before saving, so no partial update of
+                    // the document is written.
+                    if (!SafeServiceAccountPathResolver.IsSafeForUse(security)) throw new InvalidOperationException(security.Message);
+                    // Files already under a managed path are migrated in place and keep their
+                    // path; external files are imported and the property is repointed to the
+                    // returned value.
+                    if (ManagedResourcePathService.IsManagedPath(configured)) ManagedGoogleCredentialStore.MigrateManagedFile(configured);
+                    else property.SetValue(org.GoogleApi, await ManagedGoogleCredentialStore.ImportAsync(configured));
+                    // Checked after each key because each import is awaited and the organization
+                    // may change meanwhile; returning here discards the in-memory document
+                    // changes.
+                    if (!StillVisible()) return;
+                    count++;
+                }
+            }
+            if (!StillVisible()) return;
+            await _welcomeOrganizationProfiles.SaveAsync(document);
+            // Refreshes the context after saving so it picks up the updated key paths.
+            await _organizationContext.RefreshAsync();
+            await DialogService.ShowAsync("Google keys protected", $"Verified protected storage for {count:N0} configured key reference(s). Original external files were retained. Use Review original key files to inspect cleanup candidates.");
+        }
+        catch (Exception ex) { await DialogService.ShowAsync("Key protection needs attention", ex.Message); }
+    }
+}

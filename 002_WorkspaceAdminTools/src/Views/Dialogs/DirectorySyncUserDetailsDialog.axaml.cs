@@ -1,0 +1,24 @@
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+
+namespace WorkspaceAdminTools.Views.Dialogs
+{
+    public partial class DirectorySyncUserDetailsDialog : Window
+    {
+        /// <summary>
+        /// Bindings are reflection-based; the DataContext must expose User, NeverSyncButtonText and
+        /// ToggleNeverSyncCommand.
+        /// </summary>
+        public DirectorySyncUserDetailsDialog()
+        {
+            InitializeComponent();
+            // Attach after InitializeComponent so the window's content exists.
+            DialogCloseBehavior.Attach(this);
+        }
+
+        private void Close_Click(object? sender, RoutedEventArgs e)
+        {
+            Close();
+        }
+    }
+}

@@ -1,0 +1,10 @@
+using Avalonia.Controls;
+namespace WorkspaceAdminTools.Views.Licensing;
+
+public partial class LicensingProductsView : UserControl
+{
+    public LicensingProductsView()
+    {
+        InitializeComponent();
+    }
+}

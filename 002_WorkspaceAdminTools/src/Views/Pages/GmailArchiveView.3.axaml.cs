@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace WorkspaceAdminTools.Views.Pages;
+
+public partial class GmailArchiveView : UserControl
+{
+}
