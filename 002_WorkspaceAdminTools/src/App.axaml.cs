@@ -5,6 +5,7 @@ using Avalonia.Controls;
 using Avalonia.Threading;
 using Avalonia.Data.Core.Plugins;
 using WorkspaceAdminTools.Services.Admin;
+using WorkspaceAdminTools.Services.Demo;
 using WorkspaceAdminTools.Services.Logging;
 using WorkspaceAdminTools.Services.Organizations;
 using WorkspaceAdminTools.Controls;
@@ -83,17 +84,37 @@ public partial class App : Application
 
             GmailArchiveAccessTestService.Instance.StartCleanup();
 
+            _ = InitializeOrganizationProfilesAsync();
+
             // Setup state decides which window opens first; the main view model is built only once
             // setup is complete.
             var setupStateService = new SetupStateService(null);
             var isSetupComplete = setupStateService.IsSetupComplete();
 
-            desktop.MainWindow = isSetupComplete
-                ? new MainWindow
-                {
-                    DataContext = new MainViewModel()
-                }
-                : new WelcomeLauncherWindow();
+            if (DemoIsolationGate.IsActive)
+            {
+                // The standalone Demo runs its own window flow (setup, simulated sign-in, main
+                // window). Its shutdown mode is explicit, so the Demo ends when its last window
+                // closes.
+                DemoExperienceCoordinator.Start(desktop);
+                Window.WindowClosedEvent.AddClassHandler<Window>((_, _) =>
+                    Dispatcher.UIThread.Post(() =>
+                    {
+                        if (desktop.Windows.Count == 0)
+                        {
+                            desktop.Shutdown();
+                        }
+                    }));
+            }
+            else
+            {
+                desktop.MainWindow = isSetupComplete
+                    ? new MainWindow
+                    {
+                        DataContext = new MainViewModel()
+                    }
+                    : new WelcomeLauncherWindow();
+            }
 
             var mainWindow = desktop.MainWindow;
             if (mainWindow is not null)

@@ -33,14 +33,14 @@ internal static class MacManagedRenderTimer
 
     internal sealed class Resolver(IAvaloniaDependencyResolver inner) : IAvaloniaDependencyResolver
     {
-        private IRenderLoop? _loop;
+        private IRenderTimer? _timer;
 
         /// <summary>
-        /// Builds the loop once on first request and returns that same instance afterwards; every
-        /// other service passes through unchanged.
+        /// Builds the timer once on first request (Avalonia builds its render loop from it) and
+        /// returns that same instance afterwards; every other service passes through unchanged.
         /// </summary>
-        public object? GetService(Type type) => type == typeof(IRenderLoop)
-            ? _loop ??= RenderLoop.FromTimer(new DefaultRenderTimer(60))
+        public object? GetService(Type type) => type == typeof(IRenderTimer)
+            ? _timer ??= new DefaultRenderTimer(60)
             : inner.GetService(type);
     }
 }

@@ -81,6 +81,7 @@ public partial class MainViewModel : ViewModelBase
 
     [ObservableProperty]
     private string _applicationTitle = "Workspace Admin Tools";
+    [ObservableProperty] private string _brandingTitle = "Workspace Admin Tools";
 
     [ObservableProperty]
     private bool _isSidebarVisible = true;
@@ -162,9 +163,18 @@ public partial class MainViewModel : ViewModelBase
     [ObservableProperty]
     private string _demoRole = "Owner";
 
-    public string[] DemoRoleOptions { get; } = ["Owner", "Administrator", "Auditor", "License Admin"];
+    [ObservableProperty] private string _demoScenario = "Normal operation";
+    public ObservableCollection<Services.Demo.DemoPersona> DemoPersonaOptions { get; } = [];
+    public ObservableCollection<string> DemoRoleOptions { get; } = ["Owner", "Administrator", "Auditor"];
+    public string LastFeedbackPreview { get; private set; } = string.Empty;
 
     private string _busyTrackedPageTitle = "";
+    private List<Models.Navigation.ShellNavigationEntry>? _shellEntries;
+    private string? _lastShellNavigationSection;
+    private GmailViewModel? _activeGmailLookupPage;
+    private bool _organizationEntryConfirmedForSession;
+    private bool _endingSession;
+    private int _identitySessionGeneration;
 
     /// <summary>
     /// Wires every shared service and page callback before any page is shown. The identity service
@@ -173,6 +183,15 @@ public partial class MainViewModel : ViewModelBase
     /// </summary>
     public MainViewModel()
     {
+        if (Services.Demo.DemoIsolationGate.IsActive)
+        {
+            ApplicationTitle = _settings.HeaderApplicationTitle;
+        }
+
+        BrandingTitle = string.IsNullOrWhiteSpace(_settings.ApplicationName)
+            ? "Workspace Admin Tools"
+            : _settings.ApplicationName.Trim();
+
         Services.Organizations.OrganizationContextService.Instance.ConfigureIdentity(_googleIdentityService);
         _bulkOperations = new BulkOperationsViewModel(_googleIdentityService);
         Services.Security.SensitiveUserProtectionGuard.ConfigureIdentity(_googleIdentityService);
@@ -411,6 +430,9 @@ public partial class MainViewModel : ViewModelBase
         _settings.SettingsSaved += (_, _) =>
         {
             ApplicationTitle = _settings.HeaderApplicationTitle;
+            BrandingTitle = string.IsNullOrWhiteSpace(_settings.ApplicationName)
+                ? "Workspace Admin Tools"
+                : _settings.ApplicationName.Trim();
             _calendar.ShowResourceCalendars = _settings.ShowResourceCalendars;
             IsSidebarVisible = _settings.IsNavigationSidebarVisible;
         };
@@ -456,5 +478,7 @@ public partial class MainViewModel : ViewModelBase
         // A change to the organization context from anywhere in the app is applied through one
         // method, so the shell state always follows the latest snapshot.
         _organizationContext.ContextUpdated += (_, e) => ApplyOrganizationContext(e.Snapshot);
+        // Startup loads the local configuration; until it finishes the startup overlay is shown.
+        _ = InitializeAsync();
     }
 }

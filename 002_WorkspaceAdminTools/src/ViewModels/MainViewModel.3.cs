@@ -85,6 +85,30 @@ public partial class MainViewModel : ViewModelBase
     public bool IsLicenseGateVisible => IsExpiredLicenseGateVisible || IsOverSeatLicenseGateVisible || IsDisabledOrganizationGateVisible;
     public bool CanContinueOrganizationEntry => SelectedOrganizationChoice?.LocalProfile is { IsEnabled: true };
 
+    public IReadOnlyList<string> DemoScenarioOptions => Services.Demo.DemoScenario.Options;
+
+    public void UnlockDemoLicensingOptions()
+    {
+        // This guard keeps the extra role options from being added twice when the unlock runs
+        // again.
+        if (IsDemoLicensingUnlocked)
+            return;
+
+        IsDemoLicensingUnlocked = true;
+
+        foreach (var option in new[]
+                 {
+                     "License Admin",
+                     "Auditor + License",
+                     "Administrator + License"
+                 })
+        {
+            DemoRoleOptions.Add(option);
+        }
+
+        RefreshDemoPersonaOptions();
+    }
+
     private void ShowOrganizationEntryGateIfNeeded()
     {
         if (!IsSignedIn || !HasMainAccess)
@@ -134,6 +158,8 @@ public partial class MainViewModel : ViewModelBase
     public bool IsSignedIn => AuthenticatedUser is not null || IsDemoMode;
     public bool IsSignedOut => AuthenticatedUser is null && !IsDemoMode;
     public bool IsAuthenticationGateVisible => !HasMainAccess;
+
+    public bool CanViewHomeNavigation => HasOrganizationAccess;
     public bool CanPerformAdminActions => HasCurrentPermission(OrganizationPermission.PerformAdminActions);
     public bool CanViewUsers => HasCurrentPermission(OrganizationPermission.UsersView);
     public bool CanViewGenericIds => HasCurrentPermission(OrganizationPermission.GenericIdsView);
@@ -191,11 +217,15 @@ public partial class MainViewModel : ViewModelBase
     /// session means false.
     /// </summary>
     public bool IsLicenseAdmin => IsDemoMode
-        ? string.Equals(DemoRole, "License Admin", StringComparison.OrdinalIgnoreCase)
+        ? Services.Demo.DemoRoleNavigationPolicy.For(DemoRole!).IsLicenseAdmin
         : _cloudSession?.User.IsLicenseAdmin == true;
-    public bool HasOrganizationAccess => IsDemoMode || _cloudSession?.Organizations.Count > 0;
-    public bool IsAuditor => string.Equals(CurrentMembership?.Role, "Auditor", StringComparison.OrdinalIgnoreCase);
-    public bool IsOwner => string.Equals(CurrentMembership?.Role, "Owner", StringComparison.OrdinalIgnoreCase);
+    public bool HasOrganizationAccess => IsDemoMode
+        ? Services.Demo.DemoRoleNavigationPolicy.For(DemoRole!).HasOrganizationAccess
+        : _cloudSession?.Organizations.Count > 0;
+    public bool IsAuditor => IsDemoMode
+        ? Services.Demo.DemoRoleNavigationPolicy.For(DemoRole!).IsAuditor
+        : string.Equals(CurrentMembership?.Role, "Auditor", StringComparison.OrdinalIgnoreCase);
+    public bool IsOwner => string.Equals(IsDemoMode ? DemoRole : CurrentMembership?.Role, "Owner", StringComparison.OrdinalIgnoreCase);
     /// <summary>
     /// Determines whether full licensing navigation should appear for the current session.
     /// 
@@ -235,8 +265,8 @@ public partial class MainViewModel : ViewModelBase
     /// selector is hidden.
     /// </summary>
     public bool IsLicenseOnlyMode => IsLicenseAdmin && !HasOrganizationAccess;
-    public string SignedInDisplayName => IsDemoMode ? "Demo " + DemoRole : AuthenticatedUser?.DisplayLabel ?? "Not signed in";
-    public string SignedInEmail => IsDemoMode ? "demo.admin@demo.invalid" : AuthenticatedUser?.Email ?? "";
+    public string SignedInDisplayName => IsDemoMode ? Services.Demo.DemoModeRuntime.ActorDisplayName : AuthenticatedUser?.DisplayLabel ?? "Not signed in";
+    public string SignedInEmail => IsDemoMode ? Services.Demo.DemoModeRuntime.ActorEmail : AuthenticatedUser?.Email ?? "";
     /// <summary>
     /// The sidebar is 0 wide while a license gate shows, 216 when open and 64 when collapsed.
     /// </summary>

@@ -4,21 +4,16 @@ using WorkspaceAdminTools.Models.Organizations;
 using WorkspaceAdminTools.Services.Audit;
 using WorkspaceAdminTools.Services.Authorization;
 using WorkspaceAdminTools.Services.Configuration;
-using WorkspaceAdminTools.Services.DirectorySync;
 using WorkspaceAdminTools.Services.Demo;
-using WorkspaceAdminTools.Services.Google;
 using WorkspaceAdminTools.Services.Identity;
 using WorkspaceAdminTools.Services.Logging;
 using WorkspaceAdminTools.Services.Navigation;
 using WorkspaceAdminTools.Services.Notifications;
 using WorkspaceAdminTools.Services.Security;
-using WorkspaceAdminTools.Services.Licensing;
-using WorkspaceAdminTools.Services.Onboarding;
 using WorkspaceAdminTools.Services.Organizations;
 using WorkspaceAdminTools.Services;
 using WorkspaceAdminTools.Services.Cloud;
 using WorkspaceAdminTools.ViewModels.Pages;
-using WorkspaceAdminTools.Models.Onboarding;
 using System.Reflection;
 
 namespace WorkspaceAdminTools.ViewModels;
@@ -34,6 +29,16 @@ public partial class MainViewModel : ViewModelBase
     [RelayCommand]
     private async Task SignInWithGoogle()
     {
+        // In standalone demo isolation no Google or cloud call is made; sign-in is only simulated
+        // and then enters the sample-data demo.
+        if (WorkspaceAdminTools.Services.Demo.DemoIsolationGate.IsActive)
+        {
+            if (IsSigningIn) return;
+            // The 350 ms delay keeps the simulated status visible. The finally block clears
+            // IsSigningIn even if entering demo mode throws.
+            try { IsSigningIn = true; IdentityStatus = "Simulating Google sign-in..."; await Task.Delay(350); await EnterDemoMode(); IdentityStatus = "Demo Mode — simulated Google sign-in"; NotifyInactivityPolicyChanged(); } finally { IsSigningIn = false; }
+            return;
+        }
         if (IsSigningIn || _endingSession)
         {
             return;
@@ -107,6 +112,9 @@ public partial class MainViewModel : ViewModelBase
                 return;
             }
             ApplicationTitle = _settings.HeaderApplicationTitle;
+            BrandingTitle = string.IsNullOrWhiteSpace(_settings.ApplicationName)
+                ? "Workspace Admin Tools"
+                : _settings.ApplicationName.Trim();
             _calendar.ShowResourceCalendars = _settings.ShowResourceCalendars;
             IsSidebarVisible = _settings.IsNavigationSidebarVisible;
             StartupInitializationMessage = "Loading organizations...";
@@ -180,163 +188,6 @@ public partial class MainViewModel : ViewModelBase
         }
     }
     [RelayCommand]
-    private async Task LaunchIndependentDemo()
-    {
-        try
-        {
-            await IndependentDemoLauncher.LaunchAsync();
-        }
-        catch (Exception ex)
-        {
-            await DialogService.ShowAsync("Demo Mode", SensitiveDataSanitizer.Redact(ex.Message));
-        }
-    }
-
-    [RelayCommand]
-    private void CancelGoogleSignIn()
-    {
-        _googleSignInCancellation?.Cancel();
-    }
-
-
-    [RelayCommand]
-    public async Task EnterDemoMode()
-    {
-        // Entering twice would rebuild the demo session and reset the selection, so a second call
-        // is ignored.
-        if (IsDemoMode) return;
-        HasMainAccess = false;
-        HasNoOrganizationAccess = false;
-        IsWelcomeSetupVisible = false;
-        IsExpiredLicenseGateVisible = false;
-        IsOverSeatLicenseGateVisible = false;
-        IsDemoMode = true;
-        DemoRole = "Owner";
-        DemoModeRuntime.Start(DemoRole, "demo.example");
-        BuildDemoSession();
-        // Suppresses organization context handling while the collections are replaced, so
-        // intermediate selections are not treated as user choices; the finally restores it even if
-        // a step throws.
-        _isApplyingOrganizationContext = true;
-        try
-        {
-            Organizations.Clear();
-            Organizations.Add(new OrganizationProfile { Id = Guid.Parse("D3BFC60A-AF1A-4A62-80D1-000000000001"), Name = "Demo Mode", Domain = "demo.example", IsEnabled = true, LicenseStatusDisplay = "Demo" });
-            Organizations.Add(new OrganizationProfile { Id = Guid.Parse("D3BFC60A-AF1A-4A62-80D1-000000000002"), Name = "Demo 2", Domain = "demo2.example", IsEnabled = true, LicenseStatusDisplay = "Demo" });
-            // The selection is set before the choices are rebuilt, because
-            // RebuildDemoOrganizationChoices matches the selected choice by SelectedOrganization's
-            // Id.
-            SelectedOrganization = Organizations[0];
-            RebuildDemoOrganizationChoices();
-        }
-        finally { _isApplyingOrganizationContext = false; }
-        HasMainAccess = true;
-        IdentityStatus = "Demo Mode";
-        IsSidebarVisible = true;
-        NotifyDemoState();
-        Navigation.Navigate(_dashboard, "Overview", "Demo Mode — simulated local data only");
-        NotificationService.ShowSuccess("Demo Mode", "No Google Workspace or WAT cloud changes are made.");
-        await Task.CompletedTask;
-    }
-    private void BuildDemoSession()
-    {
-        // A License Admin demo user gets Auditor's read-only permission set, while the display
-        // name and IsLicenseAdmin still use the License Admin role.
-        var role = DemoRole == "License Admin" ? "Auditor" : DemoRole;
-        var effectivePermissions = DemoPermissionsForRole(role);
-        _cloudSession = new CloudSession
-        {
-            User = new CloudSessionUser
-            {
-                GoogleSubject = "DEMO-USER",
-                Email = "demo.admin@demo.invalid",
-                DisplayName = "Demo " + DemoRole,
-                IsLicenseAdmin = DemoRole == "License Admin"
-            },
-            Organizations =
-            [
-                DemoMembership("DEMO-ORG-1", "DEMO1", "Demo Mode", "demo.example", role, effectivePermissions),
-                DemoMembership("DEMO-ORG-2", "DEMO2", "Demo 2", "demo2.example", role, effectivePermissions)
-            ]
-        };
-    }
-    private static CloudSessionOrganization DemoMembership(string id, string code, string name, string domain, string role, List<string> permissions)
-        => new()
-        {
-            OrganizationId = id,
-            OrganizationCode = code,
-            DisplayName = name,
-            PrimaryDomain = domain,
-            Role = role,
-            InactivityTimeoutMinutes = 15,
-            Permissions = permissions.ToList()
-        };
-    /// <summary>
-    /// Owner gets every permission, Administrator all but ownership, recovery and deletion, and any
-    /// other role the fixed view-only set.
-    /// </summary>
-    private static List<string> DemoPermissionsForRole(string role)
-        => role switch
-        {
-            "Owner" => Enum.GetNames<OrganizationPermission>().ToList(),
-            "Administrator" => Enum.GetValues<OrganizationPermission>().Where(p => p != OrganizationPermission.ManageOwnership && p != OrganizationPermission.ManageRecovery && p != OrganizationPermission.DeleteOrganization).Select(p => p.ToString()).ToList(),
-            _ => new List<string> { OrganizationPermission.ViewAudit.ToString(), OrganizationPermission.ViewReports.ToString(),
-                OrganizationPermission.UsersView.ToString(), OrganizationPermission.GmailDelegationView.ToString(), OrganizationPermission.GmailVacationView.ToString(), OrganizationPermission.GmailForwardingView.ToString(), OrganizationPermission.GmailSendAsView.ToString(), OrganizationPermission.GmailSignatureView.ToString(), OrganizationPermission.GmailFiltersView.ToString(), OrganizationPermission.GmailProtocolsView.ToString(),
-                OrganizationPermission.GroupsView.ToString(), OrganizationPermission.GroupMembershipView.ToString(), OrganizationPermission.GroupSettingsView.ToString(),
-                OrganizationPermission.CalendarView.ToString(), OrganizationPermission.CalendarPermissionsView.ToString(), OrganizationPermission.CalendarResourcesView.ToString(), OrganizationPermission.CalendarEventsView.ToString(),
-                OrganizationPermission.DriveFilesView.ToString(), OrganizationPermission.DrivePermissionsView.ToString(), OrganizationPermission.DriveLimitedAccessView.ToString(), OrganizationPermission.SharedDrivesView.ToString(), OrganizationPermission.DirectorySyncView.ToString() }
-        };
-    private void RebuildDemoOrganizationChoices()
-    {
-        if (!IsDemoMode || _cloudSession is null) return;
-        OrganizationChoices.Clear();
-        foreach (var org in Organizations)
-        {
-            // First throws if an organization has no membership with the same domain; the demo
-            // organizations and demo memberships share their domains so each matches.
-            var membership = _cloudSession.Organizations.First(x => string.Equals(x.PrimaryDomain, org.Domain, StringComparison.OrdinalIgnoreCase));
-            OrganizationChoices.Add(new OrganizationSelectorItem(membership, org, "Demo"));
-        }
-        // Keeps the current selection when it has a choice, otherwise falls back to the first
-        // choice, or null when there are none.
-        SelectedOrganizationChoice = OrganizationChoices.FirstOrDefault(x => x.LocalProfile?.Id == SelectedOrganization?.Id) ?? OrganizationChoices.FirstOrDefault();
-    }
-    private void NotifyDemoState()
-    {
-        OnPropertyChanged(nameof(IsSignedIn));
-        OnPropertyChanged(nameof(IsSignedOut));
-        OnPropertyChanged(nameof(SignedInDisplayName));
-        OnPropertyChanged(nameof(SignedInEmail));
-        OnPropertyChanged(nameof(IsLicenseAdmin));
-        OnPropertyChanged(nameof(HasOrganizationAccess));
-        OnPropertyChanged(nameof(ActiveLicenseDisplay));
-        OnPropertyChanged(nameof(IsLicenseOnlyMode));
-        NotifyPermissionState();
-    }
-
-    private void ResetDemoMode()
-    {
-        if (!IsDemoMode) return;
-        DemoModeRuntime.Reset();
-        IsDemoMode = false;
-        _cloudSession = null;
-        // Same suppression as on entry, so clearing the selection and collections is not handled
-        // as an organization change.
-        _isApplyingOrganizationContext = true;
-        try
-        {
-            SelectedOrganizationChoice = null;
-            SelectedOrganization = null;
-            OrganizationChoices.Clear();
-            Organizations.Clear();
-        }
-        finally { _isApplyingOrganizationContext = false; }
-        NotifyDemoState();
-    }
-
-
-
-    [RelayCommand]
     private async Task ProtectGoogleKeys()
     {
         if (!HasMainAccess || !RequirePermission(OrganizationPermission.ManageOrganization)) return;
@@ -366,7 +217,7 @@ public partial class MainViewModel : ViewModelBase
             if (!StillVisible()) return;
             foreach (var org in document.Organizations.Where(x => x.Id == selected.Id))
             {
-                if (org.ConnectorType != OrganizationConnectorType.GoogleDirectApi) continue;
+                if (org.ConnectorType != WorkspaceAdminTools.Core.Connectors.ConnectorType.GoogleApi) continue;
                 // Every string property whose name ends in ServiceAccountPath is treated as a key
                 // path, so a new property following that naming is picked up without changes here.
                 foreach (var property in typeof(GoogleApiConnectorSettings).GetProperties().Where(p => p.PropertyType == typeof(string) && p.Name.EndsWith("ServiceAccountPath", StringComparison.Ordinal)))

@@ -14,17 +14,13 @@ using CommunityToolkit.Mvvm.Input;
 using WorkspaceAdminTools.Core.Connectors;
 using WorkspaceAdminTools.Core.Connectors.Diagnostics;
 using WorkspaceAdminTools.Models.Admin;
-using WorkspaceAdminTools.Models.Licensing;
 using WorkspaceAdminTools.Models.Organizations;
-using WorkspaceAdminTools.Models.Session;
 using WorkspaceAdminTools.Services;
-using WorkspaceAdminTools.Services.Accounts;
 using WorkspaceAdminTools.Services.Admin;
 using WorkspaceAdminTools.Services.Authorization;
 using WorkspaceAdminTools.Services.Connectors;
 using WorkspaceAdminTools.Services.Organizations;
 using WorkspaceAdminTools.Services.Security;
-using CloudActiveSession = WorkspaceAdminTools.Models.Cloud.ActiveSession;
 
 namespace WorkspaceAdminTools.ViewModels;
 
@@ -116,6 +112,14 @@ public sealed partial class MainViewModel : ViewModelBase
 
     private async Task SignOutCoreAsync()
     {
+        // Standalone demo isolation never touches the Google sign-out path.
+        if (WorkspaceAdminTools.Services.Demo.DemoIsolationGate.IsActive)
+        {
+            PrepareStandaloneDemoSignedOutState();
+            await Task.CompletedTask;
+            return;
+        }
+
         // Demo mode has no real Google session, so only view state is reset and no identity
         // service is called.
         if (IsDemoMode)
@@ -138,6 +142,10 @@ public sealed partial class MainViewModel : ViewModelBase
         _identitySessionGeneration++;
         try
         {
+            BeginContentProcessing("Signing out...");
+            // Gives a busy page up to 5 seconds to finish before its organization data is cleared.
+            // After that, sign-out proceeds anyway.
+            await WaitForActivePageWorkToDrainAsync(TimeSpan.FromSeconds(5));
             _googleSignInCancellation?.Cancel();
             StopGoogleSignInCountdown();
 
@@ -187,6 +195,11 @@ public sealed partial class MainViewModel : ViewModelBase
     [RelayCommand]
     private async Task StartWelcomeOrganizationSetup()
     {
+        if (WorkspaceAdminTools.Services.Demo.DemoIsolationGate.IsActive)
+        {
+            return;
+        }
+
         if (!IsSignedIn || !HasNoOrganizationAccess) return;
         await OpenAdditionalOrganizationSetupAsync();
     }

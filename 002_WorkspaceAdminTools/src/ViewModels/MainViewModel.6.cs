@@ -7,26 +7,14 @@ using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Styling;
 using WorkspaceAdminTools.Models.Audit;
-using WorkspaceAdminTools.Models.Demo;
-using WorkspaceAdminTools.Models.Licenses;
 using WorkspaceAdminTools.Models.Organizations;
 using WorkspaceAdminTools.Services;
 using WorkspaceAdminTools.Services.Cloud;
 using WorkspaceAdminTools.Services.History;
 using WorkspaceAdminTools.Services.Identity;
 using WorkspaceAdminTools.Services.Organizations;
-using WorkspaceAdminTools.ViewModels.Demo;
-using WorkspaceAdminTools.Services.Positions;
-using WorkspaceAdminTools.Services.UsageTracking;
-using WorkspaceAdminTools.Services.ContactSync;
-using WorkspaceAdminTools.Services.Delete;
-using WorkspaceAdminTools.Services.Groups;
-using WorkspaceAdminTools.Services.Gmail;
-using WorkspaceAdminTools.Services.Suspension;
-using WorkspaceAdminTools.Services.Users;
+using WorkspaceAdminTools.Services.Demo;
 using WorkspaceAdminTools.ViewModels;
-using WorkspaceAdminTools.ViewModels.Accounts;
-using WorkspaceAdminTools.ViewModels.Licenses;
 
 namespace WorkspaceAdminTools.ViewModels;
 
@@ -206,6 +194,39 @@ public partial class MainViewModel : ViewModelBase
         WelcomeSetupStep = 2;
         IsWelcomeSetupVisible = true;
         IdentityStatus = "Configure organization on this device";
+    }
+
+    private async Task SwitchDemoOrganizationAsync(OrganizationProfile organization)
+    {
+        try
+        {
+            DemoModeRuntime.SetOrganization(organization.Domain);
+            RefreshDemoPersonaOptions();
+            // The flag is held only while DemoRole is assigned from the runtime, and it is reset
+            // in finally even if that assignment throws.
+            _isApplyingDemoIdentity = true;
+            try
+            {
+                DemoRole = DemoModeRuntime.Role;
+            }
+            finally
+            {
+                _isApplyingDemoIdentity = false;
+            }
+
+            DemoScenario = DemoModeRuntime.Scenario;
+            BuildDemoSession();
+            NotifyDemoState();
+            await _organizationContext.SetActiveOrganizationAsync(organization);
+            // Any domain containing "demo2", case-insensitively, selects the second demo label.
+            Navigation.Status = organization.Domain.Contains("demo2", StringComparison.OrdinalIgnoreCase)
+                ? "Demo 2 — simulated local data"
+                : "Demo Mode — simulated local data";
+        }
+        catch (Exception exception)
+        {
+            await DialogService.ShowAsync("Demo organization", exception.Message);
+        }
     }
 
     private async Task RefreshAfterOrganizationChangeAsync(OrganizationProfile organization)

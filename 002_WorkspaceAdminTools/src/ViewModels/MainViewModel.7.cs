@@ -73,6 +73,13 @@ public partial class MainViewModel : ViewModelBase
         IsLicensingNavigationExpanded = true;
     }
 
+    /// <summary>
+    /// Tells the signed-in administrator that an organization's credential or server locations
+    /// changed.
+    /// </summary>
+    public Task AlertSensitivePathChangeAsync(string title, string message, string organizationName, string domain)
+        => Services.DialogService.ShowAsync(title, $"{message}\n\nOrganization: {organizationName} ({domain})");
+
     public async Task<string> SubmitFeedbackAsync(
         string type,
         string subject,
@@ -108,6 +115,15 @@ public partial class MainViewModel : ViewModelBase
             diagnostics,
             CurrentMembership?.OrganizationId,
             cancellationToken);
+        // The preview is built only in demo mode and cleared otherwise. The Diagnostics heading is
+        // left out when the report's diagnostics are blank.
+        LastFeedbackPreview = Services.Demo.DemoModeRuntime.IsActive
+            ? $"This is exactly what the Licensing team would see. Nothing was submitted.\n\n" +
+              $"Type: {result.Type}\nSubject: {result.Subject}\nFrom: {result.SubmittedByDisplayName} ({result.SubmittedByEmail})\n" +
+              $"Organization: {result.OrganizationName} ({result.OrganizationDomain})\nVersion: {result.ApplicationVersion}\nPlatform: {result.Platform}\n\n" +
+              $"Description\n{result.Description}" +
+              (string.IsNullOrWhiteSpace(result.Diagnostics) ? "" : "\n\nDiagnostics\n" + result.Diagnostics)
+            : string.Empty;
         // Only the report id is returned to the caller.
         return result.ReportId;
     }
@@ -127,6 +143,9 @@ public partial class MainViewModel : ViewModelBase
             Organizations.Clear();
             SelectedOrganization = null;
             ApplicationTitle = _settings.HeaderApplicationTitle;
+            BrandingTitle = string.IsNullOrWhiteSpace(_settings.ApplicationName)
+                ? "Workspace Admin Tools"
+                : _settings.ApplicationName.Trim();
             StartupInitializationMessage = "Ready to sign in";
         }
         catch (Exception ex)
@@ -195,6 +214,35 @@ public partial class MainViewModel : ViewModelBase
         if (!Dispatcher.UIThread.CheckAccess())
         {
             Dispatcher.UIThread.Post(() => ApplyOrganizationContext(_organizationContext.Current));
+            return;
+        }
+
+        // Demo mode lists every enabled organization without the cloud check. It never writes the
+        // selection back to the context and skips the licence gate and the dashboard refresh.
+        if (IsDemoMode)
+        {
+            _isApplyingOrganizationContext = true;
+            try
+            {
+                Organizations.Clear();
+                foreach (var organization in context.EnabledOrganizations)
+                {
+                    Organizations.Add(organization);
+                }
+
+                SelectedOrganization = Organizations.FirstOrDefault(x => x.Id == context.ActiveOrganization?.Id)
+                    ?? Organizations.FirstOrDefault();
+                RebuildDemoOrganizationChoices();
+            }
+            finally
+            {
+                _isApplyingOrganizationContext = false;
+            }
+
+            OnPropertyChanged(nameof(ActiveLicenseStatus));
+            OnPropertyChanged(nameof(ActiveLicenseIsUsable));
+            OnPropertyChanged(nameof(ActiveLicenseDisplay));
+            NotifyPermissionState();
             return;
         }
 
@@ -552,6 +600,9 @@ public partial class MainViewModel : ViewModelBase
         OnPropertyChanged(nameof(IsAuditorNavigationVisible));
         OnPropertyChanged(nameof(IsOrganizationSelectorVisible));
         _dashboard.IsAuditor = IsAuditor;
+        _sensitiveUsers.RefreshRoleState();
+
+        OnPropertyChanged(nameof(CanViewHomeNavigation));
         OnPropertyChanged(nameof(CanPerformAdminActions));
         OnPropertyChanged(nameof(CanViewUsers));
         OnPropertyChanged(nameof(CanViewGenericIds));

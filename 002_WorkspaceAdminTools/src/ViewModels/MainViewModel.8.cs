@@ -12,16 +12,12 @@ using System.Threading;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using WorkspaceAdminTools.Models.Shared;
-using WorkspaceAdminTools.Services.Connectivity;
 using WorkspaceAdminTools.Services.Authorization;
 using WorkspaceAdminTools.Services.Deployment;
 using WorkspaceAdminTools.Services.History;
 using WorkspaceAdminTools.Services.Cloud;
-using WorkspaceAdminTools.Services.Licensing;
 using WorkspaceAdminTools.Services.Notifications;
 using WorkspaceAdminTools.Services.Organizations;
-using WorkspaceAdminTools.Services.DirectorySync;
 using WorkspaceAdminTools.ViewModels.Pages;
 
 namespace WorkspaceAdminTools.ViewModels;
@@ -243,6 +239,15 @@ public partial class MainViewModel : ViewModelBase
         }
     }
 
+    /// <summary>
+    /// True while the organization view and the signed-in identity are the ones captured when the
+    /// notifications were fetched.
+    /// </summary>
+    private bool IsCurrentNotificationScope(long viewGeneration, int identityGeneration)
+        => OrganizationViewIsolation.Generation == viewGeneration
+           && _identitySessionGeneration == identityGeneration
+           && !_endingSession;
+
     private async Task CheckAuditCommentNotificationsAsync()
     {
         // WaitAsync(0) does not block. If a previous check still holds the semaphore, this tick is
@@ -427,7 +432,7 @@ public partial class MainViewModel : ViewModelBase
         }
 
         var isProgressProperty =
-            string.Equals(e.PropertyName, nameof(ViewModelBase.IsBusy), StringComparison.Ordinal);
+            string.Equals(e.PropertyName, "IsBusy", StringComparison.Ordinal);
         var isCompareProgressProperty =
             page is CompareViewModel
             && e.PropertyName is nameof(CompareViewModel.IsApplyingChanges)
@@ -467,7 +472,7 @@ public partial class MainViewModel : ViewModelBase
         // IsBusy is read through reflection on the runtime type. If the property is missing, or is
         // not a bool, the overlay is ended rather than guessed.
         var progressProperty = page.GetType().GetProperty(
-            nameof(ViewModelBase.IsBusy),
+            "IsBusy",
             System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public);
 
         if (progressProperty?.PropertyType != typeof(bool))
@@ -735,7 +740,7 @@ public partial class MainViewModel : ViewModelBase
     {
         if (!RequireDirectorySync()) return;
         Navigate(_directorySyncNeverSync, "Never Sync", "Manage Directory Sync exclusions");
-        _ = _directorySyncNeverSync.RefreshAsync(openEditor: false);
+        _ = _directorySyncNeverSync.RefreshAsync(false);
     }
 
     [RelayCommand]

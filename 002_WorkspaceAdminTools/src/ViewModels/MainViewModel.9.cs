@@ -69,7 +69,8 @@ public partial class MainViewModel
     [RelayCommand] private void ShowDrive() { if (CanViewDrive) Navigate(_drive, "Drive Explorer", "Browse Drive items and manage supported permissions"); }
     [RelayCommand] private void ShowReports() { if (RequirePermission(OrganizationPermission.ViewReports)) Navigate(_reports, "Reports", "Administrative reports"); }
     [RelayCommand] private void ShowBulkTools() { if (RequirePermission(OrganizationPermission.BulkExecute)) Navigate(_bulkTools, "Bulk Tools", "Bulk administration workflow"); }
-    private void ShowBulkOperations() { if (RequirePermission(OrganizationPermission.BulkExecute)) Navigate(_bulkOperations, "Bulk User Operations", "Review and run bulk user changes"); }
+    [RelayCommand] private void ShowBulkOperations() { if (RequirePermission(OrganizationPermission.BulkExecute)) Navigate(_bulkOperations, "Bulk User Operations", "Review and run bulk user changes"); }
+    [RelayCommand]
     private void ShowBulkGroupDelete()
     {
         // Bulk group deletion needs both bulk execution and group change permission. Because of
@@ -78,6 +79,7 @@ public partial class MainViewModel
             Navigate(_bulkGroupDelete, "Delete groups in bulk", "Verify CSV addresses and delete groups only");
     }
 
+    [RelayCommand]
     private void ShowBulkGroupMembership()
     {
         if (CanUseGroupBulk)
@@ -103,6 +105,7 @@ public partial class MainViewModel
         _organizations.IsCurrentMembershipOwner = string.Equals(CurrentMembership?.Role, "Owner", StringComparison.OrdinalIgnoreCase);
     }
 
+    [RelayCommand]
     private void ShowOrganizations() 
     {
         // Owner access is synced before the profile page runs, although ShowOrganizationProfile

@@ -1,97 +1,26 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using WorkspaceAdminTools.Models.Identity;
-using WorkspaceAdminTools.Models.LocalServices;
-using WorkspaceAdminTools.Models.Members;
 using WorkspaceAdminTools.Models.Organizations;
-using WorkspaceAdminTools.Models.Workspace;
 using WorkspaceAdminTools.Services;
-using WorkspaceAdminTools.Services.Catalog;
 using WorkspaceAdminTools.Services.Demo;
-using WorkspaceAdminTools.Services.Drives;
-using WorkspaceAdminTools.Services.GmailDelegates;
-using WorkspaceAdminTools.Services.Google;
-using WorkspaceAdminTools.Services.Licensing;
-using WorkspaceAdminTools.Services.LocalData;
-using WorkspaceAdminTools.Services.LocalDirectory;
-using WorkspaceAdminTools.Services.LocalServices;
+using WorkspaceAdminTools.Services.Notifications;
 using WorkspaceAdminTools.Services.Organizations;
-using WorkspaceAdminTools.Services.Sync;
 
 namespace WorkspaceAdminTools.ViewModels;
 
 public partial class MainViewModel : ViewModelBase
 {
     [ObservableProperty]
-    private string _welcomeGoogleGmailServiceAccountPath = "";
-
-    [ObservableProperty]
-    private string _welcomeGoogleCalendarServiceAccountPath = "";
-
-    [ObservableProperty]
-    private string _welcomeGoogleDriveServiceAccountPath = "";
-
-    [ObservableProperty]
-    private string _welcomeGoogleReportsServiceAccountPath = "";
-
-    [ObservableProperty]
-    private bool _isValidatingWelcomeConnector;
-
-    [ObservableProperty]
-    private bool _welcomeConnectorValidationPassed;
-
-    [ObservableProperty]
-    private string _welcomeValidationStatus = "Checking the configured Google Workspace setup.";
-
-    [ObservableProperty]
-    private string _welcomeCloudSetupStatus = "Cloud changes have not been started during this setup pass.";
-
-    [ObservableProperty]
-    private bool _welcomeCloudOrganizationCreated;
-
-    [ObservableProperty]
-    private bool _welcomeOwnerConfigured;
-
-    [ObservableProperty]
-    private bool _welcomeAuditStorageProvisioned;
-
-    [ObservableProperty]
-    private bool _welcomeLocalConfigurationSaved;
-
-    [ObservableProperty]
-    private bool _welcomeCloudSetupCompleted;
-
-    [ObservableProperty]
     private bool _isOrganizationEntryGateVisible;
 
+    /// <summary>
+    /// A new gate flag needs the same two NotifyPropertyChangedFor attributes, or the sidebar and
+    /// combined gate bindings keep showing the stale state.
+    /// </summary>
     [ObservableProperty]
-    private bool _isDemoMode;
-
-    [ObservableProperty]
-    private string _demoRole = "Google Workspace Administrator";
-
-    [ObservableProperty]
-    private bool _isDirectorySyncNavigationExpanded;
-
-    [ObservableProperty]
-    private bool _isGoogleWorkspaceNavigationExpanded;
-
-    [ObservableProperty]
-    private bool _isGmailNavigationExpanded;
-
-    [ObservableProperty]
-    private bool _isGroupsNavigationExpanded;
-
-    [ObservableProperty]
-    private bool _isCalendarNavigationExpanded;
-
-    [ObservableProperty]
-    private bool _isDriveNavigationExpanded;
-
-    [ObservableProperty]
-    private bool _isOrganizationsNavigationExpanded;
-
-    [ObservableProperty]
-    private bool _isLicensingNavigationExpanded;
+    [NotifyPropertyChangedFor(nameof(SidebarWidth))]
+    [NotifyPropertyChangedFor(nameof(IsLicenseGateVisible))]
+    private bool _isDisabledOrganizationGateVisible;
 
     partial void OnShellToolSearchChanged(string value)
     {
@@ -118,6 +47,7 @@ public partial class MainViewModel : ViewModelBase
             if (value.LocalProfile is not null && SelectedOrganization?.Id != value.LocalProfile.Id)
             {
                 SelectedOrganization = value.LocalProfile;
+                _ = SwitchDemoOrganizationAsync(value.LocalProfile);
             }
 
             return;
@@ -300,5 +230,113 @@ public partial class MainViewModel : ViewModelBase
         OnPropertyChanged(nameof(WelcomeSetupTitle));
         OnPropertyChanged(nameof(WelcomeSecureSetupTitle));
         OnPropertyChanged(nameof(WelcomeSecureSetupButtonText));
+    }
+
+    partial void OnWelcomeSetupStepChanged(int value)
+    {
+        OnPropertyChanged(nameof(IsWelcomeOrganizationStep));
+        OnPropertyChanged(nameof(IsWelcomeConnectorStep));
+        OnPropertyChanged(nameof(IsWelcomeValidationStep));
+        OnPropertyChanged(nameof(IsWelcomeSecureSetupStep));
+        OnPropertyChanged(nameof(IsWelcomeCompleteStep));
+
+        // GAM detection runs on entering step 2, the step where the connector is validated.
+        if (value == 2 && IsWelcomeGamConnector)
+        {
+            DetectWelcomeGam();
+        }
+    }
+
+    partial void OnWelcomeConnectorTypeChanged(string value)
+    {
+        OnPropertyChanged(nameof(IsWelcomeGamConnector));
+        OnPropertyChanged(nameof(IsWelcomeGoogleApiConnector));
+        // Changing connector type invalidates any earlier validation result and diagnostics, so
+        // validation must pass again before continuing.
+        WelcomeConnectorValidationPassed = false;
+        WelcomeValidationStatus = "";
+        WelcomeDiagnosticResults.Clear();
+        if (IsWelcomeGamConnector && WelcomeSetupStep == 2)
+        {
+            DetectWelcomeGam();
+        }
+    }
+
+    partial void OnIsValidatingWelcomeConnectorChanged(bool value)
+    {
+        OnPropertyChanged(nameof(CanContinueFromWelcomeValidation));
+    }
+
+    partial void OnWelcomeConnectorValidationPassedChanged(bool value)
+    {
+        OnPropertyChanged(nameof(CanContinueFromWelcomeValidation));
+    }
+
+    partial void OnDemoRoleChanged(string value)
+    {
+        // Ignored outside demo mode and while a persona change is setting the role, so a persona
+        // change does not run this path as well.
+        if (!IsDemoMode || _isApplyingDemoIdentity)
+        {
+            return;
+        }
+
+        DemoModeRuntime.SetRole(value);
+        BuildDemoSession();
+        RebuildDemoOrganizationChoices();
+        NotifyDemoState();
+        CollapseToolNavigationGroups();
+        NavigateToRoleDefault();
+        NotificationService.ShowSuccess("Demo role changed", $"Now simulating {value}.");
+    }
+
+    partial void OnSelectedDemoPersonaChanged(DemoPersona? value)
+    {
+        if (!IsDemoMode || _isApplyingDemoIdentity || value is null)
+        {
+            return;
+        }
+
+        DemoModeRuntime.SetPersona(value.Id);
+        // The persona's role is copied into DemoRole under the guard flag, because the role change
+        // handler would otherwise rebuild the session and show a second notification.
+        _isApplyingDemoIdentity = true;
+        try { DemoRole = value.Role; }
+        finally { _isApplyingDemoIdentity = false; }
+        BuildDemoSession();
+        RebuildDemoOrganizationChoices();
+        NotifyDemoState();
+        NavigateToRoleDefault();
+        NotificationService.ShowSuccess(
+            "Demo identity changed",
+            $"Now viewing {SelectedOrganization?.Name ?? "this organization"} as {value.DisplayName} ({value.Role}).");
+    }
+
+    partial void OnDemoScenarioChanged(string value)
+    {
+        if (!IsDemoMode)
+        {
+            return;
+        }
+
+        DemoModeRuntime.SetScenario(value);
+        // Only the exact string "Normal operation" counts as the normal scenario; any other value
+        // is shown as a demonstrated scenario.
+        Navigation.Status = value == "Normal operation"
+            ? "Demo Mode — simulated local data only"
+            : $"Demo scenario — {value}";
+        NotificationService.ShowInformation(
+            "Demo scenario changed",
+            value == "Normal operation"
+                ? "Operations will use the normal simulated workflow."
+                : $"Operations will demonstrate: {value}. No real system is contacted.");
+    }
+
+    /// <summary>
+    /// CanContinueOrganizationEntry depends on whether the entry gate is visible.
+    /// </summary>
+    partial void OnIsOrganizationEntryGateVisibleChanged(bool value)
+    {
+        OnPropertyChanged(nameof(CanContinueOrganizationEntry));
     }
 }

@@ -56,7 +56,7 @@ namespace WorkspaceAdminTools.ViewModels
 
         public string ShellConnector =>
             SelectedOrganization is null ? "No organization" :
-            SelectedOrganization.ConnectorType == WorkspaceAdminTools.Models.Organizations.GamConnectionType.GamCommandLine ? "GAM" : "Google API";
+            SelectedOrganization.ConnectorType == WorkspaceAdminTools.Core.Connectors.ConnectorType.Gam ? "GAM" : "Google API";
 
         public string ShellJobStatus
         {
@@ -158,6 +158,6 @@ namespace WorkspaceAdminTools.ViewModels
         /// <summary>
         /// Built once on first use. Later changes go through Refresh on the entries, not a rebuild.
         /// </summary>
-        private List<WorkspaceAdminTools.Models.Navigation.ShellNavigationEntry> ShellEntries => _shellEntries ??= BuildShellEntries();
+        private List<WorkspaceAdminTools.Models.Navigation.ShellNavigationEntry> ShellEntries => _shellEntries ??= BuildShellNavigation();
     }
 }

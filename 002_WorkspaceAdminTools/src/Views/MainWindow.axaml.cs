@@ -14,8 +14,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using WorkspaceAdminTools.Models.Gam;
-using WorkspaceAdminTools.Models.UserAdmin;
 using WorkspaceAdminTools.Services.Notifications;
 using WorkspaceAdminTools.Services.Organizations;
 using WorkspaceAdminTools.ViewModels;
@@ -70,88 +68,6 @@ public partial class MainWindow : Window
         });
     }
 
-    private async Task ShowNotificationAsync(NotificationMessage notification)
-    {
-        var (surface, border, accent, glyph) = GetNotificationAppearance(notification.Type);
-
-        var background = new Border
-        {
-            Width = 92,
-            Height = 88,
-            CornerRadius = new CornerRadius(22),
-            Opacity = 0.95,
-            Background = surface
-        };
-
-        var glyphPanel = new Grid
-        {
-            Width = 30,
-            Height = 30,
-            VerticalAlignment = VerticalAlignment.Top,
-            Children =
-            {
-                new Ellipse
-                {
-                    Width = 30,
-                    Height = 30,
-                    Fill = accent
-                },
-                new TextBlock
-                {
-                    Text = glyph,
-                    FontSize = 15,
-                    FontWeight = FontWeight.Bold,
-                    Foreground = Brushes.White,
-                    HorizontalAlignment = HorizontalAlignment.Center,
-                    VerticalAlignment = VerticalAlignment.Center
-                }
-            }
-        };
-
-        var messagePanel = new TextBlock
-        {
-            Classes = { "loading-overlay-message" },
-            Text = string.Concat(notification.RawLines),
-            Width = 330,
-            TextWrapping = TextWrapping.Wrap,
-            HorizontalAlignment = HorizontalAlignment.Center,
-            VerticalAlignment = VerticalAlignment.Top
-        };
-
-        var grid = new Grid
-        {
-            Width = background.Width,
-            Height = background.Height,
-            VerticalAlignment = VerticalAlignment.Bottom,
-            ClipToBounds = false,
-            Children =
-            {
-                background,
-                glyphPanel,
-                messagePanel
-            }
-        };
-
-        _notificationPanel.Children.Add(grid);
-        // Keeps the notice host above other overlay content such as open popups.
-        _notificationHost.ZIndex = 20150;
-        _notificationOverlay?.UpdateLayout();
-
-        // Removal runs on a pool thread after 8 seconds and goes back to the UI thread, because
-        // Avalonia controls may only be changed there.
-        _ = Task.Run(async () =>
-        {
-            await Task.Delay(TimeSpan.FromSeconds(8));
-            await Dispatcher.UIThread.InvokeAsync(() =>
-            {
-                // The grid may already be gone from the panel, so only a present grid is removed.
-                if (_notificationPanel.Children.Contains(grid))
-                {
-                    _notificationPanel.Children.Remove(grid);
-                }
-            });
-        });
-    }
 
     /// <summary>
     /// Any type not listed, including new enum values, falls back to the blue information style.

@@ -2,6 +2,7 @@ using System.Text;
 using System;
 using System.Net.Http;
 using System.Text.Json;
+using WorkspaceAdminTools.Core.Connectors;
 using WorkspaceAdminTools.Models.Admin;
 using WorkspaceAdminTools.Models.Organizations;
 using WorkspaceAdminTools.Services.Connectors;
@@ -267,6 +268,7 @@ public sealed class CalendarAdminService
     /// Ids can contain '@' or '#', so each one is escaped as a single path segment.
     /// </summary>
     private static string Escape(string value) => Uri.EscapeDataString(value);
+    private static string E(string value) => Uri.EscapeDataString(value);
     /// <summary>
     /// Returns the value of the first key present in the row, in argument order, so the first name
     /// listed wins when GAM output carries several column spellings. Returns "" when none is

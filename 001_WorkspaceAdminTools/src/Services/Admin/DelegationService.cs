@@ -1,6 +1,7 @@
 using System.Net.Http;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using WorkspaceAdminTools.Core.Connectors;
 using WorkspaceAdminTools.Models.Admin;
 using WorkspaceAdminTools.Models.Organizations;
 using WorkspaceAdminTools.Services.Authorization;
@@ -24,7 +25,7 @@ public sealed class DelegationService : IDelegationService
         // In demo mode every organization counts as supported, whatever its connector
         // configuration.
         if (DemoModeRuntime.IsActive) { reason = ""; return true; }
-        if (organization.ConnectorType == ConnectorType.GoogleWorkspaceApi)
+        if (organization.ConnectorType == ConnectorType.GoogleApi)
         {
             // A Gmail-specific JSON or the primary service-account JSON is enough for the API
             // connector.
@@ -58,11 +59,11 @@ public sealed class DelegationService : IDelegationService
         ValidateEmail(user, nameof(user));
         if (DemoModeRuntime.IsActive)
         {
-            DemoModeRuntime.EnsureOperationAvailable(requireWriteAccess: false);
+            DemoModeRuntime.EnsureOperationAvailable(isMutation: false);
             var delegates = DemoModeRuntime.ForOrganization(organization.Domain).GmailDelegates.TryGetValue(user, out var items) ? items.ToArray() : Array.Empty<GmailDelegate>();
             return (delegates, new AdministrativeOperationResult(true, 0, $"Found {delegates.Length} simulated delegate(s).", "", "Simulated Demo lookup", "Demo simulation"));
         }
-        if (organization.ConnectorType == ConnectorType.GoogleWorkspaceApi)
+        if (organization.ConnectorType == ConnectorType.GoogleApi)
         {
             var (document, result) = await _api.SendAsync(organization, user, HttpMethod.Get, $"users/{Uri.EscapeDataString(user)}/settings/delegates", "https://www.googleapis.com/auth/gmail.settings.basic", null, cancellationToken);
             // The parsed JSON is disposed when the method returns, so delegates are copied into an
@@ -119,9 +120,9 @@ public sealed class DelegationService : IDelegationService
         // This guard runs only for real changes, after the demo branch returns, and before any API
         // call or GAM run, so a protected user is never modified and no history entry is written
         // for the attempt.
-        await SensitiveUserProtectionGuard.CreateConfigured().ThrowIfProtectedAsync(organization, user, cancellationToken);
+        await SensitiveUserProtectionGuard.CreateConfigured().ThrowIfProtectedAsync(organization, user, SensitiveUserRestriction.GmailDelegationChange, cancellationToken);
         AdministrativeOperationResult result;
-        if (organization.ConnectorType == ConnectorType.GoogleWorkspaceApi)
+        if (organization.ConnectorType == ConnectorType.GoogleApi)
         {
             var remove = action.StartsWith("Remove", StringComparison.Ordinal);
             var path = $"users/{Uri.EscapeDataString(user)}/settings/delegates";

@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Text.Json;
+using WorkspaceAdminTools.Core.Connectors;
 using WorkspaceAdminTools.Core.Models;
 using WorkspaceAdminTools.Models.Admin;
 
@@ -105,7 +106,7 @@ public sealed class UserAdminService : IUserAdminService
         OrganizationProfile organization,
         OrganizationPermission requiredPermission)
     {
-        if (organization.ConnectorType == OrganizationConnectorType.GoogleWorkspaceApi)
+        if (organization.ConnectorType == ConnectorType.GoogleApi)
             return await GetGoogleApiUsersAsync(organization, requiredPermission, CancellationToken.None);
 
         var connector = _connectorManager.CreateConnector(organization);

@@ -42,7 +42,7 @@ public sealed partial class WorkspaceAuditApiClient : ICloudOrganizationClient
     {
         if (Demo.DemoModeRuntime.IsActive)
         {
-            Demo.DemoModeRuntime.EnsureOperationAvailable(isWriteOperation: false);
+            Demo.DemoModeRuntime.EnsureOperationAvailable(isMutation: false);
             // Newest first by CreatedUtc, built as a fresh array on every call.
             return GetDemoState(organizationId).Mentions
                 .OrderByDescending(item => item.CreatedUtc)
@@ -57,22 +57,6 @@ public sealed partial class WorkspaceAuditApiClient : ICloudOrganizationClient
         // A null JSON body becomes an empty list, so callers never get null.
         return await response.Content.ReadFromJsonAsync<List<CloudAuditCommentNotification>>(cancellationToken)
                ?? [];
-    }
-
-    // The cloud organization client is intentionally the single WAT API boundary.
-    // Demo Mode is enforced here so no existing or future desktop flow can
-    // accidentally retain an Authorization header or send a real cloud request.
-    private HttpRequestMessage CreateRequest(HttpMethod method, string uri)
-    {
-        // Every real request is built here, so Demo Mode makes each one throw. Audit write, page,
-        // integrity and lifecycle have no demo branch of their own, so in Demo Mode they throw
-        // from this call.
-        if (Demo.DemoModeRuntime.IsActive)
-        {
-            throw new InvalidOperationException("Real WAT cloud requests are disabled while Demo Mode is active.");
-        }
-
-        return new HttpRequestMessage(method, uri);
     }
 
     private static Demo.DemoOrganizationState GetDemoState(string organizationId)
@@ -461,93 +445,5 @@ public sealed partial class WorkspaceAuditApiClient : ICloudOrganizationClient
         }
 
         return rendered;
-    }
-
-    public async Task<CloudAuditEvent> WriteAuditEventAsync(
-        string organizationId,
-        string eventId,
-        DateTimeOffset occurredUtc,
-        string action,
-        string category,
-        string target,
-        string details,
-        string result,
-        CancellationToken cancellationToken = default)
-    {
-        using HttpRequestMessage request = CreateRequest(HttpMethod.Post, $"api/organizations/{organizationId}/audit");
-        // The anonymous object's property names become the JSON field names, so renaming these
-        // locals changes the request body.
-        request.Content = JsonContent.Create(new
-        {
-            eventId,
-            occurredUtc,
-            action,
-            category,
-            target,
-            details,
-            result
-        });
-        using HttpResponseMessage response = await _httpClient.SendAsync(request, cancellationToken);
-        await EnsureSuccessAsync(response, cancellationToken);
-        // An empty body is treated as an error, because the caller expects the stored event back.
-        return await response.Content.ReadFromJsonAsync<CloudAuditEvent>(cancellationToken)
-               ?? throw new InvalidOperationException("Audit API returned an empty audit event.");
-    }
-
-    public async Task<CloudAuditEventPage> GetAuditEventsPageAsync(
-        string organizationId,
-        CloudAuditQuery query,
-        CancellationToken cancellationToken = default)
-    {
-        // The page size is forced into 1 to 100. For example, 0 becomes 1 and 500 becomes 100.
-        var parameters = new List<string> { $"limit={Math.Clamp(query.Limit, 1, 100)}" };
-        AddOptionalParameter("cursor", query.Cursor);
-        AddOptionalParameter("actor", query.Actor);
-        AddOptionalParameter("category", query.Category);
-        AddOptionalParameter("result", query.Result);
-        AddOptionalParameter("target", query.Target);
-        if (query.FromUtc is { } fromUtc)
-        {
-            // Converted to UTC and written in round-trip "O" format, ending in Z, so the offset of
-            // the caller's value does not shift the range.
-            AddOptionalParameter("fromUtc", fromUtc.UtcDateTime.ToString("O"));
-        }
-
-        if (query.ToUtc is { } toUtc)
-        {
-            AddOptionalParameter("toUtc", toUtc.UtcDateTime.ToString("O"));
-        }
-
-        using HttpRequestMessage request = CreateRequest(
-            HttpMethod.Get,
-            $"api/organizations/{organizationId}/audit/page?{string.Join("&", parameters)}");
-        using HttpResponseMessage response = await _httpClient.SendAsync(request, cancellationToken);
-        await EnsureSuccessAsync(response, cancellationToken);
-        // An empty body yields an empty page rather than an error, unlike the integrity and
-        // lifecycle calls.
-        return await response.Content.ReadFromJsonAsync<CloudAuditEventPage>(cancellationToken)
-               ?? new CloudAuditEventPage();
-    }
-
-    public async Task<CloudAuditIntegrity> VerifyAuditIntegrityAsync(
-        string organizationId,
-        CancellationToken cancellationToken = default)
-    {
-        using HttpRequestMessage request = CreateRequest(HttpMethod.Get, $"api/organizations/{organizationId}/audit/integrity");
-        using HttpResponseMessage response = await _httpClient.SendAsync(request, cancellationToken);
-        await EnsureSuccessAsync(response, cancellationToken);
-        return await response.Content.ReadFromJsonAsync<CloudAuditIntegrity>(cancellationToken)
-               ?? throw new InvalidOperationException("Audit API returned an empty integrity result.");
-    }
-
-    public async Task<CloudAuditLifecycle> GetAuditLifecycleAsync(
-        string organizationId,
-        CancellationToken cancellationToken = default)
-    {
-        using HttpRequestMessage request = CreateRequest(HttpMethod.Get, $"api/organizations/{organizationId}/audit/lifecycle");
-        using HttpResponseMessage response = await _httpClient.SendAsync(request, cancellationToken);
-        await EnsureSuccessAsync(response, cancellationToken);
-        return await response.Content.ReadFromJsonAsync<CloudAuditLifecycle>(cancellationToken)
-               ?? throw new InvalidOperationException("Audit API returned an empty lifecycle policy.");
     }
 }

@@ -200,9 +200,8 @@ public sealed partial class WorkspaceAuditApiClient : ICloudOrganizationClient
     {
         if (DemoModeRuntime.IsActive)
         {
-            // Submitting feedback is checked against licensing availability rather than
-            // organization availability.
-            DemoModeRuntime.EnsureOperationAvailable(licensing: true);
+            // Submitting feedback adds a report, so it is checked as a mutation.
+            DemoModeRuntime.EnsureOperationAvailable(isMutation: true);
             // A null organization id selects the demo state for an empty id, while the stored
             // report labels the organization "DEMO".
             var state = GetDemoState(organizationId ?? string.Empty);
@@ -320,71 +319,5 @@ public sealed partial class WorkspaceAuditApiClient : ICloudOrganizationClient
             if (report != null) return report;
         }
         throw new InvalidOperationException("The simulated feedback report was not found.");
-    }
-
-    public async Task SubmitLicenseInquiryAsync(
-        string organizationId,
-        string email,
-        string inquiryType,
-        string description,
-        CancellationToken cancellationToken = default)
-    {
-        using var request = CreateRequest(HttpMethod.Post, $"api/organizations/{organizationId}/license-inquiries");
-        request.Content = JsonContent.Create(new
-        {
-            Email = email,
-            InquiryType = inquiryType,
-            Description = description
-        });
-        using var response = await _httpClient.SendAsync(request, cancellationToken);
-        await EnsureSuccessAsync(response, cancellationToken);
-    }
-
-    public async Task<IReadOnlyList<CloudRegisteredLicensingOrganization>> GetRegisteredLicensingOrganizationsAsync(
-        CancellationToken cancellationToken = default)
-    {
-        using var request = CreateRequest(HttpMethod.Get, "api/licensing/organizations");
-        using var response = await _httpClient.SendAsync(request, cancellationToken);
-        await EnsureSuccessAsync(response, cancellationToken);
-        return await response.Content.ReadFromJsonAsync<List<CloudRegisteredLicensingOrganization>>(cancellationToken) ?? [];
-    }
-
-    public async Task<CloudRegisteredLicensingOrganizationDetail> GetRegisteredLicensingOrganizationAsync(
-        string organizationId,
-        CancellationToken cancellationToken = default)
-    {
-        using var request = CreateRequest(HttpMethod.Get, $"api/licensing/organizations/{Uri.EscapeDataString(organizationId)}");
-        using var response = await _httpClient.SendAsync(request, cancellationToken);
-        await EnsureSuccessAsync(response, cancellationToken);
-        return await response.Content.ReadFromJsonAsync<CloudRegisteredLicensingOrganizationDetail>(cancellationToken)
-            ?? throw new InvalidOperationException("Audit API returned an empty licensing organization detail.");
-    }
-
-    public async Task<IReadOnlyList<CloudLicenseInquiry>> GetLicenseInquiriesAsync(CancellationToken cancellationToken = default)
-    {
-        using var request = CreateRequest(HttpMethod.Get, "api/licensing/inquiries");
-        using var response = await _httpClient.SendAsync(request, cancellationToken);
-        await EnsureSuccessAsync(response, cancellationToken);
-        return await response.Content.ReadFromJsonAsync<List<CloudLicenseInquiry>>(cancellationToken) ?? [];
-    }
-
-    public async Task<CloudLicenseInquiry> UpdateLicenseInquiryAsync(
-        string inquiryId,
-        string status,
-        string internalNote,
-        CancellationToken cancellationToken = default)
-    {
-        // PATCH sends only status and note, so other inquiry fields are left as the server holds
-        // them.
-        using var request = CreateRequest(HttpMethod.Patch, $"api/licensing/inquiries/{Uri.EscapeDataString(inquiryId)}");
-        request.Content = JsonContent.Create(new
-        {
-            Status = status,
-            InternalNote = internalNote
-        });
-        using var response = await _httpClient.SendAsync(request, cancellationToken);
-        await EnsureSuccessAsync(response, cancellationToken);
-        return await response.Content.ReadFromJsonAsync<CloudLicenseInquiry>(cancellationToken)
-            ?? throw new InvalidOperationException("Audit API returned an empty license inquiry.");
     }
 }

@@ -1,7 +1,6 @@
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
-using WorkspaceAdminTools.Services.AuditGovernance;
 using WorkspaceAdminTools.Services.Configuration;
 using WorkspaceAdminTools.Services.Identity;
 
@@ -9,8 +8,6 @@ namespace WorkspaceAdminTools.Services.Cloud;
 
 public sealed partial class WorkspaceAuditApiClient : ICloudOrganizationClient
 {
-    private readonly HttpClient _httpClient;
-    private readonly GoogleIdentityService _identity;
     /// <summary>
     /// This is the built-in terms text used as the demo document.
     /// </summary>
@@ -28,16 +25,19 @@ public sealed partial class WorkspaceAuditApiClient : ICloudOrganizationClient
     When these terms are updated, WAT may require a new acknowledgement by an organization Owner before setup or continued use can proceed for that organization. Acceptance may be recorded in audit history and may be communicated to other Owners according to the organization's notification configuration.
     """;
 
-    public WorkspaceAuditApiClient(GoogleIdentityService identity)
+    /// <summary>
+    /// The terms document and the per-organization acceptances answered in Demo Mode. They live for
+    /// the process, so an update or acknowledgement made in the demo is seen by every client.
+    /// </summary>
+    private static CloudTermsDocument DemoTermsDocument = new()
     {
-        _identity = identity;
-        // Every request goes through the identity handler, so each request is sent with the
-        // current Google identity. BaseAddress lets the methods pass relative paths.
-        _httpClient = new HttpClient(new GoogleIdentityAuthenticationHandler(identity))
-        {
-            BaseAddress = ApplicationEndpoints.AuditApiBaseUri
-        };
-    }
+        Version = "2026-09-15",
+        Title = "Workspace Admin Tools Terms and Conditions",
+        Body = DefaultCustomerTerms,
+        EffectiveUtc = new DateTimeOffset(2026, 9, 15, 0, 0, 0, TimeSpan.Zero)
+    };
+
+    private static readonly Dictionary<string, CloudTermsAcceptanceStatus> DemoTermsAcceptance = new(StringComparer.OrdinalIgnoreCase);
 
     public async Task<CloudTermsDocument> GetCurrentTermsAsync(CancellationToken cancellationToken = default)
     {
@@ -173,55 +173,6 @@ public sealed partial class WorkspaceAuditApiClient : ICloudOrganizationClient
                ?? throw new InvalidOperationException("Empty permission result.");
     }
 
-    public async Task<CloudCorePairingPreview> PreviewCorePairingAsync(
-        string organizationId,
-        string code,
-        CancellationToken cancellationToken = default)
-    {
-        // The pairing calls have no demo branch and always reach the API.
-        using var request = CreateRequest(HttpMethod.Post, $"api/organizations/{organizationId}/core-pairing/preview");
-        request.Content = JsonContent.Create(new { Code = code });
-        using var response = await _httpClient.SendAsync(request, cancellationToken);
-        await EnsureSuccessAsync(response, cancellationToken);
-        return await response.Content.ReadFromJsonAsync<CloudCorePairingPreview>(cancellationToken)
-               ?? throw new InvalidOperationException("Core returned an empty pairing preview.");
-    }
-
-    public async Task<CloudCoreConnectionStatus> ConfirmCorePairingAsync(
-        string organizationId,
-        string code,
-        CancellationToken cancellationToken = default)
-    {
-        using var request = CreateRequest(HttpMethod.Post, $"api/organizations/{organizationId}/core-pairing/confirm");
-        request.Content = JsonContent.Create(new { Code = code });
-        using var response = await _httpClient.SendAsync(request, cancellationToken);
-        await EnsureSuccessAsync(response, cancellationToken);
-        return await response.Content.ReadFromJsonAsync<CloudCoreConnectionStatus>(cancellationToken)
-               ?? throw new InvalidOperationException("Core returned an empty connection result.");
-    }
-
-    public async Task<CloudCoreConnectionStatus> GetCoreConnectionStatusAsync(
-        string organizationId,
-        CancellationToken cancellationToken = default)
-    {
-        using var request = CreateRequest(HttpMethod.Get, $"api/organizations/{organizationId}/core-pairing/status");
-        using var response = await _httpClient.SendAsync(request, cancellationToken);
-        await EnsureSuccessAsync(response, cancellationToken);
-        return await response.Content.ReadFromJsonAsync<CloudCoreConnectionStatus>(cancellationToken)
-               ?? new CloudCoreConnectionStatus();
-    }
-
-    public async Task<CloudCoreConnectionStatus> ExtendCoreConnectionAsync(
-        string organizationId,
-        CancellationToken cancellationToken = default)
-    {
-        using var request = CreateRequest(HttpMethod.Post, $"api/organizations/{organizationId}/core-pairing/extend");
-        using var response = await _httpClient.SendAsync(request, cancellationToken);
-        await EnsureSuccessAsync(response, cancellationToken);
-        return await response.Content.ReadFromJsonAsync<CloudCoreConnectionStatus>(cancellationToken)
-               ?? new CloudCoreConnectionStatus();
-    }
-
     public async Task<CloudMemberPermissionConfiguration> UpdateMemberPermissionsAsync(
         string organizationId,
         string userId,
@@ -262,93 +213,6 @@ public sealed partial class WorkspaceAuditApiClient : ICloudOrganizationClient
         return await response.Content
                    .ReadFromJsonAsync<CloudMemberPermissionConfiguration>(cancellationToken)
                ?? throw new InvalidOperationException("Empty permission result.");
-    }
-
-    public async Task<IReadOnlyList<CloudDirectoryLookupItem>> SearchDirectoryLookupAsync(
-        string organizationId,
-        string query,
-        CancellationToken cancellationToken = default)
-    {
-        // A null query is sent as an empty q parameter rather than being omitted. The query is
-        // escaped so characters such as '&' or '+' cannot split or alter the query string.
-        var path = $"api/organizations/{organizationId}/directory-lookup?q={Uri.EscapeDataString(query ?? string.Empty)}";
-        using var request = CreateRequest(HttpMethod.Get, path);
-        using var response = await _httpClient.SendAsync(request, cancellationToken);
-        await EnsureSuccessAsync(response, cancellationToken);
-        return await response.Content.ReadFromJsonAsync<List<CloudDirectoryLookupItem>>(cancellationToken)
-               ?? new List<CloudDirectoryLookupItem>();
-    }
-
-    public async Task<DeploymentKeyDeliveryBatchResult> SendDeploymentEncryptionKeyBatchAsync(
-        string organizationId,
-        IReadOnlyCollection<string> recipientEmails,
-        string encryptionKey,
-        bool directEmail = false,
-        CancellationToken cancellationToken = default)
-    {
-        // Blank entries are dropped and duplicates are collapsed ignoring case. Each remaining
-        // recipient gets its own fresh request id in "D" format, so retrying the same call sends
-        // new ids. Addresses are trimmed only after Distinct, so " a@x" and "a@x" both survive as
-        // separate recipients with the same trimmed email.
-        var recipients = recipientEmails
-            .Where(x => !string.IsNullOrWhiteSpace(x))
-            .Distinct(StringComparer.OrdinalIgnoreCase)
-            .Select(x => new DeploymentKeyRecipientRequest
-            {
-                RecipientEmail = x.Trim(),
-                RequestId = Guid.NewGuid().ToString("D")
-            })
-            .ToArray();
-
-        // Deduplication and blank-skipping happen before this count, so ten addresses that differ
-        // only by case or include blanks can still pass. The limit is 1 to 10 distinct non-blank
-        // addresses, and an empty input always throws here before any request is sent.
-        if (recipients.Length < 1 || recipients.Length > 10)
-        {
-            throw new ArgumentOutOfRangeException(
-                nameof(recipientEmails),
-                "Choose between 1 and 10 deployment-key recipients.");
-        }
-
-        // The key travels in the request body with the chosen delivery mode. When directEmail is
-        // false the mode is "SecureLink".
-        using var request = CreateRequest(HttpMethod.Post, $"api/organizations/{organizationId}/deployment-key-deliveries/batch");
-        request.Content = JsonContent.Create(new
-        {
-            EncryptionKey = encryptionKey,
-            DeliveryMode = directEmail ? "DirectEmail" : "SecureLink",
-            Recipients = recipients
-        });
-        using var response = await _httpClient.SendAsync(request, cancellationToken);
-        await EnsureSuccessAsync(response, cancellationToken);
-        return await response.Content.ReadFromJsonAsync<DeploymentKeyDeliveryBatchResult>(cancellationToken)
-               ?? throw new InvalidOperationException("Audit API returned an empty deployment-key batch result.");
-    }
-
-    public async Task<IReadOnlyList<DeploymentKeyOutstandingDelivery>> GetOutstandingDeploymentKeyDeliveriesAsync(
-        string organizationId,
-        CancellationToken cancellationToken = default)
-    {
-        using var request = CreateRequest(HttpMethod.Get, $"api/organizations/{organizationId}/deployment-key-deliveries");
-        using var response = await _httpClient.SendAsync(request, cancellationToken);
-        await EnsureSuccessAsync(response, cancellationToken);
-        return await response.Content.ReadFromJsonAsync<List<DeploymentKeyOutstandingDelivery>>(cancellationToken)
-               ?? new List<DeploymentKeyOutstandingDelivery>();
-    }
-
-    public async Task<DeploymentKeyRevokeResult> RevokeOutstandingDeploymentKeyDeliveryAsync(
-        string organizationId,
-        string deliveryId,
-        CancellationToken cancellationToken = default)
-    {
-        // The delivery id is escaped because it forms a path segment of the DELETE route.
-        using var request = CreateRequest(
-            HttpMethod.Delete,
-            $"api/organizations/{organizationId}/deployment-key-deliveries/{Uri.EscapeDataString(deliveryId)}");
-        using var response = await _httpClient.SendAsync(request, cancellationToken);
-        await EnsureSuccessAsync(response, cancellationToken);
-        return await response.Content.ReadFromJsonAsync<DeploymentKeyRevokeResult>(cancellationToken)
-               ?? throw new InvalidOperationException("Audit API returned an empty deployment-key revoke result.");
     }
 
     public async Task<IReadOnlyList<CloudAuditMentionCandidate>> GetAuditCommentMentionCandidatesAsync(
@@ -395,38 +259,6 @@ public sealed partial class WorkspaceAuditApiClient : ICloudOrganizationClient
         // A null body or a missing response object is reported as zero recipients.
         return (await response.Content.ReadFromJsonAsync<RequestIdentityMapSyncResponse>(cancellationToken))?.Recipients
                ?? 0;
-    }
-
-    /// <summary>
-    /// This claims pending relay items for this client to deliver. Each claimed item is expected to
-    /// be reported back through CompleteNotificationRelayAsync with its relayId.
-    /// </summary>
-    public async Task<IReadOnlyList<CloudNotificationRelayItem>> ClaimNotificationRelayAsync(
-        string organizationId,
-        CancellationToken cancellationToken = default)
-    {
-        using var request = CreateRequest(HttpMethod.Post, $"api/organizations/{organizationId}/notification-relay/claim");
-        using var response = await _httpClient.SendAsync(request, cancellationToken);
-        await EnsureSuccessAsync(response, cancellationToken);
-        return await response.Content.ReadFromJsonAsync<List<CloudNotificationRelayItem>>(cancellationToken)
-               ?? new List<CloudNotificationRelayItem>();
-    }
-
-    public async Task CompleteNotificationRelayAsync(
-        string organizationId,
-        string relayId,
-        bool success,
-        string result,
-        CancellationToken cancellationToken = default)
-    {
-        using var request = CreateRequest(
-            HttpMethod.Post,
-            $"api/organizations/{organizationId}/notification-relay/{Uri.EscapeDataString(relayId)}/complete");
-        // Both the success flag and the result text are sent, so a failed delivery is reported
-        // rather than left claimed.
-        request.Content = JsonContent.Create(new { Success = success, Result = result });
-        using var response = await _httpClient.SendAsync(request, cancellationToken);
-        await EnsureSuccessAsync(response, cancellationToken);
     }
 
     public async Task<IReadOnlyList<CloudAuditCommentNotification>> GetPendingAuditCommentNotificationsAsync(

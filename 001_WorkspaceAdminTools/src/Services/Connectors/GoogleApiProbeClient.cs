@@ -29,7 +29,7 @@ public sealed class GoogleApiProbeClient
         // admin-action rights.
         string? permitted = OrganizationExecutionAuthorizationGuard.Validate(organization, OrganizationPermission.PerformAdminActions);
         if (permitted is not null) return (false, -1, permitted);
-        if (organization.ConnectorType != WorkspaceConnectorType.GoogleApi) return (false, -1, "API diagnostics are only permitted for organizations configured to use Google API.");
+        if (organization.ConnectorType != Core.Connectors.ConnectorType.GoogleApi) return (false, -1, "API diagnostics are only permitted for organizations configured to use Google API.");
         // The host and scope are checked against the feature before any credential is loaded. For
         // example, "calendar" with host gmail.googleapis.com is rejected.
         if (!Uri.TryCreate(url, UriKind.Absolute, out Uri? endpoint) || endpoint.Scheme != Uri.UriSchemeHttps || !IsApprovedProbe(feature, scope, endpoint.Host)) return (false, -1, "The diagnostic endpoint or scope is not approved for this feature.");
@@ -64,7 +64,7 @@ public sealed class GoogleApiProbeClient
     {
         string? permitted = OrganizationExecutionAuthorizationGuard.Validate(organization, OrganizationPermission.PerformAdminActions);
         if (permitted is not null) return (false, -1, permitted, "");
-        if (organization.ConnectorType != WorkspaceConnectorType.GoogleApi) return (false, -1, "API diagnostics are only permitted for organizations configured to use Google API.", "");
+        if (organization.ConnectorType != Core.Connectors.ConnectorType.GoogleApi) return (false, -1, "API diagnostics are only permitted for organizations configured to use Google API.", "");
         if (!Uri.TryCreate(url, UriKind.Absolute, out Uri? endpoint) || endpoint.Scheme != Uri.UriSchemeHttps || !IsApprovedProbe(feature, scope, endpoint.Host)) return (false, -1, "The diagnostic endpoint or scope is not approved for this feature.", "");
         if (DemoModeRuntime.IsActive) return (true, 200, "Demo Mode — Google API diagnostic succeeded without contacting Google.", "{}");
 
@@ -93,7 +93,7 @@ public sealed class GoogleApiProbeClient
     {
         string? permitted = OrganizationExecutionAuthorizationGuard.Validate(organization, OrganizationPermission.PerformAdminActions);
         if (permitted is not null) return (false, -1, permitted);
-        if (organization.ConnectorType != WorkspaceConnectorType.GoogleApi) return (false, -1, "API diagnostics are only permitted for organizations configured to use Google API.");
+        if (organization.ConnectorType != Core.Connectors.ConnectorType.GoogleApi) return (false, -1, "API diagnostics are only permitted for organizations configured to use Google API.");
         // Only the Gmail features with the settings.sharing scope are accepted here. This is
         // narrower than IsApprovedProbe.
         if (!IsApprovedAuthorization(feature, scope)) return (false, -1, "The diagnostic scope is not approved for this feature.");

@@ -1,5 +1,3 @@
-using WorkspaceAdminTools.Services.Data;
-
 namespace WorkspaceAdminTools.Services.Demo;
 
 /// <summary>

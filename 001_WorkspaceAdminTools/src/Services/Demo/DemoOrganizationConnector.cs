@@ -131,8 +131,8 @@ internal sealed class DemoOrganizationConnector
         DemoModeRuntime.EnsureOperationAvailable(false);
         var enabled = State.CalendarFreeBusyRules.Contains(RuleKey(userEmail, destinationDomain));
         return Task.FromResult(CalendarResult(enabled
-            ? CalendarFreeBusyStatus.Created
-            : CalendarFreeBusyStatus.Missing, userEmail, destinationDomain,
+            ? CalendarFreeBusyStatus.Enabled
+            : CalendarFreeBusyStatus.NotConfigured, userEmail, destinationDomain,
             enabled ? "Free/busy sharing is enabled in Demo Mode." : "Free/busy sharing is not configured in Demo Mode."));
     }
 
@@ -142,12 +142,12 @@ internal sealed class DemoOrganizationConnector
         bool suppressNotifications = true)
     {
         DemoModeRuntime.EnsureOrganizationWriteAllowed();
-        // The rule set reports whether the key was new, which separates Created from
-        // AlreadyCorrect.
+        // The rule set reports whether the key was new, which separates Enabled from
+        // AlreadyEnabled.
         var added = State.CalendarFreeBusyRules.Add(RuleKey(userEmail, destinationDomain));
         return Task.FromResult(CalendarResult(added
-            ? CalendarFreeBusyStatus.Created
-            : CalendarFreeBusyStatus.AlreadyCorrect, userEmail, destinationDomain,
+            ? CalendarFreeBusyStatus.Enabled
+            : CalendarFreeBusyStatus.AlreadyEnabled, userEmail, destinationDomain,
             added ? "Free/busy sharing was enabled (simulated)." : "Free/busy sharing was already enabled."));
     }
 
@@ -172,8 +172,8 @@ internal sealed class DemoOrganizationConnector
             Status = status,
             CalendarId = email,
             AclRuleId = $"DEMO-ACL-{Math.Abs(HashCode.Combine(email, domain))}",
-            Role = status == CalendarFreeBusyStatus.Missing ? string.Empty : "freeBusyReader",
-            ManagedByWorkspaceAdminTools = status != CalendarFreeBusyStatus.Missing,
+            Role = status == CalendarFreeBusyStatus.NotConfigured ? string.Empty : "freeBusyReader",
+            ManagedByWorkspaceAdminTools = status != CalendarFreeBusyStatus.NotConfigured,
             Message = message,
             Timestamp = DateTimeOffset.UtcNow
         };

@@ -38,20 +38,20 @@ public sealed class DemoOrganizationState
     public List<WorkspaceAdminTools.Models.History.AdministrativeHistoryRecord> History { get; init; } = [];
     public List<WorkspaceAdminTools.Models.Admin.WorkspaceGroup> Groups { get; init; } = [];
     public Dictionary<string, List<WorkspaceAdminTools.Models.Admin.WorkspaceGroupMember>> GroupMembers { get; init; } = new(StringComparer.OrdinalIgnoreCase);
-    public Dictionary<string, List<WorkspaceAdminTools.Models.Admin.GmailDelegate>> GmailDelegates { get; init; } = new(StringComparer.OrdinalIgnoreCase);
-    public Dictionary<string, WorkspaceAdminTools.Models.Admin.VacationResponderSettings> VacationSettings { get; init; } = new(StringComparer.OrdinalIgnoreCase);
+    public Dictionary<string, List<WorkspaceAdminTools.Models.Admin.GmailDelegate>> GmailDelegates { get; set; } = new(StringComparer.OrdinalIgnoreCase);
+    public Dictionary<string, WorkspaceAdminTools.Models.Admin.VacationResponderSettings> VacationSettings { get; set; } = new(StringComparer.OrdinalIgnoreCase);
     public List<string> PmoEmails { get; set; } = [];
-    public List<DemoDriveItemState> DriveItems { get; init; } = [];
-    public List<WorkspaceAdminTools.Models.Admin.WorkspaceSharedDrive> SharedDrives { get; init; } = [];
+    public List<DemoDriveItemState> DriveItems { get; set; } = [];
+    public List<WorkspaceAdminTools.Models.Admin.WorkspaceSharedDrive> SharedDrives { get; set; } = [];
     /// <summary>
     /// Keys are compared ordinally, so two drive item IDs that differ only in case get separate
     /// permission lists.
     /// </summary>
-    public Dictionary<string, List<WorkspaceAdminTools.Models.Admin.WorkspaceDrivePermission>> DrivePermissions { get; init; } = new(StringComparer.Ordinal);
-    public Dictionary<string, List<WorkspaceAdminTools.Models.Admin.WorkspaceCalendar>> Calendars { get; init; } = new(StringComparer.OrdinalIgnoreCase);
-    public Dictionary<string, List<WorkspaceAdminTools.Models.Admin.WorkspaceCalendarAcl>> CalendarAcls { get; init; } = new(StringComparer.OrdinalIgnoreCase);
-    public List<WorkspaceAdminTools.Models.Admin.WorkspaceCalendarResource> CalendarResources { get; init; } = [];
-    public Dictionary<string, List<WorkspaceAdminTools.Models.Admin.WorkspaceCalendarEvent>> CalendarEvents { get; init; } = new(StringComparer.OrdinalIgnoreCase);
+    public Dictionary<string, List<WorkspaceAdminTools.Models.Admin.WorkspaceDrivePermission>> DrivePermissions { get; set; } = new(StringComparer.Ordinal);
+    public Dictionary<string, List<WorkspaceAdminTools.Models.Admin.WorkspaceCalendar>> Calendars { get; set; } = new(StringComparer.OrdinalIgnoreCase);
+    public Dictionary<string, List<WorkspaceAdminTools.Models.Admin.WorkspaceCalendarAcl>> CalendarAcls { get; set; } = new(StringComparer.OrdinalIgnoreCase);
+    public List<WorkspaceAdminTools.Models.Admin.WorkspaceCalendarResource> CalendarResources { get; set; } = [];
+    public Dictionary<string, List<WorkspaceAdminTools.Models.Admin.WorkspaceCalendarEvent>> CalendarEvents { get; set; } = new(StringComparer.OrdinalIgnoreCase);
     public HashSet<string> CalendarFreeBusyRules { get; init; } = new(StringComparer.OrdinalIgnoreCase);
 }
 

@@ -75,7 +75,7 @@ public static class DemoWorkspaceFeatureState
             // Falls back to the part of the address before '@' when the user is not in the Demo
             // directory.
             var display = DemoModeRuntime.Current.Users.FirstOrDefault(x => x.Email.Equals(user, StringComparison.OrdinalIgnoreCase))?.DisplayName ?? user.Split('@')[0];
-            items = new() { new GmailSendAsAlias(user, display, "accepted", IsPrimary: true, TreatAsAlias: true) };
+            items = new() { new GmailSendAsAlias(user, display, "accepted", IsPrimary: true, IsDefault: true) };
             Current.SendAs[user] = items;
         }
         return items;
@@ -142,8 +142,8 @@ public static class DemoWorkspaceFeatureState
         bucket.Forwarding[owner] = new() { new GmailForwardingAddress(user, "accepted", "Automatic") };
         bucket.SendAs[owner] = new()
         {
-            new GmailSendAsAlias(owner, state.Users[0].DisplayName, "accepted", IsPrimary: true, TreatAsAlias: true),
-            new GmailSendAsAlias(group.Email, group.Name, "accepted", IsPrimary: false, TreatAsAlias: false)
+            new GmailSendAsAlias(owner, state.Users[0].DisplayName, "accepted", IsPrimary: true, IsDefault: true),
+            new GmailSendAsAlias(group.Email, group.Name, "accepted", IsPrimary: false, IsDefault: false)
         };
     }
 }

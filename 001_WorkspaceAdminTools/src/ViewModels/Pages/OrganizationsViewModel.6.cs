@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using WorkspaceAdminTools.Services.Demo;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
@@ -87,6 +89,8 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
             cursor = parentGroup;
         }
     }
+    public ObservableCollection<DemoEmailPreview> DemoNotificationOutbox { get; } = new();
+
     public bool HasDemoNotificationOutbox => DemoNotificationOutbox.Count > 0;
     private void RefreshDemoNotificationOutbox()
     {
@@ -230,7 +234,7 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
             var result = await groupService.GetGroupAsync(SelectedOrganization, address);
             // A failed lookup returns early. The finally block still runs, so command state and
             // the status display are refreshed on this path too.
-            if (!result.Operation.Success || result.Group is null)
+            if (!result.Result.Success || result.Group is null)
             {
                 NotificationGoogleStatus = "Configured in WAT — not found in Google Workspace";
                 return;
@@ -473,11 +477,11 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
 
             // On a failed listing the return happens before the list is cleared, so the previously
             // loaded groups stay in place.
-            if (!result.Operation.Success)
+            if (!result.Result.Success)
             {
                 NotificationProvisioningStatus =
                     "Unable to load groups: " +
-                    result.Operation.StandardError;
+                    result.Result.StandardError;
                 return;
             }
 
@@ -596,7 +600,7 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
                     SelectedOrganization,
                     SelectedNotificationBackingGroup,
                     notificationAddress,
-                    enableWhenAlreadyExists: true);
+                    add: true);
             }
             else
             {
@@ -620,7 +624,7 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
                     SelectedOrganization,
                     SelectedNotificationBackingGroup);
 
-                verified = aliases.Operation.Success &&
+                verified = aliases.Result.Success &&
                            aliases.Aliases.Any(alias =>
                                string.Equals(
                                    alias.Alias,
@@ -645,7 +649,7 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
                         SelectedOrganization,
                         notificationAddress);
 
-                    verified = group.Operation.Success &&
+                    verified = group.Result.Success &&
                                group.Group is not null &&
                                string.Equals(
                                    group.Group.Email,

@@ -11,93 +11,6 @@ namespace WorkspaceAdminTools.ViewModels.Pages;
 
 public sealed partial class OrganizationsViewModel : ViewModelBase
 {
-    private bool _isApplyingAccountGovernanceAutoFill;
-    private readonly OrganizationProfileService _organizationService;
-    private readonly ICloudOrganizationClient _cloudOrganizations;
-    private readonly Func<Task>? _refreshCloudSession;
-    private readonly Func<OrganizationProfile, bool>? _isCloudOwner;
-    private readonly Dictionary<Guid, OrganizationDiagnosticState> _diagnosticStates = new();
-
-    [ObservableProperty]
-    private OrganizationProfile? _selectedOrganization;
-
-    [ObservableProperty]
-    private bool _isBusy;
-
-    [ObservableProperty]
-    private int _enabledOrganizationCount;
-
-    [ObservableProperty]
-    private int _disabledOrganizationCount;
-
-    [ObservableProperty]
-    private bool _isSelectedDefaultSource;
-
-    [ObservableProperty]
-    private bool _isSelectedDefaultDestination;
-
-    [ObservableProperty]
-    private int _testedUserCount;
-
-    [ObservableProperty]
-    private int _testedSharedContactCount;
-
-    [ObservableProperty]
-    private bool _isTestingConnection;
-
-    public System.Action<CloudAuditCommentNotification>? OpenAuditMentionAction { get; set; }
-    [ObservableProperty] private CloudAuditCommentNotification? _selectedActionCenterMention;
-
-    [ObservableProperty]
-    private CloudAccountActionItem? _selectedAccountActionItem;
-
-    [ObservableProperty]
-    private CloudGenericIdGovernance? _selectedGenericId;
-    [ObservableProperty] private string? _selectedGenericIdEmailSuggestion;
-    [ObservableProperty] private string? _selectedGenericIdDisplayNameSuggestion;
-    [ObservableProperty] private string? _selectedFreelancerEmailSuggestion;
-    [ObservableProperty] private string? _selectedFreelancerDisplayNameSuggestion;
-    [ObservableProperty] private bool _isGenericIdEmailSuggestionOpen;
-    [ObservableProperty] private bool _isGenericIdDisplayNameSuggestionOpen;
-    [ObservableProperty] private bool _isGenericIdOwnerSuggestionOpen;
-    [ObservableProperty] private bool _isGenericIdManagementGroupSuggestionOpen;
-    [ObservableProperty] private bool _isFreelancerEmailSuggestionOpen;
-    [ObservableProperty] private bool _isFreelancerDisplayNameSuggestionOpen;
-    [ObservableProperty] private bool _isFreelancerPmSuggestionOpen;
-    [ObservableProperty] private bool _isFreelancerManagementGroupSuggestionOpen;
-
-    [ObservableProperty]
-    private DateTimeOffset? _genericIdShutdownDate;
-
-    [ObservableProperty]
-    private CloudFreelancerGovernance? _selectedFreelancer;
-
-    [ObservableProperty]
-    private bool _isGenericIdEditorOpen;
-
-    [ObservableProperty]
-    private bool _isFreelancerEditorOpen;
-
-    [ObservableProperty]
-    private DateTimeOffset? _freelancerStartDate;
-
-    [ObservableProperty]
-    private DateTimeOffset? _freelancerDeactivationDate;
-
-    [ObservableProperty]
-    private bool _isAccountGovernanceBusy;
-    public bool CanChangeGenericIds => OrganizationPermissionService.HasActivePermission(OrganizationPermission.GenericIdsChange);
-    public bool CanChangeFreelancers => OrganizationPermissionService.HasActivePermission(OrganizationPermission.FreelancersChange);
-    /// <summary>
-    /// Both permission flags are computed on every read and raise no change on their own; call this
-    /// after the active permission changes so bindings read them again.
-    /// </summary>
-    public void RefreshAccountGovernancePermissionState()
-    {
-        OnPropertyChanged(nameof(CanChangeGenericIds));
-        OnPropertyChanged(nameof(CanChangeFreelancers));
-    }
-
     public int ActionCenterMentionCount => ActionCenterMentions.Count;
     public int UnreadActionCenterMentionCount => ActionCenterMentions.Count(x => x.ActionCenterIsUnread);
     /// <summary>
@@ -222,24 +135,4 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
     {
         await RefreshAccountGovernanceSuggestionsAsync();
     }
-
-    [ObservableProperty]
-    private CloudOrganizationalUnitGovernance? _selectedOrganizationalUnit;
-
-    [ObservableProperty]
-    private bool _ouSyncToCore;
-
-    [ObservableProperty]
-    private bool _isOuBusy;
-    [ObservableProperty] private bool _notificationUseExistingGroup;
-    [ObservableProperty] private bool _isNotificationProvisioningBusy;
-    [ObservableProperty] private bool _notificationGoogleVerified;
-    [ObservableProperty] private bool _isNotificationManagementBusy;
-    [ObservableProperty] private bool _isNotificationDeliveryAvailable;
-    [ObservableProperty] private bool _isNotificationDeliveryVisible;
-    private WorkspaceAuditApiClient? _organizationLicensingClient;
-    [ObservableProperty] private CloudOrganizationEntitlement? _selectedLicenseEntitlement;
-    [ObservableProperty] private bool _isLicenseSectionBusy;
-    [ObservableProperty] private bool _isGovernanceSectionLoading;
-    [ObservableProperty] private bool _isLicenseInquiryBusy;
 }

@@ -395,7 +395,7 @@ public partial class OrganizationsView : UserControl
                         Spacing = 12,
                         Children =
                         {
-                            CreateInlineField("Connector", connectorComboBox),
+                            CreateField("Connector", connectorComboBox),
                             googleOuterPanel,
                             gamOuterPanel
                         }
@@ -457,10 +457,11 @@ public partial class OrganizationsView : UserControl
                         Spacing = 12,
                         Children =
                         {
-                            CreateInlineField("Human-Readable Name", nameTextBox),
-                            CreateInlineField("Domain", domainTextBox)
+                            CreateField("Human-Readable Name", nameTextBox),
+                            CreateField("Domain", domainTextBox)
                         }
-                    })
+                    }),
+                formStack
             }
         };
         WorkspaceAdminTools.Models.Organizations.OrganizationProfile? savedOrganization = null;
@@ -486,7 +487,7 @@ public partial class OrganizationsView : UserControl
             // Editing clears the override and the form is submitted again.
             if (verificationOverrideAvailable && verificationOverrideOrganization is not null)
             {
-                var confirmed = await ShowConfigureAnywayConfirmationAsync(
+                var confirmed = await ConfirmConfigureDespiteVerificationAsync(
                     dialog,
                     verificationOverrideOrganization.DisplayName);
 
@@ -1490,7 +1491,7 @@ public partial class OrganizationsView : UserControl
                             Spacing = 12,
                             Children =
                             {
-                                CreateInlineField(
+                                CreateField(
                                     "Connector",
                                     connectorComboBox),
                                 googleOuterPanel,
@@ -1618,8 +1619,6 @@ public partial class OrganizationsView : UserControl
                 Spacing = 16,
                 Children =
                 {
-                    errorTextBlock,
-
                     CreateInlineSection(
                         "Organization Details",
                         new StackPanel
@@ -1627,17 +1626,18 @@ public partial class OrganizationsView : UserControl
                             Spacing = 12,
                             Children =
                             {
-                                CreateInlineField(
+                                CreateField(
                                     "Organization Name",
                                     nameTextBox),
-                                CreateInlineField(
+                                CreateField(
                                     "Domain",
                                     domainTextBox),
-                                CreateInlineField(
+                                CreateField(
                                     "Organization State",
                                     enabledStatusBorder)
                             }
-                        })
+                        }),
+                    formStack
                 }
             };
 
@@ -1828,7 +1828,7 @@ public partial class OrganizationsView : UserControl
             };
 
             var validationErrors =
-                _accessControl.ValidateOrganizationAccess(
+                _connectorManager.Validate(
                         validationOrganization);
 
             if (validationErrors.Count > 0)
@@ -1964,7 +1964,7 @@ public partial class OrganizationsView : UserControl
 
                 // The main-window alert needs a MainWindowViewModel as DataContext. With any other
                 // context, such as the organizations view model, this step does nothing.
-                if (modifiedSensitiveReference && DataContext is MainWindowViewModel mainWindowViewModel)
+                if (modifiedSensitiveReference && DataContext is WorkspaceAdminTools.ViewModels.MainViewModel mainWindowViewModel)
                 {
                     _ = mainWindowViewModel.AlertSensitivePathChangeAsync(
                         "Organization Locations and Service Account References Updated",
@@ -1998,4 +1998,232 @@ public partial class OrganizationsView : UserControl
         await dialog.ShowDialog(owner);
     }
 
+    /// <summary>
+    /// Asks for confirmation before saving an organization whose connector
+    /// verification failed. Returns true once the admin explicitly chooses
+    /// Configure Anyway.
+    /// </summary>
+    private async Task<bool> ConfirmConfigureDespiteVerificationAsync(
+        Avalonia.Controls.Window owner, string organizationName)
+    {
+        // Starts false so that closing the dialog from the title bar, without pressing either
+        // button, counts as declining.
+        bool confirmed = false;
+
+        Button continueButton = new()
+        {
+            Content = "Continue Editing",
+            MinWidth = 130
+        };
+        Button configureButton = new()
+        {
+            Content = "Configure Anyway",
+            MinWidth = 140,
+            Background = Brush.Parse("#B45309"),
+            Foreground = Brushes.White
+        };
+
+        Avalonia.Controls.Window confirmationDialog = new()
+        {
+            Title = "Skip Connector Verification?",
+            Width = 540,
+            Height = 300,
+            CanResize = false,
+            ShowInTaskbar = false,
+            WindowStartupLocation = WindowStartupLocation.CenterOwner
+        };
+
+        continueButton.Click += (_, _) =>
+        {
+            confirmed = false;
+            confirmationDialog.Close();
+        };
+
+        configureButton.Click += (_, _) =>
+        {
+            confirmed = true;
+            confirmationDialog.Close();
+        };
+
+        confirmationDialog.Content = new Border
+        {
+            Padding = new Avalonia.Thickness(28),
+            Child = new StackPanel
+            {
+                Spacing = 16,
+                Children =
+                {
+                    new TextBlock
+                    {
+                        Text = "Configure without successful verification?",
+                        FontSize = 22,
+                        FontWeight = Avalonia.Media.FontWeight.SemiBold
+                    },
+                    new TextBlock
+                    {
+                        Text =
+                            $"{organizationName} did not pass its connector verification test. " +
+                            "Configure Anyway saves the organization so setup can continue. It does not bypass WAT cloud authorization, " +
+                            "credential security, or local configuration validation.",
+                        TextWrapping = Avalonia.Media.TextWrapping.Wrap
+                    },
+                    new StackPanel
+                    {
+                        Orientation = Avalonia.Layout.Orientation.Horizontal,
+                        HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right,
+                        Spacing = 10,
+                        Children =
+                        {
+                            continueButton,
+                            configureButton
+                        }
+                    }
+                }
+            }
+        };
+
+        // ShowDialog completes only after the window closes, so the flag read next already holds
+        // the button choice, if one was made.
+        await confirmationDialog.ShowDialog(owner);
+        return confirmed;
+    }
+
+    private enum ModalChromeMode
+    {
+        Standard,
+        Centered
+    }
+
+    private ComboBox CreateConnectorSelector(Func<ConnectorOption, bool>? isSelected = null)
+    {
+        var options = _connectorManager.GetConnectorOptions();
+        return new ComboBox
+        {
+            ItemsSource = options,
+            SelectedItem = isSelected is null ? null : options.FirstOrDefault(isSelected),
+            HorizontalAlignment = HorizontalAlignment.Stretch
+        };
+    }
+
+    private static TextBox CreateCredentialPathTextBox(string? storedPath = null) =>
+        CreateStandardWorkspacePathTextBox(storedPath, "Path to the file");
+
+    private static TextBox CreateManagementTerminalTextBox(string? administratorEmail = null) =>
+        new()
+        {
+            Text = administratorEmail,
+            Watermark = "admin@example.com"
+        };
+
+    private static ComboBox CreateGamSectionComboBox(ObservableCollection<string> sections, string? section = null)
+    {
+        // A stored section stays selectable before the configuration folder is read again.
+        if (!string.IsNullOrWhiteSpace(section) && !sections.Contains(section))
+        {
+            sections.Add(section);
+        }
+
+        return new ComboBox
+        {
+            ItemsSource = sections,
+            SelectedItem = string.IsNullOrWhiteSpace(section) ? null : section,
+            HorizontalAlignment = HorizontalAlignment.Stretch
+        };
+    }
+
+    private static StackPanel CreateCredentialFieldsPanel(
+        TextBox credentialsPath,
+        TextBox calendarServiceAccount,
+        TextBox primaryServiceAccount,
+        TextBox directoryServiceAccount,
+        TextBox gmailServiceAccount,
+        TextBox driveServiceAccount,
+        TextBox reportsServiceAccount,
+        TextBox administratorEmail,
+        bool isVisible) =>
+        CreateConnectorFieldsPanel(
+            isVisible,
+            ("Primary service account JSON", primaryServiceAccount),
+            ("API administrator email", administratorEmail),
+            ("OAuth credentials JSON", credentialsPath),
+            ("Directory service account override", directoryServiceAccount),
+            ("Gmail service account override", gmailServiceAccount),
+            ("Calendar service account override", calendarServiceAccount),
+            ("Drive service account override", driveServiceAccount),
+            ("Reports service account override", reportsServiceAccount));
+
+    private static StackPanel CreateGamFieldsPanel(
+        TextBox executable,
+        TextBox configurationFolder,
+        ComboBox section,
+        bool isVisible) =>
+        CreateConnectorFieldsPanel(
+            isVisible,
+            ("GAM executable", executable),
+            ("GAM configuration folder", configurationFolder),
+            ("GAM section", section));
+
+    /// <summary>
+    /// The dialogs put each path box into its Browse row after this panel is made, so the fields
+    /// are laid out when the panel enters the window: a box that has a row shows with its row.
+    /// </summary>
+    private static StackPanel CreateConnectorFieldsPanel(bool isVisible, params (string Label, Control Input)[] fields)
+    {
+        var panel = new StackPanel { Spacing = 12, IsVisible = isVisible };
+        panel.AttachedToLogicalTree += (_, _) =>
+        {
+            if (panel.Children.Count > 0)
+            {
+                return;
+            }
+
+            foreach (var (label, input) in fields)
+            {
+                panel.Children.Add(CreateField(label, input.Parent as Control ?? input));
+            }
+        };
+        return panel;
+    }
+
+    private static Control CreateInlineSection(string title, Control content) =>
+        new Border
+        {
+            BorderBrush = Brush.Parse("#DDE2E8"),
+            BorderThickness = new Avalonia.Thickness(1),
+            CornerRadius = new Avalonia.CornerRadius(8),
+            Padding = new Avalonia.Thickness(14),
+            Child = new StackPanel
+            {
+                Spacing = 10,
+                Children =
+                {
+                    new TextBlock { Text = title, FontWeight = FontWeight.SemiBold },
+                    content
+                }
+            }
+        };
+
+    private static Window CreateModal(
+        Window owner,
+        string title,
+        Control mainPanel,
+        Control footerPanel,
+        ModalChromeMode chromeMode = ModalChromeMode.Standard)
+    {
+        var centered = chromeMode == ModalChromeMode.Centered;
+        var body = new DockPanel { Margin = new Avalonia.Thickness(24) };
+        DockPanel.SetDock(footerPanel, Dock.Bottom);
+        body.Children.Add(footerPanel);
+        body.Children.Add(new ScrollViewer { Content = mainPanel, Margin = new Avalonia.Thickness(0, 0, 0, 16) });
+        return new Window
+        {
+            Title = title,
+            Width = centered ? 520 : 760,
+            Height = centered ? 300 : 720,
+            CanResize = !centered,
+            ShowInTaskbar = false,
+            WindowStartupLocation = WindowStartupLocation.CenterOwner,
+            Content = body
+        };
+    }
 }

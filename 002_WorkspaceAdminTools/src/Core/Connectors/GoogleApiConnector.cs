@@ -734,7 +734,7 @@ public sealed class GoogleApiConnector(Organization organization) : IOrganizatio
         var broaderPreserved = !string.Equals(rule.Role, requestedRole, StringComparison.OrdinalIgnoreCase);
         return new CalendarFreeBusyResult
         {
-            Status = broaderPreserved ? CalendarFreeBusyStatus.ExistingNotOverwritten : CalendarFreeBusyStatus.AlreadyConfigured,
+            Status = broaderPreserved ? CalendarFreeBusyStatus.ExistingBroaderAccess : CalendarFreeBusyStatus.AlreadyEnabled,
             AclRuleId = rule.Id ?? string.Empty,
             CalendarId = calendarId,
             Role = rule.Role ?? string.Empty,

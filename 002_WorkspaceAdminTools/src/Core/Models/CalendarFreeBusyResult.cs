@@ -24,11 +24,11 @@ public sealed class CalendarFreeBusyResult
     public DateTimeOffset Timestamp { get; init; } = DateTimeOffset.UtcNow;
 
     /// <summary>
-    /// Both "already done" states count as success along with actual changes.
+    /// The "already done" states count as success along with actual changes.
     /// </summary>
     public bool IsSuccess => Status is
-        CalendarFreeBusyStatus.Inserted or
-        CalendarFreeBusyStatus.Exists or
+        CalendarFreeBusyStatus.Enabled or
+        CalendarFreeBusyStatus.AlreadyEnabled or CalendarFreeBusyStatus.ExistingBroaderAccess or
         CalendarFreeBusyStatus.Removed or
-        CalendarFreeBusyStatus.AlreadyAbsent;
+        CalendarFreeBusyStatus.NotConfigured;
 }

@@ -8,6 +8,37 @@ namespace WorkspaceAdminTools.Models.Admin;
 public sealed record WorkspaceGroup(string Email, string Name, string Description, int DirectMembersCount, string Id = "")
 {
     public bool IsSelected { get; set; }
+
+    /// <summary>
+    /// Gets the secondary descriptive text for a group row.
+    /// </summary>
+    public string SecondaryDescription
+    {
+        // Falls back from Description to Email to the literal "Group", so the row's second line is
+        // never null or blank and never repeats the placeholder text.
+        get
+        {
+            // A description that is only whitespace or equals "Group" in any casing counts as
+            // absent; otherwise a row whose description is the fallback would hide a usable email.
+            if (!string.IsNullOrWhiteSpace(Description) &&
+                !string.Equals(Description, "Group", StringComparison.OrdinalIgnoreCase))
+            {
+                return Description;
+            }
+
+            // Email is skipped when blank or when it holds "N/A" in any casing, so that marker
+            // never shows as the secondary text.
+            if (!string.IsNullOrWhiteSpace(Email) &&
+                !string.Equals(Email, "N/A", StringComparison.OrdinalIgnoreCase))
+            {
+                return Email;
+            }
+
+            // Reached only when neither Description nor Email passed its check, e.g. Description
+            // "group" and Email "n/a" both fall through.
+            return "Group";
+        }
+    }
 }
 
 public sealed record WorkspaceGroupMember(string Email, string Role, string Type, string Status, string Id = "");

@@ -1,4 +1,6 @@
 using System; 
+using System.Text.Json.Serialization;
+using WorkspaceAdminTools.Services.Users;
 namespace WorkspaceAdminTools.Models.History; 
 
 /// <summary>
@@ -33,4 +35,22 @@ public sealed class AdministrativeHistoryRecord
     /// </summary>
     public string TimestampDisplay => Timestamp.ToLocalTime().ToString("g");
     public string ResultDisplay => Success ? "Success" : "Failed";
+
+    [JsonIgnore]
+    public string OrganizationDisplay => EffectiveUserIdentity.FirstUseful(Organization, "Not specified");
+
+    /// <summary>
+    /// Actor ids starting with "WAT:" show the display name as-is, even when empty, instead of
+    /// falling back to email or id.
+    /// </summary>
+    [JsonIgnore]
+    public string ActorDisplay => ActorUserId.StartsWith("WAT:")
+        ? ActorDisplayName
+        : EffectiveUserIdentity.FirstUseful(
+            ActorDisplayName,
+            ActorEmail,
+            ActorUserId,
+            ActorDisplayName,
+            ActorEmail,
+            "Unknown account");
 }

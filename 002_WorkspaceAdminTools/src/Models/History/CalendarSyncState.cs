@@ -1,4 +1,6 @@
 using System; 
+using System.Text.Json.Serialization;
+using WorkspaceAdminTools.Services.Users;
 using WorkspaceAdminTools.Core.Models; 
 
 namespace WorkspaceAdminTools.Models.History; 
@@ -25,7 +27,28 @@ public sealed class CalendarSyncActionRecord
     public string CalendarId { get; set; } = "primary"; 
     public string AclRuleId { get; set; } = string.Empty; 
     public string Result { get; set; } = string.Empty; 
-    public string Error { get; set; } = string.Empty; } 
+    public string Error { get; set; } = string.Empty; 
+
+    [JsonIgnore]
+    public string SourceUserDisplay => EffectiveUserIdentity.FirstUseful(
+        SourceUserDisplayName,
+        SourceUserEmail,
+        "Unknown user");
+
+    [JsonIgnore]
+    public string SourceOrganizationDisplay => EffectiveUserIdentity.FirstUseful(
+        SourceOrganizationName,
+        "Unknown organization");
+
+    /// <summary>
+    /// The destination domain stands in when no destination organization name was recorded.
+    /// </summary>
+    [JsonIgnore]
+    public string DestinationOrganizationDisplay => EffectiveUserIdentity.FirstUseful(
+        DestinationOrganizationName,
+        DestinationDomain,
+        "Unknown organization");
+} 
 
 /// <summary>
 /// Current known state of one free/busy ACL rule between two organizations, with the result of its

@@ -55,7 +55,7 @@ public static class ShellNavigationAccordion
 /// Sidebar entry whose availability, active state and label visibility come from delegates, read on
 /// every access; Refresh raises change events after those inputs change.
 /// </summary>
-public sealed class ShellNavigationEntry : ObservableObject
+public sealed class ShellNavigationEntry : ObservableObject, IShellNavigationEntry
 {
     private readonly Func<bool> _allowed;
     private readonly Func<bool> _active;

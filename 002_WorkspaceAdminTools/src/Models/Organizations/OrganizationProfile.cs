@@ -43,6 +43,13 @@ public sealed class OrganizationProfile
     public string DisplayName => string.IsNullOrWhiteSpace(Name) ? Domain : Name; 
 
     /// <summary>
+    /// The cloud record of this profile is the one whose primary domain (trimmed, without a leading
+    /// '@') equals the profile's domain, ignoring case.
+    /// </summary>
+    public bool MatchesCloudIdentity(WorkspaceAdminTools.Services.Cloud.CloudOrganization cloud) =>
+        string.Equals(cloud.PrimaryDomain.Trim().TrimStart('@'), Domain.Trim().TrimStart('@'), StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>
     /// Deep copy: the three settings objects are rebuilt field by field, so editing the clone
     /// leaves this profile untouched. A new settings property must be added here or it is lost on
     /// clone.
@@ -50,8 +57,8 @@ public sealed class OrganizationProfile
     public OrganizationProfile Clone() => new() 
     { 
         Id = Id, Name = Name, Domain = Domain, ConnectorType = ConnectorType, IsEnabled = IsEnabled, DisabledForAll = DisabledForAll, DisabledForAllByEmail = DisabledForAllByEmail, DisabledForAllUtc = DisabledForAllUtc, LicenseStatusDisplay = LicenseStatusDisplay, 
-        GoogleApi = new GoogleApiConnectorSettings { CredentialsPath = GoogleApi.CredentialsPath, PrimaryServiceAccountPath = GoogleApi.PrimaryServiceAccountPath, AdministratorEmail = GoogleApi.AdministratorEmail, DirectoryServiceAccountPath = GoogleApi.DirectoryServiceAccountPath, GmailServiceAccountPath = GoogleApi.GmailServiceAccountPath, DriveServiceAccountPath = GoogleApi.DriveServiceAccountPath, ReportsServiceAccountPath = GoogleApi.ReportsServiceAccountPath, TokenFolderName = GoogleApi.TokenFolderName, CalendarServiceAccountPath = GoogleApi.CalendarServiceAccountPath, UseCustomEndpoints = GoogleApi.UseCustomEndpoints }, 
-        Gam = new GamConnectorSettings { ExecutablePath = Gam.ExecutablePath, ConfigurationDirectory = Gam.ConfigurationDirectory, ManagedConfigurationBundlePath = Gam.ManagedConfigurationBundlePath, Section = Gam.Section, AdditionalArguments = Gam.AdditionalArguments }, 
+        GoogleApi = new GoogleApiConnectorSettings { CredentialsPath = GoogleApi.CredentialsPath, PrimaryServiceAccountPath = GoogleApi.PrimaryServiceAccountPath, AdministratorEmail = GoogleApi.AdministratorEmail, DirectoryServiceAccountPath = GoogleApi.DirectoryServiceAccountPath, GmailServiceAccountPath = GoogleApi.GmailServiceAccountPath, DriveServiceAccountPath = GoogleApi.DriveServiceAccountPath, ReportsServiceAccountPath = GoogleApi.ReportsServiceAccountPath, TokenFolderName = GoogleApi.TokenFolderName, CalendarServiceAccountPath = GoogleApi.CalendarServiceAccountPath, UseCustomEndpoints = GoogleApi.UseCustomEndpoints, RequireWorkspaceAdminAudit = GoogleApi.RequireWorkspaceAdminAudit, WorkspaceAdminAuditPerformed = GoogleApi.WorkspaceAdminAuditPerformed, WorkspaceAdminAuditLastVerifiedUtc = GoogleApi.WorkspaceAdminAuditLastVerifiedUtc, WorkspaceAdminAuditGrantedReference = GoogleApi.WorkspaceAdminAuditGrantedReference, ScopeMode = GoogleApi.ScopeMode, SelectedScopes = [.. GoogleApi.SelectedScopes] }, 
+        Gam = new GamConnectorSettings { ExecutablePath = Gam.ExecutablePath, ConfigurationDirectory = Gam.ConfigurationDirectory, ManagedConfigurationBundlePath = Gam.ManagedConfigurationBundlePath, Section = Gam.Section, AdditionalArguments = Gam.AdditionalArguments, ManagedConfigurationVersion = Gam.ManagedConfigurationVersion, ManagedConfigurationBundleHash = Gam.ManagedConfigurationBundleHash, ManagedConfigurationUpdatedUtc = Gam.ManagedConfigurationUpdatedUtc }, 
         Endpoints = new CustomEndpointSettings { UsersApiBaseUrl = Endpoints.UsersApiBaseUrl, SharedContactsBaseUrl = Endpoints.SharedContactsBaseUrl, OAuthAuthorizationUrl = Endpoints.OAuthAuthorizationUrl, OAuthTokenUrl = Endpoints.OAuthTokenUrl } 
     }; 
 
@@ -110,6 +117,12 @@ public sealed class GoogleApiConnectorSettings
     public string TokenFolderName { get; set; } = string.Empty; 
     public string CalendarServiceAccountPath { get; set; } = string.Empty; 
     public bool UseCustomEndpoints { get; set; } 
+    public bool RequireWorkspaceAdminAudit { get; set; }
+    public bool WorkspaceAdminAuditPerformed { get; set; }
+    public DateTimeOffset? WorkspaceAdminAuditLastVerifiedUtc { get; set; }
+    public string WorkspaceAdminAuditGrantedReference { get; set; } = string.Empty;
+    public string ScopeMode { get; set; } = string.Empty;
+    public List<string> SelectedScopes { get; set; } = [];
     /// <summary>
     /// Matching is case-insensitive. A feature whose own path is blank, or an unrecognised feature
     /// name, resolves to PrimaryServiceAccountPath, which may itself be blank.
@@ -126,7 +139,7 @@ public sealed class GoogleApiConnectorSettings
         }; 
 } 
 
-public sealed class GamConnectorSettings { public string ExecutablePath { get; set; } = string.Empty; public string ConfigurationDirectory { get; set; } = string.Empty; public string ManagedConfigurationBundlePath { get; set; } = string.Empty; public string Section { get; set; } = string.Empty; public string AdditionalArguments { get; set; } = string.Empty; } 
+public sealed class GamConnectorSettings { public string ExecutablePath { get; set; } = string.Empty; public string ConfigurationDirectory { get; set; } = string.Empty; public string ManagedConfigurationBundlePath { get; set; } = string.Empty; public string Section { get; set; } = string.Empty; public string AdditionalArguments { get; set; } = string.Empty; public string ManagedConfigurationVersion { get; set; } = string.Empty; public string ManagedConfigurationBundleHash { get; set; } = string.Empty; public DateTimeOffset? ManagedConfigurationUpdatedUtc { get; set; } } 
 public sealed class CustomEndpointSettings 
 { 
     /// <summary>

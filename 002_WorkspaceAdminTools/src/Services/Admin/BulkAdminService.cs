@@ -1,6 +1,8 @@
 using System;
+using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
+using WorkspaceAdminTools.Core.Connectors;
 using WorkspaceAdminTools.Models.Admin;
 using WorkspaceAdminTools.Models.Organizations;
 using WorkspaceAdminTools.Services.Authorization;
@@ -11,7 +13,7 @@ using WorkspaceAdminTools.Services.Security;
 namespace WorkspaceAdminTools.Services.Admin;
 
 /// <summary>
-/// Each operation uses the directory API for GenericApi profiles and GAM otherwise. It clears the
+/// Each operation uses the directory API for Google API profiles and GAM otherwise. It clears the
 /// user cache only on success and writes history whether the call succeeded or not.
 /// </summary>
 public sealed class BulkAdminService
@@ -22,12 +24,23 @@ public sealed class BulkAdminService
 
     public async Task<AdministrativeOperationResult> SetSuspendedAsync(OrganizationProfile o, string user, bool suspended)
     {
+        // Demo mode returns before the protection guard, the connectors and the history log, so
+        // simulated changes are never checked against protected accounts and never recorded.
+        if (Services.Demo.DemoModeRuntime.IsActive)
+        {
+            Services.Demo.DemoModeRuntime.EnsureOrganizationWriteAllowed();
+            var profile=Services.Demo.DemoModeRuntime.ForOrganization(o.Domain);
+            var demoUser=profile.Users.FirstOrDefault(x=>x.Email.Equals(user,System.StringComparison.OrdinalIgnoreCase));
+            if(demoUser is null) return DemoResult(false,"User was not found in this Demo organization.");
+            demoUser.Suspended=suspended;
+            return DemoResult(true,$"{user} was {(suspended?"suspended":"unsuspended")} (simulated).");
+        }
         // The guard runs before any request. If it throws, nothing is sent and no history entry is
         // written.
         await SensitiveUserProtectionGuard.CreateConfigured()
             .ThrowIfProtectedAsync(o, user, SensitiveUserRestriction.UsersSuspend);
         AdministrativeOperationResult r;
-        if (o.ConnectorType == OrganizationConnectorType.GenericApi)
+        if (o.ConnectorType == ConnectorType.GoogleApi)
         {
             // The escaped user stays one path segment even with reserved characters. The body
             // serializes as {"suspended":true} or {"suspended":false}.
@@ -58,7 +71,7 @@ public sealed class BulkAdminService
         await SensitiveUserProtectionGuard.CreateConfigured()
             .ThrowIfProtectedAsync(o, user, SensitiveUserRestriction.UsersSuspend);
         AdministrativeOperationResult r;
-        if (o.ConnectorType == OrganizationConnectorType.GenericApi)
+        if (o.ConnectorType == ConnectorType.GoogleApi)
         {
             var (document, result) = await _api.SendAsync(o, HttpMethod.Delete, "users/" + Uri.EscapeDataString(user),
                 "https://www.googleapis.com/auth/admin.directory.user");
@@ -88,9 +101,18 @@ public sealed class BulkAdminService
         {
             path = "/" + path;
         }
+        if (Services.Demo.DemoModeRuntime.IsActive)
+        {
+            Services.Demo.DemoModeRuntime.EnsureOrganizationWriteAllowed();
+            var profile=Services.Demo.DemoModeRuntime.ForOrganization(o.Domain);
+            var demoUser=profile.Users.FirstOrDefault(x=>x.Email.Equals(user,System.StringComparison.OrdinalIgnoreCase));
+            if(demoUser is null) return DemoResult(false,"User was not found in this Demo organization.");
+            demoUser.OrganizationalUnit=path;
+            return DemoResult(true,$"{user} was moved to {path} (simulated).");
+        }
 
         AdministrativeOperationResult r;
-        if (o.ConnectorType == OrganizationConnectorType.GenericApi)
+        if (o.ConnectorType == ConnectorType.GoogleApi)
         {
             var (document, result) = await _api.SendAsync(o, new HttpMethod("PATCH"), "users/" + Uri.EscapeDataString(user),
                 "https://www.googleapis.com/auth/admin.directory.user", new { orgUnitPath = path });
@@ -111,4 +133,10 @@ public sealed class BulkAdminService
         await _history.RecordAsync("Move User Organizational Unit", o, user, "Organizational unit: " + path, r);
         return r;
     }
+
+    /// <summary>
+    /// Failure puts the message in the error slot with code 1; success puts it in the output slot
+    /// with code 0.
+    /// </summary>
+    static AdministrativeOperationResult DemoResult(bool success,string message)=>new(success,success?0:1,success?message:"",success?"":message,"Simulated Demo operation","Demo simulation");
 }

@@ -2,10 +2,13 @@ using System.Net.Http;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using WorkspaceAdminTools.Core.Connectors;
 using WorkspaceAdminTools.Models.Admin;
+using WorkspaceAdminTools.Models.History;
 using WorkspaceAdminTools.Models.Organizations;
 using WorkspaceAdminTools.Services.Authorization;
 using WorkspaceAdminTools.Services.Connectors;
+using WorkspaceAdminTools.Services.Demo;
 using WorkspaceAdminTools.Services.History;
 using WorkspaceAdminTools.Services.Security;
 
@@ -25,6 +28,18 @@ public sealed class DriveAdminService
             string search,
             bool includeTrashed = false)
     {
+        if (DemoIsolationGate.IsActive)
+        {
+            DemoModeRuntime.EnsureOperationAvailable(false);
+            var demoFiles = DemoModeRuntime.ForOrganization(o.Domain).DriveItems
+                .Where(x => string.IsNullOrWhiteSpace(x.SharedDriveId)
+                    && (includeTrashed || !x.Trashed)
+                    && (string.IsNullOrWhiteSpace(search) || x.Name.Contains(search.Trim(), StringComparison.OrdinalIgnoreCase)))
+                .Select(x => new WorkspaceDriveFile(x.Id, x.Name, x.MimeType, x.Owner, x.Modified, x.WebLink, x.Trashed))
+                .ToArray();
+            return (demoFiles, DemoResult(o, "List Drive files"));
+        }
+
         await ThrowIfProtectedMyDriveAsync(o, user);
 
         if (o.ConnectorType == ConnectorType.GoogleApi)
@@ -306,6 +321,12 @@ public sealed class DriveAdminService
             bool isMyDrive = false,
             CancellationToken cancellationToken = default)
     {
+        if (DemoIsolationGate.IsActive)
+        {
+            // In demo mode the My Drive protection is not checked, since no real user data is
+            // read.
+            return await ListFolderChildrenCoreAsync(o, user, parentId, sharedDriveId, includeTrashed, cancellationToken);
+        }
         if (isMyDrive)
         {
             await ThrowIfProtectedMyDriveAsync(
@@ -332,6 +353,32 @@ public sealed class DriveAdminService
             CancellationToken cancellationToken = default,
             OrganizationPermission? requiredPermission = null)
     {
+        // This check is repeated because internal callers such as the search and recursive
+        // removal call this core method directly.
+        if (DemoIsolationGate.IsActive)
+        {
+            DemoModeRuntime.EnsureOperationAvailable(false);
+            var demoItems = DemoModeRuntime.ForOrganization(o.Domain).DriveItems
+                .Where(item => string.Equals(item.ParentId, parentId, StringComparison.Ordinal)
+                    && (string.IsNullOrWhiteSpace(sharedDriveId) ? string.IsNullOrWhiteSpace(item.SharedDriveId) : string.Equals(item.SharedDriveId, sharedDriveId, StringComparison.Ordinal))
+                    && (includeTrashed || !item.Trashed))
+                .OrderByDescending(item => item.MimeType == "application/vnd.google-apps.folder")
+                .ThenBy(item => item.Name, StringComparer.OrdinalIgnoreCase)
+                .Select(item =>
+                {
+                    // Demo items follow the same visibility rules as live data: a column the
+                    // active user may not view shows "Hidden".
+                    var browserItem = item.ToBrowser();
+                    return browserItem with
+                    {
+                        RestrictedDisplay = OrganizationPermissionService.HasActivePermission(OrganizationPermission.DrivePermissionsView) ? browserItem.RestrictedDisplay : "Hidden",
+                        LimitedAccessDisplay = OrganizationPermissionService.HasActivePermission(OrganizationPermission.DriveLimitedAccessView) ? browserItem.LimitedAccessDisplay : "Hidden"
+                    };
+                })
+                .ToArray();
+            return (demoItems, DemoResult(o, "List Drive folder"));
+        }
+
         // Single quotes in the parent ID are escaped so the ID stays inside the quoted `in
         // parents` term. Trash is excluded unless it is requested.
         var query = $"'{parentId.Replace("'", "\\'")}' in parents" +
@@ -456,7 +503,9 @@ public sealed class DriveAdminService
         {
             throw new ArgumentException("Enter at least two characters to search file and folder names.", nameof(search));
         }
-        if (isMyDrive)
+        // In demo mode the sensitive-user check is skipped, because the listing below serves
+        // simulated items only.
+        if (isMyDrive && !DemoIsolationGate.IsActive)
         {
             await ThrowIfProtectedMyDriveAsync(
                 o,
@@ -550,6 +599,13 @@ public sealed class DriveAdminService
         string fileId,
         bool isMyDrive = true)
     {
+        if (DemoIsolationGate.IsActive)
+        {
+            DemoModeRuntime.EnsureOperationAvailable(false);
+            var item = DemoModeRuntime.ForOrganization(o.Domain).DriveItems.FirstOrDefault(x => x.Id == fileId);
+            // Demo items always report that Limited Access can be both enabled and disabled.
+            return item == null ? null : new DriveItemAccessState(item.Id, item.Name, item.MimeType == "application/vnd.google-apps.folder", item.LimitedAccess, true, true);
+        }
         if (isMyDrive)
         {
             await ThrowIfProtectedMyDriveAsync(
@@ -610,6 +666,19 @@ public sealed class DriveAdminService
     /// </summary>
     public async Task<AdministrativeOperationResult> SetLimitedAccessAsync(OrganizationProfile o, string user, string folderId, bool enabled, string auditTargetName = "")
     {
+        if (DemoIsolationGate.IsActive)
+        {
+            DemoModeRuntime.EnsureOrganizationWriteAllowed();
+            var item = DemoModeRuntime.ForOrganization(o.Domain).DriveItems.FirstOrDefault(a => a.Id == folderId);
+            if (item == null)
+            {
+                return DemoFailure(o, "Set Limited Access", "The simulated folder was not found.");
+            }
+            item.LimitedAccess = enabled;
+            RecordDemo(o, enabled ? "Enable Drive Limited Access" : "Disable Drive Limited Access", item.Name, user);
+            return DemoResult(o, "Set Limited Access");
+        }
+
         await SensitiveUserProtectionGuard.CreateConfigured().ThrowIfProtectedAsync(
             o,
             user,
@@ -708,6 +777,14 @@ public sealed class DriveAdminService
             string id,
             bool isMyDrive = true)
     {
+        if (DemoIsolationGate.IsActive)
+        {
+            DemoModeRuntime.EnsureOperationAvailable(false);
+            WorkspaceDrivePermission[] demoPermissions = DemoModeRuntime.ForOrganization(o.Domain).DrivePermissions.TryGetValue(id, out var list)
+                ? list.ToArray()
+                : Array.Empty<WorkspaceDrivePermission>();
+            return (demoPermissions, DemoResult(o, "List Drive permissions"));
+        }
         if (isMyDrive)
         {
             await ThrowIfProtectedMyDriveAsync(
@@ -885,6 +962,23 @@ public sealed class DriveAdminService
     /// </summary>
     public async Task<AdministrativeOperationResult> AddPermissionAsync(OrganizationProfile o, string user, string id, string type, string email, string role, bool transfer, bool isMyDrive = true, string auditTargetName = "")
     {
+        if (DemoIsolationGate.IsActive)
+        {
+            DemoModeRuntime.EnsureOrganizationWriteAllowed();
+            var state = DemoModeRuntime.ForOrganization(o.Domain);
+            if (!state.DrivePermissions.TryGetValue(id, out var permissions))
+            {
+                permissions = new List<WorkspaceDrivePermission>();
+                state.DrivePermissions[id] = permissions;
+            }
+            // A grant of the same type and email replaces the earlier one, so demo state never
+            // holds two grants for the same grantee.
+            permissions.RemoveAll(x => x.Type.Equals(type, StringComparison.OrdinalIgnoreCase) && x.Email.Equals(email, StringComparison.OrdinalIgnoreCase));
+            permissions.Add(new WorkspaceDrivePermission("DEMO-PERM-" + Guid.NewGuid().ToString("N").Substring(0, 8), type, email, role, email));
+            RecordDemo(o, transfer ? "Transfer Drive File Ownership" : "Add Drive Permission", AuditTarget(id, auditTargetName), email);
+            return DemoResult(o, "Add Drive permission");
+        }
+
         var guard = SensitiveUserProtectionGuard.CreateConfigured();
         if (isMyDrive)
         {
@@ -1006,6 +1100,17 @@ public sealed class DriveAdminService
     /// </summary>
     public async Task<AdministrativeOperationResult> RemovePermissionAsync(OrganizationProfile o, string user, string fileId, WorkspaceDrivePermission p, bool isMyDrive = true, string auditTargetName = "")
     {
+        if (DemoIsolationGate.IsActive)
+        {
+            DemoModeRuntime.EnsureOrganizationWriteAllowed();
+            if (DemoModeRuntime.ForOrganization(o.Domain).DrivePermissions.TryGetValue(fileId, out var permissions))
+            {
+                permissions.RemoveAll(x => x.Id == p.Id);
+            }
+            RecordDemo(o, "Remove Drive Permission", AuditTarget(fileId, auditTargetName), p.Email);
+            return DemoResult(o, "Remove Drive permission");
+        }
+
         var guard = SensitiveUserProtectionGuard.CreateConfigured();
         if (isMyDrive)
         {
@@ -1064,6 +1169,21 @@ public sealed class DriveAdminService
     /// </summary>
     public async Task<AdministrativeOperationResult> UpdatePermissionAsync(OrganizationProfile o, string user, string fileId, WorkspaceDrivePermission p, string role, bool isMyDrive = true, string auditTargetName = "")
     {
+        if (DemoIsolationGate.IsActive)
+        {
+            DemoModeRuntime.EnsureOrganizationWriteAllowed();
+            if (DemoModeRuntime.ForOrganization(o.Domain).DrivePermissions.TryGetValue(fileId, out var permissions))
+            {
+                int index = permissions.FindIndex(x => x.Id == p.Id);
+                if (index >= 0)
+                {
+                    permissions[index] = p with { Role = role };
+                }
+            }
+            RecordDemo(o, "Update Drive Permission", AuditTarget(fileId, auditTargetName), p.Email + "=" + role);
+            return DemoResult(o, "Update Drive permission");
+        }
+
         var guard = SensitiveUserProtectionGuard.CreateConfigured();
         if (isMyDrive)
         {
@@ -1181,6 +1301,26 @@ public sealed class DriveAdminService
     /// </summary>
     public async Task<AdministrativeOperationResult> SetRestrictedAsync(OrganizationProfile o, string user, string fileId, bool isMyDrive = true, string auditTargetName = "")
     {
+        if (DemoIsolationGate.IsActive)
+        {
+            DemoModeRuntime.EnsureOrganizationWriteAllowed();
+            var state = DemoModeRuntime.ForOrganization(o.Domain);
+            var item = state.DriveItems.FirstOrDefault(x => x.Id == fileId);
+            if (item == null)
+            {
+                return DemoFailure(o, "Restrict Drive sharing", "The simulated item was not found.");
+            }
+            item.Restricted = true;
+            if (state.DrivePermissions.TryGetValue(fileId, out var permissions))
+            {
+                // In demo mode the per-permission removals are not audited separately, unlike
+                // the live path.
+                permissions.RemoveAll(p => p.Type.Equals("anyone", StringComparison.OrdinalIgnoreCase) || p.Type.Equals("domain", StringComparison.OrdinalIgnoreCase));
+            }
+            RecordDemo(o, "Restrict Drive Sharing", item.Name, user);
+            return DemoResult(o, "Restrict Drive sharing");
+        }
+
         if (isMyDrive)
         {
             await SensitiveUserProtectionGuard.CreateConfigured().ThrowIfProtectedAsync(
@@ -1222,6 +1362,19 @@ public sealed class DriveAdminService
 
     public async Task<AdministrativeOperationResult> SetTrashedAsync(OrganizationProfile o, string user, string fileId, bool trashed, bool isMyDrive = true, string auditTargetName = "")
     {
+        if (DemoIsolationGate.IsActive)
+        {
+            DemoModeRuntime.EnsureOrganizationWriteAllowed();
+            var item = DemoModeRuntime.ForOrganization(o.Domain).DriveItems.FirstOrDefault(x => x.Id == fileId);
+            if (item == null)
+            {
+                return DemoFailure(o, "Update Drive item", "The simulated item was not found.");
+            }
+            item.Trashed = trashed;
+            RecordDemo(o, trashed ? "Trash Drive File" : "Restore Drive File", item.Name, user);
+            return DemoResult(o, trashed ? "Trash Drive item" : "Restore Drive item");
+        }
+
         if (isMyDrive)
         {
             await SensitiveUserProtectionGuard.CreateConfigured().ThrowIfProtectedAsync(
@@ -1251,6 +1404,15 @@ public sealed class DriveAdminService
     /// </summary>
     public async Task<(IReadOnlyList<WorkspaceSharedDrive> Drives, AdministrativeOperationResult Result)> ListSharedDrivesAsync(OrganizationProfile o, string userFilter, string search)
     {
+        if (DemoIsolationGate.IsActive)
+        {
+            DemoModeRuntime.EnsureOperationAvailable(false);
+            var demoDrives = DemoModeRuntime.ForOrganization(o.Domain).SharedDrives
+                .Where(item => string.IsNullOrWhiteSpace(search) || item.Name.Contains(search.Trim(), StringComparison.OrdinalIgnoreCase))
+                .ToArray();
+            return (demoDrives, DemoResult(o, "List Shared Drives"));
+        }
+
         var requestedUser = userFilter.Trim();
         var requestedSearch = search.Trim();
         if (o.ConnectorType == ConnectorType.GoogleApi)
@@ -1320,6 +1482,14 @@ public sealed class DriveAdminService
 
     public async Task<AdministrativeOperationResult> CreateSharedDriveAsync(OrganizationProfile o, string user, string name)
     {
+        if (DemoIsolationGate.IsActive)
+        {
+            DemoModeRuntime.EnsureOrganizationWriteAllowed();
+            DemoModeRuntime.ForOrganization(o.Domain).SharedDrives.Add(new WorkspaceSharedDrive("DEMO-SD-" + Guid.NewGuid().ToString("N").Substring(0, 8), name, DateTimeOffset.Now.ToString("O"), "false"));
+            RecordDemo(o, "Create Shared Drive", name, user);
+            return DemoResult(o, "Create Shared Drive");
+        }
+
         AdministrativeOperationResult result;
         if (o.ConnectorType == ConnectorType.GoogleApi)
         {
@@ -1360,6 +1530,20 @@ public sealed class DriveAdminService
 
     public async Task<AdministrativeOperationResult> RenameSharedDriveAsync(OrganizationProfile o, string user, string id, string name, string currentName = "")
     {
+        if (DemoIsolationGate.IsActive)
+        {
+            DemoModeRuntime.EnsureOrganizationWriteAllowed();
+            var state = DemoModeRuntime.ForOrganization(o.Domain);
+            int index = state.SharedDrives.FindIndex(x => x.Id == id);
+            if (index < 0)
+            {
+                return DemoFailure(o, "Rename Shared Drive", "The simulated Shared Drive was not found.");
+            }
+            state.SharedDrives[index] = state.SharedDrives[index] with { Name = name };
+            RecordDemo(o, "Rename Shared Drive", string.IsNullOrWhiteSpace(currentName) ? id : currentName, name);
+            return DemoResult(o, "Rename Shared Drive");
+        }
+
         AdministrativeOperationResult result;
         if (o.ConnectorType == ConnectorType.GoogleApi)
         {
@@ -1377,6 +1561,18 @@ public sealed class DriveAdminService
 
     public async Task<AdministrativeOperationResult> DeleteSharedDriveAsync(OrganizationProfile o, string user, string id, string auditTargetName = "")
     {
+        if (DemoIsolationGate.IsActive)
+        {
+            DemoModeRuntime.EnsureOrganizationWriteAllowed();
+            var state = DemoModeRuntime.ForOrganization(o.Domain);
+            state.SharedDrives.RemoveAll(x => x.Id == id);
+            // Deleting a simulated drive also removes its items, so no items are left pointing
+            // at a missing drive.
+            state.DriveItems.RemoveAll(x => x.SharedDriveId == id);
+            RecordDemo(o, "Delete Shared Drive", AuditTarget(id, auditTargetName), user);
+            return DemoResult(o, "Delete Shared Drive");
+        }
+
         AdministrativeOperationResult result;
         if (o.ConnectorType == ConnectorType.GoogleApi)
         {
@@ -1391,6 +1587,67 @@ public sealed class DriveAdminService
         await _history.RecordAsync("Delete Shared Drive", o, AuditTarget(id, auditTargetName), user, result);
         return result;
     }
+
+        private static WorkspaceDriveBrowserItem BrowserItem(JsonElement file, bool includePermissionState, bool includeLimitedState)
+        {
+            var driveFile = File(file);
+            // An item counts as shared when any permission is of type "anyone" or "domain".
+            // "Restricted" means no such permission exists. A missing or non-array permissions
+            // field reads as restricted.
+            bool shared = file.TryGetProperty("permissions", out var permissions)
+                && permissions.ValueKind == JsonValueKind.Array
+                && permissions.EnumerateArray().Any(permission =>
+                {
+                    string type = V(permission, "type");
+                    return string.Equals(type, "anyone", StringComparison.OrdinalIgnoreCase) || string.Equals(type, "domain", StringComparison.OrdinalIgnoreCase);
+                });
+            string restricted = !includePermissionState ? "Hidden" : shared ? "No" : "Yes";
+            string limited;
+            if (!includeLimitedState)
+            {
+                limited = "Hidden";
+            }
+            else if (!string.Equals(driveFile.MimeType, "application/vnd.google-apps.folder", StringComparison.OrdinalIgnoreCase))
+            {
+                limited = "N/A";
+            }
+            else
+            {
+                // Only a JSON true counts as On. A missing field, or the value false, shows "Off".
+                limited = file.TryGetProperty("inheritedPermissionsDisabled", out var disabled) && disabled.ValueKind == JsonValueKind.True ? "On" : "Off";
+            }
+            return new WorkspaceDriveBrowserItem(driveFile.Id, driveFile.Name, driveFile.MimeType, driveFile.Owner, driveFile.Modified, driveFile.WebLink, driveFile.Trashed, restricted, limited);
+        }
+
+        private static AdministrativeOperationResult DemoResult(OrganizationProfile organization, string operation)
+        {
+            return new AdministrativeOperationResult(true, 0, operation + " completed in isolated Demo state.", "", operation, "Simulated " + organization.ConnectorDisplayName);
+        }
+
+        private static AdministrativeOperationResult DemoFailure(OrganizationProfile organization, string operation, string message)
+        {
+            return new AdministrativeOperationResult(false, 1, "", message, operation, "Simulated " + organization.ConnectorDisplayName);
+        }
+
+        private static void RecordDemo(OrganizationProfile organization, string action, string target, string summary)
+        {
+            // Demo entries are inserted at the front, so the newest comes first. They always
+            // record success, and they never reach the real audit history.
+            DemoModeRuntime.ForOrganization(organization.Domain).History.Insert(0, new AdministrativeHistoryRecord
+            {
+                EventId = "DEMO-DRIVE-" + Guid.NewGuid().ToString("N").Substring(0, 10).ToUpperInvariant(),
+                Timestamp = DateTimeOffset.Now,
+                Organization = organization.DisplayName,
+                ActorDisplayName = DemoModeRuntime.ActorDisplayName,
+                ActorEmail = DemoModeRuntime.ActorEmail,
+                Action = action,
+                Target = target,
+                Summary = summary,
+                Connector = "Drive (simulated)",
+                Success = true,
+                ExitCode = 0
+            });
+        }
 
     /// <summary>
     /// Maps one file JSON object to a WorkspaceDriveFile. Only the first owner's email is kept, and

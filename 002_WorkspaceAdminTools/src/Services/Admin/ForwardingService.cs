@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using WorkspaceAdminTools.Core.Connectors;
 using WorkspaceAdminTools.Models.Admin;
 using WorkspaceAdminTools.Models.Organizations;
 using WorkspaceAdminTools.Services.Authorization;
@@ -35,7 +36,7 @@ public sealed class ForwardingService
     public async Task<(IReadOnlyList<GmailForwardingAddress> Addresses, AdministrativeOperationResult Result)> ListAsync(OrganizationProfile organization, string user)
     {
         Validate(user);
-        return organization.ConnectorType == AdminConnectorType.GoogleApi
+        return organization.ConnectorType == ConnectorType.GoogleApi
             ? await ListApiAsync(organization, user)
             : await ListGamAsync(organization, user);
     }
@@ -248,7 +249,7 @@ public sealed class ForwardingService
             user,
             SensitiveUserRestriction.GmailForwardingChange);
         AdministrativeOperationResult result;
-        if (organization.ConnectorType == AdminConnectorType.GoogleApi)
+        if (organization.ConnectorType == ConnectorType.GoogleApi)
         {
             // Add posts a body to the collection. Remove sends DELETE to the escaped address under
             // the same path, with no body.
@@ -279,7 +280,7 @@ public sealed class ForwardingService
         string address,
         bool enabled)
     {
-        if (organization.ConnectorType == AdminConnectorType.GoogleApi)
+        if (organization.ConnectorType == ConnectorType.GoogleApi)
         {
             object body = enabled
                 ? new { enabled, emailAddress = address, disposition = "leaveInInbox" }
@@ -301,7 +302,7 @@ public sealed class ForwardingService
 
     private async Task<AdministrativeOperationResult> CreateForwardAllFilterAsync(OrganizationProfile organization, string user, string address)
     {
-        if (organization.ConnectorType == AdminConnectorType.GoogleApi)
+        if (organization.ConnectorType == ConnectorType.GoogleApi)
         {
             var (document, result) = await _api.SendAsync(
                 organization, user, HttpMethod.Post, $"users/{Uri.EscapeDataString(user)}/settings/filters",
@@ -317,7 +318,7 @@ public sealed class ForwardingService
 
     private async Task<AdministrativeOperationResult> DeleteForwardFiltersAsync(OrganizationProfile organization, string user, string address)
     {
-        if (organization.ConnectorType == AdminConnectorType.GoogleApi)
+        if (organization.ConnectorType == ConnectorType.GoogleApi)
         {
             // Every filter whose forward target equals the address is removed. Filters that also
             // have narrower criteria are included.

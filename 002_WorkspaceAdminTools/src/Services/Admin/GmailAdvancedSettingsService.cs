@@ -1,7 +1,6 @@
 using System.Net.Http;
 using System.Text.Json;
 using WorkspaceAdminTools.Core.Connectors;
-using WorkspaceAdminTools.Core.Errors;
 using WorkspaceAdminTools.Models.Admin;
 using WorkspaceAdminTools.Models.Organizations;
 using WorkspaceAdminTools.Services.Connectors;
@@ -20,7 +19,7 @@ public sealed class GmailAdvancedSettingsService
         AdministrativeOperationResult Result)> ListFiltersAsync(
         OrganizationProfile o, string user)
     {
-        if (o.ConnectorType == ConnectorType.OAuthApi)
+        if (o.ConnectorType == ConnectorType.GoogleApi)
         {
             var (doc, r) = await _api.SendAsync(
                 o, user, HttpMethod.Get,
@@ -63,7 +62,7 @@ public sealed class GmailAdvancedSettingsService
         };
         object actionBody = ActionBody(action, destination);
         AdministrativeOperationResult r;
-        if (o.ConnectorType == ConnectorType.OAuthApi)
+        if (o.ConnectorType == ConnectorType.GoogleApi)
         {
             var (d, rr) = await _api.SendAsync(
                 o, user, HttpMethod.Post,
@@ -103,7 +102,7 @@ public sealed class GmailAdvancedSettingsService
                 user,
                 SensitiveUserRestriction.GmailFiltersChange);
         AdministrativeOperationResult r;
-        if (o.ConnectorType == ConnectorType.OAuthApi)
+        if (o.ConnectorType == ConnectorType.GoogleApi)
         {
             var (d, rr) = await _api.SendAsync(
                 o, user, HttpMethod.Delete,
@@ -173,7 +172,7 @@ public sealed class GmailAdvancedSettingsService
                 user,
                 SensitiveUserRestriction.GmailProtocolsChange);
         AdministrativeOperationResult r;
-        if (o.ConnectorType == ConnectorType.OAuthApi)
+        if (o.ConnectorType == ConnectorType.GoogleApi)
         {
             var body = new
             {

@@ -6,7 +6,6 @@ using Google.Apis.Admin.Directory.directory_v1;
 using Google.Apis.Auth.OAuth2;
 using Google.Apis.Util.Store;
 using WorkspaceAdminTools.Models;
-using WorkspaceAdminTools.Services.Core;
 
 namespace WorkspaceAdminTools.Services.Admin;
 

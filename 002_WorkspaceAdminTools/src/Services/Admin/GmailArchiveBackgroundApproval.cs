@@ -1,6 +1,7 @@
 using System;
 using System.Text.Json;
 using System.Linq;
+using WorkspaceAdminTools.Core.Connectors;
 using WorkspaceAdminTools.Services.Authorization;
 using WorkspaceAdminTools.Services.Security;
 using WorkspaceAdminTools.Models.Organizations;
@@ -13,7 +14,7 @@ internal static class GmailArchiveBackgroundApproval
  internal static void Approve(OrganizationProfile organization,GmailArchiveJobState job)
  {
   // For connectors other than Google Workspace nothing is stored, so Enter later refuses the job.
-  if(organization.ConnectorType!=BusinessSoftwareConnectorType.GoogleWorkspace)return;
+  if(organization.ConnectorType!=ConnectorType.GoogleApi)return;
   GmailArchiveExecutionAuthorization.Capture(organization);
   // Group permissions are checked only when the job writes to a group, and any missing permission
   // aborts approval before anything is stored.
@@ -42,7 +43,7 @@ internal static class GmailArchiveBackgroundApproval
   // The organization is reloaded rather than taken from the saved snapshot, so disabling it or
   // changing its domain or Gmail service account after approval blocks the run. The directory
   // account and administrator email are compared only when a group target is set.
-  if(current==null||!current.IsEnabled||current.DisabledForAll||current.ConnectorType!=BusinessSoftwareConnectorType.GoogleWorkspace
+  if(current==null||!current.IsEnabled||current.DisabledForAll||current.ConnectorType!=ConnectorType.GoogleApi
    ||current.Domain!=a.Organization.Domain||current.GoogleApi.ResolveServiceAccountPath("gmail")!=a.Organization.GoogleApi.ResolveServiceAccountPath("gmail")
    ||(job.GroupTarget.Length>0&&(current.GoogleApi.ResolveServiceAccountPath("directory")!=a.Organization.GoogleApi.ResolveServiceAccountPath("directory")
      ||current.GoogleApi.AdministratorEmail!=a.Organization.GoogleApi.AdministratorEmail)))throw new UnauthorizedAccessException("The approved organization's configuration changed or was disabled.");

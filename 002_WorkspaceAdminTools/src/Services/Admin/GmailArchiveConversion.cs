@@ -4,9 +4,9 @@ using WorkspaceAdminTools.Services.Connectors;
 using WorkspaceAdminTools.Services.Security;
 namespace WorkspaceAdminTools.Services.Admin;
 /// <summary>Converts a verified personal archive only in the exact order: verify, save intent, delete, rename.</summary>
-internal sealed class GmailArchiveConversion(DirectorySender? directory = null, GmailSender? gmail = null, Func<OrganizationProfile,string,CancellationToken,Task>? protection = null)
+internal sealed class GmailArchiveConversion(GmailArchiveConversion.DirectorySender? directory = null, GmailArchiveConversion.GmailSender? gmail = null, Func<OrganizationProfile,string,CancellationToken,Task>? protection = null)
 {
-    private readonly DirectorySender _directory = directory ?? ((org, method, path, scope, body, ct) => new GoogleDirectoryApiClient().SendAsync(org, method, path, scope, body, ct: ct));
+    private readonly DirectorySender _directory = directory ?? ((org, method, path, scope, body, ct) => new GoogleDirectoryApiClient().SendAsync(org, method, path, scope, body, null, ct));
     private readonly GmailSender _gmail = gmail ?? new GoogleGmailApiClient().SendAsync;
     private readonly Func<OrganizationProfile,string,CancellationToken,Task> _protection = protection ?? ((org,email,ct) => SensitiveUserProtectionGuard.CreateConfigured().ThrowIfProtectedAsync(org,email,SensitiveUserRestriction.UsersSuspend,ct));
 

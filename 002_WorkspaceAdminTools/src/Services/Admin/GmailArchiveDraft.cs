@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using WorkspaceAdminTools.Core.Connectors;
 using WorkspaceAdminTools.Models.Organizations;
 
 namespace WorkspaceAdminTools.Services.Admin;
@@ -19,7 +20,7 @@ internal sealed record GmailArchiveDraft(
         // Conversion is checked first because it needs all mail (no labels), a group destination
         // and the Google API connector together.
         if (ConvertAfterCompletion && (GroupTarget.Length == 0 || SelectedLabels.Count > 0 ||
-                org.ConnectorType != OrganizationConnectorType.GoogleApi))
+                org.ConnectorType != ConnectorType.GoogleApi))
             throw new InvalidOperationException("Automatic deletion and group reassignment requires an all-mail Google API archive to a group.");
         if (!GroupAdminService.ValidArchiveAddress(Source))
             throw new InvalidOperationException("Choose a valid source employee email.");
@@ -39,7 +40,7 @@ internal sealed record GmailArchiveDraft(
         if (GroupTarget.Length > 0 && !GroupAdminService.ValidArchiveAddress(GroupTarget))
             throw new InvalidOperationException("Choose a valid destination group email.");
         if ((GroupTarget.Length > 0 || SelectedLabels.Count > 0) &&
-            org.ConnectorType != OrganizationConnectorType.GoogleApi)
+            org.ConnectorType != ConnectorType.GoogleApi)
             throw new InvalidOperationException("Group history and selected labels require Google API.");
         // A label missing its Id or Name is treated as stale and must be reloaded before queueing.
         if (SelectedLabels.Any(label => string.IsNullOrWhiteSpace(label.Id) || string.IsNullOrWhiteSpace(label.Name)))

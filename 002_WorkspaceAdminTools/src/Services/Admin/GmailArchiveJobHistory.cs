@@ -1,5 +1,4 @@
 using System.Text.Json;
-using WorkspaceAdminTools.Applications.Tools.Admin;
 using WorkspaceAdminTools.Services.Security;
 
 namespace WorkspaceAdminTools.Services.Admin;
@@ -29,6 +28,8 @@ public sealed class GmailArchiveGroupState
 	public int RetryCount { get; set; }
 	public DateTimeOffset? NextAttemptAt { get; set; }
 	public DateTimeOffset? LastSuccessAt { get; set; }
+	public DateTimeOffset? FinishedAt { get; set; }
+	public long BytesStaged { get; set; }
 }
 
 internal static class GmailArchiveHistoryAccess

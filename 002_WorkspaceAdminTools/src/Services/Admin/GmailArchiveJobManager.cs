@@ -1067,7 +1067,7 @@ public sealed class GmailArchiveJobManager
                 if (job.CompletedMessageIds.Count > job.Group.CompletedMessageIds.Count || job.PendingMessageIds.Count == 0) job.Group.RetryCount = 0;
                 ScheduleGroupRetry(job, job.PendingMessageIds.Count > 0 ? $"Checking {job.PendingMessageIds.Count:N0} uncertain copies before another group attempt." : "Retrying group messages not yet confirmed.");
             }
-            else if (result.Failed > 0 && result.MailboxCopies == 0) { job.Group.Status = "Failed"; job.Group.Activity = result.Summary; job.Group.FinishedAt = DateTimeOffset.Now; }
+            else if (result.Failed > 0 && result.Copied == 0) { job.Group.Status = "Failed"; job.Group.Activity = result.Summary; job.Group.FinishedAt = DateTimeOffset.Now; }
             else if (_verifyArchiveGroup is not null) { job.Group.Status = "Verifying"; job.Group.Activity = "Checking the finished archive group’s metadata."; Notify(job); try { await _verifyArchiveGroup(org, job, ct); } catch (Exception error) { job.Group.Status = "Failed"; job.Group.Activity = $"Archive built, but metadata verification did not pass: {error.Message}"; job.Group.FinishedAt = DateTimeOffset.Now; } if (job.Group.Status != "Failed") { job.Group.Status = "Completed"; job.Group.Activity = $"Archive group complete and verified: all mail plus basic members and {result.Failed:N0} mail-copy skips."; job.Group.FinishedAt = DateTimeOffset.Now; } }
             else { job.Group.Status = "Completed"; job.Group.Activity = $"Archive group complete: all mail plus basic members and {result.Failed:N0} mail-copy skips."; }
             // When a source-only legacy archive is accounted complete, its temporary ciphertext

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using WorkspaceAdminTools.Applications.Tools.Admin;
 using WorkspaceAdminTools.Services.Security;
 
 namespace WorkspaceAdminTools.Services.Admin;

@@ -1,7 +1,6 @@
 using System.Text;
 using System.Text.Json;
 using WorkspaceAdminTools.Core.Connectors;
-using WorkspaceAdminTools.Core.Security;
 using WorkspaceAdminTools.Models.Admin;
 using WorkspaceAdminTools.Models.Organizations;
 using WorkspaceAdminTools.Services.Authorization;
@@ -297,7 +296,7 @@ public sealed partial class GmailArchiveService
                 catch (Exception ex) when (ex is InvalidOperationException or HttpRequestException or TimeoutException or GmailArchiveTransientException) { }
                 if (exact)
                 {
-                    if (checkpoint is not null) await checkpoint(new(id, true));
+                    if (checkpoint is not null) await checkpoint(new(id, true, null));
                     return true;
                 }
                 if (checkpoint is not null) await checkpoint(new(id, false, $"Confirmation check {recoveryCheck}/2 did not establish a saved copy.", true, null, null, false, false, "Mailbox", null, null, null, null, null, recoveryCheck));
@@ -380,7 +379,7 @@ public sealed partial class GmailArchiveService
                     // A failed import stops the whole run, since the message may or may not exist
                     // in the target.
                     if (!r.Success) throw new GmailArchivePausedException("GAM copy stopped; reconcile the pending message before resuming. " + r.StandardError, true);
-                    if (checkpoint is not null) await checkpoint(new GmailArchiveCheckpoint(m.id, true));
+                    if (checkpoint is not null) await checkpoint(new GmailArchiveCheckpoint(m.id, true, null));
                     copied++;
                 }
                 catch (OperationCanceledException) { throw; }

@@ -4,6 +4,7 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.IO;
 using System.Net.Mail;
+using WorkspaceAdminTools.Core.Connectors;
 using WorkspaceAdminTools.Models.Admin;
 using WorkspaceAdminTools.Models.Organizations;
 using WorkspaceAdminTools.Services.Authorization;
@@ -84,7 +85,7 @@ public sealed class GroupAdminService
         _archiveDirectory = directory ?? ((org, method, path, scope, body, ct) =>
             _api.SendAsync(org, method, path, scope, body, null, ct));
         _archiveSettings = settings ?? ((org, method, path, body, ct) =>
-            _settingsApi.SendAsync(org, method, path, body, ct));
+            _settingsApi.SendAsync(org, method, path, body));
         _archiveCreationFolder = creationFolder ?? Path.Combine(
             LocalStoragePermissions.ApplicationDataDirectory, "archive-group-creation");
         // The default check demands all four permissions, stopping at the first one that fails.
@@ -242,6 +243,125 @@ public sealed class GroupAdminService
             }
         }
         return domains;
+    }
+
+    /// <summary>
+    /// Creates the private destination group for an email archive, or resumes a saved creation of
+    /// the same address: creation intent is saved before the group is created, then the group id,
+    /// its private settings and its owner (with delivery NONE) are saved stage by stage. A failure
+    /// after the group exists is returned in Detail with the saved stage, so configuration can be
+    /// retried without creating another group.
+    /// </summary>
+    public async Task<ArchiveGroupCreation> CreateArchiveGroupAsync(OrganizationProfile org, ArchiveGroupRequest request,
+        CancellationToken ct = default)
+    {
+        _authorizeCreation(org);
+        if (!ValidArchiveAddress(request.Email)) throw new InvalidOperationException("Enter a valid group email address.");
+        if (!ValidArchiveAddress(request.Owner)) throw new InvalidOperationException("Choose a valid owner address.");
+        await _archiveOwnerGuard(org, request.Owner);
+        ArchiveGroupCreation state = FindSavedArchiveGroupCreation(org, request.Email) is { Stage: not "Failed" } saved
+            ? saved
+            : new ArchiveGroupCreation { OrganizationId = org.Id.ToString("D"), Request = request };
+        if (state.GroupId is null && state.Stage == "Pending")
+        {
+            ArchiveAddressAvailability availability = await CheckArchiveAddressAsync(org, request.Email, ct);
+            if (!availability.Available) throw new InvalidOperationException(availability.Detail);
+        }
+        Directory.CreateDirectory(_archiveCreationFolder);
+        LocalStoragePermissions.RestrictDirectory(_archiveCreationFolder);
+        string path = CreationPath(org, request.Email);
+        string email = state.Request.Email;
+        try
+        {
+            if (state.GroupId is null)
+            {
+                if (state.Stage == "Creating")
+                {
+                    // A saved intent without an id means the app stopped around the create
+                    // request, so an existing group at the address is taken as this one.
+                    var existing = await _archiveDirectory(org, HttpMethod.Get, "groups/" + E(email),
+                        "https://www.googleapis.com/auth/admin.directory.group", null, ct);
+                    if (existing.Result.ExitCode == 404) existing.Response?.Dispose();
+                    else using (JsonDocument found = Require(existing, "The saved group creation could not be checked.")) state.GroupId = Text(found.RootElement, "id");
+                }
+                if (state.GroupId is null)
+                {
+                    state.Stage = "Creating"; state.Detail = "Creating the private group…";
+                    SaveCreation(path, state);
+                    using JsonDocument created = Require(await _archiveDirectory(org, HttpMethod.Post, "groups",
+                        "https://www.googleapis.com/auth/admin.directory.group",
+                        new { email, name = state.Request.Name, description = state.Request.Description }, ct),
+                        "The group could not be created.");
+                    state.GroupId = Text(created.RootElement, "id");
+                }
+                if (string.IsNullOrEmpty(state.GroupId)) throw new InvalidOperationException("Google did not return the new group's id.");
+                state.Stage = "Created"; state.Detail = "Group created. Applying private archive settings…";
+                SaveCreation(path, state);
+                InvalidateDirectoryCache(org.Id);
+            }
+            if (state.Stage == "Created")
+            {
+                // Groups Settings can answer 404 for a moment after creation, so the settings are
+                // retried with a growing wait.
+                for (int attempt = 1; ; attempt++)
+                {
+                    try
+                    {
+                        RequireSettings(await _archiveSettings(org, new HttpMethod("PATCH"), "groups/" + E(email), new
+                        {
+                            isArchived = "true",
+                            archiveOnly = "false",
+                            allowExternalMembers = "false",
+                            whoCanJoin = "INVITED_CAN_JOIN",
+                            whoCanViewGroup = "ALL_MEMBERS_CAN_VIEW",
+                            whoCanViewMembership = "ALL_MANAGERS_CAN_VIEW",
+                            whoCanPostMessage = "ALL_OWNERS_CAN_POST"
+                        }, ct), "The group's private archive settings could not be applied.").Dispose();
+                        break;
+                    }
+                    catch (ArchiveGroupNotReadyException) when (attempt < 6)
+                    {
+                        await _archiveCreationDelay(TimeSpan.FromSeconds(5 * attempt), ct);
+                    }
+                }
+                state.Stage = "Configured"; state.Detail = "Private settings applied. Assigning the owner…";
+                SaveCreation(path, state);
+            }
+            if (state.Stage == "Configured")
+            {
+                var owner = await _archiveDirectory(org, HttpMethod.Post, "groups/" + E(email) + "/members",
+                    "https://www.googleapis.com/auth/admin.directory.group.member",
+                    new { email = state.Request.Owner, role = "OWNER", delivery_settings = "NONE" }, ct);
+                // 409 means the owner was added by an earlier attempt of this creation.
+                if (owner.Result.ExitCode == 409) owner.Response?.Dispose();
+                else Require(owner, "The group owner could not be assigned.").Dispose();
+                state.Stage = "Owner assigned"; state.Detail = "Owner assigned. Verifying the private group…";
+                SaveCreation(path, state);
+            }
+            for (int attempt = 1; ; attempt++)
+            {
+                try { await VerifyArchiveGroupAsync(org, email, ct, state.GroupId!); break; }
+                catch (ArchiveGroupNotReadyException) when (attempt < 6)
+                {
+                    await _archiveCreationDelay(TimeSpan.FromSeconds(5 * attempt), ct);
+                }
+            }
+            state.Stage = "Ready"; state.Detail = "Private archive group created and verified.";
+            SaveCreation(path, state);
+            InvalidateDirectoryCache(org.Id);
+            await _archiveAudit(org, state.Request);
+            return state;
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            // Before the group exists the saved intent is released; afterwards the stage is kept
+            // so the next attempt continues the configuration.
+            if (state.GroupId is null) state.Stage = "Failed";
+            state.Detail = ex.Message;
+            SaveCreation(path, state);
+            if (state.GroupId is null) throw;
+            return state;
+        }
     }
 
     /// <summary>
@@ -415,7 +535,7 @@ public sealed class GroupAdminService
     private async Task<(IReadOnlyList<WorkspaceGroup> Groups, AdministrativeOperationResult Result)> ListGroupsUncachedAsync(OrganizationProfile organization,
         OrganizationPermission requiredPermission)
     {
-        if (organization.ConnectorType == ConnectorType.GoogleDirectoryApi)
+        if (organization.ConnectorType == ConnectorType.GoogleApi)
         {
             var all = new List<WorkspaceGroup>();
             string? pageToken = null;
@@ -467,7 +587,7 @@ public sealed class GroupAdminService
     {
         WorkspaceGroup? parsed = null;
         AdministrativeOperationResult result;
-        if (organization.ConnectorType == ConnectorType.GoogleDirectoryApi)
+        if (organization.ConnectorType == ConnectorType.GoogleApi)
         {
             var response = await _api.SendAsync(organization, HttpMethod.Get, "groups/" + Uri.EscapeDataString(group), "https://www.googleapis.com/auth/admin.directory.group");
             result = response.Result;
@@ -492,7 +612,7 @@ public sealed class GroupAdminService
 
     public async Task<(IReadOnlyList<WorkspaceGroup> Groups, AdministrativeOperationResult Result)> ListGroupsForUserAsync(OrganizationProfile organization, string user)
     {
-        if (organization.ConnectorType == ConnectorType.GoogleDirectoryApi)
+        if (organization.ConnectorType == ConnectorType.GoogleApi)
         {
             var all = new List<WorkspaceGroup>();
             string? pageToken = null;
@@ -545,7 +665,7 @@ public sealed class GroupAdminService
     public async Task<AdministrativeOperationResult> DeleteGroupAsync(OrganizationProfile organization, string email)
     {
         AdministrativeOperationResult result;
-        if (organization.ConnectorType == ConnectorType.GoogleDirectoryApi)
+        if (organization.ConnectorType == ConnectorType.GoogleApi)
         {
             var response = await _api.SendAsync(organization, HttpMethod.Delete,
                 "groups/" + Uri.EscapeDataString(email), "https://www.googleapis.com/auth/admin.directory.group");
@@ -565,7 +685,7 @@ public sealed class GroupAdminService
     {
         AdministrativeOperationResult result;
         IReadOnlyList<WorkspaceGroupMember> members;
-        if (organization.ConnectorType == ConnectorType.GoogleDirectoryApi)
+        if (organization.ConnectorType == ConnectorType.GoogleApi)
         {
             var all = new List<WorkspaceGroupMember>();
             string? pageToken = null;
@@ -609,7 +729,7 @@ public sealed class GroupAdminService
     {
         await SensitiveUserProtectionGuard.CreateConfigured().ThrowIfProtectedAsync(organization, member, SensitiveUserRestriction.GroupMembershipChange);
         AdministrativeOperationResult result;
-        if (organization.ConnectorType == ConnectorType.GoogleDirectoryApi)
+        if (organization.ConnectorType == ConnectorType.GoogleApi)
         {
             var response = await _api.SendAsync(organization, HttpMethod.Post, "groups/" + Uri.EscapeDataString(group) + "/members", "https://www.googleapis.com/auth/admin.directory.group.member", new { email = member, role });
             response.Response?.Dispose();
@@ -630,7 +750,7 @@ public sealed class GroupAdminService
     {
         await SensitiveUserProtectionGuard.CreateConfigured().ThrowIfProtectedAsync(organization, member, SensitiveUserRestriction.GroupMembershipChange);
         AdministrativeOperationResult result;
-        if (organization.ConnectorType == ConnectorType.GoogleDirectoryApi)
+        if (organization.ConnectorType == ConnectorType.GoogleApi)
         {
             var response = await _api.SendAsync(organization, HttpMethod.Delete, "groups/" + Uri.EscapeDataString(group) + "/members/" + Uri.EscapeDataString(member), "https://www.googleapis.com/auth/admin.directory.group.member");
             response.Response?.Dispose();
@@ -653,7 +773,7 @@ public sealed class GroupAdminService
     {
         await SensitiveUserProtectionGuard.CreateConfigured().ThrowIfProtectedAsync(organization, member, SensitiveUserRestriction.GroupMembershipChange);
         AdministrativeOperationResult result;
-        if (organization.ConnectorType == ConnectorType.GoogleDirectoryApi)
+        if (organization.ConnectorType == ConnectorType.GoogleApi)
         {
             var response = await _api.SendAsync(organization, HttpMethod.Put, "groups/" + Uri.EscapeDataString(group) + "/members/" + Uri.EscapeDataString(member), "https://www.googleapis.com/auth/admin.directory.group.member", new { email = member, role });
             response.Response?.Dispose();
@@ -669,7 +789,7 @@ public sealed class GroupAdminService
 
     public async Task<(IReadOnlyList<WorkspaceGroupAlias> Aliases, AdministrativeOperationResult Result)> ListAliasesAsync(OrganizationProfile organization, string group)
     {
-        if (organization.ConnectorType == ConnectorType.GoogleDirectoryApi)
+        if (organization.ConnectorType == ConnectorType.GoogleApi)
         {
             var response = await _api.SendAsync(organization, HttpMethod.Get, "groups/" + Uri.EscapeDataString(group) + "/aliases", "https://www.googleapis.com/auth/admin.directory.group");
             using JsonDocument? document = response.Response;
@@ -693,7 +813,7 @@ public sealed class GroupAdminService
     public async Task<AdministrativeOperationResult> ChangeAliasAsync(OrganizationProfile organization, string group, string alias, bool add)
     {
         AdministrativeOperationResult result;
-        if (organization.ConnectorType == ConnectorType.GoogleDirectoryApi)
+        if (organization.ConnectorType == ConnectorType.GoogleApi)
         {
             // Add posts the alias to the collection, and remove deletes it by name. GAM removes an
             // alias by name alone, with no group.
@@ -717,16 +837,16 @@ public sealed class GroupAdminService
     public async Task<(WorkspaceGroupSettings Settings, AdministrativeOperationResult Result)> GetSettingsAsync(
         OrganizationProfile organization, string group)
     {
-        if (organization.ConnectorType == ConnectorType.GoogleDirectoryApi)
+        if (organization.ConnectorType == ConnectorType.GoogleApi)
         {
             var response = await _settingsApi.SendAsync(organization, HttpMethod.Get,
-                "groups/" + Uri.EscapeDataString(group), null, default);
+                "groups/" + Uri.EscapeDataString(group), null);
             AdministrativeOperationResult result = response.Result;
             // A failed call or an empty body returns default settings together with the failed
             // result.
-            if (!result.Success || response.Response is null)
+            if (!result.Success || response.Document is null)
             {
-                response.Response?.Dispose();
+                response.Document?.Dispose();
                 return (new WorkspaceGroupSettings(), result);
             }
 
@@ -734,7 +854,7 @@ public sealed class GroupAdminService
             {
                 // An incomplete resource is reported as a failure with the same status code, so
                 // callers never save defaults that only look valid.
-                if (!TryParseSettingsJson(response.Response.RootElement, out WorkspaceGroupSettings parsedSettings, out string parseError))
+                if (!TryParseSettingsJson(response.Document.RootElement, out WorkspaceGroupSettings parsedSettings, out string parseError))
                 {
                     return (
                         new WorkspaceGroupSettings(),
@@ -749,7 +869,7 @@ public sealed class GroupAdminService
             }
             finally
             {
-                response.Response.Dispose();
+                response.Document.Dispose();
             }
         }
 
@@ -775,7 +895,7 @@ public sealed class GroupAdminService
         WorkspaceGroupSettings settings)
     {
         AdministrativeOperationResult result;
-        if (organization.ConnectorType == ConnectorType.GoogleDirectoryApi)
+        if (organization.ConnectorType == ConnectorType.GoogleApi)
         {
             // Only five fields are patched, so other group settings stay untouched.
             // allowExternalMembers is sent as a "true" or "false" string.
@@ -787,8 +907,8 @@ public sealed class GroupAdminService
                     whoCanViewGroup = settings.WhoCanViewGroup,
                     whoCanViewMembership = settings.WhoCanViewMembership,
                     allowExternalMembers = settings.AllowExternalMembers ? "true" : "false"
-                }, default);
-            response.Response?.Dispose();
+                });
+            response.Document?.Dispose();
             result = response.Result;
         }
         else
@@ -1025,7 +1145,7 @@ public sealed class GroupAdminService
         string email, string name, string description)
     {
         AdministrativeOperationResult result;
-        if (organization.ConnectorType == ConnectorType.GoogleDirectoryApi)
+        if (organization.ConnectorType == ConnectorType.GoogleApi)
         {
             // Create posts to the "groups" collection. Update patches the group at the given
             // address, with the same body sent both ways.

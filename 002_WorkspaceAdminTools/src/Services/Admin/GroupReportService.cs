@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Globalization;
 using System.Text;
 using System.Text.Json;
+using WorkspaceAdminTools.Core.Connectors;
 using WorkspaceAdminTools.Models.Admin;
 using WorkspaceAdminTools.Models.Organizations;
 using WorkspaceAdminTools.Services.Authorization;
@@ -34,7 +35,7 @@ public sealed class GroupReportService
             scope,
             requiredPermission: OrganizationPermission.ViewReports,
             cancellationToken: token);
-        _settingsRead = (org, path, token) => settings.SendAsync(org, HttpMethod.Get, path, cancellationToken: token);
+        _settingsRead = (org, path, token) => settings.SendAsync(org, HttpMethod.Get, path);
     }
 
     internal GroupReportService(

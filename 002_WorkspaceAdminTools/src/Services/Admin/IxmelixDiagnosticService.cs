@@ -2,6 +2,7 @@ using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
 using Google.Apis.Auth.OAuth2;
+using WorkspaceAdminTools.Core.Connectors;
 using WorkspaceAdminTools.Models.Admin;
 using WorkspaceAdminTools.Models.Organizations;
 using WorkspaceAdminTools.Services.Connectors;
@@ -50,7 +51,7 @@ public sealed class IxmelixDiagnosticService
         var result = await _directory.SendAsync(organization, HttpMethod.Delete, "users/" + Uri.EscapeDataString(christine) + "/aliases/" + Uri.EscapeDataString(ixmelix), "https://www.googleapis.com/auth/admin.directory.user", cancellationToken: cancellationToken);
         // The response body is not needed, so it is disposed at once. Only Success decides the
         // outcome.
-        result.Document?.Dispose();
+        result.Response?.Dispose();
         if (!result.Result.Success)
         {
             throw new InvalidOperationException(string.IsNullOrWhiteSpace(result.Result.StandardError) ? "Google Directory API could not remove the alias." : result.Result.StandardError);
@@ -68,7 +69,7 @@ public sealed class IxmelixDiagnosticService
             // re-escaped on each request.
             string path = "users?customer=my_customer&maxResults=500&projection=basic&orderBy=email" + (string.IsNullOrWhiteSpace(pageToken) ? string.Empty : "&pageToken=" + Uri.EscapeDataString(pageToken));
             var result = await _directory.SendAsync(organization, HttpMethod.Get, path, "https://www.googleapis.com/auth/admin.directory.user", cancellationToken: cancellationToken);
-            using var document = result.Document;
+            using var document = result.Response;
             if (!result.Result.Success)
             {
                 throw new InvalidOperationException(string.IsNullOrWhiteSpace(result.Result.StandardError) ? "Google Directory API could not enumerate users." : result.Result.StandardError);
@@ -315,15 +316,15 @@ public sealed class IxmelixDiagnosticService
         var result = await _directory.SendAsync(organization, HttpMethod.Get, path, "https://www.googleapis.com/auth/admin.directory.user", cancellationToken: cancellationToken);
         // A success with no document is treated as failure, because the caller always needs the
         // user JSON.
-        if (!result.Result.Success || result.Document is null)
+        if (!result.Result.Success || result.Response is null)
         {
             // The document is disposed before throwing, because ownership passes to the caller
             // only on success.
-            result.Document?.Dispose();
+            result.Response?.Dispose();
             throw new InvalidOperationException(string.IsNullOrWhiteSpace(result.Result.StandardError) ? "Google Directory API did not return the requested user." : result.Result.StandardError);
         }
 
-        return result.Document;
+        return result.Response;
     }
 
     private static DirectoryUserSnapshot ParseDirectoryUser(JsonElement user)
@@ -410,7 +411,7 @@ public sealed class IxmelixDiagnosticService
         ArgumentNullException.ThrowIfNull(organization);
         // Every public entry point calls this first, so non-API organizations fail before any key
         // is loaded.
-        if (organization.ConnectorType != ConnectorTransportKind.GoogleWorkspaceApi)
+        if (organization.ConnectorType != ConnectorType.GoogleApi)
         {
             throw new InvalidOperationException("The temporary Daniel page is API-only. Select an organization configured with the Google API connector.");
         }

@@ -33,7 +33,7 @@ internal static class GmailArchiveAccessTestAuthorization
         // Any request with a body is refused; the profile must also still match the approved copy
         // on domain, directory credentials and administrator, so an edited or disabled
         // organization loses access mid-run.
-        if (state is null || !state.Active || body is not null || org.Id != state.Org.Id || !org.IsEnabled || org.DisabledForAll || org.Domain != state.Org.Domain || org.ConnectorType != OrganizationConnectorKind.GoogleWorkspace || org.GoogleApi.ResolveServiceAccountPath("directory") != state.Org.GoogleApi.ResolveServiceAccountPath("directory") || org.GoogleApi.AdministratorEmail != state.Org.GoogleApi.AdministratorEmail)
+        if (state is null || !state.Active || body is not null || org.Id != state.Org.Id || !org.IsEnabled || org.DisabledForAll || org.Domain != state.Org.Domain || org.ConnectorType != Core.Connectors.ConnectorType.GoogleApi || org.GoogleApi.ResolveServiceAccountPath("directory") != state.Org.GoogleApi.ResolveServiceAccountPath("directory") || org.GoogleApi.AdministratorEmail != state.Org.GoogleApi.AdministratorEmail)
         {
             return false;
         }

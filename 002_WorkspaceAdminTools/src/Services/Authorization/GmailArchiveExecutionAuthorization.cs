@@ -22,7 +22,7 @@ internal static class GmailArchiveExecutionAuthorization
     /// </summary>
     internal static Func<GmailArchiveJobState, IDisposable>? Capture(OrganizationProfile organization)
     {
-        if (organization.ConnectorType != OrganizationConnectorKind.GoogleWorkspace)
+        if (organization.ConnectorType != Core.Connectors.ConnectorType.GoogleApi)
         {
             return null;
         }
@@ -51,7 +51,7 @@ internal static class GmailArchiveExecutionAuthorization
         var state = Current.Value;
         // Line breaks and nulls in the path are refused so the path cannot smuggle extra request
         // content.
-        if (state is null || !state.Active || organization.ConnectorType != OrganizationConnectorKind.GoogleWorkspace || !organization.IsEnabled || organization.DisabledForAll || organization.Id != state.Organization.Id || !string.Equals(organization.Domain, state.Organization.Domain, StringComparison.OrdinalIgnoreCase) || !string.Equals(organization.GoogleApi.ResolveServiceAccountPath("gmail"), state.Organization.GoogleApi.ResolveServiceAccountPath("gmail"), StringComparison.Ordinal) || string.IsNullOrWhiteSpace(user) || path.IndexOfAny(new[] { '\r', '\n', '\0' }) >= 0)
+        if (state is null || !state.Active || organization.ConnectorType != Core.Connectors.ConnectorType.GoogleApi || !organization.IsEnabled || organization.DisabledForAll || organization.Id != state.Organization.Id || !string.Equals(organization.Domain, state.Organization.Domain, StringComparison.OrdinalIgnoreCase) || !string.Equals(organization.GoogleApi.ResolveServiceAccountPath("gmail"), state.Organization.GoogleApi.ResolveServiceAccountPath("gmail"), StringComparison.Ordinal) || string.IsNullOrWhiteSpace(user) || path.IndexOfAny(new[] { '\r', '\n', '\0' }) >= 0)
         {
             return false;
         }

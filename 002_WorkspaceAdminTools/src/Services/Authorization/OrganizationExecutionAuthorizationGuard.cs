@@ -101,7 +101,7 @@ public static class OrganizationExecutionAuthorizationGuard
         // Active scopes override the requested permission in this order: diagnostics, sensitive
         // directory, report read.
         return resolver(organization, ConnectionDiagnosticsDepth.Value > 0
-            ? OrganizationPermission.ViewOrganization
+            ? OrganizationPermission.ViewConnectionDiagnostics
             : SensitiveUsersDirectoryDepth.Value > 0 ? OrganizationPermission.ViewSensitiveUsersDirectory
             : ReportReadDepth.Value > 0 ? OrganizationPermission.UsersView : permission);
     }

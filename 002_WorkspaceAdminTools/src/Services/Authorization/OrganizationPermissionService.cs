@@ -46,7 +46,7 @@ public static class OrganizationPermissionService
         // GroupsView, never the reverse.
         var impliedPermissions = permission switch
         {
-            OrganizationPermission.ViewOwnAudit => [OrganizationPermission.ViewOrganization],
+            OrganizationPermission.ViewOwnAudit => [OrganizationPermission.ViewAudit],
             OrganizationPermission.UsersView => [OrganizationPermission.UsersSuspend],
             OrganizationPermission.GmailDelegationView => [OrganizationPermission.GmailDelegationChange],
             OrganizationPermission.GmailVacationView => [OrganizationPermission.GmailVacationChange],

@@ -70,7 +70,7 @@ public sealed class CalendarFreeBusySyncService
                 }
             }
 
-            var result = await connector.EnsureFreeBusyAccessAsync(request.UserEmail, destination.Domain, allowManagedCreate: true);
+            var result = await connector.EnsureFreeBusyAccessAsync(request.UserEmail, destination.Domain);
             // A managed rule is kept as managed when the connector returns no rule id, or the same
             // id as before.
             var sameManagedAcl = previous?.ManagedByWorkspaceAdminTools == true

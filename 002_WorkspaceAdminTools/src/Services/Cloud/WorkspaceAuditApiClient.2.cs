@@ -14,12 +14,6 @@ namespace WorkspaceAdminTools.Services.Cloud;
 public sealed partial class WorkspaceAuditApiClient : ICloudOrganizationClient
 {
     /// <summary>
-    /// expectedRole and permissionRevision are sent with the overrides so the server can reject the
-    /// update if the member changed since it was read. A null body throws rather than returning a
-    /// default configuration.
-    /// </summary>
-    public async Task<CloudMemberPermissionConfiguration> UpdateMemberPermissionsAsync(string organizationId, string userId, string expectedRole, long permissionRevision, IReadOnlyDictionary<string, bool> overrides, CancellationToken cancellationToken = default) { using var request = CreateRequest(HttpMethod.Put, $"api/organizations/{organizationId}/members/{Uri.EscapeDataString(userId)}/permissions"); request.Content = JsonContent.Create(new { expectedRole, permissionRevision, overrides }); using var response = await _httpClient.SendAsync(request, cancellationToken); await EnsureSuccessAsync(response, cancellationToken); return await response.Content.ReadFromJsonAsync<CloudMemberPermissionConfiguration>(cancellationToken) ?? throw new InvalidOperationException("Empty permission result."); }
-    /// <summary>
     /// A null query is sent as an empty q parameter rather than omitted.
     /// </summary>
     public async Task<IReadOnlyList<CloudDirectoryLookupItem>> SearchDirectoryLookupAsync(string organizationId, string query, CancellationToken cancellationToken = default) { var uri = $"api/organizations/{organizationId}/directory-lookup?q={Uri.EscapeDataString(query ?? string.Empty)}"; using var request = CreateRequest(HttpMethod.Get, uri); using var response = await _httpClient.SendAsync(request, cancellationToken); await EnsureSuccessAsync(response, cancellationToken); return await response.Content.ReadFromJsonAsync<List<CloudDirectoryLookupItem>>(cancellationToken) ?? new(); }
@@ -49,11 +43,6 @@ public sealed partial class WorkspaceAuditApiClient : ICloudOrganizationClient
         await EnsureSuccessAsync(response, cancellationToken);
         return await response.Content.ReadFromJsonAsync<DeploymentKeyRevokeResult>(cancellationToken) ?? throw new InvalidOperationException("Audit API returned an empty deployment-key revoke result.");
     }
-    public async Task<IReadOnlyList<CloudAuditMentionCandidate>> GetAuditCommentMentionCandidatesAsync(string organizationId, CancellationToken cancellationToken = default) { using var request = CreateRequest(HttpMethod.Get, $"api/organizations/{organizationId}/audit-comment-mention-candidates"); using var response = await _httpClient.SendAsync(request, cancellationToken); await EnsureSuccessAsync(response, cancellationToken); return await response.Content.ReadFromJsonAsync<List<CloudAuditMentionCandidate>>(cancellationToken) ?? new(); }
-    /// <summary>
-    /// A missing body or a missing Recipients count reads as 0 recipients.
-    /// </summary>
-    public async Task<int> RequestIdentityMapSyncAsync(string organizationId, CancellationToken cancellationToken = default) { using var request = CreateRequest(HttpMethod.Post, $"api/organizations/{organizationId}/audit-comment-notifications/request-sync"); using var response = await _httpClient.SendAsync(request, cancellationToken); await EnsureSuccessAsync(response, cancellationToken); return (await response.Content.ReadFromJsonAsync<RequestIdentityMapSyncResponse>(cancellationToken))?.Recipients ?? 0; }
     /// <summary>
     /// Every request goes through here, so Demo Mode blocks all cloud traffic by throwing before
     /// any HttpRequestMessage exists. The relative uri depends on the HttpClient's BaseAddress.
@@ -65,9 +54,6 @@ public sealed partial class WorkspaceAuditApiClient : ICloudOrganizationClient
     /// </summary>
     public async Task<IReadOnlyList<CloudNotificationRelayItem>> ClaimNotificationRelayAsync(string organizationId, CancellationToken cancellationToken = default) { using var request = CreateRequest(HttpMethod.Post, $"api/organizations/{organizationId}/notification-relay/claim"); using var response = await _httpClient.SendAsync(request, cancellationToken); await EnsureSuccessAsync(response, cancellationToken); return await response.Content.ReadFromJsonAsync<List<CloudNotificationRelayItem>>(cancellationToken) ?? new(); }
     public async Task CompleteNotificationRelayAsync(string organizationId, string relayId, bool success, string result, CancellationToken cancellationToken = default) { using var request = CreateRequest(HttpMethod.Post, $"api/organizations/{organizationId}/notification-relay/{Uri.EscapeDataString(relayId)}/complete"); request.Content = JsonContent.Create(new { Success = success, Result = result }); using var response = await _httpClient.SendAsync(request, cancellationToken); await EnsureSuccessAsync(response, cancellationToken); }
-    public async Task<IReadOnlyList<CloudAuditCommentNotification>> GetPendingAuditCommentNotificationsAsync(string organizationId, CancellationToken cancellationToken = default) { using var request = CreateRequest(HttpMethod.Get, $"api/organizations/{organizationId}/audit-comment-notifications"); using var response = await _httpClient.SendAsync(request, cancellationToken); await EnsureSuccessAsync(response, cancellationToken); return await response.Content.ReadFromJsonAsync<List<CloudAuditCommentNotification>>(cancellationToken) ?? new(); }
-    public async Task AcknowledgeAuditCommentNotificationAsync(string organizationId, string notificationId, CancellationToken cancellationToken = default) { using var request = CreateRequest(HttpMethod.Post, $"api/organizations/{organizationId}/audit-comment-notifications/{Uri.EscapeDataString(notificationId)}/acknowledge"); using var response = await _httpClient.SendAsync(request, cancellationToken); await EnsureSuccessAsync(response, cancellationToken); }
-    public async Task<IReadOnlyList<CloudAuditCommentNotification>> GetAuditCommentNotificationHistoryAsync(string organizationId, CancellationToken cancellationToken = default) { using var request = CreateRequest(HttpMethod.Get, $"api/organizations/{organizationId}/audit-comment-notifications/history"); using var response = await _httpClient.SendAsync(request, cancellationToken); await EnsureSuccessAsync(response, cancellationToken); return await response.Content.ReadFromJsonAsync<List<CloudAuditCommentNotification>>(cancellationToken) ?? new(); }
     public async Task<CloudAuditEvent> WriteAuditEventAsync(string organizationId, string eventId, DateTimeOffset occurredUtc, string action, string category, string target, string details, string result, CancellationToken cancellationToken = default) {
 
         using var request = CreateRequest(HttpMethod.Post, $"api/organizations/{organizationId}/audit");

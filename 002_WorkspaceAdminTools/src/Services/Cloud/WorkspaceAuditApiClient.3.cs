@@ -2,16 +2,9 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using System.Linq;
 using WorkspaceAdminTools.Core.Models;
-using WorkspaceAdminTools.Models.Alerting;
-using WorkspaceAdminTools.Models.Auth;
-using WorkspaceAdminTools.Models.Analytics;
-using WorkspaceAdminTools.Models.Notifications;
-using WorkspaceAdminTools.Models.Rules;
 using WorkspaceAdminTools.Services.Identity;
 using WorkspaceAdminTools.Models.Organizations;
-using WorkspaceAdminTools.Models.SupportTickets;
 using WorkspaceAdminTools.ViewModels;
-using WorkspaceAdminTools.Services.ShiftAIOps;
 
 namespace WorkspaceAdminTools.Services.Cloud;
 
@@ -193,6 +186,23 @@ public sealed partial class WorkspaceAuditApiClient : ICloudOrganizationClient
         IReadOnlyCollection<string> disabledTaskPermissions,
         CancellationToken cancellationToken = default)
     {
+        if (Services.Demo.DemoModeRuntime.IsActive)
+        {
+            // Throws before any lookup when demo writes are not allowed.
+            Services.Demo.DemoModeRuntime.EnsureOrganizationWriteAllowed();
+            // The id matches case-insensitively against the profile Guid's string form, so an id
+            // in upper case still finds its profile.
+            var demoOrganization = Services.Demo.DemoOrganizationCatalog.GetProfiles()
+                .FirstOrDefault(item =>
+                    string.Equals(item.Id.ToString(), organizationId, StringComparison.OrdinalIgnoreCase));
+            if (demoOrganization is null)
+                throw new InvalidOperationException("The Demo organization was not found.");
+
+            Services.Demo.DemoModeRuntime.ForOrganization(demoOrganization.Domain).DisabledTaskPermissions =
+                disabledTaskPermissions.ToList();
+            return;
+        }
+
         using var request = CreateRequest(HttpMethod.Put, $"api/organizations/{organizationId}/feature-controls");
         request.Content = JsonContent.Create(new { disabledTaskPermissions });
         using var response = await _httpClient.SendAsync(request, cancellationToken);
@@ -286,120 +296,5 @@ public sealed partial class WorkspaceAuditApiClient : ICloudOrganizationClient
         await EnsureSuccessAsync(response, cancellationToken);
         return await response.Content.ReadFromJsonAsync<CloudOrganization>(cancellationToken)
             ?? throw new InvalidOperationException("Audit API returned an empty organization.");
-    }
-
-    public async Task<IReadOnlyList<CloudNotificationTemplate>> GetNotificationTemplatesAsync(
-        string organizationId,
-        CancellationToken cancellationToken = default)
-    {
-        using var request = CreateRequest(HttpMethod.Get, $"api/organizations/{organizationId}/notifications/templates");
-        using var response = await _httpClient.SendAsync(request, cancellationToken);
-        await EnsureSuccessAsync(response, cancellationToken);
-        // As with the organization list, a null body becomes an empty template list rather than an
-        // error.
-        return await response.Content.ReadFromJsonAsync<List<CloudNotificationTemplate>>(cancellationToken)
-            ?? new List<CloudNotificationTemplate>();
-    }
-
-    public async Task<CloudNotificationTemplate> UpdateNotificationTemplateAsync(
-        string organizationId,
-        string templateKey,
-        string subject,
-        string body,
-        CancellationToken cancellationToken = default)
-    {
-        // The template key is percent-escaped because it forms one route segment. For example,
-        // "a/b c" becomes "a%2Fb%20c", keeping the slash from splitting the path.
-        using var request = CreateRequest(
-            HttpMethod.Put,
-            $"api/organizations/{organizationId}/notifications/templates/{Uri.EscapeDataString(templateKey)}");
-        request.Content = JsonContent.Create(new { subject, body });
-        using var response = await _httpClient.SendAsync(request, cancellationToken);
-        await EnsureSuccessAsync(response, cancellationToken);
-        return await response.Content.ReadFromJsonAsync<CloudNotificationTemplate>(cancellationToken)
-            ?? throw new InvalidOperationException("Audit API returned an empty notification template.");
-    }
-
-    public async Task<CloudNotificationTemplateTestResult> TestNotificationTemplateAsync(
-        string organizationId,
-        string templateKey,
-        string subject,
-        string body,
-        CancellationToken cancellationToken = default)
-    {
-        using var request = CreateRequest(
-            HttpMethod.Post,
-            $"api/organizations/{organizationId}/notifications/templates/{Uri.EscapeDataString(templateKey)}/test");
-        request.Content = JsonContent.Create(new { subject, body });
-        using var response = await _httpClient.SendAsync(request, cancellationToken);
-        await EnsureSuccessAsync(response, cancellationToken);
-        return await response.Content.ReadFromJsonAsync<CloudNotificationTemplateTestResult>(cancellationToken)
-            ?? throw new InvalidOperationException("Audit API returned an empty template-test result.");
-    }
-
-    public async Task ResetNotificationTemplateAsync(
-        string organizationId,
-        string templateKey,
-        CancellationToken cancellationToken = default)
-    {
-        // Deleting the per-organization template is how a reset is requested; the method returns
-        // nothing, so callers re-read templates to see the result.
-        using var request = CreateRequest(
-            HttpMethod.Delete,
-            $"api/organizations/{organizationId}/notifications/templates/{Uri.EscapeDataString(templateKey)}");
-        using var response = await _httpClient.SendAsync(request, cancellationToken);
-        await EnsureSuccessAsync(response, cancellationToken);
-    }
-
-    public async Task<IReadOnlyList<CloudAuditComment>> GetAuditCommentsAsync(
-        string organizationId,
-        string auditEventId,
-        CancellationToken cancellationToken = default)
-    {
-        // The audit event id is placed into the route without escaping, unlike template keys, so
-        // it is expected to hold only characters that are valid in a path segment.
-        using var request = CreateRequest(
-            HttpMethod.Get,
-            $"api/organizations/{organizationId}/audit/{auditEventId}/comments");
-        using var response = await _httpClient.SendAsync(request, cancellationToken);
-        await EnsureSuccessAsync(response, cancellationToken);
-        // A null body gives an empty comment list, the same shape as an event with no comments.
-        return await response.Content.ReadFromJsonAsync<List<CloudAuditComment>>(cancellationToken)
-            ?? new List<CloudAuditComment>();
-    }
-
-    public async Task<CloudAuditComment> AddAuditCommentAsync(
-        string organizationId,
-        string auditEventId,
-        string text,
-        CancellationToken cancellationToken = default)
-    {
-        using var request = CreateRequest(
-            HttpMethod.Post,
-            $"api/organizations/{organizationId}/audit/{auditEventId}/comments");
-        request.Content = JsonContent.Create(new { text });
-        using var response = await _httpClient.SendAsync(request, cancellationToken);
-        await EnsureSuccessAsync(response, cancellationToken);
-        return await response.Content.ReadFromJsonAsync<CloudAuditComment>(cancellationToken)
-            ?? throw new InvalidOperationException("Audit API returned an empty comment.");
-    }
-
-    public async Task<CloudAuditComment> EditAuditCommentAsync(
-        string organizationId,
-        string auditEventId,
-        string commentId,
-        string text,
-        CancellationToken cancellationToken = default)
-    {
-        // Both the event id and the comment id are placed into the route unescaped, under the same
-        // expectation as the event id above.
-        using var request = CreateRequest(
-            HttpMethod.Put,
-            $"api/organizations/{organizationId}/audit/{auditEventId}/comments/{commentId}");
-        request.Content = JsonContent.Create(new { text });
-        using var response = await _httpClient.SendAsync(request, cancellationToken);
-        await EnsureSuccessAsync(response, cancellationToken);
-        return await response.Content.ReadFromJsonAsync<CloudAuditComment>(cancellationToken)
-            ?? throw new InvalidOperationException("Audit API returned an empty edited comment.");
     }
 }

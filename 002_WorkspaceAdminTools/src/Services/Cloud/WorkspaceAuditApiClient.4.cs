@@ -7,106 +7,6 @@ namespace WorkspaceAdminTools.Services.Cloud;
 public sealed partial class WorkspaceAuditApiClient : ICloudOrganizationClient
 {
     /// <summary>
-    /// Sends a new feedback report and returns the server's stored copy of it, deserialized from
-    /// the response.
-    /// </summary>
-    public async Task<CloudFeedbackReport> SubmitFeedbackAsync(
-        string type,
-        string subject,
-        string description,
-        string applicationVersion,
-        string platform,
-        string diagnostics,
-        string organizationId,
-        CancellationToken cancellationToken = default)
-    {
-        // The request and the response are both disposed when the method exits. The result is
-        // fully deserialized before that point, so nothing returned depends on either object
-        // staying alive.
-        using var request = CreateRequest(HttpMethod.Post, "api/feedback");
-        // The anonymous object's property names become the JSON field names, so renaming a
-        // parameter changes the wire contract.
-        request.Content = JsonContent.Create(new
-        {
-            type,
-            subject,
-            description,
-            applicationVersion,
-            platform,
-            diagnostics,
-            organizationId
-        });
-        using var response = await _httpClient.SendAsync(request, cancellationToken);
-        // The status check runs before the body is deserialized, so a response body is only read
-        // as a report once that check has passed.
-        await EnsureSuccessAsync(response, cancellationToken);
-        // ReadFromJsonAsync returns null when the body is the JSON literal null. This throws
-        // instead, so the method never hands a null report to callers.
-        return await response.Content.ReadFromJsonAsync<CloudFeedbackReport>(cancellationToken)
-            ?? throw new InvalidOperationException("The feedback API returned an empty response.");
-    }
-
-    /// <summary>
-    /// Fetches all feedback reports visible to the caller. The result is never null.
-    /// </summary>
-    public async Task<IReadOnlyList<CloudFeedbackReport>> GetFeedbackReportsAsync(
-        CancellationToken cancellationToken = default)
-    {
-        using var request = CreateRequest(HttpMethod.Get, "api/feedback");
-        using var response = await _httpClient.SendAsync(request, cancellationToken);
-        await EnsureSuccessAsync(response, cancellationToken);
-        // List endpoints turn a JSON null body into an empty list. Callers can rely on a non-null
-        // result and only need to test for zero items.
-        return await response.Content.ReadFromJsonAsync<List<CloudFeedbackReport>>(cancellationToken)
-               ?? [];
-    }
-
-    public async Task<CloudFeedbackReport> UpdateFeedbackReportAsync(
-        string reportId,
-        string status,
-        CancellationToken cancellationToken = default)
-    {
-        // The report id is escaped so that a slash, '?' or '#' inside it stays part of one path
-        // segment and cannot change which resource is addressed.
-        using var request = CreateRequest(HttpMethod.Put, $"api/feedback/{Uri.EscapeDataString(reportId)}");
-        request.Content = JsonContent.Create(new { status });
-        using var response = await _httpClient.SendAsync(request, cancellationToken);
-        await EnsureSuccessAsync(response, cancellationToken);
-        return await response.Content.ReadFromJsonAsync<CloudFeedbackReport>(cancellationToken)
-               ?? throw new InvalidOperationException("The feedback API returned an empty response.");
-    }
-
-    public async Task<CloudFeedbackReport> AddFeedbackCommentAsync(
-        string reportId,
-        string text,
-        CancellationToken cancellationToken = default)
-    {
-        using var request = CreateRequest(HttpMethod.Post, $"api/feedback/{Uri.EscapeDataString(reportId)}/comments");
-        request.Content = JsonContent.Create(new { text });
-        using var response = await _httpClient.SendAsync(request, cancellationToken);
-        await EnsureSuccessAsync(response, cancellationToken);
-        return await response.Content.ReadFromJsonAsync<CloudFeedbackReport>(cancellationToken)
-               ?? throw new InvalidOperationException("The feedback API returned an empty response.");
-    }
-
-    public async Task<CloudFeedbackReport> EditFeedbackCommentAsync(
-        string reportId,
-        string itemId,
-        string text,
-        CancellationToken cancellationToken = default)
-    {
-        // The report id and the comment item id are each escaped on their own, for the same reason
-        // as in the other report paths.
-        using var request = CreateRequest(HttpMethod.Put,
-            $"api/feedback/{Uri.EscapeDataString(reportId)}/comments/{Uri.EscapeDataString(itemId)}");
-        request.Content = JsonContent.Create(new { text });
-        using var response = await _httpClient.SendAsync(request, cancellationToken);
-        await EnsureSuccessAsync(response, cancellationToken);
-        return await response.Content.ReadFromJsonAsync<CloudFeedbackReport>(cancellationToken)
-               ?? throw new InvalidOperationException("The feedback API returned an empty response.");
-    }
-
-    /// <summary>
     /// Posts an inquiry on behalf of an organization. Nothing from the response body is used.
     /// </summary>
     public async Task SubmitLicenseInquiryAsync(
@@ -186,16 +86,6 @@ public sealed partial class WorkspaceAuditApiClient : ICloudOrganizationClient
                ?? throw new InvalidOperationException("Audit API returned an empty license inquiry.");
     }
 
-    public async Task<IReadOnlyList<CloudLicenseAdmin>> GetLicenseAdminsAsync(
-        CancellationToken cancellationToken = default)
-    {
-        using var request = CreateRequest(HttpMethod.Get, "api/licensing/admins");
-        using var response = await _httpClient.SendAsync(request, cancellationToken);
-        await EnsureSuccessAsync(response, cancellationToken);
-        return await response.Content.ReadFromJsonAsync<List<CloudLicenseAdmin>>(cancellationToken)
-               ?? [];
-    }
-
     public async Task AddLicenseAdminAsync(string email, CancellationToken cancellationToken = default)
     {
         using var request = CreateRequest(HttpMethod.Post, "api/licensing/admins");
@@ -226,46 +116,6 @@ public sealed partial class WorkspaceAuditApiClient : ICloudOrganizationClient
         await EnsureSuccessAsync(response, cancellationToken);
     }
 
-    /// <summary>
-    /// Reads one organization's entitlement. This method throws on a null body rather than
-    /// returning a default entitlement.
-    /// </summary>
-    public async Task<CloudOrganizationEntitlement> GetOrganizationEntitlementAsync(
-        string organizationId,
-        CancellationToken cancellationToken = default)
-    {
-        using var request = CreateRequest(HttpMethod.Get, $"api/organizations/{Uri.EscapeDataString(organizationId)}/entitlement");
-        using var response = await _httpClient.SendAsync(request, cancellationToken);
-        await EnsureSuccessAsync(response, cancellationToken);
-        return await response.Content.ReadFromJsonAsync<CloudOrganizationEntitlement>(cancellationToken)
-               ?? throw new InvalidOperationException("Audit API returned an empty entitlement response.");
-    }
-
-    public async Task<IReadOnlyList<CloudLicensingOrganization>> GetLicensingOrganizationsAsync(
-        CancellationToken cancellationToken = default)
-    {
-        using var request = CreateRequest(HttpMethod.Get, "api/licensing/licenses/organizations");
-        using var response = await _httpClient.SendAsync(request, cancellationToken);
-        await EnsureSuccessAsync(response, cancellationToken);
-        return await response.Content.ReadFromJsonAsync<List<CloudLicensingOrganization>>(cancellationToken)
-               ?? [];
-    }
-
-    /// <summary>
-    /// Lists the add-ons assigned to one issued license. The result is empty, never null, when the
-    /// body is null.
-    /// </summary>
-    public async Task<IReadOnlyList<CloudIssuedLicenseAddOn>> GetIssuedLicenseAddOnsAsync(
-        string licenseId,
-        CancellationToken cancellationToken = default)
-    {
-        using var request = CreateRequest(HttpMethod.Get, $"api/licensing/licenses/{Uri.EscapeDataString(licenseId)}/addons");
-        using var response = await _httpClient.SendAsync(request, cancellationToken);
-        await EnsureSuccessAsync(response, cancellationToken);
-        return await response.Content.ReadFromJsonAsync<List<CloudIssuedLicenseAddOn>>(cancellationToken)
-               ?? [];
-    }
-
     public async Task AssignIssuedLicenseAddOnAsync(
         string licenseId,
         AssignCloudLicenseAddOnRequest addOn,
@@ -291,23 +141,6 @@ public sealed partial class WorkspaceAuditApiClient : ICloudOrganizationClient
         request.Content = JsonContent.Create(new { status });
         using var response = await _httpClient.SendAsync(request, cancellationToken);
         await EnsureSuccessAsync(response, cancellationToken);
-    }
-
-    public async Task<IReadOnlyList<CloudIssuedLicense>> GetIssuedLicensesAsync(
-        string? organizationId = null,
-        CancellationToken cancellationToken = default)
-    {
-        var path = "api/licensing/licenses";
-        // A null, empty or whitespace-only organization id is treated as no filter, and licenses
-        // for every organization are requested.
-        if (!string.IsNullOrWhiteSpace(organizationId))
-            path += $"?organizationId={Uri.EscapeDataString(organizationId)}";
-
-        using var request = CreateRequest(HttpMethod.Get, path);
-        using var response = await _httpClient.SendAsync(request, cancellationToken);
-        await EnsureSuccessAsync(response, cancellationToken);
-        return await response.Content.ReadFromJsonAsync<List<CloudIssuedLicense>>(cancellationToken)
-               ?? [];
     }
 
     public async Task IssueLicenseAsync(
@@ -345,22 +178,6 @@ public sealed partial class WorkspaceAuditApiClient : ICloudOrganizationClient
         request.Content = JsonContent.Create(new { expiresUtc });
         using var response = await _httpClient.SendAsync(request, cancellationToken);
         await EnsureSuccessAsync(response, cancellationToken);
-    }
-
-    public async Task<IReadOnlyList<CloudLicensePlan>> GetLicensePlansAsync(
-        string? productId = null,
-        CancellationToken cancellationToken = default)
-    {
-        var path = "api/licensing/plans";
-        // As with the license list, a blank product id means no filter, so plans for all products
-        // are requested.
-        if (!string.IsNullOrWhiteSpace(productId))
-            path += $"?productId={Uri.EscapeDataString(productId)}";
-
-        using var request = CreateRequest(HttpMethod.Get, path);
-        using var response = await _httpClient.SendAsync(request, cancellationToken);
-        await EnsureSuccessAsync(response, cancellationToken);
-        return await response.Content.ReadFromJsonAsync<List<CloudLicensePlan>>(cancellationToken) ?? [];
     }
 
     public async Task<CloudLicensePlan> CreateLicensePlanAsync(

@@ -6,15 +6,6 @@ namespace WorkspaceAdminTools.Services.Cloud;
 
 public sealed partial class WorkspaceAuditApiClient : ICloudOrganizationClient
 {
-    public async Task<IReadOnlyList<CloudLicenseProduct>> GetLicenseProductsAsync(CancellationToken cancellationToken = default)
-    {
-        using var request = CreateRequest(HttpMethod.Get, "api/licensing/products");
-        using var response = await _httpClient.SendAsync(request, cancellationToken);
-        await EnsureSuccessAsync(response, cancellationToken);
-        // A null JSON body is returned as an empty list.
-        return await response.Content.ReadFromJsonAsync<List<CloudLicenseProduct>>(cancellationToken) ?? [];
-    }
-
     public async Task<CloudLicenseProduct> CreateLicenseProductAsync(SaveCloudLicenseProduct product, CancellationToken cancellationToken = default)
     {
         using var request = CreateRequest(HttpMethod.Post, "api/licensing/products");
@@ -279,46 +270,6 @@ public sealed partial class WorkspaceAuditApiClient : ICloudOrganizationClient
         foreach (var value in values)
             value.AccountEmail = await WatIdentityMapService.Current.ResolveSourceKeyAsync(organization.Id, value.AccountWatId, cancellationToken);
         return values;
-    }
-
-    public async Task<IReadOnlyList<CloudOrganizationalUnitGovernance>> GetOrganizationalUnitGovernanceAsync(string organizationId, CancellationToken cancellationToken = default)
-    {
-        var organization = ResolveLocalOrganization(organizationId);
-        using var request = CreateRequest(HttpMethod.Get, $"api/organizations/{organizationId}/organizational-units");
-        using var response = await _httpClient.SendAsync(request, cancellationToken);
-        await EnsureSuccessAsync(response, cancellationToken);
-        var values = await response.Content.ReadFromJsonAsync<List<CloudOrganizationalUnitGovernance>>(cancellationToken) ?? [];
-        var migrated = false;
-        // Organizational units migrate on a different key: a blank ManagementGroupId with a
-        // non-blank legacy record id, not on a legacy email.
-        foreach (var value in values.Where(x => string.IsNullOrWhiteSpace(x.ManagementGroupId) && !string.IsNullOrWhiteSpace(x.LegacyRecordId)).ToArray())
-        {
-            // Capture the legacy id first; the delete below depends on it after the unit has been
-            // prepared and sent.
-            var legacyRecordId = value.LegacyRecordId;
-            value.OwnerEmail = value.LegacyOwnerEmail;
-            value.AdministratorEmails = value.LegacyAdministratorEmails;
-            value.MemberEmails = value.LegacyMemberEmails;
-            await PrepareManagementGroupForCloudAsync(organization, value, cancellationToken);
-            await SendManagementGroupAsync(organizationId, value, cancellationToken);
-            await DeleteManagementGroupRecordAsync(organizationId, string.Empty, legacyRecordId, cancellationToken);
-            migrated = true;
-        }
-        // Read again after migrating; the returned list then comes from the server.
-        if (migrated)
-            return await GetOrganizationalUnitGovernanceAsync(organizationId, cancellationToken);
-        foreach (var value in values)
-            await HydrateManagementGroupAsync(organization, value, cancellationToken);
-        return values;
-    }
-
-    public async Task UpsertOrganizationalUnitGovernanceAsync(string organizationId, CloudOrganizationalUnitGovernance value, CancellationToken cancellationToken = default)
-    {
-        var organization = ResolveLocalOrganization(organizationId);
-        await PrepareManagementGroupForCloudAsync(organization, value, cancellationToken);
-        await SendManagementGroupAsync(organizationId, value, cancellationToken);
-        // Sync after the send, so mappings created during preparation are shared.
-        await WatIdentityMapService.Current.TrySyncSharedAsync(organization.Id, cancellationToken);
     }
 
     private async Task SendManagementGroupAsync(string organizationId, CloudOrganizationalUnitGovernance value, CancellationToken cancellationToken)

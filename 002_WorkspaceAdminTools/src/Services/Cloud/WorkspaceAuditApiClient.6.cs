@@ -7,20 +7,6 @@ namespace WorkspaceAdminTools.Services.Cloud;
 
 public sealed partial class WorkspaceAuditApiClient : ICloudOrganizationClient
 {
-    public async Task DeleteOrganizationalUnitGovernanceAsync(
-        string organizationId,
-        string path,
-        CancellationToken cancellationToken = default)
-    {
-        // The path match ignores case. It reads the whole list and throws if no group has this
-        // path, so no delete request is sent for an unknown path.
-        var record = (await GetOrganizationalUnitGovernanceAsync(organizationId, cancellationToken))
-            .FirstOrDefault(x => string.Equals(x.OrganizationalUnitPath, path, StringComparison.OrdinalIgnoreCase))
-            ?? throw new InvalidOperationException("Management Group was not found.");
-        // The empty legacy id forces deletion by management group id.
-        await DeleteManagementGroupRecordAsync(organizationId, record.ManagementGroupId, "", cancellationToken);
-    }
-
     private async Task DeleteManagementGroupRecordAsync(
         string organizationId,
         string managementGroupId,
@@ -381,62 +367,6 @@ public sealed partial class WorkspaceAuditApiClient : ICloudOrganizationClient
             : "watId=" + Uri.EscapeDataString(watId);
         using var request = CreateRequest(HttpMethod.Delete,
             $"api/organizations/{organizationId}/sensitive-users?{selector}");
-        using var response = await _httpClient.SendAsync(request, cancellationToken);
-        await EnsureSuccessAsync(response, cancellationToken);
-    }
-
-    public async Task<CloudSession> GetSessionAsync(CancellationToken cancellationToken = default)
-    {
-        using var request = CreateRequest(HttpMethod.Get, "api/identity/session");
-        using var response = await _httpClient.SendAsync(request, cancellationToken);
-        await EnsureSuccessAsync(response, cancellationToken);
-        return await response.Content.ReadFromJsonAsync<CloudSession>(cancellationToken)
-               ?? throw new InvalidOperationException("Audit API returned an empty session.");
-    }
-
-    public async Task<IReadOnlyList<CloudMember>> GetMembersAsync(
-        string organizationId,
-        CancellationToken cancellationToken = default)
-    {
-        using var request = CreateRequest(HttpMethod.Get, $"api/organizations/{organizationId}/members");
-        using var response = await _httpClient.SendAsync(request, cancellationToken);
-        await EnsureSuccessAsync(response, cancellationToken);
-        return await response.Content.ReadFromJsonAsync<List<CloudMember>>(cancellationToken) ?? [];
-    }
-
-    public async Task<CloudInvitation> CreateInvitationAsync(
-        string organizationId,
-        string email,
-        string role,
-        CancellationToken cancellationToken = default)
-    {
-        using var request = CreateRequest(HttpMethod.Post,
-            $"api/organizations/{organizationId}/invitations");
-        // The invitation body carries the plain email address and role as given.
-        request.Content = JsonContent.Create(new { email, role });
-        using var response = await _httpClient.SendAsync(request, cancellationToken);
-        await EnsureSuccessAsync(response, cancellationToken);
-        return await response.Content.ReadFromJsonAsync<CloudInvitation>(cancellationToken)
-               ?? throw new InvalidOperationException("Audit API returned an empty invitation.");
-    }
-
-    public async Task<IReadOnlyList<CloudInvitation>> GetInvitationsAsync(
-        string organizationId,
-        CancellationToken cancellationToken = default)
-    {
-        using var request = CreateRequest(HttpMethod.Get, $"api/organizations/{organizationId}/invitations");
-        using var response = await _httpClient.SendAsync(request, cancellationToken);
-        await EnsureSuccessAsync(response, cancellationToken);
-        return await response.Content.ReadFromJsonAsync<List<CloudInvitation>>(cancellationToken) ?? [];
-    }
-
-    public async Task RevokeInvitationAsync(
-        string organizationId,
-        string invitationId,
-        CancellationToken cancellationToken = default)
-    {
-        using var request = CreateRequest(HttpMethod.Delete,
-            $"api/organizations/{organizationId}/invitations/{Uri.EscapeDataString(invitationId)}");
         using var response = await _httpClient.SendAsync(request, cancellationToken);
         await EnsureSuccessAsync(response, cancellationToken);
     }

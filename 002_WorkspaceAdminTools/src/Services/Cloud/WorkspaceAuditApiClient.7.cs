@@ -9,43 +9,6 @@ namespace WorkspaceAdminTools.Services.Cloud;
 
 public sealed partial class WorkspaceAuditApiClient : ICloudOrganizationClient
 {
-    /// <summary>
-    /// Only this call and RemoveMemberAsync insert userId into the path unescaped; the other member
-    /// routes pass it through Uri.EscapeDataString.
-    /// </summary>
-    public async Task ChangeRoleAsync(string organizationId, string userId, string role, CancellationToken cancellationToken = default)
-    {
-        using var request = CreateRequest(HttpMethod.Patch, $"api/organizations/{organizationId}/members/{userId}/role");
-        request.Content = JsonContent.Create(new { role });
-        using var response = await _httpClient.SendAsync(request, cancellationToken);
-        await EnsureSuccessAsync(response, cancellationToken);
-    }
-
-    public async Task RemoveMemberAsync(string organizationId, string userId, CancellationToken cancellationToken = default)
-    {
-        using var request = CreateRequest(HttpMethod.Delete, $"api/organizations/{organizationId}/members/{userId}");
-        using var response = await _httpClient.SendAsync(request, cancellationToken);
-        await EnsureSuccessAsync(response, cancellationToken);
-    }
-
-    public async Task RestoreMemberAccessAsync(string organizationId, string userId, string role, CancellationToken cancellationToken = default)
-    {
-        using var request = CreateRequest(HttpMethod.Post, $"api/organizations/{organizationId}/members/{Uri.EscapeDataString(userId)}/restore");
-        request.Content = JsonContent.Create(new { role });
-        using var response = await _httpClient.SendAsync(request, cancellationToken);
-        await EnsureSuccessAsync(response, cancellationToken);
-    }
-
-    public async Task TransferOwnershipAsync(string organizationId, string userId, CancellationToken cancellationToken = default)
-    {
-        using var request = CreateRequest(HttpMethod.Post, $"api/organizations/{organizationId}/members/{Uri.EscapeDataString(userId)}/transfer-ownership");
-        // An empty JSON object is sent so the POST carries a JSON body even though no fields are
-        // needed.
-        request.Content = JsonContent.Create(new { });
-        using var response = await _httpClient.SendAsync(request, cancellationToken);
-        await EnsureSuccessAsync(response, cancellationToken);
-    }
-
     public async Task<CloudRecoveryStatus> GetRecoveryStatusAsync(string organizationId, CancellationToken cancellationToken = default)
     {
         using var request = CreateRequest(HttpMethod.Get, $"api/organizations/{organizationId}/recovery/status");

@@ -166,63 +166,6 @@ public sealed partial class WorkspaceAuditApiClient(GoogleIdentityService identi
         await EnsureSuccessAsync(response,ct);
     }
 
-    public async Task<CloudTermsDocument> GetCurrentTermsAsync(CancellationToken cancellationToken = default)
-    {
-        using var request = CreateRequest(HttpMethod.Get, "api/terms/current");
-        using var response = await _httpClient.SendAsync(request, cancellationToken);
-        await EnsureSuccessAsync(response, cancellationToken);
-        // The current terms are required, so a null body throws instead of returning a default
-        // document.
-        return await response.Content.ReadFromJsonAsync<CloudTermsDocument>(cancellationToken)
-               ?? throw new InvalidOperationException("Audit API returned an empty Terms document.");
-    }
-
-    public async Task<CloudTermsDocument> UpdateCurrentTermsAsync(CloudTermsDocument document, CancellationToken cancellationToken = default)
-    {
-        using var request = CreateRequest(HttpMethod.Put, "api/terms/current");
-        request.Content = JsonContent.Create(document);
-        using var response = await _httpClient.SendAsync(request, cancellationToken);
-        await EnsureSuccessAsync(response, cancellationToken);
-        return await response.Content.ReadFromJsonAsync<CloudTermsDocument>(cancellationToken)
-               ?? throw new InvalidOperationException("Audit API returned an empty Terms document.");
-    }
-
-    public async Task<CloudTermsAcceptanceStatus> GetOrganizationTermsAcceptanceAsync(
-        string organizationId,
-        CancellationToken cancellationToken = default)
-    {
-        using var request = CreateRequest(HttpMethod.Get, $"api/organizations/{organizationId}/terms/acceptance");
-        using var response = await _httpClient.SendAsync(request, cancellationToken);
-        await EnsureSuccessAsync(response, cancellationToken);
-        // Here a null body gives a default acceptance status. Acknowledging, by contrast, throws
-        // on an empty result.
-        return await response.Content.ReadFromJsonAsync<CloudTermsAcceptanceStatus>(cancellationToken)
-               ?? new CloudTermsAcceptanceStatus();
-    }
-
-    public async Task<CloudTermsAcceptanceStatus> AcknowledgeOrganizationTermsAsync(
-        string organizationId,
-        string termsVersion,
-        CancellationToken cancellationToken = default)
-    {
-        using var request = CreateRequest(HttpMethod.Post, $"api/organizations/{organizationId}/terms/acknowledge");
-        request.Content = JsonContent.Create(new { termsVersion });
-        using var response = await _httpClient.SendAsync(request, cancellationToken);
-        await EnsureSuccessAsync(response, cancellationToken);
-        // An acknowledgement must come back with a status, so a null body is an error here.
-        return await response.Content.ReadFromJsonAsync<CloudTermsAcceptanceStatus>(cancellationToken)
-               ?? throw new InvalidOperationException("Audit API returned an empty Terms acknowledgement.");
-    }
-    public async Task<CloudMemberPermissionConfiguration> GetMemberPermissionsAsync(string organizationId, string userId, CancellationToken cancellationToken = default)
-    {
-        // Only the user id is URI-escaped in this path. The organization id is inserted as given.
-        using var request = CreateRequest(HttpMethod.Get, $"api/organizations/{organizationId}/members/{Uri.EscapeDataString(userId)}/permissions");
-        using var response = await _httpClient.SendAsync(request, cancellationToken);
-        await EnsureSuccessAsync(response, cancellationToken);
-        // A null body throws, so callers always receive a configuration object.
-        return await response.Content.ReadFromJsonAsync<CloudMemberPermissionConfiguration>(cancellationToken) ?? throw new InvalidOperationException("Empty permission result.");
-    }
-
     public async Task<CloudCorePairingPreview> PreviewCorePairingAsync(
         string organizationId,
         string code,

@@ -1,6 +1,7 @@
 using System;
 using System.Net.Http;
 using WorkspaceAdminTools.Services.Authorization;
+using WorkspaceAdminTools.Services.Demo;
 
 namespace WorkspaceAdminTools.Services.Connectors;
 
@@ -10,8 +11,8 @@ namespace WorkspaceAdminTools.Services.Connectors;
 internal static class ConnectorRequestGuard
 {
     /// <summary>
-    /// A request the Gmail archive authorization allows skips all further checks and returns null;
-    /// otherwise the path is classified and fully validated.
+    /// Outside the standalone Demo, a request the Gmail archive authorization allows skips all further checks and
+    /// returns null; otherwise the path is classified and fully validated.
     /// </summary>
     internal static string? ValidateGmailApi(
         Models.Organizations.OrganizationProfile organization,
@@ -20,7 +21,7 @@ internal static class ConnectorRequestGuard
         string path,
         string scope,
         object? body)
-        => GmailArchiveExecutionAuthorization.Allows(
+        => !DemoIsolationGate.IsActive && GmailArchiveExecutionAuthorization.Allows(
                 organization, user, method, path, scope, body)
             ? null
             : ValidateGoogleApi(
@@ -37,6 +38,8 @@ internal static class ConnectorRequestGuard
         OrganizationPermission permission,
         string path)
     {
+        if (DemoIsolationGate.IsActive)
+            return "External Google API requests are disabled in the standalone Demo. This operation must use simulated Demo state.";
         if (organization == null) return "An organization is required.";
         string? policyFailure = OrganizationExecutionAuthorizationGuard.Validate(organization, permission);
         if (policyFailure != null)

@@ -50,19 +50,6 @@ public enum CoreIdempotencyScope
     LocalOnly
 }
 
-/// <summary>
-/// Members take implicit ordinals; inserting or reordering them renumbers later ones.
-/// </summary>
-public enum CoreExecutionStatus
-{
-    Succeeded,
-    Failed,
-    Replayed,
-    Blocked,
-    Cancelled,
-    PermanentFailure
-}
-
 public sealed record CoreOrganizationBinding(
     Guid OrganizationId,
     Guid WatOrganizationId,
@@ -80,21 +67,6 @@ public sealed record CoreOperationContract(
     bool SupportsLeaseRecovery = true,
     bool SupportsReconciliation = true,
     bool SupportsStreamingProgress = true);
-
-/// <summary>
-/// Nothing here requires GlobalIdentifier to be set when IdempotencyScope is GlobalIdentifier;
-/// callers must check that pairing.
-/// </summary>
-public sealed record CoreExecutionEnvelope(
-    Guid OrganizationId,
-    Guid WatOrganizationId,
-    Guid RequestId,
-    string PayloadHash,
-    Guid TraceId,
-    DateTimeOffset CreatedAt,
-    CoreIdempotencyScope IdempotencyScope,
-    Guid? GlobalIdentifier = null,
-    Guid? ExecutorLeaseId = null);
 
 /// <summary>
 /// Repeats the envelope's identifying fields, so a result can be matched to its request by these

@@ -2,35 +2,6 @@ using System.Diagnostics;
 
 namespace WorkspaceAdminTools.Services.Demo;
 
-/// <summary>
-/// Holds the sample data for one demo organization. The keyed maps ignore case, so keys differing
-/// only in letter case share one entry.
-/// </summary>
-public sealed class DemoOrganizationState
-{
-    public string Domain { get; init; } = "";
-    public List<WorkspaceAdminTools.Core.Models.DirectoryUser> Users { get; init; } = [];
-    public List<WorkspaceAdminTools.Services.Cloud.CloudOrganizationalUnitGovernance> ManagementGroups { get; init; } = [];
-    public List<WorkspaceAdminTools.Services.Cloud.CloudGenericIdGovernance> GenericIds { get; init; } = [];
-    public List<WorkspaceAdminTools.Services.Cloud.CloudFreelancerGovernance> Freelancers { get; init; } = [];
-    public List<WorkspaceAdminTools.Services.Cloud.CloudAuditCommentNotification> Mentions { get; init; } = [];
-    public List<WorkspaceAdminTools.Services.Cloud.CloudSensitiveUser> SensitiveUsers { get; init; } = [];
-    public List<WorkspaceAdminTools.Models.History.AdministrativeHistoryRecord> History { get; init; } = [];
-
-    public List<WorkspaceAdminTools.Models.Admin.WorkspaceGroup> Groups { get; init; } = [];
-
-    public Dictionary<string, List<WorkspaceAdminTools.Models.Admin.WorkspaceGroupMember>> GroupMembers { get; init; }
-        = new(StringComparer.OrdinalIgnoreCase);
-
-    public Dictionary<string, List<WorkspaceAdminTools.Models.Admin.GmailDelegate>> GmailDelegates { get; init; }
-        = new(StringComparer.OrdinalIgnoreCase);
-
-    public Dictionary<string, WorkspaceAdminTools.Models.Admin.VacationResponderSettings> VacationSettings { get; init; }
-        = new(StringComparer.OrdinalIgnoreCase);
-
-    public List<string> PmoEmails { get; set; } = [];
-}
-
 public static class IndependentDemoLauncher
 {
     private const string OfficialDownloadsUrl = "https://downloads.example/workspace-updates/releases";
@@ -41,6 +12,10 @@ public static class IndependentDemoLauncher
     /// </summary>
     public static async Task<bool> LaunchAsync()
     {
+        // Inside the standalone Demo the launch always faults instead of starting another executable.
+        if (DemoIsolationGate.IsActive)
+            throw new InvalidOperationException("Demo Mode is already active. The standalone Demo cannot launch another executable.");
+
         var confirmed = await DialogService.ConfirmAsync(
             "Launch Demo?",
             "Workspace Admin Tools Demo runs as a separate application and may take up to a minute to open. No real Google Workspace changes are made.",

@@ -66,7 +66,7 @@ public sealed class DeploymentRestoreService
                     backupPassword,
                     ["Pre-import WorkspaceAdminTools backup"],
                     cancellationToken,
-                    "Updates");
+                    ["Updates"]);
                 restoredItems.Add($"Current installation backed up to {backupPackagePath}");
             }
 

@@ -1,18 +1,5 @@
 namespace WorkspaceAdminTools.Services.Governance;
 
-public enum GovernedAccountKind
-{
-    GenericId,
-    Freelancer
-}
-
-public enum LifecycleReminderAudience
-{
-    GenericIdOwner,
-    AssignedPmAndPmo,
-    WatAdminsAndOwnersInformationOnly
-}
-
 /// <summary>
 /// ActionDate is when the reminder is due; BusinessDaysBefore records the weekday offset used to
 /// reach it from the target date.

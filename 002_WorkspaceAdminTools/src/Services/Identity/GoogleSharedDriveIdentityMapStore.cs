@@ -4,7 +4,6 @@ using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
 using Google.Apis.Auth.OAuth2;
-using WorkspaceAdminTools.Models.Google;
 using WorkspaceAdminTools.Models.Organizations;
 using WorkspaceAdminTools.Services.Security;
 
@@ -670,7 +669,7 @@ public sealed class GoogleSharedDriveIdentityMapStore
         try
         {
             string serviceAccountPath;
-            if (organization.ConnectorType == OrganizationConnectorType.GoogleApi)
+            if (organization.ConnectorType == Core.Connectors.ConnectorType.GoogleApi)
             {
                 serviceAccountPath = SafeServiceAccountPathResolver.RequireSafe(organization.GoogleApi.ResolveServiceAccountPath("drive"));
             }

@@ -2,6 +2,7 @@ using System.Text.Json;
 using WorkspaceAdminTools.Models.Organizations;
 using WorkspaceAdminTools.Services.Authorization;
 using WorkspaceAdminTools.Services.Cloud;
+using WorkspaceAdminTools.Services.Demo;
 using WorkspaceAdminTools.Services.Identity;
 using WorkspaceAdminTools.Services.Logging;
 
@@ -67,6 +68,45 @@ public sealed class OrganizationContextService
 
     public async Task<OrganizationContextSnapshot> RefreshAsync()
     {
+        // Demo mode never loads stored profiles or calls the cloud; every demo organization counts
+        // as enabled and configured, with no entitlements, and the event is always raised.
+        if (DemoIsolationGate.IsActive)
+        {
+            var demoOrganizations = DemoOrganizationCatalog.GetProfiles()
+                .Select(item => item.Clone())
+                .ToArray();
+            var activeDomain = DemoModeRuntime.IsActive
+                ? DemoModeRuntime.OrganizationKey
+                : "demo.example";
+            var demoActive = demoOrganizations.FirstOrDefault(item =>
+                    string.Equals(item.Domain, activeDomain, StringComparison.OrdinalIgnoreCase))
+                ?? demoOrganizations.FirstOrDefault();
+            var demoSource = demoOrganizations.FirstOrDefault(item =>
+                    string.Equals(item.Domain, "demo.example", StringComparison.OrdinalIgnoreCase))
+                ?? demoOrganizations.FirstOrDefault();
+            var demoDestination = demoOrganizations.FirstOrDefault(item =>
+                    string.Equals(item.Domain, "demo2.example", StringComparison.OrdinalIgnoreCase))
+                ?? demoOrganizations.Skip(1).FirstOrDefault();
+            var demoEntitlementMap = demoOrganizations.ToDictionary(item => item.Id, _ => (CloudOrganizationEntitlement?)null);
+            _current = new OrganizationContextSnapshot
+            {
+                Organizations = demoOrganizations,
+                EnabledOrganizations = demoOrganizations,
+                DirectorySyncOrganizations = demoOrganizations,
+                ConfiguredOrganizations = demoOrganizations,
+                EntitlementsByOrganizationId = demoEntitlementMap,
+                DefaultSourceOrganization = demoSource,
+                DefaultDestinationOrganization = demoDestination,
+                ActiveOrganization = demoActive,
+                ActiveEntitlement = null
+            };
+            var demoEventArgs = new OrganizationContextChangedEventArgs(_current);
+            ContextUpdated?.Invoke(this, demoEventArgs);
+            ContextChanged?.Invoke(this, demoEventArgs);
+            await Task.CompletedTask;
+            return _current;
+        }
+
         var requestVersion = Interlocked.Increment(ref _refreshRequestVersion);
         var document = await _organizationService.LoadAsync();
         var enabled = document.Organizations.OrderBy(organization => organization.DisplayName).ToArray();
@@ -302,6 +342,22 @@ public sealed class OrganizationContextService
     public async Task SetActiveOrganizationAsync(OrganizationProfile organization)
     {
         ArgumentNullException.ThrowIfNull(organization);
+        // In demo mode the enabled and authorization checks are skipped and the choice is kept in
+        // the demo runtime instead of stored settings.
+        if (DemoIsolationGate.IsActive)
+        {
+            if (!DemoModeRuntime.IsActive)
+            {
+                DemoModeRuntime.Start(DemoIsolationGate.RequestedRole, organization.Domain);
+            }
+            else
+            {
+                DemoModeRuntime.SetOrganization(organization.Domain);
+            }
+            await RefreshAsync();
+            return;
+        }
+
         if (!organization.IsEnabled)
         {
             throw new InvalidOperationException("The active organization must be enabled.");

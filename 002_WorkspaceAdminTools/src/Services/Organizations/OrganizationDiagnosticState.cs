@@ -24,7 +24,10 @@ public sealed class OrganizationDiagnosticStateStore
 
     public OrganizationDiagnosticStateStore(string? path = null)
     {
-        _path = path ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "WorkspaceAdminTools", "organization-diagnostics.json");
+        // Demo mode writes under the isolation root so demo diagnostics never mix with real ones.
+        _path = path ?? (WorkspaceAdminTools.Services.Demo.DemoIsolationGate.IsActive
+            ? Path.Combine(WorkspaceAdminTools.Services.Demo.DemoIsolationGate.IsolationRoot, "diagnostics", "organization-diagnostics.json")
+            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "WorkspaceAdminTools", "organization-diagnostics.json"));
     }
 
     /// <summary>

@@ -2,7 +2,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using WorkspaceAdminTools.Core.Connectors;
-using WorkspaceAdminTools.Data;
 using WorkspaceAdminTools.Models.Organizations;
 using WorkspaceAdminTools.Services.Cloud;
 

@@ -19,6 +19,8 @@ public static class OsProtectedSecretStore
     /// </summary>
     private static ILocalSecretStore Create()
     {
+        // The standalone Demo keeps every secret in memory, so it never touches an OS store.
+        if (WorkspaceAdminTools.Services.Demo.DemoIsolationGate.IsActive) return new InMemoryLocalSecretStore();
         if (OperatingSystem.IsWindows()) return new WindowsDpapiSecretStore();
         if (OperatingSystem.IsMacOS()) return new SessionCachingSecretStore(
             new ConsolidatedKeychainSecretStore(new MacKeychainSecretStore()),

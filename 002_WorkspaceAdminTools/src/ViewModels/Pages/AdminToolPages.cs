@@ -6,10 +6,13 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using WorkspaceAdminTools.Models.Admin;
+using WorkspaceAdminTools.Models.History;
 using WorkspaceAdminTools.Services;
 using WorkspaceAdminTools.Services.Admin;
 using WorkspaceAdminTools.Services.Authorization;
 using WorkspaceAdminTools.Services.Connectors;
+using WorkspaceAdminTools.Services.Demo;
+using WorkspaceAdminTools.Services.Notifications;
 using WorkspaceAdminTools.Services.Organizations;
 
 namespace WorkspaceAdminTools.ViewModels.Pages;
@@ -76,6 +79,16 @@ public sealed partial class GroupBulkMembershipViewModel : ViewModelBase
             _allUsers.Clear();
             Groups.Clear();
             Users.Clear();
+            if (DemoModeRuntime.IsActive)
+            {
+                var demo = DemoModeRuntime.Current;
+                foreach (var group in demo.Groups.OrderBy(x => x.Email, StringComparer.OrdinalIgnoreCase)) _allGroups.Add(new BulkChoice(group.Email, group.Name));
+                foreach (var user in demo.Users.OrderBy(x => x.DisplayName, StringComparer.OrdinalIgnoreCase)) _allUsers.Add(new BulkChoice(user.Email, user.DisplayName));
+                ApplyFilters();
+                Status = "Demo Mode — select groups and users. No Google Workspace action will run.";
+                await Task.CompletedTask;
+                return;
+            }
 
             var org = _context.Current.ActiveOrganization;
             if (org == null)
@@ -186,6 +199,100 @@ public sealed partial class GroupBulkMembershipViewModel : ViewModelBase
                         "Bulk membership changes may affect many Google Workspace accounts and groups."
                     )
                 )) return;
+            if (DemoModeRuntime.IsActive)
+            {
+                Results.Clear();
+                IsBusy = true;
+                try
+                {
+                    // Any exception thrown here or during the loop is reported in both the status text
+                    // and a dialog.
+                    DemoModeRuntime.EnsureOrganizationWriteAllowed();
+                    var demo = DemoModeRuntime.Current;
+                    var simulateFailure = DemoModeRuntime.Scenario == "Partial bulk failure";
+                    var index = 0;
+                    var successCount = 0;
+                    foreach (var group in groups)
+                    {
+                        foreach (var user in users)
+                        {
+                            index++;
+                            // In the partial-failure scenario every third pair fails, counted across
+                            // all groups in group-then-user order. For example, 2 groups × 3 users
+                            // fail pairs 3 and 6, which leaves 4 passed and 2 failed.
+                            var passed = !simulateFailure || index % 3 != 0;
+                            var detail = passed
+                                ? "Demo Mode — membership updated in isolated sample data."
+                                : "Simulated Google API failure for this item. No membership change was made.";
+                            if (passed)
+                            {
+                                // A group with no member list yet gets an empty one, so the first add
+                                // into it succeeds.
+                                if (!demo.GroupMembers.TryGetValue(group.Value, out var members))
+                                {
+                                    members = [];
+                                    demo.GroupMembers[group.Value] = members;
+                                }
+
+                                var existing = members.FirstOrDefault(x => x.Email.Equals(user.Value, StringComparison.OrdinalIgnoreCase));
+                                // Emails are compared case-insensitively, so adding a user again does
+                                // not create a duplicate member, whatever the letter case.
+                                if (add && existing == null)
+                                {
+                                    // The selected role is read each time a member is added, so every
+                                    // pair in one run uses the same role.
+                                    members.Add(new WorkspaceGroupMember(user.Value, SelectedRole, "USER", "ACTIVE", user.Value));
+                                }
+                                if (!add && existing != null)
+                                {
+                                    members.Remove(existing);
+                                }
+                                // A passed pair counts as a success even if nothing changed, such as
+                                // adding someone who is already a member or removing someone who is
+                                // not.
+                                successCount++;
+                            }
+                            Results.Add(new GroupBulkResult(group.Value, user.Value, add ? "Add" : "Remove", passed ? "Passed" : "Failed", detail));
+                        }
+                    }
+
+                    // The newest history entry goes at index 0. The record counts as a success, with
+                    // exit code 0, only when every pair passed.
+                    demo.History.Insert(0, new AdministrativeHistoryRecord
+                    {
+                        EventId = "DEMO-HIST-" + Guid.NewGuid().ToString("N")[..8].ToUpperInvariant(),
+                        Timestamp = DateTimeOffset.Now,
+                        Organization = org.DisplayName,
+                        ActorDisplayName = DemoModeRuntime.ActorDisplayName,
+                        ActorEmail = DemoModeRuntime.ActorEmail,
+                        Action = add ? "Bulk group members added" : "Bulk group members removed",
+                        Target = $"{users.Length:N0} user(s) × {groups.Length:N0} group(s)",
+                        Summary = $"{successCount:N0} succeeded; {commands - successCount:N0} failed in Demo Mode.",
+                        Connector = "Groups",
+                        Success = successCount == commands,
+                        ExitCode = successCount == commands ? 0 : 1
+                    });
+                    Status = $"Completed {commands:N0} simulated command(s): {successCount:N0} passed, {commands - successCount:N0} failed.";
+                    if (successCount == commands)
+                    {
+                        NotificationService.ShowSuccess("Bulk membership complete", Status);
+                    }
+                    else
+                    {
+                        NotificationService.ShowWarning("Bulk membership partially completed", Status + " Review the per-user results.");
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Status = ex.Message;
+                    await DialogService.ShowAsync("Bulk Membership Demo", ex.Message);
+                }
+                finally
+                {
+                    IsBusy = false;
+                }
+                return;
+            }
             // Results are cleared only after confirmation, so cancelling keeps the previous run's
             // results.
             Results.Clear(); IsBusy = true; int success = 0;

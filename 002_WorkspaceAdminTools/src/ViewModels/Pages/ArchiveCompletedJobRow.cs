@@ -86,7 +86,7 @@ public sealed partial class ArchiveCompletedJobRow : ObservableObject
         // A temporary run row is built and filled from this job so the existing resume command can
         // be reused without backfill.
         var runRow = new ArchiveGroupRunRow(job.JobId);
-        runRow.Update(job, backfill: false);
+        runRow.Update(job, false);
         await runRow.ControlDestinationCommand.ExecuteAsync("Group:Resume");
     }
     public string Title => job.Source;

@@ -51,11 +51,11 @@ namespace WorkspaceAdminTools.ViewModels.Pages
                 // organization changed meanwhile, which exits silently.
                 var result=await operation.Await(_groups.ListGroupsAsync(org,Services.Authorization.OrganizationPermission.GroupsView));
                 if(!result.Result.Success) throw new InvalidOperationException(result.Result.StandardError);
-                MergeDirectoryGroups(result.Value);
+                MergeDirectoryGroups(result.Groups);
                 // Recorded only after a successful merge, so a failed load is retried by the next
                 // EnsureGroupsAsync.
                 _loadedOrganization=org.Id;
-                Status=$"{result.Value.Count:N0} current groups loaded. Existing checks and CSV entries were kept.";
+                Status=$"{result.Groups.Count:N0} current groups loaded. Existing checks and CSV entries were kept.";
             }
             catch(Services.Organizations.StaleOrganizationViewException) { return; }
             catch(Exception ex) { if(operation.IsCurrent) Status="Groups could not be loaded: "+ex.Message; }
@@ -104,11 +104,11 @@ namespace WorkspaceAdminTools.ViewModels.Pages
             try
             {
                 var result=await operation.Await(_groups.GetGroupAsync(organization,row.GroupId));
-                if(!result.Result.Success || result.Value is null)
+                if(!result.Result.Success || result.Group is null)
                     throw new InvalidOperationException("Group details could not be verified.");
-                row.ApplyDetails(result.Value);
+                row.ApplyDetails(result.Group);
                 await operation.Await(DialogService.ShowAsync("Group details",
-                    $"{result.Value.Name}\n{result.Value.Email}\n\nCurrent members: {result.Value.DirectMembersCount:N0}\n\n{result.Value.Description}"));
+                    $"{result.Group.Name}\n{result.Group.Email}\n\nCurrent members: {result.Group.DirectMembersCount:N0}\n\n{result.Group.Description}"));
             }
             catch(Services.Organizations.StaleOrganizationViewException) { }
             catch(Exception ex) { await DialogService.ShowAsync("Group details unavailable",ex.Message); }
@@ -160,24 +160,24 @@ namespace WorkspaceAdminTools.ViewModels.Pages
                         var group=await operation.Await(_groups.GetGroupAsync(org,email));
                         // A group without an ID is not accepted, since deletion and the later
                         // recheck both work by ID.
-                        if(group.Result.Success && group.Value is not null && !string.IsNullOrWhiteSpace(group.Value.Id))
+                        if(group.Result.Success && group.Group is not null && !string.IsNullOrWhiteSpace(group.Group.Id))
                         {
-                            row.GroupId=group.Value.Id;
-                            row.CanonicalEmail=group.Value.Email;
+                            row.GroupId=group.Group.Id;
+                            row.CanonicalEmail=group.Group.Email;
                             row.Kind="Group";
                             row.CanSelect=true;
                             // Only rows created by this import start checked; rows that already
                             // existed keep the user's choice.
                             if(added) row.IsSelected=true;
-                            row.GroupName=group.Value.Name;
-                            row.Description=group.Value.Description;
-                            row.MemberCount=group.Value.DirectMembersCount;
+                            row.GroupName=group.Group.Name;
+                            row.Description=group.Group.Description;
+                            row.MemberCount=group.Group.DirectMembersCount;
                             row.Result="Verified group";
                             continue;
                         }
                         var isUser=false;
                         var notFound=false;
-                        if(org.ConnectorType==Models.Organizations.ConnectorType.GoogleWorkspaceApi)
+                        if(org.ConnectorType==Core.Connectors.ConnectorType.GoogleApi)
                         {
                             var user=await operation.Await(new Services.Connectors.GoogleDirectoryApiClient()
                                 .SendAsync(org,System.Net.Http.HttpMethod.Get,"users/"+Uri.EscapeDataString(email),
@@ -257,7 +257,7 @@ namespace WorkspaceAdminTools.ViewModels.Pages
                         // Deletion proceeds only when the fresh lookup succeeded and still matches
                         // the ID captured at verification; anything else blocks the row without
                         // calling delete.
-                        if(!GroupDeletionSafety.MatchesVerifiedGroup(row.GroupId,current.Value,current.Result.Success))
+                        if(!GroupDeletionSafety.MatchesVerifiedGroup(row.GroupId,current.Group,current.Result.Success))
                         {
                             row.Result="Blocked — group could not be reverified";
                             failed++;

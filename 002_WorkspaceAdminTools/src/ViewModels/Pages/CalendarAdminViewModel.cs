@@ -72,6 +72,8 @@ public sealed partial class CalendarAdminViewModel : ViewModelBase
         try
         {
             scope.ThrowIfStale();
+            if(Services.Demo.DemoIsolationGate.IsActive){Services.Demo.DemoWorkspaceFeatureState.EnsureRuntime();Clear();OrganizationName=Services.Demo.DemoModeRuntime.Current.Domain.Contains("demo2",StringComparison.OrdinalIgnoreCase)?"Demo 2":"Demo Mode";AvailabilityMessage="Demo Mode — Calendar operations are simulated locally.";ShowOrganizationDetailsLink=false;AvailabilityBackground="#FFF3CD";AvailabilityBorder="#FFE08A";AvailabilityForeground="#6B4F00";
+var users=Services.Demo.DemoModeRuntime.Current.Users;foreach(var user in users){if(!string.IsNullOrWhiteSpace(user.Email))_allUsers.Add(user);}FilterUsers("");return;}
             OrganizationName = snapshot.ActiveOrganization?.DisplayName ?? "No organization selected";
             // Data from the previous organization is cleared before the role check. A view without
             // rights then never shows the old organization's users, calendars or events.
@@ -200,6 +202,7 @@ public sealed partial class CalendarAdminViewModel : ViewModelBase
         try
         {
             scope.ThrowIfStale();
+            if(Services.Demo.DemoIsolationGate.IsActive){if(string.IsNullOrWhiteSpace(UserEmail))return;Calendars.Clear();Permissions.Clear();Events.Clear();Calendars.Add(new(UserEmail.Trim(),$"{UserEmail.Trim()} — Primary","owner","America/New_York",true));Calendars.Add(new("team-"+UserEmail.Trim(),"Team Calendar","writer","America/New_York",false));SelectedCalendar=Calendars[0];TechnicalDetails="Demo Mode — calendars loaded from isolated synthetic data.";if(IsPermissions)await LoadPermissions(); else if(IsEvents)await LoadEvents();return;}
             var org = _context.Current.ActiveOrganization;
             if (org is null || string.IsNullOrWhiteSpace(UserEmail)) return;
             await scope.Await(Run(async () =>
@@ -236,6 +239,7 @@ public sealed partial class CalendarAdminViewModel : ViewModelBase
         try
         {
             scope.ThrowIfStale();
+            if(Services.Demo.DemoIsolationGate.IsActive){if(SelectedCalendar is null)return;Permissions.Clear();Permissions.Add(new("DEMO-ACL-OWNER","user",UserEmail.Trim(),"owner"));Permissions.Add(new("DEMO-ACL-TEAM","group","calendar-users@"+Services.Demo.DemoModeRuntime.Current.Domain,"reader"));TechnicalDetails="Demo Mode — calendar permissions loaded locally.";await Task.CompletedTask;return;}
             var org = _context.Current.ActiveOrganization;
             if (org is null || SelectedCalendar is null) return;
             await scope.Await(Run(async () =>
@@ -244,7 +248,7 @@ public sealed partial class CalendarAdminViewModel : ViewModelBase
                     _service.ListAclAsync(org, UserEmail.Trim(), SelectedCalendar.Id));
                 SetDetails(result.Result);
                 Permissions.Clear();
-                foreach (var p in result.Permissions)
+                foreach (var p in result.Acl)
                     Permissions.Add(p);
                 if (!result.Result.Success)
                     await scope.Await(Fail("Could not load calendar permissions", result.Result));
@@ -277,6 +281,7 @@ public sealed partial class CalendarAdminViewModel : ViewModelBase
                     OrganizationPermission.CalendarPermissionsChange,
                     "Calendar permissions"))) return;
 
+            if(Services.Demo.DemoIsolationGate.IsActive){if(SelectedCalendar is null)return;Services.Demo.DemoModeRuntime.EnsureOrganizationWriteAllowed();var normalized=type.Trim().ToLowerInvariant();var demoValue=normalized=="default"?"":value.Trim();if(normalized!="default"&&demoValue.Length==0)return;Permissions.Add(new("DEMO-ACL-"+Guid.NewGuid().ToString("N")[..8],normalized,demoValue,role));TechnicalDetails="Demo Mode — permission added locally.";await Task.CompletedTask;return;}
             var org = _context.Current.ActiveOrganization;
 
             if (org is null || SelectedCalendar is null) return;
@@ -325,6 +330,7 @@ public sealed partial class CalendarAdminViewModel : ViewModelBase
                     OrganizationPermission.CalendarPermissionsChange,
                     "Calendar permissions"))) return;
 
+            if(Services.Demo.DemoIsolationGate.IsActive){if(SelectedPermission is null)return;Services.Demo.DemoModeRuntime.EnsureOrganizationWriteAllowed();Permissions.Remove(SelectedPermission);SelectedPermission=null;TechnicalDetails="Demo Mode — permission removed locally.";await Task.CompletedTask;return;}
             var org = _context.Current.ActiveOrganization;
 
             // A permission must be selected. Its scope and role are shown in the confirmation
@@ -347,6 +353,7 @@ public sealed partial class CalendarAdminViewModel : ViewModelBase
         try
         {
             scope.ThrowIfStale();
+            if(Services.Demo.DemoIsolationGate.IsActive){Resources.Clear();var domain=Services.Demo.DemoModeRuntime.Current.Domain;Resources.Add(new("conf-a","conf-a@"+domain,"Conference Room A","Main conference room",12,"HQ"));Resources.Add(new("focus-1","focus-1@"+domain,"Focus Room 1","Small focus room",2,"HQ"));TechnicalDetails="Demo Mode — calendar resources loaded locally.";await Task.CompletedTask;return;}
             var org = _context.Current.ActiveOrganization;
             if (org is null) return;
             // Rights are checked again here because LoadResources can run from activation without
@@ -453,6 +460,7 @@ public sealed partial class CalendarAdminViewModel : ViewModelBase
         try
         {
             scope.ThrowIfStale();
+            if(Services.Demo.DemoIsolationGate.IsActive){if(SelectedCalendar is null)return;Events.Clear();Events.Add(new("DEMO-EVENT-1","Project Review",DateTimeOffset.Now.AddDays(1).Date.AddHours(10),DateTimeOffset.Now.AddDays(1).Date.AddHours(11),UserEmail.Trim(),"confirmed"));Events.Add(new("DEMO-EVENT-2","Team Sync",DateTimeOffset.Now.AddDays(2).Date.AddHours(14),DateTimeOffset.Now.AddDays(2).Date.AddHours(15),UserEmail.Trim(),"confirmed"));TechnicalDetails="Demo Mode — calendar events loaded locally.";await Task.CompletedTask;return;}
             var org = _context.Current.ActiveOrganization;
             if (org is null || SelectedCalendar is null || FromDate is null || ToDate is null) return;
             await scope.Await(Run(async () =>
@@ -489,7 +497,7 @@ public sealed partial class CalendarAdminViewModel : ViewModelBase
 
             if (org is null || SelectedCalendar is null || SelectedEvent is null) return;
             // The event start is shown in the general short format of the current culture.
-            if (!await scope.Await(WorkspaceAdminTools.Services.DialogService.ConfirmHighImpactAsync("Delete Calendar Event?", org.DisplayName, SelectedEvent.Summary, "Deletes the event from " + SelectedCalendar.Name + " at " + SelectedEvent.Start.ToString("g") + ". Attendees will be notified.", "Delete")))
+            if (!await scope.Await(WorkspaceAdminTools.Services.DialogService.ConfirmHighImpactAsync("Delete Calendar Event?", org.DisplayName, SelectedEvent.Summary, "Deletes the event from " + SelectedCalendar.Name + " at " + SelectedEvent.Start?.ToString("g") + ". Attendees will be notified.", "Delete")))
                 return;
             await scope.Await(Run(async () =>{var r = await scope.Await(_service.DeleteEventAsync(org, UserEmail.Trim(), SelectedCalendar.Id, SelectedEvent.Id, SelectedCalendar.Name, SelectedEvent.Summary));SetDetails(r);if(!r.Success)await scope.Await(Fail("Could not delete event", r));else await scope.Await(LoadEvents());}));
         }

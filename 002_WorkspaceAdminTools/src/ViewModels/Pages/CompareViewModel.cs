@@ -18,6 +18,7 @@ using WorkspaceAdminTools.Models.Organizations;
 using WorkspaceAdminTools.Services;
 using WorkspaceAdminTools.Services.Calendar;
 using WorkspaceAdminTools.Services.Connectors;
+using IOrganizationConnector = WorkspaceAdminTools.Core.Connectors.IOrganizationConnector;
 using WorkspaceAdminTools.Services.Authorization;
 using WorkspaceAdminTools.Services.Configuration;
 using WorkspaceAdminTools.Services.History;
@@ -162,8 +163,7 @@ public partial class CompareViewModel : ViewModelBase
             () => OrganizationViewGeneration,
             () => _directionRevision,
             () => SelectedSourceOrganization?.Id,
-            () => SelectedSourceOrganization?.Id,
-            includesActiveOrganization: false);
+            () => SelectedSourceOrganization?.Id);
     }
 
     protected override void ResetOrganizationBusyState()
@@ -966,6 +966,323 @@ public partial class CompareViewModel : ViewModelBase
         }
     }
 
+    [RelayCommand]
+    private async Task ApplySelectedChanges()
+    {
+        var selected = _allPreviewItems
+            .Where(item => item.IsSelected &&
+                           item.Action is SyncAction.Create or SyncAction.Update or SyncAction.Deleted)
+            .ToList();
+
+        if (selected.Count == 0)
+        {
+            await DialogService.ShowAsync("Nothing Selected",
+                "Select one or more Create, Update, or Deleted changes first.");
+            return;
+        }
+
+        try
+        {
+            // IsBusy is set before validation; every early return still passes through the finally
+            // block, which resets it.
+            IsBusy = true;
+            IsApplyingChanges = true;
+            SyncCompletedChanges = 0;
+            SyncTotalChanges = selected.Count;
+            SyncProgressPercentage = 0;
+            SyncCurrentEmail = selected.FirstOrDefault()?.SourceUser.Email ?? string.Empty;
+            var syncStartedAt = DateTimeOffset.Now;
+
+            var sourceOrganization = SelectedSourceOrganization;
+            var destinationOrganization = SelectedDestinationOrganization;
+
+            // The context is refreshed before the access gate is checked, so the gate sees current
+            // access and not what was cached at compare time.
+            var runtimeContext = await _organizationContext.RefreshAsync();
+            if (WorkspaceAdminTools.Services.Authorization.DirectorySyncRuntimeGate.Validate() is { } runtimeError)
+            {
+                await DialogService.ShowAsync("Directory Sync Access Changed", runtimeError);
+                return;
+            }
+
+            if (sourceOrganization is null || destinationOrganization is null)
+            {
+                await DialogService.ShowAsync("Validation Failed",
+                    "Choose both a source and destination organization.");
+                return;
+            }
+
+            if (sourceOrganization.Id == destinationOrganization.Id)
+            {
+                await DialogService.ShowAsync("Validation Failed",
+                    "Source and destination must be different organizations.");
+                return;
+            }
+
+            var pairProblem = DirectorySyncPairPolicy.Validate(
+                _organizationContext.Current.ActiveOrganization,
+                sourceOrganization, destinationOrganization);
+
+            if (pairProblem is not null)
+            {
+                await DialogService.ShowAsync("Validation Failed", pairProblem);
+                return;
+            }
+
+            var source = await _connectorManager.CreateConnectorAsync(sourceOrganization);
+            var destination = await _connectorManager.CreateConnectorAsync(destinationOrganization);
+
+            // Both connections are tested before the confirmation dialog, so the admin never
+            // confirms changes that could not reach either side.
+            var sourceConnection = await source.TestConnectionAsync();
+            if (sourceConnection.State != ConnectionState.Connected)
+            {
+                await DialogService.ShowAsync("Validation Failed",
+                    $"{sourceOrganization.DisplayName} connection failed: {sourceConnection.Message}");
+                return;
+            }
+
+            var destinationConnection = await destination.TestConnectionAsync();
+            if (destinationConnection.State != ConnectionState.Connected)
+            {
+                await DialogService.ShowAsync("Validation Failed",
+                    $"{destinationOrganization.DisplayName} connection failed: {destinationConnection.Message}");
+                return;
+            }
+
+            var createCount = selected.Count(item => item.Action == SyncAction.Create);
+            var updateCount = selected.Count(item => item.Action == SyncAction.Update);
+            var deleteCount = selected.Count(item => item.Action == SyncAction.Deleted);
+
+            var confirmation = await DialogService.ConfirmApplyChangesAsync(
+                destinationOrganization.DisplayName,
+                createCount,
+                updateCount,
+                deleteCount);
+
+            if (confirmation is null)
+            {
+                return;
+            }
+
+            var enableCalendarFreeBusy = confirmation.CalendarMode != WorkspaceAdminTools.Views.Dialogs.CalendarSyncMode.None;
+
+            // The confirmation dialog replaces the per-row free/busy choice: one mode applies to
+            // every selected row except deletions.
+            foreach (var item in selected)
+            {
+                item.EnableCalendarFreeBusy =
+                    enableCalendarFreeBusy && item.Action != SyncAction.Deleted;
+            }
+
+            var requests = new List<SharedContactWriteRequest>();
+
+            foreach (var item in selected.Where(item =>
+                item.Action is SyncAction.Create or SyncAction.Update))
+            {
+                requests.Add(new SharedContactWriteRequest
+                {
+                    Operation = item.Action == SyncAction.Create
+                        ? SharedContactOperation.Create
+                        : SharedContactOperation.Update,
+                    Contact = new SharedContact
+                    {
+                        Email = item.SourceUser.Email,
+                        DisplayName = item.SourceUser.DisplayName,
+                        FirstName = item.SourceUser.FirstName,
+                        LastName = item.SourceUser.LastName,
+                            Company = sourceOrganization.DisplayName,
+                            Department = item.SourceUser.Department,
+                            Title = item.SourceUser.Title,
+                            Phone = string.Empty
+                    }
+                });
+            }
+
+            var progress = new Progress<SharedContactSyncProgress>(update =>
+            {
+                SyncCurrentEmail = update.Email;
+                SyncCompletedChanges = update.Completed;
+                SyncTotalChanges = update.Total;
+                SyncProgressPercentage = update.Percentage;
+            });
+
+            // Create and update requests go out as one batch call; when there are none, an empty
+            // result is used so the delete pass and the totals below still work.
+            var result = requests.Count == 0
+                ? new SharedContactWriteResult()
+                : await destination.ApplySharedContactChangesAsync(requests, progress);
+
+            // Deletes run one at a time after the batch writes, and their outcomes are added to
+            // the same result so the history shows all actions of the run.
+            var deleted = 0;
+            foreach (var item in selected.Where(item => item.Action == SyncAction.Deleted))
+            {
+                try
+                {
+                    // A Deleted row without an ExistingContact has nothing to delete; it is
+                    // reported as an error but adds no change record.
+                    if (item.ExistingContact is null)
+                    {
+                        result.Errors.Add(
+                            $"{item.Email}: stale shared-contact record was unavailable.");
+                        continue;
+                    }
+
+                    await destination.DeleteSharedContactAsync(item.ExistingContact);
+                    deleted++;
+                    // A delete counts as verified once the call returns; no read-back is done.
+                    result.Verified++;
+
+                    result.Changes.Add(new SyncChangeRecord
+                    {
+                        Email = item.Email,
+                        DisplayName = item.Name,
+                        Action = "Deleted",
+                        ChangedFields = "Source user no longer exists",
+                        PreviousValues =
+                            $"DisplayName={item.CurrentDisplayName}; " +
+                            $"Department={item.CurrentDepartment}; " +
+                            $"Title={item.CurrentTitle}",
+                        NewValues = string.Empty,
+                        Verified = true,
+                        Error = string.Empty
+                    });
+                }
+                catch (Exception ex)
+                {
+                    result.Errors.Add($"{item.Email}: delete failed: {ex.Message}");
+                    result.Changes.Add(new SyncChangeRecord
+                    {
+                        Email = item.Email,
+                        DisplayName = item.Name,
+                        Action = "Deleted",
+                        ChangedFields = "Source user no longer exists",
+                        PreviousValues =
+                            $"DisplayName={item.CurrentDisplayName}; " +
+                            $"Department={item.CurrentDepartment}; " +
+                            $"Title={item.CurrentTitle}",
+                        NewValues = string.Empty,
+                        Verified = false,
+                        Error = ex.Message
+                    });
+                }
+            }
+
+            // Runs after the deletes so it sees every verified change record of this run.
+            var calendarResults = await ApplyCalendarFreeBusyAsync(
+                sourceOrganization, destinationOrganization, source, selected, result);
+
+            var message = $"Created and verified: {result.Created:N0}\n" +
+                          $"Updated and verified: {result.Updated:N0}\n" +
+                          $"Deleted and verified: {deleted:N0}\n" +
+                          $"Already current: {result.Skipped:N0}\n" +
+                          $"Total verified: {result.Verified:N0}\n" +
+                          $"Failed verification: {result.Failed:N0}";
+
+            if (enableCalendarFreeBusy)
+            {
+                message += $"\n\nCalendar Free/Busy enabled: {calendarResults.Count(item => item.IsSuccess):N0}" +
+                           $"\nCalendar Free/Busy failed: {calendarResults.Count(item => item.Status == CalendarFreeBusyStatus.Failed):N0}";
+
+                var calendarErrors = calendarResults.Where(item => item.Status == CalendarFreeBusyStatus.Failed).Select(item => item.Error).Where(error => !string.IsNullOrWhiteSpace(error)).Take(10).ToArray();
+                if (calendarErrors.Length > 0)
+                    message += "\n\nCalendar errors:\n" + string.Join("\n", calendarErrors);
+            }
+
+            if (result.Errors.Count > 0)
+            {
+                message += "\n\nErrors:\n" +
+                           string.Join("\n", result.Errors.Take(10));
+            }
+
+            // The title and history result count as success only when no contact change and no
+            // calendar grant failed.
+            await DialogService.ShowAsync(
+                result.Failed == 0 && calendarResults.All(item => item.Status != CalendarFreeBusyStatus.Failed)
+                    ? "Synchronization Complete"
+                    : "Synchronization Completed with Errors",
+                message);
+
+            var finishedAt = DateTimeOffset.Now;
+
+            var runId = await _historyService.AddRunAsync(new SyncRunRecord
+            {
+                StartedAt = syncStartedAt,
+                FinishedAt = finishedAt,
+                Direction = $"{sourceOrganization.DisplayName} → {destinationOrganization.DisplayName}",
+                Result = result.Failed == 0 && calendarResults.All(item => item.Status != CalendarFreeBusyStatus.Failed)
+                    ? "Success"
+                    : "Completed with Errors",
+                Created = result.Created,
+                Updated = result.Updated,
+                Skipped = result.Skipped,
+                Verified = result.Verified,
+                Failed = result.Failed,
+                Errors = string.Join(
+                    Environment.NewLine,
+                    result.Errors.Concat(
+                        calendarResults
+                            .Where(item => item.Status == CalendarFreeBusyStatus.Failed)
+                            .Select(item => item.Error)
+                            .Where(error => !string.IsNullOrWhiteSpace(error)))),
+                DurationMilliseconds =
+                    (long)(finishedAt - syncStartedAt).TotalMilliseconds
+            });
+
+            // Change records are stored against the run id returned above, so the run must be
+            // added first.
+            await _historyService.AddChangesAsync(runId, result.Changes);
+
+            // An audit failure is only logged, so it cannot undo the history or the writes already
+            // made, and cannot hide the results.
+            try
+            {
+                var calendarFailures = calendarResults.Count(item => item.Status == CalendarFreeBusyStatus.Failed);
+                var administrativeSucceeded = result.Failed == 0 && calendarFailures == 0;
+                var administrativeResult = new WorkspaceAdminTools.Models.Admin.AdministrativeOperationResult(
+                    administrativeSucceeded,
+                    administrativeSucceeded ? 0 : 1,
+                    $"Created={result.Created}; Updated={result.Updated}; Deleted={deleted}; " +
+                    $"Skipped={result.Skipped}; Verified={result.Verified}; CalendarFailures={calendarFailures}",
+                    administrativeSucceeded ? string.Empty : $"Failed changes={result.Failed}; Calendar failures={calendarFailures}",
+                    "Directory Sync apply selected changes",
+                    "DirectorySync");
+
+                await new WorkspaceAdminTools.Services.History.AdministrativeHistoryService().RecordAsync(
+                    "Directory Sync Apply Changes",
+                    destinationOrganization,
+                    "Shared Contacts",
+                    $"Created={result.Created}; Updated={result.Updated}; Deleted={deleted}; Failed={result.Failed}",
+                    administrativeResult);
+            }
+            catch (Exception auditEx)
+            {
+                WorkspaceAdminTools.Services.Logging.ApplicationLog.Error(
+                    "Unable to record Directory Sync administrative audit.", auditEx);
+            }
+
+            // Runs the comparison again so the preview reflects the destination after the writes.
+            // IsBusy is still true here, and CompareDirectories returns at once when IsBusy is
+            // set.
+            await CompareDirectories();
+        }
+        catch (Exception ex)
+        {
+            await DialogService.ShowAsync("Unable to Apply Changes", ex.Message);
+        }
+        finally
+        {
+            IsApplyingChanges = false;
+            SyncCurrentEmail = string.Empty;
+            SyncCompletedChanges = 0;
+            SyncTotalChanges = 0;
+            SyncProgressPercentage = 0;
+            IsBusy = false;
+            NotifyCounts();
+        }
+    }
+
     private async Task RefreshCalendarSettingAsync()
     {
         var __orgScope = BeginOrganizationViewOperation(); try { __orgScope.ThrowIfStale();
@@ -988,7 +1305,7 @@ public partial class CompareViewModel : ViewModelBase
                     : CanUseCalendarFreeBusy
                         ? "Allow destination users to see Free/Busy availability. Event details remain private."
                         : source.ConnectorType ==
-                          DirectorySyncConnectorType.GoogleWorkspace
+                          ConnectorType.GoogleApi
                             ? "Configure a domain-wide delegated Calendar service account for the source organization."
                             : "The source connector does not support Calendar ACL management.";
 
@@ -1280,7 +1597,7 @@ public partial class CompareViewModel : ViewModelBase
                                     ContactSyncSucceeded = true
                                 }
                             },
-                            clearStateOnSuccess: true));
+                            globallyEnabled: true));
 
                         // A missing entry for this email becomes an explicit Failed result, so
                         // every target still reports exactly one outcome.
@@ -1378,7 +1695,7 @@ public partial class CompareViewModel : ViewModelBase
                         ContactSyncSucceeded = true
                     }
                 },
-                clearStateOnSuccess: true)))[item.Email];
+                globallyEnabled: true)))[item.Email];
 
         item.CalendarFreeBusyStatus =
             result.Status;
@@ -1405,6 +1722,18 @@ public partial class CompareViewModel : ViewModelBase
             await __orgScope.Await(DialogService.ShowAsync(
                 "Nothing to Export",
                 "Run a comparison first."));
+            return;
+        }
+
+        // In demo mode no file is written; only a simulated file name is shown.
+        if (WorkspaceAdminTools.Services.Demo.DemoIsolationGate.IsActive)
+        {
+            var simulatedFileName = $"Compare-{DateTime.Now:yyyyMMdd-HHmmss}.csv";
+            await __orgScope.Await(DialogService.ShowAsync(
+                "Export Complete — Demo",
+                $"Simulated export of {PreviewItems.Count:N0} row(s).\n\n" +
+                $"Displayed location: /Demo Exports/Directory Sync/{simulatedFileName}\n\n" +
+                "No file was written and no production data was used."));
             return;
         }
 

@@ -7,6 +7,7 @@ using WorkspaceAdminTools.Core.Models;
 using WorkspaceAdminTools.Core.Sync;
 using WorkspaceAdminTools.Services;
 using WorkspaceAdminTools.Services.Connectors;
+using IOrganizationConnector = WorkspaceAdminTools.Core.Connectors.IOrganizationConnector;
 using WorkspaceAdminTools.Services.Authorization;
 using WorkspaceAdminTools.Services.Admin;
 using WorkspaceAdminTools.Services.Calendar;
@@ -170,7 +171,7 @@ public partial class ContactsViewModel : ViewModelBase
 
             // Only Google sources can be given a Calendar service-account key here. Other
             // connector types stop with a dialog.
-            if (refreshedSource.ConnectorType != ConnectorType.Google)
+            if (refreshedSource.ConnectorType != ConnectorType.GoogleApi)
             {
                 await DialogService.ShowAsync(
                     "Calendar Connector Not Available",
@@ -1048,7 +1049,7 @@ public partial class ContactsViewModel : ViewModelBase
                         ContactSyncSucceeded = true
                     }
                 },
-                forceVerification: true))[contact.Email];
+                globallyEnabled: true))[contact.Email];
             // The user is prompted to set up credentials again until the rule is created or setup
             // is cancelled.
             while (!result.IsSuccess)
@@ -1072,7 +1073,7 @@ public partial class ContactsViewModel : ViewModelBase
                             ContactSyncSucceeded = true
                         }
                     },
-                    forceVerification: true))[contact.Email];
+                    globallyEnabled: true))[contact.Email];
             }
 
             await RecordDirectorySyncAdministrativeAuditAsync(
@@ -1131,7 +1132,7 @@ public partial class ContactsViewModel : ViewModelBase
                                 ContactSyncSucceeded = true
                             }
                         },
-                        forceVerification: true))[contact.Email]
+                        globallyEnabled: true))[contact.Email]
                     : await bootstrapService.RemoveAsync(source, destination, contact.Email, connector);
                 if (!result.IsSuccess)
                 {
@@ -1154,7 +1155,7 @@ public partial class ContactsViewModel : ViewModelBase
                                         ContactSyncSucceeded = true
                                     }
                                 },
-                                forceVerification: true))[contact.Email]
+                                globallyEnabled: true))[contact.Email]
                             : await bootstrapService.RemoveAsync(source, destination, contact.Email, replacement);
                     }
                 }
@@ -1300,7 +1301,7 @@ public partial class ContactsViewModel : ViewModelBase
                         var bootstrapResult = await RetryTransientAsync(() => connector.EnsureFreeBusyAccessAsync(
                             contact.Email,
                             destination.Domain,
-                            forceVerification: true));
+                            suppressNotifications: true));
                         results.Add((source, null, bootstrapResult));
                         return (contact, results, false);
                     }
@@ -1366,7 +1367,7 @@ public partial class ContactsViewModel : ViewModelBase
                             result = await RetryTransientAsync(() => connector.EnsureFreeBusyAccessAsync(
                                 contact.Email,
                                 destination.Domain,
-                                forceVerification: true));
+                                suppressNotifications: true));
                         }
                         results.Add((source, previous, result));
                     }

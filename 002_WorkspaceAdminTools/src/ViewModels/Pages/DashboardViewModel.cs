@@ -10,6 +10,7 @@ using CommunityToolkit.Mvvm.Input;
 using WorkspaceAdminTools.Models.Organizations;
 using WorkspaceAdminTools.Services.Audit;
 using WorkspaceAdminTools.Services.Cloud;
+using WorkspaceAdminTools.Services.Demo;
 using WorkspaceAdminTools.Services.Authorization;
 using WorkspaceAdminTools.Services.Organizations;
 
@@ -301,7 +302,7 @@ public sealed partial class DashboardViewModel : ViewModelBase
 
         var requiredResults = state.Results.Where(result => result.IsRequired).ToArray();
         var passedCount = requiredResults.Count(result => result.Status == Core.Connectors.Diagnostics.ConnectorDiagnosticStatus.Passed);
-        var failedCount = requiredResults.Count(result => result.Status is Core.Connectors.Diagnostics.ConnectorDiagnosticStatus.Failed or Core.Connectors.Diagnostics.ConnectorDiagnosticStatus.TimedOut);
+        var failedCount = requiredResults.Count(result => result.Status is Core.Connectors.Diagnostics.ConnectorDiagnosticStatus.Failed or Core.Connectors.Diagnostics.ConnectorDiagnosticStatus.Warning);
         var runningCount = requiredResults.Count(result => result.Status == Core.Connectors.Diagnostics.ConnectorDiagnosticStatus.Running);
 
         // The order of these checks sets precedence. Any running required test shows Testing, then
@@ -341,6 +342,38 @@ public sealed partial class DashboardViewModel : ViewModelBase
         try
         {
             __orgScope.ThrowIfStale();
+        if (DemoModeRuntime.IsActive)
+        {
+            var history = DemoModeRuntime.ForOrganization(organization.Domain).History.OrderByDescending(item => item.Timestamp).ToArray();
+            var demoLastVisit = DashboardVisitState.GetLastVisitUtc(organization.Id);
+            // The first visit uses DateTime.MinValue, so every demo history item counts as a
+            // change since the last visit.
+            ChangesSinceLastVisit = history.Count(item => item.Timestamp.UtcDateTime > demoLastVisit);
+            // A substring match on the action name, case-insensitive; one action matching several
+            // keywords is still counted once.
+            HighImpactChanges = history.Count(item =>
+                item.Action.Contains("Delete", StringComparison.OrdinalIgnoreCase) ||
+                item.Action.Contains("Suspend", StringComparison.OrdinalIgnoreCase) ||
+                item.Action.Contains("Owner", StringComparison.OrdinalIgnoreCase) ||
+                item.Action.Contains("Permission", StringComparison.OrdinalIgnoreCase) ||
+                item.Action.Contains("Sensitive", StringComparison.OrdinalIgnoreCase) ||
+                item.Action.Contains("Drive", StringComparison.OrdinalIgnoreCase));
+            SuccessfulActions = history.Count(item => item.Success);
+            // In demo history every item is either a success or a failure, so failures are the
+            // remainder.
+            FailedActions = history.Length - SuccessfulActions;
+            var first = history.FirstOrDefault();
+            RecentActivity = first is null
+                ? "No simulated administrative activity has been recorded."
+                : $"{first.Action} · {first.Target}\n{(first.Success ? "Success" : "Failed")} on {first.Timestamp.ToLocalTime():g}";
+            var unresolvedMentions = DemoModeRuntime.ForOrganization(organization.Domain).Mentions.Count(item => !item.ActionCenterIsRead);
+            AuditCommentSummary = unresolvedMentions == 0 ? "No unresolved audit mentions." : $"{unresolvedMentions} unresolved audit mention{(unresolvedMentions == 1 ? string.Empty : "s")} needs review.";
+            // The visit is stamped only after counting, so this refresh still reports the changes
+            // made before it.
+            DashboardVisitState.SetLastVisitUtc(organization.Id, DateTime.UtcNow);
+            return;
+        }
+
         if (!OrganizationPermissionService.HasActivePermission(OrganizationPermission.ViewAudit)
             && !OrganizationPermissionService.HasActivePermission(OrganizationPermission.ViewOwnAudit))
         {

@@ -9,7 +9,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
 using WorkspaceAdminTools.Core.Models;
-using WorkspaceAdminTools.Models.Connectors;
 using WorkspaceAdminTools.Models.NeverSync;
 using WorkspaceAdminTools.Models.Organizations;
 using WorkspaceAdminTools.Services;
@@ -323,7 +322,7 @@ public partial class DirectorySyncUsersViewModel : ViewModelBase
 
             StatusText = $"Loading {organization.DisplayName} users...";
 
-            IDirectorySyncConnector connector = await _connectorManager.CreateConnectorAsync(organization);
+            Core.Connectors.IOrganizationConnector connector = await _connectorManager.CreateConnectorAsync(organization);
             IReadOnlyList<DirectoryUser> users = await connector.GetUsersAsync();
 
             HashSet<string> neverSyncEmails =
@@ -344,7 +343,7 @@ public partial class DirectorySyncUsersViewModel : ViewModelBase
                 // unreachable organization does not abort the whole user load.
                 try
                 {
-                    IDirectorySyncConnector destinationConnector = await _connectorManager.CreateConnectorAsync(destination);
+                    Core.Connectors.IOrganizationConnector destinationConnector = await _connectorManager.CreateConnectorAsync(destination);
                     IReadOnlyList<SharedContact> destinationContacts = await destinationConnector.GetSharedContactsAsync();
                     // A check counts as successful only after its contacts were fetched, so a
                     // failure in either the connector or the fetch leaves the check counted as
@@ -506,7 +505,7 @@ public partial class DirectorySyncUsersViewModel : ViewModelBase
 
         // A null reason means the prompt was cancelled. An empty reason is accepted and stored
         // after trimming.
-        string? reason = await DialogService.PromptForNeverSyncReasonAsync();
+        string? reason = await DialogService.PromptForNeverSyncReasonAsync(1);
 
         if (reason is null)
         {

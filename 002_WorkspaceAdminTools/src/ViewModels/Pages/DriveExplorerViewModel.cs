@@ -271,6 +271,13 @@ namespace WorkspaceAdminTools.ViewModels.Pages
                     // may have filled them from a partial user list.
                     UserSuggestions.Clear();
                     IsUserSuggestionOpen = false;
+                    // In demo mode the first user is picked and their drive is opened automatically, so
+                    // the page shows content without typing.
+                    if (Services.Demo.DemoIsolationGate.IsActive && _allUsers.Count > 0)
+                    {
+                        UserEmail = _allUsers[0].Email;
+                        await LoadSource();
+                    }
                 }
                 catch (Exception ex) when (ex is not StaleOrganizationViewException) { StatusText = "User suggestions could not be loaded. Enter an email manually."; }
             }

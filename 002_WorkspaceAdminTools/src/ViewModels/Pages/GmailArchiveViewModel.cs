@@ -747,9 +747,9 @@ public sealed partial class GmailArchiveViewModel : GmailViewModel {
             ShowQueueError(new InvalidOperationException("Select the source employee first."));
             return;
         }
-        var (employeeName, domain, _) = ResolveArchiveEmployeeName(employee);
+        var (firstName, lastName, _) = ResolveArchiveEmployeeName(employee);
         try {
-            var request = new ArchiveGroupCreationViewModel(org, employeeName, domain,
+            var request = new ArchiveGroupCreationViewModel(org, firstName, lastName,
                 value => {
                     var suggestions = new ObservableCollection<string>();
                     FilterUserSuggestions(value, suggestions);
@@ -782,8 +782,8 @@ public sealed partial class GmailArchiveViewModel : GmailViewModel {
         var client = new GoogleApiProbeClient();
         var result = await client.CheckAuthorizationAsync(org, "groups-migration",
             org.GoogleApi.AdministratorEmail, "https://www.googleapis.com/auth/apps.groups.migration");
-        if (!result.Authorized)
-            throw new InvalidOperationException("Group archive authorization is not ready. Open Organization → API setup / scopes. Enable Groups Migration API and authorize apps.groups.migration on the Directory service account. " + result.Summary);
+        if (!result.Success)
+            throw new InvalidOperationException("Group archive authorization is not ready. Open Organization → API setup / scopes. Enable Groups Migration API and authorize apps.groups.migration on the Directory service account. " + result.Message);
     }
     private void UpdateDestinationProgress(GmailArchiveJobState job) {
         HasMailboxProgress = job.MailboxEnabled;

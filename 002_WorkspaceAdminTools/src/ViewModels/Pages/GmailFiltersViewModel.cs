@@ -5,6 +5,7 @@ using WorkspaceAdminTools.Models.Admin;
 using WorkspaceAdminTools.Services;
 using WorkspaceAdminTools.Services.Admin;
 using WorkspaceAdminTools.Services.Authorization;
+using WorkspaceAdminTools.Services.Demo;
 using WorkspaceAdminTools.Services.Organizations;
 
 namespace WorkspaceAdminTools.ViewModels.Pages;
@@ -53,6 +54,15 @@ public sealed partial class GmailFiltersViewModel : GmailViewModel
     [RelayCommand]
     private async Task LoadFilters()
     {
+        if (DemoIsolationGate.IsActive)
+        {
+            DemoWorkspaceFeatureState.EnsureRuntime();
+            if (ResolveUserEmail().Length == 0) return;
+            Filters.Clear();
+            foreach (var demoFilter in DemoWorkspaceFeatureState.FiltersFor(ResolveUserEmail())) Filters.Add(demoFilter);
+            await Task.CompletedTask;
+            return;
+        }
         // Each operation takes a scope tied to the current organization view; awaiting through it
         // throws StaleOrganizationViewException once the view changes, and the empty catch drops
         // the now-stale work silently.
@@ -67,7 +77,7 @@ public sealed partial class GmailFiltersViewModel : GmailViewModel
             // are shown alongside the error dialog.
             Filters.Clear();
             foreach (var findingFilter in result.Filters) Filters.Add(findingFilter);
-            if (!result.Operation.Success) await scope.Await(DialogService.ShowAsync("Could not Load Filters", result.Operation.StandardError));
+            if (!result.Result.Success) await scope.Await(DialogService.ShowAsync("Could not Load Filters", result.Result.StandardError));
         }
         catch (StaleOrganizationViewException)
         {
@@ -84,6 +94,18 @@ public sealed partial class GmailFiltersViewModel : GmailViewModel
             // The permission check comes before reading the organization or user, so a user
             // without change rights never reaches any dialog or service call.
             if (!await scope.Await(RequireTaskPermissionAsync(OrganizationPermission.GmailFiltersChange, "Gmail filters"))) return;
+            // The permission check runs before the demo branch, so demo mode enforces the same change
+            // permission.
+            if (DemoIsolationGate.IsActive)
+            {
+                DemoWorkspaceFeatureState.EnsureRuntime();
+                if (ResolveUserEmail().Length == 0) return;
+                DemoModeRuntime.EnsureOrganizationWriteAllowed(); var demoCriteria = string.Join(" ", new[] {From.Trim().Length > 0 ? "from:("+From.Trim()+")" : "", To.Trim().Length > 0 ? "to:("+To.Trim()+")" : "", Subject.Trim().Length > 0 ? "subject:("+Subject.Trim()+")" : "", Query.Trim()}.Where(x => x.Length > 0));
+                if (demoCriteria.Length==0) { await DialogService.ShowAsync("Criteria Required", "Enter at least one filter criterion."); return; }
+                // Demo ids are "DEMO-FILTER-" plus the first 8 hex characters of a new GUID. The
+                // filter is added to the demo list, then the page reloads from it.
+                DemoWorkspaceFeatureState.FiltersFor(ResolveUserEmail()).Add(new GmailFilter("DEMO-FILTER-" + Guid.NewGuid().ToString("N")[..8], demoCriteria, SelectedAction)); await LoadFilters(); return;
+            }
             var cachedOrganization = OrganizationContextService.Instance.Current.ActiveOrganization;
             if (cachedOrganization is null || ResolveUserEmail().Length == 0) return;
             // At least one non-blank criterion is required; a filter with no criteria is rejected
@@ -107,7 +129,7 @@ public sealed partial class GmailFiltersViewModel : GmailViewModel
                 // tell whether the destination already exists; nothing has been changed at this
                 // point.
                 var forwardingAddresses = await scope.Await(_forwardingService.ListAsync(cachedOrganization, ResolveUserEmail()));
-                if (!forwardingAddresses.Operation.Success)
+                if (!forwardingAddresses.Result.Success)
                 {
                     await scope.Await(DialogService.ShowAsync("Unable to Check Forwarding Address",
                         "WAT could not load this mailbox's forwarding-address registrations. No changes were made."));
@@ -117,7 +139,7 @@ public sealed partial class GmailFiltersViewModel : GmailViewModel
                 // Addresses are matched case-insensitively against the trimmed destination, so an
                 // existing registration differing only in case is reused instead of registered
                 // again.
-                var registeredAddress = forwardingAddresses.ForwardingAddresses.FirstOrDefault(item => string.Equals(item.Email, forwardingDestination, StringComparison.OrdinalIgnoreCase));
+                var registeredAddress = forwardingAddresses.Addresses.FirstOrDefault(item => string.Equals(item.Email, forwardingDestination, StringComparison.OrdinalIgnoreCase));
                 if (registeredAddress is null)
                 {
                     if (!await scope.Await(DialogService.ConfirmHighImpactAsync("Register Forwarding Address?",
@@ -135,14 +157,14 @@ public sealed partial class GmailFiltersViewModel : GmailViewModel
                     // verification status, and the filter must not be created until the status
                     // below can be checked.
                     forwardingAddresses = await scope.Await(_forwardingService.ListAsync(cachedOrganization, ResolveUserEmail()));
-                    if (!forwardingAddresses.Operation.Success)
+                    if (!forwardingAddresses.Result.Success)
                     {
                         await scope.Await(DialogService.ShowAsync("Forwarding Address Added",
                             $"{forwardingDestination} was submitted as a forwarding destination, but WAT could not reload its verification status. Account-wide forwarding remains disabled. Refresh Gmail > Forwarding before retrying the filter."));
                         return;
                     }
 
-                    registeredAddress = forwardingAddresses.ForwardingAddresses.FirstOrDefault(item => string.Equals(item.Email, forwardingDestination, StringComparison.OrdinalIgnoreCase));
+                    registeredAddress = forwardingAddresses.Addresses.FirstOrDefault(item => string.Equals(item.Email, forwardingDestination, StringComparison.OrdinalIgnoreCase));
                     // Registration can succeed yet not appear in the list, for example while
                     // Google's verification is still pending; the filter is then left uncreated
                     // and the user is told to retry.
@@ -198,6 +220,14 @@ public sealed partial class GmailFiltersViewModel : GmailViewModel
         {
             scope.ThrowIfStale();
             if (!await scope.Await(RequireTaskPermissionAsync(OrganizationPermission.GmailFiltersChange, "Gmail filters"))) return;
+            if (DemoIsolationGate.IsActive)
+            {
+                DemoWorkspaceFeatureState.EnsureRuntime();
+                if (SelectedFilter is null) return;
+                // The selection is cleared after removal so a second delete cannot target a filter
+                // that is already gone.
+                DemoModeRuntime.EnsureOrganizationWriteAllowed(); DemoWorkspaceFeatureState.FiltersFor(ResolveUserEmail()).RemoveAll(x => x.Id == SelectedFilter.Id); SelectedFilter = null; await LoadFilters(); return;
+            }
             var cachedOrganization = OrganizationContextService.Instance.Current.ActiveOrganization;
             if (cachedOrganization is null || SelectedFilter is null) return;
             if (!await scope.Await(DialogService.ConfirmHighImpactAsync("Delete Gmail Filter?",

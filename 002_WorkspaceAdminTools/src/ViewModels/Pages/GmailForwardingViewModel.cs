@@ -4,6 +4,7 @@ using WorkspaceAdminTools.Models.Admin;
 using WorkspaceAdminTools.Models.Organizations;
 using WorkspaceAdminTools.Services.Admin;
 using WorkspaceAdminTools.Services.Authorization;
+using WorkspaceAdminTools.Services.Demo;
 using WorkspaceAdminTools.Services;
 using WorkspaceAdminTools.Services.Notifications;
 using WorkspaceAdminTools.Services.Organizations;
@@ -244,6 +245,18 @@ public sealed partial class GmailForwardingViewModel : GmailViewModel
 
     private async Task ReadAsync()
     {
+        if (DemoIsolationGate.IsActive)
+        {
+            DemoWorkspaceFeatureState.EnsureRuntime();
+            // A blank user leaves the current list untouched instead of clearing it. The live path
+            // below shows a dialog instead.
+            if (string.IsNullOrWhiteSpace(UserEmail)) return;
+            ForwardingAddresses.Clear();
+            foreach (var address in DemoWorkspaceFeatureState.ForwardingFor(ResolveUserEmail())) ForwardingAddresses.Add(address);
+            ForwardingTechnicalDetails = "Demo Mode — forwarding loaded from isolated in-memory state.";
+            UpdateSummary();
+            await Task.CompletedTask; return;
+        }
         OrganizationViewOperation scope = BeginOrganizationViewOperation();
         try
         {
@@ -302,6 +315,23 @@ public sealed partial class GmailForwardingViewModel : GmailViewModel
 
     private async Task AddAndEnableAsync()
     {
+        if (DemoIsolationGate.IsActive)
+        {
+            DemoWorkspaceFeatureState.EnsureRuntime();
+            var demoUser = ResolveUserEmail();
+            var demoAddress = ForwardingAddress.Trim();
+            if (demoUser.Length == 0 || demoAddress.Length == 0) return;
+            DemoModeRuntime.EnsureOrganizationWriteAllowed();
+            var state = DemoWorkspaceFeatureState.ForwardingFor(demoUser);
+            // Any existing entry for the same address, of any case, is replaced. The demo list
+            // therefore never holds duplicates, and a re-add resets the entry to
+            // accepted/Automatic.
+            state.RemoveAll(x => x.Email.Equals(demoAddress, StringComparison.OrdinalIgnoreCase));
+            state.Add(new GmailForwardingAddress(demoAddress, "accepted", "Automatic"));
+            IsAddingForwardingAddress = false;
+            await ReadAsync();
+            return;
+        }
         OrganizationViewOperation scope = BeginOrganizationViewOperation();
         try
         {
@@ -359,6 +389,23 @@ public sealed partial class GmailForwardingViewModel : GmailViewModel
 
     private async Task ChangeRegistrationAsync(bool add)
     {
+        if (DemoIsolationGate.IsActive)
+        {
+            DemoWorkspaceFeatureState.EnsureRuntime();
+            var demoUser = ResolveUserEmail(); var demoAddress = ForwardingAddress.Trim();
+            if (demoUser.Length == 0 || demoAddress.Length == 0) return;
+            DemoModeRuntime.EnsureOrganizationWriteAllowed();
+            var state = DemoWorkspaceFeatureState.ForwardingFor(demoUser);
+            if (add)
+            {
+                if (!state.Any(x => x.Email.Equals(demoAddress, StringComparison.OrdinalIgnoreCase))) state.Add(new GmailForwardingAddress(demoAddress, "accepted", "Registered only"));
+            }
+            else
+            {
+                state.RemoveAll(x => x.Email.Equals(demoAddress, StringComparison.OrdinalIgnoreCase));
+            }
+            await ReadAsync(); return;
+        }
         OrganizationViewOperation scope = BeginOrganizationViewOperation();
         try
         {
@@ -407,6 +454,18 @@ public sealed partial class GmailForwardingViewModel : GmailViewModel
 
     private async Task SetEnabledAsync(bool enabled)
     {
+        if (DemoIsolationGate.IsActive)
+        {
+            DemoWorkspaceFeatureState.EnsureRuntime();
+            var demoUser = ResolveUserEmail(); var demoAddress = ForwardingAddress.Trim();
+            if (demoUser.Length == 0 || demoAddress.Length == 0) return;
+            DemoModeRuntime.EnsureOrganizationWriteAllowed();
+            var state = DemoWorkspaceFeatureState.ForwardingFor(demoUser); var index = state.FindIndex(x => x.Email.Equals(demoAddress, StringComparison.OrdinalIgnoreCase));
+            // A missing address is ignored rather than added. Status is always forced to
+            // "accepted" in demo mode.
+            if (index >= 0) state[index] = new GmailForwardingAddress(demoAddress, "accepted", enabled ? "Automatic" : "Registered only");
+            await ReadAsync(); return;
+        }
         OrganizationViewOperation scope = BeginOrganizationViewOperation();
         try
         {

@@ -6,6 +6,7 @@ using WorkspaceAdminTools.Models.Admin;
 using WorkspaceAdminTools.Models.Organizations;
 using WorkspaceAdminTools.Services;
 using WorkspaceAdminTools.Services.Admin;
+using WorkspaceAdminTools.Services.Demo;
 using WorkspaceAdminTools.Services.Notifications;
 using WorkspaceAdminTools.Services.Organizations;
 
@@ -30,6 +31,30 @@ public sealed partial class GmailSendAsViewModel : GmailViewModel
     [RelayCommand]
     private async Task ViewAliases()
     {
+        if (DemoIsolationGate.IsActive)
+        {
+            DemoWorkspaceFeatureState.EnsureRuntime();
+
+            if (string.IsNullOrWhiteSpace(UserEmail))
+            {
+                return;
+            }
+
+            Aliases.Clear();
+
+            foreach (var a in DemoWorkspaceFeatureState.SendAsFor(
+                ResolveUserEmail()))
+            {
+                Aliases.Add(a);
+            }
+
+            SendAsTechnicalDetails =
+                "Demo Mode — Send-As loaded from isolated in-memory state.";
+
+            // Keeps the demo branch awaitable like the live path.
+            await Task.CompletedTask;
+            return;
+        }
         var __orgScope = BeginOrganizationViewOperation();
         try
         {
@@ -126,6 +151,45 @@ public sealed partial class GmailSendAsViewModel : GmailViewModel
 
     private async Task AddAsync()
     {
+        if (DemoIsolationGate.IsActive)
+        {
+            DemoWorkspaceFeatureState.EnsureRuntime();
+
+            if (string.IsNullOrWhiteSpace(UserEmail) ||
+                string.IsNullOrWhiteSpace(AliasEmail))
+            {
+                return;
+            }
+
+            DemoModeRuntime.EnsureOrganizationWriteAllowed();
+
+            var merged = DemoWorkspaceFeatureState.SendAsFor(
+                ResolveUserEmail());
+
+            var alias = AliasEmail.Trim();
+
+            // Drop any existing entry with the same address (ignoring case) so that re-adding an
+            // alias replaces it rather than duplicating it.
+            merged.RemoveAll(x =>
+                x.Email.Equals(
+                    alias,
+                    StringComparison.OrdinalIgnoreCase));
+
+            // An empty display name falls back to the address. Demo aliases are created as
+            // accepted and never primary.
+            merged.Add(new GmailSendAsAlias(
+                alias,
+                string.IsNullOrWhiteSpace(DisplayName)
+                    ? alias
+                    : DisplayName.Trim(),
+                "accepted",
+                false,
+                false));
+
+            IsAddingAlias = false;
+            await ViewAliases();
+            return;
+        }
         var __orgScope = BeginOrganizationViewOperation();
         try
         {
@@ -175,6 +239,23 @@ public sealed partial class GmailSendAsViewModel : GmailViewModel
 
     private async Task RemoveAsync(string aliasEmail)
     {
+        if (DemoIsolationGate.IsActive)
+        {
+            DemoWorkspaceFeatureState.EnsureRuntime();
+            DemoModeRuntime.EnsureOrganizationWriteAllowed();
+
+            // The demo path also refuses to remove the primary alias, even if it is asked to.
+            DemoWorkspaceFeatureState.SendAsFor(ResolveUserEmail())
+                .RemoveAll(x =>
+                    x.Email.Equals(
+                        aliasEmail,
+                        StringComparison.OrdinalIgnoreCase) &&
+                    !x.IsPrimary);
+
+            SelectedAlias = null;
+            await ViewAliases();
+            return;
+        }
         var __orgScope = BeginOrganizationViewOperation();
         try
         {

@@ -9,6 +9,7 @@ using WorkspaceAdminTools.Models.Admin;
 using WorkspaceAdminTools.Services;
 using WorkspaceAdminTools.Services.Admin;
 using WorkspaceAdminTools.Services.Authorization;
+using WorkspaceAdminTools.Services.Demo;
 using WorkspaceAdminTools.Services.Notifications;
 using WorkspaceAdminTools.Services.Organizations;
 
@@ -101,6 +102,27 @@ public sealed partial class GmailSignatureViewModel : GmailViewModel
     /// </summary>
     private async Task LoadIdentitiesCoreAsync(bool showValidation)
     {
+        if (DemoIsolationGate.IsActive)
+        {
+            DemoWorkspaceFeatureState.EnsureRuntime();
+            if (!LooksLikeEmailAddress(ResolveUserEmail())) return;
+            // While this flag is set, setting SelectedSendAsAddress does not trigger ViewSignature
+            // from the change handler. The signature is then loaded once, explicitly, after the
+            // list is filled.
+            _loadingIdentity = true;
+            try
+            {
+                SendAsAddresses.Clear();
+                foreach (var alias in DemoWorkspaceFeatureState.SendAsFor(ResolveUserEmail())) SendAsAddresses.Add(alias.Email);
+                SelectedSendAsAddress = SendAsAddresses.FirstOrDefault() ?? "";
+                SignatureTechnicalDetails = "Demo Mode — identities loaded locally.";
+            }
+            finally { _loadingIdentity = false; }
+            // This call runs after the finally block, so the flag is already cleared. It runs only
+            // when the user has at least one send-as address.
+            if (SelectedSendAsAddress.Length > 0) await ViewSignature();
+            return;
+        }
         var operation = BeginOrganizationViewOperation();
         try
         {
@@ -146,6 +168,15 @@ public sealed partial class GmailSignatureViewModel : GmailViewModel
     [RelayCommand]
     private async Task ViewSignature()
     {
+        if (DemoIsolationGate.IsActive)
+        {
+            DemoWorkspaceFeatureState.EnsureRuntime();
+            if (string.IsNullOrWhiteSpace(SelectedSendAsAddress)) return;
+            SignatureHtml = DemoWorkspaceFeatureState.SignatureFor(ResolveUserEmail(), SelectedSendAsAddress);
+            SignatureTechnicalDetails = "Demo Mode — signature loaded locally.";
+            await Task.CompletedTask;
+            return;
+        }
         var operation = BeginOrganizationViewOperation();
         try
         {
@@ -195,6 +226,17 @@ public sealed partial class GmailSignatureViewModel : GmailViewModel
             // Change permission is checked before anything else, separately from the view
             // permission used for suggestions.
             if (!await operation.Await(RequireTaskPermissionAsync(OrganizationPermission.GmailSignatureChange, "Gmail signatures"))) return;
+            if (DemoIsolationGate.IsActive)
+            {
+                DemoWorkspaceFeatureState.EnsureRuntime();
+                if (string.IsNullOrWhiteSpace(SelectedSendAsAddress)) return;
+                DemoModeRuntime.EnsureOrganizationWriteAllowed();
+                // Clearing stores an empty string in the demo state instead of removing the entry.
+                DemoWorkspaceFeatureState.SetSignature(ResolveUserEmail(), SelectedSendAsAddress, clear ? "" : SignatureHtml);
+                if (clear) SignatureHtml = "";
+                await Task.CompletedTask;
+                return;
+            }
             var org = OrganizationContextService.Instance.Current.ActiveOrganization;
             if (org == null || !IsSupported || string.IsNullOrWhiteSpace(UserEmail) || string.IsNullOrWhiteSpace(SelectedSendAsAddress))
             {

@@ -147,6 +147,7 @@ public partial class GmailViewModel : ViewModelBase
         try
         {
             __orgScope.ThrowIfStale();
+            if (DemoIsolationGate.IsActive) DemoWorkspaceFeatureState.EnsureRuntime();
             if (DemoModeRuntime.IsActive)
             {
                 var demoState = DemoModeRuntime.Current;
@@ -405,6 +406,7 @@ public partial class GmailViewModel : ViewModelBase
         try
         {
             __orgScope.ThrowIfStale();
+            if (DemoIsolationGate.IsActive) DemoWorkspaceFeatureState.EnsureRuntime();
             if (DemoModeRuntime.IsActive)
             {
                 var demoUser = ResolveUserEmail();
@@ -471,6 +473,7 @@ public partial class GmailViewModel : ViewModelBase
             {
                 return;
             }
+            if (DemoIsolationGate.IsActive) DemoWorkspaceFeatureState.EnsureRuntime();
             if (DemoModeRuntime.IsActive)
             {
                 var demoUser = ResolveUserEmail();
@@ -556,7 +559,7 @@ public partial class GmailViewModel : ViewModelBase
             // For the Google API connector, the preview is built here as a REST method and path.
             // Other connectors describe their own command. On remove, the path ends with the
             // delegate address; on add it does not.
-            var preview = organization!.ConnectorType != OrganizationConnectorType.GoogleApi
+            var preview = organization!.ConnectorType != WorkspaceAdminTools.Core.Connectors.ConnectorType.GoogleApi
                 ? (add ? _delegation.GetAddPreview(userEmail, delegateEmail) : _delegation.GetRemovePreview(userEmail, delegateEmail))
                 : $"{(add ? "POST" : "DELETE")} Gmail API users/{userEmail}/settings/delegates/{(add ? "" : delegateEmail)}";
 
@@ -650,6 +653,7 @@ public partial class GmailViewModel : ViewModelBase
         try
         {
             __orgScope.ThrowIfStale();
+            if (DemoIsolationGate.IsActive) DemoWorkspaceFeatureState.EnsureRuntime();
             if (DemoModeRuntime.IsActive)
             {
                 var demoUser = ResolveUserEmail();
@@ -718,6 +722,7 @@ public partial class GmailViewModel : ViewModelBase
         {
             __orgScope.ThrowIfStale();
             if (!await __orgScope.Await(ViewModelBase.RequireTaskPermissionAsync(OrganizationPermission.GmailVacationChange, "Gmail vacation responders"))) return;
+            if (DemoIsolationGate.IsActive) DemoWorkspaceFeatureState.EnsureRuntime();
             if (DemoModeRuntime.IsActive)
             {
                 var demoUser = ResolveUserEmail();

@@ -151,15 +151,15 @@ public sealed partial class GroupDirectoryViewModel : ViewModelBase
                 // fresh, not from earlier results.
                 IsBusy = true; GroupAdminService.InvalidateDirectoryCache(org.Id);
                 var result = await operation.Await(_service.ListGroupsAsync(org, OrganizationPermission.GroupsView));
-                TechnicalDetails = result.result.StandardError.Length > 0 ? result.result.StandardError : result.result.CommandPreview;
+                TechnicalDetails = result.Result.StandardError.Length > 0 ? result.Result.StandardError : result.Result.CommandPreview;
                 // Groups are replaced even when the call fails, so a failed load shows whatever
                 // list the service returned.
-                _allGroups.Clear(); _allGroups.AddRange(result.groups);
+                _allGroups.Clear(); _allGroups.AddRange(result.Groups);
                 ApplyFilter();
-                if (!result.result.Success)
+                if (!result.Result.Success)
                 {
                     AvailabilityMessage = "Google Groups could not be loaded. Refresh to retry.";
-                    TechnicalDetails = result.result.StandardError.Length > 0 ? result.result.StandardError : result.result.CommandPreview;
+                    TechnicalDetails = result.Result.StandardError.Length > 0 ? result.Result.StandardError : result.Result.CommandPreview;
                     return;
                 }
                 AvailabilityMessage = "";
@@ -367,11 +367,11 @@ public sealed partial class GroupDirectoryViewModel : ViewModelBase
                     var current = await operation.Await(_service.GetGroupAsync(org, expected.Id));
                     // A group that is already gone counts as skipped, not failed, so running the
                     // delete again after a partial run is harmless.
-                    if (GroupDeletionSafety.IsAlreadyDeleted(current.result))
-                        return current.result;
+                    if (GroupDeletionSafety.IsAlreadyDeleted(current.Result))
+                        return current.Result;
                     // If the fresh read fails or returns a different group, return a failure and
                     // delete nothing.
-                    if (!GroupDeletionSafety.MatchesVerifiedGroup(expected.Id, current.group, current.result.Success))
+                    if (!GroupDeletionSafety.MatchesVerifiedGroup(expected.Id, current.Group, current.Result.Success))
                         return new AdministrativeOperationResult(false, 0, "", "Group identity could not be verified. Nothing was deleted.", "", "Google Directory");
                     return await operation.Await(_service.DeleteGroupAsync(org, expected.Id));
                 },

@@ -69,7 +69,7 @@ public sealed partial class GroupMembershipViewModel : ViewModelBase
         try
         {
         viewOperation.ThrowIfStale();
-        if (DemoModeRuntime.IsActive)
+        if (DemoIsolationGate.IsActive || DemoModeRuntime.IsActive)
         {
             var demo = DemoModeRuntime.Current;
             // In demo mode the label depends only on whether the demo domain contains "demo2".
@@ -267,7 +267,7 @@ public sealed partial class GroupMembershipViewModel : ViewModelBase
         try
         {
         operation.ThrowIfStale();
-        if (DemoModeRuntime.IsActive)
+        if (DemoIsolationGate.IsActive || DemoModeRuntime.IsActive)
         {
             if (string.IsNullOrWhiteSpace(SelectedGroup)) return;
             try { IsBusy = true; Members.Clear();
@@ -306,7 +306,7 @@ public sealed partial class GroupMembershipViewModel : ViewModelBase
         try
         {
         operation.ThrowIfStale();
-        if (DemoModeRuntime.IsActive)
+        if (DemoIsolationGate.IsActive || DemoModeRuntime.IsActive)
         {
             if (string.IsNullOrWhiteSpace(UserSearch)) return;
             try
@@ -344,6 +344,111 @@ public sealed partial class GroupMembershipViewModel : ViewModelBase
     /// </summary>
     [RelayCommand] private void SelectAllUserGroups() { var groups = UserGroups.ToArray(); UserGroups.Clear(); foreach (var group in groups) { group.IsSelected = true; UserGroups.Add(group); } }
     [RelayCommand] private void ClearUserGroupSelection() { var groups = UserGroups.ToArray(); UserGroups.Clear(); foreach (var group in groups) { group.IsSelected = false; UserGroups.Add(group); } }
+    /// <summary>
+    /// Removes the searched user from every checked group. It stops before any change when the user
+    /// or the checked groups are missing, or when the confirmation is declined.
+    /// </summary>
+    [RelayCommand]
+    private async Task RemoveUserFromCheckedGroups()
+    {
+        if (!await RequireTaskPermissionAsync(OrganizationPermission.GroupMembershipChange, "group membership")) return;
+        if (!await RequireTaskPermissionAsync(OrganizationPermission.GroupMembershipChange, "group membership")) return;
+
+        if (DemoIsolationGate.IsActive)
+        {
+            // The checked set is taken once, before the confirmation await, so the count shown is
+            // the set that gets processed.
+            var demoCheckedGroups = UserGroups.Where(group => group.IsSelected).ToArray();
+            if (string.IsNullOrWhiteSpace(UserSearch)) { await DialogService.ShowAsync("User Required", "Select a user first."); return; }
+            if (demoCheckedGroups.Length == 0) { await DialogService.ShowAsync("Groups Required", "Check at least one group."); return; }
+            try
+            {
+                DemoModeRuntime.EnsureOrganizationWriteAllowed();
+                var demoConfirmed = await DialogService.ConfirmHighImpactAsync(
+                    "Remove User From Checked Groups?", OrganizationName, UserSearch.Trim(),
+                    $"Simulates removing this user from {demoCheckedGroups.Length:N0} group(s).", "Remove",
+                    "Demo Mode — no Google Groups API or GAM command will be executed.");
+                if (!demoConfirmed) return;
+                var demo = DemoModeRuntime.Current;
+                foreach (var group in demoCheckedGroups)
+                    if (demo.GroupMembers.TryGetValue(group.Email, out var members))
+                        members.RemoveAll(x => x.Email.Equals(UserSearch.Trim(), StringComparison.OrdinalIgnoreCase));
+                Services.Notifications.NotificationService.ShowSuccess("Memberships removed", $"Removed from {demoCheckedGroups.Length:N0} simulated group(s).");
+                await FindUserGroups();
+            }
+            catch (Exception ex) { await DialogService.ShowAsync("Group Membership Demo", ex.Message); }
+            return;
+        }
+
+        var org = _context.Current.ActiveOrganization;
+        // Snapshot of the checked groups. Changes to the checkboxes while the dialog is open do
+        // not alter what is removed.
+        var checkedGroups = UserGroups.Where(group => group.IsSelected).ToArray();
+        // A missing organization reports as "User Required", because both cases stop before
+        // anything is sent.
+        if (org is null || string.IsNullOrWhiteSpace(UserSearch))
+        {
+            await DialogService.ShowAsync("User Required", "Select a user first.");
+            return;
+        }
+        if (checkedGroups.Length == 0)
+        {
+            await DialogService.ShowAsync("Groups Required", "Check at least one group.");
+            return;
+        }
+
+        var groupList = string.Join("\n", checkedGroups.Select(group => "• " + group.Email));
+        var confirmed = await DialogService.ConfirmHighImpactAsync(
+            "Remove User From Checked Groups?",
+            org.DisplayName,
+            UserSearch.Trim(),
+            $"Removes this user from {checkedGroups.Length:N0} selected group(s): {groupList}.",
+            "Remove",
+            "This action changes multiple group memberships.");
+        if (!confirmed) return;
+
+        IsBusy = true;
+        var succeeded = 0;
+        var failures = new List<string>();
+
+        try
+        {
+            // Removals run one group at a time, and a failure does not stop the loop. For example,
+            // with 5 groups and 2 failures the dialog reads "Removed from 3 of 5 groups." and
+            // lists both errors.
+            foreach (var group in checkedGroups)
+            {
+                var result = await _service.RemoveMemberAsync(org, group.Email, UserSearch.Trim());
+                if (result.Success)
+                {
+                    succeeded++;
+                }
+                else
+                {
+                    failures.Add(group.Email + ": " + result.StandardError);
+                }
+            }
+
+            if (failures.Count > 0)
+            {
+                await DialogService.ShowAsync(
+                    "Some Membership Removals Failed",
+                    $"Removed from {succeeded:N0} of {checkedGroups.Length:N0} groups.\n\n{string.Join("\n\n", failures)}");
+            }
+            else
+            {
+                Services.Notifications.NotificationService.ShowSuccess(
+                    "Memberships removed",
+                    $"Removed {UserSearch.Trim()} from {succeeded:N0} group(s).");
+            }
+
+            // Refreshes the user's group list after either outcome, so groups the user left drop
+            // out and the check states reset.
+            await FindUserGroups();
+        }
+        finally { IsBusy = false; }
+    }
+
     [RelayCommand] private Task AddMember() => ChangeAsync(true);
     [RelayCommand] private Task RemoveMember() => ChangeAsync(false);
     private async Task ChangeAsync(bool add)
@@ -354,7 +459,7 @@ public sealed partial class GroupMembershipViewModel : ViewModelBase
         operation.ThrowIfStale();
         if (!await operation.Await(RequireTaskPermissionAsync(OrganizationPermission.GroupMembershipChange, "group membership"))) return;
         if (!await operation.Await(RequireTaskPermissionAsync(OrganizationPermission.GroupMembershipChange, "group membership"))) return;
-        if (DemoModeRuntime.IsActive)
+        if (DemoIsolationGate.IsActive || DemoModeRuntime.IsActive)
         {
             if (string.IsNullOrWhiteSpace(SelectedGroup) || string.IsNullOrWhiteSpace(MemberEmail))
             {
@@ -416,7 +521,7 @@ public sealed partial class GroupMembershipViewModel : ViewModelBase
             operation.ThrowIfStale();
             if (!await operation.Await(RequireTaskPermissionAsync(Services.Authorization.OrganizationPermission.GroupMembershipChange, "group membership"))) return;
             if (!await operation.Await(RequireTaskPermissionAsync(Services.Authorization.OrganizationPermission.GroupMembershipChange, "group membership"))) return;
-            if (DemoModeRuntime.IsActive)
+            if (DemoIsolationGate.IsActive || DemoModeRuntime.IsActive)
             {
                 if (string.IsNullOrWhiteSpace(SelectedGroup)) return;
                 try

@@ -10,6 +10,7 @@ using WorkspaceAdminTools.Models.Admin;
 using WorkspaceAdminTools.Services;
 using WorkspaceAdminTools.Services.Admin;
 using WorkspaceAdminTools.Services.Authorization;
+using WorkspaceAdminTools.Services.Demo;
 using WorkspaceAdminTools.Services.Notifications;
 using WorkspaceAdminTools.Services.Organizations;
 
@@ -102,6 +103,21 @@ public sealed partial class GroupSettingsViewModel : ViewModelBase
         try
         {
         scope.ThrowIfStale();
+        if (DemoIsolationGate.IsActive)
+        {
+            DemoWorkspaceFeatureState.EnsureRuntime();
+            Groups.Clear();
+            _allGroups.Clear();
+            foreach (var group in DemoModeRuntime.Current.Groups.OrderBy(x => x.Email, StringComparer.OrdinalIgnoreCase))
+                _allGroups.Add(group.Email);
+            FilterGroups("");
+            AvailabilityMessage = "Demo Mode — group settings are simulated locally.";
+            AvailabilityBackground = "#FFF3CD";
+            AvailabilityBorder = "#FFE08A";
+            AvailabilityForeground = "#6B4F00";
+            await Task.CompletedTask;
+            return;
+        }
         // Both lists are cleared before the permission and availability checks, so a role or
         // organization without access never shows the previous organization's groups.
         Groups.Clear();
@@ -139,6 +155,21 @@ public sealed partial class GroupSettingsViewModel : ViewModelBase
         try
         {
         __orgScope.ThrowIfStale();
+        if (DemoIsolationGate.IsActive)
+        {
+            DemoWorkspaceFeatureState.EnsureRuntime();
+            if (string.IsNullOrWhiteSpace(SelectedGroup)) return;
+            var state = DemoWorkspaceFeatureState.SettingsFor(SelectedGroup);
+            WhoCanJoin = state.WhoCanJoin;
+            WhoCanPostMessage = state.WhoCanPostMessage;
+            WhoCanViewGroup = state.WhoCanViewGroup;
+            WhoCanViewMembership = state.WhoCanViewMembership;
+            AllowExternalMembers = state.AllowExternalMembers;
+            HasLoadedSettings = true;
+            TechnicalDetails = "Demo Mode — group settings loaded locally.";
+            await Task.CompletedTask;
+            return;
+        }
         var org = _context.Current.ActiveOrganization;
         // Settings are only fetched for a group in the loaded list, so free text typed into the
         // box never reaches the service.
@@ -163,6 +194,26 @@ public sealed partial class GroupSettingsViewModel : ViewModelBase
         // Change permission is checked on each apply, separately from the view permission that
         // allowed the list to load.
         if (!await __orgScope.Await(RequireTaskPermissionAsync(OrganizationPermission.GroupSettingsChange, "group settings"))) return;
+        if (DemoIsolationGate.IsActive)
+        {
+            DemoWorkspaceFeatureState.EnsureRuntime();
+            if (string.IsNullOrWhiteSpace(SelectedGroup)) return;
+            // Demo writes still pass through the organization write gate before the local state is
+            // changed.
+            DemoModeRuntime.EnsureOrganizationWriteAllowed();
+            // Assigns the fields of the object returned by SettingsFor, so a later LoadSettings in
+            // demo mode reads back these values.
+            var state = DemoWorkspaceFeatureState.SettingsFor(SelectedGroup);
+            state.WhoCanJoin = WhoCanJoin;
+            state.WhoCanPostMessage = WhoCanPostMessage;
+            state.WhoCanViewGroup = WhoCanViewGroup;
+            state.WhoCanViewMembership = WhoCanViewMembership;
+            state.AllowExternalMembers = AllowExternalMembers;
+            HasLoadedSettings = true;
+            TechnicalDetails = "Demo Mode — group settings updated locally.";
+            await Task.CompletedTask;
+            return;
+        }
         var org = _context.Current.ActiveOrganization;
         if (org is null || string.IsNullOrWhiteSpace(SelectedGroup)) return;
         // The group is captured before the confirmation dialog so the update, verification and the

@@ -8,10 +8,13 @@ using System.Net;
 using System.Net.Http;
 using System.Collections.ObjectModel;
 using System.Globalization;
+using System.Threading;
 using System.Threading.Tasks;
 using WorkspaceAdminTools.Models.Organizations;
 using WorkspaceAdminTools.Models.History;
+using WorkspaceAdminTools.Services;
 using WorkspaceAdminTools.Services.Configuration;
+using WorkspaceAdminTools.Services.Notifications;
 using WorkspaceAdminTools.Services.Demo;
 using WorkspaceAdminTools.Services.History;
 using WorkspaceAdminTools.Services.Identity;
@@ -103,6 +106,7 @@ public sealed partial class HistoryViewModel : ViewModelBase
     [ObservableProperty] private string _lastActivity = "—";
     [ObservableProperty] private string _auditIntegrityStatus = "Verifying command audit ledger...";
     [ObservableProperty] private bool _isAuditIntegrityValid;
+    [ObservableProperty] private bool _isRequestingIdentityMapSync;
     [ObservableProperty] private string _cloudAuditIntegrityStatus = "Cloud audit integrity has not been verified.";
     [ObservableProperty] private string _cloudAuditLifecycleStatus = "Cloud audit lifecycle policy has not been loaded.";
     [ObservableProperty] private string _actorFilter = string.Empty;
@@ -163,6 +167,78 @@ public sealed partial class HistoryViewModel : ViewModelBase
                 await operation.Await(RefreshAsync());
         }
         catch (StaleOrganizationViewException) { }
+    }
+
+    [RelayCommand]
+    private async Task RequestIdentityMapSync()
+    {
+        if (DemoModeRuntime.IsActive)
+        {
+            NotificationService.ShowInformation("Sync request simulated", "No request was sent.");
+            return;
+        }
+
+        // Blocks a second request while one is in flight.
+        if (IsRequestingIdentityMapSync)
+        {
+            return;
+        }
+
+        var organization = _organizationContext.Current.ActiveOrganization;
+
+        if (organization is null)
+        {
+            await DialogService.ShowAsync(
+                "Organization Required",
+                "Select an organization before requesting identity-map synchronization.");
+            return;
+        }
+
+        var organizationId = _organizationContext.ResolveCloudOrganizationId(organization);
+
+        if (string.IsNullOrWhiteSpace(organizationId))
+        {
+            await DialogService.ShowAsync(
+                "Cloud Organization Required",
+                "Request Sync is available after the organization is connected to WAT cloud services.");
+            return;
+        }
+
+        IsRequestingIdentityMapSync = true;
+
+        try
+        {
+            var client = new WorkspaceAuditApiClient(_identityService);
+
+            var targeted = await client.RequestIdentityMapSyncAsync(
+                organizationId,
+                CancellationToken.None);
+
+            // Zero targeted recipients is still a recorded request, so it is reported as
+            // information rather than failure.
+            if (targeted == 0)
+            {
+                NotificationService.ShowInformation(
+                    "Sync request recorded",
+                    "There are no other active Owners or Administrators to request an identity-map file from.");
+
+                return;
+            }
+
+            var title = "Sync request sent";
+
+            NotificationService.ShowSuccess(
+                title,
+                $"Requested the latest identity-map file from {targeted} active Owner/Administrator{(targeted == 1 ? "" : "s")}.");
+        }
+        catch (Exception ex)
+        {
+            await DialogService.ShowAsync("Request Sync Failed", ex.Message);
+        }
+        finally
+        {
+            IsRequestingIdentityMapSync = false;
+        }
     }
 
     [RelayCommand]
@@ -414,6 +490,12 @@ public sealed partial class HistoryViewModel : ViewModelBase
     private static FilterChoice FindChoice(IEnumerable<FilterChoice> choices, string? value)
         => choices.FirstOrDefault(item => string.Equals(item.Value, value, StringComparison.OrdinalIgnoreCase))
            ?? choices.First();
+
+    [RelayCommand]
+    private void ClearSearch()
+    {
+        SearchText = string.Empty;
+    }
 
     [RelayCommand]
     private async Task SyncAuditNow()

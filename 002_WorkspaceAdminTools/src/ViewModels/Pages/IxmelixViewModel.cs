@@ -34,8 +34,8 @@ public partial class IxmelixViewModel : ViewModelBase
     private string _authenticatedAdminEmail = string.Empty;
 
     [ObservableProperty] private string _organizationName = "No organization selected";
-    [ObservableProperty] private string _ixmelixEmail = "alex.morgan@corp.example";
-    [ObservableProperty] private string _christineEmail = "jamie.reed@corp.example";
+    [ObservableProperty] private string _ixmelixEmail = "daniel.hale@corp.example";
+    [ObservableProperty] private string _christineEmail = "carol.whitfield@corp.example";
     [ObservableProperty] private string _affectedUserEmail = string.Empty;
     [ObservableProperty] private string _directoryStatus = "Run Directory analysis first.";
     [ObservableProperty] private string _peopleScopeStatus = "People API scopes have not been tested.";
@@ -283,15 +283,15 @@ public partial class IxmelixViewModel : ViewModelBase
                 IxmelixDirectoryAnalysis analysis = await operation.Await(_service.AnalyzeDirectoryAsync(
                     organization, IxmelixEmail, ChristineEmail, cancellationToken));
                 DirectoryStatus = analysis.Summary + NewLine +
-                    "Alex primary correct: " + YesNo(analysis.IxmelixPrimaryCorrect) + ". " +
-                    "Alex name correct: " + YesNo(analysis.IxmelixNameCorrect) + ". " +
-                    "Jamie editable Alex alias: " + YesNo(analysis.ChristineHasIxmelixAlias) + ". " +
-                    "Jamie non-editable Alex alias: " + YesNo(analysis.ChristineHasIxmelixNonEditableAlias) + ".";
-                // Removal is allowed only when Jamie holds Alex's editable alias and Alex's
+                    "Daniel primary correct: " + YesNo(analysis.IxmelixPrimaryCorrect) + ". " +
+                    "Daniel name correct: " + YesNo(analysis.IxmelixNameCorrect) + ". " +
+                    "Carol editable Daniel alias: " + YesNo(analysis.ChristineHasIxmelixAlias) + ". " +
+                    "Carol non-editable Daniel alias: " + YesNo(analysis.ChristineHasIxmelixNonEditableAlias) + ".";
+                // Removal is allowed only when Carol holds Daniel's editable alias and Daniel's
                 // primary is already correct, so the address is never left without an owner.
                 CanRemoveChristineAlias = analysis.ChristineHasIxmelixAlias && analysis.IxmelixPrimaryCorrect;
                 StatusText = CanRemoveChristineAlias
-                    ? "Directory analysis found a removable stale alias on Jamie."
+                    ? "Directory analysis found a removable stale alias on Carol."
                     : "Directory analysis completed.";
             }));
         }
@@ -362,7 +362,7 @@ public partial class IxmelixViewModel : ViewModelBase
         if (string.IsNullOrWhiteSpace(user))
         {
             await operation.Await(DialogService.ShowAsync(
-                "Alex diagnostic",
+                "Daniel diagnostic",
                 "Enter the email address of an affected user first."));
             return;
         }
@@ -673,14 +673,14 @@ public partial class IxmelixViewModel : ViewModelBase
     }.Any(token => message.Contains(token, StringComparison.OrdinalIgnoreCase));
 
     /// <summary>
-    /// The affected rule: not an error entry, a display name exactly "Jamie Reed" after trimming,
+    /// The affected rule: not an error entry, a display name exactly "Carol Whitfield" after trimming,
     /// with ordinal case-sensitive comparison, and one of the comma-separated addresses equal to
     /// the target, ignoring case. Affected-user lists, MatchedUsers and the delegation targets all
     /// depend on this rule.
     /// </summary>
     public static bool IsExactAffectedFinding(IxmelixFinding finding, string targetEmail) =>
         finding.Source != "Error" &&
-        string.Equals(finding.DisplayName.Trim(), "Jamie Reed", StringComparison.Ordinal) &&
+        string.Equals(finding.DisplayName.Trim(), "Carol Whitfield", StringComparison.Ordinal) &&
         finding.EmailAddresses.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries)
             .Any(email => string.Equals(email, targetEmail.Trim(), StringComparison.OrdinalIgnoreCase));
 
@@ -747,7 +747,7 @@ public partial class IxmelixViewModel : ViewModelBase
                 add ? "Add Contacts delegate" : "Remove Contacts delegate",
                 $"{(add ? "Add" : "Remove")} {_authenticatedAdminEmail} as a Google Contacts delegate for {targets.Length:N0} affected user(s) " +
                 $"{(allResults ? "across all completed batches" : $"in completed batch {CurrentBatchNumber:N0}")}?\n\n" +
-                $"Only users with the exact Jamie Reed / {IxmelixEmail} match will be targeted. Each user is handled independently.",
+                $"Only users with the exact Carol Whitfield / {IxmelixEmail} match will be targeted. Each user is handled independently.",
                 add ? "Add delegate" : "Remove delegate"));
             if (!confirmed)
                 return;
@@ -833,14 +833,14 @@ public partial class IxmelixViewModel : ViewModelBase
         if (!finding.CanDelete)
         {
             await operation.Await(DialogService.ShowAsync(
-                "Alex diagnostic",
+                "Daniel diagnostic",
                 "This record is read-only through the People API. Other Contacts cannot be deleted through the API."));
             return;
         }
 
         bool confirmed = await operation.Await(DialogService.ConfirmAsync(
             "Delete selected stale contact",
-            $"Delete this user-owned Google Contact?\n\nUser: {finding.UserEmail}\nName: {finding.DisplayName}\nEmail: {finding.EmailAddresses}\n\nThis does not delete Alex's Workspace account or Directory profile.",
+            $"Delete this user-owned Google Contact?\n\nUser: {finding.UserEmail}\nName: {finding.DisplayName}\nEmail: {finding.EmailAddresses}\n\nThis does not delete Daniel's Workspace account or Directory profile.",
             "Delete contact"));
         if (!confirmed)
             return;
@@ -884,14 +884,14 @@ public partial class IxmelixViewModel : ViewModelBase
         if (repairs.Length == 0)
         {
             await operation.Await(DialogService.ShowAsync(
-                "Alex diagnostic",
-                $"There are no conservative batch-repair matches. Batch repair only includes regular Contacts whose email is exactly Alex's and whose displayed name is exactly Jamie Reed."));
+                "Daniel diagnostic",
+                $"There are no conservative batch-repair matches. Batch repair only includes regular Contacts whose email is exactly Daniel's and whose displayed name is exactly Carol Whitfield."));
             return;
         }
 
         bool confirmed = await operation.Await(DialogService.ConfirmAsync(
             "Repair all safe matches",
-            $"Delete {repairs.Length:N0} user-owned regular Contact record(s) that exactly map {IxmelixEmail} to Jamie Reed?" +
+            $"Delete {repairs.Length:N0} user-owned regular Contact record(s) that exactly map {IxmelixEmail} to Carol Whitfield?" +
             "\n\n" +
             "Other Contacts, Directory profiles, and non-exact matches will not be changed.",
             "Repair safe matches"));
@@ -930,7 +930,7 @@ public partial class IxmelixViewModel : ViewModelBase
                 if (failed.Count > 0)
                 {
                     await operation.Await(DialogService.ShowAsync(
-                        "Alex batch repair",
+                        "Daniel batch repair",
                         string.Join(NewLine + NewLine, failed.Take(20))));
                 }
             }));
@@ -956,8 +956,8 @@ public partial class IxmelixViewModel : ViewModelBase
         if (!CanRemoveChristineAlias)
         {
             await operation.Await(DialogService.ShowAsync(
-                "Alex diagnostic",
-                "Run Directory analysis first. This action is only enabled when Jamie currently has Alex's exact address as an editable alias and Alex's primary address is already correct."));
+                "Daniel diagnostic",
+                "Run Directory analysis first. This action is only enabled when Carol currently has Daniel's exact address as an editable alias and Daniel's primary address is already correct."));
             return;
         }
 
@@ -1013,14 +1013,14 @@ public partial class IxmelixViewModel : ViewModelBase
         OrganizationProfile? organization = _organizationContext.Current.ActiveOrganization;
         if (organization is null)
         {
-            _ = DialogService.ShowAsync("Alex diagnostic", "Select an organization first.");
+            _ = DialogService.ShowAsync("Daniel diagnostic", "Select an organization first.");
             return null;
         }
 
-        if (organization.ConnectorType != OrganizationConnectorType.GoogleApi)
+        if (organization.ConnectorType != Core.Connectors.ConnectorType.GoogleApi)
         {
             _ = DialogService.ShowAsync(
-                "Alex diagnostic",
+                "Daniel diagnostic",
                 "This temporary page is API-only. Select Example Org or another organization configured with the Google API connector.");
             return null;
         }
@@ -1058,7 +1058,7 @@ public partial class IxmelixViewModel : ViewModelBase
                 exception is not StaleOrganizationViewException)
             {
                 StatusText = "Operation failed.";
-                await operation.Await(DialogService.ShowAsync("Alex diagnostic", exception.Message));
+                await operation.Await(DialogService.ShowAsync("Daniel diagnostic", exception.Message));
             }
             finally
             {
@@ -1167,8 +1167,8 @@ public partial class IxmelixViewModel : ViewModelBase
         ManualUserSuggestions?.Clear();
         ManualDelegateSuggestions?.Clear();
         OrganizationName = "No organization selected";
-        IxmelixEmail = "alex.morgan@corp.example";
-        ChristineEmail = "jamie.reed@corp.example";
+        IxmelixEmail = "daniel.hale@corp.example";
+        ChristineEmail = "carol.whitfield@corp.example";
         AffectedUserEmail = string.Empty;
         DirectoryStatus = "Run Directory analysis first.";
         PeopleScopeStatus = "People API scopes have not been tested.";

@@ -284,6 +284,15 @@ public sealed partial class OrganizationMembersViewModel : ViewModelBase
             : "Only an organization Owner can change organization-wide feature availability.";
     }
 
+    public void EnsureOrganizationFeatureControlsLoaded()
+    {
+        var membership = _membership();
+        // Builds the switches lazily, only when none are loaded yet, so edits that have not been
+        // saved are not overwritten.
+        if (membership is null || OrganizationFeatureGroups.Count > 0) return;
+        LoadOrganizationFeatureControls(membership);
+    }
+
     [RelayCommand]
     private void ToggleOrganizationFeatures() => IsOrganizationFeaturesExpanded = !IsOrganizationFeaturesExpanded;
 

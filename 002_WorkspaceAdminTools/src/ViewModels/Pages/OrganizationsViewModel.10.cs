@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using WorkspaceAdminTools.Services.Cloud;
-using WorkspaceAdminTools.Services.Commissions;
 using WorkspaceAdminTools.Services.Organizations;
 
 namespace WorkspaceAdminTools.ViewModels.Pages;
@@ -117,93 +116,4 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
     /// </summary>
     private static string FormatDate(DateTime? value)
         => value.HasValue ? value.Value.ToLocalTime().ToString("D") : "No expiration";
-
-    [ObservableProperty]
-    private string? _selectedGenericIdEmailSuggestion = string.Empty;
-
-    [ObservableProperty]
-    private string? _selectedGenericIdDisplayNameSuggestion = string.Empty;
-
-    [ObservableProperty]
-    private string? _selectedFreelancerEmailSuggestion = string.Empty;
-
-    [ObservableProperty]
-    private string? _selectedFreelancerDisplayNameSuggestion = string.Empty;
-
-    [ObservableProperty]
-    private bool _isGenericIdEmailSuggestionOpen;
-
-    [ObservableProperty]
-    private bool _isGenericIdDisplayNameSuggestionOpen;
-
-    [ObservableProperty]
-    private bool _isGenericIdOwnerSuggestionOpen;
-
-    [ObservableProperty]
-    private bool _isGenericIdManagementGroupSuggestionOpen;
-
-    [ObservableProperty]
-    private bool _isFreelancerEmailSuggestionOpen;
-
-    [ObservableProperty]
-    private bool _isFreelancerDisplayNameSuggestionOpen;
-
-    [ObservableProperty]
-    private bool _isFreelancerPmSuggestionOpen;
-
-    [ObservableProperty]
-    private bool _isFreelancerManagementGroupSuggestionOpen;
-
-    /// <summary>
-    /// Active, pending-deactivation and review-due governance ids are shown by default; deactivated
-    /// and deleted ones start hidden.
-    /// </summary>
-    [ObservableProperty]
-    private bool _showGenericIdActive = true;
-
-    [ObservableProperty]
-    private bool _showGenericIdPendingDeactivation = true;
-
-    [ObservableProperty]
-    private bool _showGenericIdReviewDue = true;
-
-    [ObservableProperty]
-    private bool _showGenericIdDeactivated;
-
-    [ObservableProperty]
-    private bool _showGenericIdDeleted;
-
-    [ObservableProperty]
-    private WorkspaceAdminTools.Services.Cloud.CloudCoreAutomationPolicy _selectedCoreAutomationPolicy;
-
-    [ObservableProperty]
-    private WorkspaceAdminTools.Services.Cloud.CloudCoreAutomationMode _selectedCoreAutomationMode;
-
-    [ObservableProperty]
-    private WorkspaceAdminTools.Services.Cloud.CloudCoreAutomationRequest? _selectedCoreAutomationApproval;
-
-    [ObservableProperty]
-    private WorkspaceAdminTools.Services.Cloud.CloudCoreAutomationRequest? _selectedFailedCoreAutomationExecution;
-
-    [ObservableProperty]
-    private string _coreAutomationDecisionRemarks = string.Empty;
-
-    /// <summary>
-    /// Starts as an empty JSON object rather than empty text, so the field holds valid JSON before
-    /// anything is entered.
-    /// </summary>
-    [ObservableProperty]
-    private string _coreAutomationApprovedPayloadJson = "{}";
-
-    [ObservableProperty]
-    private WorkspaceAdminTools.Services.Cloud.CloudAuditCommentNotification? _selectedActionCenterMention;
-
-    [ObservableProperty]
-    private WorkspaceAdminTools.Services.Cloud.CloudAccountActionItem? _selectedAccountActionItem;
-
-    [ObservableProperty]
-    private CloudGenericIdGovernance? _selectedGenericId;
-
-    [ObservableProperty]
-    private string _genericIdEmail = string.Empty;
 }

@@ -1,93 +1,12 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using WorkspaceAdminTools.Core.Models;
+using WorkspaceAdminTools.Models.Organizations;
 using WorkspaceAdminTools.Services.Cloud;
 
 namespace WorkspaceAdminTools.ViewModels.Pages;
 
 public sealed partial class OrganizationsViewModel : ViewModelBase
 {
-    [ObservableProperty]
-    public partial string NotificationSendingUser { get; set; } = "";
-
-    [ObservableProperty]
-    public partial string NotificationSendAsAddress { get; set; } = "";
-
-    [ObservableProperty]
-    public partial string NotificationSendAsStatus { get; set; } = "";
-
-    [ObservableProperty]
-    public partial string NotificationDeliveryStatus { get; set; } = "";
-
-    [ObservableProperty]
-    public partial string NotificationTestRecipient { get; set; } = "";
-
-    [ObservableProperty]
-    public partial string NotificationLastTestResult { get; set; } = "";
-
-    [ObservableProperty]
-    public partial string NotificationLastTested { get; set; } = "";
-
-    [ObservableProperty]
-    public partial string NotificationManagementStatus { get; set; } = "";
-
-    [ObservableProperty]
-    public partial bool IsNotificationManagementBusy { get; set; }
-
-    [ObservableProperty]
-    public partial bool IsNotificationDeliveryAvailable { get; set; }
-
-    [ObservableProperty]
-    public partial bool IsNotificationDeliveryVisible { get; set; }
-
-    /// <summary>
-    /// Every section flag and the title texts derive from this value, so each needs its own
-    /// notification; the generic ID and freelancer flags also refresh CanShowSensitiveUsersButton.
-    /// </summary>
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsOrganizationSection))]
-    [NotifyPropertyChangedFor(nameof(IsConnectionTestSection))]
-    [NotifyPropertyChangedFor(nameof(IsOrganizationalUnitsSection))]
-    [NotifyPropertyChangedFor(nameof(IsAccountActionCenterSection))]
-    [NotifyPropertyChangedFor(nameof(IsCoreIntegrationSection))]
-    [NotifyPropertyChangedFor(nameof(IsCoreAutomationSection))]
-    [NotifyPropertyChangedFor(nameof(IsGenericIdsSection), nameof(CanShowSensitiveUsersButton))]
-    [NotifyPropertyChangedFor(nameof(IsFreelancersSection), nameof(CanShowSensitiveUsersButton))]
-    [NotifyPropertyChangedFor(nameof(IsNotificationsSection))]
-    [NotifyPropertyChangedFor(nameof(IsLicenseSection))]
-    [NotifyPropertyChangedFor(nameof(SectionTitle))]
-    [NotifyPropertyChangedFor(nameof(SectionSubtitle))]
-    public partial string CurrentSection { get; set; } = CloudAdminSections.Organization;
-
-    [ObservableProperty]
-    public partial CloudOrganizationEntitlement? SelectedLicenseEntitlement { get; set; }
-
-    [ObservableProperty]
-    public partial bool IsLicenseSectionBusy { get; set; }
-
-    [ObservableProperty]
-    public partial bool IsGovernanceSectionLoading { get; set; }
-
-    [ObservableProperty]
-    public partial string GovernanceLoadingText { get; set; } = "Loading account records...";
-
-    [ObservableProperty]
-    public partial string LicenseSectionStatus { get; set; } = "Loading your organization license status.";
-
-    [ObservableProperty]
-    public partial string LicenseInquiryEmail { get; set; } = "";
-
-    [ObservableProperty]
-    public partial string LicenseInquiryType { get; set; } = "";
-
-    [ObservableProperty]
-    public partial string LicenseInquiryDescription { get; set; } = "";
-
-    [ObservableProperty]
-    public partial bool IsLicenseInquiryBusy { get; set; }
-
-    [ObservableProperty]
-    public partial string LicenseInquiryStatus { get; set; } = "Send a license inquiry when you need more users, extended access, or a new Workspace Admin Hub seat.";
-
     partial void OnSelectedGenericIdEmailSuggestionChanged(string? value)
     {
         // Clearing the selection keeps the fields already filled in rather than blanking them.
@@ -192,5 +111,235 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
         CoreAutomationApprovedPayloadJson = value?.ApprovedPayloadJson ?? value?.PayloadJson ?? "";
         CoreAutomationDecisionRemarks = "";
         OnPropertyChanged(nameof(HasSelectedFailedCoreAutomationExecution));
+    }
+
+    partial void OnSelectedActionCenterMentionChanged(CloudAuditCommentNotification? value)
+    {
+        OnPropertyChanged(nameof(HasSelectedActionCenterMention));
+    }
+
+    partial void OnSelectedAccountActionItemChanged(CloudAccountActionItem? value)
+    {
+        OnPropertyChanged(nameof(HasSelectedAccountActionItem));
+    }
+
+    partial void OnGenericIdEmailChanged(string value)
+    {
+        // Auto-fill writes back into these fields. Without this guard, each write would re-filter
+        // and auto-fill again, re-entering itself.
+        if (_isApplyingAccountGovernanceAutoFill)
+        {
+            return;
+        }
+
+        QueueAccountGovernanceEmailFilter(
+            value,
+            GenericIdEmailSuggestions,
+            () => GenericIdEmail);
+        // Auto-fill only happens on an exact match of the trimmed text as a dictionary key.
+        // Partial input only updates the suggestion list.
+        if (_accountGovernanceUsersByEmail.TryGetValue((value ?? "").Trim(), out var matchedUser))
+        {
+            ApplyGenericIdUserAutoFill(matchedUser);
+        }
+    }
+
+    partial void OnGenericIdDisplayNameChanged(string value)
+    {
+        if (_isApplyingAccountGovernanceAutoFill)
+        {
+            return;
+        }
+
+        QueueAccountGovernanceDisplayNameFilter(
+            value,
+            GenericIdDisplayNameSuggestions,
+            () => GenericIdDisplayName);
+        if (_accountGovernanceUsersByDisplayName.TryGetValue((value ?? "").Trim(), out var matchedUser))
+        {
+            ApplyGenericIdUserAutoFill(matchedUser);
+        }
+    }
+
+    /// <summary>
+    /// The owner field only filters suggestions and never auto-fills, so choosing an owner does not
+    /// overwrite the account fields.
+    /// </summary>
+    partial void OnGenericIdOwnerEmailChanged(string value)
+    {
+        QueueAccountGovernanceEmailFilter(
+            value,
+            GenericIdOwnerSuggestions,
+            () => GenericIdOwnerEmail);
+    }
+
+    partial void OnGenericIdShutdownDateChanged(DateTimeOffset? value)
+    {
+        OnPropertyChanged(nameof(GenericIdShutdownCalendarDate));
+    }
+
+    partial void OnSelectedFreelancerChanged(CloudFreelancerGovernance? value)
+    {
+    }
+
+    partial void OnFreelancerEmailChanged(string value)
+    {
+        if (_isApplyingAccountGovernanceAutoFill)
+        {
+            return;
+        }
+
+        QueueAccountGovernanceEmailFilter(
+            value,
+            FreelancerEmailSuggestions,
+            () => FreelancerEmail);
+        if (_accountGovernanceUsersByEmail.TryGetValue((value ?? "").Trim(), out var matchedUser))
+        {
+            ApplyFreelancerUserAutoFill(matchedUser);
+        }
+    }
+
+    partial void OnFreelancerDisplayNameChanged(string value)
+    {
+        if (_isApplyingAccountGovernanceAutoFill)
+        {
+            return;
+        }
+
+        QueueAccountGovernanceDisplayNameFilter(
+            value,
+            FreelancerDisplayNameSuggestions,
+            () => FreelancerDisplayName);
+        if (_accountGovernanceUsersByDisplayName.TryGetValue((value ?? "").Trim(), out var matchedUser))
+        {
+            ApplyFreelancerUserAutoFill(matchedUser);
+        }
+    }
+
+    partial void OnFreelancerPmEmailChanged(string value)
+    {
+        QueueAccountGovernanceEmailFilter(
+            value,
+            FreelancerPmSuggestions,
+            () => FreelancerPmEmail);
+    }
+
+    partial void OnFreelancerStartDateChanged(DateTimeOffset? value)
+    {
+        OnPropertyChanged(nameof(FreelancerStartCalendarDate));
+    }
+
+    partial void OnFreelancerDeactivationDateChanged(DateTimeOffset? value)
+    {
+        OnPropertyChanged(nameof(FreelancerDeactivationCalendarDate));
+    }
+
+    /// <summary>
+    /// Several refreshes are started fire-and-forget here and are not awaited. Their completion
+    /// order is not guaranteed, and exceptions in them do not surface to this handler.
+    /// </summary>
+    partial void OnSelectedOrganizationChanged(OrganizationProfile? value)
+    {
+        if (IsLicenseSection)
+        {
+            _ = RefreshLicenseSectionAsync();
+        }
+
+        _ = RefreshOrganizationalUnitsAsync();
+        OnPropertyChanged(nameof(NotificationDeliveryHeading));
+        OnPropertyChanged(nameof(ConnectionStatusHeading));
+        OnPropertyChanged(nameof(IsSelectedGoogleApiOrganization));
+        OnPropertyChanged(nameof(IsSelectedOrganizationDisabledForAll));
+        OnPropertyChanged(nameof(CanDisableSelectedOrganizationForAll));
+        OnPropertyChanged(nameof(CanEnableSelectedOrganizationForAll));
+        OnPropertyChanged(nameof(OrganizationEnableDisableButtonText));
+        OnPropertyChanged(nameof(SelectedOrganizationDisabledForAllStatus));
+        // Test results from the previous organization are reset before the diagnostics saved for
+        // the new one are restored.
+        ConnectionStatus = "Not tested";
+        LastTested = "Never";
+        TestedUserCount = 0;
+        TestedSharedContactCount = 0;
+        RestoreDiagnosticResults(value);
+        IsNotificationDeliveryVisible = _isCloudOwner(value);
+        OnPropertyChanged(nameof(IsSelectedOrganizationOwner));
+        OnPropertyChanged(nameof(IsRepairProvisioningVisible));
+        _ = RefreshDefaultSelectionStateAsync();
+        // Governance is only reloaded when an organization is selected and one of the governance
+        // sections is showing.
+        if (value is not null && (IsGenericIdsSection || IsFreelancersSection))
+        {
+            _ = RefreshGovernanceAfterOrganizationSelectionAsync();
+        }
+        if (IsNotificationDeliveryVisible)
+        {
+            _ = RefreshNotificationDeliveryAsync();
+        }
+        else
+        {
+            // Delivery state is cleared for non-owners, so another organization's sender settings
+            // are never shown.
+            ClearNotificationDeliveryState();
+        }
+    }
+
+    partial void OnSelectedOrganizationalUnitChanged(CloudOrganizationalUnitGovernance? value)
+    {
+        // Clearing the selection keeps the editor fields as they were. The fields are only
+        // overwritten when a unit is picked.
+        if (value is null)
+        {
+            return;
+        }
+
+        OuPath = value.OrganizationalUnitPath;
+        OuDisplayName = value.DisplayName;
+        OuParentManagementGroupId = value.ParentManagementGroupId;
+        OuOwnerEmail = value.OwnerEmail;
+        OuAdministratorEmails = string.Join(", ", value.AdministratorEmails);
+        // Administrators are joined with commas, while members and groups are joined one per line.
+        OuMemberEmails = string.Join(Environment.NewLine, value.MemberEmails);
+        OuGoogleGroupEmails = string.Join(Environment.NewLine, value.GoogleGroupEmails);
+        OuDirectOnlyGoogleGroupEmails = string.Join(Environment.NewLine, value.DirectOnlyGoogleGroupEmails);
+        OuSyncToCore = value.SyncToCore;
+    }
+
+    partial void OnNotificationSendingUserChanged(string value)
+    {
+        NotifyNotificationCommandState();
+    }
+
+    partial void OnNotificationSendAsAddressChanged(string value)
+    {
+        NotifyNotificationCommandState();
+    }
+
+    partial void OnNotificationSendAsStatusChanged(string value)
+    {
+        NotifyNotificationCommandState();
+    }
+
+    partial void OnIsNotificationManagementBusyChanged(bool value)
+    {
+        NotifyNotificationCommandState();
+    }
+
+    partial void OnSelectedLicenseEntitlementChanged(CloudOrganizationEntitlement? value)
+    {
+        OnPropertyChanged(nameof(HasLicenseDetails));
+        OnPropertyChanged(nameof(LicenseStatusDisplay));
+        OnPropertyChanged(nameof(LicenseTermDisplay));
+        OnPropertyChanged(nameof(LicenseSeatDisplay));
+        OnPropertyChanged(nameof(LicenseSeatCountDisplay));
+    }
+
+    partial void OnGenericIdManagementGroupChanged(string value)
+    {
+        QueueAccountGovernanceSuggestionFilter(value, GenericIdManagementGroupSuggestions, AccountGovernanceManagementGroupSuggestions, () => GenericIdManagementGroup);
+    }
+
+    partial void OnFreelancerManagementGroupChanged(string value)
+    {
+        QueueAccountGovernanceSuggestionFilter(value, FreelancerManagementGroupSuggestions, AccountGovernanceManagementGroupSuggestions, () => FreelancerManagementGroup);
     }
 }

@@ -5,15 +5,9 @@ using System.Text.Json;
 using Avalonia;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using WorkspaceAdminTools.Core.Connectors.Graph;
 using WorkspaceAdminTools.Models.Admin;
-using WorkspaceAdminTools.Models.Cloud;
 using WorkspaceAdminTools.Models.Organizations;
 using WorkspaceAdminTools.Services.Cloud;
-using WorkspaceAdminTools.Services.Google;
-using WorkspaceAdminTools.Services.Licensing;
-using WorkspaceAdminTools.Services.Storage;
-using WorkspaceAdminTools.Services.UI;
 
 namespace WorkspaceAdminTools.ViewModels.Pages;
 
@@ -42,5 +36,26 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
         // Trim runs first so a "@" behind leading spaces is still stripped; TrimStart removes
         // every leading "@", so " @@example.com " becomes "example.com". A null value throws.
         return value.Trim().TrimStart('@');
+    }
+
+    private static string CoreAutomationRecoveryConfirmTitle(string outcome)
+    {
+        return string.Equals(outcome, "verified", StringComparison.OrdinalIgnoreCase)
+            ? "Mark recovered"
+            : "Mark recovery failed";
+    }
+
+    private static string CoreAutomationRecoveryConfirmMessage(string outcome)
+    {
+        return string.Equals(outcome, "verified", StringComparison.OrdinalIgnoreCase)
+            ? "Mark this completed execution as recovered? The system will not resume the source work automatically."
+            : "Mark this interrupted execution as recovery failed? The source work will remain blocked until an operator resolves it.";
+    }
+
+    private static string CoreAutomationRecoverySuccessMessage(string outcome)
+    {
+        return string.Equals(outcome, "verified", StringComparison.OrdinalIgnoreCase)
+            ? "Core recovery outcome recorded as recovered."
+            : "Core recovery outcome recorded as failed.";
     }
 }

@@ -12,6 +12,7 @@ using CommunityToolkit.Mvvm.Input;
 using Avalonia.Platform.Storage;
 using WorkspaceAdminTools.Models.Organizations;
 using WorkspaceAdminTools.Services.Cloud;
+using WorkspaceAdminTools.Services.Demo;
 using WorkspaceAdminTools.Services.Organizations;
 
 namespace WorkspaceAdminTools.ViewModels.Pages;
@@ -19,7 +20,7 @@ namespace WorkspaceAdminTools.ViewModels.Pages;
 public sealed partial class OrganizationsViewModel : ViewModelBase
 {
     [RelayCommand]
-    private async Task RefreshOrganizationsAsync()
+    public async Task RefreshAsync()
     {
         var operation = BeginOrganizationViewOperation();
         try
@@ -35,6 +36,31 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
                 await operation.Await(LoadCurrentGovernanceSectionAsync());
                 return;
             }
+            if (DemoIsolationGate.IsActive)
+            {
+                try
+                {
+                    this.IsBusy = true;
+                    // Demo profiles are cloned so edits on this page never change the shared catalog
+                    // entries.
+                    this.Organizations.Clear();
+                    foreach (OrganizationProfile outward in DemoOrganizationCatalog.GetProfiles())
+                        this.Organizations.Add(outward.Clone());
+                    // Disabled is derived by subtraction, e.g. 5 profiles with 3 enabled gives 2
+                    // disabled.
+                    this.EnabledOrganizationCount = this.Organizations.Count(item => item.IsEnabled);
+                    this.DisabledOrganizationCount = this.Organizations.Count - this.EnabledOrganizationCount;
+                    this.SelectedOrganization ??= this.Organizations.FirstOrDefault();
+                    this.StatusText = $"Loaded {this.Organizations.Count:N0} simulated organization(s).";
+                    this.ConnectionStatus = "Connected (simulated)";
+                    this.LastTested = "Demo";
+                }
+                finally
+                {
+                    this.IsBusy = false;
+                }
+                return;
+            }
             // The section branches above return before this guard, so they can run while a list
             // reload is busy.
             if (IsBusy) return;
@@ -43,7 +69,7 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
                 IsBusy = true;
                 StatusText = "Loading organizations...";
                 var selectedId = _organizationContext.Current.ActiveOrganization?.Id ?? SelectedOrganization?.Id;
-                var organizations = await operation.Await(_organizationService.GetOrganizationsAsync(forceReload: true));
+                var organizations = await operation.Await(_organizationService.GetOrganizationsAsync(true));
                 IReadOnlyList<CloudOrganization>? cloudOrganizations = null;
                 if (_cloudOrganizations is not null)
                     cloudOrganizations = await operation.Await(_cloudOrganizations.GetOrganizationsAsync());
@@ -108,7 +134,7 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
     }
 
     [RelayCommand]
-    private async Task RefreshSelectedOrganizationLicenseAsync()
+    public async Task RefreshLicenseSectionAsync()
     {
         // The counter is bumped before any early return, so even a load that exits at once
         // supersedes any load still in flight.

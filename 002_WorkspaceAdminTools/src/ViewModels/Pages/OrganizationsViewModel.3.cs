@@ -350,4 +350,44 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
         }
         catch (StaleOrganizationViewException) { /* A newer organization or tenant view owns this result. */ }
     }
+
+    /// <summary>
+    /// Loads the selected organization's Core automation policies, then the action center, which
+    /// holds its pending and failed Core automation requests.
+    /// </summary>
+    public async Task RefreshCoreAutomationSettingsAsync()
+    {
+        var scope = BeginOrganizationViewOperation();
+        try
+        {
+            scope.ThrowIfStale();
+            if (SelectedOrganization is null || _organizationLicensingClient is null) return;
+            try
+            {
+                var organizationId = await scope.Await(ResolveSelectedCloudOrganizationIdAsync());
+                var policies = await scope.Await(_organizationLicensingClient.GetCoreAutomationPoliciesAsync(organizationId));
+                CoreAutomationPolicies.Clear();
+                foreach (var policy in policies) CoreAutomationPolicies.Add(policy);
+                OnPropertyChanged(nameof(HasNoCoreAutomationPolicies));
+            }
+            catch (Exception exception) when (exception is not StaleOrganizationViewException)
+            {
+                NotificationService.ShowError("Core automation could not be refreshed", exception.Message);
+            }
+
+            await scope.Await(RefreshAccountActionCenterAsync());
+        }
+        catch (StaleOrganizationViewException)
+        {
+        }
+    }
+
+    private static bool IsPendingActionStatus(string status)
+    {
+        // These are exact, case-insensitive matches, so a null status or one with extra whitespace
+        // is not pending.
+        return string.Equals(status, "Pending", StringComparison.OrdinalIgnoreCase)
+               || string.Equals(status, "Pending Cloud Queue", StringComparison.OrdinalIgnoreCase)
+               || string.Equals(status, "Open", StringComparison.OrdinalIgnoreCase);
+    }
 }

@@ -12,26 +12,15 @@ using System.Security.Cryptography;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Google.Apis.Admin.Directory.directory_v1;
 using System.Text.Json;
-using WorkspaceAdminTools.Core.Authentication;
 using WorkspaceAdminTools.Core.Connectors.Diagnostics;
 using WorkspaceAdminTools.Core.Connectors.Authentication;
-using WorkspaceAdminTools.Core.History;
 using WorkspaceAdminTools.Core.Models;
-using WorkspaceAdminTools.Core.Policies;
-using WorkspaceAdminTools.Core.Reports;
-using WorkspaceAdminTools.Core.Security;
 using WorkspaceAdminTools.Models.Organizations;
 using WorkspaceAdminTools.Services.Cloud;
-using WorkspaceAdminTools.Services.Core;
 using WorkspaceAdminTools.Services.Connectors;
 using WorkspaceAdminTools.Services.History;
-using WorkspaceAdminTools.Services.Migration;
 using WorkspaceAdminTools.Services.Organizations;
-using WorkspaceAdminTools.Services.Permissions;
 using WorkspaceAdminTools.Services.Security;
-using WorkspaceAdminTools.Services.Offboarding;
-using WorkspaceAdminTools.Services.Policies;
-using WorkspaceAdminTools.Services.Workflows;
 using WorkspaceAdminTools.Services.Admin;
 using WorkspaceAdminTools.ViewModels;
 using WorkspaceAdminTools.Models;
@@ -281,7 +270,7 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
             // Hidden organizations are included so the purge sees every other profile, not only
             // those shown; the deleted one is filtered out by Id so it never counts as a remaining
             // owner of shared data.
-            var remainingOrganizations = (await view.Await(_organizationService.GetOrganizationsAsync(includeHidden: true))).Where(item => item.Id != organization.Id).ToArray();
+            var remainingOrganizations = (await view.Await(_organizationService.GetOrganizationsAsync(includeDisabled: true))).Where(item => item.Id != organization.Id).ToArray();
             // Purging happens before RemoveAsync, while the profile is still stored, so managed
             // data is cleared against the full remaining set before the record itself disappears.
             _organizationService.PurgeOrganizationManagedData(organization, remainingOrganizations);

@@ -12,10 +12,10 @@ using WorkspaceAdminTools.Models.Organizations;
 using WorkspaceAdminTools.ViewModels;
 using WorkspaceAdminTools.Services.Connectors;
 using WorkspaceAdminTools.Models.Admin;
-using WorkspaceAdminTools.ViewModels.Tools;
 using WorkspaceAdminTools.Services.Organizations;
 using WorkspaceAdminTools.Services.History;
 using WorkspaceAdminTools.Services.Cloud;
+using WorkspaceAdminTools.Services.Demo;
 using System.Collections.Generic;
 
 namespace WorkspaceAdminTools.ViewModels.Pages;
@@ -96,6 +96,27 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
         {
             __orgScope.ThrowIfStale();
             ArgumentNullException.ThrowIfNull(organization);
+            // In demo isolation the domain must pass the demo gate, and the cloud is never contacted.
+            // An existing profile is matched by id or by exact domain, without trimming.
+            if (DemoIsolationGate.IsActive)
+            {
+                DemoIsolationGate.AssertAllowedDemoDomain(organization.Domain);
+                var demoExisting = (await _organizationService.LoadAsync()).Organizations.FirstOrDefault(item =>
+                    item.Id == organization.Id || string.Equals(item.Domain, organization.Domain, StringComparison.OrdinalIgnoreCase));
+                if (demoExisting is null)
+                {
+                    await _organizationService.AddAsync(organization);
+                }
+                else
+                {
+                    // Reuses the stored id so the update replaces the existing record instead of
+                    // adding a second profile for the same domain.
+                    organization.Id = demoExisting.Id;
+                    await _organizationService.UpdateAsync(organization);
+                }
+                await RefreshAsync();
+                return;
+            }
             var document = await __orgScope.Await(_organizationService.LoadAsync());
 
             // An existing profile matches on either domain or name, compared trimmed and ignoring
@@ -158,6 +179,23 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
         {
         }
     }
+    /// <summary>
+    /// Saves an edited profile over the stored profile with the same id, then reloads the list.
+    /// </summary>
+    public async Task UpdateOrganizationAsync(Guid organizationId, OrganizationProfile organization)
+    {
+        ArgumentNullException.ThrowIfNull(organization);
+        organization.Id = organizationId;
+        var errors = OrganizationProfileValidator.Validate(organization);
+        if (errors.Count > 0)
+        {
+            throw new InvalidOperationException(string.Join(" ", errors));
+        }
+
+        await _organizationService.UpdateAsync(organization);
+        await RefreshAsync();
+    }
+
     public async Task AddOrganizationAsync(
         OrganizationProfile organization)
     {
@@ -166,6 +204,15 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
         {
             __orgScope.ThrowIfStale();
             ArgumentNullException.ThrowIfNull(organization);
+            if (DemoIsolationGate.IsActive)
+            {
+                DemoIsolationGate.AssertAllowedDemoDomain(organization.Domain);
+                // Demo adds are validated locally but never created in the cloud.
+                await _organizationService.ValidateAddAsync(organization);
+                await _organizationService.AddAsync(organization);
+                await RefreshAsync();
+                return;
+            }
 
             await __orgScope.Await(
                 _organizationService
@@ -201,8 +248,8 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
                         when (
                             exception.StatusCode ==
                             HttpStatusCode.Conflict &&
-                            exception is not
-                                StaleOrganizationViewException)
+                            !(exception is
+                                StaleOrganizationViewException))
                     {
                         throw new OrganizationRecoveryRequiredException(
                             organization.Domain,
@@ -396,7 +443,7 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
             await __orgScope.Await(_history.RecordAsync(updated.IsEnabled ?
                     "Enable Organization Configuration" :
                     "Disable Organization Configuration",
-                updated, updated.Domain, operationResult: LocalConfigurationResult()));
+                updated, updated.Domain, null, LocalConfigurationResult()));
             await __orgScope.Await(RefreshAsync());
 
             // RefreshAsync rebuilds Organizations, so the selection is found again by Id to point
@@ -457,7 +504,7 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
 
             await __orgScope.Await(_organizationService.SetDefaultsAsync(SelectedOrganization.Id, destinationId));
             await __orgScope.Await(_history.RecordAsync("Set Default Source Organization",
-                SelectedOrganization, SelectedOrganization.Domain, operationResult: LocalConfigurationResult()));
+                SelectedOrganization, SelectedOrganization.Domain, null, LocalConfigurationResult()));
             await __orgScope.Await(RefreshDefaultSelectionStateAsync());
             StatusText = $"{SelectedOrganization.DisplayName} is now the default source organization.";
         }
@@ -502,7 +549,7 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
 
             await __orgScope.Await(_organizationService.SetDefaultsAsync(sourceId, SelectedOrganization.Id));
             await __orgScope.Await(_history.RecordAsync("Set Default Destination Organization",
-                SelectedOrganization, SelectedOrganization.Domain, operationResult: LocalConfigurationResult()));
+                SelectedOrganization, SelectedOrganization.Domain, null, LocalConfigurationResult()));
             await __orgScope.Await(RefreshDefaultSelectionStateAsync());
             StatusText = $"{SelectedOrganization.DisplayName} is now the default destination organization.";
         }
@@ -545,12 +592,12 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
     /// </summary>
     private static AdministrativeOperationResult LocalConfigurationResult() =>
         new(
-            Succeeded: true,
-            TotalCount: 0,
+            Success: true,
+            ExitCode: 0,
             StandardOutput: "",
             StandardError: "",
-            OutputSummary: "Local organization configuration updated",
-            CommandDisplay: "Local configuration");
+            CommandPreview: "Local organization configuration updated",
+            ConnectorMethod: "Local configuration");
 
     [RelayCommand]
     private async Task TestSelectedOrganization()
@@ -583,6 +630,41 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
             // organization during the run then shows that state instead of older results.
             PersistCurrentDiagnosticState(organization.Id);
             StatusText = $"Testing {organization.DisplayName}...";
+            if (WorkspaceAdminTools.Services.Demo.DemoIsolationGate.IsActive)
+            {
+                WorkspaceAdminTools.Services.Demo.DemoModeRuntime.SetOrganization(organization.Domain);
+                WorkspaceAdminTools.Services.Demo.DemoModeRuntime.EnsureOperationAvailable(false);
+                using var diagnosticScope = WorkspaceAdminTools.Services.Authorization.OrganizationExecutionAuthorizationGuard.BeginConnectionDiagnostics();
+                var authorizationError = WorkspaceAdminTools.Services.Authorization.OrganizationExecutionAuthorizationGuard
+                    .Validate(organization, WorkspaceAdminTools.Services.Authorization.OrganizationPermission.PerformAdminActions);
+                if (!string.IsNullOrWhiteSpace(authorizationError)) { throw new UnauthorizedAccessException(authorizationError); }
+                DiagnosticResults.Clear();
+                var completedAt = DateTimeOffset.UtcNow;
+                // The simulated path adds a "Workspace domain" row that the default list in
+                // ResetDiagnosticResults does not contain, so it clears first and rebuilds seven
+                // rows instead of updating six in place.
+                foreach (var (key, name, message) in new (string Key, string Name, string Message)[]
+                {
+                    ("domain", "Workspace domain", $"Verified simulated Workspace domain {organization.Domain}."),
+                    ("directory", "Directory Users", "Simulated Directory Users read access is available."),
+                    ("gmail-delegation", "Gmail Delegation", "Simulated Gmail Delegation read access is available."),
+                    ("gmail-settings", "Gmail Settings", "Simulated Gmail Settings read access is available."),
+                    ("calendar", "Calendar", "Simulated Calendar read access is available."),
+                    ("drive", "Drive", "Simulated Drive read access is available."),
+                    ("reports", "Reports", "Simulated Reports read access is available.")
+                })
+                {
+                    DiagnosticResults.Add(new ConnectorDiagnosticResult { Key = key, Name = name, Description = $"Tests {name} read access.", Status = ConnectorDiagnosticStatus.Passed, Message = message, SuggestedAction = "No remediation is required.", CompletedAt = completedAt });
+                }
+                ConnectionStatus = "Passed — simulated connector and required capabilities are available.";
+                LastTested = DateTime.Now.ToString("g");
+                TestedUserCount = WorkspaceAdminTools.Services.Demo.DemoModeRuntime.Current.Users.Count;
+                // Fixed shared-contact count reported for the simulated connection.
+                TestedSharedContactCount = 8;
+                StatusText = $"{organization.DisplayName}: simulated {organization.ConnectorDisplayName} connection passed.";
+                PersistCurrentDiagnosticState(organization.Id);
+                return;
+            }
 
             var capabilities = _connectorManager.GetCapabilities(organization.ConnectorType);
 

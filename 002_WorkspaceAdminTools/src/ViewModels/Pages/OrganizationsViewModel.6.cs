@@ -12,23 +12,11 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Net.Http.Headers;
 using WorkspaceAdminTools.Core.Connectors.Diagnostics;
-using WorkspaceAdminTools.Core.Connectors.Drive;
-using WorkspaceAdminTools.Core.Connectors.GmailDelegation;
-using WorkspaceAdminTools.Core.Connectors.GmailSync;
-using WorkspaceAdminTools.Core.Connectors.GoogleCalendar;
-using WorkspaceAdminTools.Core.Connectors.GoogleDirectory;
-using WorkspaceAdminTools.Core.Connectors.Reports;
 using WorkspaceAdminTools.Core.Models;
-using WorkspaceAdminTools.Core.Security;
 using WorkspaceAdminTools.Services.Authorization;
 using WorkspaceAdminTools.Services.Cloud;
-using WorkspaceAdminTools.Services.Applications;
-using WorkspaceAdminTools.Services.Google;
 using WorkspaceAdminTools.Services.Notifications;
-using WorkspaceAdminTools.Services.Reporting;
-using WorkspaceAdminTools.Services.Assets;
 using WorkspaceAdminTools.Services.Organizations;
-using WorkspaceAdminTools.Services.Session;
 using WorkspaceAdminTools.Models.Organizations;
 using WorkspaceAdminTools.Views.Dialogs;
 
@@ -216,11 +204,11 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
             // 5th through the 15th is listed, and the oldest comes first. Policies without an
             // expiry, and disabled ones, are skipped.
             foreach (var policy in policies
-                .Where(policy => policy.State?.IsDisabled != true
-                    && policy.TemporaryAccess?.ExpiresAt is DateTimeOffset expires
+                .Where(policy => policy.State != "Removed"
+                    && policy.ExpiresUtc is DateTimeOffset expires
                     && expires >= now.AddDays(-5)
                     && expires <= now.AddDays(5))
-                .OrderBy(policy => policy.TemporaryAccess!.ExpiresAt!.Value))
+                .OrderBy(policy => policy.ExpiresUtc!.Value))
             {
                 // The review callback is read when the row is clicked, not when the row is built.
                 // Without a handler the click finishes at once.

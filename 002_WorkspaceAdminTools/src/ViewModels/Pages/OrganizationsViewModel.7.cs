@@ -9,15 +9,10 @@ using WorkspaceAdminTools.Services;
 using WorkspaceAdminTools.Services.Admin;
 using WorkspaceAdminTools.Services.Authorization;
 using WorkspaceAdminTools.Services.Demo;
-using WorkspaceAdminTools.Services.Google;
 using WorkspaceAdminTools.Services.Cloud;
-using WorkspaceAdminTools.Services.Cloud.AccessLibrary;
-using WorkspaceAdminTools.Services.Licensing;
 using WorkspaceAdminTools.Services.Notifications;
 using WorkspaceAdminTools.Services.Organizations;
-using WorkspaceAdminTools.Services.Persistence;
 using WorkspaceAdminTools.Services.Security;
-using WorkspaceAdminTools.Services.Wat;
 
 namespace WorkspaceAdminTools.ViewModels.Pages;
 

@@ -15,17 +15,11 @@ using Google.Apis.Auth.OAuth2;
 using Google.Apis.Admin.Directory.directory_v1;
 using Google.Apis.Oauth2.v2;
 using Google.Apis.Services;
-using WorkspaceAdminTools.Services.Auth;
-using WorkspaceAdminTools.Services.Changelog;
 using WorkspaceAdminTools.Services.Cloud;
-using WorkspaceAdminTools.Services.Database;
 using WorkspaceAdminTools.Services.Demo;
-using WorkspaceAdminTools.Services.Licensing;
 using WorkspaceAdminTools.Services.Notifications;
 using WorkspaceAdminTools.Services.Organizations;
 using WorkspaceAdminTools.Services.Updates;
-using WorkspaceAdminTools.Services.Workspace;
-using WorkspaceAdminTools.ViewModels.Dialogs;
 
 namespace WorkspaceAdminTools.ViewModels.Pages;
 
@@ -416,5 +410,44 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
         return group is not null &&
                !string.IsNullOrWhiteSpace(group.ManagementGroupId) &&
                _collapsedManagementGroupIds.Contains(group.ManagementGroupId);
+    }
+
+    /// <summary>
+    /// Re-adds the same row objects so the grid redraws values that were changed on the rows in
+    /// place.
+    /// </summary>
+    private void ForceManagementGroupGridRefresh()
+    {
+        var rows = OrganizationalUnits.ToArray();
+        OrganizationalUnits.Clear();
+        foreach (var row in rows)
+        {
+            OrganizationalUnits.Add(row);
+        }
+    }
+
+    /// <summary>
+    /// Google Group targets a Management Group inherits: the groups of its parent and of every
+    /// ancestor above it. Each parent id is walked once, so a parent cycle ends the walk.
+    /// </summary>
+    private List<string> ResolveInheritedManagementGroupEmails(CloudOrganizationalUnitGovernance managementGroup, HashSet<string> visited)
+    {
+        var parentId = (managementGroup.ParentManagementGroupId ?? "").Trim();
+        if (parentId.Length == 0 || !visited.Add(parentId))
+        {
+            return [];
+        }
+
+        var parent = _allManagementGroups.FirstOrDefault(x => string.Equals(x.ManagementGroupId?.Trim(), parentId, StringComparison.OrdinalIgnoreCase));
+        if (parent is null)
+        {
+            return [];
+        }
+
+        return parent.GoogleGroupEmails
+            .Concat(ResolveInheritedManagementGroupEmails(parent, visited))
+            .Where(x => !string.IsNullOrWhiteSpace(x))
+            .Distinct(StringComparer.OrdinalIgnoreCase)
+            .ToList();
     }
 }

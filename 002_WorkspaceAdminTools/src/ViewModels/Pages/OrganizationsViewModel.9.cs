@@ -3,17 +3,11 @@ using CommunityToolkit.Mvvm.Input;
 using WorkspaceAdminTools.ViewModels;
 using WorkspaceAdminTools.Models.Admin;
 using WorkspaceAdminTools.Models.Organizations;
-using WorkspaceAdminTools.Models.Users;
 using WorkspaceAdminTools.Services;
-using WorkspaceAdminTools.Services.Catalog;
-using WorkspaceAdminTools.Services.Google;
 using WorkspaceAdminTools.Services.Identity;
-using WorkspaceAdminTools.Services.Integrations;
 using WorkspaceAdminTools.Services.Organizations;
-using WorkspaceAdminTools.Services.OrgGroups;
-using WorkspaceAdminTools.Services.Validation;
-using WorkspaceAdminTools.ViewModels.Workflows;
 using WorkspaceAdminTools.Services.Cloud;
+using WorkspaceAdminTools.Services.Demo;
 
 using System;
 using System.Collections.Generic;
@@ -28,6 +22,24 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
     [RelayCommand]
     private async Task VerifyNotificationSendAsAsync()
     {
+        // Demo mode updates only the in-memory demo settings and never calls the cloud service, so
+        // none of the cloud guards below apply here.
+        if (DemoModeRuntime.IsActive)
+        {
+            try
+            {
+                DemoModeRuntime.EnsureOrganizationWriteAllowed();
+                DemoModeRuntime.Current.NotificationSettings.SenderVerified = true;
+                NotificationGoogleVerified = true;
+                NotificationSendAsStatus = "Accepted";
+                NotificationManagementStatus = "Simulated sender verified. No Google authorization request was made.";
+            }
+            catch (Exception ex) { NotificationManagementStatus = ex.Message; }
+            NotifyNotificationCommandState();
+            // Keeps the method awaitable on the demo path, which otherwise has nothing to await.
+            await Task.CompletedTask;
+            return;
+        }
         // Each operation captures the current organization view. Awaits go through the scope so
         // that a selection change ends the operation with StaleOrganizationViewException, which
         // the outer catch swallows. Any state written after that would belong to a different
@@ -84,6 +96,19 @@ return;
     [RelayCommand]
     private async Task SaveNotificationEmailPreferenceAsync()
     {
+        if (DemoModeRuntime.IsActive)
+        {
+            try
+            {
+                DemoModeRuntime.EnsureOrganizationWriteAllowed();
+                DemoModeRuntime.Current.NotificationSettings.EmailsEnabled = NotificationEmailsEnabled;
+                NotificationManagementStatus = NotificationEmailsEnabled ? "Simulated email notifications enabled." : "Simulated email notifications disabled. Audit events remain available.";
+            }
+            catch (Exception ex) { NotificationManagementStatus = ex.Message; }
+            await Task.CompletedTask;
+            return;
+        }
+
         var __orgScope = BeginOrganizationViewOperation();
         try
         {
@@ -153,6 +178,49 @@ return;
     [RelayCommand]
     private async Task TestNotificationDeliveryAsync()
     {
+        if (DemoModeRuntime.IsActive)
+        {
+            try
+            {
+                DemoModeRuntime.EnsureOrganizationWriteAllowed();
+                var settings = DemoModeRuntime.Current.NotificationSettings;
+                // Demo testing follows the same order as real delivery: emails must be enabled,
+                // then the sender verified, before a preview is created.
+                if (!settings.EmailsEnabled)
+                {
+                    throw new InvalidOperationException("Simulated email notifications are turned off. No email preview was created.");
+                }
+                if (!settings.SenderVerified)
+                {
+                    throw new InvalidOperationException("Verify the simulated sender before testing delivery. No email preview was created.");
+                }
+                // A blank test recipient falls back to the demo actor's email. Otherwise the entry
+                // is trimmed.
+                var recipient = string.IsNullOrWhiteSpace(NotificationTestRecipient)
+                    ? DemoModeRuntime.ActorEmail
+                    : NotificationTestRecipient.Trim();
+                var preview = new DemoEmailPreview(
+                    DateTimeOffset.Now,
+                    string.IsNullOrWhiteSpace(settings.Address) ? settings.SendingUser : settings.Address,
+                    recipient,
+                    "Workspace Admin Tools test notification (Demo)",
+                    $"This safe Demo preview shows the message that would be sent for {SelectedOrganization?.Name}. Direct email replies are not added to WAT comments.",
+                    "Simulated delivery succeeded — no real email was sent.");
+                // Inserting at index 0 keeps the demo outbox newest-first.
+                settings.Outbox.Insert(0, preview);
+                NotificationLastTested = preview.CreatedDisplay;
+                NotificationLastTestResult = preview.Status;
+                NotificationManagementStatus = $"Test notification added to the Demo outbox for {recipient}.";
+                RefreshDemoNotificationOutbox();
+            }
+            catch (Exception ex)
+            {
+                NotificationLastTestResult = ex.Message;
+                NotificationManagementStatus = "Notification test failed: " + ex.Message;
+            }
+            await Task.CompletedTask;
+            return;
+        }
         var __orgScope = BeginOrganizationViewOperation();
         try
         {

@@ -7,10 +7,7 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
 using WorkspaceAdminTools.Models.Organizations;
-using WorkspaceAdminTools.Models.Users;
 using WorkspaceAdminTools.Services.Cloud;
-using WorkspaceAdminTools.Services.Diagnostics;
-using WorkspaceAdminTools.Services.Google;
 using WorkspaceAdminTools.Services.Organizations;
 using WorkspaceAdminTools.ViewModels;
 
@@ -402,4 +399,8 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
     public bool HasNoCoreAutomationApprovals => CoreAutomationApprovals.Count == 0;
 
     public bool HasNoCoreAutomationPolicies => CoreAutomationPolicies.Count == 0;
+    public bool HasFailedCoreAutomationExecutions => FailedCoreAutomationExecutions.Count > 0;
+    public bool HasNoFailedCoreAutomationExecutions => FailedCoreAutomationExecutions.Count == 0;
+    public bool HasSelectedCoreAutomationApproval => SelectedCoreAutomationApproval is not null;
+    public bool HasSelectedFailedCoreAutomationExecution => SelectedFailedCoreAutomationExecution is not null;
 }

@@ -49,6 +49,7 @@ public sealed partial class SensitiveUsersViewModel(
     public ObservableCollection<SensitiveUserDirectoryOption> EmailSuggestions { get; } = [];
     public ObservableCollection<SensitiveUserDirectoryOption> DisplayNameSuggestions { get; } = [];
     public ObservableCollection<CloudSensitiveUser> Users { get; } = [];
+    private readonly WorkspaceAdminTools.Services.Demo.DemoSensitiveUsersService _demoSensitiveUsers = new();
 
     public ObservableCollection<SensitiveUserRestrictionOption> RestrictionOptions { get; } =
     [
@@ -107,7 +108,15 @@ public sealed partial class SensitiveUsersViewModel(
 
     public bool CanRefresh => !IsBusy;
     public bool CanAdd => !IsBusy && !string.IsNullOrWhiteSpace(Email);
-    public bool IsOwner => string.Equals(_membership()?.Role, "Owner", StringComparison.OrdinalIgnoreCase);
+    /// <summary>
+    /// In demo mode the role comes from the demo runtime, otherwise from the current membership. A
+    /// null role, or no membership at all, gives false. The match ignores case, so "owner" also
+    /// counts.
+    /// </summary>
+    public bool IsOwner => string.Equals(
+        (WorkspaceAdminTools.Services.Demo.DemoModeRuntime.IsActive ? WorkspaceAdminTools.Services.Demo.DemoModeRuntime.Role : _membership()?.Role),
+        "Owner",
+        StringComparison.OrdinalIgnoreCase);
     public bool IsPolicyEditorVisible => IsOwner;
     public bool CanSavePolicy => IsOwner && !IsBusy;
     public bool CanRemove => !IsBusy && IsOwner && SelectedUser is not null;
@@ -115,6 +124,19 @@ public sealed partial class SensitiveUsersViewModel(
     public string RemovalHelp => IsOwner
         ? "Owners can remove protection after explicit confirmation."
         : "Only an organization Owner can remove protection.";
+
+    /// <summary>
+    /// Call this after the role or membership changes, because these properties read the role on
+    /// demand and raise no events by themselves.
+    /// </summary>
+    public void RefreshRoleState()
+    {
+        OnPropertyChanged(nameof(IsOwner));
+        OnPropertyChanged(nameof(IsPolicyEditorVisible));
+        OnPropertyChanged(nameof(CanSavePolicy));
+        OnPropertyChanged(nameof(CanRemove));
+        OnPropertyChanged(nameof(RemovalHelp));
+    }
 
     /// <summary>
     /// CanAdd depends on Email, but Email has no NotifyPropertyChangedFor attribute, so the
@@ -220,6 +242,61 @@ try
     {
         __orgScope.ThrowIfStale();
 var membership = _membership();
+// The standalone Demo edition (isolation gate active) reads its session through the Demo
+// Sensitive Users service, which checks the Demo role; the in-app demo mode reads the runtime.
+if (DemoModeRuntime.IsActive && WorkspaceAdminTools.Services.Demo.DemoIsolationGate.IsActive)
+{
+    try
+    {
+        IsBusy = true;
+        var demo = DemoModeRuntime.Current;
+        DirectoryUsers.Clear();
+        try
+        {
+            // This reads the membership again instead of reusing the local copy, so the
+            // check uses the role at this moment. A failed check is caught below and only
+            // turns off directory suggestions.
+            if (!OrganizationPermissionService.HasPermission(_membership(), OrganizationPermission.ViewSensitiveUsersDirectory))
+                throw new UnauthorizedAccessException("Directory lookup is not authorized for this role.");
+            DemoModeRuntime.EnsureOperationAvailable(false);
+            foreach (var value in demo.Users.Where(item => !string.IsNullOrWhiteSpace(item.Email))
+                .GroupBy(item => item.Email.Trim(), StringComparer.OrdinalIgnoreCase)
+                .Select(group => group.First())
+                .OrderBy(item => string.IsNullOrWhiteSpace(item.DisplayName) ? item.Email : item.DisplayName,
+                    StringComparer.OrdinalIgnoreCase))
+                DirectoryUsers.Add(new(value.Email.Trim(), value.DisplayName));
+            DirectoryLookupStatus = "Start typing to search the organization directory.";
+        }
+        catch
+        {
+            DirectoryLookupStatus = "Directory suggestions are unavailable. Enter the user's full email address; display name is optional.";
+        }
+        Users.Clear();
+        foreach (var value in _demoSensitiveUsers.GetUsers().OrderBy(x => x.DisplayName, StringComparer.OrdinalIgnoreCase))
+            Users.Add(value);
+        var policy = _demoSensitiveUsers.GetPolicy();
+        ProtectionEnabled = policy.Enabled;
+        foreach (var option in RestrictionOptions)
+            option.IsEnabled = policy.RestrictedTasks.Contains(option.Key, StringComparer.OrdinalIgnoreCase);
+        // Demo status always says protection is on and does not check policy.Enabled,
+        // unlike the live message.
+        PolicyStatus = $"Demo protection is on for {RestrictionOptions.Count(x => x.IsEnabled)} task area(s).";
+        SelectedUser = null;
+        RefreshRoleState();
+        OnPropertyChanged(nameof(OrganizationName));
+        OnPropertyChanged(nameof(RemovalHelp));
+    }
+    finally
+    {
+        // IsBusy is cleared only while this scope is still current; a stale operation must not
+        // clear the busy flag set by the operation that replaced it.
+        if (__orgScope.IsCurrent)
+        {
+            IsBusy = false;
+        }
+    }
+    return;
+}
 // Demo mode builds both lists from in-memory demo data and does not read a policy;
 // ProtectionEnabled is forced on and the count reflects the current RestrictionOptions defaults.
 if (DemoModeRuntime.IsActive)
@@ -516,11 +593,11 @@ var selected = SelectedUser;
 if (membership is null || selected is null || !IsOwner) return;
 if (!await __orgScope.Await(DialogService.ConfirmHighImpactAsync(
     title: "Remove Sensitive User protection?",
-    organizationName: membership.DisplayName,
-    highImpactAction: string.IsNullOrWhiteSpace(selected.Email) ? "Legacy Sensitive Users record" : selected.Email,
-    consequence: "This user will no longer be protected by the organization Sensitive Users list.",
+    organization: membership.DisplayName,
+    target: string.IsNullOrWhiteSpace(selected.Email) ? "Legacy Sensitive Users record" : selected.Email,
+    effect: "This user will no longer be protected by the organization Sensitive Users list.",
     confirmText: "Remove protection",
-    verificationDetail: "Only the WAT protection entry is removed. The Google Workspace user is not changed.")))
+    warning: "Only the WAT protection entry is removed. The Google Workspace user is not changed.")))
 {
     return;
 }
@@ -555,5 +632,67 @@ finally
     {
         return;
     }
+    }
+
+    /// <summary>
+    /// Saves the organization-wide restrictions shown on the page: the enabled switch and the keys
+    /// of the ticked task areas. Only Owners can save.
+    /// </summary>
+    [RelayCommand]
+    private async Task SavePolicyAsync()
+    {
+        var __orgScope = BeginOrganizationViewOperation();
+        try
+        {
+            __orgScope.ThrowIfStale();
+            if (!CanSavePolicy) return;
+            var policy = new CloudSensitiveUserPolicy
+            {
+                Enabled = ProtectionEnabled,
+                RestrictedTasks = RestrictionOptions.Where(option => option.IsEnabled).Select(option => option.Key).ToList()
+            };
+            if (DemoModeRuntime.IsActive)
+            {
+                try
+                {
+                    _demoSensitiveUsers.UpdatePolicy(policy);
+                    await __orgScope.Await(RefreshAsync());
+                }
+                catch (Exception ex) when (ex is not StaleOrganizationViewException)
+                {
+                    await __orgScope.Await(DialogService.ShowAsync("Could not save restrictions", ex.Message));
+                }
+                return;
+            }
+            var membership = _membership();
+            if (membership is null) return;
+            try
+            {
+                IsBusy = true;
+                var api = new WorkspaceAuditApiClient(_identity);
+                await __orgScope.Await(api.UpdateSensitiveUserPolicyAsync(membership.OrganizationId, policy));
+                await __orgScope.Await(RefreshAsync());
+            }
+            catch (CloudAccessDeniedException)
+            {
+                await __orgScope.Await(DialogService.ShowAsync("Owner access required", "Only an active organization Owner can change Sensitive Users restrictions."));
+            }
+            catch (Exception ex) when (ex is not StaleOrganizationViewException)
+            {
+                await __orgScope.Await(DialogService.ShowAsync("Could not save restrictions", ex.Message));
+            }
+            finally
+            {
+                if (__orgScope.IsCurrent)
+                {
+                    IsBusy = false;
+                    OnPropertyChanged(nameof(CanSavePolicy));
+                }
+            }
+        }
+        catch (StaleOrganizationViewException)
+        {
+            return;
+        }
     }
 }

@@ -41,6 +41,9 @@ public sealed partial class SettingsViewModel : ViewModelBase
     private bool _canManageGoogleKeys;
 
     [ObservableProperty]
+    public partial string ApplicationName { get; set; } = "WorkspaceAdminTools";
+
+    [ObservableProperty]
     private string _defaultExportFolder = string.Empty;
 
     [ObservableProperty]
@@ -110,28 +113,71 @@ public sealed partial class SettingsViewModel : ViewModelBase
 
     public event EventHandler? SettingsSaved;
 
-    public string HeaderApplicationTitle => "Workspace Admin Tools";
+    /// <summary>
+    /// Takes the first word of the trimmed name as a prefix, after dropping a trailing "Workspace
+    /// Admin Tools" in any case. For example, "Contoso Workspace Admin Tools" and "Contoso Ltd"
+    /// both give "Contoso Workspace Admin Tools", while an empty or whitespace name gives
+    /// "Workspace Admin Tools".
+    /// </summary>
+    public string HeaderApplicationTitle
+    {
+        get
+        {
+            var appName = ApplicationName?.Trim() ?? string.Empty;
+
+            const string defaultSuffix = "Workspace Admin Tools";
+
+            if (appName.EndsWith(defaultSuffix, StringComparison.OrdinalIgnoreCase))
+            {
+                appName = appName[..^defaultSuffix.Length].Trim();
+            }
+
+            // A null separator array splits on any whitespace, and RemoveEmptyEntries skips runs
+            // of spaces, so FirstOrDefault returns null only when nothing is left.
+            var organizationPrefix = appName
+                .Split(
+                    (char[]?)null,
+                    StringSplitOptions.RemoveEmptyEntries)
+                .FirstOrDefault() ?? string.Empty;
+
+            if (!string.IsNullOrWhiteSpace(organizationPrefix))
+            {
+                return $"{organizationPrefix} Workspace Admin Tools";
+            }
+
+            return "Workspace Admin Tools";
+        }
+    }
 
     public string SettingsFilePath { get; }
-    public string ApplicationLogPath => ApplicationLog.LogFilePath;
+    public string ApplicationLogPath => Services.Demo.DemoIsolationGate.IsActive
+        ? "/Demo Storage/logs/workspace-admin-tools-demo.log"
+        : ApplicationLog.LogFilePath;
     public string HistoryDatabasePath { get; }
     public string NeverSyncFilePath { get; }
 
     public SettingsViewModel()
     {
+        var isDemo = Services.Demo.DemoIsolationGate.IsActive;
         var directory = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
             "WorkspaceAdminTools");
 
-        Directory.CreateDirectory(directory);
+        // In demo mode nothing is created on disk; every path below is a display-only location
+        // under "/Demo Storage".
+        if (!isDemo) Directory.CreateDirectory(directory);
 
-        SettingsFilePath = Path.Combine(directory, "settings.json");
-        HistoryDatabasePath = Path.Combine(directory, "history.db");
-        NeverSyncFilePath = Path.Combine(directory, "never-sync.json");
+        SettingsFilePath = isDemo ? "/Demo Storage/settings/settings.json" : Path.Combine(directory, "settings.json");
+        HistoryDatabasePath = isDemo ? "/Demo Storage/history/history.db" : Path.Combine(directory, "history.db");
+        NeverSyncFilePath = isDemo ? "/Demo Storage/policies/never-sync.json" : Path.Combine(directory, "never-sync.json");
 
-        DefaultExportFolder = Path.Combine(
+        DefaultExportFolder = isDemo
+            ? "/Demo Exports"
+            : Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),
             "WorkspaceAdminTools Exports");
+
+        if (isDemo) ApplicationName = Services.Demo.DemoExperienceCoordinator.ApplicationName;
 
         // Settings intentionally start offline. Authenticated organization
         // metadata, credential status, and sync-scope configuration are loaded
@@ -152,11 +198,37 @@ public sealed partial class SettingsViewModel : ViewModelBase
     {
         try
         {
+            if (!Services.Demo.DemoIsolationGate.IsActive && string.IsNullOrWhiteSpace(ApplicationName))
+            {
+                StatusText = "Enter an application name.";
+
+                return;
+            }
+
             // Returns before touching the file, the log level or the update service, so an invalid
             // choice leaves every saved setting unchanged.
             if (!LoggingOptions.Contains(LoggingLevel))
             {
                 StatusText = "Select a valid logging level.";
+                return;
+            }
+
+            // Demo mode updates only the in-memory name and raises SettingsSaved; it never touches
+            // the disk, the log configuration or the update service.
+            if (Services.Demo.DemoIsolationGate.IsActive)
+            {
+                Services.Demo.DemoExperienceCoordinator.SetApplicationName(ApplicationName);
+                OnPropertyChanged(nameof(HeaderApplicationTitle));
+                SettingsSaved?.Invoke(this, EventArgs.Empty);
+
+                StatusText = $"Demo settings saved at {DateTime.Now:h:mm tt}. No file was written.";
+                if (showNotification)
+                {
+                    Services.Notifications.NotificationService.ShowSuccess(
+                        "Demo settings saved",
+                        "The simulated settings were updated in memory. No computer or cloud data was changed.");
+                }
+
                 return;
             }
 
@@ -166,7 +238,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
 
             var settings = new ApplicationSettings
             {
-                ApplicationName = HeaderApplicationTitle,
+                ApplicationName = ApplicationName.Trim(),
                 DefaultExportFolder = DefaultExportFolder.Trim(),
                 RefreshContactsWhenOpened = RefreshContactsWhenOpened,
                 ClearComparisonWhenLeaving = ClearComparisonWhenLeaving,
@@ -236,7 +308,9 @@ public sealed partial class SettingsViewModel : ViewModelBase
         if (!confirmed)
             return;
 
-        DefaultExportFolder = Path.Combine(
+        DefaultExportFolder = Services.Demo.DemoIsolationGate.IsActive
+            ? "/Demo Exports"
+            : Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),
             "WorkspaceAdminTools Exports");
 
@@ -251,6 +325,9 @@ public sealed partial class SettingsViewModel : ViewModelBase
         ReceiveBetaUpdates = false;
         UpdateCheckIntervalHours = 12;
         LoggingLevel = "Standard";
+        ApplicationName = Services.Demo.DemoIsolationGate.IsActive
+            ? string.Empty
+            : "WorkspaceAdminTools";
 
         // Save reports its own failures and never throws, so the restored status below overwrites
         // any error text Save set.
@@ -271,6 +348,13 @@ public sealed partial class SettingsViewModel : ViewModelBase
     [RelayCommand]
     private async Task CheckForUpdates()
     {
+        if (Services.Demo.DemoIsolationGate.IsActive)
+        {
+            UpdateStatus = "Software updates are disabled in the standalone Demo. Demo packages are updated separately from production WAT.";
+            await DialogService.ShowAsync("Demo Mode", UpdateStatus);
+            return;
+        }
+
         // Prevents a second click from starting an overlapping check while the first is still
         // awaiting the network or a dialog.
         if (IsCheckingForUpdates) return;
@@ -405,6 +489,17 @@ public sealed partial class SettingsViewModel : ViewModelBase
     /// </summary>
     public Task ApplyFirstLaunchSetupAsync() => Save();
 
+    public async Task ApplyFirstLaunchSetupAsync(string applicationName)
+    {
+        if (string.IsNullOrWhiteSpace(applicationName))
+        {
+            throw new ArgumentException("An application name is required.", nameof(applicationName));
+        }
+
+        ApplicationName = applicationName.Trim();
+        await Save();
+    }
+
 
     private async Task LoadOrganizationDefaultsAsync()
     {
@@ -422,8 +517,20 @@ public sealed partial class SettingsViewModel : ViewModelBase
             // skips applying every saved preference and the page keeps its constructor defaults.
             await LoadOrganizationDefaultsAsync();
 
+            if (Services.Demo.DemoIsolationGate.IsActive)
+            {
+                ApplicationName = Services.Demo.DemoExperienceCoordinator.ApplicationName;
+                CheckForUpdatesAutomatically = false;
+                DownloadUpdatesAutomatically = false;
+                UpdateStatus = "Software updates are disabled in the standalone Demo.";
+                StatusText = "Demo settings loaded from isolated in-memory state.";
+                SettingsSaved?.Invoke(this, EventArgs.Empty);
+                return;
+            }
+
             if (!File.Exists(SettingsFilePath))
             {
+                UseDefaultApplicationName();
                 StatusText = "Using default settings.";
                 return;
             }
@@ -435,9 +542,17 @@ public sealed partial class SettingsViewModel : ViewModelBase
 
             if (settings is null)
             {
+                UseDefaultApplicationName();
                 StatusText = "Using default settings.";
                 return;
             }
+
+            // A blank stored name is replaced by the default, so a hand-edited file cannot leave
+            // the header without a name.
+            ApplicationName =
+                string.IsNullOrWhiteSpace(settings.ApplicationName)
+                    ? "WorkspaceAdminTools"
+                    : settings.ApplicationName.Trim();
 
             // A blank saved folder is ignored so the desktop export default set in the constructor
             // survives.
@@ -483,9 +598,25 @@ public sealed partial class SettingsViewModel : ViewModelBase
         }
     }
 
+    /// <summary>
+    /// HeaderApplicationTitle is computed from ApplicationName, so it has to be raised by hand
+    /// whenever the name changes.
+    /// </summary>
+    partial void OnApplicationNameChanged(string value)
+    {
+        OnPropertyChanged(nameof(HeaderApplicationTitle));
+    }
+
     private void RefreshHeaderTitles()
     {
         OnPropertyChanged(nameof(HeaderApplicationTitle));
+    }
+
+    private void UseDefaultApplicationName()
+    {
+        ApplicationName = Services.Demo.DemoIsolationGate.IsActive
+            ? Services.Demo.DemoExperienceCoordinator.ApplicationName
+            : "WorkspaceAdminTools";
     }
 
     private void RestrictSettingsPermissions()

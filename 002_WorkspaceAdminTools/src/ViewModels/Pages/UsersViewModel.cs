@@ -482,6 +482,43 @@ public partial class UsersViewModel : ViewModelBase
     }
 
     [RelayCommand]
+    private async Task MoveCheckedUsersToOuAsync()
+    {
+        var target = SelectedTargetOrganizationalUnit;
+        if (target == null || AssignManagementGroupUsersAction == null || !CanBulkMoveToOu)
+        {
+            return;
+        }
+
+        var selected = _allUsers.Where(x => x.IsChecked).ToArray();
+        try
+        {
+            IsBusy = true;
+            NotifyBulkSelectionState();
+            // The group names are updated locally only after the assignment call returns. On
+            // failure nothing changes locally and a dialog shows the error.
+            await AssignManagementGroupUsersAction(target, selected.Select(x => x.Email).ToArray());
+            foreach (var user in selected)
+            {
+                user.ManagementGroupName = target.DisplayName;
+            }
+
+            Services.Notifications.NotificationService.ShowSuccess(
+                "Management Group assigned",
+                $"Assigned {selected.Length:N0} users to {target.DisplayName}.");
+        }
+        catch (Exception exception)
+        {
+            await DialogService.ShowAsync("Management Group Assignment Failed", exception.Message);
+        }
+        finally
+        {
+            IsBusy = false;
+            NotifyBulkSelectionState();
+        }
+    }
+
+    [RelayCommand]
     private void ClearFilters()
     {
         SearchText = string.Empty;

@@ -37,10 +37,10 @@ public partial class ApplyChangesDialog : Window
         // close the dialog unless the box is ticked.
         if (AcknowledgementCheckBox.IsChecked == true)
         {
-            // Any state other than "do not sync" maps to FreeBusyOnly, matching the XAML default.
+            // Any state other than "do not sync" maps to FreeBusy, matching the XAML default.
             CalendarSyncMode selectedMode = NoCalendarRadio.IsChecked == true
-                ? CalendarSyncMode.DoNotSync
-                : CalendarSyncMode.FreeBusyOnly;
+                ? CalendarSyncMode.None
+                : CalendarSyncMode.FreeBusy;
             Close(new ApplyChangesDialogResult(selectedMode));
         }
     }

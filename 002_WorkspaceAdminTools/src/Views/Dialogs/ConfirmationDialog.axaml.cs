@@ -16,3 +16,21 @@ public sealed class ConfirmationDialogData
     /// </summary>
     public bool IsDestructive { get; init; }
 }
+
+/// <summary>Asks the operator to confirm; ShowDialog&lt;bool&gt; yields true only on the confirm button.</summary>
+public partial class ConfirmationDialog : Window
+{
+    public ConfirmationDialog()
+    {
+        InitializeComponent();
+        DialogCloseBehavior.Attach(this);
+    }
+
+    public ConfirmationDialog(string title, string message, string confirmText = "OK") : this()
+    {
+        DataContext = new ConfirmationDialogData { Title = title, Message = message, ConfirmText = confirmText };
+    }
+
+    private void Confirm_Click(object? sender, RoutedEventArgs e) => Close(true);
+    private void Cancel_Click(object? sender, RoutedEventArgs e) => Close(false);
+}

@@ -6,8 +6,8 @@ namespace WorkspaceAdminTools.Views.Dialogs
     public partial class DirectorySyncUserDetailsDialog : Window
     {
         /// <summary>
-        /// Bindings are reflection-based; the DataContext must expose User, NeverSyncButtonText and
-        /// ToggleNeverSyncCommand.
+        /// Bindings are reflection-based; the DataContext must expose SelectedUser,
+        /// SingleNeverSyncButtonText and ToggleSelectedNeverSyncCommand.
         /// </summary>
         public DirectorySyncUserDetailsDialog()
         {

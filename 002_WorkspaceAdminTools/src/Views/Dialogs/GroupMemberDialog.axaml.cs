@@ -45,7 +45,7 @@ public partial class GroupMemberDialog : Window
         Close(new GroupMemberEditResult(
             EmailBox.Text?.Trim() ?? "",
             RoleBox.SelectedItem?.ToString() ?? "MEMBER",
-            RemoveMember: true));
+            Remove: true));
     }
 
     private void Save_Click(object? s, RoutedEventArgs e)
@@ -54,6 +54,7 @@ public partial class GroupMemberDialog : Window
         if (string.IsNullOrWhiteSpace(EmailBox.Text)) return;
         Close(new GroupMemberEditResult(
             EmailBox.Text.Trim(),
-            RoleBox.SelectedItem?.ToString() ?? "MEMBER"));
+            RoleBox.SelectedItem?.ToString() ?? "MEMBER",
+            Remove: false));
     }
 }

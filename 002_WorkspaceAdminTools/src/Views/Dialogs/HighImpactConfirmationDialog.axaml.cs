@@ -1,3 +1,6 @@
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+
 namespace WorkspaceAdminTools.Views.Dialogs;
 
 public sealed class HighImpactConfirmationDialogData
@@ -23,4 +26,30 @@ public sealed class HighImpactConfirmationDialogData
         ConfirmText.Contains("deactivate", StringComparison.OrdinalIgnoreCase) ||
         ConfirmText.Contains("revoke", StringComparison.OrdinalIgnoreCase) ||
         ConfirmText.Contains("transfer", StringComparison.OrdinalIgnoreCase);
+}
+
+/// <summary>Names organization, target and effect before destructive work; yields true only on the confirm button.</summary>
+public partial class HighImpactConfirmationDialog : Window
+{
+    public HighImpactConfirmationDialog()
+    {
+        InitializeComponent();
+        DialogCloseBehavior.Attach(this);
+    }
+
+    public HighImpactConfirmationDialog(string title, string organization, string target, string effect, string confirmText, string? warning) : this()
+    {
+        DataContext = new HighImpactConfirmationDialogData
+        {
+            Title = title,
+            Organization = organization,
+            Target = target,
+            Effect = effect,
+            ConfirmText = confirmText,
+            Warning = warning ?? string.Empty
+        };
+    }
+
+    private void Confirm_Click(object? sender, RoutedEventArgs e) => Close(true);
+    private void Cancel_Click(object? sender, RoutedEventArgs e) => Close(false);
 }

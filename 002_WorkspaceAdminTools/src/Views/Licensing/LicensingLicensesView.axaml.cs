@@ -6,7 +6,7 @@ public partial class LicensingLicensesView : UserControl
 {
     public LicensingLicensesView()
     {
-        // Loads the XAML; its bindings expect a LicensingLicenseAssignmentPageModel DataContext.
+        // Loads the XAML; its bindings expect a LicensingLicensesViewModel DataContext.
         InitializeComponent();
     }
 }

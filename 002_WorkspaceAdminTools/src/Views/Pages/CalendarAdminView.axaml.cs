@@ -57,7 +57,7 @@ public partial class CalendarAdminView : UserControl
         // owner.
         if (TopLevel.GetTopLevel(this) is not Window owner || DataContext is not CalendarAdminViewModel viewModel) return;
         var type = new ComboBox { ItemsSource = new[] { "Default", "User", "Group", "Domain" }, SelectedIndex = 1 };
-        var value = new TextBox { PlaceholderText = "User/group email or domain" };
+        var value = new TextBox { Watermark = "User/group email or domain" };
         var valueLabel = new TextBlock { Text = "Value" };
         var role = new ComboBox { ItemsSource = viewModel.Roles, SelectedItem = viewModel.Role };
         var error = new TextBlock { Foreground = Brushes.Firebrick, TextWrapping = Avalonia.Media.TextWrapping.Wrap, IsVisible = false };

@@ -14,7 +14,6 @@ using Avalonia.Media.Immutable;
 using Avalonia.Styling;
 
 using WorkspaceAdminTools.Converters;
-using WorkspaceAdminTools.Text;
 
 namespace WorkspaceAdminTools.Views.Pages;
 
@@ -161,8 +160,8 @@ public partial class CompareView : UserControl
             [Grid.ColumnProperty] = 1,
             Content = "Apply selected changes",
             Classes = { "applyAction" },
-            [!Button.CommandProperty] = new Binding("ApplySelectedCommand"),
-            [!InputElement.IsEnabledProperty] = new Binding("CanApply"),
+            [!Button.CommandProperty] = new Binding("ApplySelectedChangesCommand"),
+            [!InputElement.IsEnabledProperty] = new Binding("CanApplySelectedChanges"),
             VerticalAlignment = VerticalAlignment.Center,
             Padding = new Thickness(16, 8),
         });
@@ -183,8 +182,8 @@ public partial class CompareView : UserControl
                 new TextBlock { Text = "Source organization", Foreground = SolidBrush(TextMuted) },
                 new ComboBox
                 {
-                    [!ItemsControl.ItemsSourceProperty] = new Binding("Organizations"),
-                    [!SelectingItemsControl.SelectedItemProperty] = new Binding("SourceOrganization"),
+                    [!ItemsControl.ItemsSourceProperty] = new Binding("AvailableOrganizations"),
+                    [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedSourceOrganization"),
                     HorizontalAlignment = HorizontalAlignment.Stretch,
                     MinWidth = 180,
                     [AutomationProperties.NameProperty] = "Source organization",
@@ -210,8 +209,8 @@ public partial class CompareView : UserControl
                 new TextBlock { Text = "Destination organization", Foreground = SolidBrush(TextMuted) },
                 new ComboBox
                 {
-                    [!ItemsControl.ItemsSourceProperty] = new Binding("Organizations"),
-                    [!SelectingItemsControl.SelectedItemProperty] = new Binding("DestinationOrganization"),
+                    [!ItemsControl.ItemsSourceProperty] = new Binding("AvailableOrganizations"),
+                    [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedDestinationOrganization"),
                     HorizontalAlignment = HorizontalAlignment.Stretch,
                     MinWidth = 180,
                     [AutomationProperties.NameProperty] = "Destination organization",
@@ -246,7 +245,7 @@ public partial class CompareView : UserControl
                 {
                     Content = "Run comparison",
                     Classes = { "compareAction" },
-                    [!Button.CommandProperty] = new Binding("RunComparisonCommand"),
+                    [!Button.CommandProperty] = new Binding("CompareDirectoriesCommand"),
                     HorizontalAlignment = HorizontalAlignment.Stretch,
                     Padding = new Thickness(16, 8),
                 },
@@ -278,7 +277,7 @@ public partial class CompareView : UserControl
         {
             [Grid.ColumnProperty] = 0,
             HorizontalAlignment = HorizontalAlignment.Stretch,
-            PlaceholderText = "Search name, email, department, title, or changed field...",
+            Watermark = "Search name, email, department, title, or changed field...",
             [AutomationProperties.NameProperty] = "Search comparison results",
             [!TextBox.TextProperty] = new Binding("SearchText") { UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged },
         });
@@ -295,7 +294,7 @@ public partial class CompareView : UserControl
             [Grid.ColumnProperty] = 2,
             Content = "Export CSV",
             Classes = { "secondary" },
-            [!Button.CommandProperty] = new Binding("ExportCsvCommand"),
+            [!Button.CommandProperty] = new Binding("ExportPreviewCommand"),
             Padding = new Thickness(11, 6),
         });
         searchGrid.Children.Add(new Button
@@ -340,7 +339,7 @@ public partial class CompareView : UserControl
                 new CheckBox
                 {
                     Content = "Show only checked results",
-                    [!ToggleButton.IsCheckedProperty] = new Binding("ShowOnlyChecked"),
+                    [!ToggleButton.IsCheckedProperty] = new Binding("SelectedOnly"),
                     VerticalAlignment = VerticalAlignment.Center,
                     [ToolTip.TipProperty] = "Show only rows that you have checked",
                 },
@@ -348,7 +347,7 @@ public partial class CompareView : UserControl
                 {
                     Content = "Select visible",
                     Classes = { "secondary" },
-                    [!Button.CommandProperty] = new Binding("SelectVisibleCommand"),
+                    [!Button.CommandProperty] = new Binding("SelectAllVisibleCommand"),
                     Padding = new Thickness(11, 6),
                 },
                 new Button
@@ -404,9 +403,9 @@ public partial class CompareView : UserControl
         // match the five star columns of summaryGrid.
         summaryGrid.Children.Add(CreateFilterCard(0, "Creates", "FilterCreatesCommand", "IsCreatesFilterActive", "CreateCount", 19));
         summaryGrid.Children.Add(CreateFilterCard(1, "Updates", "FilterUpdatesCommand", "IsUpdatesFilterActive", "UpdateCount", 18));
-        summaryGrid.Children.Add(CreateFilterCard(2, "Deleted", "FilterDeletesCommand", "IsDeletesFilterActive", "DeleteCount", 18));
+        summaryGrid.Children.Add(CreateFilterCard(2, "Deleted", "FilterDeletedCommand", "IsDeletedFilterActive", "DeletedCount", 18));
         summaryGrid.Children.Add(CreateFilterCard(3, "Excluded", "FilterExcludedCommand", "IsExcludedFilterActive", "ExcludedCount", 18));
-        summaryGrid.Children.Add(CreateFilterCard(4, "No change", "FilterUnchangedCommand", "IsUnchangedFilterActive", "UnchangedCount", 18));
+        summaryGrid.Children.Add(CreateFilterCard(4, "No change", "FilterNoChangeCommand", "IsNoChangeFilterActive", "NoChangeCount", 18));
         rootGrid.Children.Add(summaryGrid);
 
         // Results and details
@@ -424,8 +423,8 @@ public partial class CompareView : UserControl
             CanUserReorderColumns = true,
             CanUserSortColumns = true,
             GridLinesVisibility = DataGridGridLinesVisibility.Horizontal,
-            [!DataGrid.ItemsSourceProperty] = new Binding("Results"),
-            [!DataGrid.SelectedItemProperty] = new Binding("SelectedResult"),
+            [!DataGrid.ItemsSourceProperty] = new Binding("PreviewItems"),
+            [!DataGrid.SelectedItemProperty] = new Binding("SelectedPreviewItem"),
             VerticalAlignment = VerticalAlignment.Stretch,
             HorizontalAlignment = HorizontalAlignment.Stretch,
             MinHeight = 0,
@@ -472,7 +471,7 @@ public partial class CompareView : UserControl
             CellTemplate = new FuncDataTemplate<object>((_, _) => new TextBlock
             {
                 VerticalAlignment = VerticalAlignment.Center,
-                [!TextBlock.TextProperty] = new Binding("ChangedFields"),
+                [!TextBlock.TextProperty] = new Binding("ChangedFieldsDisplay"),
                 [!TextBlock.ForegroundProperty] = new Binding("ChangedFields") { Converter = changedFieldConverter },
             }),
         });
@@ -537,14 +536,14 @@ public partial class CompareView : UserControl
                         },
                         new TextBlock
                         {
-                            [!TextBlock.TextProperty] = new Binding("SelectedResult.Name") { FallbackValue = "Select a result" },
+                            [!TextBlock.TextProperty] = new Binding("SelectedPreviewItem.Name") { FallbackValue = "Select a result" },
                             Foreground = SolidBrush(TextDark),
                             FontSize = 18,
                             FontWeight = FontWeight.SemiBold,
                         },
                         new TextBlock
                         {
-                            [!TextBlock.TextProperty] = new Binding("SelectedResult.Email") { FallbackValue = "—" },
+                            [!TextBlock.TextProperty] = new Binding("SelectedPreviewItem.Email") { FallbackValue = "—" },
                             Foreground = SolidBrush(TextSecondary),
                             TextWrapping = TextWrapping.Wrap,
                         },
@@ -556,7 +555,7 @@ public partial class CompareView : UserControl
                                 new TextBlock { Text = "Action", Foreground = SolidBrush(TextMuted), FontSize = 12 },
                                 new TextBlock
                                 {
-                                    [!TextBlock.TextProperty] = new Binding("SelectedResult.Action") { FallbackValue = "—" },
+                                    [!TextBlock.TextProperty] = new Binding("SelectedPreviewItem.Action") { FallbackValue = "—" },
                                     Foreground = SolidBrush(TextDark),
                                 },
                             },
@@ -569,7 +568,7 @@ public partial class CompareView : UserControl
                                 new TextBlock { Text = "Changed fields", Foreground = SolidBrush(TextMuted), FontSize = 12 },
                                 new TextBlock
                                 {
-                                    [!TextBlock.TextProperty] = new Binding("SelectedResult.ChangedFields") { FallbackValue = "—" },
+                                    [!TextBlock.TextProperty] = new Binding("SelectedPreviewItem.ChangedFieldsDisplay") { FallbackValue = "—" },
                                     Foreground = SolidBrush(TextDark),
                                     TextWrapping = TextWrapping.Wrap,
                                 },
@@ -577,17 +576,17 @@ public partial class CompareView : UserControl
                         },
                         new Separator(),
                         DetailHeading("Display name"),
-                        DetailValue("SelectedResult.CurrentDisplayName", "Current: {0}", TextMuted, true),
-                        DetailValue("SelectedResult.NewDisplayName", "New: {0}", TextDark, true),
+                        DetailValue("SelectedPreviewItem.CurrentDisplayName", "Current: {0}", TextMuted, true),
+                        DetailValue("SelectedPreviewItem.NewDisplayName", "New: {0}", TextDark, true),
                         DetailHeading("Department"),
-                        DetailValue("SelectedResult.CurrentDepartment", "Current: {0}", TextMuted, false),
-                        DetailValue("SelectedResult.NewDepartment", "New: {0}", TextDark, false),
+                        DetailValue("SelectedPreviewItem.CurrentDepartment", "Current: {0}", TextMuted, false),
+                        DetailValue("SelectedPreviewItem.NewDepartment", "New: {0}", TextDark, false),
                         DetailHeading("Title"),
-                        DetailValue("SelectedResult.CurrentTitle", "Current: {0}", TextMuted, true),
-                        DetailValue("SelectedResult.NewTitle", "New: {0}", TextDark, true),
+                        DetailValue("SelectedPreviewItem.CurrentTitle", "Current: {0}", TextMuted, true),
+                        DetailValue("SelectedPreviewItem.NewTitle", "New: {0}", TextDark, true),
                         DetailHeading("Phone"),
-                        DetailValue("SelectedResult.CurrentPhone", "Current: {0}", TextMuted, false),
-                        DetailValue("SelectedResult.NewPhone", "New: {0}", TextDark, false),
+                        DetailValue("SelectedPreviewItem.CurrentPhone", "Current: {0}", TextMuted, false),
+                        DetailValue("SelectedPreviewItem.NewPhone", "New: {0}", TextDark, false),
                         new StackPanel
                         {
                             Spacing = 4,
@@ -596,7 +595,7 @@ public partial class CompareView : UserControl
                                 new TextBlock { Text = "Exclusion reason", Foreground = SolidBrush(TextMuted), FontSize = 12 },
                                 new TextBlock
                                 {
-                                    [!TextBlock.TextProperty] = new Binding("SelectedResult.ExclusionReason") { FallbackValue = "—" },
+                                    [!TextBlock.TextProperty] = new Binding("SelectedPreviewItem.ExcludedReason") { FallbackValue = "—" },
                                     Foreground = SolidBrush(TextDark),
                                     TextWrapping = TextWrapping.Wrap,
                                 },
@@ -750,40 +749,4 @@ public partial class CompareView : UserControl
     /// fully transparent.
     /// </summary>
     private static IBrush SolidBrush(uint color) => new ImmutableSolidColorBrush(color);
-
-    private void DetailsToggle_Click(object? sender, RoutedEventArgs e)
-    {
-        // The click does nothing if the panel cannot be found by name or the sender is not a
-        // Button.
-        if (this.FindControl<Border>("DetailsPanel") is { } panel &&
-            sender is Button button)
-        {
-            // The flip is based on the panel's current visibility, so repeated clicks alternate.
-            bool show = !panel.IsVisible;
-            panel.IsVisible = show;
-            // Only the tooltip follows the state here; the button's Content stays as it was set at
-            // creation.
-            ToolTip.SetTip(button, show ? "Hide details" : "Show details");
-        }
-    }
-
-    private void ColumnVisibility_Click(object? sender, RoutedEventArgs e)
-    {
-        // Every guard failure returns silently: a sender that is not a CheckBox, a Tag that is not
-        // a string, a grid not found by name, a non-numeric tag, or an index outside Columns. A
-        // stale toggle therefore does nothing rather than throwing.
-        if (sender is not CheckBox { Tag: string tag } ||
-            this.FindControl<DataGrid>("CompareGrid") is not { } grid ||
-            !int.TryParse(tag, out int index) ||
-            index < 0 || index >= grid.Columns.Count)
-        {
-            return;
-        }
-
-        // The current column visibility is passed in alongside the sender. The toggle's state is
-        // applied to the column at that position in Columns.
-        grid.Columns[index].IsVisible = CheckBoxValueReader.IsChecked(
-            sender,
-            grid.Columns[index].IsVisible);
-    }
 }

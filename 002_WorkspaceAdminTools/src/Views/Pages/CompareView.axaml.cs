@@ -7,7 +7,7 @@ public partial class CompareView : UserControl
 {
     public CompareView()
     {
-        InitializeComponent();
+        BuildLayout();
     }
 
     private void DetailsToggle_Click(object? sender, RoutedEventArgs e)

@@ -222,7 +222,7 @@ public partial class DashboardView : UserControl
                                                 {
                                                     new TextBlock
                                                     {
-                                                        [!TextBlock.TextProperty] = new Binding("TenantDisplayTitle"),
+                                                        [!TextBlock.TextProperty] = new Binding("OrganizationName"),
                                                         FontSize = 25,
                                                         FontWeight = FontWeight.SemiBold,
                                                         Foreground = new ImmutableSolidColorBrush(4279244840u),
@@ -230,7 +230,7 @@ public partial class DashboardView : UserControl
                                                     },
                                                     new TextBlock
                                                     {
-                                                        [!TextBlock.TextProperty] = new Binding("TenantDisplayDetail"),
+                                                        [!TextBlock.TextProperty] = new Binding("PrimaryDomain"),
                                                         FontSize = 13,
                                                         Foreground = new ImmutableSolidColorBrush(4284903557u),
                                                         TextTrimming = TextTrimming.CharacterEllipsis
@@ -250,7 +250,7 @@ public partial class DashboardView : UserControl
                                                         Padding = new Thickness(10, 6, 10, 6),
                                                         Child = new TextBlock
                                                         {
-                                                            [!TextBlock.TextProperty] = new Binding("TenantAccountCountText"),
+                                                            [!TextBlock.TextProperty] = new Binding("ConnectionMethod"),
                                                             FontSize = 11,
                                                             FontWeight = FontWeight.SemiBold,
                                                             Foreground = new ImmutableSolidColorBrush(4281614420u),
@@ -259,9 +259,9 @@ public partial class DashboardView : UserControl
                                                     },
                                                     new Button
                                                     {
-                                                        [!Visual.IsVisibleProperty] = new Binding("CanManageAccounts"),
+                                                        [!Visual.IsVisibleProperty] = new Binding("ShowOperationalTools"),
                                                         Content = "Manage organization",
-                                                        [!Button.CommandProperty] = new Binding("OpenAccountsManagerCommand"),
+                                                        [!Button.CommandProperty] = new Binding("ShowOrganizationsCommand"),
                                                         Classes = { "secondary", "compactCenteredButton" }
                                                     }
                                                 }
@@ -271,8 +271,8 @@ public partial class DashboardView : UserControl
                                     new Border
                                     {
                                         [Grid.ColumnProperty] = 1,
-                                        [!Border.BackgroundProperty] = new Binding("HealthCardBrush"),
-                                        [!Border.BorderBrushProperty] = new Binding("HealthBorderBrush"),
+                                        [!Border.BackgroundProperty] = new Binding("ConnectionBackground"),
+                                        [!Border.BorderBrushProperty] = new Binding("ConnectionBorder"),
                                         BorderThickness = new Thickness(1, 1, 1, 1),
                                         CornerRadius = new CornerRadius(10, 10, 10, 10),
                                         Padding = new Thickness(16, 16, 16, 16),
@@ -290,7 +290,7 @@ public partial class DashboardView : UserControl
                                                         new TextBlock
                                                         {
                                                             Text = "Connection health",
-                                                            [!TextBlock.ForegroundProperty] = new Binding("HealthForegroundBrush"),
+                                                            [!TextBlock.ForegroundProperty] = new Binding("ConnectionForeground"),
                                                             FontWeight = FontWeight.SemiBold,
                                                             VerticalAlignment = VerticalAlignment.Center
                                                         },
@@ -302,8 +302,8 @@ public partial class DashboardView : UserControl
                                                             Padding = new Thickness(9, 4, 9, 4),
                                                             Child = new TextBlock
                                                             {
-                                                                [!TextBlock.TextProperty] = new Binding("HealthStatusText"),
-                                                                [!TextBlock.ForegroundProperty] = new Binding("HealthForegroundBrush"),
+                                                                [!TextBlock.TextProperty] = new Binding("ConnectionStatus"),
+                                                                [!TextBlock.ForegroundProperty] = new Binding("ConnectionForeground"),
                                                                 FontWeight = FontWeight.SemiBold,
                                                                 FontSize = 12,
                                                                 VerticalAlignment = VerticalAlignment.Center,
@@ -314,8 +314,8 @@ public partial class DashboardView : UserControl
                                                 },
                                                 new TextBlock
                                                 {
-                                                    [!TextBlock.TextProperty] = new Binding("HealthHeadline"),
-                                                    [!TextBlock.ForegroundProperty] = new Binding("HealthForegroundBrush"),
+                                                    [!TextBlock.TextProperty] = new Binding("CapabilitySummary"),
+                                                    [!TextBlock.ForegroundProperty] = new Binding("ConnectionForeground"),
                                                     TextWrapping = TextWrapping.Wrap,
                                                     FontSize = 13
                                                 },
@@ -328,15 +328,15 @@ public partial class DashboardView : UserControl
                                                         new TextBlock
                                                         {
                                                             Text = "Last tested",
-                                                            [!TextBlock.ForegroundProperty] = new Binding("HealthForegroundBrush"),
+                                                            [!TextBlock.ForegroundProperty] = new Binding("ConnectionForeground"),
                                                             Opacity = 0.7,
                                                             FontSize = 11
                                                         },
                                                         new TextBlock
                                                         {
                                                             [Grid.ColumnProperty] = 1,
-                                                            [!TextBlock.TextProperty] = new Binding("HealthLastChecked"),
-                                                            [!TextBlock.ForegroundProperty] = new Binding("HealthForegroundBrush"),
+                                                            [!TextBlock.TextProperty] = new Binding("LastTested"),
+                                                            [!TextBlock.ForegroundProperty] = new Binding("ConnectionForeground"),
                                                             Opacity = 0.9,
                                                             FontSize = 11
                                                         }
@@ -353,7 +353,7 @@ public partial class DashboardView : UserControl
                 new Border
                 {
                     Classes = { "dashboardCard", "quickRail", "pageCard" },
-                    [!Visual.IsVisibleProperty] = new Binding("CanManageAccounts"),
+                    [!Visual.IsVisibleProperty] = new Binding("ShowOperationalTools"),
                     VerticalAlignment = VerticalAlignment.Top,
                     CornerRadius = new CornerRadius(12, 12, 12, 12),
                     [Grid.RowProperty] = 1,
@@ -400,63 +400,63 @@ public partial class DashboardView : UserControl
                                     new Button
                                     {
                                         Content = "Find users",
-                                        [!Button.CommandProperty] = new Binding("OpenUsersCommand"),
+                                        [!Button.CommandProperty] = new Binding("ShowUsersCommand"),
                                         Classes = { "dashboardTool" },
                                         Margin = new Thickness(4, 4, 4, 4)
                                     },
                                     new Button
                                     {
                                         Content = "Gmail delegation",
-                                        [!Button.CommandProperty] = new Binding("OpenGmailDelegationCommand"),
+                                        [!Button.CommandProperty] = new Binding("ShowGmailDelegationCommand"),
                                         Classes = { "dashboardTool" },
                                         Margin = new Thickness(4, 4, 4, 4)
                                     },
                                     new Button
                                     {
                                         Content = "Vacation / Auto Reply",
-                                        [!Button.CommandProperty] = new Binding("OpenVacationAutoReplyCommand"),
+                                        [!Button.CommandProperty] = new Binding("ShowGmailVacationCommand"),
                                         Classes = { "dashboardTool" },
                                         Margin = new Thickness(4, 4, 4, 4)
                                     },
                                     new Button
                                     {
                                         Content = "Group directory",
-                                        [!Button.CommandProperty] = new Binding("OpenGroupDirectoryCommand"),
+                                        [!Button.CommandProperty] = new Binding("ShowGroupDirectoryCommand"),
                                         Classes = { "dashboardTool" },
                                         Margin = new Thickness(4, 4, 4, 4)
                                     },
                                     new Button
                                     {
                                         Content = "Group membership",
-                                        [!Button.CommandProperty] = new Binding("OpenGroupMembershipCommand"),
+                                        [!Button.CommandProperty] = new Binding("ShowGroupMembershipCommand"),
                                         Classes = { "dashboardTool" },
                                         Margin = new Thickness(4, 4, 4, 4)
                                     },
                                     new Button
                                     {
                                         Content = "Calendar permissions",
-                                        [!Button.CommandProperty] = new Binding("OpenCalendarPermissionsCommand"),
+                                        [!Button.CommandProperty] = new Binding("ShowCalendarPermissionsCommand"),
                                         Classes = { "dashboardTool" },
                                         Margin = new Thickness(4, 4, 4, 4)
                                     },
                                     new Button
                                     {
                                         Content = "Search calendar events",
-                                        [!Button.CommandProperty] = new Binding("OpenCalendarEventsCommand"),
+                                        [!Button.CommandProperty] = new Binding("ShowCalendarEventsCommand"),
                                         Classes = { "dashboardTool" },
                                         Margin = new Thickness(4, 4, 4, 4)
                                     },
                                     new Button
                                     {
                                         Content = "Drive files and sharing",
-                                        [!Button.CommandProperty] = new Binding("OpenDriveCommand"),
+                                        [!Button.CommandProperty] = new Binding("ShowDriveFilesCommand"),
                                         Classes = { "dashboardTool" },
                                         Margin = new Thickness(4, 4, 4, 4)
                                     },
                                     new Button
                                     {
                                         Content = "Administrative reports",
-                                        [!Button.CommandProperty] = new Binding("OpenReportsCommand"),
+                                        [!Button.CommandProperty] = new Binding("ShowReportsCommand"),
                                         Classes = { "dashboardTool" },
                                         Margin = new Thickness(4, 4, 4, 4)
                                     }
@@ -506,7 +506,7 @@ public partial class DashboardView : UserControl
                                                         Padding = new Thickness(9, 4, 9, 4),
                                                         Child = new TextBlock
                                                         {
-                                                            [!TextBlock.TextProperty] = new Binding("EventSourceText"),
+                                                            [!TextBlock.TextProperty] = new Binding("CoreWatHealth"),
                                                             FontSize = 11,
                                                             FontWeight = FontWeight.SemiBold,
                                                             Foreground = new ImmutableSolidColorBrush(4279721171u)
@@ -516,7 +516,7 @@ public partial class DashboardView : UserControl
                                             },
                                             new TextBlock
                                             {
-                                                [!TextBlock.TextProperty] = new Binding("EventSourceDetail"),
+                                                [!TextBlock.TextProperty] = new Binding("CoreWatHealthDetail"),
                                                 Foreground = new ImmutableSolidColorBrush(4282864743u),
                                                 TextWrapping = TextWrapping.Wrap
                                             }
@@ -548,7 +548,7 @@ public partial class DashboardView : UserControl
                                                     new TextBlock
                                                     {
                                                         [Grid.ColumnProperty] = 1,
-                                                        [!TextBlock.TextProperty] = new Binding("PendingActivitiesValue"),
+                                                        [!TextBlock.TextProperty] = new Binding("PendingCoreActivities"),
                                                         FontSize = 24,
                                                         FontWeight = FontWeight.SemiBold,
                                                         Foreground = new ImmutableSolidColorBrush(4290070280u)
@@ -557,7 +557,7 @@ public partial class DashboardView : UserControl
                                             },
                                             new TextBlock
                                             {
-                                                [!TextBlock.TextProperty] = new Binding("PendingActivitiesDetail"),
+                                                [!TextBlock.TextProperty] = new Binding("PendingCoreActivitySummary"),
                                                 Foreground = new ImmutableSolidColorBrush(4282864743u),
                                                 TextWrapping = TextWrapping.Wrap
                                             },
@@ -618,7 +618,7 @@ public partial class DashboardView : UserControl
                                                                 },
                                                                 new TextBlock
                                                                 {
-                                                                    [!TextBlock.TextProperty] = new Binding("AdminActivitySucceededValue"),
+                                                                    [!TextBlock.TextProperty] = new Binding("SuccessfulActions"),
                                                                     FontSize = 27,
                                                                     FontWeight = FontWeight.SemiBold,
                                                                     Foreground = new ImmutableSolidColorBrush(4278613575u)
@@ -645,7 +645,7 @@ public partial class DashboardView : UserControl
                                                                 },
                                                                 new TextBlock
                                                                 {
-                                                                    [!TextBlock.TextProperty] = new Binding("AdminActivityFailedValue"),
+                                                                    [!TextBlock.TextProperty] = new Binding("FailedActions"),
                                                                     FontSize = 27,
                                                                     FontWeight = FontWeight.SemiBold,
                                                                     Foreground = new ImmutableSolidColorBrush(4289995544u)
@@ -658,7 +658,7 @@ public partial class DashboardView : UserControl
                                             new Button
                                             {
                                                 Content = "View audit history →",
-                                                [!Button.CommandProperty] = new Binding("OpenAuditHistoryCommand"),
+                                                [!Button.CommandProperty] = new Binding("ShowHistoryCommand"),
                                                 Classes = { "linkButton" },
                                                 HorizontalAlignment = HorizontalAlignment.Left
                                             }
@@ -712,7 +712,7 @@ public partial class DashboardView : UserControl
                                                 Padding = new Thickness(14, 14, 14, 14),
                                                 Child = new TextBlock
                                                 {
-                                                    [!TextBlock.TextProperty] = new Binding("ReportsSnapshotSummaryText"),
+                                                    [!TextBlock.TextProperty] = new Binding("RecentActivity"),
                                                     Foreground = new ImmutableSolidColorBrush(4282864743u),
                                                     TextWrapping = TextWrapping.Wrap,
                                                     LineHeight = 19
@@ -726,7 +726,7 @@ public partial class DashboardView : UserControl
                         new Border
                         {
                             Classes = { "dashboardCard", "pageCard" },
-                            [!Visual.IsVisibleProperty] = new Binding("HasReportsSnapshot"),
+                            [!Visual.IsVisibleProperty] = new Binding("ShowAuditTools"),
                             CornerRadius = new CornerRadius(12, 12, 12, 12),
                             Child = new StackPanel
                             {
@@ -779,7 +779,7 @@ public partial class DashboardView : UserControl
                                                         },
                                                         new TextBlock
                                                         {
-                                                            [!TextBlock.TextProperty] = new Binding("ReportsTotalAuditEntriesValue"),
+                                                            [!TextBlock.TextProperty] = new Binding("ChangesSinceLastVisit"),
                                                             FontSize = 24,
                                                             FontWeight = FontWeight.SemiBold,
                                                             Foreground = new ImmutableSolidColorBrush(4281614420u)
@@ -808,7 +808,7 @@ public partial class DashboardView : UserControl
                                                         },
                                                         new TextBlock
                                                         {
-                                                            [!TextBlock.TextProperty] = new Binding("ReportsHighImpactValue"),
+                                                            [!TextBlock.TextProperty] = new Binding("HighImpactChanges"),
                                                             FontSize = 24,
                                                             FontWeight = FontWeight.SemiBold,
                                                             Foreground = new ImmutableSolidColorBrush(4290070280u)
@@ -837,7 +837,7 @@ public partial class DashboardView : UserControl
                                                         },
                                                         new TextBlock
                                                         {
-                                                            [!TextBlock.TextProperty] = new Binding("ReportsLatestAttention"),
+                                                            [!TextBlock.TextProperty] = new Binding("AuditCommentSummary"),
                                                             FontSize = 12,
                                                             Foreground = new ImmutableSolidColorBrush(4282864743u),
                                                             TextWrapping = TextWrapping.Wrap
@@ -845,7 +845,7 @@ public partial class DashboardView : UserControl
                                                         new Button
                                                         {
                                                             Content = "Open history →",
-                                                            [!Button.CommandProperty] = new Binding("OpenAuditHistoryCommand"),
+                                                            [!Button.CommandProperty] = new Binding("ShowHistoryCommand"),
                                                             Classes = { "linkButton" },
                                                             HorizontalAlignment = HorizontalAlignment.Left
                                                         }
@@ -881,7 +881,7 @@ public partial class DashboardView : UserControl
                                             },
                                             new TextBlock
                                             {
-                                                [!TextBlock.TextProperty] = new Binding("ReportsTotalAuditEntriesValue"),
+                                                [!TextBlock.TextProperty] = new Binding("ChangesSinceLastVisit"),
                                                 FontSize = 28,
                                                 FontWeight = FontWeight.SemiBold
                                             }
@@ -901,7 +901,7 @@ public partial class DashboardView : UserControl
                                             },
                                             new TextBlock
                                             {
-                                                [!TextBlock.TextProperty] = new Binding("ReportsHighImpactValue"),
+                                                [!TextBlock.TextProperty] = new Binding("HighImpactChanges"),
                                                 FontSize = 28,
                                                 FontWeight = FontWeight.SemiBold
                                             }
@@ -921,7 +921,7 @@ public partial class DashboardView : UserControl
                                             },
                                             new TextBlock
                                             {
-                                                [!TextBlock.TextProperty] = new Binding("ReportsLatestAttention"),
+                                                [!TextBlock.TextProperty] = new Binding("AuditCommentSummary"),
                                                 TextWrapping = TextWrapping.Wrap
                                             },
                                             new StackPanel
@@ -933,13 +933,13 @@ public partial class DashboardView : UserControl
                                                     new Button
                                                     {
                                                         Content = "Audit history",
-                                                        [!Button.CommandProperty] = new Binding("OpenAuditHistoryCommand"),
+                                                        [!Button.CommandProperty] = new Binding("ShowHistoryCommand"),
                                                         Classes = { "secondary", "compactCenteredButton" }
                                                     },
                                                     new Button
                                                     {
                                                         Content = "Reports",
-                                                        [!Button.CommandProperty] = new Binding("OpenReportsCommand"),
+                                                        [!Button.CommandProperty] = new Binding("ShowReportsCommand"),
                                                         Classes = { "secondary", "compactCenteredButton" }
                                                     }
                                                 }

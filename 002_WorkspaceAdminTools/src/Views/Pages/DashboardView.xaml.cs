@@ -6,11 +6,11 @@ namespace WorkspaceAdminTools.Views.Pages;
 public partial class DashboardView : UserControl
 {
     /// <summary>
-    /// Code-behind for the dashboard page; layout comes from the markup.
+    /// Code-behind for the dashboard page; layout comes from the code-built PopulateLayout.
     /// </summary>
     public DashboardView()
     {
         // Must run first so named controls exist before any use.
-        InitializeComponent();
+        PopulateLayout(this);
     }
 }

@@ -16,6 +16,8 @@ public partial class DriveExplorerView : UserControl
     public DriveExplorerView()
     {
         InitializeComponent();
+        UserSuggestionList.ItemTemplate = CreateDriveUserSuggestionTemplate();
+        SearchUserSuggestionList.ItemTemplate = CreateDriveUserSuggestionTemplate();
         // Both events run the same setup: the data context may arrive before or after the control
         // joins the visual tree.
         DataContextChanged += (_, _) =>

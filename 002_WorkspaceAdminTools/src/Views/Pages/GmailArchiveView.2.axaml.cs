@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Styling;
@@ -13,16 +14,6 @@ namespace WorkspaceAdminTools.Views.Pages
 {
     public partial class GmailArchiveView : UserControl
     {
-        /// <summary>
-        /// The whole visual tree is built in code. The named constructor items are the only setup,
-        /// so the bindings resolve against whatever DataContext the host assigns later. Until that
-        /// happens, every bound text, list and visibility falls back to its default.
-        /// </summary>
-        public GmailArchiveView()
-        {
-            BuildLayout();
-        }
-
         /// <summary>
         /// Wrapping text block for the long guidance paragraphs, so they reflow with the window
         /// width instead of being cut off.
@@ -146,7 +137,7 @@ namespace WorkspaceAdminTools.Views.Pages
                         },
                         new Border
                         {
-                            [!Visual.IsVisibleProperty] = new Binding("!HasArchiveAccess"),
+                            [!Visual.IsVisibleProperty] = new Binding("!IsSupported"),
                             Background = Brush.Parse("#FEF3F2"),
                             BorderBrush = Brush.Parse("#FDA29B"),
                             BorderThickness = new Thickness(1),
@@ -154,7 +145,7 @@ namespace WorkspaceAdminTools.Views.Pages
                             CornerRadius = new CornerRadius(7),
                             Child = new TextBlock
                             {
-                                [!TextBlock.TextProperty] = new Binding("ArchiveAccessMessage"),
+                                [!TextBlock.TextProperty] = new Binding("AvailabilityMessage"),
                                 TextWrapping = TextWrapping.Wrap,
                                 FontSize = 12,
                                 Foreground = Brush.Parse("#B42318"),
@@ -180,37 +171,37 @@ namespace WorkspaceAdminTools.Views.Pages
                                             new Button
                                             {
                                                 Content = "Resume archives",
-                                                [!Button.CommandProperty] = new Binding("ResumeQueueCommand"),
-                                                [!Visual.IsVisibleProperty] = new Binding("HasPausedArchives"),
+                                                [!Button.CommandProperty] = new Binding("ResumeArchiveCommand"),
+                                                [!Visual.IsVisibleProperty] = new Binding("ShowResumeArchives"),
                                                 Classes = { "primary" },
                                                 Margin = new Thickness(0, 0, 8, 4),
                                             },
                                             new Button
                                             {
                                                 Content = "Pause archives",
-                                                [!Button.CommandProperty] = new Binding("PauseQueueCommand"),
-                                                [!Visual.IsVisibleProperty] = new Binding("CanPauseQueue"),
+                                                [!Button.CommandProperty] = new Binding("PauseArchiveCommand"),
+                                                [!Visual.IsVisibleProperty] = new Binding("CanPauseArchive"),
                                                 Margin = new Thickness(0, 0, 8, 4),
                                             },
                                         }
                                     },
                                     new StackPanel
                                     {
-                                        [!Visual.IsVisibleProperty] = new Binding("HasActiveRuns"),
+                                        [!Visual.IsVisibleProperty] = new Binding("HasParallelGroups"),
                                         Spacing = 8,
                                         Children =
                                         {
                                             new TextBlock { Text = "Current archives", FontWeight = FontWeight.SemiBold },
                                             new ItemsControl
                                             {
-                                                [!ItemsControl.ItemsSourceProperty] = new Binding("ActiveRuns"),
+                                                [!ItemsControl.ItemsSourceProperty] = new Binding("ParallelGroups"),
                                                 ItemTemplate = new FuncDataTemplate<ArchiveGroupRunRow>((_, _) => BuildActiveRunItem()),
                                             },
                                         }
                                     },
                                     new StackPanel
                                     {
-                                        [!Visual.IsVisibleProperty] = new Binding("HasRecoveryRows"),
+                                        [!Visual.IsVisibleProperty] = new Binding("HasRecoveryReview"),
                                         Spacing = 12,
                                         Children =
                                         {
@@ -229,13 +220,13 @@ namespace WorkspaceAdminTools.Views.Pages
                                             Paragraph("Already copied skips that message. Retry missing copy allows it to be copied again. Check the destination before retrying; search results alone may be delayed."),
                                             new ItemsControl
                                             {
-                                                [!ItemsControl.ItemsSourceProperty] = new Binding("RecoveryRows"),
-                                                ItemTemplate = new FuncDataTemplate<GmailArchiveRecoveryRow>((_, _) => BuildRecoveryItem()),
+                                                [!ItemsControl.ItemsSourceProperty] = new Binding("RecoveryItems"),
+                                                ItemTemplate = new FuncDataTemplate<GmailArchiveRecoveryRow>((_, _) => BuildRecoveryDecisionCard()),
                                             },
                                             new Button
                                             {
                                                 Content = "Apply decisions and resume",
-                                                [!Button.CommandProperty] = new Binding("ApplyRecoveryDecisionsCommand"),
+                                                [!Button.CommandProperty] = new Binding("ApplyRecoveryCommand"),
                                                 [!InputElement.IsEnabledProperty] = new Binding("!IsBusy"),
                                                 Classes = { "primary" },
                                             },
@@ -278,8 +269,8 @@ namespace WorkspaceAdminTools.Views.Pages
                                                         {
                                                             [Grid.ColumnProperty] = 1,
                                                             Content = "Resume queue",
-                                                            [!Button.CommandProperty] = new Binding("ResumeQueueCommand"),
-                                                            [!Visual.IsVisibleProperty] = new Binding("IsQueuePaused"),
+                                                            [!Button.CommandProperty] = new Binding("ResumeArchiveCommand"),
+                                                            [!Visual.IsVisibleProperty] = new Binding("ShowResumeArchives"),
                                                             [!InputElement.IsEnabledProperty] = new Binding("!IsBusy"),
                                                             Classes = { "primary" },
                                                         },
@@ -287,19 +278,19 @@ namespace WorkspaceAdminTools.Views.Pages
                                                 },
                                                 new TextBlock
                                                 {
-                                                    [!TextBlock.TextProperty] = new Binding("QueueStatusText"),
+                                                    [!TextBlock.TextProperty] = new Binding("QueueStatus"),
                                                     TextWrapping = TextWrapping.Wrap,
                                                 },
                                                 new TextBlock
                                                 {
                                                     Text = "Priority and returning jobs",
-                                                    [!Visual.IsVisibleProperty] = new Binding("HasPriorityJobs"),
+                                                    [!Visual.IsVisibleProperty] = new Binding("HasReturningJobs"),
                                                     FontWeight = FontWeight.SemiBold,
                                                 },
                                                 new ItemsControl
                                                 {
-                                                    [!ItemsControl.ItemsSourceProperty] = new Binding("PriorityJobs"),
-                                                    ItemTemplate = new FuncDataTemplate<GmailArchiveQueueRow>((_, _) => BuildPriorityQueueItem()),
+                                                    [!ItemsControl.ItemsSourceProperty] = new Binding("ReturningJobs"),
+                                                    ItemTemplate = new FuncDataTemplate<GmailArchiveQueueRow>((_, _) => BuildJobCard()),
                                                 },
                                                 new TextBlock
                                                 {
@@ -308,8 +299,8 @@ namespace WorkspaceAdminTools.Views.Pages
                                                 },
                                                 new ItemsControl
                                                 {
-                                                    [!ItemsControl.ItemsSourceProperty] = new Binding("UpcomingJobs"),
-                                                    ItemTemplate = new FuncDataTemplate<GmailArchiveQueueRow>((_, _) => BuildUpcomingQueueItem()),
+                                                    [!ItemsControl.ItemsSourceProperty] = new Binding("QueuedJobs"),
+                                                    ItemTemplate = new FuncDataTemplate<GmailArchiveQueueRow>((_, _) => (Control)ArchiveLayoutBuilder.BuildLayout(null!)),
                                                 },
                                             }
                                         }
@@ -347,13 +338,13 @@ namespace WorkspaceAdminTools.Views.Pages
                                                         {
                                                             [Grid.ColumnProperty] = 1,
                                                             Content = "Refresh",
-                                                            [!Button.CommandProperty] = new Binding("RefreshHistoryCommand"),
+                                                            [!Button.CommandProperty] = new Binding("RefreshCompletedJobsCommand"),
                                                         },
                                                     }
                                                 },
                                                 new TextBlock
                                                 {
-                                                    [!TextBlock.TextProperty] = new Binding("HistoryStatusText"),
+                                                    [!TextBlock.TextProperty] = new Binding("CompletedJobsStatus"),
                                                     TextWrapping = TextWrapping.Wrap,
                                                 },
                                                 new ItemsControl
@@ -393,7 +384,7 @@ namespace WorkspaceAdminTools.Views.Pages
                                                             new Button
                                                             {
                                                                 Content = "View / copy Google Groups user instructions",
-                                                                [!Button.CommandProperty] = new Binding("ShowGroupInstructionsCommand"),
+                                                                [!Button.CommandProperty] = new Binding("ShowArchiveUserInstructionsCommand"),
                                                                 HorizontalAlignment = HorizontalAlignment.Left,
                                                             },
                                                         }
@@ -418,7 +409,7 @@ namespace WorkspaceAdminTools.Views.Pages
                                                             new Button
                                                             {
                                                                 Content = "Open admin.google.com",
-                                                                [!Button.CommandProperty] = new Binding("OpenAdminConsoleCommand"),
+                                                                [!Button.CommandProperty] = new Binding("OpenGoogleAdminCommand"),
                                                                 HorizontalAlignment = HorizontalAlignment.Left,
                                                             },
                                                         }
@@ -429,14 +420,14 @@ namespace WorkspaceAdminTools.Views.Pages
                                     },
                                     new TextBlock
                                     {
-                                        [!TextBlock.TextProperty] = new Binding("MessageCount") { StringFormat = "Messages: {0:N0}" },
-                                        [!Visual.IsVisibleProperty] = new Binding("HasLabels"),
+                                        [!TextBlock.TextProperty] = new Binding("PreviewMessageCount") { StringFormat = "Messages: {0:N0}" },
+                                        [!Visual.IsVisibleProperty] = new Binding("HasPreview"),
                                     },
                                     new ItemsControl
                                     {
-                                        [!ItemsControl.ItemsSourceProperty] = new Binding("Labels"),
-                                        [!Visual.IsVisibleProperty] = new Binding("HasLabels"),
-                                        ItemTemplate = new FuncDataTemplate<GmailArchiveLabel>((_, _) => BuildLabelItem()),
+                                        [!ItemsControl.ItemsSourceProperty] = new Binding("PreviewLabels"),
+                                        [!Visual.IsVisibleProperty] = new Binding("HasPreview"),
+                                        ItemTemplate = new FuncDataTemplate<GmailArchiveLabel>((_, _) => (Control)ArchiveLayoutBuilder.BuildContent(null!)),
                                     },
                                 }
                             }

@@ -15,16 +15,6 @@ namespace WorkspaceAdminTools.Views.Pages
     public partial class GmailArchiveView : UserControl
     {
         /// <summary>
-        /// Initializes the archive form.
-        /// </summary>
-        public GmailArchiveView()
-        {
-            // This loads the XAML that matches this class and must run before any named control is
-            // used.
-            InitializeComponent();
-        }
-
-        /// <summary>
         /// Loads the Avalonia XAML for the archive form.
         /// </summary>
         private void InitializeComponent()
@@ -59,13 +49,13 @@ namespace WorkspaceAdminTools.Views.Pages
             // The binding paths are resolved against the card's DataContext at run time, so
             // renaming a view model property breaks the card silently instead of failing the
             // build.
-            title.Bind(TextBlock.TextProperty, new Binding("Title"));
+            title.Bind(TextBlock.TextProperty, new Binding("Subject"));
             panel.Children.Add(title);
 
             var sourceMessage = new TextBlock { TextWrapping = TextWrapping.Wrap };
             // StringFormat puts the ID after the label, so "abc" displays as "Source message ID:
             // abc".
-            sourceMessage.Bind(TextBlock.TextProperty, new Binding("SourceMessageId") { StringFormat = "Source message ID: {0}" });
+            sourceMessage.Bind(TextBlock.TextProperty, new Binding("MessageId") { StringFormat = "Source message ID: {0}" });
             panel.Children.Add(sourceMessage);
 
             var detail = new TextBlock { TextWrapping = TextWrapping.Wrap };
@@ -119,7 +109,7 @@ namespace WorkspaceAdminTools.Views.Pages
             panel.Children.Add(status);
 
             var detail = new TextBlock { TextWrapping = TextWrapping.Wrap };
-            detail.Bind(TextBlock.TextProperty, new Binding("Detail"));
+            detail.Bind(TextBlock.TextProperty, new Binding("Destination"));
             panel.Children.Add(detail);
 
             var actions = new StackPanel
@@ -132,14 +122,14 @@ namespace WorkspaceAdminTools.Views.Pages
             var runButton = new Button { Content = "Run immediately" };
             // With no DataContext or no RunNowCommand, the binding yields no command and the
             // button does nothing when clicked.
-            runButton.Bind(Button.CommandProperty, new Binding("RunNowCommand"));
+            runButton.Bind(Button.CommandProperty, new Binding("RunImmediatelyCommand"));
             // The "primary" class takes effect only if a style selector for it exists; the cancel
             // button keeps the default look.
             runButton.Classes.Add("primary");
             actions.Children.Add(runButton);
 
             var cancelButton = new Button { Content = "Cancel job" };
-            cancelButton.Bind(Button.CommandProperty, new Binding("CancelCommand"));
+            cancelButton.Bind(Button.CommandProperty, new Binding("RemoveCommand"));
             actions.Children.Add(cancelButton);
 
             return card;

@@ -2,6 +2,7 @@ using System;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
@@ -11,12 +12,7 @@ namespace WorkspaceAdminTools.Views.Pages;
 
 public partial class GmailArchiveView : UserControl
 {
-    public GmailArchiveView()
-    {
-        InitializeComponent();
-    }
-
-    private class ArchiveLayoutBuilder
+    private partial class ArchiveLayoutBuilder
     {
         /// <summary>
         /// Builds one queue card. None of the bindings below set a source, so they resolve against
@@ -48,11 +44,11 @@ public partial class GmailArchiveView : UserControl
             content.Children.Add(title);
 
             var status = new TextBlock { TextWrapping = TextWrapping.Wrap };
-            status.Bind(TextBlock.TextProperty, new Binding("StatusText"));
+            status.Bind(TextBlock.TextProperty, new Binding("Status"));
             content.Children.Add(status);
 
             var details = new TextBlock { TextWrapping = TextWrapping.Wrap };
-            details.Bind(TextBlock.TextProperty, new Binding("DetailText"));
+            details.Bind(TextBlock.TextProperty, new Binding("Destination"));
             content.Children.Add(details);
 
             var actions = new StackPanel
@@ -75,13 +71,13 @@ public partial class GmailArchiveView : UserControl
             actions.Children.Add(moveDown);
 
             var runNow = new Button { Content = "Run immediately" };
-            runNow.Bind(Button.CommandProperty, new Binding("RunNowCommand"));
+            runNow.Bind(Button.CommandProperty, new Binding("RunImmediatelyCommand"));
             // Changes appearance only if some style selects the primary class.
             runNow.Classes.Add("primary");
             actions.Children.Add(runNow);
 
             var cancel = new Button { Content = "Cancel job" };
-            cancel.Bind(Button.CommandProperty, new Binding("CancelCommand"));
+            cancel.Bind(Button.CommandProperty, new Binding("RemoveCommand"));
             actions.Children.Add(cancel);
 
             return card;

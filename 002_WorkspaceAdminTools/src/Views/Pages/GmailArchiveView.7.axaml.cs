@@ -12,13 +12,7 @@ namespace WorkspaceAdminTools.Views.Pages
 {
     public partial class GmailArchiveView : UserControl
     {
-        public GmailArchiveView()
-        {
-            InitializeComponent();
-            DataContext = new GmailArchiveViewModel(App.ActiveHttpClient);
-        }
-
-        private class ArchiveLayoutBuilder
+        private partial class ArchiveLayoutBuilder
         {
             public static object BuildContent(IServiceProvider serviceProvider)
             {
@@ -40,7 +34,7 @@ namespace WorkspaceAdminTools.Views.Pages
                 Grid.SetColumn(countText, 1);
                 // N0 adds group separators and drops decimals, so 12345 shows as "Messages:
                 // 12,345" in a culture that groups with commas.
-                countText.Bind(TextBlock.TextProperty, new Binding("MessageCount") { StringFormat = "Messages: {0:N0}" });
+                countText.Bind(TextBlock.TextProperty, new Binding("MessagesTotal") { StringFormat = "Messages: {0:N0}" });
                 countText.Margin = new Thickness(16, 0, 0, 0);
                 countText.Foreground = new SolidColorBrush(Color.FromUInt32(0xFF667085));
 

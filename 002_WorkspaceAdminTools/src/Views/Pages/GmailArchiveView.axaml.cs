@@ -48,9 +48,14 @@ public partial class GmailArchiveView : UserControl
         }
     }
 
+    /// <summary>
+    /// The whole visual tree is built in code. The named constructor items are the only setup,
+    /// so the bindings resolve against whatever DataContext the host assigns later. Until that
+    /// happens, every bound text, list and visibility falls back to its default.
+    /// </summary>
     public GmailArchiveView()
     {
-        InitializeComponent();
+        BuildLayout();
         Loaded += delegate
         {
             if (DataContext is GmailArchiveViewModel vm)

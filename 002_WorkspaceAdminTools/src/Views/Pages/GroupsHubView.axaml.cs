@@ -2,7 +2,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Markup.Xaml;
-using WorkspaceAdminTools.ModelViews;
 using WorkspaceAdminTools.Services;
 
 namespace WorkspaceAdminTools.Views.Pages;

@@ -89,7 +89,7 @@ public partial class HistoryView : UserControl
         if (sender is Button { DataContext: WorkspaceAdminTools.Services.Cloud.CloudAuditComment comment } &&
             DataContext is HistoryViewModel viewModel)
         {
-            await viewModel.PreviewEditAuditCommentAsync(comment);
+            OnCommentEditRequested(sender, e);
         }
     }
 }

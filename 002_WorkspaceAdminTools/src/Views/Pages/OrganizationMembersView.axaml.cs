@@ -48,6 +48,7 @@ public partial class OrganizationMembersView : UserControl
         // for the dialog and collapse it again once the dialog closes.
         if (!viewModel.IsOrganizationFeaturesExpanded)
             viewModel.ToggleOrganizationFeaturesCommand.Execute(null);
+        viewModel.EnsureOrganizationFeatureControlsLoaded();
 
         // The finally block restores the collapsed state even when the dialog throws.
         try

@@ -1,5 +1,7 @@
 using System;
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Media;
 using Avalonia.Interactivity;
 using WorkspaceAdminTools.ViewModels.Pages;
 
@@ -21,7 +23,7 @@ public partial class OrganizationsView : UserControl
         var recipient = new TextBox
         {
             Text = string.IsNullOrWhiteSpace(viewModel.NotificationTestRecipient) ? viewModel.NotificationSecurityRecipient : viewModel.NotificationTestRecipient,
-            PlaceholderText = "test-recipient@company.com"
+            Watermark = "test-recipient@company.com"
         };
         var status = new TextBlock
         {
@@ -74,4 +76,38 @@ public partial class OrganizationsView : UserControl
         };
         await dialog.ShowDialog<bool>(window);
     }
+
+    /// <summary>
+    /// Test and repair share one dialog. The flag changes only the title, the explanation text and
+    /// the send button's label; both paths call the same delivery method.
+    /// </summary>
+    private async void OnTestNotificationForSelection(object? sender, RoutedEventArgs e) => await ShowNotificationDeliveryDialogAsync(false);
+    private async void OnRepairNotificationForSelection(object? sender, RoutedEventArgs e) => await ShowNotificationDeliveryDialogAsync(true);
+    private async Task ShowNotificationDeliveryDialogAsync(bool repair)
+    {
+        if (DataContext is not OrganizationsViewModel viewModel) return;
+        var dialog = new Window { Title = repair ? "Set up email notifications" : "Test email notification", Width = 560, Height = 360, WindowStartupLocation = WindowStartupLocation.CenterOwner };
+        var root = new Grid { RowDefinitions = new("Auto,*,Auto"), Margin = new Thickness(18) };
+        root.Children.Add(new TextBlock { Text = repair ? "Set up email notifications" : "Test email notification", FontSize = 22, FontWeight = FontWeight.Bold });
+        var recipient = new TextBox { Text = viewModel.NotificationTestRecipient, Watermark = "tech@example.net" };
+        var status = new TextBlock { Foreground = Brush.Parse("#667085"), TextWrapping = Avalonia.Media.TextWrapping.Wrap };
+        var body = new StackPanel { Spacing = 12 };
+        body.Children.Add(new TextBlock { Text = repair ? "Choose a specific technician mailbox. WAT will add one lookup group to the existing delivery client, notify the configured Alert Recipients once, and require that same signed-in mailbox to click the delivery link." : "WAT will email the specific signed-in mailbox once using this computer's authorized WAT application. The message provides a link that mailbox must open to complete automatic delivery setup; nothing is sent automatically until that is completed.", Foreground = Brush.Parse("#667085"), TextWrapping = Avalonia.Media.TextWrapping.Wrap });
+        body.Children.Add(recipient);
+        var cancel = new Button { Content = "Cancel", Padding = new Thickness(14,10), HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right };
+        var send = new Button { Content = repair ? "Send setup request" : "Send test", Padding = new Thickness(18,10), Background = Brushes.Black, Foreground = Brushes.White, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right };
+        cancel.Click += (_,_)=>dialog.Close(false);
+        // The recipient is trimmed and stored in the view model before the call that reads it. The
+        // dialog closes only when the delivery status becomes "Configured", compared
+        // case-insensitively; any other outcome leaves it open with the management status shown.
+        send.Click += async (_,_)=>{ viewModel.NotificationTestRecipient = recipient.Text?.Trim() ?? ""; await viewModel.TestNotificationDeliveryFromEditorAsync(); status.Text = viewModel.NotificationManagementStatus; if (string.Equals(viewModel.NotificationDeliveryStatus, "Configured", StringComparison.OrdinalIgnoreCase)) dialog.Close(true); };
+        // If the top level is not a Window, FindWindow is used, and it throws
+        // InvalidOperationException.
+        root.Children.Add(body); Grid.SetRow(body,1); root.Children.Add(new StackPanel{Orientation=Avalonia.Layout.Orientation.Horizontal,Spacing=10,Children={cancel,send}}); Grid.SetRow(root.Children[^1],2); dialog.Content = root; if (TopLevel.GetTopLevel(this) is Window owner) await dialog.ShowDialog(owner); else await dialog.ShowDialog(FindWindow());
+    }
+    /// <summary>
+    /// Returns the Window that hosts this control. Throws InvalidOperationException when the
+    /// control's top level is not a Window, for example before it is attached.
+    /// </summary>
+    private Window FindWindow() => (TopLevel.GetTopLevel(this) as Window) ?? throw new InvalidOperationException("No Avalonia window is available.");
 }

@@ -12,7 +12,6 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Threading;
 using Microsoft.Win32;
-using WorkspaceAdminTools.GoogleIntegration;
 using WorkspaceAdminTools.Models;
 using WorkspaceAdminTools.Services;
 
@@ -33,19 +32,19 @@ public partial class OrganizationsView : UserControl
             // ReflectionBinding resolves "Mailbox" by name against the row's DataContext at
             // runtime, so renaming the model property breaks this silently rather than at compile
             // time.
-            mailboxText.Bind(TextBlock.TextProperty, new ReflectionBinding("Mailbox"));
+            mailboxText.Bind(TextBlock.TextProperty, new Binding("Mailbox"));
 
             var delegateText = new TextBlock();
-            delegateText.Bind(TextBlock.TextProperty, new ReflectionBinding("Delegate"));
+            delegateText.Bind(TextBlock.TextProperty, new Binding("Delegate"));
 
             var statusText = new TextBlock();
-            statusText.Bind(TextBlock.TextProperty, new ReflectionBinding("Status"));
+            statusText.Bind(TextBlock.TextProperty, new Binding("Status"));
 
             var datesText = new TextBlock
             {
                 Foreground = new ImmutableSolidColorBrush(0xFF667085)
             };
-            datesText.Bind(TextBlock.TextProperty, new ReflectionBinding("Dates"));
+            datesText.Bind(TextBlock.TextProperty, new Binding("Dates"));
 
             var details = new StackPanel { Spacing = 4 };
             details.Children.Add(mailboxText);
@@ -63,7 +62,7 @@ public partial class OrganizationsView : UserControl
             Grid.SetColumn(reviewButton, 1);
             // The command comes from the row item, so each row opens its own delegation rather
             // than a shared page-level handler.
-            reviewButton.Bind(Button.CommandProperty, new ReflectionBinding("OpenCommand"));
+            reviewButton.Bind(Button.CommandProperty, new Binding("OpenCommand"));
 
             var grid = new Grid
             {
@@ -87,14 +86,14 @@ public partial class OrganizationsView : UserControl
         public static object BuildPendingOperationCard(IServiceProvider serviceProvider)
         {
             var operationText = new TextBlock { FontWeight = FontWeight.SemiBold };
-            operationText.Bind(TextBlock.TextProperty, new ReflectionBinding("Operation"));
+            operationText.Bind(TextBlock.TextProperty, new Binding("Operation"));
 
             var requestedByText = new TextBlock
             {
                 Foreground = new ImmutableSolidColorBrush(0xFF475467),
                 FontSize = 12
             };
-            requestedByText.Bind(TextBlock.TextProperty, new ReflectionBinding("RequestedBy"));
+            requestedByText.Bind(TextBlock.TextProperty, new Binding("RequestedBy"));
 
             var requestedAtText = new TextBlock
             {
@@ -104,7 +103,7 @@ public partial class OrganizationsView : UserControl
             // "g" is the culture's short date plus short time, so the text follows the user's
             // regional settings; with an en-US culture a value renders like "Requested 3/4/2025
             // 2:05 PM".
-            requestedAtText.Bind(TextBlock.TextProperty, new ReflectionBinding("RequestedAt") { StringFormat = "Requested {0:g}" });
+            requestedAtText.Bind(TextBlock.TextProperty, new Binding("RequestedAt") { StringFormat = "Requested {0:g}" });
 
             var details = new StackPanel { Spacing = 3 };
             details.Children.Add(operationText);
@@ -153,7 +152,7 @@ public partial class OrganizationsView : UserControl
         public static object BuildFailedOperationCard(IServiceProvider serviceProvider)
         {
             var operationText = new TextBlock { FontWeight = FontWeight.SemiBold };
-            operationText.Bind(TextBlock.TextProperty, new ReflectionBinding("Operation"));
+            operationText.Bind(TextBlock.TextProperty, new Binding("Operation"));
 
             // Wrapping lets long error messages grow the card vertically instead of being cut off
             // at the card's width.
@@ -163,7 +162,7 @@ public partial class OrganizationsView : UserControl
                 FontSize = 11,
                 TextWrapping = TextWrapping.Wrap
             };
-            errorText.Bind(TextBlock.TextProperty, new ReflectionBinding("ExecutionError"));
+            errorText.Bind(TextBlock.TextProperty, new Binding("ExecutionError"));
 
             var details = new StackPanel();
             details.Children.Add(operationText);
@@ -187,7 +186,7 @@ public partial class OrganizationsView : UserControl
         public static object BuildOperationText(IServiceProvider serviceProvider)
         {
             var operationText = new TextBlock();
-            operationText.Bind(TextBlock.TextProperty, new ReflectionBinding("Operation"));
+            operationText.Bind(TextBlock.TextProperty, new Binding("Operation"));
             return operationText;
         }
     }

@@ -23,7 +23,7 @@ public partial class OrganizationsView : UserControl
         // recipient list untouched. Changes reach the view model only through Save.
         var recipients = new ObservableCollection<string>(viewModel.NotificationRecipients);
         var list = new ListBox { ItemsSource = recipients, MinHeight = 130 };
-        var address = new TextBox { PlaceholderText = "recipient@company.com" };
+        var address = new TextBox { Watermark = "recipient@company.com" };
         var status = new TextBlock
         {
             Text = "All configured recipients receive Workspace Admin Tools security and recovery notifications.",
@@ -125,7 +125,7 @@ public partial class OrganizationsView : UserControl
         if (TopLevel.GetTopLevel(this) is not Window owner || DataContext is not OrganizationsViewModel viewModel)
             return;
 
-        var sendingUser = new TextBox { Text = viewModel.NotificationSendingUser, PlaceholderText = "it@company.com" };
+        var sendingUser = new TextBox { Text = viewModel.NotificationSendingUser, Watermark = "it@company.com" };
         // When no Send-As address is stored, the field is prefilled with the organization's
         // notification address.
         var sendAs = new TextBox
@@ -133,7 +133,7 @@ public partial class OrganizationsView : UserControl
             Text = string.IsNullOrWhiteSpace(viewModel.NotificationSendAsAddress)
                 ? viewModel.NotificationAddress
                 : viewModel.NotificationSendAsAddress,
-            PlaceholderText = viewModel.NotificationAddress
+            Watermark = viewModel.NotificationAddress
         };
         var status = new TextBlock
         {

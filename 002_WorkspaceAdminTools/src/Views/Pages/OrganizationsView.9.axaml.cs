@@ -14,15 +14,10 @@ using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using WorkspaceAdminTools.Models.AccountManagement;
-using WorkspaceAdminTools.Models.GlobalSettings;
 using WorkspaceAdminTools.Models.Organizations;
 using WorkspaceAdminTools.Services;
-using WorkspaceAdminTools.Services.AccountManagement;
 using WorkspaceAdminTools.Services.Audit;
-using WorkspaceAdminTools.Services.GlobalSettings;
 using WorkspaceAdminTools.Services.Organizations;
-using WorkspaceAdminTools.ViewModels.Dialogs;
 using WorkspaceAdminTools.ViewModels.Pages;
 
 namespace WorkspaceAdminTools.Views.Pages;

@@ -1,4 +1,6 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
@@ -6,6 +8,7 @@ using WorkspaceAdminTools.Core.Connectors;
 using WorkspaceAdminTools.Models.Organizations;
 using WorkspaceAdminTools.Services;
 using WorkspaceAdminTools.Services.Configuration;
+using WorkspaceAdminTools.Services.Cloud;
 using WorkspaceAdminTools.Services.Connectors;
 using WorkspaceAdminTools.Services.Organizations;
 using WorkspaceAdminTools.ViewModels.Pages;
@@ -25,6 +28,7 @@ public partial class OrganizationsView : UserControl
     public OrganizationsView()
     {
         InitializeComponent();
+        ConfigureItemTemplates();
         ConfigureAccountGovernanceTypeAhead();
         // Dialog and editor hooks live on the view model, so they are set again whenever the data
         // context is replaced.
@@ -45,7 +49,7 @@ public partial class OrganizationsView : UserControl
             // Posted so scroll extents are measured after the first layout pass; run now they
             // would still read zero.
             Dispatcher.UIThread.Post(UpdateCardScrollIndicators);
-            await RefreshCoreConnectionStatusAsync();
+            await RefreshCloudIntegrationPanelAsync();
         };
         SizeChanged += (_, _) => UpdateGovernanceCardHeights();
         OrganizationDetailsScroll.ScrollChanged += (_, _) => UpdateCardScrollIndicators();
@@ -176,7 +180,7 @@ public partial class OrganizationsView : UserControl
         var org = (DataContext as OrganizationsViewModel)?.SelectedOrganization;
         FixApiButton.IsVisible = org?.ConnectorType == WorkspaceAdminTools.Core.Connectors.ConnectorType.GoogleApi;
         // Fire-and-forget so selection changes are not delayed by the network call.
-        _ = RefreshCoreConnectionStatusAsync();
+        _ = RefreshCloudIntegrationPanelAsync();
     }
 
     /// <summary>
@@ -238,7 +242,7 @@ public partial class OrganizationsView : UserControl
     }
 
     private async void RefreshCoreIntegrationHealth_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e) =>
-        await RefreshCoreConnectionStatusAsync();
+        await RefreshCloudIntegrationPanelAsync();
 
     private async void ReviewCorePairing_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
@@ -298,12 +302,12 @@ public partial class OrganizationsView : UserControl
         if (ManagedResourcePathService.IsManagedPath(storedPath))
         {
             textBox.Text = string.Empty;
-            textBox.PlaceholderText = "Imported deployment file — browse or paste a path to replace";
+            textBox.Watermark = "Imported deployment file — browse or paste a path to replace";
             return;
         }
 
         textBox.Text = storedPath?.Trim() ?? string.Empty;
-        textBox.PlaceholderText = normalWatermark;
+        textBox.Watermark = normalWatermark;
     }
 
     /// <summary>
@@ -351,5 +355,135 @@ public partial class OrganizationsView : UserControl
             "Leave Blank" => (true, string.Empty),
             _ => (false, originalPath)
         };
+    }
+
+    private async void OnRepairSelectedOrganizationProvisioningClick(object? sender, RoutedEventArgs e)
+    {
+        // The dialog only opens with the organizations view model as DataContext, a selected
+        // organization, repair shown as available, and a Window owner; otherwise the click does
+        // nothing.
+        if (DataContext is not OrganizationsViewModel viewModel
+            || viewModel.SelectedOrganization is not { } organization
+            || !viewModel.IsRepairProvisioningVisible
+            || TopLevel.GetTopLevel(this) is not Window owner)
+        {
+            return;
+        }
+
+        var message = new TextBlock
+        {
+            TextWrapping = TextWrapping.Wrap,
+            Text =
+                $"This checks the cloud encryption resources used by {organization.Name} " +
+                "for secure audit storage.\n\n" +
+                "Workspace Admin Tools will:\n" +
+                "• verify that this organization's dedicated KMS encryption key exists;\n" +
+                "• create the key if it is missing;\n" +
+                "• verify that the Workspace Admin Tools Audit API has the required key permission;\n" +
+                "• repair that permission if it is missing.\n\n" +
+                "This does not modify Workspace users, GAM configuration, Google API credentials, " +
+                "notification settings, or other organization configuration.\n\n" +
+                "Use this when audit history or audit exports fail with encryption, KMS, key, or provisioning errors, " +
+                "or when organization creation completed but cloud audit setup did not.\n\n" +
+                "It is safe to run again if provisioning is already correct.",
+        };
+        var repairButton = new Button
+        {
+            Content = "Repair Provisioning",
+            Padding = new Thickness(14, 8),
+        };
+        var cancelButton = new Button
+        {
+            Content = "Cancel",
+            Padding = new Thickness(14, 8),
+        };
+        var status = new TextBlock
+        {
+            Foreground = Brush.Parse("#667085"),
+            TextWrapping = TextWrapping.Wrap,
+        };
+        var dialog = new Window
+        {
+            Title = "Repair Organization Provisioning",
+            Width = 620,
+            Height = 520,
+            MinWidth = 520,
+            CanResize = false,
+            WindowStartupLocation = WindowStartupLocation.CenterOwner,
+        };
+
+        cancelButton.Click += (_, _) => dialog.Close();
+        // Both buttons stay disabled while the repair runs. This stops a second concurrent repair
+        // and stops the dialog closing mid-request; the finally block re-enables them on success
+        // and on failure.
+        repairButton.Click += async (_, _) =>
+        {
+            repairButton.IsEnabled = false;
+            cancelButton.IsEnabled = false;
+            status.Text = "Verifying cloud audit-encryption provisioning...";
+
+            try
+            {
+                // The button labels are built from the two result flags. The first message is used
+                // when either resource was created or added, and the "no changes" message only
+                // when both already existed.
+                OrganizationProvisioningRepairResult result =
+                    await viewModel.RepairSelectedOrganizationProvisioningAsync();
+                var keyResult = result.KeyCreated ? "Created" : "Already exists";
+                var iamResult = result.IamBindingAdded ? "Added" : "Already configured";
+                status.Text = result.KeyCreated || result.IamBindingAdded
+                    ? $"Provisioning repaired.\n\n" +
+                        $"KMS key: {keyResult}\n" +
+                        $"Audit API permission: {iamResult}\n" +
+                        "Encryption: Verified"
+                    : $"Provisioning verified. No changes were required.\n\n" +
+                        $"KMS key: {keyResult}\n" +
+                        $"Audit API permission: {iamResult}\n" +
+                        "Encryption: Verified";
+            }
+            catch (Exception exception)
+            {
+                status.Text =
+                    $"Provisioning repair failed. Workspace Admin Tools could not verify or repair the cloud " +
+                    $"audit-encryption resources for {organization.Name}. No local organization, GAM, user, " +
+                    $"or notification settings were changed.\n\n{exception.Message}";
+            }
+            finally
+            {
+                repairButton.IsEnabled = true;
+                cancelButton.IsEnabled = true;
+            }
+        };
+
+        dialog.Content = new ScrollViewer
+        {
+            VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto,
+            Content = new StackPanel
+            {
+                Margin = new Thickness(22),
+                Spacing = 14,
+                Children =
+                {
+                    new TextBlock
+                    {
+                        Text = "Repair Organization Provisioning",
+                        FontSize = 21,
+                        FontWeight = FontWeight.SemiBold,
+                    },
+                    message,
+                    status,
+                    new StackPanel
+                    {
+                        Orientation = Orientation.Horizontal,
+                        HorizontalAlignment = HorizontalAlignment.Right,
+                        Spacing = 8,
+                        Children = { cancelButton, repairButton },
+                    },
+                },
+            },
+        };
+
+        // The handler waits here until the dialog is closed, by Cancel or the window frame.
+        await dialog.ShowDialog(owner);
     }
 }

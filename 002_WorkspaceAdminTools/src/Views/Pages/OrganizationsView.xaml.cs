@@ -19,8 +19,8 @@ namespace WorkspaceAdminTools.Views.Pages
             public static object Build_13(IServiceProvider serviceProvider)
             {
                 var entryBorder = new Border();
-                entryBorder.Bind(Border.BackgroundProperty, new ReflectionBinding("ActionCenterBackground"));
-                entryBorder.Bind(Border.BorderBrushProperty, new ReflectionBinding("ActionCenterBorder"));
+                entryBorder.Bind(Border.BackgroundProperty, new Binding("ActionCenterBackground"));
+                entryBorder.Bind(Border.BorderBrushProperty, new Binding("ActionCenterBorder"));
                 // Only the left (3) and bottom (1) edges are drawn, so the ActionCenterBorder
                 // brush shows as a side stripe plus a thin divider between cards.
                 entryBorder.BorderThickness = new Thickness(3d, 0d, 0d, 1d);
@@ -48,13 +48,13 @@ namespace WorkspaceAdminTools.Views.Pages
                 var badgeBorder = new Border();
                 // No Grid.SetColumn call, so the badge sits in column 0 by default.
                 headerGrid.Children.Add(badgeBorder);
-                badgeBorder.Bind(Border.BackgroundProperty, new ReflectionBinding("ActionCenterAccent"));
+                badgeBorder.Bind(Border.BackgroundProperty, new Binding("ActionCenterAccent"));
                 badgeBorder.CornerRadius = new CornerRadius(8d, 8d, 8d, 8d);
                 badgeBorder.Padding = new Thickness(6d, 2d, 6d, 2d);
 
                 var badgeText = new TextBlock();
                 badgeBorder.Child = badgeText;
-                badgeText.Bind(TextBlock.TextProperty, new ReflectionBinding("ActionCenterReadLabel"));
+                badgeText.Bind(TextBlock.TextProperty, new Binding("ActionCenterReadLabel"));
                 // This foreground is fixed while the badge background comes from
                 // ActionCenterAccent, so every accent value has to stay readable behind this one
                 // text colour.
@@ -67,33 +67,33 @@ namespace WorkspaceAdminTools.Views.Pages
                 // Column indexes must stay in step with the three definitions above. An index past
                 // the last column is clamped to it, so the actor would overlap the time.
                 Grid.SetColumn(actorText, 1);
-                actorText.Bind(TextBlock.TextProperty, new ReflectionBinding("ActorDisplay"));
+                actorText.Bind(TextBlock.TextProperty, new Binding("ActorDisplay"));
                 actorText.FontWeight = FontWeight.SemiBold;
                 actorText.TextTrimming = TextTrimming.CharacterEllipsis;
 
                 var createdText = new TextBlock();
                 headerGrid.Children.Add(createdText);
                 Grid.SetColumn(createdText, 2);
-                createdText.Bind(TextBlock.TextProperty, new ReflectionBinding("CreatedDisplay"));
+                createdText.Bind(TextBlock.TextProperty, new Binding("CreatedDisplay"));
                 createdText.Foreground = new ImmutableSolidColorBrush(4284903557u);
                 createdText.FontSize = 11d;
 
                 var actionText = new TextBlock();
                 entryPanel.Children.Add(actionText);
-                actionText.Bind(TextBlock.TextProperty, new ReflectionBinding("AuditAction"));
+                actionText.Bind(TextBlock.TextProperty, new Binding("AuditAction"));
                 actionText.Foreground = new ImmutableSolidColorBrush(4281614420u);
                 actionText.TextTrimming = TextTrimming.CharacterEllipsis;
 
                 var targetText = new TextBlock();
                 entryPanel.Children.Add(targetText);
-                targetText.Bind(TextBlock.TextProperty, new ReflectionBinding("AuditTarget"));
+                targetText.Bind(TextBlock.TextProperty, new Binding("AuditTarget"));
                 targetText.Foreground = new ImmutableSolidColorBrush(4284903557u);
                 targetText.FontSize = 11d;
                 targetText.TextTrimming = TextTrimming.CharacterEllipsis;
 
                 var commentText = new TextBlock();
                 entryPanel.Children.Add(commentText);
-                commentText.Bind(TextBlock.TextProperty, new ReflectionBinding("CommentText"));
+                commentText.Bind(TextBlock.TextProperty, new Binding("CommentText"));
                 commentText.Foreground = new ImmutableSolidColorBrush(4282864743u);
                 commentText.TextWrapping = TextWrapping.Wrap;
                 // Wrapped comment text past 60 units of height is clipped, with no ellipsis to

@@ -50,7 +50,7 @@ public partial class SettingsView : UserControl
         ComboBox keyDeliveryModeComboBox,
         Button exportButton,
         Button generateButton,
-        MainWindowViewModel mainViewModel,
+        MainViewModel mainViewModel,
         Func<DeploymentKeyDeliveryTarget?> getDeploymentKeyDeliveryTarget,
         Window dialog)
     {
@@ -258,7 +258,7 @@ public partial class SettingsView : UserControl
                 DeploymentExportPreparationResult preparedExport =
                     await exportService.PrepareAsync(
                         exportModeComboBox.SelectedIndex == 1
-                            ? DeploymentExportMode.CompleteDeployment
+                            ? DeploymentExportMode.CompleteEncryptedDeployment
                             : DeploymentExportMode.ConfigurationOnly,
                         organizationIds);
 
@@ -282,12 +282,11 @@ public partial class SettingsView : UserControl
                     await RecordDeploymentPackageAuditAsync(
                         "Export Deployment Package",
                         success: true,
-                        details:
+                        safeDetails:
                         $"Encrypted deployment package exported successfully with "
                         + $"{organizationIds.Length:N0} organization(s). "
                         + $"Credentials: {(preparedExport.IncludesCredentials ? "Included (Encrypted)" : "Excluded")}. "
                         + $"{result.IncludedFiles.Count:N0} file(s) included.",
-                        requiresConfirmation: false,
                         organizationIds: organizationIds);
 
                     if (DataContext is SettingsViewModel viewModel)
@@ -398,11 +397,10 @@ public partial class SettingsView : UserControl
                 await RecordDeploymentPackageAuditAsync(
                     "Export Deployment Package",
                     success: false,
-                    details:
+                    safeDetails:
                     $"Encrypted deployment package export failed. " +
                     $"Deployment type: {(exportModeComboBox.SelectedIndex == 1 ? "Complete Encrypted Deployment" : "Configuration Only")}. " +
                     $"Credentials: {(exportModeComboBox.SelectedIndex == 1 ? "Included (Encrypted)" : "Excluded")}.",
-                    requiresConfirmation: false,
                     organizationIds: organizationIds);
 
                 errorTextBlock.Text = exception.Message;

@@ -24,7 +24,6 @@ using WorkspaceAdminTools.Services.Organizations;
 using WorkspaceAdminTools.Support;
 using WorkspaceAdminTools.Models.Organizations;
 using WorkspaceAdminTools.Models.Admin;
-using WorkspaceAdminTools.Services.Diagnostics;
 using WorkspaceAdminTools.Services.Security;
 using WorkspaceAdminTools.Services.Updates;
 using WorkspaceAdminTools.ViewModels;
@@ -259,7 +258,7 @@ public partial class SettingsView : UserControl
             {
                 Title = "Export encrypted deployment package",
                 SuggestedFileName = CreateDeploymentPackageFileName(DateTime.Now),
-                FileTypeChoice = new[] { new Avalonia.Platform.Storage.FilePickerFileType("Encrypted deployment package") { Patterns = new[] { "*.watbackup" } } },
+                FileTypeChoices = new[] { new Avalonia.Platform.Storage.FilePickerFileType("Encrypted deployment package") { Patterns = new[] { "*.watbackup" } } },
                 DefaultExtension = "watbackup"
             });
             if (destination is null) return;

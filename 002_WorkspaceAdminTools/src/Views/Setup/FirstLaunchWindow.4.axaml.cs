@@ -125,7 +125,7 @@ public partial class FirstLaunchWindow : Window
             Background = accentBrush,
             Foreground = Brushes.White
         });
-        nextButton.Click += NextButton_Click;
+        nextButton.Click += Next_Click;
 
         var finishButton = Register(nameScope, "FinishButton", new Button
         {
@@ -136,7 +136,7 @@ public partial class FirstLaunchWindow : Window
             Foreground = Brushes.White,
             IsVisible = false
         });
-        finishButton.Click += FinishButton_Click;
+        finishButton.Click += Finish_Click;
 
         var buttons = new StackPanel
         {

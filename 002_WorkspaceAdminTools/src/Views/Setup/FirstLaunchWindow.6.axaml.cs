@@ -39,7 +39,7 @@ public partial class FirstLaunchWindow : Window
 
         try
         {
-            if (!await ValidateCurrentStepAsync())
+            if (!await ValidateAndApplyCurrentStepAsync())
             {
                 FinishButton.IsEnabled = true;
                 BackButton.IsEnabled = true;
@@ -86,7 +86,7 @@ public partial class FirstLaunchWindow : Window
 
         try
         {
-            if (!await ValidateCurrentStepAsync())
+            if (!await ValidateAndApplyCurrentStepAsync())
                 return;
 
             _currentStep = WorkspaceAdminTools.Services.Setup.FirstLaunchStepFlow.Next(

@@ -51,6 +51,20 @@ public partial class FirstLaunchWindow : Window
     private bool _allowIncompleteOrganizations;
     private bool _gamExecutableValidated;
     private int _currentStep;
+    // Controls built and named by InitializeComponent.
+    private TextBlock WelcomeStepLabel = null!;
+    private TextBlock GamSetupStepLabel = null!;
+    private TextBlock OrganizationsStepLabel = null!;
+    private TextBlock TermsStepLabel = null!;
+    private TextBlock IdentityMapStepLabel = null!;
+    private TextBlock ManagementGroupsStepLabel = null!;
+    private TextBlock NotificationsStepLabel = null!;
+    private TextBlock ReviewStepLabel = null!;
+    private ContentControl StepContent = null!;
+    private TextBlock StatusText = null!;
+    private Button BackButton => this.FindControl<Button>("BackButton")!;
+    private Button NextButton => this.FindControl<Button>("NextButton")!;
+    private Button FinishButton => this.FindControl<Button>("FinishButton")!;
 
     public FirstLaunchWindow() : this(new SetupIdentityService(), null, additionalOrganizationMode: false)
     {

@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace WorkspaceAdminTools.Views.Pages;
+
+public partial class CalendarHubView : UserControl
+{
+    public CalendarHubView()
+    {
+        InitializeComponent();
+    }
+}
