@@ -31,7 +31,7 @@ public sealed class CloudOrganizationalUnitGovernance
     public List<string> DefaultGoogleGroupEmails { get; set; } = [];
     public bool SyncToCore { get; set; }
     public string CoreOrganizationUnitId { get; set; } = "";
-    public DateTimeOffset UpdatedAt { get; set; }
+    public DateTimeOffset? UpdatedAt { get; set; }
     /// <summary>
     /// Legacy fields keep email-based values from records stored before opaque ids.
     /// </summary>

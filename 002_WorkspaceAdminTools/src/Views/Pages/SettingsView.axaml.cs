@@ -17,6 +17,7 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using WorkspaceAdminTools.Services;
+using WorkspaceAdminTools.Services.Authorization;
 using WorkspaceAdminTools.Services.Cloud;
 using WorkspaceAdminTools.Services.History;
 using WorkspaceAdminTools.Services.Identity;
@@ -233,18 +234,16 @@ public partial class SettingsView : UserControl
             var organizationContext = OrganizationContextService.Instance.Current;
             var organization = organizationContext.ActiveOrganization
                                ?? throw new InvalidOperationException("Select an organization before creating a deployment package.");
-            // Permission is checked against the available-organization list for the active id, not
-            // against the active profile object itself.
-            if (!organizationContext.AvailableOrganizations.Any(candidate =>
-                    candidate.Id == organization.Id &&
-                    (candidate.IsOwner || candidate.AccessTier is "Elder" or "Administrator" or "Owner")))
+            // Permission is checked against the signed-in member's role in the active organization
+            // (Owner or Administrator; an Auditor may not export).
+            if (owner.DataContext is not MainViewModel { HasOrganizationAccess: true, IsAuditor: false })
             {
                 throw new InvalidOperationException("Only an Elder, Administrator, or Owner can create a deployment package for this organization.");
             }
-            // Sensitive configuration is loaded because the package covers every configured
+            // Disabled organizations are loaded too because the package covers every configured
             // organization, not only the active one.
             var organizations = await new OrganizationProfileService()
-                .GetOrganizationsAsync(includeSensitiveConfiguration: true);
+                .GetOrganizationsAsync(includeDisabled: true);
             if (organizations.Count == 0)
                 throw new InvalidOperationException("Finish organization setup before exporting a deployment package.");
 
@@ -472,9 +471,9 @@ public partial class SettingsView : UserControl
         {
             var organization = OrganizationContextService.Instance.Current.ActiveOrganization
                                ?? throw new InvalidOperationException("Select an organization before restoring a deployment package.");
-            // Restoration requires both the organization feature flag and the Owner role; either
-            // failing stops before any file is picked.
-            if (!organization.Features.AllowsBackupRestore)
+            // Restoration requires both the organization's recovery permission and the Owner role;
+            // either failing stops before any file is picked.
+            if (!OrganizationPermissionService.HasActivePermission(OrganizationPermission.ManageRecovery))
                 throw new InvalidOperationException("This organization's access arrangement does not permit deployment-package restoration.");
             var isOwner = (owner.DataContext as MainViewModel)?.IsOwner == true;
             if (!isOwner) throw new InvalidOperationException("Only an organization Owner can restore a deployment package.");

@@ -10,7 +10,6 @@ using WorkspaceAdminTools.Services.Organizations;
 using System;
 using System.IO;
 using System.Linq;
-using WorkspaceAdminTools.Services.Sheets;
 
 namespace WorkspaceAdminTools.Views.Setup;
 
@@ -53,12 +52,12 @@ public partial class FirstLaunchWindow : Window
             var notificationAddressBox = new TextBox
             {
                 Text = state.NotificationAddress,
-                PlaceholderText = state.SuggestedAddress,
+                Watermark = state.SuggestedAddress,
             };
             var securityEmailBox = new TextBox
             {
                 Text = state.SecurityNotificationEmail,
-                PlaceholderText = $"security@{organization.Domain}",
+                Watermark = $"security@{organization.Domain}",
             };
             var createMode = new RadioButton
             {
@@ -280,7 +279,7 @@ public partial class FirstLaunchWindow : Window
             var sendingUserBox = new TextBox
             {
                 Text = state.SendingUser,
-                PlaceholderText = $"it@{organization.Domain}",
+                Watermark = $"it@{organization.Domain}",
             };
             // An empty or whitespace Send-As address falls back to the notification address.
             var sendAsBox = new TextBox
@@ -288,7 +287,7 @@ public partial class FirstLaunchWindow : Window
                 Text = string.IsNullOrWhiteSpace(state.SendAsAddress)
                     ? state.NotificationAddress
                     : state.SendAsAddress,
-                PlaceholderText = state.NotificationAddress,
+                Watermark = state.NotificationAddress,
             };
             var saveSendAsButton = new Button { Content = "Save sending configuration" };
             // Stays disabled here; nothing in this method turns it on.
@@ -296,7 +295,7 @@ public partial class FirstLaunchWindow : Window
             var testRecipientBox = new TextBox
             {
                 Text = state.SecurityNotificationEmail,
-                PlaceholderText = "Test recipient",
+                Watermark = "Test recipient",
             };
             // Disabled at first; the verify handler receives this button and is the only path that
             // can enable it.
@@ -332,10 +331,10 @@ public partial class FirstLaunchWindow : Window
                 // the status text.
                 deliveryStatusText.Text = state.PendingSave
                     ? "Send-As: Pending save · Delivery: PendingSave"
-                    : $"Send-As: {state.SendAsState} · Delivery: {state.DeliveryState}";
+                    : $"Send-As: {state.SendAsStatus} · Delivery: {state.DeliveryStatus}";
                 deliveryStatusText.Foreground = state.PendingSave
                     ? Avalonia.Media.Brush.Parse("#996A00")
-                    : state.DeliveryState == NotificationDeliveryStates.Ready
+                    : state.DeliveryStatus == NotificationDeliveryStates.Ready
                         ? Avalonia.Media.Brush.Parse("#166534")
                         : Avalonia.Media.Brush.Parse("#667085");
                 // A local save is written to the audit trail as "Started", not as a completed

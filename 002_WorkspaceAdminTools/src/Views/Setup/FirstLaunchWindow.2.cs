@@ -265,9 +265,8 @@ public partial class FirstLaunchWindow : Window
             Padding = new Thickness(14, 8)
         };
 
-        // Moves forward one step but never past the last index of SetupSteps, so "Continue anyway"
-        // does nothing on the final step.
-        continueButton.Click += (_, _) => { if (_currentStep < SetupSteps.Length - 1) { _currentStep++; RenderCurrentStep(); } };
+        // Moves forward to the next visible step; on the last step it stays there.
+        continueButton.Click += (_, _) => { _currentStep = WorkspaceAdminTools.Services.Setup.FirstLaunchStepFlow.Next(_currentStep, HasOrganizationsRequiringNotificationSetup()); RenderCurrentStep(); };
         addOrganizationButton.Click += async (_, _) => await OpenOrganizationEditSetupAsync(null);
 
         foreach (var organization in notConfigured)
@@ -382,7 +381,7 @@ public partial class FirstLaunchWindow : Window
 
             button.Click += async (_, _) =>
             {
-                await OpenManagementGroupsSetupAsync(organization);
+                await OpenOrganizationGovernanceAsync(organization);
             };
 
             organizationButtons.Children.Add(button);

@@ -144,6 +144,15 @@ public partial class FirstLaunchWindow : Window
             Spacing = 10
         };
         Grid.SetColumn(buttons, 1);
+        var skipButton = Register(nameScope, "DemoSkipSetupButton", new Button
+        {
+            Content = "Skip Setup",
+            MinWidth = 105,
+            Padding = new Thickness(16, 9, 16, 9),
+            IsVisible = WorkspaceAdminTools.Services.Demo.DemoIsolationGate.IsActive
+        });
+        skipButton.Click += DemoSkipSetupButton_Click;
+        buttons.Children.Add(skipButton);
         buttons.Children.Add(backButton);
         buttons.Children.Add(nextButton);
         buttons.Children.Add(finishButton);

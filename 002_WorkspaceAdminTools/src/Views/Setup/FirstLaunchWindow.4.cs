@@ -73,7 +73,7 @@ public partial class FirstLaunchWindow
     {
         // Domains are normalized on both sides and compared ignoring case, so differently
         // formatted spellings of one domain still match.
-        var cloudMembership = _cloudMemberships.FirstOrDefault(item =>
+        var cloudMembership = (_setupCloudSession?.Organizations ?? []).FirstOrDefault(item =>
             string.Equals(
                 OrganizationProfileValidator.NormalizeDomain(item.PrimaryDomain),
                 OrganizationProfileValidator.NormalizeDomain(organization.Domain),

@@ -6,18 +6,11 @@ using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Controls.Primitives;
 using Avalonia.Platform.Storage;
-using WorkspaceAdminTools.Common.Idle;
 using WorkspaceAdminTools.Models;
-using WorkspaceAdminTools.Models.Diagnostics;
 using WorkspaceAdminTools.Models.Organizations;
 using WorkspaceAdminTools.Services;
-using WorkspaceAdminTools.Services.Authentication;
 using WorkspaceAdminTools.Services.Notifications;
 using WorkspaceAdminTools.Services.Configuration;
-using WorkspaceAdminTools.Services.Diagnostics;
-using WorkspaceAdminTools.Services.DomainWideDelegation;
-using WorkspaceAdminTools.Services.Gam;
-using WorkspaceAdminTools.Services.Groups;
 using WorkspaceAdminTools.Services.Identity;
 using WorkspaceAdminTools.Services.Organizations;
 using WorkspaceAdminTools.Services.Setup;
@@ -34,6 +27,9 @@ public partial class FirstLaunchWindow : Window
 {
     private async void Finish_Click(object? sender, RoutedEventArgs e)
     {
+        // In demo isolation, setup hands off to the demo sign-in and returns before anything is
+        // saved or marked complete.
+        if (WorkspaceAdminTools.Services.Demo.DemoIsolationGate.IsActive) { WorkspaceAdminTools.Services.Demo.DemoExperienceCoordinator.SetApplicationName(_applicationName); WorkspaceAdminTools.Services.Demo.DemoExperienceCoordinator.ShowSignInFromSetup(this); return; }
         FinishButton.IsEnabled = false;
         BackButton.IsEnabled = false;
 
@@ -105,7 +101,7 @@ public partial class FirstLaunchWindow : Window
         }
     }
 
-    private async Task RefreshOrganizationMapStatusAsync(OrganizationProfile organization, TextBlock statusText, bool isOwner)
+    private async Task RefreshOrganizationMapStatusAsync(OrganizationProfile organization, TextBlock statusText, bool isOwner, Button mapButton)
     {
         try
         {

@@ -4,8 +4,6 @@ using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
-using WorkspaceAdminTools.Infrastructure;
-using WorkspaceAdminTools.Infrastructure.Backup;
 using WorkspaceAdminTools.Models.Organizations;
 using WorkspaceAdminTools.Services.Identity;
 using WorkspaceAdminTools.Services.Cloud;
@@ -26,14 +24,14 @@ public partial class FirstLaunchWindow : Window
         var packagePathTextBox = new TextBox
         {
             IsReadOnly = true,
-            PlaceholderText = "Select a .watbackup file (legacy .dirsyncpkg is also supported)"
+            Watermark = "Select a .watbackup file (legacy .dirsyncpkg is also supported)"
         };
 
         var browseButton = new Button { Content = "Browse", MinWidth = 90 };
         var passwordBox = new TextBox
         {
             PasswordChar = '•',
-            PlaceholderText = "Enter the package password"
+            Watermark = "Enter the package password"
         };
         var showPasswordCheckBox = new CheckBox { Content = "Show password" };
         var statusText = new TextBlock
@@ -120,8 +118,23 @@ public partial class FirstLaunchWindow : Window
             // The import runs off the UI thread so the dialog stays responsive, but the path and
             // password are read inside the lambda, so the controls must stay disabled until it
             // finishes.
-            var result = await Task.Run(() =>
-                SettingsExportService.ImportFromDeploymentPackage(selectedPackagePath, passwordBox.Text));
+            // The package is decrypted into a temporary folder and restored from there; a wrong
+            // password or a damaged package ends as a failed import.
+            var password = passwordBox.Text ?? string.Empty;
+            var importDirectory = Path.Combine(Path.GetTempPath(), "wat-deployment-import-" + Guid.NewGuid().ToString("N"));
+            var result = await Task.Run(async () =>
+            {
+                try
+                {
+                    await new WorkspaceAdminTools.Services.Deployment.EncryptedDeploymentPackageService().ImportAsync(selectedPackagePath, importDirectory, password);
+                    await new WorkspaceAdminTools.Services.Deployment.DeploymentRestoreService().RestoreAsync(importDirectory, password);
+                    return true;
+                }
+                catch (Exception)
+                {
+                    return false;
+                }
+            });
 
             // On failure every button is enabled again so the user can change the password or
             // package and retry without reopening the dialog.
@@ -137,7 +150,7 @@ public partial class FirstLaunchWindow : Window
 
             // Taken only after a successful import, so the later cleanup deletes only a directory
             // that this dialog's import produced.
-            extractedPackageDirectory = RuntimeStore.ConsumePendingDeploymentImportPath();
+            extractedPackageDirectory = importDirectory;
             dialog.Close(true);
         };
 

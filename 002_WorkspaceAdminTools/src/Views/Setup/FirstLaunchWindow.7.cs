@@ -45,7 +45,7 @@ public partial class FirstLaunchWindow : Window
                 // is not assigned to them.
                 if (_selectedSetupMode == SetupMode.ImportDeployment)
                 {
-                    if (!await OpenDeploymentImportAsync())
+                    if (!await ShowImportDialogAsync())
                     {
                         StatusText.Text = "Import was canceled or was not completed.";
                         return false;
@@ -138,7 +138,7 @@ public partial class FirstLaunchWindow : Window
                     // Map page. Role and key comparisons ignore case.
                     if (sheetConfiguration == null)
                     {
-                        var sessionOrganization = _setupCloudSession?.Organizations.FirstOrDefault(item => string.Equals(item.ExternalKey, organization.Id, StringComparison.OrdinalIgnoreCase));
+                        var sessionOrganization = _setupCloudSession?.Organizations.FirstOrDefault(item => string.Equals(item.OrganizationId, organization.Id.ToString(), StringComparison.OrdinalIgnoreCase));
                         if (sessionOrganization == null || !string.Equals(sessionOrganization.Role, "Owner", StringComparison.OrdinalIgnoreCase))
                         {
                             StatusText.Text = "An organization Owner must select the Shared Drive for " + organization.DisplayName + ". Import an Owner-prepared deployment package or ask an Owner to complete Identity Map storage first.";
@@ -185,7 +185,7 @@ public partial class FirstLaunchWindow : Window
                     // loop. The preference is written per organization, so a failure partway
                     // through leaves earlier organizations already updated.
                     var cloudOrganizations = await new WorkspaceAuditApiClient(_setupIdentity).GetOrganizationsAsync();
-                    var cloudOrganization = cloudOrganizations.FirstOrDefault(item => string.Equals(item.ExternalKey, organization.Id, StringComparison.OrdinalIgnoreCase));
+                    var cloudOrganization = cloudOrganizations.FirstOrDefault(item => string.Equals(item.OrganizationId, organization.Id.ToString(), StringComparison.OrdinalIgnoreCase));
                     if (cloudOrganization == null)
                     {
                         StatusText.Foreground = Brushes.Firebrick;

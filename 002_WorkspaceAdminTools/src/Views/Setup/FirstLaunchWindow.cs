@@ -7,7 +7,9 @@ using System.Threading;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Interactivity;
 using Avalonia.Layout;
+using WorkspaceAdminTools.Services.Configuration;
 using Avalonia.Media;
 using WorkspaceAdminTools.Services.Cloud;
 using SetupIdentityService = WorkspaceAdminTools.Services.Identity.GoogleIdentityService;
@@ -51,6 +53,7 @@ public partial class FirstLaunchWindow : Window
     private bool _allowIncompleteOrganizations;
     private bool _gamExecutableValidated;
     private int _currentStep;
+    private string _applicationName = string.Empty;
     // Controls built and named by InitializeComponent.
     private TextBlock WelcomeStepLabel = null!;
     private TextBlock GamSetupStepLabel = null!;
@@ -127,7 +130,7 @@ public partial class FirstLaunchWindow : Window
         // Step 1 has no case and, like any number above 7, falls through to the review step.
         StepContent.Content = _currentStep switch
         {
-            0 => CreateWelcomeStep(),
+            0 => WorkspaceAdminTools.Services.Demo.DemoIsolationGate.IsActive ? CreateBrandingStep() : CreateWelcomeStep(),
             2 => CreateGamSetupStep(),
             3 => CreateOrganizationsStep(),
             4 => CreateTermsStep(),
@@ -250,55 +253,8 @@ public partial class FirstLaunchWindow : Window
                 HorizontalAlignment = HorizontalAlignment.Left,
                 Padding = new Thickness(14, 8)
             };
-            // Completing recovery uses a client whose token callback signs in again on demand,
-            // updating the shared session and status as a side effect.
-            completeRecoveryButton.Click += async (_, _) =>
-            {
-                try
-                {
-                    StatusText.Text = "Resuming authenticated emergency recovery...";
-                    var recoveryClient = new WorkspaceAdminTools.Services.Cloud.WatCloudClient(
-                        async () =>
-                        {
-                            var result = await _setupIdentity.SignInAsync();
-                            // A sign-in without an organization session cannot supply a token, so
-                            // it fails here rather than sending an empty token.
-                            if (result.CloudSession is null)
-                            {
-                                throw new InvalidOperationException(
-                                    "Cloud authentication did not return an organization session. Please try again.");
-                            }
-                            _setupCloudSession = result.CloudSession;
-                            _setupSignedIn = true;
-                            _setupIdentityStatus = "Signed in as " + _setupIdentity.CurrentUser?.Email;
-                            return _setupCloudSession.AccessToken;
-                        },
-                        _organizationContext.Current.ServiceUrl);
-                    var result = await recoveryClient.CompleteEmergencyRecoveryAsync(_pendingEmergencyRecovery);
-                    // Cancellation by an existing administrator clears the pending request and
-                    // leaves the user on the welcome step with the message.
-                    if (result.Kind == "RecoveryCancelled")
-                    {
-                        _recoveryStatusText = result.Message ?? "Emergency recovery was cancelled by an existing administrator.";
-                        _pendingEmergencyRecovery = null;
-                        RenderCurrentStep();
-                        return;
-                    }
-                    _setupCloudSession = result.CloudSession;
-                    _pendingEmergencyRecovery = null;
-                    _recoveryStatusText = string.Empty;
-                    // On success the wizard jumps to at least the organizations step, and never
-                    // moves back from a later step.
-                    _currentStep = Math.Max(_currentStep, 3);
-                    RenderCurrentStep();
-                }
-                catch (Exception recoveryException)
-                {
-                    // Any failure, including the sign-in inside the token callback, is shown in
-                    // the status line and the pending request is kept so it can be tried again.
-                    StatusText.Text = recoveryException.Message;
-                }
-            };
+            // Completion re-reads the pending request and completes it through the WAT cloud.
+            completeRecoveryButton.Click += async (_, _) => await CompleteRecoveryAsync(completeRecoveryButton);
             recoveryAvailabilityPanel.Children.Add(completeRecoveryButton);
         }
         else
@@ -347,7 +303,7 @@ public partial class FirstLaunchWindow : Window
             Foreground = Brushes.White,
             Padding = new Thickness(14, 8)
         };
-        recoveryButton.Click += OpenRecovery_Click;
+        recoveryButton.Click += async (_, _) => await OpenSetupRecoveryAsync();
         recoveryAvailabilityPanel.Children.Add(new Border
         {
             Background = Brush.Parse("#FEF2F2"),
@@ -405,21 +361,12 @@ public partial class FirstLaunchWindow : Window
             Padding = new Thickness(16, 9)
         };
         Avalonia.Controls.ToolTip.SetTip(demoButton, "Open the standalone Workspace Admin Tools Demo without connecting to a real organization.");
-        // Demo launch writes a request file in the application support Setup folder and closes
-        // with a true result, leaving the demo start to whatever reads that file.
-        demoButton.Click += (_, _) =>
+        // Demo launch starts the standalone Demo beside the program, as the welcome launcher does.
+        demoButton.Click += async (_, _) =>
         {
             try
             {
-                var paths = new WorkspaceAdminTools.Services.Configuration.ConfigurationService().Paths;
-                var setupDirectory = Path.Combine(paths.ApplicationSupportDirectory, "Setup");
-                // CreateDirectory does nothing when the folder already exists, so repeated demo
-                // clicks do not fail here.
-                Directory.CreateDirectory(setupDirectory);
-                var demoRequest = Path.Combine(setupDirectory, "LaunchDemoOrganization.request");
-                // WriteAllText replaces any earlier request file.
-                File.WriteAllText(demoRequest, "Workspace Admin Tools Demo\x0001\x0001\x0001");
-                Close(true);
+                await WorkspaceAdminTools.Services.Demo.IndependentDemoLauncher.LaunchAsync();
             }
             catch (Exception exception)
             {
@@ -438,11 +385,10 @@ public partial class FirstLaunchWindow : Window
             // _setupSignInInProgress only when it is built.
             RenderCurrentStep();
             var cancellation = _setupSignInCancellation;
-            // The delay shares the sign-in token, so "Cancel sign in" ends the wait early; a
-            // cancelled delay throws TaskCanceledException, which the catch below does not handle,
-            // and the finally still clears the in-progress flag.
+            // The delay shares the sign-in token, so "Cancel sign in" ends the wait early and the
+            // sign-in ends with the cancellation shown by the catch below.
             var waitTask = Task.Delay(TimeSpan.FromSeconds(45), cancellation.Token);
-            var signIn = _setupIdentity.SignInAsync();
+            var signIn = _setupIdentity.SignInAsync(cancellation.Token);
             try
             {
                 // Whichever finishes first wins: after 45 seconds of no answer the pending browser
@@ -451,30 +397,22 @@ public partial class FirstLaunchWindow : Window
                 var completed = await Task.WhenAny(waitTask, signIn);
                 if (completed == waitTask)
                 {
-                    await _setupIdentity.CancelSignInAsync();
+                    cancellation.Cancel();
                     identityText.Text = "Waiting for Google is taking longer than expected. Finish consent in your browser, or try again.";
                     return;
                 }
-                var result = await signIn;
-                _setupSignedIn = result.IsSuccess;
-                _setupSignedInEmail = result.User?.Email ?? string.Empty;
-                identityText.Text = result.Message;
-                _setupCloudSession = result.CloudSession;
-                if (!result.IsSuccess)
-                {
-                    RenderCurrentStep();
-                    return;
-                }
-
-                // A Google sign-in can succeed without a cloud organization session; the cloud
-                // error, when present, is appended so the user sees why discovery failed.
-                if (result.CloudSession is null)
-                {
-                    identityText.Text = result.Message +
-                        (result.CloudError is null ? string.Empty : " Cloud detail: " + result.CloudError);
-                    RenderCurrentStep();
-                    return;
-                }
+                // Sign-in gives the Google user; the audit check confirms it and the WAT cloud
+                // session lists the organizations, as in StartOrganizationSearchAsync.
+                var user = await signIn;
+                user = await _setupIdentity.ValidateWithAuditApiAsync(ApplicationEndpoints.AuditApiBaseUri.ToString(), cancellation.Token);
+                var client = new WorkspaceAuditApiClient(_setupIdentity);
+                var session = await client.GetSessionAsync();
+                _setupSignedIn = true;
+                _setupSignedInEmail = user.Email?.Trim() ?? string.Empty;
+                _setupIdentityStatus = "Signed in as " + _setupSignedInEmail;
+                identityText.Text = _setupIdentityStatus;
+                _setupCloudSession = session;
+                ConfigureSetupOrganizationContext();
 
                 // The panel is rebuilt in place before the full re-render below, matching the list
                 // CreateWelcomeStep draws from _setupCloudSession.
@@ -483,10 +421,10 @@ public partial class FirstLaunchWindow : Window
                 // A pending emergency recovery is only looked up when the account has no
                 // organizations; with any organization assigned it is cleared, so the recovery
                 // panel never competes with normal access.
-                if (result.CloudSession.Organizations.Count == 0)
+                if (session.Organizations.Count == 0)
                 {
                     _pendingEmergencyRecovery =
-                        await _setupIdentity.GetPendingEmergencyRecoveryAsync(result.User?.Email);
+                        await client.GetPendingEmergencyRecoveryAsync();
                     discoveredOrganizationsPanel.Children.Add(new TextBlock
                     {
                         Text = "No existing Workspace Admin Tools organizations are assigned to this Google account. You can set up a new organization or restore a deployment package.",
@@ -502,7 +440,7 @@ public partial class FirstLaunchWindow : Window
                         Text = "Organizations available to this account:",
                         FontWeight = Avalonia.Media.FontWeight.SemiBold
                     });
-                    foreach (var organization in result.CloudSession.Organizations)
+                    foreach (var organization in session.Organizations)
                     {
                         discoveredOrganizationsPanel.Children.Add(new TextBlock
                         {
@@ -517,6 +455,14 @@ public partial class FirstLaunchWindow : Window
             catch (TimeoutException)
             {
                 identityText.Text = "Google sign-in timed out. Finish consent in your browser, or try signing in again.";
+            }
+            catch (Exception ex)
+            {
+                // Sign-in reports a failure by throwing (offline, refused or cancelled); the step
+                // shows it and stays signed out.
+                _setupSignedIn = false;
+                _setupIdentityStatus = "Google sign-in failed: " + ex.Message;
+                identityText.Text = _setupIdentityStatus;
             }
             finally
             {
@@ -644,5 +590,33 @@ public partial class FirstLaunchWindow : Window
             "An organization Owner must acknowledge the current WAT Terms and Conditions before setup can continue. Updated terms are pushed by version and require a fresh Owner acknowledgement.",
             termsPanel,
             organizationsPanel);
+    }
+
+    private void DemoSkipSetupButton_Click(object sender, RoutedEventArgs e)
+    {
+        // This shortcut only works while demo isolation is active. Outside demo the click has no
+        // effect.
+        if (!WorkspaceAdminTools.Services.Demo.DemoIsolationGate.IsActive)
+            return;
+
+        WorkspaceAdminTools.Services.Demo.DemoExperienceCoordinator.SetApplicationName(_applicationName);
+        WorkspaceAdminTools.Services.Demo.DemoExperienceCoordinator.ShowSignInFromSetup(this);
+    }
+
+    private Control CreateBrandingStep()
+    {
+        var applicationNameTextBox = new TextBox
+        {
+            Text = _applicationName,
+            Watermark = "Example: Contoso"
+        };
+        // The field is updated on every keystroke, so the name is never null but may be empty or
+        // untrimmed at this point.
+        applicationNameTextBox.TextChanged += (_, _) => _applicationName = applicationNameTextBox.Text ?? string.Empty;
+
+        return CreateStepPanel(
+            "Application branding",
+            "Enter the primary organization name used in the application header.",
+            CreateField("Primary organization / application name", applicationNameTextBox));
     }
 }
