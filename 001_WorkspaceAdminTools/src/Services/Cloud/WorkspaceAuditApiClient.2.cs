@@ -265,7 +265,7 @@ public sealed partial class WorkspaceAuditApiClient : ICloudOrganizationClient
             {
                 PlanId = "DEMO-PLAN-DIRSYNC", ProductId = "DEMO-PROD-DIRSYNC", SkuCode = "DIRSYNC-DEMO",
                 DisplayName = "Directory Sync Permanent", Description = "Simulated Directory Sync add-on.",
-                TermType = "Permanent", AssignmentModel = "Organization", DurationMonths = 0,
+                TermType = "Perpetual", AssignmentModel = "Organization", DurationMonths = 0,
                 DurationValue = 0, DurationUnit = "Permanent", DefaultSeatCount = 0, AllowsAddOns = false,
                 IsActive = true, CreatedUtc = now.AddMonths(-12), UpdatedUtc = now.AddDays(-7)
             },

@@ -457,7 +457,7 @@ public static class DemoReplicaSelfTest
         // Without a project directory, for example in a published build, the layout check is
         // skipped instead of failing.
         if (projectRoot is null) return;
-        string mainWindow = File.ReadAllText(Path.Combine(projectRoot, "Views", "MainWindow.axaml"));
+        string mainWindow = File.ReadAllText(Path.Combine(projectRoot, "..", "002_WorkspaceAdminTools", "src", "Views", "MainWindow.axaml"));
         // The toggle is recognized by three thin grid rows and no border. A glyph button would
         // mean the older design.
         if (!mainWindow.Contains("RowDefinitions=\"2,2,2\"", StringComparison.Ordinal) ||

@@ -103,7 +103,7 @@ public static class OrganizationExecutionAuthorizationGuard
         return resolver(organization, ConnectionDiagnosticsDepth.Value > 0
             ? OrganizationPermission.ViewConnectionDiagnostics
             : SensitiveUsersDirectoryDepth.Value > 0 ? OrganizationPermission.ViewSensitiveUsersDirectory
-            : ReportReadDepth.Value > 0 ? OrganizationPermission.UsersView : permission);
+            : ReportReadDepth.Value > 0 ? OrganizationPermission.ViewReports : permission);
     }
 
     private sealed class SetupVerificationScope : IDisposable

@@ -1,0 +1,206 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using WorkspaceAdminTools.Core.Connectors;
+using WorkspaceAdminTools.Models.Organizations;
+using WorkspaceAdminTools.Services.Connectors;
+using WorkspaceAdminTools.Services.Demo;
+using WorkspaceAdminTools.Services.Organizations;
+using WorkspaceAdminTools.Tests.Services;
+using WorkspaceAdminTools.ViewModels.Pages;
+using WorkspaceAdminTools.Views.Dialogs;
+using Xunit;
+
+namespace WorkspaceAdminTools.Tests.Pages;
+
+// The organization store lives in the application data folder, the history ledger needs the OS
+// keychain and demo mode is process-wide: each test runs alone in a Sandbox of its own.
+[Collection("Process state")]
+public sealed class OrganizationsPageTests : IDisposable
+{
+    private readonly Sandbox _sandbox = new();
+
+    // The application data folder is only used once it exists.
+    public OrganizationsPageTests() => Directory.CreateDirectory(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME")!);
+
+    public void Dispose() => _sandbox.Dispose();
+
+    private static OrganizationProfile GoogleApiOrganization(string name, string domain, bool enabled = true) => new()
+    {
+        Name = name,
+        Domain = domain,
+        ConnectorType = ConnectorType.GoogleApi,
+        IsEnabled = enabled,
+        GoogleApi = new GoogleApiConnectorSettings { PrimaryServiceAccountPath = "/keys/primary.json", AdministratorEmail = "admin@" + domain }
+    };
+
+    private static OrganizationProfile GamOrganization(string name, string domain) => new()
+    {
+        Name = name,
+        Domain = domain,
+        ConnectorType = ConnectorType.Gam,
+        IsEnabled = true,
+        Gam = new GamConnectorSettings { ExecutablePath = "/nonexistent/gam", Section = "default" }
+    };
+
+    // The parameterless page loads the store once on construction; tests wait for that load.
+    private static async Task<OrganizationsViewModel> LoadedPageAsync()
+    {
+        var page = new OrganizationsViewModel();
+        while (page.IsBusy) await Task.Delay(10);
+        await page.RefreshAsync();
+        return page;
+    }
+
+    [AvaloniaFact]
+    public async Task Lists_stored_organizations_with_enabled_and_disabled_counts()
+    {
+        var store = new OrganizationProfileService();
+        await store.AddAsync(GoogleApiOrganization("North", "north.example"));
+        await store.AddAsync(GoogleApiOrganization("South", "south.example", enabled: false));
+
+        var page = await LoadedPageAsync();
+
+        Assert.Equal(2, page.Organizations.Count);
+        Assert.Equal(1, page.EnabledOrganizationCount);
+        Assert.Equal(1, page.DisabledOrganizationCount);
+    }
+
+    [AvaloniaFact]
+    public async Task The_page_shows_the_organizations_in_its_grid()
+    {
+        await new OrganizationProfileService().AddAsync(GoogleApiOrganization("North", "north.example"));
+        var page = await LoadedPageAsync();
+        var view = new WorkspaceAdminTools.Views.Pages.OrganizationsView { DataContext = page };
+        var window = new Window { Content = view };
+        window.Show();
+
+        var grid = view.FindControl<DataGrid>("OrganizationsGrid")!;
+
+        Assert.Same(page.Organizations, grid.ItemsSource);
+        Assert.Same(page.Organizations[0], grid.SelectedItem);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Adds_a_Google_API_and_a_GAM_organization()
+    {
+        var page = await LoadedPageAsync();
+
+        await page.ConfigureOrganizationAsync(GoogleApiOrganization("North", "north.example"));
+        await page.ConfigureOrganizationAsync(GamOrganization("Tools", "tools.example"));
+
+        var stored = (await new OrganizationProfileService().LoadAsync()).Organizations;
+        Assert.Equal("admin@north.example", stored.Single(o => o.Domain == "north.example").GoogleApi.AdministratorEmail);
+        Assert.Equal("/nonexistent/gam", stored.Single(o => o.Domain == "tools.example").Gam.ExecutablePath);
+        Assert.Equal(2, page.Organizations.Count);
+    }
+
+    [AvaloniaFact]
+    public async Task Adding_an_invalid_organization_is_refused()
+    {
+        var page = await LoadedPageAsync();
+        var invalid = GoogleApiOrganization("North", "north.example");
+        invalid.GoogleApi.AdministratorEmail = "";
+
+        await Assert.ThrowsAnyAsync<Exception>(() => page.AddOrganizationAsync(invalid));
+        Assert.Empty((await new OrganizationProfileService().LoadAsync()).Organizations);
+    }
+
+    [AvaloniaFact]
+    public async Task Edits_an_organization_in_place()
+    {
+        var store = new OrganizationProfileService();
+        var original = GoogleApiOrganization("North", "north.example");
+        await store.AddAsync(original);
+        var page = await LoadedPageAsync();
+
+        var edited = GamOrganization("North Renamed", "north.example");
+        await page.UpdateOrganizationAsync(original.Id, edited);
+
+        var stored = Assert.Single((await store.LoadAsync()).Organizations);
+        Assert.Equal("North Renamed", stored.Name);
+        Assert.Equal(ConnectorType.Gam, stored.ConnectorType);
+    }
+
+    [AvaloniaFact]
+    public async Task Disables_the_selected_organization()
+    {
+        await new OrganizationProfileService().AddAsync(GoogleApiOrganization("North", "north.example"));
+        var page = await LoadedPageAsync();
+        page.SelectedOrganization = page.Organizations.Single();
+
+        await page.ToggleSelectedOrganizationCommand.ExecuteAsync(null);
+
+        Assert.False(Assert.Single((await new OrganizationProfileService().LoadAsync()).Organizations).IsEnabled);
+    }
+
+    [AvaloniaFact]
+    public async Task Sets_the_default_source_and_destination()
+    {
+        var store = new OrganizationProfileService();
+        await store.AddAsync(GoogleApiOrganization("North", "north.example"));
+        await store.AddAsync(GoogleApiOrganization("South", "south.example"));
+        var page = await LoadedPageAsync();
+        var north = page.Organizations.Single(o => o.Domain == "north.example");
+        var south = page.Organizations.Single(o => o.Domain == "south.example");
+
+        page.SelectedOrganization = north;
+        await page.SetSelectedAsDefaultSourceCommand.ExecuteAsync(null);
+        page.SelectedOrganization = south;
+        await page.SetSelectedAsDefaultDestinationCommand.ExecuteAsync(null);
+
+        var document = await store.LoadAsync();
+        Assert.Equal(north.Id.ToString(), document.DefaultSourceOrganizationId);
+        Assert.Equal(south.Id.ToString(), document.DefaultDestinationOrganizationId);
+    }
+
+    [AvaloniaFact]
+    public async Task Diagnostics_report_a_GAM_organization_whose_tool_is_missing()
+    {
+        var page = await LoadedPageAsync();
+
+        var passed = await page.TestOrganizationAsync(GamOrganization("Tools", "tools.example"));
+
+        Assert.False(passed);
+        Assert.Contains(page.DiagnosticResults, result => result.Status == WorkspaceAdminTools.Core.Connectors.Diagnostics.ConnectorDiagnosticStatus.Failed);
+    }
+
+    [AvaloniaFact]
+    public async Task Only_an_owner_may_delete_or_repair_an_organization()
+    {
+        await new OrganizationProfileService().AddAsync(GoogleApiOrganization("North", "north.example"));
+        var page = await LoadedPageAsync();
+        page.SelectedOrganization = page.Organizations.Single();
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => page.DeleteOrganizationPermanentlyAsync(page.SelectedOrganization, "north.example"));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => page.RepairSelectedOrganizationProvisioningAsync());
+        Assert.Single((await new OrganizationProfileService().LoadAsync()).Organizations);
+    }
+
+    [AvaloniaFact]
+    public void Google_API_setup_help_lists_the_scopes_of_the_organization()
+    {
+        var organization = GoogleApiOrganization("North", "north.example");
+
+        var dialog = new GoogleApiSetupHelpDialog(organization);
+
+        Assert.Equal(
+            GoogleWorkspaceScopeCatalog.GetPrimaryScopesCommaSeparated(organization.GoogleApi),
+            dialog.FindControl<TextBox>("PrimaryScopesTextBox")!.Text);
+    }
+
+    [AvaloniaFact]
+    public async Task Saves_a_management_group_in_demo_mode()
+    {
+        DemoModeRuntime.Start("Owner", "demo.example");
+        var page = new OrganizationsViewModel();
+        while (page.IsBusy) await Task.Delay(10);
+        page.NewOrganizationalUnitCommand.Execute(null);
+        page.OuDisplayName = "Finance";
+
+        await page.SaveOrganizationalUnitCommand.ExecuteAsync(null);
+
+        Assert.Contains(DemoModeRuntime.Current.ManagementGroups, group => group.DisplayName == "Finance");
+        Assert.Contains(page.OrganizationalUnits, group => group.DisplayName == "Finance");
+    }
+}

@@ -1,0 +1,133 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
+using WorkspaceAdminTools.Services.Authorization;
+using WorkspaceAdminTools.Services.Demo;
+using WorkspaceAdminTools.ViewModels;
+using WorkspaceAdminTools.Views;
+using WorkspaceAdminTools.Views.Setup;
+using Xunit;
+
+namespace WorkspaceAdminTools.Tests.Shell;
+
+// The main view model configures process-wide guards and the in-app demo mode, so these tests
+// share the demo collection and undo both afterwards.
+[Collection("DemoModeRuntime")]
+public sealed class ShellTests : IDisposable
+{
+    public void Dispose()
+    {
+        DemoModeRuntime.Reset();
+        OrganizationExecutionAuthorizationGuard.Clear();
+    }
+
+    private static async Task<MainViewModel> SignedInDemoAsync()
+    {
+        var viewModel = new MainViewModel();
+        await viewModel.EnterDemoMode();
+        return viewModel;
+    }
+
+    [AvaloniaFact]
+    public void The_real_app_opens_the_welcome_launcher_on_a_new_machine()
+    {
+        var app = new App { ApplicationLifetime = new ClassicDesktopStyleApplicationLifetime() };
+        app.Initialize();
+        app.OnFrameworkInitializationCompleted();
+
+        var desktop = (IClassicDesktopStyleApplicationLifetime)app.ApplicationLifetime!;
+        Assert.IsType<WelcomeLauncherWindow>(desktop.MainWindow);
+    }
+
+    [AvaloniaFact]
+    public async Task Every_section_and_tool_of_the_navigation_opens_a_page_with_a_view()
+    {
+        // The page views read the program's own resources, as under the real App.
+        var app = new App();
+        app.Initialize();
+        foreach (var resource in app.Resources)
+        {
+            Application.Current!.Resources[resource.Key] = resource.Value;
+        }
+        var viewModel = await SignedInDemoAsync();
+        var entries = viewModel.ShellPrimaryEntries.SelectMany(e => e.SubmenuEntries.Prepend(e)).ToList();
+        viewModel.ShellToolSearch = "Bulk";
+        entries.AddRange(viewModel.ShellSearchResults);
+        viewModel.ShellToolSearch = "";
+
+        Assert.Contains(entries, e => e.Section == "Gmail" && e.Title == "Email Archive");
+        var failures = new List<string>();
+        foreach (var entry in entries)
+        {
+            entry.Command.Execute(null);
+            try
+            {
+                if (new ViewLocator().Build(viewModel.Navigation.CurrentPage) is TextBlock)
+                    failures.Add($"{entry.SearchLabel}: {viewModel.Navigation.CurrentPage?.GetType().Name} has no view");
+            }
+            catch (Exception ex)
+            {
+                failures.Add($"{entry.SearchLabel}: {(ex.InnerException ?? ex).Message}");
+            }
+        }
+
+        Assert.Empty(failures);
+    }
+
+    [AvaloniaFact]
+    public async Task Choosing_the_second_demo_organization_switches_the_simulated_data()
+    {
+        var viewModel = await SignedInDemoAsync();
+
+        viewModel.SelectedOrganizationChoice = viewModel.OrganizationChoices.Single(c => c.LocalProfile!.Domain == "demo2.example");
+
+        Assert.Equal("demo2.example", viewModel.SelectedOrganization!.Domain);
+        Assert.Equal("demo2.example", DemoModeRuntime.OrganizationKey);
+    }
+
+    [AvaloniaFact]
+    public async Task The_auditor_demo_role_hides_the_operational_navigation()
+    {
+        var viewModel = await SignedInDemoAsync();
+
+        viewModel.DemoRole = "Auditor";
+
+        Assert.True(viewModel.IsAuditor);
+        Assert.False(viewModel.IsOperationalNavigationVisible);
+        Assert.DoesNotContain(viewModel.ShellPrimaryEntries, e => e.Section == "Organization");
+    }
+
+    [AvaloniaFact]
+    public async Task Signing_out_of_demo_mode_returns_to_the_sign_in_screen()
+    {
+        var viewModel = await SignedInDemoAsync();
+
+        await viewModel.SignOutGoogleCommand.ExecuteAsync(null);
+
+        Assert.False(viewModel.IsDemoMode);
+        Assert.True(viewModel.IsAuthenticationGateVisible);
+        Assert.True(viewModel.IsSignedOut);
+        Assert.Empty(viewModel.Organizations);
+    }
+
+    [AvaloniaFact]
+    public async Task The_main_window_swaps_the_sign_in_screen_for_the_shell_once_signed_in()
+    {
+        var viewModel = new MainViewModel();
+        var window = new MainWindow { DataContext = viewModel };
+        window.Show();
+        bool Shown(string content) => window.GetLogicalDescendants().OfType<Button>()
+            .Any(b => Equals(b.Content, content) && b.IsVisible && b.GetLogicalAncestors().OfType<Control>().All(c => c.IsVisible));
+
+        Assert.True(Shown("Sign in with Google"));
+        Assert.False(Shown("Reset this Demo organization"));
+
+        await viewModel.EnterDemoMode();
+
+        Assert.False(Shown("Sign in with Google"));
+        Assert.True(Shown("Reset this Demo organization"));
+        window.Close();
+    }
+}
