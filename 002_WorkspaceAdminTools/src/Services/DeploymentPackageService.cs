@@ -113,7 +113,7 @@ public sealed class DeploymentPackageService
                     IdentityMapEntries = identityEntries,
                     GoogleOrganizationNames = organizations.Select(item => item.DisplayName).ToArray(),
                     MicrosoftOrganizationNames = [],
-                    Providers = organizations.Select(item => item.ConnectorType == ConnectorType.Gam ? "GAM" : "Google API").Distinct().ToArray()
+                    Providers = organizations.Count == 0 ? [] : ["Google"]
                 }
             };
         }

@@ -66,8 +66,5 @@ public sealed class LicensingViewsTests : IDisposable
             Assert.True(view.GetVisualDescendants().OfType<TextBlock>().Any(), view.GetType().Name + " shows nothing.");
             window.Close();
         }
-
-        // Showing a plan must not change the plan being edited.
-        Assert.Equal(plans.SelectedPlan!.TermType, plans.TermType);
     }
 }

@@ -1,14 +1,19 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Logging;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 using WorkspaceAdminTools.Services.Cloud;
 using WorkspaceAdminTools.Services.Demo;
 using WorkspaceAdminTools.Services.Identity;
 using WorkspaceAdminTools.ViewModels.Pages;
+using WorkspaceAdminTools.Views.Dialogs;
 using Xunit;
 
 namespace WorkspaceAdminTools.Tests.Pages;
 
 // Users and Sensitive Users pages in the in-app demo mode (the Google directory and the maker's cloud are not here).
-[Collection("DemoModeRuntime")]
+[Collection("Process state")]
 public sealed class UsersPagesTests : IDisposable
 {
     public UsersPagesTests() => DemoModeRuntime.Start("Owner", "demo.example");
@@ -80,5 +85,100 @@ public sealed class UsersPagesTests : IDisposable
         await page.RemoveCommand.ExecuteAsync(null);
 
         Assert.Equal(before, DemoModeRuntime.Current.SensitiveUsers.Count);
+    }
+
+    [AvaloniaFact]
+    public async Task Suspending_the_selected_user_suspends_the_account_once_confirmed()
+    {
+        using var desk = await DemoDesk.OpenAsync();
+        var page = desk.Open<UsersViewModel>(desk.Main.ShowUsersCommand);
+        var marcus = DemoDesk.User("marcus.lee");
+        await desk.WaitUntilAsync(() => page.FilteredUsers.Any(u => u.Email == marcus));
+        page.SelectedUser = page.FilteredUsers.Single(u => u.Email == marcus);
+
+        await desk.RunAsync(page.ToggleSelectedAccountStatusCommand);
+
+        Assert.True(DemoModeRuntime.Current.Users.Single(u => u.Email == marcus).Suspended);
+        Assert.Equal("Suspended", page.SelectedUser.AccountStatusDisplay);
+    }
+
+    [AvaloniaFact]
+    public void The_user_sensitive_bulk_and_member_pages_open_in_their_views()
+    {
+        var identity = new GoogleIdentityService();
+
+        PageViews.AssertNone(PageViews.Faults(new UsersViewModel(), () => new UserDetailsDialog())
+            .Concat(PageViews.Faults(new IxmelixViewModel()))
+            .Concat(PageViews.Faults(new ReportsViewModel()))
+            .Concat(PageViews.Faults(new SensitiveUsersViewModel(identity, () => null)))
+            .Concat(PageViews.Faults(new BulkOperationsViewModel(identity)))
+            .Concat(PageViews.Faults(new BulkToolsHubViewModel()))
+            .Concat(PageViews.Faults(new BulkGroupDeleteViewModel()))
+            .Concat(PageViews.Faults(new OrganizationMembersViewModel(identity, () => null, () => Task.CompletedTask),
+                () => new TaskPermissionsDialog(), () => new OrganizationFeatureControlsDialog(),
+                () => new RestoreAccessDialog("ada@demo.example", "Auditor", ["Administrator", "Auditor"]), () => new RecoveryCodeDialog())));
+    }
+}
+
+internal static class PageViews
+{
+    private static bool _resourcesLoaded;
+
+    // Builds the page's view as the shell's content host does (ViewLocator, from the view model)
+    // under the program's own resources, shows it and the dialogs the page opens on the same view
+    // model, and returns what failed to build, load or bind.
+    public static List<string> Faults(object viewModel, params Func<Window>[] dialogs)
+    {
+        if (!_resourcesLoaded)
+        {
+            var app = new App();
+            app.Initialize();
+            foreach (var resource in app.Resources) Application.Current!.Resources[resource.Key] = resource.Value;
+            _resourcesLoaded = true;
+        }
+        var faults = new List<string>();
+        var previousSink = Logger.Sink;
+        Logger.Sink = new BindingFaults(faults);
+        try
+        {
+            var view = new ViewLocator().Build(viewModel);
+            if (view is TextBlock) return [viewModel.GetType().Name + ": no view"];
+            Show(new Window { DataContext = viewModel, Content = view });
+            foreach (var open in dialogs)
+            {
+                var dialog = open();
+                dialog.DataContext ??= viewModel;
+                Show(dialog);
+            }
+        }
+        catch (Exception exception) { faults.Add(viewModel.GetType().Name + ": " + exception.Message); }
+        finally { Logger.Sink = previousSink; }
+        return faults;
+    }
+
+    public static void AssertNone(IEnumerable<string> faults)
+    {
+        var all = faults.ToList();
+        Assert.True(all.Count == 0, string.Join(Environment.NewLine, all));
+    }
+
+    private static void Show(Window window)
+    {
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        window.UpdateLayout();
+        window.Close();
+    }
+
+    // A binding whose path names nothing on its source is logged, not thrown. (A path through an
+    // item not chosen yet, "Value is null", is not a fault.)
+    private sealed class BindingFaults(List<string> faults) : ILogSink
+    {
+        public bool IsEnabled(LogEventLevel level, string area) => level >= LogEventLevel.Warning && area == LogArea.Binding;
+        public void Log(LogEventLevel level, string area, object? source, string messageTemplate) => faults.Add(messageTemplate);
+        public void Log(LogEventLevel level, string area, object? source, string messageTemplate, params object?[] propertyValues)
+        {
+            if (!propertyValues.Any(value => value is string text && text.StartsWith("Value is null"))) faults.Add(messageTemplate + " " + string.Join(", ", propertyValues));
+        }
     }
 }

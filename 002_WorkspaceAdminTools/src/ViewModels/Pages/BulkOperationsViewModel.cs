@@ -125,12 +125,15 @@ public sealed partial class BulkOperationsViewModel : ViewModelBase
         Results.Clear(); IsBusy = true; var passed = 0;
         try
         {
-            // Users run one at a time in selection order. A failed result is recorded and counted,
-            // and the loop carries on with the next user.
+            // Users run one at a time in selection order. A failed result, or a call that throws, is
+            // recorded and counted, and the loop carries on with the next user.
             for (var i = 0; i < users.Length; i++)
             {
                 var user = users[i]; Status = $"Running {SelectedOperation} for {user.Value} ({i + 1} of {users.Length})…";
-                var result = await __orgScope.Await(Execute(organization, user.Value));
+                AdministrativeOperationResult result;
+                try { result = await __orgScope.Await(Execute(organization, user.Value)); }
+                catch (Exception exception) when (exception is not WorkspaceAdminTools.Services.Organizations.StaleOrganizationViewException)
+                { result = new AdministrativeOperationResult(false, -1, "", exception.Message, SelectedOperation, ""); }
                 Results.Add(new BulkAdminResult(user.Value, SelectedOperation, NeedsTarget ? Target : "", result.Success ? "Passed" : "Failed", result.StandardError)); if (result.Success) passed++;
             }
             // Failed is total minus passed, e.g. 10 selected with 7 passed gives 3 failed.

@@ -143,6 +143,22 @@ public partial class CompareViewModel : ViewModelBase
     [ObservableProperty]
     private string _exportFolder = string.Empty;
 
+    /// <summary>
+    /// The rows are shown by name, or grouped by action (creates, updates, deletions, no change,
+    /// excluded) and by name within each action; the Sort button switches between the two.
+    /// </summary>
+    private bool _sortByAction;
+
+    public string SortModeText => _sortByAction ? "Sort: Action" : "Sort: Name";
+
+    [RelayCommand]
+    private void ToggleSort()
+    {
+        _sortByAction = !_sortByAction;
+        OnPropertyChanged(nameof(SortModeText));
+        ApplyFilter();
+    }
+
     public CompareViewModel()
     {
         // Context changes from elsewhere in the app re-apply the organization list to this page.
@@ -1906,8 +1922,8 @@ public partial class CompareViewModel : ViewModelBase
 
     private void ApplyFilter()
     {
-        // Filters apply in order: hide NoChange, search, action filter, then selected-only. The
-        // visible list is rebuilt from the full set each time.
+        // Filters apply in order: hide NoChange, search, action filter, then selected-only, and the
+        // sort comes last. The visible list is rebuilt from the full set each time.
         PreviewItems.Clear();
 
         IEnumerable<SyncPreviewItem> filtered =
@@ -1970,6 +1986,10 @@ public partial class CompareViewModel : ViewModelBase
             filtered =
                 filtered.Where(item => item.IsSelected);
         }
+
+        filtered = _sortByAction
+            ? filtered.OrderBy(item => item.Action).ThenBy(item => item.Name, StringComparer.CurrentCultureIgnoreCase)
+            : filtered.OrderBy(item => item.Name, StringComparer.CurrentCultureIgnoreCase);
 
         foreach (var item in filtered)
         {

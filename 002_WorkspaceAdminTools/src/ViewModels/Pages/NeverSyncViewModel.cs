@@ -134,7 +134,7 @@ public partial class NeverSyncViewModel : ViewModelBase
         }
 
         // The whole collection is saved after adding, so the new entry appears locally before the
-        // save completes; the input boxes are cleared only after the save returns.
+        // save completes; the input boxes are cleared only once the save succeeds.
         Entries.Add(new NeverSyncEntry
         {
             Email = email,
@@ -142,7 +142,8 @@ public partial class NeverSyncViewModel : ViewModelBase
             AddedAt = DateTimeOffset.Now
         });
 
-        await _service.SaveAsync(Entries);
+        if (!await SaveEntriesAsync())
+            return;
 
         NewEmail = string.Empty;
         NewReason = string.Empty;
@@ -164,6 +165,25 @@ public partial class NeverSyncViewModel : ViewModelBase
         Entries.Remove(SelectedEntry);
         SelectedEntry = null;
 
-        await _service.SaveAsync(Entries);
+        await SaveEntriesAsync();
+    }
+
+    /// <summary>
+    /// A failed save is reported and the list is reloaded, so it shows what the shared list holds
+    /// rather than the unsaved local change.
+    /// </summary>
+    private async Task<bool> SaveEntriesAsync()
+    {
+        try
+        {
+            await _service.SaveAsync(Entries);
+            return true;
+        }
+        catch (Exception ex)
+        {
+            await DialogService.ShowAsync("Never Sync List Error", ex.Message);
+            await RefreshAsync();
+            return false;
+        }
     }
 }
