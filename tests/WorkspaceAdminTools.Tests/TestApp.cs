@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using Avalonia;
 using Avalonia.Headless;
 
@@ -12,4 +13,20 @@ public static class TestApp
 {
     public static AppBuilder BuildAvaloniaApp() =>
         AppBuilder.Configure<Application>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+
+    // The program keeps its settings and data in the user's config and data folders (XDG_CONFIG_HOME,
+    // XDG_DATA_HOME, else under HOME): however the tests are started, they get empty ones of their own.
+#pragma warning disable CA2255 // the test assembly's own start, before any test
+    [ModuleInitializer]
+#pragma warning restore CA2255
+    internal static void UseThrowAwayDataFolders()
+    {
+        var root = Directory.CreateTempSubdirectory("wat-tests-").FullName;
+        foreach (var variable in new[] { "XDG_CONFIG_HOME", "XDG_DATA_HOME" })
+            Environment.SetEnvironmentVariable(variable, Directory.CreateDirectory(Path.Combine(root, variable)).FullName);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+        {
+            try { Directory.Delete(root, true); } catch (IOException) { }
+        };
+    }
 }

@@ -412,6 +412,7 @@ public partial class MainViewModel : ViewModelBase
         DemoModeRuntime.Reset();
         IdentityStatus = "Not signed in";
         OnPropertyChanged(nameof(IsSignedIn));
+        OnPropertyChanged(nameof(IsSignedOut));
         OnPropertyChanged(nameof(SignedInDisplayName));
         OnPropertyChanged(nameof(SignedInEmail));
         OnPropertyChanged(nameof(IsLicenseAdmin));

@@ -1,12 +1,10 @@
-using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
-using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using WorkspaceAdminTools.Services.Demo;
+using WorkspaceAdminTools.Tests.Services;
 using WorkspaceAdminTools.Views.Dialogs;
 using Xunit;
 
@@ -60,10 +58,9 @@ public sealed class DemoServicesTests : IDisposable
         Assert.False(Directory.Exists(Path.Combine(AppContext.BaseDirectory, "Demo")));
         var owner = new Window();
         owner.Show();
-        // DialogService finds its owner through the desktop lifetime, which the headless test
-        // application refuses once set up, so its field is set directly.
-        var lifetime = typeof(Application).GetField("_applicationLifetime", BindingFlags.NonPublic | BindingFlags.Instance)!;
-        lifetime.SetValue(Application.Current, new ClassicDesktopStyleApplicationLifetime { MainWindow = owner, ShutdownMode = ShutdownMode.OnExplicitShutdown });
+        // DialogService finds its owner through the desktop lifetime.
+        using var state = new AppState();
+        AppState.UseMainWindow(owner);
         try
         {
             var asked = new List<string>();
@@ -86,7 +83,6 @@ public sealed class DemoServicesTests : IDisposable
         }
         finally
         {
-            lifetime.SetValue(Application.Current, null);
             owner.Close();
         }
     }

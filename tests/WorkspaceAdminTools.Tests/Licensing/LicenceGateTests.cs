@@ -5,6 +5,7 @@ using WorkspaceAdminTools.Services.Authorization;
 using WorkspaceAdminTools.Services.Cloud;
 using WorkspaceAdminTools.Services.Demo;
 using WorkspaceAdminTools.Services.Organizations;
+using WorkspaceAdminTools.Tests.Services;
 using WorkspaceAdminTools.ViewModels;
 using WorkspaceAdminTools.ViewModels.Pages;
 using Xunit;
@@ -16,12 +17,11 @@ namespace WorkspaceAdminTools.Tests.Licensing;
 [Collection("DemoModeRuntime")]
 public sealed class LicenceGateTests : IDisposable
 {
-    private static readonly FieldInfo Current = typeof(OrganizationContextService).GetField("_current", BindingFlags.NonPublic | BindingFlags.Instance)!;
-    private readonly object? _previous = Current.GetValue(OrganizationContextService.Instance);
+    private readonly AppState _state = new();
 
     public void Dispose()
     {
-        Current.SetValue(OrganizationContextService.Instance, _previous);
+        _state.Dispose();
         DemoModeRuntime.Reset();
         OrganizationExecutionAuthorizationGuard.Clear();
         DirectorySyncOrganizationLicenseGate.Clear();
@@ -30,7 +30,7 @@ public sealed class LicenceGateTests : IDisposable
     private static (MainViewModel Shell, bool Allowed) Gate(CloudOrganizationEntitlement entitlement, bool disabledForAll = false)
     {
         var organization = new OrganizationProfile { Name = "Northwind", Domain = "gate.example" };
-        Current.SetValue(OrganizationContextService.Instance, new OrganizationContextSnapshot
+        AppState.SetContext(new OrganizationContextSnapshot
         {
             Organizations = [organization], EnabledOrganizations = [organization], ConfiguredOrganizations = [organization],
             ActiveOrganization = organization, ActiveEntitlement = entitlement

@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
 using WorkspaceAdminTools.Services.Demo;
+using WorkspaceAdminTools.Tests.Services;
 using WorkspaceAdminTools.ViewModels.Pages;
 using WorkspaceAdminTools.Views.Pages;
 using Xunit;
@@ -11,11 +12,13 @@ namespace WorkspaceAdminTools.Tests.Pages;
 [Collection("DemoModeRuntime")]
 public sealed class DashboardPageTests : IDisposable
 {
+    private readonly AppState _state = new();
+
     public DashboardPageTests() => DemoModeRuntime.Start("Owner", "demo.example");
 
     public void Dispose()
     {
-        PageTestSupport.ClearActiveOrganization();
+        _state.Dispose();
         DemoModeRuntime.Reset();
     }
 

@@ -2,7 +2,6 @@ using System.Reflection;
 using System.Windows.Input;
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Logging;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
@@ -23,19 +22,12 @@ using Xunit;
 namespace WorkspaceAdminTools.Tests.Pages;
 
 // The shell signed in to the in-app demo on a throw-away machine (Sandbox: its own data folder and
-// keychain), with a shown main window so the pages' confirmations and messages open as they do in
+// keychain; the program's process-wide state is put back after), with a shown main window so the pages' confirmations and messages open as they do in
 // the program. Confirmations are answered with Answer; every other dialog is recorded in Messages.
 internal sealed class DemoDesk : IDisposable
 {
-    private readonly Sandbox _machine;
-    private const BindingFlags Hidden = BindingFlags.NonPublic | BindingFlags.Instance;
-    // The headless test application refuses a lifetime once set up, so its field is set directly.
-    private static readonly FieldInfo Lifetime = typeof(Application).GetField("_applicationLifetime", Hidden)!;
-    private static readonly FieldInfo Snapshot = typeof(OrganizationContextService).GetField("_current", Hidden)!;
-    private readonly IApplicationLifetime? _previousLifetime = Application.Current!.ApplicationLifetime;
-    private readonly object? _previousSnapshot = Snapshot.GetValue(OrganizationContextService.Instance);
     private readonly Window _window = new();
-
+    private readonly Sandbox _machine;
     private readonly MainViewModel? _main;
     public MainViewModel Main => _main ?? throw new InvalidOperationException("The shell runs only in the demo desk.");
     public Sandbox Machine => _machine;
@@ -59,15 +51,13 @@ internal sealed class DemoDesk : IDisposable
     {
         _machine = machine;
         if (shell) _main = new MainViewModel();
-        Lifetime.SetValue(Application.Current, new ClassicDesktopStyleApplicationLifetime { MainWindow = _window, ShutdownMode = ShutdownMode.OnExplicitShutdown });
+        AppState.UseMainWindow(_window);
         _window.Show();
     }
 
     public static async Task<DemoDesk> OpenAsync(string domain = "demo.example")
     {
-        // The archive scheduler is one per process and keeps the process's own data folder, which
-        // outlives the sandbox.
-        _ = GmailArchiveJobManager.Instance;
+        KeepArchiveScheduler();
         var desk = new DemoDesk(new Sandbox(), shell: true);
         await desk.WaitUntilAsync(() => !desk.Main.IsStartupInitializing);
         await desk.Main.EnterDemoMode();
@@ -83,7 +73,7 @@ internal sealed class DemoDesk : IDisposable
     // path runs on the replies the test gives. Pages are made as the shell makes them (new()).
     public static async Task<DemoDesk> OpenGamAsync(params (string Pattern, string Output)[] replies)
     {
-        _ = GmailArchiveJobManager.Instance;
+        KeepArchiveScheduler();
         var desk = new DemoDesk(new Sandbox(), shell: false);
         desk._machine.SignIn();
         OrganizationPermissionService.ConfigureActivePermissionProvider(_ => true);
@@ -93,20 +83,22 @@ internal sealed class DemoDesk : IDisposable
         return desk;
     }
 
+    // The archive scheduler is one per process and keeps the data folder of the test that first made
+    // it, which may have been a sandbox since removed: its folder is made again.
+    private static void KeepArchiveScheduler() =>
+        Directory.CreateDirectory((string)typeof(GmailArchiveJobManager).GetField("_folder", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(GmailArchiveJobManager.Instance)!);
+
     // The organization context is filled from a signed-in cloud session (the maker's cloud, a host
     // this machine lacks), or in the Demo edition from the demo catalog by RefreshAsync under the
     // isolation gate, which this test project may not activate. The same snapshot is published
     // here, through the context's own publishing step, so the pages receive it as in the program.
     private async Task PublishContextAsync(IReadOnlyList<OrganizationProfile> organizations, OrganizationProfile active)
     {
-        var context = OrganizationContextService.Instance;
-        var snapshot = new OrganizationContextSnapshot
+        await AppState.PublishContextAsync(new OrganizationContextSnapshot
         {
             Organizations = organizations, EnabledOrganizations = organizations, ConfiguredOrganizations = organizations,
             DirectorySyncOrganizations = organizations, ActiveOrganization = active
-        };
-        var version = (long)typeof(OrganizationContextService).GetField("_refreshRequestVersion", Hidden)!.GetValue(context)!;
-        await (Task<OrganizationContextSnapshot>)typeof(OrganizationContextService).GetMethod("PublishSnapshotAsync", Hidden)!.Invoke(context, [version, snapshot])!;
+        });
         await RunAsync(Task.CompletedTask);
         Messages.Clear();
     }
@@ -145,21 +137,21 @@ internal sealed class DemoDesk : IDisposable
         Logger.Sink = new BindingFaults(faults);
         try
         {
-        foreach (var show in shows)
-        {
-            show.Execute(null);
-            var page = Main.Navigation.CurrentPage;
-            try
+            foreach (var show in shows)
             {
-                var view = new ViewLocator().Build(page)!;
-                if (view is TextBlock) { faults.Add(page!.GetType().Name + ": no view"); continue; }
-                view.DataContext = page;
-                _window.Content = view;
-                Dispatcher.UIThread.RunJobs();
-                _window.UpdateLayout();
+                show.Execute(null);
+                var page = Main.Navigation.CurrentPage!;
+                try
+                {
+                    var view = new ViewLocator().Build(page)!;
+                    if (view is TextBlock) { faults.Add(page.GetType().Name + ": no view"); continue; }
+                    view.DataContext = page;
+                    _window.Content = view;
+                    Dispatcher.UIThread.RunJobs();
+                    _window.UpdateLayout();
+                }
+                catch (Exception exception) { faults.Add(page.GetType().Name + ": " + exception.Message); }
             }
-            catch (Exception exception) { faults.Add(page!.GetType().Name + ": " + exception.Message); }
-        }
         }
         finally { Logger.Sink = previousSink; }
         _window.Content = null;
@@ -196,8 +188,9 @@ internal sealed class DemoDesk : IDisposable
     // Runs a page command to its end, answering the dialogs it opens on the way.
     public async Task RunAsync(Task command)
     {
-        while (!command.IsCompleted)
+        for (var i = 0; !command.IsCompleted; i++)
         {
+            if (i == 2000) throw new TimeoutException("The command did not finish; messages: " + string.Join(" / ", Messages));
             AnswerDialogs();
             await Task.Delay(5);
         }
@@ -236,13 +229,13 @@ internal sealed class DemoDesk : IDisposable
 
     public void Dispose()
     {
+        // Each test has its own dispatcher, so work a test leaves running never resumes; the
+        // history ledger's process-wide gate would then stay taken. Its verification waits for
+        // the gate, so it finishes once the test's own history writes have.
+        var ledgerIdle = new CommandAuditLedger().VerifyAsync();
+        for (var i = 0; i < 400 && !ledgerIdle.IsCompleted; i++) { AnswerDialogs(); Thread.Sleep(5); }
         AnswerDialogs();
         _window.Close();
-        Lifetime.SetValue(Application.Current, _previousLifetime);
-        Snapshot.SetValue(OrganizationContextService.Instance, _previousSnapshot);
-        var isolation = typeof(OrganizationContextService).Assembly.GetType("WorkspaceAdminTools.Services.Organizations.OrganizationViewIsolation")!;
-        foreach (var flag in new[] { "HasSelection", "HasPendingSelection" })
-            isolation.GetProperty(flag, BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, false);
         OrganizationPermissionService.ConfigureActivePermissionProvider(_ => false);
         _machine.Dispose();
     }

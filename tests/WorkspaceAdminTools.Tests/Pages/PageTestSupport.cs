@@ -1,11 +1,9 @@
-using System.Reflection;
-using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Threading;
 using WorkspaceAdminTools.Core.Connectors;
 using WorkspaceAdminTools.Models.Organizations;
 using WorkspaceAdminTools.Services.Organizations;
+using WorkspaceAdminTools.Tests.Services;
 using WorkspaceAdminTools.Views.Dialogs;
 using Xunit;
 
@@ -14,13 +12,13 @@ namespace WorkspaceAdminTools.Tests.Pages;
 internal static class PageTestSupport
 {
     /// <summary>
-    /// The program fills the organization context from a signed-in cloud session, which tests
-    /// cannot have; the active organization is set on the context directly instead.
+    /// The active organization is set on the context directly (AppState.SetContext); the test's
+    /// own AppState puts the context back.
     /// </summary>
     public static OrganizationProfile UseActiveOrganization(string domain)
     {
         var organization = new OrganizationProfile { Name = "Test " + domain, Domain = domain, ConnectorType = ConnectorType.GoogleApi };
-        SetContext(new OrganizationContextSnapshot
+        AppState.SetContext(new OrganizationContextSnapshot
         {
             Organizations = [organization],
             EnabledOrganizations = [organization],
@@ -30,26 +28,13 @@ internal static class PageTestSupport
         return organization;
     }
 
-    public static void ClearActiveOrganization() => SetContext(new OrganizationContextSnapshot());
-
-    // As the context service does on a change: the snapshot, then the pages' organization scope.
-    private static void SetContext(OrganizationContextSnapshot snapshot)
-    {
-        typeof(OrganizationContextService).GetField("_current", BindingFlags.NonPublic | BindingFlags.Instance)!
-            .SetValue(OrganizationContextService.Instance, snapshot);
-        typeof(OrganizationContextService).Assembly.GetType("WorkspaceAdminTools.Services.Organizations.OrganizationViewIsolation")!
-            .GetMethod("Select", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [snapshot.ActiveOrganization?.Id]);
-    }
-
     /// <summary>Runs a command that asks DialogService for confirmation, and confirms it.</summary>
     public static async Task ConfirmAsync(Func<Task> command)
     {
         var owner = new Window();
         owner.Show();
-        // DialogService asks the desktop lifetime for its owner window; the headless test
-        // application has none and refuses a lifetime once set up, so its field is set directly.
-        var lifetime = typeof(Application).GetField("_applicationLifetime", BindingFlags.NonPublic | BindingFlags.Instance)!;
-        lifetime.SetValue(Application.Current, new ClassicDesktopStyleApplicationLifetime { MainWindow = owner, ShutdownMode = ShutdownMode.OnExplicitShutdown });
+        using var state = new AppState();
+        AppState.UseMainWindow(owner);
         try
         {
             var running = command();
@@ -66,7 +51,6 @@ internal static class PageTestSupport
         }
         finally
         {
-            lifetime.SetValue(Application.Current, null);
             owner.Close();
         }
     }

@@ -14,10 +14,12 @@ public sealed class ProcessStateCollection;
 /// A throw-away machine for one test: the application data folder (XDG_CONFIG_HOME) in a temp
 /// folder, and on PATH a file-backed `secret-tool` (the OS keychain this machine lacks) and a `gam`
 /// that logs its arguments to $GAMCFGDIR/calls and prints the first reply whose pattern the
-/// arguments contain (files $GAMCFGDIR/reply-N: pattern line, then the output).
+/// arguments contain (files $GAMCFGDIR/reply-N: pattern line, then the output). The program's
+/// process-wide state (AppState, the demo runtime, the signed-in session) is put back afterwards.
 /// </summary>
 public sealed class Sandbox : IDisposable
 {
+    private readonly AppState _state = new();
     private readonly string? _path = Environment.GetEnvironmentVariable("PATH");
     private readonly string? _config = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
     private int _replies;
@@ -78,6 +80,7 @@ public sealed class Sandbox : IDisposable
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _config);
         OrganizationExecutionAuthorizationGuard.Clear();
         DemoModeRuntime.Reset();
+        _state.Dispose();
         try { Directory.Delete(Root, true); } catch (IOException) { }
     }
 }

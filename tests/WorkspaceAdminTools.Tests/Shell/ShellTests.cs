@@ -5,6 +5,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
 using WorkspaceAdminTools.Services.Authorization;
 using WorkspaceAdminTools.Services.Demo;
+using WorkspaceAdminTools.Tests.Services;
 using WorkspaceAdminTools.ViewModels;
 using WorkspaceAdminTools.Views;
 using WorkspaceAdminTools.Views.Setup;
@@ -12,13 +13,16 @@ using Xunit;
 
 namespace WorkspaceAdminTools.Tests.Shell;
 
-// The main view model configures process-wide guards and the in-app demo mode, so these tests
-// share the demo collection and undo both afterwards.
+// The main view model configures process-wide guards, the in-app demo mode and the organization
+// context's subscribers, so these tests share the demo collection and undo all three afterwards.
 [Collection("DemoModeRuntime")]
 public sealed class ShellTests : IDisposable
 {
+    private readonly AppState _state = new();
+
     public void Dispose()
     {
+        _state.Dispose();
         DemoModeRuntime.Reset();
         OrganizationExecutionAuthorizationGuard.Clear();
     }
@@ -39,6 +43,38 @@ public sealed class ShellTests : IDisposable
 
         var desktop = (IClassicDesktopStyleApplicationLifetime)app.ApplicationLifetime!;
         Assert.IsType<WelcomeLauncherWindow>(desktop.MainWindow);
+    }
+
+    [AvaloniaFact]
+    public async Task The_welcome_GAM_step_finds_gam_on_the_path_and_the_sections_of_its_configuration()
+    {
+        var root = Directory.CreateTempSubdirectory("wat-gam-").FullName;
+        var gam = Path.Combine(Directory.CreateDirectory(Path.Combine(root, "bin")).FullName, "gam");
+        var configuration = Directory.CreateDirectory(Path.Combine(root, "gamcfg")).FullName;
+        File.WriteAllText(gam, "#!/bin/sh\necho 'GAM 7.05.01 - https://github.com/GAM-team/GAM'\n");
+        File.SetUnixFileMode(gam, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        File.WriteAllText(Path.Combine(configuration, "gam.cfg"), "[DEFAULT]\nno_browser = true\n\n[ example.com ]\ndomain = example.com\n");
+        var path = Environment.GetEnvironmentVariable("PATH");
+        var configured = Environment.GetEnvironmentVariable("GAMCFGDIR");
+        Environment.SetEnvironmentVariable("PATH", Path.GetDirectoryName(gam) + Path.PathSeparator + path);
+        Environment.SetEnvironmentVariable("GAMCFGDIR", configuration);
+        try
+        {
+            var viewModel = new MainViewModel { WelcomeOrganizationDomain = "example.com" };
+
+            await viewModel.DetectWelcomeGamCommand.ExecuteAsync(null);
+
+            Assert.Equal(gam, viewModel.WelcomeGamExecutablePath);
+            Assert.Equal(configuration, viewModel.WelcomeGamConfigurationDirectory);
+            Assert.Equal(["DEFAULT", "example.com"], viewModel.WelcomeGamSections);
+            Assert.Equal("example.com", viewModel.WelcomeGamSection);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+            Environment.SetEnvironmentVariable("GAMCFGDIR", configured);
+            Directory.Delete(root, recursive: true);
+        }
     }
 
     [AvaloniaFact]

@@ -405,6 +405,7 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
                 LifecycleReminderPreview.Add(item);
 
             GenericIdPageStatus = $"Loaded {GenericIds.Count:N0} Generic IDs.";
+            OnPropertyChanged(nameof(FilteredGenericIds));
             RefreshAccountActionCenterAsync();
         }
         catch (Exception ex)

@@ -418,6 +418,7 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
             GenericIds.Add(id);
         }
         GenericIdPageStatus = $"Loaded {GenericIds.Count:N0} Generic IDs.";
+        OnPropertyChanged(nameof(FilteredGenericIds));
         DemoRefreshActionCenter();
         return Task.CompletedTask;
     }
