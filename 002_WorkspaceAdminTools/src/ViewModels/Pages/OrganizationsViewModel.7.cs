@@ -122,7 +122,13 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
     private void DemoRefreshActionCenter()
     {
         ActionCenterMentions.Clear();
-        foreach (var mention in DemoState.Mentions.OrderByDescending(x => x.CreatedUtc)) ActionCenterMentions.Add(mention);
+        // Shows only mentions addressed to the demo actor, newest first.
+        foreach (var mention in DemoState.Mentions.Where(x =>
+                     x.RecipientEmail.Equals(DemoModeRuntime.ActorEmail, StringComparison.OrdinalIgnoreCase))
+                     .OrderByDescending(x => x.CreatedUtc))
+        {
+            ActionCenterMentions.Add(mention);
+        }
         AccountActionItems.Clear();
         var today = DateOnly.FromDateTime(DateTime.Today);
         // Only Generic IDs with an optional shutdown date produce action items. Every freelancer

@@ -19,8 +19,10 @@ using Avalonia.Threading;
 using WorkspaceAdminTools.Services;
 using WorkspaceAdminTools.Services.Authorization;
 using WorkspaceAdminTools.Services.Cloud;
+using WorkspaceAdminTools.Services.Demo;
 using WorkspaceAdminTools.Services.History;
 using WorkspaceAdminTools.Services.Identity;
+using WorkspaceAdminTools.Services.Notifications;
 using WorkspaceAdminTools.Services.Organizations;
 using WorkspaceAdminTools.Support;
 using WorkspaceAdminTools.Models.Organizations;
@@ -229,6 +231,25 @@ public partial class SettingsView : UserControl
     private async void ExportDeploymentPackage_Click(object? sender, RoutedEventArgs e)
     {
         if (TopLevel.GetTopLevel(this) is not Window owner) return;
+        // The owner check comes before the demo branch. That way, demo mode also refuses users
+        // who fail RequireDemoOwner, and shows them the reason in a dialog.
+        try { RequireDemoOwner("export deployment packages"); }
+        catch (Exception ex) { await DialogService.ShowAsync("Export Deployment Package", ex.Message); return; }
+
+        // In demo isolation, the export goes through the demo package service and returns
+        // early. Nothing from the main view model or the real organization list is read.
+        if (DemoIsolationGate.IsActive)
+        {
+            try
+            {
+                var exportedPath = await DemoEncryptedPackageService.ExportAsync(owner);
+                // A null or blank path counts as a quiet cancel, so no success toast is shown.
+                if (!string.IsNullOrWhiteSpace(exportedPath)) NotificationService.ShowSuccess("Demo export complete", "Encrypted Demo deployment package exported to " + exportedPath + ".");
+            }
+            catch (Exception ex) { NotificationService.ShowError("Demo export failed", ex.Message); }
+            return;
+        }
+
         try
         {
             var organizationContext = OrganizationContextService.Instance.Current;
@@ -469,6 +490,38 @@ public partial class SettingsView : UserControl
         if (TopLevel.GetTopLevel(this) is not Window owner) return;
         try
         {
+            // The owner check runs before the demo/real branch, so both import paths are refused
+            // the same way, with a dialog rather than a notification.
+            RequireDemoOwner("import deployment packages");
+        }
+        catch (Exception ex)
+        {
+            await DialogService.ShowAsync("Import Deployment Package", ex.Message);
+            return;
+        }
+
+        // Demo mode uses its own import service and options view. It returns before the real file
+        // picker and the password dialog are ever built.
+        if (DemoIsolationGate.IsActive)
+        {
+            try
+            {
+                var importPath = await DemoEncryptedPackageService.ImportAsync(owner);
+                if (!string.IsNullOrWhiteSpace(importPath))
+                {
+                    await ShowDemoDeploymentImportDialogAsync(importPath, owner);
+                }
+            }
+            catch (Exception ex)
+            {
+                NotificationService.ShowError("Demo import failed", ex.Message);
+            }
+
+            return;
+        }
+
+        try
+        {
             var organization = OrganizationContextService.Instance.Current.ActiveOrganization
                                ?? throw new InvalidOperationException("Select an organization before restoring a deployment package.");
             // Restoration requires both the organization's recovery permission and the Owner role;
@@ -635,6 +688,101 @@ public partial class SettingsView : UserControl
         }
         catch (OperationCanceledException) {}
         catch (Exception ex) { await DialogService.ShowAsync("Deployment package guard not unlocked", ex.Message); }
+    }
+
+    /// <summary>
+    /// Shows a modal dialog that restores the chosen parts of a Demo package. Only the profile,
+    /// identity map and identity storage boxes reach the restore call; the other two boxes are
+    /// shown but never read.
+    /// </summary>
+    private static async Task ShowDemoDeploymentImportDialogAsync(string packagePath, Window owner)
+    {
+        var profiles = new CheckBox { Content = "Organization profiles and portable connector settings", IsChecked = true };
+        var identityMaps = new CheckBox { Content = "WAT Identity maps (merge opaque IDs and aliases)", IsChecked = true };
+        var identityStorage = new CheckBox { Content = "Customer-managed WAT Identity storage locations", IsChecked = true };
+        var status = new TextBlock { Foreground = Brush.Parse("#475467"), TextWrapping = TextWrapping.Wrap };
+        var apply = new Button { Content = "Import selected items", MinWidth = 180, Background = Brush.Parse("#1565C0"), Foreground = Brushes.White };
+        var dialog = new Window
+        {
+            Title = "Restore Demo Deployment Package",
+            Width = 680,
+            Height = 650,
+            MinWidth = 560,
+            MinHeight = 520,
+            CanResize = true,
+            WindowStartupLocation = WindowStartupLocation.CenterOwner
+        };
+
+        var cancel = new Button { Content = "Close", MinWidth = 100, HorizontalAlignment = HorizontalAlignment.Right };
+        cancel.Click += (_, _) => dialog.Close();
+        // On success the button stays disabled, so a second click cannot run the same restore
+        // again. It is enabled again only after a failure, so the user can retry.
+        apply.Click += async (_, _) =>
+        {
+            try
+            {
+                apply.IsEnabled = false;
+                // A checkbox with an indeterminate (null) state counts as not selected, because
+                // only an explicit true is passed on.
+                var result = await DemoEncryptedPackageService.RestorePendingAsync(
+                    profiles.IsChecked == true,
+                    identityMaps.IsChecked == true,
+                    identityStorage.IsChecked == true);
+
+                // The password sentence is added only when the result asks for passwords to be
+                // entered again. The same text is then used in the success notification.
+                status.Text = $"Restore complete. Identity maps: {result.IdentityMapsRestored}; storage configurations: {result.StorageConfigurationsRestored}." +
+                              (result.PasswordReentryRequired ? " Configuration Only does not include sync passwords; re-enter each password in Settings before shared sync." : "");
+                NotificationService.ShowSuccess("Demo restore complete", status.Text);
+            }
+            catch (Exception ex)
+            {
+                // The exception message is shown both inline and as a notification. The dialog
+                // stays open so the user can change the selection.
+                status.Text = ex.Message;
+                NotificationService.ShowError("Demo restore failed", ex.Message);
+                apply.IsEnabled = true;
+            }
+        };
+
+        dialog.Content = new ScrollViewer
+        {
+            Content = new Border
+            {
+                Padding = new Avalonia.Thickness(26),
+                Child = new StackPanel
+                {
+                    Spacing = 14,
+                    Children =
+                    {
+                        new TextBlock { Text = "Choose what to restore", FontSize = 24, FontWeight = Avalonia.Media.FontWeight.SemiBold },
+                        new TextBlock { Text = "The restore applies only to isolated Demo organizations you are authorized to own. Identity entries merge by source identity and retain alternate opaque IDs as aliases.", TextWrapping = TextWrapping.Wrap, Foreground = Brush.Parse("#475467") },
+                        new TextBlock { Text = $"Selected Demo package: {Path.GetFileName(packagePath)}", TextWrapping = TextWrapping.Wrap },
+                        profiles,
+                        new CheckBox { Content = "Notification settings and email templates", IsChecked = true },
+                        new CheckBox { Content = "Role and task permission configuration", IsChecked = true },
+                        identityMaps,
+                        identityStorage,
+                        new TextBlock { Text = "Management Groups, Sensitive Users, Never Sync, governance, and audit history remain cloud-authoritative and are never packaged or overwritten. Production credentials, tokens, Keychain entries, and production data are never available to this Demo.", TextWrapping = TextWrapping.Wrap, Foreground = Brush.Parse("#B54708") },
+                        status,
+                        new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, HorizontalAlignment = HorizontalAlignment.Right, Children = { cancel, apply } }
+                    }
+                }
+            }
+        };
+        // Waits until the dialog closes through Close or the window frame. The owner window is
+        // blocked while it is open.
+        await dialog.ShowDialog(owner);
+    }
+
+    /// <summary>
+    /// Demo role rule for package export and import: in Demo Mode only the Owner role may run
+    /// them. Outside Demo Mode nothing is checked here.
+    /// </summary>
+    private static void RequireDemoOwner(string action)
+    {
+        if (DemoModeRuntime.IsActive && !DemoModeRuntime.Role.Equals("Owner", StringComparison.OrdinalIgnoreCase))
+            throw new InvalidOperationException($"Permission denied. {DemoModeRuntime.ActorDisplayName} is signed in as {DemoModeRuntime.Role}; only an Owner can {action}. No Demo data was changed.");
     }
 
     private static Control CreateImportDetail(string label, string value)
