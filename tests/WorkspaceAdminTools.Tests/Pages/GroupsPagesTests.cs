@@ -1,5 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using WorkspaceAdminTools.Models.Admin;
 using WorkspaceAdminTools.Services.Demo;
 using WorkspaceAdminTools.Services.History;
 using WorkspaceAdminTools.ViewModels.Pages;
@@ -31,6 +33,84 @@ public sealed class GroupsPagesTests
 
         await desk.WaitUntilAsync(() => page.Groups.Any(g => g.Email == "design@demo.example"));
         Assert.Equal("Group created", DemoModeRuntime.Current.History[0].Action);
+    }
+
+    // A double-click on the directory's grid, as the pointer gestures raise it.
+    private static void DoubleTap(Control control)
+    {
+        var release = new PointerEventArgs(InputElement.PointerReleasedEvent, control, new Pointer(Pointer.GetNextFreeId(), PointerType.Mouse, true),
+            control, default, 0, PointerPointProperties.None, KeyModifiers.None);
+        control.RaiseEvent(new TappedEventArgs(InputElement.DoubleTappedEvent, release));
+    }
+
+    [AvaloniaFact]
+    public async Task Editing_a_group_from_its_dialog_renames_it_and_changes_its_description()
+    {
+        using var desk = await DemoDesk.OpenAsync();
+        var page = desk.Open<GroupDirectoryViewModel>(desk.Main.ShowGroupDirectoryNavCommand);
+        var view = desk.ShowView(page);
+        page.SelectedGroup = page.Groups.Single(g => g.Email == ItTeam);
+        desk.Fill<GroupEditDialog>(dialog =>
+        {
+            (dialog.FindControl<TextBox>("NameBox")!.Text, dialog.FindControl<TextBox>("DescriptionBox")!.Text) = ("IT Support", "Devices and accounts");
+            DemoDesk.Click(dialog, "Save changes");
+        });
+
+        DoubleTap(view.FindControl<DataGrid>("GroupsGrid")!);
+
+        await desk.WaitUntilAsync(() => page.Groups.Any(g => g.Email == ItTeam && g.Name == "IT Support"));
+        Assert.Equal("Devices and accounts", page.Groups.Single(g => g.Email == ItTeam).Description);
+        Assert.Equal(("Group updated", ItTeam), (DemoModeRuntime.Current.History[0].Action, DemoModeRuntime.Current.History[0].Target));
+    }
+
+    // Group aliases have no simulated branch: the directory of a GAM organization opens the
+    // aliases of team@example.com and, once the dialog lists them, does its part and closes it.
+    private static async Task<DemoDesk> ManageAliasesAsync(Action<GroupAliasesDialog> act)
+    {
+        var desk = await DemoDesk.OpenGamAsync(("print groups", "email,name,description,directMembersCount\nteam@example.com,Team,,3"),
+            ("info group team@example.com", "Group: team@example.com\n Aliases:\n  Alias: sales@example.com"));
+        var page = new GroupDirectoryViewModel();
+        await desk.WaitUntilAsync(() => page.Groups.Count == 1);
+        page.SelectedGroup = page.Groups[0];
+        var done = false;
+        desk.Fill<GroupAliasesDialog>(dialog =>
+        {
+            if (done || !dialog.FindControl<DataGrid>("AliasesGrid")!.ItemsSource!.Cast<object>().Any()) return;
+            done = true;
+            act(dialog);
+            dialog.Close();
+        });
+        DemoDesk.Click(desk.ShowView(page), "Manage aliases");
+        return desk;
+    }
+
+    [AvaloniaFact]
+    public async Task Adding_an_alias_from_the_aliases_dialog_creates_it_for_the_group()
+    {
+        using var desk = await ManageAliasesAsync(dialog =>
+        {
+            dialog.FindControl<TextBox>("AliasBox")!.Text = "team-alias@example.com";
+            DemoDesk.Click(dialog, "Add alias");
+        });
+
+        var record = await desk.WaitForHistoryAsync("Add Group Alias");
+        Assert.Equal(("team@example.com", "team-alias@example.com", true), (record.Target, record.SecondaryTarget, record.Success));
+        Assert.Contains("create alias team-alias@example.com group team@example.com", desk.Machine.GamCalls);
+    }
+
+    [AvaloniaFact]
+    public async Task Removing_the_selected_alias_from_the_aliases_dialog_deletes_it()
+    {
+        using var desk = await ManageAliasesAsync(dialog =>
+        {
+            var grid = dialog.FindControl<DataGrid>("AliasesGrid")!;
+            grid.SelectedItem = grid.ItemsSource!.Cast<WorkspaceGroupAlias>().Single(a => a.Alias == "sales@example.com");
+            DemoDesk.Click(dialog, "Remove selected");
+        });
+
+        var record = await desk.WaitForHistoryAsync("Remove Group Alias");
+        Assert.Equal(("team@example.com", "sales@example.com", true), (record.Target, record.SecondaryTarget, record.Success));
+        Assert.Contains("delete alias sales@example.com", desk.Machine.GamCalls);
     }
 
     [AvaloniaFact]

@@ -1092,15 +1092,17 @@ namespace WorkspaceAdminTools.ViewModels.Pages
             catch (StaleOrganizationViewException) { }
         }
 
+        private static readonly AsyncLocal<bool> InRun = new();
         private async Task Run(Func<Task> action)
         {
             var __orgScope = BeginOrganizationViewOperation();
             try
             {
                 __orgScope.ThrowIfStale();
-                // A second operation started while one is running is ignored without a message.
-                if (IsBusy) return;
-                try { IsBusy = true; await __orgScope.Await(action()); }
+                // A second operation started while one is running is ignored without a message;
+                // a reload that the running operation itself makes runs within it.
+                if (IsBusy) { if (InRun.Value) await __orgScope.Await(action()); return; }
+                try { IsBusy = true; InRun.Value = true; await __orgScope.Await(action()); }
                 catch (Exception ex) when (ex is not StaleOrganizationViewException) { StatusText = "Drive operation failed: " + ex.Message; }
                 finally { if (__orgScope.IsCurrent) IsBusy = false; }
             }
