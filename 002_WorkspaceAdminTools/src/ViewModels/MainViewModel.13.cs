@@ -101,6 +101,7 @@ public partial class MainViewModel : ViewModelBase
         Sidebar("Users", "Freelancers", "M16 21 V18 C16 14 4 14 4 18 V21 M10 11 A4 4 0 1 0 10 3 A4 4 0 1 0 10 11 M18 4 A3 3 0 0 1 18 10 M20 15 Q23 15 23 20", ShowOrganizationFreelancersCommand, () => CanViewFreelancers, () => IsOrganizationFreelancersActive);
         Sidebar("Users", "Generic IDs", "M12 3 L15 6 19 5 21 9 18 12 21 15 19 19 15 18 12 21 9 18 5 19 3 15 6 12 3 9 5 5 9 6 Z M15 12 A3 3 0 1 0 9 12 A3 3 0 1 0 15 12", ShowOrganizationGenericIdsCommand, () => CanViewGenericIds, () => IsOrganizationGenericIdsActive);
         Sidebar("Users", "Sensitive Accounts", "M12 3 L15 6 19 5 21 9 18 12 21 15 19 19 15 18 12 21 9 18 5 19 3 15 6 12 3 9 5 5 9 6 Z M15 12 A3 3 0 1 0 9 12 A3 3 0 1 0 15 12", ShowSensitiveUsersCommand, () => CanViewSensitiveUsers, () => IsSensitiveUsersActive);
+        Sidebar("Users", "Ixmelix", "M4 3 H20 V21 H4 Z M8 17 V12 M12 17 V7 M16 17 V10", ShowIxmelixCommand, () => CanViewUsers, () => IsIxmelixActive);
         // In this section, viewing, comparing and configuring are gated separately: Compare needs
         // CanRunDirectorySync, while Never Sync and Settings need CanConfigureDirectorySync.
         Sidebar("Directory Sync", "Universal Directory", "M3 5 H21 V21 H3 Z M3 8 H21 M7 12 H17 M7 15 H17 M7 18 H12", ShowDirectorySyncOverviewCommand, () => CanUseDirectorySync, () => IsDirectorySyncActive, primary: true);

@@ -187,7 +187,8 @@ public partial class MainWindow : Window
         _shellContextMenu?.Hide();
         if (DataContext is MainViewModel viewModel)
         {
-            viewModel.ShellToolSearch = "";
+            // Posted so the button's command runs first: clearing the search removes the button.
+            Dispatcher.UIThread.Post(() => viewModel.ShellToolSearch = "");
         }
     }
 }

@@ -3,10 +3,14 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
+using Avalonia.Themes.Fluent;
+using Avalonia.Threading;
 using WorkspaceAdminTools.Services.Authorization;
 using WorkspaceAdminTools.Services.Demo;
+using WorkspaceAdminTools.Tests.Pages;
 using WorkspaceAdminTools.Tests.Services;
 using WorkspaceAdminTools.ViewModels;
+using WorkspaceAdminTools.ViewModels.Pages;
 using WorkspaceAdminTools.Views;
 using WorkspaceAdminTools.Views.Setup;
 using Xunit;
@@ -110,6 +114,42 @@ public sealed class ShellTests : IDisposable
         }
 
         Assert.Empty(failures);
+    }
+
+    [AvaloniaFact]
+    public async Task A_tool_search_result_opens_its_page_and_clears_the_search()
+    {
+        using var desk = await DemoDesk.OpenAsync();
+        // The program's theme gives the result list its item presenter, as under the real App.
+        var theme = new FluentTheme();
+        Application.Current!.Styles.Add(theme);
+        var window = new MainWindow { DataContext = desk.Main };
+        window.Show();
+
+        desk.Main.ShellToolSearch = "group delete";
+        window.UpdateLayout();
+        DemoDesk.Click(window, "Bulk Tools · Group Delete");
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.IsType<BulkGroupDeleteViewModel>(desk.Main.Navigation.CurrentPage);
+        Assert.Equal("", desk.Main.ShellToolSearch);
+        window.Close();
+        Application.Current.Styles.Remove(theme);
+    }
+
+    [AvaloniaFact]
+    public async Task The_footer_Settings_button_and_the_Users_section_Ixmelix_entry_open_their_pages()
+    {
+        using var desk = await DemoDesk.OpenAsync();
+        var window = new MainWindow { DataContext = desk.Main };
+        window.Show();
+
+        DemoDesk.Click(window, "Settings");
+        Assert.True(desk.Main.IsSettingsActive);
+
+        desk.Main.ShellPrimaryEntries.Single(e => e.Section == "Users").SubmenuEntries.Single(e => e.Title == "Ixmelix").Command.Execute(null);
+        Assert.True(desk.Main.IsIxmelixActive);
+        window.Close();
     }
 
     [AvaloniaFact]
