@@ -106,6 +106,18 @@ public sealed class DirectorySyncPagesTests : IDisposable
     }
 
     [AvaloniaFact]
+    public void Swapping_the_direction_clears_the_comparison_so_Apply_has_nothing_stale_to_write()
+    {
+        var page = ComparePage();
+        ShowComparison(page, (SyncAction.Create, "Ada Lovelace"));
+
+        (page.SelectedSourceOrganization, page.SelectedDestinationOrganization) = (page.SelectedDestinationOrganization, page.SelectedSourceOrganization);
+
+        Assert.Empty(page.PreviewItems);
+        Assert.False(page.CanApplySelectedChanges);
+    }
+
+    [AvaloniaFact]
     public async Task Without_a_signed_in_session_the_overview_has_no_default_pair_to_check()
     {
         var page = new DirectorySyncOverviewViewModel();

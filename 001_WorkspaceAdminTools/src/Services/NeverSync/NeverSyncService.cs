@@ -163,6 +163,12 @@ public sealed class NeverSyncService
                 Directory.CreateDirectory(directory);
             }
 
+            // Email is not stored, so the file keeps each address as the entry's LegacyEmail.
+            foreach (var entry in normalized)
+            {
+                entry.LegacyEmail = entry.Email;
+            }
+
             await File.WriteAllTextAsync(
                 FilePath,
                 JsonSerializer.Serialize(normalized, _jsonOptions),
@@ -298,6 +304,8 @@ public sealed class NeverSyncService
             stream,
             _jsonOptions,
             cancellationToken);
+        // Email is not stored; an entry keyed by its address has it back from LegacyEmail.
+        loaded?.ForEach(entry => entry.Email = entry.LegacyEmail);
         return loaded ?? [];
     }
 

@@ -481,6 +481,7 @@ public partial class CompareViewModel : ViewModelBase
 
     private void ClearCurrentComparison()
     {
+        ClearComparison();
         StatusText = "Select organizations and run Compare.";
     }
 
@@ -1279,8 +1280,8 @@ public partial class CompareViewModel : ViewModelBase
             }
 
             // Runs the comparison again so the preview reflects the destination after the writes.
-            // IsBusy is still true here, and CompareDirectories returns at once when IsBusy is
-            // set.
+            // CompareDirectories returns at once while IsBusy is set, so it is cleared first.
+            IsBusy = false;
             await CompareDirectories();
         }
         catch (Exception ex)
