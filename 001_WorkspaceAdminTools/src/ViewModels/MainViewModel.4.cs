@@ -77,10 +77,11 @@ public partial class MainViewModel : ViewModelBase
         IsOverSeatLicenseGateVisible = false;
 
         IsDemoMode = true;
-        DemoRole = "Owner";
+        // The role is the one the Demo was started with (WAT_DEMO_ROLE), Owner by default.
+        DemoRole = DemoIsolationGate.RequestedRole;
         // The runtime must start before persona options and the session are built, because both
         // read DemoModeRuntime.
-        DemoModeRuntime.Start("Owner", "demo.example");
+        DemoModeRuntime.Start(DemoIsolationGate.RequestedRole, "demo.example");
         RefreshDemoPersonaOptions();
         DemoScenario = DemoModeRuntime.Scenario;
         BuildDemoSession();

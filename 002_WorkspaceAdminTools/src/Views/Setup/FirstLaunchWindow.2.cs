@@ -327,7 +327,7 @@ public partial class FirstLaunchWindow : Window
         // the same Id, so the editor binds to the object in its own list, and falls back to the
         // passed object when that Id is not in the list.
         await viewModel.RefreshAsync();
-        viewModel.SelectedOrganization = viewModel.Organizations.FirstOrDefault(item => item.Id == organization.Id) ?? organization;
+        viewModel.SelectedOrganization = viewModel.Organizations.FirstOrDefault(item => item.Id == organization?.Id) ?? organization;
         viewModel.SelectSection("Organization");
 
         var view = new WorkspaceAdminTools.Views.Pages.OrganizationsView
@@ -337,7 +337,7 @@ public partial class FirstLaunchWindow : Window
 
         var dialog = new Window
         {
-            Title = $"Edit {organization.DisplayName}",
+            Title = organization is null ? "Add Organization" : $"Edit {organization.DisplayName}",
             Width = 1100,
             Height = 780,
             MinWidth = 900,
@@ -356,6 +356,10 @@ public partial class FirstLaunchWindow : Window
         {
             await dialog.ShowDialog(this);
         }
+
+        // Refreshed before rendering, so the redrawn step shows what was added or saved.
+        await _organizationContext.RefreshAsync();
+        RenderCurrentStep();
     }
 
     /// <summary>

@@ -28,8 +28,8 @@ public partial class FirstLaunchWindow : Window
     private async void Finish_Click(object? sender, RoutedEventArgs e)
     {
         // In demo isolation, setup hands off to the demo sign-in and returns before anything is
-        // saved or marked complete.
-        if (WorkspaceAdminTools.Services.Demo.DemoIsolationGate.IsActive) { WorkspaceAdminTools.Services.Demo.DemoExperienceCoordinator.SetApplicationName(_applicationName); WorkspaceAdminTools.Services.Demo.DemoExperienceCoordinator.ShowSignInFromSetup(this); return; }
+        // saved or marked complete; adding an organization finishes as below.
+        if (WorkspaceAdminTools.Services.Demo.DemoIsolationGate.IsActive && !_additionalOrganizationMode) { WorkspaceAdminTools.Services.Demo.DemoExperienceCoordinator.SetApplicationName(_applicationName); WorkspaceAdminTools.Services.Demo.DemoExperienceCoordinator.ShowSignInFromSetup(this); return; }
         FinishButton.IsEnabled = false;
         BackButton.IsEnabled = false;
 

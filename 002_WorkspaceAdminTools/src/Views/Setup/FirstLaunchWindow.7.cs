@@ -20,6 +20,22 @@ public partial class FirstLaunchWindow : Window
     {
         // Clears any message from an earlier attempt so only this attempt's outcome is shown.
         StatusText.Text = string.Empty;
+        // While demo isolation is active the Demo's first step is branding: its name is required,
+        // and leaving it stands for the sign-in, starting the Demo's simulated session. The other
+        // Demo steps run no checks.
+        if (WorkspaceAdminTools.Services.Demo.DemoIsolationGate.IsActive)
+        {
+            if (_currentStep == 0 && string.IsNullOrWhiteSpace(_applicationName))
+            {
+                StatusText.Text = "Enter the primary organization or application name.";
+                return false;
+            }
+
+            if (_currentStep == 0)
+                await RefreshSetupCloudSessionAsync();
+            return true;
+        }
+
         switch (_currentStep)
         {
             case 0:

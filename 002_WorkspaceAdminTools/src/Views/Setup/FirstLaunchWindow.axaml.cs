@@ -305,7 +305,10 @@ namespace WorkspaceAdminTools.Views.Setup
                 {
                     if (cloudMembership == null)
                         return;
-                    var configured = await OpenIdentityMapSetupAsync(
+                    // The Demo connects its simulated Shared Drive instead of opening Google.
+                    var configured = WorkspaceAdminTools.Services.Demo.DemoIsolationGate.IsActive
+                        ? await ConfigureDemoIdentityMapAsync(organization)
+                        : await OpenIdentityMapSetupAsync(
                         organization,
                         cloudMembership);
                     statusText.Text = configured
@@ -320,7 +323,9 @@ namespace WorkspaceAdminTools.Views.Setup
                 };
                 // Fire-and-forget: the status fills in after the step is shown. Exceptions are
                 // handled inside, so the discarded task cannot fault unobserved.
-                _ = LoadIdentityMapStorageStatusAsync(
+                _ = WorkspaceAdminTools.Services.Demo.DemoIsolationGate.IsActive
+                    ? LoadDemoIdentityMapStorageStatusAsync(organization, isOwner, statusText, mapButton)
+                    : LoadIdentityMapStorageStatusAsync(
                     organization,
                     isOwner,
                     statusText,
@@ -461,6 +466,72 @@ namespace WorkspaceAdminTools.Views.Setup
                 statusText.Text = "Identity Map storage could not be checked.";
                 statusText.Foreground = Brush.Parse("#B42318");
             }
+        }
+
+        private async Task LoadDemoIdentityMapStorageStatusAsync(
+            OrganizationProfile organization,
+            bool isOwner,
+            TextBlock statusText,
+            Button mapButton)
+        {
+            try
+            {
+                var location =
+                    await WatIdentityMapService.Current
+                        .GetSharedLocationAsync(organization.Id);
+
+                var connected =
+                    !string.IsNullOrWhiteSpace(location);
+
+                statusText.Text =
+                    connected
+                        ? $"Identity Map storage is connected: {location}."
+                        : isOwner
+                            ? "Choose the Shared Drive that will hold this organization's Identity Map Sheet."
+                            : "An organization Owner must choose the Shared Drive for this Identity Map.";
+
+                statusText.Foreground =
+                    connected
+                        ? Brush.Parse("#166534")
+                        : isOwner
+                            ? Brush.Parse("#667085")
+                            : Brush.Parse("#B42318");
+
+                // The button is hidden only when a location is known. On a failed check it keeps its
+                // current state, which is disabled for non-Owners.
+                mapButton.IsVisible = !connected;
+            }
+            catch
+            {
+                statusText.Text =
+                    "Identity Map storage could not be checked.";
+
+                statusText.Foreground =
+                    Brush.Parse("#B42318");
+            }
+        }
+
+        /// <summary>
+        /// Success is judged by reading the location back rather than trusting the configure call, so
+        /// an empty stored value reports not ready.
+        /// </summary>
+        private async Task<bool> ConfigureDemoIdentityMapAsync(
+            OrganizationProfile organization)
+        {
+            var location =
+                "Demo Shared Drive — " + organization.DisplayName;
+
+            await WatIdentityMapService.Current
+                .ConfigureSharedLocationAsync(
+                    organization.Id,
+                    location,
+                    "DemoIdentityMapPassword-2026");
+
+            var restored =
+                await WatIdentityMapService.Current
+                    .GetSharedLocationAsync(organization.Id);
+
+            return !string.IsNullOrWhiteSpace(restored);
         }
 
         private async Task<bool> OpenIdentityMapSetupAsync(
@@ -630,6 +701,10 @@ namespace WorkspaceAdminTools.Views.Setup
         /// </summary>
         private async Task RefreshSetupCloudSessionAsync()
         {
+            // In the Demo the client answers from the Demo runtime, started here on the demo
+            // organizations, so the session is the Demo's simulated one.
+            if (WorkspaceAdminTools.Services.Demo.DemoIsolationGate.IsActive)
+                WorkspaceAdminTools.Services.Demo.DemoWorkspaceFeatureState.EnsureRuntime();
             _setupCloudSession = await new WorkspaceAuditApiClient(_setupIdentity).GetSessionAsync();
             ConfigureSetupOrganizationContext();
             await _organizationContext.RefreshAsync();

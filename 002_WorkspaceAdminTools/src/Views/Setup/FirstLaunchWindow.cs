@@ -81,12 +81,14 @@ public partial class FirstLaunchWindow : Window
         _setupIdentity = authenticatedIdentity ?? throw new ArgumentNullException(nameof(authenticatedIdentity));
         _additionalOrganizationMode = additionalOrganizationMode;
         // Both an identity with a current user and a session are needed to treat the window as
-        // already signed in; with either missing, setup starts at the welcome step unsigned.
-        if (authenticatedIdentity.CurrentUser is not null && authenticatedSession is not null)
+        // already signed in; with either missing, setup starts at the welcome step unsigned. The
+        // Demo's simulated sign-in gives a session but no current user, so there the session is
+        // enough.
+        if ((authenticatedIdentity.CurrentUser is not null || WorkspaceAdminTools.Services.Demo.DemoIsolationGate.IsActive) && authenticatedSession is not null)
         {
             _setupCloudSession = authenticatedSession;
             _setupSignedIn = true;
-            _setupSignedInEmail = authenticatedIdentity.CurrentUser.Email;
+            _setupSignedInEmail = authenticatedIdentity.CurrentUser?.Email ?? authenticatedSession.User.Email;
             _setupIdentityStatus = "Signed in as " + _setupSignedInEmail;
             // Adding another organization skips straight to the organizations step, and the ids
             // already configured are recorded so the ones added in this run can be told apart.
@@ -133,7 +135,7 @@ public partial class FirstLaunchWindow : Window
             0 => WorkspaceAdminTools.Services.Demo.DemoIsolationGate.IsActive ? CreateBrandingStep() : CreateWelcomeStep(),
             2 => CreateGamSetupStep(),
             3 => CreateOrganizationsStep(),
-            4 => CreateTermsStep(),
+            4 => WorkspaceAdminTools.Services.Demo.DemoIsolationGate.IsActive ? CreateDemoTermsStep() : CreateTermsStep(),
             5 => CreateIdentityMapStep(),
             6 => CreateManagementGroupsStep(),
             7 => CreateNotificationsStep(),
@@ -590,6 +592,35 @@ public partial class FirstLaunchWindow : Window
             "An organization Owner must acknowledge the current WAT Terms and Conditions before setup can continue. Updated terms are pushed by version and require a fresh Owner acknowledgement.",
             termsPanel,
             organizationsPanel);
+    }
+
+    private Control CreateDemoTermsStep()
+    {
+        // The terms are fetched again every time this step is rendered, and rendering waits for
+        // the call to finish.
+        WorkspaceAdminTools.Services.Cloud.CloudTermsDocument terms = new WorkspaceAdminTools.Services.Cloud.WorkspaceAuditApiClient(_setupIdentity).GetCurrentTermsAsync().GetAwaiter().GetResult();
+        return CreateStepPanel(
+            "Terms and Conditions",
+            "An organization Owner must acknowledge the current WAT Terms and Conditions before setup can continue. Demo mode uses this same customer-facing flow, but it does not reflect the current production T&C and sends no owner email.",
+            new Border
+            {
+                Background = Brush.Parse("#F8FAFC"),
+                BorderBrush = Brush.Parse("#DDE2E8"),
+                BorderThickness = new Thickness(1),
+                CornerRadius = new CornerRadius(8),
+                Padding = new Thickness(16),
+                Child = new StackPanel
+                {
+                    Spacing = 10,
+                    Children =
+                    {
+                        new TextBlock { Text = terms.Title + " · Version " + terms.Version, FontSize = 18, FontWeight = FontWeight.SemiBold },
+                        new TextBlock { Text = "Demo disclaimer: this does not reflect the current production Terms and Conditions. No email, cloud acknowledgement, or owner notification is sent from demo.", Foreground = Brush.Parse("#B54708"), FontWeight = FontWeight.SemiBold, TextWrapping = Avalonia.Media.TextWrapping.Wrap },
+                        new TextBlock { Text = terms.Body, Foreground = Brush.Parse("#475467"), TextWrapping = Avalonia.Media.TextWrapping.Wrap },
+                        new TextBlock { Text = "Demo acknowledgement: accepted for this walkthrough.", Foreground = Brush.Parse("#166534"), FontWeight = FontWeight.SemiBold, TextWrapping = Avalonia.Media.TextWrapping.Wrap }
+                    }
+                }
+            });
     }
 
     private void DemoSkipSetupButton_Click(object sender, RoutedEventArgs e)
