@@ -105,6 +105,12 @@ public partial class MainViewModel
         _organizations.IsCurrentMembershipOwner = string.Equals(CurrentMembership?.Role, "Owner", StringComparison.OrdinalIgnoreCase);
     }
 
+    // The page's grid holds the page's own list, rebuilt on each load, so the page is given its
+    // instance with the shell's Id, and the shell's profile only when its list lacks it.
+    private void SelectOrganizationOnPage() =>
+        _organizations.SelectedOrganization =
+            _organizations.Organizations.FirstOrDefault(organization => organization.Id == SelectedOrganization?.Id) ?? SelectedOrganization;
+
     [RelayCommand]
     private void ShowOrganizations() 
     {
@@ -144,7 +150,7 @@ public partial class MainViewModel
         // Every organization page first hands the current selection to the shared organizations
         // view model. All these pages navigate to the same _organizations instance and differ only
         // in the section they select.
-        _organizations.SelectedOrganization = SelectedOrganization;
+        SelectOrganizationOnPage();
         Navigate(_organizations, "Organization", "Organization profile and connector configuration");
         // The section is selected after Navigate, so the shared view shows the right section once
         // it is displayed.
@@ -162,7 +168,7 @@ public partial class MainViewModel
         // Governance sections load per organization, so nothing happens without a selected
         // organization.
         if (SelectedOrganization == null) return;
-        _organizations.SelectedOrganization = SelectedOrganization;
+        SelectOrganizationOnPage();
         Navigate(_organizations, "Management Groups", "WAT governance groups, heads, administrators, and members");
         _organizations.SelectSection("OrganizationalUnits");
         await _organizations.LoadCurrentGovernanceSectionAsync();
@@ -173,7 +179,7 @@ public partial class MainViewModel
     {
         SyncOrganizationOwnerAccess();
         if (!HasMainAccess || !CanViewOrganizationOwnerPages) return;
-        _organizations.SelectedOrganization = SelectedOrganization;
+        SelectOrganizationOnPage();
         Navigate(_organizations, "Core Integration", "Core connection, directory publication, and synchronization scope");
         _organizations.SelectSection("CoreIntegration");
     }
@@ -183,7 +189,7 @@ public partial class MainViewModel
     {
         SyncOrganizationOwnerAccess();
         if (!HasMainAccess || !CanViewOrganizationOwnerPages) return;
-        _organizations.SelectedOrganization = SelectedOrganization;
+        SelectOrganizationOnPage();
         Navigate(_organizations, "Core Automation", "Execution policy for operations requested by Core");
         _organizations.SelectSection("CoreAutomation");
         await _organizations.RefreshCoreAutomationSettingsAsync();
@@ -194,7 +200,7 @@ public partial class MainViewModel
     {
         SyncOrganizationOwnerAccess();
         if (!HasMainAccess || !CanViewAccountActionCenter) return;
-        _organizations.SelectedOrganization = SelectedOrganization;
+        SelectOrganizationOnPage();
         Navigate(_organizations, "Action Center", "Lifecycle deadlines and accounts pending administrative deactivation");
         _organizations.SelectSection("AccountActionCenter");
         // This refresh is not awaited, unlike the governance section loads, so the page appears
@@ -208,7 +214,7 @@ public partial class MainViewModel
         SyncOrganizationOwnerAccess();
         if (!HasMainAccess || !CanViewGenericIds) return;
         if (SelectedOrganization == null) return;
-        _organizations.SelectedOrganization = SelectedOrganization;
+        SelectOrganizationOnPage();
         Navigate(_organizations, "Generic IDs", "Generic account purpose, ownership, validation, and optional shutdown governance");
         _organizations.SelectSection("GenericIds");
         await _organizations.LoadCurrentGovernanceSectionAsync();
@@ -220,7 +226,7 @@ public partial class MainViewModel
         SyncOrganizationOwnerAccess();
         if (!HasMainAccess || !CanViewFreelancers) return;
         if (SelectedOrganization == null) return;
-        _organizations.SelectedOrganization = SelectedOrganization;
+        SelectOrganizationOnPage();
         Navigate(_organizations, "Freelancers", "Freelancer PM/PMO ownership and deactivation governance");
         _organizations.SelectSection("Freelancers");
         await _organizations.LoadCurrentGovernanceSectionAsync();
@@ -231,7 +237,7 @@ public partial class MainViewModel
     {
         SyncOrganizationOwnerAccess();
         if (!HasMainAccess || CurrentMembership == null || !CanViewConnectionDiagnostics) return;
-        _organizations.SelectedOrganization = SelectedOrganization;
+        SelectOrganizationOnPage();
         Navigate(_organizations, "Connection Test", "Connector status and diagnostics");
         _organizations.SelectSection("ConnectionTest");
         // Awaits nothing real. It only satisfies the async command signature, and diagnostics
@@ -246,7 +252,7 @@ public partial class MainViewModel
         // HasMainAccess. CanViewOrganizationOwnerPages alone gates them.
         SyncOrganizationOwnerAccess();
         if (!CanViewOrganizationOwnerPages) return;
-        _organizations.SelectedOrganization = SelectedOrganization;
+        SelectOrganizationOnPage();
         // The organization view is refreshed and awaited before navigating, so the Notifications
         // section is chosen against current data.
         await _organizations.RefreshAsync();
@@ -263,7 +269,7 @@ public partial class MainViewModel
     {
         SyncOrganizationOwnerAccess();
         if (!CanViewOrganizationOwnerPages) return;
-        _organizations.SelectedOrganization = SelectedOrganization;
+        SelectOrganizationOnPage();
         Navigate(_organizations, "License", "Owner-only organization license details");
         _organizations.SelectSection("License");
         // The result of the License selection is checked, but nothing further is loaded for this

@@ -1,7 +1,10 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using WorkspaceAdminTools.Core.Connectors;
 using WorkspaceAdminTools.Models.Organizations;
+using WorkspaceAdminTools.Services.Cloud;
 using WorkspaceAdminTools.Services.Connectors;
 using WorkspaceAdminTools.Services.Demo;
 using WorkspaceAdminTools.Services.Organizations;
@@ -202,5 +205,90 @@ public sealed class OrganizationsPageTests : IDisposable
 
         Assert.Contains(DemoModeRuntime.Current.ManagementGroups, group => group.DisplayName == "Finance");
         Assert.Contains(page.OrganizationalUnits, group => group.DisplayName == "Finance");
+    }
+
+    [AvaloniaFact]
+    public async Task Disable_for_all_shows_the_refused_cloud_request_on_the_page()
+    {
+        using var desk = await DemoDesk.OpenAsync();
+        var page = desk.Open<OrganizationsViewModel>(desk.Main.ShowOrganizationsCommand);
+
+        await desk.RunAsync(page.ToggleSelectedOrganizationCommand);
+
+        Assert.Contains("Real WAT cloud requests are disabled", page.StatusText);
+    }
+
+    [AvaloniaFact]
+    public async Task A_management_group_removed_in_demo_mode_leaves_the_grid_at_once()
+    {
+        DemoModeRuntime.Start("Owner", "demo.example");
+        var page = new OrganizationsViewModel();
+        while (page.IsBusy) await Task.Delay(10);
+        await page.RefreshOrganizationalUnitsCommand.ExecuteAsync(null);
+        page.SelectedOrganizationalUnit = page.OrganizationalUnits.First();
+        var removed = page.SelectedOrganizationalUnit.ManagementGroupId;
+
+        await page.DeleteOrganizationalUnitCommand.ExecuteAsync(null);
+
+        Assert.DoesNotContain(page.OrganizationalUnits, group => group.ManagementGroupId == removed);
+    }
+
+    [AvaloniaFact]
+    public async Task A_section_opened_from_the_shell_selects_the_organization_in_the_page_s_own_list()
+    {
+        using var desk = await DemoDesk.OpenAsync();
+        var page = desk.Open<OrganizationsViewModel>(desk.Main.ShowOrganizationProfileCommand);
+        await desk.WaitUntilAsync(() => !page.IsBusy);
+        // The Demo edition's page lists its own copies of the simulated organizations.
+        page.Organizations.Add(desk.Main.SelectedOrganization!.Clone());
+        desk.ShowView(page);
+
+        await desk.RunAsync(desk.Main.ShowOrganizationManagementGroupsCommand);
+
+        Assert.Same(page.Organizations.Single(), page.SelectedOrganization);
+    }
+
+    [AvaloniaFact]
+    public async Task Setting_up_an_unassigned_account_as_a_Freelancer_opens_its_editor_filled()
+    {
+        using var desk = await DemoDesk.OpenAsync();
+        var users = desk.Open<UsersViewModel>(desk.Main.ShowUsersCommand);
+        await desk.WaitUntilAsync(() => users.UnassignedUsers.Count > 0);
+        var account = users.SelectedUnassignedUser = users.UnassignedUsers.First();
+
+        users.StartUnassignedFreelancerSetupCommand.Execute(null);
+        var page = Assert.IsType<OrganizationsViewModel>(desk.Main.Navigation.CurrentPage);
+        await desk.WaitUntilAsync(() => page.IsFreelancerEditorOpen);
+        desk.ShowView(page);
+
+        Assert.Equal(account.Email, page.FreelancerEmail);
+        Assert.Equal(account.DisplayName, page.FreelancerDisplayName);
+    }
+
+    [AvaloniaFact]
+    public async Task Saving_a_Core_automation_policy_reaches_the_cloud()
+    {
+        using var desk = await DemoDesk.OpenAsync();
+        var page = desk.Open<OrganizationsViewModel>(desk.Main.ShowOrganizationCoreAutomationCommand);
+        page.SelectedCoreAutomationPolicy = new CloudCoreAutomationPolicy("GroupMemberAdd", CloudCoreAutomationMode.Automatic, 1);
+
+        await desk.RunAsync(page.SaveCoreAutomationPolicyCommand);
+
+        Assert.Equal("Could not save automation availability: Real WAT cloud requests are disabled while Demo Mode is active.", page.StatusText);
+    }
+
+    [AvaloniaFact]
+    public async Task Edit_email_templates_asks_the_cloud_for_the_templates()
+    {
+        using var desk = await DemoDesk.OpenAsync();
+        var page = desk.Open<OrganizationsViewModel>(desk.Main.ShowOrganizationNotificationsCommand);
+        var view = desk.ShowView(page);
+
+        DemoDesk.Click(view, "Edit email templates");
+        var owner = (Window)TopLevel.GetTopLevel(view)!;
+        for (var i = 0; i < 100 && owner.OwnedWindows.Count == 0; i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(10); }
+
+        var texts = owner.OwnedWindows.Single().GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text);
+        Assert.Contains("Real WAT cloud requests are disabled while Demo Mode is active.", texts);
     }
 }

@@ -3,11 +3,13 @@ using Avalonia.Controls;
 using Avalonia.Logging;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using WorkspaceAdminTools.Services.Cloud;
 using WorkspaceAdminTools.Services.Demo;
 using WorkspaceAdminTools.Services.Identity;
 using WorkspaceAdminTools.ViewModels.Pages;
 using WorkspaceAdminTools.Views.Dialogs;
+using WorkspaceAdminTools.Views.Pages;
 using Xunit;
 
 namespace WorkspaceAdminTools.Tests.Pages;
@@ -60,6 +62,19 @@ public sealed class UsersPagesTests : IDisposable
 
         Assert.NotEmpty(page.Users);
         Assert.Equal(DemoModeRuntime.Current.SensitiveUsers.Count, page.Users.Count);
+    }
+
+    [AvaloniaFact]
+    public async Task Save_restrictions_is_enabled_for_an_owner_once_the_page_has_loaded()
+    {
+        var page = SensitivePage();
+        var window = new Window { Content = new SensitiveUsersView { DataContext = page } };
+        window.Show();
+
+        await page.RefreshAsync();
+
+        Assert.True(window.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, "Save restrictions")).IsEnabled);
+        window.Close();
     }
 
     [AvaloniaFact]

@@ -129,10 +129,12 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
 
     /// <summary>
     /// Public entry point that loads the suggestions on demand; it awaits the refresh, so errors
-    /// from it reach the caller.
+    /// from it reach the caller. Suggestions already loaded are kept: refilling the lists would
+    /// clear the page's editable boxes, whose two-way text then empties the fields they show.
     /// </summary>
     public async Task EnsureAccountGovernanceSuggestionsAsync()
     {
+        if (_accountGovernanceDirectoryUsers.Count > 0) return;
         await RefreshAccountGovernanceSuggestionsAsync();
     }
 }

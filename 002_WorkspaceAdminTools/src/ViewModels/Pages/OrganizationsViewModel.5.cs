@@ -464,6 +464,10 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
         catch (StaleOrganizationViewException)
         {
         }
+        catch (Exception exception)
+        {
+            StatusText = $"Could not change organization status. {exception.Message}";
+        }
     }
 
     [RelayCommand]

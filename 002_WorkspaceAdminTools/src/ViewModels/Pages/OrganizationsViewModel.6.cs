@@ -277,8 +277,10 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
 
     private Task DemoRefreshManagementGroupsAsync()
     {
+        _allManagementGroups.Clear();
+        _allManagementGroups.AddRange(DemoState.ManagementGroups);
         OrganizationalUnits.Clear();
-        foreach (var unit in DemoState.ManagementGroups)
+        foreach (var unit in _allManagementGroups)
         {
             OrganizationalUnits.Add(unit);
         }

@@ -289,10 +289,12 @@ if (DemoModeRuntime.IsActive && WorkspaceAdminTools.Services.Demo.DemoIsolationG
     finally
     {
         // IsBusy is cleared only while this scope is still current; a stale operation must not
-        // clear the busy flag set by the operation that replaced it.
+        // clear the busy flag set by the operation that replaced it. CanSavePolicy is raised once
+        // the flag drops, as in the live branch.
         if (__orgScope.IsCurrent)
         {
             IsBusy = false;
+            OnPropertyChanged(nameof(CanSavePolicy));
         }
     }
     return;
@@ -326,10 +328,12 @@ if (DemoModeRuntime.IsActive)
     finally
     {
         // IsBusy is cleared only while this scope is still current; a stale operation must not
-        // clear the busy flag set by the operation that replaced it.
+        // clear the busy flag set by the operation that replaced it. CanSavePolicy is raised once
+        // the flag drops, as in the live branch.
         if (__orgScope.IsCurrent)
         {
             IsBusy = false;
+            OnPropertyChanged(nameof(CanSavePolicy));
         }
     }
     return;
