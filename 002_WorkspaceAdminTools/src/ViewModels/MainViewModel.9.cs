@@ -105,8 +105,9 @@ public partial class MainViewModel
         _organizations.IsCurrentMembershipOwner = string.Equals(CurrentMembership?.Role, "Owner", StringComparison.OrdinalIgnoreCase);
     }
 
-    // The page's grid holds the page's own list, rebuilt on each load, so the page is given its
-    // instance with the shell's Id, and the shell's profile only when its list lacks it.
+    // The page's grid holds the page's own list, rebuilt on each load, and navigating rebuilds
+    // the view, whose grid writes its empty selection back. So once navigated, the page is given
+    // its instance with the shell's Id, and the shell's profile only when its list lacks it.
     private void SelectOrganizationOnPage() =>
         _organizations.SelectedOrganization =
             _organizations.Organizations.FirstOrDefault(organization => organization.Id == SelectedOrganization?.Id) ?? SelectedOrganization;
@@ -147,11 +148,11 @@ public partial class MainViewModel
         // Auditors and users with no current membership never reach the organization profile, even
         // with main access.
         if (!HasMainAccess || CurrentMembership == null || IsAuditor) return;
-        // Every organization page first hands the current selection to the shared organizations
-        // view model. All these pages navigate to the same _organizations instance and differ only
-        // in the section they select.
-        SelectOrganizationOnPage();
+        // Every organization page hands the current selection to the shared organizations view
+        // model once navigated. All these pages navigate to the same _organizations instance and
+        // differ only in the section they select.
         Navigate(_organizations, "Organization", "Organization profile and connector configuration");
+        SelectOrganizationOnPage();
         // The section is selected after Navigate, so the shared view shows the right section once
         // it is displayed.
         _organizations.SelectSection("Organization");
@@ -168,8 +169,8 @@ public partial class MainViewModel
         // Governance sections load per organization, so nothing happens without a selected
         // organization.
         if (SelectedOrganization == null) return;
-        SelectOrganizationOnPage();
         Navigate(_organizations, "Management Groups", "WAT governance groups, heads, administrators, and members");
+        SelectOrganizationOnPage();
         _organizations.SelectSection("OrganizationalUnits");
         await _organizations.LoadCurrentGovernanceSectionAsync();
     }
@@ -179,8 +180,8 @@ public partial class MainViewModel
     {
         SyncOrganizationOwnerAccess();
         if (!HasMainAccess || !CanViewOrganizationOwnerPages) return;
-        SelectOrganizationOnPage();
         Navigate(_organizations, "Core Integration", "Core connection, directory publication, and synchronization scope");
+        SelectOrganizationOnPage();
         _organizations.SelectSection("CoreIntegration");
     }
 
@@ -189,8 +190,8 @@ public partial class MainViewModel
     {
         SyncOrganizationOwnerAccess();
         if (!HasMainAccess || !CanViewOrganizationOwnerPages) return;
-        SelectOrganizationOnPage();
         Navigate(_organizations, "Core Automation", "Execution policy for operations requested by Core");
+        SelectOrganizationOnPage();
         _organizations.SelectSection("CoreAutomation");
         await _organizations.RefreshCoreAutomationSettingsAsync();
     }
@@ -200,8 +201,8 @@ public partial class MainViewModel
     {
         SyncOrganizationOwnerAccess();
         if (!HasMainAccess || !CanViewAccountActionCenter) return;
-        SelectOrganizationOnPage();
         Navigate(_organizations, "Action Center", "Lifecycle deadlines and accounts pending administrative deactivation");
+        SelectOrganizationOnPage();
         _organizations.SelectSection("AccountActionCenter");
         // This refresh is not awaited, unlike the governance section loads, so the page appears
         // before its data.
@@ -214,8 +215,8 @@ public partial class MainViewModel
         SyncOrganizationOwnerAccess();
         if (!HasMainAccess || !CanViewGenericIds) return;
         if (SelectedOrganization == null) return;
-        SelectOrganizationOnPage();
         Navigate(_organizations, "Generic IDs", "Generic account purpose, ownership, validation, and optional shutdown governance");
+        SelectOrganizationOnPage();
         _organizations.SelectSection("GenericIds");
         await _organizations.LoadCurrentGovernanceSectionAsync();
     }
@@ -226,8 +227,8 @@ public partial class MainViewModel
         SyncOrganizationOwnerAccess();
         if (!HasMainAccess || !CanViewFreelancers) return;
         if (SelectedOrganization == null) return;
-        SelectOrganizationOnPage();
         Navigate(_organizations, "Freelancers", "Freelancer PM/PMO ownership and deactivation governance");
+        SelectOrganizationOnPage();
         _organizations.SelectSection("Freelancers");
         await _organizations.LoadCurrentGovernanceSectionAsync();
     }
@@ -237,8 +238,8 @@ public partial class MainViewModel
     {
         SyncOrganizationOwnerAccess();
         if (!HasMainAccess || CurrentMembership == null || !CanViewConnectionDiagnostics) return;
-        SelectOrganizationOnPage();
         Navigate(_organizations, "Connection Test", "Connector status and diagnostics");
+        SelectOrganizationOnPage();
         _organizations.SelectSection("ConnectionTest");
         // Awaits nothing real. It only satisfies the async command signature, and diagnostics
         // start from the page itself.
@@ -252,11 +253,11 @@ public partial class MainViewModel
         // HasMainAccess. CanViewOrganizationOwnerPages alone gates them.
         SyncOrganizationOwnerAccess();
         if (!CanViewOrganizationOwnerPages) return;
-        SelectOrganizationOnPage();
         // The organization view is refreshed and awaited before navigating, so the Notifications
         // section is chosen against current data.
         await _organizations.RefreshAsync();
         Navigate(_organizations, "Notifications", "Owner-only organization notifications");
+        SelectOrganizationOnPage();
         _organizations.SelectSection("Notifications");
         // SelectSection may not end up on Notifications. The section refresh runs only when it
         // did.
@@ -269,8 +270,8 @@ public partial class MainViewModel
     {
         SyncOrganizationOwnerAccess();
         if (!CanViewOrganizationOwnerPages) return;
-        SelectOrganizationOnPage();
         Navigate(_organizations, "License", "Owner-only organization license details");
+        SelectOrganizationOnPage();
         _organizations.SelectSection("License");
         // The result of the License selection is checked, but nothing further is loaded for this
         // section.

@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Data;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -241,11 +242,14 @@ public sealed class OrganizationsPageTests : IDisposable
         await desk.WaitUntilAsync(() => !page.IsBusy);
         // The Demo edition's page lists its own copies of the simulated organizations.
         page.Organizations.Add(desk.Main.SelectedOrganization!.Clone());
-        desk.ShowView(page);
+        // As the shell's content host: a new view for each navigation.
+        var window = new Window { Content = new ContentControl { ContentTemplate = new ViewLocator(), [!ContentControl.ContentProperty] = new Binding("Navigation.CurrentPage") { Source = desk.Main } } };
+        window.Show();
 
         await desk.RunAsync(desk.Main.ShowOrganizationManagementGroupsCommand);
 
         Assert.Same(page.Organizations.Single(), page.SelectedOrganization);
+        window.Close();
     }
 
     [AvaloniaFact]

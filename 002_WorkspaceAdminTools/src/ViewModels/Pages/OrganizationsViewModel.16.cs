@@ -41,6 +41,7 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
                 try
                 {
                     this.IsBusy = true;
+                    var selectedId = this.SelectedOrganization?.Id;
                     // Demo profiles are cloned so edits on this page never change the shared catalog
                     // entries.
                     this.Organizations.Clear();
@@ -50,7 +51,10 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
                     // disabled.
                     this.EnabledOrganizationCount = this.Organizations.Count(item => item.IsEnabled);
                     this.DisabledOrganizationCount = this.Organizations.Count - this.EnabledOrganizationCount;
-                    this.SelectedOrganization ??= this.Organizations.FirstOrDefault();
+                    // As in the live branch, the selection stays on the same organization, matched
+                    // by Id, since the clones replace the instances the grid held.
+                    this.SelectedOrganization = this.Organizations.FirstOrDefault(item => item.Id == selectedId)
+                        ?? this.Organizations.FirstOrDefault();
                     this.StatusText = $"Loaded {this.Organizations.Count:N0} simulated organization(s).";
                     this.ConnectionStatus = "Connected (simulated)";
                     this.LastTested = "Demo";
