@@ -8,7 +8,7 @@ public sealed class NeverSyncEntry
 { 
     public string WatId { get; set; } = string.Empty; 
     /// <summary>
-    /// Looked up at runtime, so it is empty after loading from storage.
+    /// Looked up at runtime; entries read from the local file get it back from LegacyEmail.
     /// </summary>
     [JsonIgnore] public string Email { get; set; } = string.Empty; // Email is not persisted. 
     public string Reason { get; set; } = string.Empty; 
