@@ -3,6 +3,7 @@ using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
+using WorkspaceAdminTools.Models.NeverSync;
 using WorkspaceAdminTools.Services.Demo;
 using WorkspaceAdminTools.Services.NeverSync;
 using WorkspaceAdminTools.ViewModels;
@@ -27,6 +28,23 @@ public sealed class DemoDirectorySyncTests
 
         // A new service reads the saved file as the program does after a restart.
         Assert.Contains("events.shared@demo.example", await new NeverSyncService().LoadEmailSetAsync());
+    }
+
+    [AvaloniaFact]
+    public async Task Two_pages_saving_the_Never_Sync_list_in_turn_keep_each_others_addresses()
+    {
+        DemoIsolationGate.Activate(Environment.GetEnvironmentVariable("WAT_DEMO_ROLE"));
+        // Each page holds its own service, as the Never Sync and Users pages do.
+        var neverSyncPage = new NeverSyncService();
+        var usersPage = new NeverSyncService();
+
+        await neverSyncPage.SaveAsync([.. await neverSyncPage.LoadAsync(), new NeverSyncEntry { Email = "helpdesk@demo.example" }]);
+        await usersPage.SaveAsync([.. await usersPage.LoadAsync(), new NeverSyncEntry { Email = "liam.oconnor@demo.example" }]);
+        await neverSyncPage.SaveAsync([.. await neverSyncPage.LoadAsync(), new NeverSyncEntry { Email = "maya.patel@demo.example" }]);
+
+        Assert.Superset(
+            new HashSet<string> { "helpdesk@demo.example", "liam.oconnor@demo.example", "maya.patel@demo.example" },
+            await usersPage.LoadEmailSetAsync());
     }
 
     [AvaloniaFact]

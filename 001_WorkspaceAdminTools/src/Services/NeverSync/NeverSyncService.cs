@@ -173,8 +173,6 @@ public sealed class NeverSyncService
                 FilePath,
                 JsonSerializer.Serialize(normalized, _jsonOptions),
                 cancellationToken);
-            _sessionCache = normalized;
-            _sessionCacheLoadedAt = DateTimeOffset.Now;
             Changed?.Invoke(this, EventArgs.Empty);
             return;
         }

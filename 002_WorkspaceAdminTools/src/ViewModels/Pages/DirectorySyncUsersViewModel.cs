@@ -762,6 +762,10 @@ public partial class DirectorySyncUsersViewModel : ViewModelBase
 
     private void ApplyFilter()
     {
+        // Clearing the list clears the grid's selection and, through its binding, SelectedUser.
+        // The user is selected again after the refill when still listed, so an open details dialog
+        // keeps showing them.
+        SelectableUser? selectedUser = SelectedUser;
         FilteredUsers.Clear();
 
         IEnumerable<SelectableUser> users = _allUsers;
@@ -818,6 +822,8 @@ public partial class DirectorySyncUsersViewModel : ViewModelBase
         {
             FilteredUsers.Add(user);
         }
+
+        SelectedUser = FilteredUsers.FirstOrDefault(user => user == selectedUser);
 
         // The status line is replaced only when users are loaded, so the prompt texts shown before
         // the first load remain visible.
