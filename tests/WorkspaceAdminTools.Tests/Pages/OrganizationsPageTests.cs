@@ -209,6 +209,25 @@ public sealed class OrganizationsPageTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task A_management_group_carries_its_name_when_a_refresh_adds_it_to_the_grid()
+    {
+        DemoModeRuntime.Start("Owner", "demo.example");
+        var page = new OrganizationsViewModel();
+        while (page.IsBusy) await Task.Delay(10);
+        page.NewOrganizationalUnitCommand.Execute(null);
+        page.OuDisplayName = "Zeta Verify";
+        // The grid reads a row's name only when the row is built, so it must be set by then.
+        var added = new List<(string Name, string Shown)>();
+        page.OrganizationalUnits.CollectionChanged += (_, e) =>
+            added.AddRange(e.NewItems?.Cast<CloudOrganizationalUnitGovernance>().Select(group => (group.DisplayName, group.HierarchyDisplay)) ?? []);
+
+        await page.SaveOrganizationalUnitCommand.ExecuteAsync(null);
+
+        Assert.Contains(added, row => row.Name == "Zeta Verify");
+        Assert.All(added, row => Assert.Equal(row.Name, row.Shown));
+    }
+
+    [AvaloniaFact]
     public async Task Disable_for_all_shows_the_refused_cloud_request_on_the_page()
     {
         using var desk = await DemoDesk.OpenAsync();

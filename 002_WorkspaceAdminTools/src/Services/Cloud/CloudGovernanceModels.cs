@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Text.Json.Serialization;
 
 namespace WorkspaceAdminTools.Services.Cloud;
@@ -7,7 +8,7 @@ namespace WorkspaceAdminTools.Services.Cloud;
 /// Google groups. Only opaque ids (and the default group emails) are stored in the cloud; the
 /// email lists are JsonIgnore and are filled in again from the identity map after loading.
 /// </summary>
-public sealed class CloudOrganizationalUnitGovernance
+public sealed class CloudOrganizationalUnitGovernance : INotifyPropertyChanged
 {
     public string ManagementGroupId { get; set; } = "";
     public string OrganizationalUnitPath { get; set; } = "";
@@ -46,8 +47,14 @@ public sealed class CloudOrganizationalUnitGovernance
     public string ParentDisplayName { get; set; } = "";
     [JsonIgnore]
     public List<string> InheritedGoogleGroupEmails { get; set; } = [];
+    /// <summary>
+    /// Raises PropertyChanged: the grid keeps a row built for the same object, so a group renamed in
+    /// place shows its new name only through the notification.
+    /// </summary>
     [JsonIgnore]
-    public string HierarchyDisplay { get; set; } = "";
+    public string HierarchyDisplay { get => _hierarchyDisplay; set { _hierarchyDisplay = value; PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(HierarchyDisplay))); } }
+    private string _hierarchyDisplay = "";
+    public event PropertyChangedEventHandler? PropertyChanged;
     [JsonIgnore]
     public string ManagementGroupTreeGlyph { get; set; } = "";
     [JsonIgnore]

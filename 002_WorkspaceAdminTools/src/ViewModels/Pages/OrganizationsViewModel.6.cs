@@ -280,10 +280,6 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
         _allManagementGroups.Clear();
         _allManagementGroups.AddRange(DemoState.ManagementGroups);
         OrganizationalUnits.Clear();
-        foreach (var unit in _allManagementGroups)
-        {
-            OrganizationalUnits.Add(unit);
-        }
         DecorateManagementGroups();
         OuStatus = $"Loaded {OrganizationalUnits.Count:N0} Management Groups.";
         // CanEditOuGovernance is raised by hand because it depends on the reloaded groups and not

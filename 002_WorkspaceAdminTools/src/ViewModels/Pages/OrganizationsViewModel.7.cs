@@ -194,9 +194,10 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
         }
         if (SelectedOrganization is null) { OuStatus = "Management Groups could not be loaded: Select an organization first."; return; }
         if (_organizationLicensingClient is null) { OuStatus = "Management Groups could not be loaded: Cloud organization services are unavailable."; return; }
-        // The full result goes into _allManagementGroups first, and the bound collection is
-        // rebuilt from it. Both are cleared first, so a repeated load never duplicates rows.
-        try { IsOuBusy = true; OuStatus = "Loading Management Groups…"; var organizationId = await __orgScope.Await(ResolveSelectedCloudOrganizationIdAsync()); var items = await __orgScope.Await(_organizationLicensingClient.GetOrganizationalUnitGovernanceAsync(organizationId)); _allManagementGroups.Clear(); _allManagementGroups.AddRange(items); OrganizationalUnits.Clear(); foreach (var item in _allManagementGroups) OrganizationalUnits.Add(item); DecorateManagementGroups(); OuStatus = $"Loaded {OrganizationalUnits.Count:N0} Management Groups."; }
+        // The full result goes into _allManagementGroups first, and DecorateManagementGroups
+        // rebuilds the bound collection from it once the names are set, so no row is built
+        // before its name. Both are cleared first, so a repeated load never duplicates rows.
+        try { IsOuBusy = true; OuStatus = "Loading Management Groups…"; var organizationId = await __orgScope.Await(ResolveSelectedCloudOrganizationIdAsync()); var items = await __orgScope.Await(_organizationLicensingClient.GetOrganizationalUnitGovernanceAsync(organizationId)); _allManagementGroups.Clear(); _allManagementGroups.AddRange(items); OrganizationalUnits.Clear(); DecorateManagementGroups(); OuStatus = $"Loaded {OrganizationalUnits.Count:N0} Management Groups."; }
         catch (Exception error) when (error is not WorkspaceAdminTools.Services.Organizations.StaleOrganizationViewException) { OuStatus = "Management Groups could not be loaded: " + error.Message; }
         finally { if (__orgScope.IsCurrent) { IsOuBusy = false; OnPropertyChanged(nameof(CanEditOuGovernance)); } }
         }
