@@ -136,7 +136,7 @@ public partial class MainViewModel : ViewModelBase
         Sidebar("Calendar", "Calendar", "M5 21 V3 H19 V21 M2 21 H22 M9 7 H10 M14 7 H15 M9 11 H10 M14 11 H15 M10 21 V16 H14 V21", ShowCalendarCommand, () => CanViewCalendar, () => IsCalendarActive, primary: true);
         Sidebar("Calendar", "Permissions", "M12 3 L15 6 19 5 21 9 18 12 21 15 19 19 15 18 12 21 9 18 5 19 3 15 6 12 3 9 5 5 9 6 Z M15 12 A3 3 0 1 0 9 12 A3 3 0 1 0 15 12", ShowCalendarPermissionsNavCommand, () => CanViewCalendarPermissions, () => IsCalendarPermissionsActive);
         Sidebar("Calendar", "Users", "M16 21 V18 C16 14 4 14 4 18 V21 M10 11 A4 4 0 1 0 10 3 A4 4 0 1 0 10 11 M18 4 A3 3 0 0 1 18 10 M20 15 Q23 15 23 20", ShowUserCalendarsNavCommand, () => CanViewUserCalendars, () => IsUserCalendarsActive);
-        Sidebar("Calendar", "Resource Calendars", "M5 21 V3 H19 V21 M2 21 H22 M9 7 H10 M14 7 H15 M9 11 H10 M14 11 H15 M10 21 V16 H14 V21", ShowCalendarResourcesNavCommand, () => CanViewCalendarResources, () => IsCalendarResourcesActive);
+        Sidebar("Calendar", "Resource Calendars", "M5 21 V3 H19 V21 M2 21 H22 M9 7 H10 M14 7 H15 M9 11 H10 M14 11 H15 M10 21 V16 H14 V21", ShowCalendarResourcesNavCommand, () => CanViewCalendarResources && _calendar.ShowResourceCalendars, () => IsCalendarResourcesActive);
         Sidebar("Calendar", "Event Administration", "M4 3 H20 V21 H4 Z M8 17 V12 M12 17 V7 M16 17 V10", ShowCalendarEventsNavCommand, () => CanViewCalendarEvents, () => IsCalendarEventsActive);
         Sidebar("Drive", "Drive", "M3 17H9L12 7H6M21 17H15L18 7H24M9 17H15L18 7H12M3 17L6 7M21 17L18 7M9 17L12 7M15 17L18 7", ShowDriveCommand, () => CanViewDrive, () => IsDriveActive, primary: true);
 

@@ -434,7 +434,15 @@ public partial class MainViewModel : ViewModelBase
                 ? "Workspace Admin Tools"
                 : _settings.ApplicationName.Trim();
             _calendar.ShowResourceCalendars = _settings.ShowResourceCalendars;
+            // Loading the settings raises SettingsSaved too, so the Directory Sync pages get the
+            // stored options at start as well as after a save.
+            _directorySyncSettings.RefreshContactsWhenOpened = _settings.RefreshContactsWhenOpened;
+            _directorySyncSettings.ClearComparisonWhenLeaving = _settings.ClearComparisonWhenLeaving;
+            _directorySyncSettings.ShowNoChangeResults = _settings.ShowNoChangeResults;
             IsSidebarVisible = _settings.IsNavigationSidebarVisible;
+            // The Resource Calendars entry reads ShowResourceCalendars, so the entries are
+            // refreshed for the sidebar, the Calendar hub and the tool search.
+            RefreshCompactNavigation();
         };
         _calendar.ShowResourceCalendars = _settings.ShowResourceCalendars;
         IsSidebarVisible = _settings.IsNavigationSidebarVisible;

@@ -34,6 +34,37 @@ public sealed class SettingsPageTests
     }
 
     [AvaloniaFact]
+    public async Task Saving_Show_Resource_Calendars_unticked_takes_Resource_Calendars_out_of_the_shell()
+    {
+        using var desk = await DemoDesk.OpenAsync();
+        var hub = desk.Open<CalendarHubViewModel>(desk.Main.ShowCalendarCommand);
+        var settings = desk.Main.Settings;
+        settings.CheckForUpdatesAutomatically = false;
+        settings.ShowResourceCalendars = false;
+
+        await desk.RunAsync(settings.SaveCommand.ExecuteAsync(null));
+
+        desk.Main.ShellToolSearch = "Resource Calendars";
+        Assert.DoesNotContain(hub.Tools, t => t.Title == "Resource Calendars");
+        Assert.DoesNotContain(desk.Main.ShellPrimaryEntries.Single(e => e.Section == "Calendar").SubmenuEntries, t => t.Title == "Resource Calendars");
+        Assert.Empty(desk.Main.ShellSearchResults);
+    }
+
+    [AvaloniaFact]
+    public async Task Saving_Refresh_contacts_unticked_opens_Contacts_without_refreshing_them()
+    {
+        using var desk = await DemoDesk.OpenAsync();
+        var settings = desk.Main.Settings;
+        settings.CheckForUpdatesAutomatically = false;
+        settings.RefreshContactsWhenOpened = false;
+
+        await desk.RunAsync(settings.SaveCommand.ExecuteAsync(null));
+
+        var contacts = desk.Open<ContactsViewModel>(desk.Main.ShowDirectorySyncContactsCommand);
+        Assert.False(contacts.RefreshWhenOrganizationChanges);
+    }
+
+    [AvaloniaFact]
     public async Task Reset_restores_the_defaults_once_confirmed()
     {
         var settings = new SettingsViewModel { CheckForUpdatesAutomatically = false, LoggingLevel = "Errors only", ReceiveBetaUpdates = true };

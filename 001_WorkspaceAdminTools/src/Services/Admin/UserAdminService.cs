@@ -52,15 +52,14 @@ public sealed class UserAdminService : IUserAdminService
 
         if (DemoIsolationGate.IsActive)
         {
-            // Demo mode is started on first use and otherwise switched to the requested domain. A
+            // Demo mode is started on first use. The requested domain's users are read without
+            // switching the Demo's current organization, which stays the one chosen in the shell. A
             // blank domain falls back to "demo.example".
             if (!DemoModeRuntime.IsActive)
                 DemoModeRuntime.Start(DemoIsolationGate.RequestedRole, string.IsNullOrWhiteSpace(organization.Domain) ? "demo.example" : organization.Domain);
-            else
-                DemoModeRuntime.SetOrganization(string.IsNullOrWhiteSpace(organization.Domain) ? "demo.example" : organization.Domain);
             // A new array is returned, so callers cannot change the runtime's own user collection
             // through the result.
-            return DemoModeRuntime.Current.Users.Select(user => user).ToArray();
+            return DemoModeRuntime.ForOrganization(string.IsNullOrWhiteSpace(organization.Domain) ? "demo.example" : organization.Domain).Users.Select(user => user).ToArray();
         }
 
         return await GetCachedUsersAsync(organization, permission, cancellationToken);
