@@ -139,8 +139,8 @@ namespace WorkspaceAdminTools.ViewModels
 
             if (_bulkTools is not null)
             {
-                // Only these three Reports tools are handed to the bulk tools page.
-                _bulkTools.Tools = ShellEntries.Where(x => x.Section == "Reports" && x.Title is "User operations" or "Group membership" or "Delete groups" && x.IsAvailable).ToArray();
+                // Only these three Bulk Tools entries are handed to the bulk tools page.
+                _bulkTools.Tools = ShellEntries.Where(x => x.Section == "Bulk Tools" && x.Title is "Group Delete" or "More Tools" or "Bulk Group Membership" && x.IsAvailable).ToArray();
             }
 
             OnPropertyChanged(nameof(ShellPrimaryEntries));

@@ -138,6 +138,18 @@ public sealed class ShellTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task The_Bulk_Tools_hub_lists_the_available_Bulk_Tools_entries()
+    {
+        var viewModel = await SignedInDemoAsync();
+
+        viewModel.ShowBulkToolsCommand.Execute(null);
+
+        var hub = Assert.IsType<BulkToolsHubViewModel>(viewModel.Navigation.CurrentPage);
+        Assert.Equal(["Bulk Tools · Group Delete", "Bulk Tools · More Tools", "Bulk Tools · Bulk Group Membership"], hub.Tools.Select(t => t.SearchLabel));
+        Assert.All(hub.Tools, t => Assert.True(t.IsAvailable));
+    }
+
+    [AvaloniaFact]
     public async Task The_footer_Settings_button_and_the_Users_section_Ixmelix_entry_open_their_pages()
     {
         using var desk = await DemoDesk.OpenAsync();
