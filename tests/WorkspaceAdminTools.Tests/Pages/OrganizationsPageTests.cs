@@ -228,6 +228,33 @@ public sealed class OrganizationsPageTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task Editing_a_management_group_in_place_updates_its_head_sync_and_childrens_parent_cells()
+    {
+        DemoModeRuntime.Start("Owner", "demo.example");
+        var page = new OrganizationsViewModel();
+        while (page.IsBusy) await Task.Delay(10);
+        await page.RefreshOrganizationalUnitsCommand.ExecuteAsync(null);
+        var parent = page.OrganizationalUnits.First(group => page.OrganizationalUnits.Any(child => child.ParentManagementGroupId == group.ManagementGroupId));
+        var child = page.OrganizationalUnits.First(group => group.ParentManagementGroupId == parent.ManagementGroupId);
+        page.SelectedOrganizationalUnit = parent;
+        page.OuDisplayName = parent.DisplayName + " Desk";
+        page.OuOwnerEmail = "someone.else@demo.example";
+        page.OuSyncToCore = !parent.SyncToCore;
+        // The grid keeps the rows it built for these objects and reads their cells again only when told.
+        var told = new List<string?>();
+        parent.PropertyChanged += (_, e) => told.Add("parent." + e.PropertyName);
+        child.PropertyChanged += (_, e) => told.Add("child." + e.PropertyName);
+
+        await page.SaveOrganizationalUnitCommand.ExecuteAsync(null);
+
+        Assert.Contains(parent, page.OrganizationalUnits);
+        Assert.Equal(parent.DisplayName, child.ParentDisplayName);
+        Assert.Contains("parent." + nameof(parent.OwnerEmail), told);
+        Assert.Contains("parent." + nameof(parent.SyncToCore), told);
+        Assert.Contains("child." + nameof(child.ParentDisplayName), told);
+    }
+
+    [AvaloniaFact]
     public async Task Disable_for_all_shows_the_refused_cloud_request_on_the_page()
     {
         using var desk = await DemoDesk.OpenAsync();

@@ -16,7 +16,8 @@ public sealed class CloudOrganizationalUnitGovernance : INotifyPropertyChanged
     public string ParentManagementGroupId { get; set; } = "";
     public string OwnerWatId { get; set; } = "";
     [JsonIgnore]
-    public string OwnerEmail { get; set; } = "";
+    public string OwnerEmail { get => _ownerEmail; set => Set(ref _ownerEmail, value); }
+    private string _ownerEmail = "";
     public List<string> AdministratorWatIds { get; set; } = [];
     [JsonIgnore]
     public List<string> AdministratorEmails { get; set; } = [];
@@ -30,7 +31,8 @@ public sealed class CloudOrganizationalUnitGovernance : INotifyPropertyChanged
     [JsonIgnore]
     public List<string> DirectOnlyGoogleGroupEmails { get; set; } = [];
     public List<string> DefaultGoogleGroupEmails { get; set; } = [];
-    public bool SyncToCore { get; set; }
+    public bool SyncToCore { get => _syncToCore; set => Set(ref _syncToCore, value); }
+    private bool _syncToCore;
     public string CoreOrganizationUnitId { get; set; } = "";
     public DateTimeOffset? UpdatedAt { get; set; }
     /// <summary>
@@ -44,17 +46,24 @@ public sealed class CloudOrganizationalUnitGovernance : INotifyPropertyChanged
     /// Display state the Organizations page works out from the loaded tree; none of it is stored.
     /// </summary>
     [JsonIgnore]
-    public string ParentDisplayName { get; set; } = "";
+    public string ParentDisplayName { get => _parentDisplayName; set => Set(ref _parentDisplayName, value); }
+    private string _parentDisplayName = "";
     [JsonIgnore]
     public List<string> InheritedGoogleGroupEmails { get; set; } = [];
-    /// <summary>
-    /// Raises PropertyChanged: the grid keeps a row built for the same object, so a group renamed in
-    /// place shows its new name only through the notification.
-    /// </summary>
     [JsonIgnore]
-    public string HierarchyDisplay { get => _hierarchyDisplay; set { _hierarchyDisplay = value; PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(HierarchyDisplay))); } }
+    public string HierarchyDisplay { get => _hierarchyDisplay; set => Set(ref _hierarchyDisplay, value); }
     private string _hierarchyDisplay = "";
+    /// <summary>
+    /// The grid's cells (name, Parent, Head, Sync to Core) raise PropertyChanged: the grid keeps a row
+    /// built for the same object, so a group edited in place shows its new values only through the
+    /// notification.
+    /// </summary>
     public event PropertyChangedEventHandler? PropertyChanged;
+    private void Set<T>(ref T field, T value, [System.Runtime.CompilerServices.CallerMemberName] string name = "")
+    {
+        field = value;
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+    }
     [JsonIgnore]
     public string ManagementGroupTreeGlyph { get; set; } = "";
     [JsonIgnore]
