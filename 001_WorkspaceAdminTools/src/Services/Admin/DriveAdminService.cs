@@ -143,18 +143,30 @@ namespace WorkspaceAdminTools.Services.Admin
                 // A Shared Drive listing has to name the drive and opt in to all-drives support,
                 // or the API returns only My Drive items.
                 string driveParameters = string.IsNullOrWhiteSpace(sharedDriveId) ? "" : "&corpora=drive&driveId=" + E(sharedDriveId) + "&includeItemsFromAllDrives=true&supportsAllDrives=true";
-                var response = await _api.SendAsync(o, user, HttpMethod.Get,
-                    $"files?pageSize=250&q={E(query)}&fields=files(id,name,mimeType,owners(emailAddress),modifiedTime,webViewLink,trashed{extraFields})&orderBy=folder,name{driveParameters}",
-                    null, cancellationToken, requiredPermission);
-                result = response.Item2;
-                items = response.Item1 != null && response.Item1.RootElement.TryGetProperty("files", out var files)
-                    ? files.EnumerateArray()
-                        .Select(file => BrowserItem(file, includePermissionState, includeLimitedState))
-                        .OrderByDescending(f => f.IsFolder)
-                        .ThenBy(f => f.Name, StringComparer.OrdinalIgnoreCase)
-                        .ToArray()
-                    : Array.Empty<WorkspaceDriveBrowserItem>();
-                response.Item1?.Dispose();
+                var collected = new List<WorkspaceDriveBrowserItem>();
+                string pageToken = "";
+                do
+                {
+                    var response = await _api.SendAsync(o, user, HttpMethod.Get,
+                        $"files?pageSize=250&q={E(query)}&fields=nextPageToken,files(id,name,mimeType,owners(emailAddress),modifiedTime,webViewLink,trashed{extraFields})&orderBy=folder,name{driveParameters}" + (pageToken.Length > 0 ? "&pageToken=" + E(pageToken) : ""),
+                        null, cancellationToken, requiredPermission);
+                    result = response.Item2;
+                    pageToken = "";
+                    if (response.Item1 != null)
+                    {
+                        var root = response.Item1.RootElement;
+                        if (root.TryGetProperty("files", out var files))
+                        {
+                            collected.AddRange(files.EnumerateArray().Select(file => BrowserItem(file, includePermissionState, includeLimitedState)));
+                        }
+                        pageToken = V(root, "nextPageToken");
+                    }
+                    response.Item1?.Dispose();
+                } while (result.Success && pageToken.Length > 0);
+                items = collected
+                    .OrderByDescending(f => f.IsFolder)
+                    .ThenBy(f => f.Name, StringComparer.OrdinalIgnoreCase)
+                    .ToArray();
             }
             else
             {
@@ -818,14 +830,26 @@ namespace WorkspaceAdminTools.Services.Admin
                 // filters on the client below.
                 string queryParameter = requestedSearch.Length > 0 ? "&q=" + E("name contains '" + requestedSearch.Replace("'", "\\'") + "'") : "";
                 string adminParameter = allDrives ? "&useDomainAdminAccess=true" : "";
-                var response = await _api.SendAsync(o, actingUser, HttpMethod.Get, "drives?pageSize=100&fields=drives(id,name,createdTime,hidden)" + queryParameter + adminParameter, null);
-                result = response.Item2;
-                drives = response.Item1 != null && response.Item1.RootElement.TryGetProperty("drives", out var items)
-                    ? items.EnumerateArray()
-                        .Select(d => new WorkspaceSharedDrive(V(d, "id"), V(d, "name"), V(d, "createdTime"), V(d, "hidden")))
-                        .ToArray()
-                    : Array.Empty<WorkspaceSharedDrive>();
-                response.Item1?.Dispose();
+                var collectedDrives = new List<WorkspaceSharedDrive>();
+                string pageToken = "";
+                do
+                {
+                    var response = await _api.SendAsync(o, actingUser, HttpMethod.Get, "drives?pageSize=100&fields=nextPageToken,drives(id,name,createdTime,hidden)" + queryParameter + adminParameter + (pageToken.Length > 0 ? "&pageToken=" + E(pageToken) : ""), null);
+                    result = response.Item2;
+                    pageToken = "";
+                    if (response.Item1 != null)
+                    {
+                        var root = response.Item1.RootElement;
+                        if (root.TryGetProperty("drives", out var items))
+                        {
+                            collectedDrives.AddRange(items.EnumerateArray()
+                                .Select(d => new WorkspaceSharedDrive(V(d, "id"), V(d, "name"), V(d, "createdTime"), V(d, "hidden"))));
+                        }
+                        pageToken = V(root, "nextPageToken");
+                    }
+                    response.Item1?.Dispose();
+                } while (result.Success && pageToken.Length > 0);
+                drives = collectedDrives.ToArray();
             }
             else
             {
