@@ -156,13 +156,32 @@ public sealed class GroupAdminService
     {
         if (organization.ConnectorType == WorkspaceConnectorType.GoogleApi)
         {
-            var (document, result) = await _api.SendAsync(organization, HttpMethod.Get, "groups/" + Uri.EscapeDataString(group) + "/members?maxResults=200", "https://www.googleapis.com/auth/admin.directory.group.member");
-            using (document)
+            var all = new List<WorkspaceGroupMember>();
+            string? pageToken = null;
+            AdministrativeOperationResult? last = null;
+            do
             {
-                return (result.Success && document is not null && document.RootElement.TryGetProperty("members", out var members)
-                    ? members.EnumerateArray().Select(item => new WorkspaceGroupMember(Value(item, "email"), Value(item, "role"), Value(item, "type"), Value(item, "status"), Value(item, "id"))).ToArray()
-                    : Array.Empty<WorkspaceGroupMember>(), result);
+                var path = "groups/" + Uri.EscapeDataString(group) + "/members?maxResults=200" + (string.IsNullOrWhiteSpace(pageToken) ? "" : "&pageToken=" + Uri.EscapeDataString(pageToken));
+                var (document, result) = await _api.SendAsync(organization, HttpMethod.Get, path, "https://www.googleapis.com/auth/admin.directory.group.member");
+                last = result;
+                if (!result.Success || document is null)
+                {
+                    document?.Dispose();
+                    break;
+                }
+                using (document)
+                {
+                    var root = document.RootElement;
+                    if (root.TryGetProperty("members", out var members))
+                    {
+                        all.AddRange(members.EnumerateArray().Select(item => new WorkspaceGroupMember(Value(item, "email"), Value(item, "role"), Value(item, "type"), Value(item, "status"), Value(item, "id"))));
+                    }
+                    pageToken = root.TryGetProperty("nextPageToken", out var next) ? next.GetString() : null;
+                }
             }
+            while (!string.IsNullOrWhiteSpace(pageToken));
+            var apiResult = last!;
+            return (apiResult.Success ? all.ToArray() : Array.Empty<WorkspaceGroupMember>(), apiResult);
         }
 
         var gamResult = await _gam.RunAsync(organization, ["print", "group-members", "group", group, "fields", "email,role,type,status"]);
