@@ -80,6 +80,11 @@ public sealed class UserAdminService : IUserAdminService
         // CancellationToken.None, so one caller cancelling never aborts the fetch that other
         // callers are awaiting.
         var load = UserLoads.GetOrAdd(organization.Id, _ => LoadUsersUncachedAsync(organization, requiredPermission));
+        _ = load.ContinueWith(
+            finished => UserLoads.TryRemove(new KeyValuePair<Guid, Task<IReadOnlyList<DirectoryUser>>>(organization.Id, finished)),
+            CancellationToken.None,
+            TaskContinuationOptions.ExecuteSynchronously,
+            TaskScheduler.Default);
         try
         {
             // WaitAsync lets this caller stop waiting on cancellation while the shared load keeps
