@@ -67,8 +67,8 @@ internal static class ConnectorOperationPermissionClassifier
         bool read = IsRead(method);
         if (n.Contains("/acl", System.StringComparison.OrdinalIgnoreCase)) return read ? OrganizationPermission.CalendarPermissionsView : OrganizationPermission.CalendarPermissionsChange;
         if (n.Contains("/events", System.StringComparison.OrdinalIgnoreCase)) return read ? OrganizationPermission.CalendarEventsView : OrganizationPermission.CalendarEventsDelete;
-        // Any other calendar path needs CalendarView, whatever the HTTP method.
-        return OrganizationPermission.CalendarView;
+        // Any other calendar path needs CalendarView for reads and PerformAdminActions for writes.
+        return read ? OrganizationPermission.CalendarView : OrganizationPermission.PerformAdminActions;
     }
 
     public static OrganizationPermission Drive(System.Net.Http.HttpMethod method, string path)
