@@ -85,8 +85,8 @@ public static class DemoOrganizationCatalog
     ];
 
     /// <summary>
-    /// Reads index 0 and 1, so this throws if a Replace has left fewer than two profiles. Each
-    /// GetProfiles call takes the lock separately, so a Replace in between can mix two catalogs.
+    /// Takes at most the first two profiles from a single GetProfiles snapshot, so a concurrent
+    /// Replace cannot mix two catalogs and fewer than two profiles yields a shorter list.
     /// The default source and destination IDs are always the built-in ones, even when the current
     /// profiles have other IDs.
     /// </summary>
@@ -94,8 +94,7 @@ public static class DemoOrganizationCatalog
     {
         Organizations =
         [
-            GetProfiles()[0].Clone(),
-            GetProfiles()[1].Clone()
+            .. GetProfiles().Take(2)
         ],
         DefaultSourceOrganizationId = Demo1Id.ToString(),
         DefaultDestinationOrganizationId = Demo2Id.ToString()
