@@ -94,7 +94,8 @@ public sealed class NeverSyncService
             }
 
             // The legacy file is imported only when every server list is empty. The marker is
-            // written even if the file is not imported, so the import is tried at most once.
+            // written even if the file is not imported, once the cloud writes succeed.
+            var legacyConsulted = false;
             if (!File.Exists(MigrationMarkerPath) && File.Exists(FilePath))
             {
                 var localEntries = await LoadLegacyLocalAsync(cancellationToken);
@@ -103,7 +104,7 @@ public sealed class NeverSyncService
                     merged.AddRange(Normalize(localEntries));
                 }
 
-                MarkLegacyMigrationComplete();
+                legacyConsulted = true;
             }
 
             var normalized = Normalize(merged);
@@ -130,6 +131,11 @@ public sealed class NeverSyncService
             if (syncTasks.Count > 0)
             {
                 await Task.WhenAll(syncTasks);
+            }
+
+            if (legacyConsulted)
+            {
+                MarkLegacyMigrationComplete();
             }
 
             _sessionCache = normalized;
@@ -262,8 +268,9 @@ public sealed class NeverSyncService
         IReadOnlyList<NeverSyncEntry> left,
         IReadOnlyList<NeverSyncEntry> right)
     {
-        // Lists of equal length with duplicate emails would make ToDictionary throw. Normalized
-        // input keeps one entry per key, though two WatIds could still share one email.
+        // Lists of equal length may hold several entries for one email, so they are grouped
+        // rather than keyed uniquely. Normalized input keeps one entry per key, though two WatIds
+        // could still share one email.
         if (left.Count != right.Count)
         {
             return false;
@@ -271,22 +278,16 @@ public sealed class NeverSyncService
 
         var rightByEmail = right
             .Where(entry => !string.IsNullOrWhiteSpace(entry.Email))
-            .ToDictionary(
+            .ToLookup(
                 entry => entry.Email.Trim(),
-                entry => entry,
                 StringComparer.OrdinalIgnoreCase);
 
         foreach (var entry in left)
         {
-            if (!rightByEmail.TryGetValue(entry.Email.Trim(), out var counterpart))
-            {
-                return false;
-            }
-
-            if (!string.Equals(
+            if (!rightByEmail[entry.Email.Trim()].Any(counterpart => string.Equals(
                     entry.Reason?.Trim() ?? string.Empty,
                     counterpart.Reason?.Trim() ?? string.Empty,
-                    StringComparison.Ordinal))
+                    StringComparison.Ordinal)))
             {
                 return false;
             }
