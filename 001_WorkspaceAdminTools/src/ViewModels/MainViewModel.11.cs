@@ -206,7 +206,7 @@ public partial class MainViewModel : ViewModelBase
 
         if (SelectedWelcomeSetupStepIndex == 1 && SetupScenarioMode == SetupScenario.CustomOptions)
         {
-            SelectedWelcomeSetupStepIndex = 1;
+            SelectedWelcomeSetupStepIndex = 0;
             return;
         }
 
