@@ -599,7 +599,7 @@ public partial class MainViewModel
     [RelayCommand]
     private void ShowDirectorySyncCompare()
     {
-        if (!RequireDirectorySync()) return;
+        if (!RequireDirectorySync() || !CanRunDirectorySync) return;
         // The organization selections refresh without waiting. Settings are applied right after,
         // before that refresh completes.
         _ = _directorySyncCompare.RefreshOrganizationSelectionsAsync();
@@ -618,9 +618,7 @@ public partial class MainViewModel
         if (CurrentMembership is null || !HasOrganizationAccess)
             return;
 
-        // This bypasses Navigate. The expired-license gate, comparison clearing, recovery-code
-        // clearing and busy tracking are all skipped for this page.
-        Navigation.Navigate(_sensitiveUsers, "Sensitive Users", "Organization protection");
+        Navigate(_sensitiveUsers, "Sensitive Users", "Organization protection");
         _ = _sensitiveUsers.RefreshAsync();
     }
 
@@ -656,7 +654,7 @@ public partial class MainViewModel
     [RelayCommand]
     private void ShowDirectorySyncNeverSync()
     {
-        if (!RequireDirectorySync()) return;
+        if (!RequireDirectorySync() || !CanConfigureDirectorySync) return;
         Navigate(_directorySyncNeverSync, "Never Sync", "Manage Directory Sync exclusions");
         // The argument value is passed through to the page's refresh as it stands.
         _ = _directorySyncNeverSync.RefreshAsync(false);
@@ -675,7 +673,7 @@ public partial class MainViewModel
     [RelayCommand]
     private void ShowDirectorySyncSettings()
     {
-        if (!RequireDirectorySync()) return;
+        if (!RequireDirectorySync() || !CanConfigureDirectorySync) return;
         Navigate(_directorySyncSettings, "Directory Sync Settings", "Directory Sync preferences");
         _ = _directorySyncSettings.RefreshAsync();
     }
