@@ -22,6 +22,7 @@ public sealed partial class BulkOperationsViewModel : ViewModelBase
     private readonly OrganizationContextService _context;
     private readonly WorkspaceAuditApiClient? _organizationLicensingClient;
     private readonly List<BulkChoice> _all = new();
+    private int _loadVersion;
 
     [ObservableProperty] private string userSearch = "";
     [ObservableProperty] private string selectedOperation = "Add Gmail delegate";
@@ -79,6 +80,7 @@ public sealed partial class BulkOperationsViewModel : ViewModelBase
 
     private async Task Load()
     {
+        var version = ++_loadVersion;
         _all.Clear();
         Users.Clear();
         var org = _context.Current.ActiveOrganization;
@@ -112,6 +114,9 @@ public sealed partial class BulkOperationsViewModel : ViewModelBase
                 }
                 catch (Exception ex) { System.Diagnostics.Debug.WriteLine($"[BulkOperations] Could not load organization generic-ID/freelancer info: {ex.Message}"); }
             }
+
+            // A newer load has started; its results replace this one.
+            if (version != _loadVersion) return;
 
             foreach (DirectoryUser user in directoryUsers)
             {
