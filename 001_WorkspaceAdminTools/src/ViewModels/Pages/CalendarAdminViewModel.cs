@@ -154,7 +154,7 @@ public async Task AddPermissionAsync(string type,string value,string role)
   // Every scope type except default needs a non-blank value; without one, nothing is sent.
   if(normalizedType!="default"&&string.IsNullOrWhiteSpace(normalizedValue))return;
   if(!await WorkspaceAdminTools.Services.DialogService.ConfirmHighImpactAsync("Add Calendar Permission?",org.DisplayName,SelectedCalendar.Name+"\nCalendar ID: "+SelectedCalendar.Id,normalizedType=="default"?$"Grant {role} access to the default scope.":$"Grant {role} access to {normalizedType}:{normalizedValue}.","Add")) return;
-  await Run(async()=>{var result=await _service.SetAclAsync(org,UserEmail.Trim(),SelectedCalendar.Id,normalizedType,normalizedValue,role,SelectedCalendar.Name);SetDetails(result);if(!result.Success){await Fail("Could not add permission",result);return;}Services.Notifications.NotificationService.ShowSuccess("Calendar permission added",SelectedCalendar.Name);await LoadPermissions();});}
+  var done=false;await Run(async()=>{var result=await _service.SetAclAsync(org,UserEmail.Trim(),SelectedCalendar.Id,normalizedType,normalizedValue,role,SelectedCalendar.Name);SetDetails(result);if(!result.Success){await Fail("Could not add permission",result);return;}Services.Notifications.NotificationService.ShowSuccess("Calendar permission added",SelectedCalendar.Name);done=true;});if(done)await LoadPermissions();}
 [RelayCommand] private async Task DeletePermission()
 {
   if(!await RequireTaskPermissionAsync(OrganizationPermission.CalendarPermissionsChange,"Calendar permissions"))return;
@@ -163,7 +163,7 @@ public async Task AddPermissionAsync(string type,string value,string role)
   if(Services.Demo.DemoIsolationGate.IsActive){if(SelectedPermission is null)return;Services.Demo.DemoModeRuntime.EnsureOrganizationWriteAllowed();Permissions.Remove(SelectedPermission);SelectedPermission=null;TechnicalDetails="Demo Mode — permission removed locally.";await Task.CompletedTask;return;}
   var org=_context.Current.ActiveOrganization;if(org is null||SelectedCalendar is null||SelectedPermission is null)return;
   if(!await WorkspaceAdminTools.Services.DialogService.ConfirmHighImpactAsync("Remove Calendar Permission?",org.DisplayName,SelectedPermission.ScopeType+":"+SelectedPermission.ScopeValue,$"Remove {SelectedPermission.Role} access from calendar {SelectedCalendar.Name}.","Remove")) return;
-  await Run(async()=>{var result=await _service.DeleteAclAsync(org,UserEmail.Trim(),SelectedCalendar.Id,SelectedPermission,SelectedCalendar.Name);SetDetails(result);if(!result.Success){await Fail("Could not remove permission",result);return;}await LoadPermissions();});}
+  var done=false;await Run(async()=>{var result=await _service.DeleteAclAsync(org,UserEmail.Trim(),SelectedCalendar.Id,SelectedPermission,SelectedCalendar.Name);SetDetails(result);if(!result.Success){await Fail("Could not remove permission",result);return;}done=true;});if(done)await LoadPermissions();}
 [RelayCommand] private async Task LoadResources()
 {if(Services.Demo.DemoIsolationGate.IsActive){Resources.Clear();var domain=Services.Demo.DemoModeRuntime.Current.Domain;Resources.Add(new("conf-a","conf-a@"+domain,"Conference Room A","Main conference room",12,"HQ"));Resources.Add(new("focus-1","focus-1@"+domain,"Focus Room 1","Small focus room",2,"HQ"));TechnicalDetails="Demo Mode — calendar resources loaded locally.";await Task.CompletedTask;return;}
 var org=_context.Current.ActiveOrganization;if(org is null)return;
@@ -187,7 +187,7 @@ private async Task SaveResource(bool create)
   var org=_context.Current.ActiveOrganization;if(org is null||ResourceId.Trim().Length==0||ResourceName.Trim().Length==0){await WorkspaceAdminTools.Services.DialogService.ShowAsync("Resource Information Required","Enter a resource ID and name.");return;}
   if(!await WorkspaceAdminTools.Services.DialogService.ConfirmHighImpactAsync(create?"Create Calendar Resource?":"Update Calendar Resource?",org.DisplayName,ResourceName.Trim()+"\nResource ID: "+ResourceId.Trim(),create?$"Creates this Calendar resource with capacity {Capacity}.":$"Updates this Calendar resource. Capacity: {Capacity}.",create?"Create":"Update")) return;
   // An existing resource keeps its email, and a new one is sent with an empty email.
-  await Run(async()=>{var result=await _service.SaveResourceAsync(org,new(ResourceId.Trim(),SelectedResource?.Email??"",ResourceName.Trim(),ResourceDescription.Trim(),Capacity,BuildingId.Trim()),create);SetDetails(result);if(!result.Success){await Fail("Could not save resource",result);return;}await LoadResources();});}
+  var done=false;await Run(async()=>{var result=await _service.SaveResourceAsync(org,new(ResourceId.Trim(),SelectedResource?.Email??"",ResourceName.Trim(),ResourceDescription.Trim(),Capacity,BuildingId.Trim()),create);SetDetails(result);if(!result.Success){await Fail("Could not save resource",result);return;}done=true;});if(done)await LoadResources();}
 
 [RelayCommand] private async Task DeleteResource()
 {
@@ -196,7 +196,7 @@ private async Task SaveResource(bool create)
 
   var org=_context.Current.ActiveOrganization;if(org is null||SelectedResource is null)return;
   if(!await WorkspaceAdminTools.Services.DialogService.ConfirmHighImpactAsync("Delete Calendar Resource?",org.DisplayName,SelectedResource.Name,$"Permanently deletes calendar resource {SelectedResource.Id}.","Delete")) return;
-  await Run(async()=>{var result=await _service.DeleteResourceAsync(org,SelectedResource.Id,SelectedResource.Name);SetDetails(result);if(!result.Success){await Fail("Could not delete resource",result);return;}await LoadResources();});}
+  var done=false;await Run(async()=>{var result=await _service.DeleteResourceAsync(org,SelectedResource.Id,SelectedResource.Name);SetDetails(result);if(!result.Success){await Fail("Could not delete resource",result);return;}done=true;});if(done)await LoadResources();}
 [RelayCommand] private async Task LoadEvents()
 {if(Services.Demo.DemoIsolationGate.IsActive){if(SelectedCalendar is null)return;Events.Clear();Events.Add(new("DEMO-EVENT-1","Project Review",DateTimeOffset.Now.AddDays(1).Date.AddHours(10),DateTimeOffset.Now.AddDays(1).Date.AddHours(11),UserEmail.Trim(),"confirmed"));Events.Add(new("DEMO-EVENT-2","Team Sync",DateTimeOffset.Now.AddDays(2).Date.AddHours(14),DateTimeOffset.Now.AddDays(2).Date.AddHours(15),UserEmail.Trim(),"confirmed"));TechnicalDetails="Demo Mode — calendar events loaded locally.";await Task.CompletedTask;return;}
 // The end passed to the service is one day after ToDate, so the chosen To day is included in full.
@@ -211,7 +211,7 @@ var org=_context.Current.ActiveOrganization;if(org is null||SelectedCalendar is 
   // The dialog tells the admin that attendees will be notified, because deleting sends them a
   // notice.
   if(!await WorkspaceAdminTools.Services.DialogService.ConfirmHighImpactAsync("Delete Calendar Event?",org.DisplayName,SelectedEvent.Summary,$"Deletes the event from {SelectedCalendar.Name} at {SelectedEvent.Start:g}. Attendees will be notified.","Delete")) return;
-  await Run(async()=>{var result=await _service.DeleteEventAsync(org,UserEmail.Trim(),SelectedCalendar.Id,SelectedEvent.Id,SelectedCalendar.Name,SelectedEvent.Summary);SetDetails(result);if(!result.Success){await Fail("Could not delete event",result);return;}await LoadEvents();});}
+  var done=false;await Run(async()=>{var result=await _service.DeleteEventAsync(org,UserEmail.Trim(),SelectedCalendar.Id,SelectedEvent.Id,SelectedCalendar.Name,SelectedEvent.Summary);SetDetails(result);if(!result.Success){await Fail("Could not delete event",result);return;}done=true;});if(done)await LoadEvents();}
 /// <summary>
 /// Only one operation runs at a time. A call made while another is in progress returns without
 /// doing anything. Exceptions are shown in a dialog instead of being thrown, and IsBusy is cleared
