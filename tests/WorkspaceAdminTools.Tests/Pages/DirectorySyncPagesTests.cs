@@ -118,6 +118,18 @@ public sealed class DirectorySyncPagesTests : IDisposable
     }
 
     [AvaloniaFact]
+    public void Inverting_the_selection_while_only_selected_rows_show_unchecks_them_all()
+    {
+        var page = ComparePage();
+        ShowComparison(page, (SyncAction.Create, "Ada Lovelace"), (SyncAction.Update, "Bea Update"));
+        page.SelectedOnly = true;
+
+        page.InvertSelectionCommand.Execute(null);
+
+        Assert.Empty(page.PreviewItems);
+    }
+
+    [AvaloniaFact]
     public async Task Without_a_signed_in_session_the_overview_has_no_default_pair_to_check()
     {
         var page = new DirectorySyncOverviewViewModel();

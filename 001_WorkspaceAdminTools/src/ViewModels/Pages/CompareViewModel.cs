@@ -203,8 +203,7 @@ public partial class CompareViewModel : ViewModelBase
                 item => item.Id != value.Id);
         }
 
-        // Only the status text changes here; the old preview rows stay until a new comparison runs
-        // or ClearComparison is called.
+        // The old preview rows are cleared when the pair no longer matches the compared one.
         ClearCurrentComparison();
         UpdateSelectedDirectionDisplay();
         _ = RefreshCalendarSettingAsync();
@@ -351,8 +350,14 @@ public partial class CompareViewModel : ViewModelBase
             : "Select source and destination";
     }
 
+    private OrganizationProfile? _comparedSourceOrganization;
+    private OrganizationProfile? _comparedDestinationOrganization;
+
     private void ClearCurrentComparison()
     {
+        if (_comparedSourceOrganization?.Id != SelectedSourceOrganization?.Id ||
+            _comparedDestinationOrganization?.Id != SelectedDestinationOrganization?.Id)
+            ClearComparison();
         StatusText = "Select organizations and run Compare.";
     }
 
@@ -485,6 +490,8 @@ public partial class CompareViewModel : ViewModelBase
                 users, contacts, sourceOrganization.DisplayName, compareProgress);
 
             SetPreviewItems(preview);
+            _comparedSourceOrganization = sourceOrganization;
+            _comparedDestinationOrganization = destinationOrganization;
             await LoadCalendarStatesAsync();
             // Not awaited, so the comparison finishes and IsBusy clears while calendar permissions
             // are still being read in the background.
@@ -1016,8 +1023,9 @@ public partial class CompareViewModel : ViewModelBase
             }
 
             // Runs the comparison again so the preview reflects the destination after the writes.
-            // IsBusy is still true here, and CompareDirectories returns at once when IsBusy is
+            // IsBusy is cleared first, because CompareDirectories returns at once when IsBusy is
             // set.
+            IsBusy = false;
             await CompareDirectories();
         }
         catch (Exception ex)
@@ -1300,15 +1308,35 @@ public partial class CompareViewModel : ViewModelBase
         }
 
         item.CalendarFreeBusyStatus = WorkspaceAdminTools.Core.Models.CalendarFreeBusyStatus.Pending;
-        var verificationService = new WorkspaceAdminTools.Services.Calendar.CalendarFreeBusySyncService(_historyService);
-        var scopes = await verificationService.ApplyAsync(source, destination, connector,
-            new[] { new WorkspaceAdminTools.Services.Calendar.CalendarFreeBusySyncRequest
+        WorkspaceAdminTools.Core.Models.CalendarFreeBusyResult result;
+        try
+        {
+            var verificationService = new WorkspaceAdminTools.Services.Calendar.CalendarFreeBusySyncService(_historyService);
+            var scopes = await verificationService.ApplyAsync(source, destination, connector,
+                new[] { new WorkspaceAdminTools.Services.Calendar.CalendarFreeBusySyncRequest
+                {
+                    UserEmail = item.Email,
+                    Enabled = true,
+                    ContactSyncSucceeded = true
+                }}, true);
+            result = scopes.TryGetValue(item.Email, out var scoped)
+                ? scoped
+                : new WorkspaceAdminTools.Core.Models.CalendarFreeBusyResult
+                {
+                    Status = WorkspaceAdminTools.Core.Models.CalendarFreeBusyStatus.Failed,
+                    Error = "Calendar operation returned no result.",
+                    Message = "Calendar operation returned no result."
+                };
+        }
+        catch (Exception ex)
+        {
+            result = new WorkspaceAdminTools.Core.Models.CalendarFreeBusyResult
             {
-                UserEmail = item.Email,
-                Enabled = true,
-                ContactSyncSucceeded = true
-            }}, true);
-        var result = scopes[item.Email];
+                Status = WorkspaceAdminTools.Core.Models.CalendarFreeBusyStatus.Failed,
+                Error = ex.Message,
+                Message = "Calendar operation failed."
+            };
+        }
         item.CalendarFreeBusyStatus = result.Status;
         item.CalendarFreeBusyError = result.Error;
         await DialogService.ShowAsync(result.IsSuccess ? "Calendar Free/Busy Updated" : "Calendar Free/Busy Failed",
@@ -1455,7 +1483,7 @@ public partial class CompareViewModel : ViewModelBase
     {
         // Flips only visible create, update and deleted rows; hidden selections are kept.
         foreach (var item in PreviewItems.Where(item =>
-            item.Action is SyncAction.Create or SyncAction.Update or SyncAction.Deleted))
+            item.Action is SyncAction.Create or SyncAction.Update or SyncAction.Deleted).ToList())
         {
             item.IsSelected = !item.IsSelected;
         }

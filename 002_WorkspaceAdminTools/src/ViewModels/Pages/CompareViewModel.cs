@@ -1696,23 +1696,46 @@ public partial class CompareViewModel : ViewModelBase
         item.CalendarFreeBusyStatus =
             CalendarFreeBusyStatus.Pending;
 
-        var service =
-            new CalendarFreeBusySyncService(_historyService);
+        CalendarFreeBusyResult result;
+        try
+        {
+            var service =
+                new CalendarFreeBusySyncService(_historyService);
 
-        var result = (await __orgScope.Await(service.ApplyAsync(
-                source,
-                destination,
-                calendarConnector,
-                new[]
-                {
-                    new CalendarFreeBusySyncRequest
+            var results = await __orgScope.Await(service.ApplyAsync(
+                    source,
+                    destination,
+                    calendarConnector,
+                    new[]
                     {
-                        UserEmail = item.Email,
-                        Enabled = true,
-                        ContactSyncSucceeded = true
-                    }
-                },
-                globallyEnabled: true)))[item.Email];
+                        new CalendarFreeBusySyncRequest
+                        {
+                            UserEmail = item.Email,
+                            Enabled = true,
+                            ContactSyncSucceeded = true
+                        }
+                    },
+                    globallyEnabled: true));
+
+            result = results.TryGetValue(item.Email, out var calendarResult)
+                ? calendarResult
+                : new CalendarFreeBusyResult
+                {
+                    Status = CalendarFreeBusyStatus.Failed,
+                    Error = "Calendar operation returned no result.",
+                    Message = "Calendar operation returned no result."
+                };
+        }
+        catch (Exception exception)
+        when (exception is not StaleOrganizationViewException)
+        {
+            result = new CalendarFreeBusyResult
+            {
+                Status = CalendarFreeBusyStatus.Failed,
+                Error = exception.Message,
+                Message = "Calendar operation failed."
+            };
+        }
 
         item.CalendarFreeBusyStatus =
             result.Status;
@@ -1913,7 +1936,7 @@ public partial class CompareViewModel : ViewModelBase
         foreach (var item in PreviewItems.Where(item =>
             item.Action is SyncAction.Create or
             SyncAction.Update or
-            SyncAction.Deleted))
+            SyncAction.Deleted).ToList())
         {
             item.IsSelected = !item.IsSelected;
         }
