@@ -30,6 +30,7 @@ public sealed partial class DriveExplorerViewModel : ViewModelBase
     private string _loadedContextKey = "";
     private CancellationTokenSource? _searchCancellation;
     private bool _updatingCurrentBreadcrumb;
+    private readonly AsyncLocal<bool> _insideRun = new();
 
     /// <summary>Filtered email suggestions for the focused user selector before any Drive data is loaded.</summary>
     public ObservableCollection<DriveUserSuggestion> UserSuggestions { get; } = [];
@@ -278,7 +279,9 @@ public sealed partial class DriveExplorerViewModel : ViewModelBase
         if (org == null) return;
         try
         {
-            _allUsers.AddRange(await _users.GetUsersAsync(org, OrganizationPermission.DriveFilesView));
+            var loadedUsers = await _users.GetUsersAsync(org, OrganizationPermission.DriveFilesView);
+            if (!string.Equals(key, _loadedContextKey, StringComparison.Ordinal)) return;
+            _allUsers.AddRange(loadedUsers);
             var distinctUsers = _allUsers.Where(x => !string.IsNullOrWhiteSpace(x.Email))
                 .GroupBy(x => x.Email.Trim(), StringComparer.OrdinalIgnoreCase)
                 .Select(g => g.First()).ToList();
@@ -1023,11 +1026,12 @@ public sealed partial class DriveExplorerViewModel : ViewModelBase
     private async System.Threading.Tasks.Task Run(Func<System.Threading.Tasks.Task> action)
     {
         // Only one operation runs at a time; a second call while busy is dropped silently rather
-        // than queued.
-        if (IsBusy) return;
-        try { IsBusy = true; await action(); }
+        // than queued. A call made from inside the running operation runs inline.
+        bool nested = _insideRun.Value;
+        if (IsBusy && !nested) return;
+        try { IsBusy = true; _insideRun.Value = true; await action(); }
         catch (Exception exception) { StatusText = "Drive operation failed: " + exception.Message; }
-        finally { IsBusy = false; }
+        finally { if (!nested) IsBusy = false; }
     }
 
     private void Details(Models.Admin.AdministrativeOperationResult result)
