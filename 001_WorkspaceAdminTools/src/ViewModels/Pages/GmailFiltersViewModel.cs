@@ -12,6 +12,7 @@ public sealed partial class GmailFiltersViewModel : GmailViewModel
 {
     private readonly GmailAdvancedSettingsService _service = new();
     private readonly ForwardingService _forwardingService = new();
+    private int _loadVersion;
     public ObservableCollection<GmailFilter> Filters { get; } = [];
     public ObservableCollection<string> Actions { get; } = ["Archive", "Mark read", "Trash", "Star", "Mark important", "Forward"];
     [ObservableProperty] private GmailFilter? _selectedFilter;
@@ -41,7 +42,8 @@ public sealed partial class GmailFiltersViewModel : GmailViewModel
         var organization = OrganizationContextService.Instance.Current.ActiveOrganization; if (organization is null || ResolveUserEmail().Length == 0) return;
         // Filters are cleared and refilled even when the call fails, so the list shows whatever
         // the response held; the error dialog appears afterwards.
-        var response = await _service.ListFiltersAsync(organization, ResolveUserEmail()); Filters.Clear(); foreach (var filter in response.Filters) Filters.Add(filter); if (!response.Result.Success) await DialogService.ShowAsync("Could not Load Filters", response.Result.StandardError);
+        var version = ++_loadVersion;
+        var response = await _service.ListFiltersAsync(organization, ResolveUserEmail()); if (version != _loadVersion) return; Filters.Clear(); foreach (var filter in response.Filters) Filters.Add(filter); if (!response.Result.Success) await DialogService.ShowAsync("Could not Load Filters", response.Result.StandardError);
     }
     [RelayCommand]
     private async Task CreateFilter()
