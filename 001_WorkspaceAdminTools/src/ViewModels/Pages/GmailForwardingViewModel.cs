@@ -58,7 +58,7 @@ public sealed partial class GmailForwardingViewModel : GmailViewModel
         // needs the stronger confirmation. A "Registered only" address skips the prompt here and
         // is confirmed once, inside ChangeRegistrationAsync.
         if (!SelectedForwardingAddress.Delivery.Equals("Registered only", StringComparison.OrdinalIgnoreCase) && !await DialogService.ConfirmHighImpactAsync("Disable and Remove Forwarding?", OrganizationContextService.Instance.Current.ActiveOrganization?.DisplayName ?? "Current organization", ResolveUserEmail(), $"Disables active forwarding to {SelectedForwardingAddress.Email} and then removes the registered forwarding address.", "Disable + remove")) return;
-        if (!SelectedForwardingAddress.Delivery.Equals("Registered only", StringComparison.OrdinalIgnoreCase))
+        if (!DemoIsolationGate.IsActive && !SelectedForwardingAddress.Delivery.Equals("Registered only", StringComparison.OrdinalIgnoreCase))
         {
             var organization = OrganizationContextService.Instance.Current.ActiveOrganization;
             if (organization is null) return;

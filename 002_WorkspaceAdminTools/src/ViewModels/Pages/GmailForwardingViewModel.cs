@@ -211,6 +211,9 @@ public sealed partial class GmailForwardingViewModel : GmailViewModel
                 {
                     return;
                 }
+            }
+            if (!DemoIsolationGate.IsActive && !SelectedForwardingAddress.Delivery.Equals("Registered only", StringComparison.OrdinalIgnoreCase))
+            {
                 OrganizationProfile? organization = OrganizationContextService.Instance.Current.ActiveOrganization;
                 if (organization is null)
                 {
