@@ -48,9 +48,11 @@ namespace WorkspaceAdminTools.ViewModels.Pages
             var organization = OrganizationContextService.Instance.Current.ActiveOrganization;
             // With no active organization or an empty resolved email, the method returns quietly
             // and leaves the current values in place.
-            if (organization is null || ResolveUserEmail().Length == 0) return;
+            var email = ResolveUserEmail();
+            if (organization is null || email.Length == 0) return;
 
-            var result = await _service.GetProtocolsAsync(organization, ResolveUserEmail());
+            var result = await _service.GetProtocolsAsync(organization, email);
+            if (email != ResolveUserEmail()) return;
             // On failure the error is shown and every field keeps its previous value, including
             // the defaults from before any load.
             if (!result.Result.Success) { await DialogService.ShowAsync("Could not Load POP / IMAP", result.Result.StandardError); return; }
