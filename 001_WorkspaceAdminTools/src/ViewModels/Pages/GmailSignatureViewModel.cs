@@ -132,7 +132,12 @@ public sealed partial class GmailSignatureViewModel : GmailViewModel
         _loadingIdentity = true;
         try
         {
-            var (identities, result) = await _service.ListAsync(organization, ResolveUserEmail());
+            string user = ResolveUserEmail();
+            var (identities, result) = await _service.ListAsync(organization, user);
+            if (!ResolveUserEmail().Equals(user, StringComparison.OrdinalIgnoreCase))
+            {
+                return;
+            }
             SendAsAddresses.Clear();
             foreach (var identity in identities)
             {
