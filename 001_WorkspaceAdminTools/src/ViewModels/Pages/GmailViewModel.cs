@@ -18,6 +18,7 @@ public partial class GmailViewModel : ViewModelBase
     private readonly IVacationResponderService _vacation = new VacationResponderService();
     private readonly List<Core.Models.DirectoryUser> _directoryUsers = [];
     private readonly FeatureAvailabilityService _availability = new();
+    private int _contextVersion;
 
     public Action? BackAction { get; set; }
     public Action? OrganizationsAction { get; set; }
@@ -152,6 +153,7 @@ public partial class GmailViewModel : ViewModelBase
 
     private async Task ApplyContextAsync(OrganizationContextSnapshot snapshot)
     {
+        var version = ++_contextVersion;
         // Demo mode fills suggestions from the simulated user list and always reports the feature
         // as supported, without calling the delegation or availability services.
         if (Services.Demo.DemoIsolationGate.IsActive)
@@ -212,6 +214,8 @@ public partial class GmailViewModel : ViewModelBase
         try
         {
             var directoryUsers = await _users.GetUsersAsync(organization, UserSuggestionPermission);
+            if (version != _contextVersion)
+                return;
             foreach (var user in directoryUsers)
             {
                 if (!string.IsNullOrWhiteSpace(user.Email))
@@ -222,7 +226,8 @@ public partial class GmailViewModel : ViewModelBase
         }
         catch
         {
-            AvailabilityMessage += " User suggestions could not be loaded; enter email addresses manually.";
+            if (version == _contextVersion)
+                AvailabilityMessage += " User suggestions could not be loaded; enter email addresses manually.";
         }
     }
 
