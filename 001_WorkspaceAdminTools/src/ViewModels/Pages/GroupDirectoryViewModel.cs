@@ -67,6 +67,12 @@ public sealed partial class GroupDirectoryViewModel : ViewModelBase
     /// </summary>
     private readonly List<WorkspaceGroup> _allGroups = [];
 
+    /// <summary>
+    /// Bumped on every context change and every live load; a load whose number is no longer
+    /// current is discarded.
+    /// </summary>
+    private int _loadVersion;
+
     public GroupDirectoryViewModel()
     {
         // Fire-and-forget: an organization switch reloads the page, and any exception from the
@@ -81,6 +87,8 @@ public sealed partial class GroupDirectoryViewModel : ViewModelBase
     /// </summary>
     private async Task ApplyContextAsync(OrganizationContextSnapshot snapshot)
     {
+        _loadVersion++;
+
         if (DemoModeRuntime.IsActive)
         {
             var demo = DemoModeRuntime.Current;
@@ -201,8 +209,13 @@ public sealed partial class GroupDirectoryViewModel : ViewModelBase
         {
             IsBusy = true;
 
+            var version = ++_loadVersion;
+
             var (groups, operation) =
                 await _service.ListGroupsAsync(org);
+
+            if (version != _loadVersion)
+                return;
 
             // Shows the error text when there is any; otherwise shows the command preview, so the
             // panel always reflects the last operation.
