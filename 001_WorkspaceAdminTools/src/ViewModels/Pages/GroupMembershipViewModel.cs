@@ -18,6 +18,7 @@ public sealed partial class GroupMembershipViewModel : ViewModelBase
     private readonly IUserAdminService _users = new UserAdminService(null, null);
     private readonly OrganizationContextService _context = OrganizationContextService.Instance;
     private readonly List<Core.Models.DirectoryUser> _directoryUsers = [];
+    private int _contextLoadVersion;
 
     public ObservableCollection<string> GroupAddresses { get; } = [];
     public ObservableCollection<string> GroupSuggestions { get; } = [];
@@ -114,6 +115,7 @@ public sealed partial class GroupMembershipViewModel : ViewModelBase
     /// </summary>
     private async Task ApplyContextAsync(OrganizationContextSnapshot snapshot)
     {
+        var loadVersion = ++_contextLoadVersion;
         if (DemoIsolationGate.IsActive)
         {
             var demo = DemoModeRuntime.Current;
@@ -159,6 +161,7 @@ public sealed partial class GroupMembershipViewModel : ViewModelBase
         AvailabilityBorder = availability.BannerBorder;
         AvailabilityForeground = availability.BannerForeground;
         var (groups, _) = await _service.ListGroupsAsync(snapshot.ActiveOrganization);
+        if (loadVersion != _contextLoadVersion) return;
         foreach (var email in groups
             .Select(group => group.Email?.Trim())
             .Where(email => !string.IsNullOrWhiteSpace(email))
@@ -182,6 +185,7 @@ public sealed partial class GroupMembershipViewModel : ViewModelBase
             var users = await _users.GetUsersAsync(
                 snapshot.ActiveOrganization,
                 OrganizationPermission.GroupMembershipView);
+            if (loadVersion != _contextLoadVersion) return;
 
             foreach (var user in users)
             {
@@ -394,11 +398,12 @@ public sealed partial class GroupMembershipViewModel : ViewModelBase
             return;
         }
 
+        var userEmail = UserSearch.Trim();
         var groupList = string.Join("\n", checkedGroups.Select(group => "• " + group.Email));
         var confirmed = await DialogService.ConfirmHighImpactAsync(
             "Remove User From Checked Groups?",
             org.DisplayName,
-            UserSearch.Trim(),
+            userEmail,
             $"Removes this user from {checkedGroups.Length:N0} selected group(s): {groupList}.",
             "Remove",
             "This action changes multiple group memberships.");
@@ -415,7 +420,7 @@ public sealed partial class GroupMembershipViewModel : ViewModelBase
             // lists both errors.
             foreach (var group in checkedGroups)
             {
-                var result = await _service.RemoveMemberAsync(org, group.Email, UserSearch.Trim());
+                var result = await _service.RemoveMemberAsync(org, group.Email, userEmail);
                 if (result.Success)
                 {
                     succeeded++;
@@ -436,7 +441,7 @@ public sealed partial class GroupMembershipViewModel : ViewModelBase
             {
                 Services.Notifications.NotificationService.ShowSuccess(
                     "Memberships removed",
-                    $"Removed {UserSearch.Trim()} from {succeeded:N0} group(s).");
+                    $"Removed {userEmail} from {succeeded:N0} group(s).");
             }
 
             // Refreshes the user's group list after either outcome, so groups the user left drop
