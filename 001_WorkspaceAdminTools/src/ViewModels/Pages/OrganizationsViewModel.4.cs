@@ -156,8 +156,8 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
                 return;
             }
             var capabilities = _connectorManager.GetCapabilities(organization.ConnectorType);
-            if (capabilities is null) { ConnectionStatus = "Connection failed"; StatusText = $"No connector capabilities are registered for {organization.ConnectorDisplayName}."; return; }
-            if (!capabilities.SupportsConnectionTesting) { ConnectionStatus = "Testing is not supported"; StatusText = $"{organization.ConnectorDisplayName} does not support connection testing."; return; }
+            if (capabilities is null) { ConnectionStatus = "Connection failed"; StatusText = $"No connector capabilities are registered for {organization.ConnectorDisplayName}."; PersistCurrentDiagnosticState(organization.Id); return; }
+            if (!capabilities.SupportsConnectionTesting) { ConnectionStatus = "Testing is not supported"; StatusText = $"{organization.ConnectorDisplayName} does not support connection testing."; PersistCurrentDiagnosticState(organization.Id); return; }
             // The progress callback may arrive off the UI thread, so each update is posted to the
             // dispatcher. The stored state is always updated, but the visible fields change only
             // while this organization is still selected, so a test left running does not overwrite
@@ -174,8 +174,8 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
                 });
             });
             // Results are merged into the visible list only if the user has not moved to another
-            // organization while the test ran. Status, LastTested and the stored state below are
-            // still written for the tested organization regardless.
+            // organization while the test ran. The stored state below is still written for the
+            // tested organization regardless.
             await Dispatcher.UIThread.InvokeAsync(() =>
             {
                 if (SelectedOrganization?.Id != organization.Id) { return; }
@@ -191,18 +191,23 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
             var firstFailure = diagnostics.FirstOrDefault(result => result.Status == ConnectorDiagnosticStatus.Failed);
             // The overall result is Failed as soon as any single diagnostic failed, and only the
             // first failure's name and the first line of its message are shown.
-            ConnectionStatus = firstFailure is null
+            var finalConnectionStatus = firstFailure is null
                 ? "Passed — all required capabilities are available."
                 : $"Failed — {firstFailure.Name}: {FirstLine(firstFailure.Message)}";
-            LastTested = DateTime.Now.ToString("g");
+            var finalLastTested = DateTime.Now.ToString("g");
+            if (SelectedOrganization?.Id == organization.Id)
+            {
+                ConnectionStatus = finalConnectionStatus;
+                LastTested = finalLastTested;
+            }
             StatusText = $"{organization.DisplayName}: {passed} diagnostic(s) passed, {failed} failed.";
             // Replaces the progress state built up by UpdateStoredDiagnosticProgress with the
             // final results, so the persisted record always ends with the completed list rather
             // than Running rows.
             _diagnosticStates[organization.Id] = new OrganizationDiagnosticState
             {
-                ConnectionStatus = ConnectionStatus,
-                LastTested = LastTested,
+                ConnectionStatus = finalConnectionStatus,
+                LastTested = finalLastTested,
                 Results = diagnostics.ToList()
             };
             _diagnosticStateStore.Save(_diagnosticStates);
@@ -214,6 +219,7 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
             TestedUserCount = 0;
             TestedSharedContactCount = 0;
             StatusText = $"Unable to connect to {organization.DisplayName}: {exception.Message}";
+            if (SelectedOrganization?.Id == organization.Id) { PersistCurrentDiagnosticState(organization.Id); }
         }
         finally
         {
