@@ -18,6 +18,7 @@ public sealed partial class ReportsViewModel : ViewModelBase
     private readonly FeatureAvailabilityService _availability = new();
 
     [ObservableProperty] private bool _isBusy;
+    private int _contextVersion;
 
     public IReportService ReportService { get; } = new ReportService(null);
     public ObservableCollection<UserReportRow> Results { get; } = new();
@@ -37,6 +38,7 @@ public sealed partial class ReportsViewModel : ViewModelBase
         _context.ContextChanged += (_, e) =>
         {
             OrganizationName = e.Snapshot.ActiveOrganization?.DisplayName ?? "No organization selected";
+            _contextVersion++;
             Results.Clear();
         };
         OrganizationName = _context.Current.ActiveOrganization?.DisplayName ?? "No organization selected";
@@ -82,7 +84,13 @@ public sealed partial class ReportsViewModel : ViewModelBase
             IsBusy = true;
             StatusText = $"Running {SelectedReport} for {org.DisplayName}…";
             var reportType = CurrentReportType;
+            var version = _contextVersion;
             IReadOnlyList<UserReportRow> rows = await ReportService.RunUserReportAsync(org, reportType);
+            if (version != _contextVersion)
+            {
+                StatusText = "Choose a report and click Run report.";
+                return;
+            }
             // Results are cleared only after the report succeeds, so a failed run leaves the
             // previous rows visible.
             Results.Clear();
