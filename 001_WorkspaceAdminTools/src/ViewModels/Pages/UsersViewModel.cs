@@ -24,6 +24,7 @@ public partial class UsersViewModel : ViewModelBase
     private readonly FeatureAvailabilityService _availability = new();
     private DateTimeOffset _lastLoadedUtc = DateTimeOffset.MinValue;
     private Guid? _loadedOrganizationId;
+    private bool _reloadPending;
     private static readonly TimeSpan PageUserSnapshotTtl = TimeSpan.FromMinutes(2);
 
     public ObservableCollection<Models.UI.SelectableUser> FilteredUsers { get; } = new();
@@ -99,7 +100,7 @@ public partial class UsersViewModel : ViewModelBase
     public Action<string, string, string>? StartFreelancerSetupAction { get; set; }
     public Action<string, string>? OpenUserToolAction { get; set; }
 
-    public bool ShowUnassignedCard => UnassignedUsers.Count > 0;
+    public bool ShowUnassignedCard => !SetupMode && UnassignedUsers.Count > 0;
     public bool ShowUnassignedCardDetails => ShowUnassignedCard && !IsUnassignedCardCollapsed;
     public string UnassignedCardToggleLabel => IsUnassignedCardCollapsed ? "Show details" : "Hide details";
     public string UnassignedSummary => UnassignedUsers.Count == 1
@@ -150,6 +151,7 @@ public partial class UsersViewModel : ViewModelBase
             {
                 // Fire-and-forget reload. Its errors surface through StatusText and dialogs inside
                 // LoadUsersAsync.
+                _reloadPending = true;
                 _ = RefreshUsers();
             }
         });
@@ -234,8 +236,10 @@ public partial class UsersViewModel : ViewModelBase
     private async Task LoadUsersAsync(bool forceRefresh)
     {
         // Only one load runs at a time. A call made while IsBusy is set returns at once and does
-        // not queue, so a forced refresh during another operation is dropped.
+        // not queue, so a forced refresh during another operation is dropped, except a reload
+        // requested by an organization change, which runs once the page is no longer busy.
         if (IsBusy) return;
+        _reloadPending = false;
         if (DemoModeRuntime.IsActive)
         {
             try
@@ -612,8 +616,8 @@ public partial class UsersViewModel : ViewModelBase
             _freelancerEmails = freelancers.Select(x => x.Email).Where(x => !string.IsNullOrWhiteSpace(x)).ToHashSet(StringComparer.OrdinalIgnoreCase);
             if (LoadAccountGovernanceSettingsAction != null)
             {
-                // The result is not used here. Only the call is made.
-                await LoadAccountGovernanceSettingsAction();
+                // The saved setup mode is applied to the local flag.
+                SetupMode = (await LoadAccountGovernanceSettingsAction()).SetupMode;
             }
             ApplyAccountClassification();
         }
@@ -685,6 +689,14 @@ public partial class UsersViewModel : ViewModelBase
     partial void OnSelectedTargetOrganizationalUnitChanged(CloudOrganizationalUnitGovernance? value)
     {
         NotifyBulkSelectionState();
+    }
+
+    partial void OnIsBusyChanged(bool value)
+    {
+        if (!value && _reloadPending)
+        {
+            Avalonia.Threading.Dispatcher.UIThread.Post(() => _ = RefreshUsers());
+        }
     }
 
     partial void OnSetupModeChanged(bool value)
