@@ -80,10 +80,10 @@ public partial class MainWindow : Window
             MinWidth = 230,
             MinHeight = 44,
             HorizontalAlignment = HorizontalAlignment.Center,
-            IsVisible = false,
-            Height = 0,
+            IsVisible = true,
+            Height = double.NaN,
             Margin = new Thickness(0),
-            Opacity = 0
+            Opacity = 1
         };
         signOutButton.Click += async (_, _) =>
         {
