@@ -200,6 +200,7 @@ public partial class SettingsView : UserControl
         var packageDetailsPanel = new StackPanel { Spacing = 10, IsVisible = false };
         var includedItems = new ObservableCollection<string>();
         var includedItemsList = new ItemsControl { ItemsSource = includedItems };
+        packageDetailsPanel.Children.Add(includedItemsList);
 
         var cancelButton = new Button
         {
