@@ -880,6 +880,7 @@ public partial class SettingsView : UserControl
 
     private async void ConfigureIdentityMapSync_Click(object? sender, RoutedEventArgs e)
     {
+        SettingsModel.IdentityMapSyncPassword = IdentityMapPasswordTextBox.Text ?? "";
         await IdentityMapSyncService.ConfigureAndSyncAsync();
         // The service may change the stored password, so the unbound password box is refreshed
         // from the model afterwards.
@@ -888,6 +889,7 @@ public partial class SettingsView : UserControl
 
     private async void SyncIdentityMap_Click(object? sender, RoutedEventArgs e)
     {
+        SettingsModel.IdentityMapSyncPassword = IdentityMapPasswordTextBox.Text ?? "";
         await IdentityMapSyncService.SynchronizeAsync(userInitiated: true);
         IdentityMapPasswordTextBox.Text = SettingsModel.IdentityMapSyncPassword;
     }
@@ -965,6 +967,7 @@ public partial class SettingsView : UserControl
         // newly chosen folder.
         model.IdentityMapSharedPath = path;
         model.IdentityMapSyncEnabled = true;
+        model.IdentityMapSyncPassword = IdentityMapPasswordTextBox.Text ?? "";
         model.Save();
         await IdentityMapSyncService.ConfigureAndSyncAsync();
         IdentityMapPasswordTextBox.Text = SettingsModel.IdentityMapSyncPassword;
@@ -1033,6 +1036,7 @@ public partial class SettingsView : UserControl
                 System.Runtime.InteropServices.OSPlatform.OSX);
         var thisStorageProvider = top?.StorageProvider
             ?? (VisualRoot as Window)?.StorageProvider;
+        string? chosenPath = null;
         if (macFileWorkaround || thisStorageProvider is null || !thisStorageProvider.CanOpen)
         {
             if (dialogParent is not null)
@@ -1042,9 +1046,12 @@ public partial class SettingsView : UserControl
                     new[] { "watdeploy", "watconfig" },
                     initialPath: "~/Desktop/wat_deployment.watdeploy");
                 await chooser.ShowDialog(dialogParent);
+                // A chosen complete encrypted package continues below through the shared checks.
                 // If the custom chooser yields no existing file, execution falls through to the
                 // standard picker below.
-                if (!string.IsNullOrWhiteSpace(chooser.Path) && File.Exists(chooser.Path))
+                if (useEncrypted && !string.IsNullOrWhiteSpace(chooser.Path) && File.Exists(chooser.Path))
+                    chosenPath = chooser.Path;
+                else if (!string.IsNullOrWhiteSpace(chooser.Path) && File.Exists(chooser.Path))
                 {
                     var password = "";
                     try
@@ -1068,9 +1075,11 @@ public partial class SettingsView : UserControl
             }
         }
         var storageProvider = TopLevel.GetTopLevel(this)?.StorageProvider ?? top?.StorageProvider;
-        if (storageProvider is null) return;
-        var files = await storageProvider.OpenFilePickerAsync(new FilePickerOpenOptions { Title = "Choose a WAT deployment package", AllowMultiple = false });
-        if (files.Count > 0 && files[0].Path.LocalPath is { } path)
+        if (chosenPath is null && storageProvider is null) return;
+        var files = chosenPath is null
+            ? await storageProvider!.OpenFilePickerAsync(new FilePickerOpenOptions { Title = "Choose a WAT deployment package", AllowMultiple = false })
+            : Array.Empty<IStorageFile>();
+        if ((chosenPath ?? (files.Count > 0 ? files[0].Path.LocalPath : null)) is { } path)
         {
             var password = "";
             // A complete encrypted import requires a Directory organization override before
@@ -1109,6 +1118,10 @@ public partial class SettingsView : UserControl
                     await DirectoryOrganizationOverride.EnsureOverrideAllowedAsync(account, DirectoryOrganizationOverride.Surface.DeploymentPackage, $"{DirectoryOrganizationOverride.SurfaceTitle(DirectoryOrganizationOverride.Surface.DeploymentPackage)} import", "Confirm a trusted Directory organization override before restoring a complete deployment package.");
                 }
                 catch { return; }
+                if (VisualRoot is not Window passwordWindow) return;
+                var decryptionPassword = await PromptForDeploymentPasswordAsync(passwordWindow, "Package Password", false);
+                if (decryptionPassword is null) return;
+                password = decryptionPassword;
             }
             try
             {
