@@ -267,14 +267,15 @@ namespace WorkspaceAdminTools.Views.Setup
                                 return;
                             }
 
+                            notificationAddressBox.Text = state.NotificationAddress;
                             state.ProvisionedGroup = provisioned;
                             // Verified follows whether the group exists after the call, not merely
                             // whether the call succeeded.
                             state.Verified = provisioned.Exists;
                             status.Foreground = Brush.Parse("#166534");
                             status.Text = "Existing group alias added.";
-                            notificationAddressBox.Text = state.NotificationAddress;
                             provisionButton.Content = "Added";
+                            provisionButton.IsEnabled = false;
                         }
                         else
                         {
@@ -570,6 +571,7 @@ namespace WorkspaceAdminTools.Views.Setup
                     state.EmailNotificationsEnabled = false;
                     state.LastTestResult = "Sending configuration saved. Authorize the notification service, then verify Send-As.";
                     testResultText.Text = state.LastTestResult;
+                    verifySendAsButton.IsEnabled = true;
                     UpdateNotificationDeliveryState();
                 };
 
@@ -625,6 +627,7 @@ namespace WorkspaceAdminTools.Views.Setup
                         // Verify stays clickable until both authorization and Send-As verification
                         // hold, so a failed check can be retried.
                         verifySendAsButton.IsEnabled = !state.AuthorizationCompleted || !state.SendAsVerified;
+                        testDeliveryButton.IsEnabled = state.SendAsVerified;
                     }
                 };
 
