@@ -212,6 +212,7 @@ public partial class FirstLaunchWindow : Window
                 if (detected is not null) { _detectedGamExecutablePath = detected.Value.path; _gamExecutableValidated = true; _gamDetectionStatus = $"GAM detected: {detected.Value.source}"; }
                 else { _detectedGamExecutablePath = string.Empty; _gamExecutableValidated = false; _gamDetectionStatus = "GAM was not detected. Install a verified GAM release from https://github.com/GAM-team/GAM/releases, then choose its executable here."; }
             }
+            catch (Exception ex) { _gamDetectionStatus = $"Unable to detect GAM: {ex.Message}"; }
             finally { SetGamButtonsEnabled(true, detectButton, installButton, chooseButton, testButton); RefreshGamState(); }
         }
 
