@@ -89,20 +89,33 @@ public partial class FirstLaunchWindow : Window
             // visible for a retry.
             mapButton.Click += async (_, _) =>
             {
-                var ready =
-                    await ConfigureDemoIdentityMapAsync(organization);
+                try
+                {
+                    var ready =
+                        await ConfigureDemoIdentityMapAsync(organization);
 
-                statusText.Text =
-                    ready
-                        ? "Identity Map storage is connected."
-                        : "Identity Map storage still needs to be connected.";
+                    statusText.Text =
+                        ready
+                            ? "Identity Map storage is connected."
+                            : "Identity Map storage still needs to be connected.";
 
-                statusText.Foreground =
-                    ready
-                        ? Brush.Parse("#166534")
-                        : Brush.Parse("#B42318");
+                    statusText.Foreground =
+                        ready
+                            ? Brush.Parse("#166534")
+                            : Brush.Parse("#B42318");
 
-                mapButton.IsVisible = !ready;
+                    mapButton.IsVisible = !ready;
+                }
+                catch
+                {
+                    statusText.Text =
+                        "Identity Map storage could not be connected.";
+
+                    statusText.Foreground =
+                        Brush.Parse("#B42318");
+
+                    mapButton.IsVisible = true;
+                }
             };
 
             // Fire-and-forget: the status text and button are created before this call and updated

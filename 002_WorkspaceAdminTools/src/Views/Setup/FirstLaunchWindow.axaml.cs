@@ -305,12 +305,21 @@ namespace WorkspaceAdminTools.Views.Setup
                 {
                     if (cloudMembership == null)
                         return;
-                    // The Demo connects its simulated Shared Drive instead of opening Google.
-                    var configured = WorkspaceAdminTools.Services.Demo.DemoIsolationGate.IsActive
-                        ? await ConfigureDemoIdentityMapAsync(organization)
-                        : await OpenIdentityMapSetupAsync(
-                        organization,
-                        cloudMembership);
+                    // The Demo connects its simulated Shared Drive instead of opening Google. A
+                    // failure counts as not connected, so the button stays for a retry.
+                    bool configured;
+                    try
+                    {
+                        configured = WorkspaceAdminTools.Services.Demo.DemoIsolationGate.IsActive
+                            ? await ConfigureDemoIdentityMapAsync(organization)
+                            : await OpenIdentityMapSetupAsync(
+                            organization,
+                            cloudMembership);
+                    }
+                    catch
+                    {
+                        configured = false;
+                    }
                     statusText.Text = configured
                         ? "Identity Map storage is connected."
                         : "Identity Map storage still needs to be connected.";
