@@ -33,7 +33,7 @@ public record WorkspaceGroup(
     /// <summary>
     /// Gets the primary identifier shown for the group.
     /// </summary>
-    public string DisplayIdentifier => Status ?? Email ?? Name ?? "Group";
+    public string DisplayIdentifier => Email ?? Name ?? "Group";
 
     /// <summary>
     /// Gets the secondary descriptive text for a group row.
