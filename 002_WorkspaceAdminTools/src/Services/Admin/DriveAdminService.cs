@@ -399,9 +399,15 @@ public sealed class DriveAdminService
             var driveScope = string.IsNullOrWhiteSpace(sharedDriveId)
                 ? ""
                 : "&corpora=drive&driveId=" + E(sharedDriveId) + "&includeItemsFromAllDrives=true&supportsAllDrives=true";
+            var collected = new List<WorkspaceDriveBrowserItem>();
+            AdministrativeOperationResult lastResult;
+            var pageToken = "";
+            do
+            {
             var res = await _api.SendAsync(
                 o, user, HttpMethod.Get,
-                $"files?pageSize=250&q={E(query)}&fields=files(id,name,mimeType,owners(emailAddress),modifiedTime,webViewLink,trashed{fields})&orderBy=folder,name{driveScope}",
+                $"files?pageSize=250&q={E(query)}&fields=nextPageToken,files(id,name,mimeType,owners(emailAddress),modifiedTime,webViewLink,trashed{fields})&orderBy=folder,name{driveScope}"
+                + (pageToken.Length > 0 ? "&pageToken=" + E(pageToken) : ""),
                 null, cancellationToken, requiredPermission);
             var items = res.Doc is not null && res.Doc.RootElement.TryGetProperty("files", out var files)
                 ? files.EnumerateArray()
@@ -433,8 +439,14 @@ public sealed class DriveAdminService
                        .ThenBy(f => f.Name, StringComparer.OrdinalIgnoreCase)
                        .ToArray()
                 : [];
+            pageToken = res.Doc is null ? "" : V(res.Doc.RootElement, "nextPageToken");
             res.Doc?.Dispose();
-            return (items, res.Result);
+            collected.AddRange(items);
+            lastResult = res.Result;
+            } while (lastResult.Success && pageToken.Length > 0);
+            return (collected.OrderByDescending(f => f.IsFolder)
+                             .ThenBy(f => f.Name, StringComparer.OrdinalIgnoreCase)
+                             .ToArray(), lastResult);
         }
 
         var gamArgs = new List<string>
@@ -1435,20 +1447,30 @@ public sealed class DriveAdminService
             var useDomainAdminAccess = string.IsNullOrWhiteSpace(requestedUser)
                 ? "&useDomainAdminAccess=true"
                 : "";
+            var collected = new List<WorkspaceSharedDrive>();
+            AdministrativeOperationResult lastResult;
+            var pageToken = "";
+            do
+            {
             var r = await _api.SendAsync(
                 o,
                 adminAccount,
                 HttpMethod.Get,
-                "drives?pageSize=100&fields=drives(id,name,createdTime,hidden)"
+                "drives?pageSize=100&fields=nextPageToken,drives(id,name,createdTime,hidden)"
                 + filter
-                + useDomainAdminAccess);
+                + useDomainAdminAccess
+                + (pageToken.Length > 0 ? "&pageToken=" + E(pageToken) : ""));
             var drives = r.Doc?.RootElement.TryGetProperty("drives", out var items) == true
                 ? items.EnumerateArray().Select(d => new WorkspaceSharedDrive(
                     V(d, "id"), V(d, "name"), V(d, "createdTime"),
                     V(d, "hidden"))).ToArray()
                 : [];
+            pageToken = r.Doc is null ? "" : V(r.Doc.RootElement, "nextPageToken");
             r.Doc?.Dispose();
-            return (drives, r.Result);
+            collected.AddRange(drives);
+            lastResult = r.Result;
+            } while (lastResult.Success && pageToken.Length > 0);
+            return (collected, lastResult);
         }
 
         var args = new List<string>();
@@ -1508,7 +1530,7 @@ public sealed class DriveAdminService
     }
 
     /// <summary>
-    /// The file PATCH has no supportsAllDrives parameter, unlike the other file updates here. The
+    /// The file PATCH sends supportsAllDrives, like the other file updates here. The
     /// audit records the old name as the target and the new name as the detail.
     /// </summary>
     public async Task<AdministrativeOperationResult> RenameItemAsync(OrganizationProfile o, string user, string id, string name, string currentName = "")
@@ -1516,7 +1538,7 @@ public sealed class DriveAdminService
         AdministrativeOperationResult result;
         if (o.ConnectorType == ConnectorType.GoogleApi)
         {
-            var r = await _api.SendAsync(o, user, new HttpMethod("PATCH"), "files/" + E(id), new { name });
+            var r = await _api.SendAsync(o, user, new HttpMethod("PATCH"), "files/" + E(id) + "?supportsAllDrives=true", new { name });
             r.Doc?.Dispose();
             result = r.Result;
         }
