@@ -147,7 +147,7 @@ public sealed class DelegationService : IDelegationService
     private static void ValidateEmail(string value, string parameter)
     {
         // Null is checked as an empty string, so it fails validation with the same message.
-        if (!EmailPattern.IsMatch(value ?? ""))
+        if (!Regex.IsMatch(value ?? "", @"\A[A-Z0-9._%+'\-]+@[A-Z0-9.\-]+\.[A-Z]{2,}\z", RegexOptions.IgnoreCase))
         {
             throw new ArgumentException("Enter a valid email address.", parameter);
         }

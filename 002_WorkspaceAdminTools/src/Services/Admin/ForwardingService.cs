@@ -13,8 +13,7 @@ namespace WorkspaceAdminTools.Services.Admin;
 public sealed class ForwardingService
 {
     /// <summary>
-    /// Also used to pull addresses out of free-form GAM text. It is not anchored, so a string
-    /// passes whenever some part of it looks like an address.
+    /// Used to pull addresses out of free-form GAM text, so it is not anchored.
     /// </summary>
     private static readonly Regex EmailPattern = new(
         @"[A-Z0-9._%+\-]+@[A-Z0-9.\-]+\.[A-Z]{2,}",
@@ -508,7 +507,7 @@ public sealed class ForwardingService
     {
         // A null address is checked as an empty string, so it fails the pattern and raises
         // ArgumentException instead of NullReferenceException.
-        if (!EmailPattern.IsMatch(email ?? ""))
+        if (!Regex.IsMatch(email ?? "", @"\A[A-Z0-9._%+'\-]+@[A-Z0-9.\-]+\.[A-Z]{2,}\z", RegexOptions.IgnoreCase))
             throw new ArgumentException("Enter a valid email address.");
     }
 }

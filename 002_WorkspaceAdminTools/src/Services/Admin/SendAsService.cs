@@ -15,7 +15,7 @@ namespace WorkspaceAdminTools.Services.Admin;
 public sealed class SendAsService
 {
     /// <summary>
-    /// The match is not anchored, so any input containing an email-shaped substring passes.
+    /// The match is not anchored, so an alias passes whenever it contains an email-shaped substring.
     /// </summary>
     private static readonly Regex EmailPattern = new("[A-Z0-9._%+\\-]+@[A-Z0-9.\\-]+\\.[A-Z]{2,}", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private readonly GoogleGmailApiClient _api = new();
@@ -163,7 +163,7 @@ public sealed class SendAsService
     /// </summary>
     private static void Validate(string email)
     {
-        if (!EmailPattern.IsMatch(email ?? "")) throw new ArgumentException("Enter a valid email address.");
+        if (!Regex.IsMatch(email ?? "", @"\A[A-Z0-9._%+'\-]+@[A-Z0-9.\-]+\.[A-Z]{2,}\z", RegexOptions.IgnoreCase)) throw new ArgumentException("Enter a valid email address.");
     }
 
     /// <summary>
