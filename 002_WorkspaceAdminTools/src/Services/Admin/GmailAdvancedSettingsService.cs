@@ -80,9 +80,9 @@ public sealed class GmailAdvancedSettingsService
             if (to.Length > 0) args.AddRange(["to", to]);
             if (subject.Length > 0) args.AddRange(["subject", subject]);
             if (query.Length > 0) args.AddRange(["query", query]);
-            // The tool receives the action text lowercased, e.g. "Mark read" becomes "mark read";
-            // only "Forward" also passes a destination.
-            args.Add(action.ToLowerInvariant());
+            // The tool receives the action text lowercased without spaces, e.g. "Mark read" becomes
+            // "markread"; only "Forward" also passes a destination.
+            args.Add(action.ToLowerInvariant().Replace(" ", ""));
             if (action == "Forward") args.Add(destination);
             r = await _gam.RunAsync(o, args);
         }
