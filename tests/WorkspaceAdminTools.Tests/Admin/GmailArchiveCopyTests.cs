@@ -89,4 +89,19 @@ public sealed class GmailArchiveCopyTests
         Assert.Empty(_job.PendingMessageIds);
         Assert.True(_job.Failures.ContainsKey("m1"));
     }
+
+    [Fact]
+    public async Task A_group_only_archive_completes_when_its_group_import_finishes()
+    {
+        var folder = Directory.CreateTempSubdirectory("wat-archive-").FullName;
+        var jobs = new GmailArchiveJobManager(folder,
+            (_, _, _, _, _, _) => Task.FromResult(new GmailArchiveResult(1, 1, 0, "Copied")), () => _org, parallelGroupRuns: true);
+        var job = jobs.Enqueue(_org, "src@example.com", "", "", mailboxEnabled: false, groupTarget: "team@example.com");
+
+        jobs.Start(_org);
+
+        for (int i = 0; i < 100 && (job.Group.Status != "Completed" || jobs.IsRunning); i++) await Task.Delay(50);
+        Assert.Equal(("Completed", "Completed"), (job.Group.Status, job.Status));
+        Directory.Delete(folder, true);
+    }
 }

@@ -1086,6 +1086,13 @@ public sealed class GmailArchiveJobManager
         catch (OperationCanceledException) when (!ct.IsCancellationRequested) { ScheduleGroupRetry(job, "Group import stopped; resuming at its checkpoint."); }
         catch (OperationCanceledException) { job.Group.Status = "Paused"; job.Group.Activity = "Group import interrupted. Recovery is retained."; }
         catch (Exception error) { job.Group.Status = "Failed"; job.Group.Activity = error.Message; job.Group.FinishedAt = DateTimeOffset.Now; }
+        // Once the group is done and the mailbox side is off, finished or cancelled, the job ends.
+        if (job.Status == "GroupImporting" && job.Group.Status is "Completed" or "Failed" or "Cancelled" && (!job.MailboxEnabled || job.MailboxFinished || job.MailboxCancelled))
+        {
+            job.Status = job.GroupCancelled ? "Cancelled" : job.Group.Status == "Completed" && job.Failures.Count == 0 && !job.MailboxCancelled ? "Completed" : "CompletedWithFailures";
+            job.FinishedAt = DateTimeOffset.UtcNow;
+            job.Summary = "Archive finished. Copies only; source account and original emails are unchanged.";
+        }
         // The checkpoint is saved only while this worker is still registered. The entry is removed
         // under the state lock on the next line, after the final notification.
         if (_groupWorkers.ContainsKey(job.JobId)) await SaveAsync(job);
