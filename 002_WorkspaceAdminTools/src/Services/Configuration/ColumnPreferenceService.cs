@@ -19,8 +19,8 @@ public static class ColumnPreferenceService
     private static Dictionary<string, bool>? _preferences;
 
     /// <summary>
-    /// Applies saved visibility by bare header key; columns with no saved entry keep their current
-    /// visibility.
+    /// Applies saved visibility by grid-scoped key, then bare header key; columns with no saved entry
+    /// keep their current visibility.
     /// </summary>
     public static void Apply(DataGrid grid)
     {
@@ -29,7 +29,8 @@ public static class ColumnPreferenceService
         foreach (var column in grid.Columns)
         {
             var key = Key(column);
-            if (preferences.TryGetValue(key, out var visible))
+            if (preferences.TryGetValue(ScopedKey(grid, column), out var visible) ||
+                preferences.TryGetValue(key, out visible))
             {
                 column.IsVisible = visible;
             }
@@ -37,8 +38,7 @@ public static class ColumnPreferenceService
     }
 
     /// <summary>
-    /// Looks up the grid-scoped key, which Apply does not read, so a value stored here is not
-    /// restored by Apply.
+    /// Looks up the grid-scoped key, which Apply reads before the bare header key.
     /// </summary>
     public static bool HasPreference(DataGrid grid, DataGridColumn column)
     {
