@@ -72,8 +72,9 @@ internal static class ConnectorOperationPermissionClassifier
             return read ? OrganizationPermission.CalendarPermissionsView : OrganizationPermission.CalendarPermissionsChange;
         if (normalized.Contains("/events", StringComparison.OrdinalIgnoreCase))
             return read ? OrganizationPermission.CalendarEventsView : OrganizationPermission.CalendarEventsDelete;
-        // Calendar paths matching neither rule need only CalendarView, whatever the method.
-        return OrganizationPermission.CalendarView;
+        // Calendar paths matching neither rule need CalendarView to read and PerformAdminActions
+        // to write.
+        return read ? OrganizationPermission.CalendarView : OrganizationPermission.PerformAdminActions;
     }
 
     public static OrganizationPermission Drive(HttpMethod method, string path)
