@@ -30,6 +30,8 @@ internal static class ConnectorRequestGuard
         // A leading slash or backslash is rejected so the path always resolves relative to the
         // endpoint base.
         if (path.StartsWith("/", StringComparison.Ordinal) || path.StartsWith("\\", StringComparison.Ordinal)) return "Google API request paths must be relative to the configured service endpoint.";
+        // Dot segments are refused so the resource reached matches the one the path was classified as.
+        if (path.Split('?', '#')[0].Split('/', '\\').Select(Uri.UnescapeDataString).Any(segment => segment is "." or "..")) return "Google API request paths cannot contain dot segments.";
         return null;
     }
 

@@ -74,6 +74,16 @@ internal static class ConnectorRequestGuard
         {
             return "Google API request paths must be relative to the configured service endpoint.";
         }
+
+        // Dot segments are refused so the resource reached matches the one the path was classified as.
+        foreach (string segment in path.Split('?', '#')[0].Split('/', '\\'))
+        {
+            string decodedSegment = Uri.UnescapeDataString(segment);
+            if (decodedSegment == "." || decodedSegment == "..")
+            {
+                return "Google API request paths cannot contain dot segments.";
+            }
+        }
         return null;
     }
 
