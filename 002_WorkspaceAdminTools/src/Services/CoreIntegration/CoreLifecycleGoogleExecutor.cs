@@ -59,9 +59,10 @@ public sealed class CoreLifecycleGoogleExecutor
             catch (Security.SensitiveUserProtectedException) { code = "wat-sensitive-user-protected"; }
             catch (UnauthorizedAccessException) { code = "wat-executor-unauthorized"; }
             catch { }
-            // The lease id is non-null here whenever the guard above passed; completion is
+            // A job without a lease id cannot be reported and is skipped; completion is
             // reported even for failed or refused jobs.
-            await client.CompleteCoreLifecycleExecutionAsync(cloudOrg, job.CommandId, job.ExecutorLeaseId!.Value, code, reference, (int)status, ct);
+            if (job.ExecutorLeaseId is not { } leaseId) continue;
+            await client.CompleteCoreLifecycleExecutionAsync(cloudOrg, job.CommandId, leaseId, code, reference, (int)status, ct);
         }
     }
 
