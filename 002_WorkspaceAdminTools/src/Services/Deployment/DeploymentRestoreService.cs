@@ -130,7 +130,7 @@ public sealed class DeploymentRestoreService
                         backupPackagePath,
                         applicationDataDirectory,
                         backupPassword,
-                        cancellationToken);
+                        CancellationToken.None);
                 }
             }
             catch (Exception rollbackException)
@@ -147,6 +147,13 @@ public sealed class DeploymentRestoreService
             throw new DeploymentPackageException(
                 $"The deployment restore failed, and the previous configuration was restored automatically. Reason: {restoreException.Message} Backup: {backupPackagePath}",
                 restoreException);
+        }
+        finally
+        {
+            if (!string.Equals(filteredIncomingApplicationData, incomingApplicationData, StringComparison.Ordinal))
+            {
+                try { Directory.Delete(filteredIncomingApplicationData, true); } catch { }
+            }
         }
     }
 
