@@ -623,7 +623,9 @@ public sealed class EncryptedDeploymentPackageService
             // The separator is appended so that a sibling such as "dest2" does not pass as inside
             // "dest"; the exact-root comparison admits an entry that resolves to the root itself.
             if (!destinationPath.StartsWith(
-                    destinationRoot + Path.DirectorySeparatorChar,
+                    Path.EndsInDirectorySeparator(destinationRoot)
+                        ? destinationRoot
+                        : destinationRoot + Path.DirectorySeparatorChar,
                     StringComparison.Ordinal)
                 && !string.Equals(
                     destinationPath,
