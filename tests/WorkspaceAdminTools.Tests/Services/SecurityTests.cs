@@ -135,4 +135,16 @@ public sealed class HistoryTests : IDisposable
         Assert.False(truncated.IsValid);
         Assert.Contains("removed from the end", truncated.Message);
     }
+
+    [Fact]
+    public async Task A_removed_log_is_noticed()
+    {
+        var ledger = await TwoRecordsAsync();
+        File.Delete(Path.Combine(_folder, "command-audit.jsonl"));
+
+        var removed = await ledger.VerifyAsync();
+
+        Assert.False(removed.IsValid);
+        Assert.Contains("the log is missing", removed.Message);
+    }
 }

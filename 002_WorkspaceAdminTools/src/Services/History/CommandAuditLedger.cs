@@ -109,6 +109,10 @@ public sealed class CommandAuditLedger
         {
             if (!File.Exists(LogPath))
             {
+                if (File.Exists(HeadPath))
+                {
+                    return new AuditVerificationResult(false, 0, "Audit ledger verification failed: the log is missing but a chain head exists.");
+                }
                 return new AuditVerificationResult(true, 0, "Audit ledger is intact. No tenant commands have been recorded yet.");
             }
             key = await GetExistingKeyAsync();
