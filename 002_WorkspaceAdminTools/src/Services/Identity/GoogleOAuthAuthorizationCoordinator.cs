@@ -63,7 +63,7 @@ public sealed class GoogleOAuthAuthorizationCoordinator
                 // Started inside the lock so state.InProgress is set before any other caller can
                 // look at it.
                 _ = CompleteAuthorizationAsync(
-                    state, completion, authorize, cancellationToken);
+                    state, completion, authorize, CancellationToken.None);
             }
         }
 
