@@ -72,7 +72,7 @@ internal static class RecoveredArchiveMime
         // Accepts a comma-separated list only when every entry parses and has an "@"; a bare
         // display name fails.
         try { var parsed = new MailAddressCollection { value }; return parsed.Count > 0 && parsed.All(a => a.Address.Contains('@')); }
-        catch (FormatException) { return false; }
+        catch (Exception ex) when (ex is FormatException or ArgumentException) { return false; }
     }
 
     /// <summary>
