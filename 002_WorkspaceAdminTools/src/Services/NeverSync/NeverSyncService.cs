@@ -59,7 +59,8 @@ public sealed class NeverSyncService
                 merged.AddRange(entries);
             }
             // The legacy local file is used only when no organization holds entries yet, but the
-            // marker is written either way, so the file is consulted at most once per machine.
+            // marker is written either way once the cloud writes succeed.
+            var legacyConsulted = false;
             if (!File.Exists(MigrationMarkerPath) && File.Exists(FilePath))
             {
                 var local = await LoadLegacyLocalAsync(cancellationToken);
@@ -67,7 +68,7 @@ public sealed class NeverSyncService
                 {
                     merged.AddRange(Normalize(local));
                 }
-                MarkLegacyMigrationComplete();
+                legacyConsulted = true;
             }
 
             // The union of all organizations, deduplicated, becomes the single list that every
@@ -89,6 +90,10 @@ public sealed class NeverSyncService
             if (replacementTasks.Count > 0)
             {
                 await Task.WhenAll(replacementTasks);
+            }
+            if (legacyConsulted)
+            {
+                MarkLegacyMigrationComplete();
             }
 
             // The cache is set only after every replacement succeeds; a failed write leaves it
@@ -184,19 +189,17 @@ public sealed class NeverSyncService
         IReadOnlyList<NeverSyncEntry> right)
     {
         if (left.Count != right.Count) return false;
-        // Two entries whose emails differ only in case would make ToDictionary throw.
+        // Several entries may share an email, so they are grouped rather than keyed uniquely.
         var rightByEmail = right
             .Where(entry => !string.IsNullOrWhiteSpace(entry.Email))
-            .ToDictionary(
+            .ToLookup(
                 entry => entry.Email.Trim(),
-                entry => entry,
                 StringComparer.OrdinalIgnoreCase);
         foreach (var entry in left)
         {
-            if (!rightByEmail.TryGetValue(entry.Email.Trim(), out var other)) return false;
-            if (!string.Equals(entry.Reason?.Trim() ?? string.Empty,
+            if (!rightByEmail[entry.Email.Trim()].Any(other => string.Equals(entry.Reason?.Trim() ?? string.Empty,
                 other.Reason?.Trim() ?? string.Empty,
-                StringComparison.Ordinal)) return false;
+                StringComparison.Ordinal))) return false;
         }
 
         return true;
