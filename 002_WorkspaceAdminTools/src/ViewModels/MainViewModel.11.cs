@@ -856,10 +856,18 @@ public partial class MainViewModel
         WelcomeConnectorRecommendation = ConnectorDetectionService.Detect(WelcomeGoogleKeyImport);
         WelcomeGamConnectorWarning = "GAM is not fully compatible with current Google APIs. Continuing with Google API diagnostics.";
         // The tenant must be set on the auth service before sign-in, so authentication targets the
-        // newly created domain. The result of that sign-in is not checked before completion
-        // continues.
+        // newly created domain. Completion continues only when that sign-in succeeds.
         _googleAuthService.TenantDomain = cleanTenant;
-        await _googleAuthService.SignInAsync();
+        var signInResult = await _googleAuthService.SignInAsync();
+        if (!signInResult.IsSuccess || signInResult.User == null)
+        {
+            WelcomeValidationStatus = signInResult.StatusMessage;
+            FinishWelcomeTimeLabel = "Setup stopped: Google sign-in did not complete";
+            FinishWelcomeProgressPercent = 0;
+            FinishWelcomeCanClose = true;
+            NotificationService.ShowInfo("Google sign-in did not complete", signInResult.StatusMessage);
+            return;
+        }
         FinishWelcomeTimeLabel = "Saving organization settings and recovery codes...";
         FinishWelcomeProgressPercent = 90;
         await CompleteWelcomeAfterAuthenticationAsync();
