@@ -151,9 +151,13 @@ public partial class MainViewModel : ViewModelBase
     private async void SyncOrganizationOwnerAccess()
     {
         // The page is created only after the cached admin data has been refreshed. Because this is
-        // async void, an exception from the refresh is not observed by the caller.
-        await _adminDataRefreshService.RefreshAsync();
-        SelectedPageViewModel = new OrganizationOwnerAccessAuditViewModel(_adminAuditService, _adminSessionStore);
+        // async void, an exception from the refresh is caught and published here.
+        try
+        {
+            await _adminDataRefreshService.RefreshAsync();
+            SelectedPageViewModel = new OrganizationOwnerAccessAuditViewModel(_adminAuditService, _adminSessionStore);
+        }
+        catch (Exception ex) { NotificationCenter.Publish("ADMIN-REFRESH", ex.Message, RuntimeNoticeSeverity.Error, ex.ToString()); }
     }
     private string? OrganizationId(OrganizationProfile? organization)
     {
@@ -282,8 +286,12 @@ public partial class MainViewModel : ViewModelBase
         // Every service the action center needs must be present, or the command does nothing. The
         // refresh runs only after this check.
         if (_adminAuditService is null || _adminSessionStore is null || _database is null || _directorySyncRuleService is null || _managedIdentityNameService is null || _autonomousIdentityLifecycleService is null) return;
-        await _adminDataRefreshService.RefreshAsync();
-        SelectedPageViewModel = new OrganizationAccountActionCenterViewModel(_adminAuditService, _adminSessionStore, _database, _directorySyncRuleService, _managedIdentityNameService, _autonomousIdentityLifecycleService, _adminReconciliationDataService);
+        try
+        {
+            await _adminDataRefreshService.RefreshAsync();
+            SelectedPageViewModel = new OrganizationAccountActionCenterViewModel(_adminAuditService, _adminSessionStore, _database, _directorySyncRuleService, _managedIdentityNameService, _autonomousIdentityLifecycleService, _adminReconciliationDataService);
+        }
+        catch (Exception ex) { NotificationCenter.Publish("ADMIN-REFRESH", ex.Message, RuntimeNoticeSeverity.Error, ex.ToString()); }
     }
 
     [RelayCommand]
