@@ -692,7 +692,7 @@ public partial class MainViewModel : ViewModelBase
     [RelayCommand]
     private void ShowDirectorySyncCompare()
     {
-        if (!RequireDirectorySync()) return;
+        if (!RequireDirectorySync() || !CanRunDirectorySync) return;
         // The organization refresh is started but not awaited. The default settings are then
         // applied before navigating, so the page opens already configured.
         _ = _directorySyncCompare.RefreshOrganizationSelectionsAsync();
@@ -703,7 +703,7 @@ public partial class MainViewModel : ViewModelBase
             _directorySyncSettings.DefaultExportFolder);
         Navigate(_directorySyncCompare, "Compare & Sync", "Ready to compare directories");
     }
-    [RelayCommand]private void ShowSensitiveUsers(){if(CurrentMembership is null)return;Navigation.Navigate(_sensitiveUsers,"Sensitive Users","Organization protection");_sensitiveUsers.RefreshAsync();}
+    [RelayCommand]private void ShowSensitiveUsers(){if(CurrentMembership is null||!HasMainAccess)return;Navigate(_sensitiveUsers,"Sensitive Users","Organization protection");_sensitiveUsers.RefreshAsync();}
 
     [RelayCommand]
     private void ShowDirectorySyncOrganizations()
@@ -738,7 +738,7 @@ public partial class MainViewModel : ViewModelBase
     [RelayCommand]
     private void ShowDirectorySyncNeverSync()
     {
-        if (!RequireDirectorySync()) return;
+        if (!RequireDirectorySync() || !CanConfigureDirectorySync) return;
         Navigate(_directorySyncNeverSync, "Never Sync", "Manage Directory Sync exclusions");
         _ = _directorySyncNeverSync.RefreshAsync(false);
     }
@@ -754,7 +754,7 @@ public partial class MainViewModel : ViewModelBase
     [RelayCommand]
     private void ShowDirectorySyncSettings()
     {
-        if (!RequireDirectorySync()) return;
+        if (!RequireDirectorySync() || !CanConfigureDirectorySync) return;
         Navigate(_directorySyncSettings, "Directory Sync Settings", "Directory Sync preferences");
         _ = _directorySyncSettings.RefreshAsync();
     }

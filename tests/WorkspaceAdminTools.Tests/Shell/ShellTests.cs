@@ -188,6 +188,20 @@ public sealed class ShellTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task A_demo_administrator_without_the_configure_permission_cannot_open_the_Directory_Sync_settings_or_Never_Sync()
+    {
+        using var desk = await DemoDesk.OpenAsync();
+        desk.Main.DemoRole = "Administrator";
+        var home = desk.Main.Navigation.CurrentPage;
+
+        desk.Main.ShowDirectorySyncSettingsCommand.Execute(null);
+        desk.Main.ShowDirectorySyncNeverSyncCommand.Execute(null);
+
+        Assert.True(desk.Main.CanUseDirectorySync);
+        Assert.Same(home, desk.Main.Navigation.CurrentPage);
+    }
+
+    [AvaloniaFact]
     public async Task Signing_out_of_demo_mode_returns_to_the_sign_in_screen()
     {
         var viewModel = await SignedInDemoAsync();
