@@ -51,11 +51,13 @@ public sealed class CalendarPagesTests
         using var desk = await DemoDesk.OpenAsync(Domain);
         var page = await OpenOwenCalendarAsync(desk);
         page.SelectedPermission = new WorkspaceCalendarAcl("user:" + Zoe, "user", Zoe, "reader");
+        page.Permissions.Add(page.SelectedPermission);
 
         await desk.RunAsync(page.DeletePermissionCommand);
 
         var record = await DemoDesk.LastHistoryAsync();
         Assert.Equal(("Remove Calendar Permission", "user:" + Zoe, true), (record.Action, record.SecondaryTarget, record.Success));
+        Assert.Empty(page.Permissions);
     }
 
     [AvaloniaFact]

@@ -295,6 +295,7 @@ var users=Services.Demo.DemoModeRuntime.Current.Users;foreach(var user in users)
             // calendar ID, role and scope being granted.
             if (!await scope.Await(WorkspaceAdminTools.Services.DialogService.ConfirmHighImpactAsync("Add Calendar Permission?", org.DisplayName, SelectedCalendar.Name + "\nCalendar ID: " + SelectedCalendar.Id, normalizedType == "default" ? "Grant " + role + " access to the default scope." : "Grant " + role + " access to " + normalizedType + ":" + normalizedValue + ".", "Add")))
                 return;
+            var reload = false;
             await scope.Await(Run(async () =>
             {
                 // The ACL call runs as the user whose email is entered, on the selected calendar's
@@ -310,9 +311,10 @@ var users=Services.Demo.DemoModeRuntime.Current.Users;foreach(var user in users)
                         "Calendar permission added",
                         SelectedCalendar.Name);
 
-                    await scope.Await(LoadPermissions());
+                    reload = true;
                 }
             }));
+            if (reload) await scope.Await(LoadPermissions());
         }
         catch (StaleOrganizationViewException) { }
     }
@@ -338,12 +340,14 @@ var users=Services.Demo.DemoModeRuntime.Current.Users;foreach(var user in users)
             if (org is null || SelectedCalendar is null || SelectedPermission is null) return;
             if (!await scope.Await(WorkspaceAdminTools.Services.DialogService.ConfirmHighImpactAsync("Remove Calendar Permission?", org.DisplayName, SelectedPermission.ScopeType + ":" + SelectedPermission.ScopeValue, "Remove " + SelectedPermission.Role + " access from calendar " + SelectedCalendar.Name + ".", "Remove")))
                 return;
+            var reload = false;
             await scope.Await(Run(async () =>
             {
                 var r = await scope.Await(_service.DeleteAclAsync(org, UserEmail.Trim(), SelectedCalendar.Id, SelectedPermission, SelectedCalendar.Name));
                 SetDetails(r);
-                if (!r.Success) await scope.Await(Fail("Could not remove permission", r)); else await scope.Await(LoadPermissions());
+                if (!r.Success) await scope.Await(Fail("Could not remove permission", r)); else reload = true;
             }));
+            if (reload) await scope.Await(LoadPermissions());
         }
         catch (StaleOrganizationViewException) { }
     }
@@ -415,14 +419,16 @@ var users=Services.Demo.DemoModeRuntime.Current.Users;foreach(var user in users)
             }
             if (!await scope.Await(WorkspaceAdminTools.Services.DialogService.ConfirmHighImpactAsync(create ? "Create Calendar Resource?" : "Update Calendar Resource?", org.DisplayName, ResourceName.Trim() + "\nResource ID: " + ResourceId.Trim(), create ? "Creates this Calendar resource with capacity " + Capacity + "." : "Updates this Calendar resource. Capacity: " + Capacity + ".", create ? "Create" : "Update")))
                 return;
+            var reload = false;
             await scope.Await(Run(async () =>
             {
                 // The resource email is taken from the selected resource, or left empty when none
                 // is selected. All text fields are trimmed before saving.
                 var result = await scope.Await(_service.SaveResourceAsync(org, new WorkspaceCalendarResource(ResourceId.Trim(), SelectedResource?.Email ?? "", ResourceName.Trim(), ResourceDescription.Trim(), Capacity, BuildingId.Trim()), create));
                 SetDetails(result);
-                if (!result.Success) await scope.Await(Fail("Could not save resource", result)); else await scope.Await(LoadResources());
+                if (!result.Success) await scope.Await(Fail("Could not save resource", result)); else reload = true;
             }));
+            if (reload) await scope.Await(LoadResources());
         }
         catch (StaleOrganizationViewException) { }
     }
@@ -445,12 +451,14 @@ var users=Services.Demo.DemoModeRuntime.Current.Users;foreach(var user in users)
             if (org is null || SelectedResource is null) return;
             if (!await scope.Await(WorkspaceAdminTools.Services.DialogService.ConfirmHighImpactAsync("Delete Calendar Resource?", org.DisplayName, SelectedResource.Name, "Permanently deletes calendar resource " + SelectedResource.Id + ".", "Delete")))
                 return;
+            var reload = false;
             await scope.Await(Run(async () =>
             {
                 var result = await scope.Await(_service.DeleteResourceAsync(org, SelectedResource.Id, SelectedResource.Name));
                 SetDetails(result);
-                if (!result.Success) await scope.Await(Fail("Could not delete resource", result)); else await scope.Await(LoadResources());
+                if (!result.Success) await scope.Await(Fail("Could not delete resource", result)); else reload = true;
             }));
+            if (reload) await scope.Await(LoadResources());
         }
         catch (StaleOrganizationViewException) { }
     }
@@ -499,7 +507,9 @@ var users=Services.Demo.DemoModeRuntime.Current.Users;foreach(var user in users)
             // The event start is shown in the general short format of the current culture.
             if (!await scope.Await(WorkspaceAdminTools.Services.DialogService.ConfirmHighImpactAsync("Delete Calendar Event?", org.DisplayName, SelectedEvent.Summary, "Deletes the event from " + SelectedCalendar.Name + " at " + SelectedEvent.Start?.ToString("g") + ". Attendees will be notified.", "Delete")))
                 return;
-            await scope.Await(Run(async () =>{var r = await scope.Await(_service.DeleteEventAsync(org, UserEmail.Trim(), SelectedCalendar.Id, SelectedEvent.Id, SelectedCalendar.Name, SelectedEvent.Summary));SetDetails(r);if(!r.Success)await scope.Await(Fail("Could not delete event", r));else await scope.Await(LoadEvents());}));
+            var reload = false;
+            await scope.Await(Run(async () =>{var r = await scope.Await(_service.DeleteEventAsync(org, UserEmail.Trim(), SelectedCalendar.Id, SelectedEvent.Id, SelectedCalendar.Name, SelectedEvent.Summary));SetDetails(r);if(!r.Success)await scope.Await(Fail("Could not delete event", r));else reload = true;}));
+            if (reload) await scope.Await(LoadEvents());
         }
         catch (StaleOrganizationViewException) { }
     }
