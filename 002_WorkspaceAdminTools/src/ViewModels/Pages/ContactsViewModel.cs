@@ -295,15 +295,18 @@ public partial class ContactsViewModel : ViewModelBase
             await DialogService.ShowAsync("Organization Required", "Select an enabled organization before removing a shared contact.");
             return;
         }
-        // The connector is created outside the busy window and outside any try block, so an
-        // exception here propagates from the command.
-        var destinationConnector = await _connectorManager.CreateConnectorAsync(destination);
-
+        // The connector is created inside the busy window, and a failure to create it counts
+        // as a failed removal.
         IsBusy = true;
         (bool removed, string message) result = (false, "The contact could not be removed.");
         try
         {
+            var destinationConnector = await _connectorManager.CreateConnectorAsync(destination);
             result = await TryRemoveContactAsync(contact, destination, destinationConnector);
+        }
+        catch (Exception ex)
+        {
+            result = (false, ex.Message);
         }
         finally
         {
@@ -924,6 +927,17 @@ public partial class ContactsViewModel : ViewModelBase
     {
         var contact = SelectedContact;
         var destination = ResolveSelectedOrganization();
+        CalendarSyncState? state = null;
+        if (contact is not null && destination is not null)
+        {
+            // The most recently verified state decides the toggle when several sources are
+            // tracked.
+            state = (await _historyService.FindCalendarStatesForDestinationContactAsync(destination.Id, contact.Email))
+                .OrderByDescending(item => item.LastVerifiedAt)
+                .FirstOrDefault();
+            if (!ReferenceEquals(contact, SelectedContact))
+                return;
+        }
         _loadingSelectedCalendarSettings = true;
         try
         {
@@ -933,11 +947,6 @@ public partial class ContactsViewModel : ViewModelBase
                 SelectedCalendarStatus = "Not configured";
                 return;
             }
-            // The most recently verified state decides the toggle when several sources are
-            // tracked.
-            var state = (await _historyService.FindCalendarStatesForDestinationContactAsync(destination.Id, contact.Email))
-                .OrderByDescending(item => item.LastVerifiedAt)
-                .FirstOrDefault();
             SelectedCalendarSyncEnabled = state is not null
                 && state.Status is CalendarFreeBusyStatus.Enabled
                 or CalendarFreeBusyStatus.AlreadyEnabled
@@ -967,7 +976,20 @@ public partial class ContactsViewModel : ViewModelBase
     {
         if (_loadingSelectedCalendarSettings)
             return;
-        _ = ConfirmAndApplySelectedCalendarSettingsAsync();
+        _ = RunSelectedCalendarSettingsChangeAsync();
+    }
+
+    private async Task RunSelectedCalendarSettingsChangeAsync()
+    {
+        try
+        {
+            await ConfirmAndApplySelectedCalendarSettingsAsync();
+        }
+        catch (Exception ex)
+        {
+            await DialogService.ShowAsync("Shared Calendar Update Failed", ex.Message);
+            await LoadSelectedCalendarSettingsAsync();
+        }
     }
 
     private async Task ConfirmAndApplySelectedCalendarSettingsAsync()
