@@ -12,6 +12,7 @@ public sealed partial class DirectorySyncHistoryViewModel : ViewModelBase
     private readonly List<SyncRunRecord> _allRuns = [];
     private readonly List<SyncChangeRecord> _allChanges = [];
     private readonly List<CalendarSyncActionRecord> _allCalendarActions = [];
+    private int _changeLoadVersion;
 
     public string Title => "History";
 
@@ -65,8 +66,8 @@ public sealed partial class DirectorySyncHistoryViewModel : ViewModelBase
     partial void OnSelectedRunChanged(SyncRunRecord? value)
     {
         // Property setters cannot await, so loading starts without being awaited. A quick change
-        // of selection can start a second load while the first is still running, and both write to
-        // the same change lists.
+        // of selection can start a second load while the first is still running; only the latest
+        // load writes to the change lists.
         _ = LoadSelectedRunChangesAsync(value);
     }
 
@@ -151,6 +152,7 @@ public sealed partial class DirectorySyncHistoryViewModel : ViewModelBase
 
     private async Task LoadSelectedRunChangesAsync(SyncRunRecord? run)
     {
+        var loadVersion = ++_changeLoadVersion;
         // Old changes are cleared before the null check, so deselecting a run always leaves the
         // change list empty.
         _allChanges.Clear();
@@ -167,6 +169,10 @@ public sealed partial class DirectorySyncHistoryViewModel : ViewModelBase
         {
             ChangeStatusText = "Loading contact changes...";
             var changes = await _historyService.LoadChangesAsync(run.Id);
+            if (loadVersion != _changeLoadVersion)
+            {
+                return;
+            }
 
             _allChanges.AddRange(changes);
 
