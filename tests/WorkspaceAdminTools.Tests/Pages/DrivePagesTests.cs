@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.VisualTree;
 using WorkspaceAdminTools.Models.Admin;
+using WorkspaceAdminTools.Tests.Services;
 using WorkspaceAdminTools.ViewModels.Pages;
 using WorkspaceAdminTools.Views.Dialogs;
 using Xunit;
@@ -189,6 +190,29 @@ public sealed class DrivePagesTests
 
         await desk.RunAsync(search);
         Assert.Equal(("Search canceled. 0 partial result(s) were retained.", false), (page.StatusText, page.IsSearchRunning));
+    }
+
+    [AvaloniaFact]
+    public async Task Switching_organization_again_after_a_search_was_left_resets_the_page()
+    {
+        var (desk, page) = await OpenSharedDriveAsync();
+        using var _ = desk;
+        File.WriteAllText(Path.Combine(desk.Machine.GamFolder, "sleep"), "1");
+        page.ItemNameFilter = "budget";
+        var search = page.SearchItemsCommand.ExecuteAsync(null);
+        await desk.WaitUntilAsync(() => page.IsSearchRunning);
+        Task Switch(string domain)
+        {
+            var organization = desk.Machine.GamOrganization(domain);
+            return desk.RunAsync(AppState.PublishContextAsync(new() { Organizations = [organization], EnabledOrganizations = [organization], ConfiguredOrganizations = [organization], ActiveOrganization = organization }));
+        }
+
+        await Switch("other.example");
+        await desk.RunAsync(search);
+        page.UserEmail = Ann;
+        await Switch("third.example");
+
+        Assert.Equal("", page.UserEmail);
     }
 
     [AvaloniaFact]

@@ -629,12 +629,13 @@ namespace WorkspaceAdminTools.ViewModels.Pages
                 }
                 finally
                 {
-                    // When the scope is stale, the organization reset has already cleared these
-                    // fields, and this search must not overwrite state that belongs to the new
-                    // organization.
+                    // The field is released whenever it still holds this search's source. When the
+                    // scope is stale, the organization reset has already cleared the other fields,
+                    // and this search must not overwrite state that belongs to the new organization.
+                    if (ReferenceEquals(_searchCancellation, cancellation)) _searchCancellation = null;
                     if (__orgScope.IsCurrent)
                     {
-                        _searchCancellation = null; IsSearchRunning = false; SearchProgressText = string.Empty;
+                        IsSearchRunning = false; SearchProgressText = string.Empty;
                     }
                 }
             }
