@@ -187,7 +187,12 @@ public sealed partial class GmailSignatureViewModel : GmailViewModel
                 await operation.Await(DialogService.ShowAsync("Identity Required", "Load and select a Send-As identity first."));
                 return;
             }
-            var (html, result) = await operation.Await(_service.GetSignatureAsync(org, ResolveUserEmail(), SelectedSendAsAddress));
+            var address = SelectedSendAsAddress;
+            var user = ResolveUserEmail();
+            var (html, result) = await operation.Await(_service.GetSignatureAsync(org, user, address));
+            // A newer selection has taken over; this read no longer applies.
+            if (!string.Equals(address, SelectedSendAsAddress, StringComparison.Ordinal)
+                || !string.Equals(user, ResolveUserEmail(), StringComparison.OrdinalIgnoreCase)) return;
             SignatureTechnicalDetails = result.StandardError.Length > 0 ? result.StandardError : result.CommandPreview;
             if (!result.Success)
             {
