@@ -24,6 +24,18 @@ public sealed class GmailMailboxTests
     }
 
     [AvaloniaFact]
+    public async Task Viewing_the_delegates_of_a_mailbox_chosen_from_the_suggestions_lists_them()
+    {
+        using var desk = await DemoDesk.OpenGamAsync(("show delegates", "User,delegateAddress\nann@example.com,bob@example.com"));
+        var page = new GmailDelegationViewModel { UserEmail = "Ann Lee | ann@example.com" };
+
+        await desk.RunAsync(page.ViewDelegatesCommand);
+
+        await desk.WaitUntilAsync(() => page.Delegates.Any());
+        Assert.Equal(["bob@example.com"], page.Delegates.Select(d => d.Email));
+    }
+
+    [AvaloniaFact]
     public async Task Adding_a_delegate_chosen_from_the_suggestions_grants_access_and_writes_history()
     {
         using var desk = await DemoDesk.OpenAsync();

@@ -433,9 +433,10 @@ public partial class GmailViewModel : ViewModelBase
 
             try
             {
-                IsBusy = true;
                 var user = ResolveUserEmail();
                 UserEmail = user;
+                __orgScope = BeginOrganizationViewOperation();
+                IsBusy = true;
                 var (delegates, response) = await __orgScope.Await(_delegation.GetDelegatesAsync(organization!, user));
                 TechnicalDetails = FormatDetails(response);
                 SelectedDelegate = null;
@@ -681,10 +682,11 @@ public partial class GmailViewModel : ViewModelBase
             if (!Validate(organization, false)) return;
             try
             {
-                IsBusy = true;
-                VacationLoadStatus = "Loading current auto-reply settings…";
                 var user = ResolveUserEmail();
                 UserEmail = user;
+                __orgScope = BeginOrganizationViewOperation();
+                IsBusy = true;
+                VacationLoadStatus = "Loading current auto-reply settings…";
                 var (settings, response) = await __orgScope.Await(_vacation.GetAsync(organization!, user));
                 VacationTechnicalDetails = FormatDetails(response);
                 if (!response.Success)
