@@ -288,6 +288,8 @@ public sealed partial class GroupDirectoryViewModel : ViewModelBase
             }
             var org = _context.Current.ActiveOrganization;
             if (org is null || string.IsNullOrWhiteSpace(Email)) { await operation.Await(DialogService.ShowAsync("Group Required", "Select a group first.")); return; }
+            if (!await operation.Await(RequireTaskPermissionAsync(OrganizationPermission.GroupsChange, "Groups")))
+                return;
             if (!await operation.Await(DialogService.ConfirmHighImpactAsync("Delete Group?", org.DisplayName, Email.Trim(),
                 "Permanently deletes this Google Group and its membership/configuration from Google Workspace.",
                 "Delete", "This operation is destructive and should only be performed after confirming the organization and group address.")))
