@@ -117,6 +117,7 @@ public sealed partial class GroupMembershipViewModel : ViewModelBase
         // awaited so that the wait passes through the stale check and any fault stays inside this
         // operation.
         if (groupLoad != _groupDirectoryLoadVersion) { await viewOperation.Await(loadUsers); return; }
+        if (!groups.Result.Success) { TechnicalDetails = groups.Result.StandardError; await viewOperation.Await(loadUsers); return; }
         SetDirectoryGroups(groups.Groups);
         FilterGroups("");
         await viewOperation.Await(loadUsers);
@@ -397,11 +398,12 @@ public sealed partial class GroupMembershipViewModel : ViewModelBase
             return;
         }
 
+        var userEmail = UserSearch.Trim();
         var groupList = string.Join("\n", checkedGroups.Select(group => "• " + group.Email));
         var confirmed = await DialogService.ConfirmHighImpactAsync(
             "Remove User From Checked Groups?",
             org.DisplayName,
-            UserSearch.Trim(),
+            userEmail,
             $"Removes this user from {checkedGroups.Length:N0} selected group(s): {groupList}.",
             "Remove",
             "This action changes multiple group memberships.");
@@ -418,7 +420,7 @@ public sealed partial class GroupMembershipViewModel : ViewModelBase
             // lists both errors.
             foreach (var group in checkedGroups)
             {
-                var result = await _service.RemoveMemberAsync(org, group.Email, UserSearch.Trim());
+                var result = await _service.RemoveMemberAsync(org, group.Email, userEmail);
                 if (result.Success)
                 {
                     succeeded++;
@@ -439,7 +441,7 @@ public sealed partial class GroupMembershipViewModel : ViewModelBase
             {
                 Services.Notifications.NotificationService.ShowSuccess(
                     "Memberships removed",
-                    $"Removed {UserSearch.Trim()} from {succeeded:N0} group(s).");
+                    $"Removed {userEmail} from {succeeded:N0} group(s).");
             }
 
             // Refreshes the user's group list after either outcome, so groups the user left drop
