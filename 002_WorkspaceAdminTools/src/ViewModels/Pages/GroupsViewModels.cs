@@ -16,7 +16,6 @@ public partial class GroupsHubViewModel : ViewModelBase
     /// <summary>
     /// Gets the collection of tools shown within the Workspace Groups area.
     /// </summary>
-    [ObservableProperty]
     private IReadOnlyList<ShellNavigationEntry> tools;
 }
 
