@@ -785,13 +785,14 @@ public sealed partial class OrganizationMembersViewModel : ViewModelBase
             __orgScope.ThrowIfStale();
             var membership = _membership();
             if (membership is null || !CanRevokeInvitation || SelectedInvitation is null) return;
+            var invitation = SelectedInvitation;
             if (!await __orgScope.Await(DialogService.ConfirmHighImpactAsync("Revoke pending invitation?", membership.DisplayName, SelectedInvitation.Email, "Revokes the pending " + SelectedInvitation.Role + " invitation so it can no longer be accepted.", "Revoke invitation")))
                 return;
             try
             {
-                await __orgScope.Await(new WorkspaceAdminTools.Services.Cloud.WorkspaceAuditApiClient(_identity).RevokeInvitationAsync(membership.OrganizationId, SelectedInvitation.InvitationId));
-                // This reads SelectedInvitation before the refresh clears it.
-                await __orgScope.Await(TryUpdateIdentityMapAccessAsync(membership, SelectedInvitation.Email, grant: false));
+                await __orgScope.Await(new WorkspaceAdminTools.Services.Cloud.WorkspaceAuditApiClient(_identity).RevokeInvitationAsync(membership.OrganizationId, invitation.InvitationId));
+                // This uses the invitation captured at the start, because the selection can change or be cleared meanwhile.
+                await __orgScope.Await(TryUpdateIdentityMapAccessAsync(membership, invitation.Email, grant: false));
                 await __orgScope.Await(RefreshAsync());
             }
             catch (WorkspaceAdminTools.Services.Cloud.CloudAccessDeniedException)
