@@ -170,6 +170,22 @@ public sealed class OrganizationsPageTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task A_test_still_running_when_another_organization_is_selected_leaves_that_organization_s_status_alone()
+    {
+        await new OrganizationProfileService().AddAsync(GoogleApiOrganization("North", "north.example"));
+        await new OrganizationProfileService().AddAsync(GamOrganization("Tools", "tools.example"));
+        var page = await LoadedPageAsync();
+        page.SelectedOrganization = page.Organizations.Single(o => o.Domain == "tools.example");
+
+        var test = page.TestSelectedOrganizationCommand.ExecuteAsync(null);
+        page.SelectedOrganization = page.Organizations.Single(o => o.Domain == "north.example");
+        await test;
+
+        Assert.Equal("Not tested", page.ConnectionStatus);
+        Assert.Equal("Never", page.LastTested);
+    }
+
+    [AvaloniaFact]
     public async Task Only_an_owner_may_delete_or_repair_an_organization()
     {
         await new OrganizationProfileService().AddAsync(GoogleApiOrganization("North", "north.example"));

@@ -676,6 +676,7 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
             {
                 ConnectionStatus = "Connection failed";
                 StatusText = $"No connector capabilities are registered for {organization.ConnectorDisplayName}.";
+                PersistCurrentDiagnosticState(organization.Id);
                 return;
             }
 
@@ -683,6 +684,7 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
             {
                 ConnectionStatus = "Testing is not supported";
                 StatusText = $"{organization.ConnectorDisplayName} does not support connection testing.";
+                PersistCurrentDiagnosticState(organization.Id);
                 return;
             }
 
@@ -728,17 +730,22 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
 
             // For example, a failed "Drive" check whose message is "403\nForbidden" gives "Failed
             // — Drive: 403".
-            ConnectionStatus = firstFailure is null
+            var finalConnectionStatus = firstFailure is null
                 ? "Passed — all required capabilities are available."
                 : $"Failed — {firstFailure.Name}: {FirstLine(firstFailure.Message)}";
-            LastTested = DateTime.Now.ToString("g");
+            var finalLastTested = DateTime.Now.ToString("g");
+            if (SelectedOrganization?.Id == organization.Id)
+            {
+                ConnectionStatus = finalConnectionStatus;
+                LastTested = finalLastTested;
+            }
             StatusText = $"{organization.DisplayName}: {passed} diagnostic(s) passed, {failed} failed.";
             // This overwrites the placeholder state saved at the start, so it must run after the
             // run has completed.
             _diagnosticStates[organization.Id] = new OrganizationDiagnosticState
             {
-                ConnectionStatus = ConnectionStatus,
-                LastTested = LastTested,
+                ConnectionStatus = finalConnectionStatus,
+                LastTested = finalLastTested,
                 Results = diagnostics.ToList()
             };
             _diagnosticStateStore.Save(_diagnosticStates);
@@ -746,12 +753,16 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
         catch (Exception exception) when (exception is not StaleOrganizationViewException)
         {
             // Failure resets the tested counts but keeps the placeholder rows. The saved state
-            // still holds the "Testing..." snapshot.
+            // takes the failure while this organization is still selected.
             ConnectionStatus = "Connection failed";
             LastTested = DateTime.Now.ToString("g");
             TestedUserCount = 0;
             TestedSharedContactCount = 0;
             StatusText = $"Unable to connect to {organization.DisplayName}: {exception.Message}";
+            if (SelectedOrganization?.Id == organization.Id)
+            {
+                PersistCurrentDiagnosticState(organization.Id);
+            }
         }
         finally
         {
