@@ -474,7 +474,15 @@ public sealed partial class SettingsViewModel : ViewModelBase
     {
         try
         {
-            await LoadOrganizationDefaultsAsync();
+            // A failed organization refresh is logged and the saved preferences are still applied.
+            try
+            {
+                await LoadOrganizationDefaultsAsync();
+            }
+            catch (Exception organizationException)
+            {
+                ApplicationLog.Error("Unable to refresh organizations.", organizationException);
+            }
 
             if (Services.Demo.DemoIsolationGate.IsActive)
             {

@@ -265,7 +265,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
                 await JsonSerializer.SerializeAsync(
                     stream,
                     settings,
-                    _jsonOptions).ConfigureAwait(false);
+                    _jsonOptions);
             }
 
             // Replacing with overwrite swaps the whole file in one step, so readers see either the
@@ -513,9 +513,16 @@ public sealed partial class SettingsViewModel : ViewModelBase
     {
         try
         {
-            // Organizations are refreshed before the settings file is read, so a failure here
-            // skips applying every saved preference and the page keeps its constructor defaults.
-            await LoadOrganizationDefaultsAsync();
+            // Organizations are refreshed before the settings file is read; a failure here is
+            // logged and the saved preferences are still applied.
+            try
+            {
+                await LoadOrganizationDefaultsAsync();
+            }
+            catch (Exception organizationException)
+            {
+                ApplicationLog.Error("Unable to refresh organizations.", organizationException);
+            }
 
             if (Services.Demo.DemoIsolationGate.IsActive)
             {
