@@ -48,7 +48,7 @@ public partial class UsersViewModel : ViewModelBase
     public Action<string, string, string>? StartGenericIdSetupAction { get; set; }
     public Action<string, string, string>? StartFreelancerSetupAction { get; set; }
     public Action<string, string>? OpenUserToolAction { get; set; }
-    public bool ShowUnassignedCard => UnassignedUsers.Count > 0;
+    public bool ShowUnassignedCard => !SetupMode && UnassignedUsers.Count > 0;
     public bool ShowUnassignedCardDetails => ShowUnassignedCard && !IsUnassignedCardCollapsed;
     public string UnassignedCardToggleLabel => IsUnassignedCardCollapsed ? "Show details" : "Hide details";
     public string UnassignedSummary => UnassignedUsers.Count == 1 ? "1 account needs classification" : $"{UnassignedUsers.Count:N0} accounts need classification";
@@ -609,7 +609,7 @@ public partial class UsersViewModel : ViewModelBase
                 _genericIdEmails = genericIds.Select(x => x.Email).Where(x => !string.IsNullOrWhiteSpace(x)).ToHashSet(StringComparer.OrdinalIgnoreCase);
                 _freelancerEmails = freelancers.Select(x => x.Email).Where(x => !string.IsNullOrWhiteSpace(x)).ToHashSet(StringComparer.OrdinalIgnoreCase);
                 if (LoadAccountGovernanceSettingsAction is not null)
-                    await __orgScope.Await(LoadAccountGovernanceSettingsAction());
+                    SetupMode = (await __orgScope.Await(LoadAccountGovernanceSettingsAction())).SetupMode;
                 ApplyAccountClassification();
             }
             catch (Exception exception) when (exception is not StaleOrganizationViewException)
