@@ -14,7 +14,7 @@ using WorkspaceAdminTools.ViewModels;
 namespace WorkspaceAdminTools.Views;
 public partial class MainWindow : Avalonia.Controls.Window
 {
-    private static class NavButtonBuilders
+    private static partial class NavButtonBuilders
     {
         public static Control BuildShellLayout(MainWindow owner)
         {

@@ -16,7 +16,7 @@ namespace WorkspaceAdminTools.Views;
 
 public partial class MainWindow : Window
 {
-    private class NavButtonBuilders
+    private partial class NavButtonBuilders
     {
         /// <summary>
         /// Binds to one property of the current DataContext through INotifyPropertyChanged, so the
