@@ -505,6 +505,15 @@ public partial class OrganizationsView : UserControl
         {
             try
             {
+                // After an overridable verification failure, Retry accepts the profile captured
+                // for the override instead of running the same verification again.
+                if (verificationOverrideAvailable && verificationOverrideOrganization is not null)
+                {
+                    organizationSaved = true;
+                    savedOrganization = verificationOverrideOrganization;
+                    dialog.Close(true);
+                    return;
+                }
                 // Connector defaults are applied before the fields are read, so the creation call
                 // sees any paths or GAM section they fill in.
                 UpdateConnectorDefaults(
