@@ -354,7 +354,6 @@ public partial class OrganizationsView : UserControl
                     : Avalonia.Media.Brushes.DimGray;
                 vm.UpdateFooterStatus(statusPanelMessage, statusTone);
                 reviewResult = true;
-                win.Close();
             }
             else if (!pendingForRecord.Any())
             {
