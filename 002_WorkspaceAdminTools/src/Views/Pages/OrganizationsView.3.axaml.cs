@@ -88,7 +88,7 @@ public partial class OrganizationsView : UserControl
 
                 var grid = new Grid
                 {
-                    RowDefinitions = new("Auto,12,Auto,10,Auto,12,Auto"),
+                    RowDefinitions = new("Auto,12,Auto,10,Auto,12,Auto,10,Auto"),
                     ColumnDefinitions = new("210,*")
                 };
                 grid.Children.Add(new TextBlock { Text = "Service account", VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center });
@@ -132,8 +132,10 @@ public partial class OrganizationsView : UserControl
 
                 grid.Children.Add(new TextBlock { Text = "Send-As address", VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center });
                 Grid.SetColumn(grid.Children[^1], 0);
+                Grid.SetRow(grid.Children[^1], 2);
                 grid.Children.Add(sendAs);
                 Grid.SetColumn(grid.Children[^1], 1);
+                Grid.SetRow(grid.Children[^1], 2);
                 grid.Children.Add(new TextBlock
                 {
                     Text = "Workspace send-as aliases can receive mail for a domain, but an unmatched alias cannot be used as From: by the Gmail API. This must be a real custom-sender/send-as identity the service account can delegate.",
@@ -141,11 +143,14 @@ public partial class OrganizationsView : UserControl
                     TextWrapping = Avalonia.Media.TextWrapping.Wrap
                 });
                 Grid.SetColumn(grid.Children[^1], 1);
+                Grid.SetRow(grid.Children[^1], 4);
                 grid.Children.Add(authorization);
                 Grid.SetColumn(grid.Children[^1], 0);
                 Grid.SetColumnSpan(grid.Children[^1], 2);
+                Grid.SetRow(grid.Children[^1], 6);
                 grid.Children.Add(authorize);
                 Grid.SetColumn(grid.Children[^1], 1);
+                Grid.SetRow(grid.Children[^1], 8);
 
                 var cancel = new Button { Content = "Close", Padding = new Thickness(0, 10) };
                 var save = new Button { Content = "Save and verify", Padding = new Thickness(0, 10), Background = Brush.Parse("#111827"), Foreground = Brushes.White };
@@ -268,14 +273,17 @@ public partial class OrganizationsView : UserControl
         useAlias.Checked += (_, _) => backingGroup.IsEnabled = true;
         fields.Children.Add(useAlias);
         Grid.SetColumn(fields.Children[2], 0);
+        Grid.SetRow(fields.Children[2], 2);
 
         fields.Children.Add(backingGroup);
         Grid.SetColumn(fields.Children[3], 1);
+        Grid.SetRow(fields.Children[3], 2);
 
         var googleStatus = new TextBlock { Text = "", Foreground = Brush.Parse("#667085"), TextWrapping = Avalonia.Media.TextWrapping.Wrap };
         fields.Children.Add(googleStatus);
         Grid.SetColumn(fields.Children[4], 0);
         Grid.SetColumnSpan(fields.Children[4], 2);
+        Grid.SetRow(fields.Children[4], 4);
 
         // A null IsChecked (indeterminate) counts as unchecked and disables the group box.
         if (!useAlias.IsChecked.GetValueOrDefault())
@@ -453,20 +461,25 @@ public partial class OrganizationsView : UserControl
                       Grid.SetColumn(grid.Children[1], 1);
                       grid.Children.Add(new TextBlock { Text = "Subject", VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center });
                       Grid.SetColumn(grid.Children[2], 0);
+                      Grid.SetRow(grid.Children[2], 2);
                       grid.Children.Add(subject);
                       Grid.SetColumn(grid.Children[3], 1);
+                      Grid.SetRow(grid.Children[3], 2);
                       grid.Children.Add(new TextBlock { Text = "Body (HTML)", VerticalAlignment = Avalonia.Layout.VerticalAlignment.Top });
                       Grid.SetColumn(grid.Children[4], 0);
+                      Grid.SetRow(grid.Children[4], 4);
                       grid.Children.Add(body);
                       Grid.SetColumn(grid.Children[5], 1);
+                      Grid.SetRow(grid.Children[5], 4);
                       grid.Children.Add(templateStatus);
                       Grid.SetColumn(grid.Children[6], 1);
+                      Grid.SetRow(grid.Children[6], 6);
 
                       var actions = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 10 };
                       var test = new Button { Content = "Test delivery", Padding = new Thickness(0, 9) };
                       var save = new Button { Content = "Save template", Padding = new Thickness(0, 9) };
                       var reset = new Button { Content = "Reset default", Padding = new Thickness(0, 9) };
-                      var footerGrid = new Grid { ColumnDefinitions = new("Auto,*") };
+                      var footerGrid = new Grid { ColumnDefinitions = new("*,Auto,Auto") };
                       var cancel = new Button { Content = "Close", Padding = new Thickness(0, 10) };
                       test.Click += async (_, _) =>
                       {
@@ -575,7 +588,7 @@ public partial class OrganizationsView : UserControl
                       footerGrid.Children.Add(resultStatus);
                       Grid.SetColumn(actions, 1);
                       footerGrid.Children.Add(actions);
-                      Grid.SetColumn(cancel, 0);
+                      Grid.SetColumn(cancel, 1);
                       footerGrid.Children.Clear();
                       footerGrid.Margin = new Thickness(0, 10, 0, 0);
                       footerGrid.Children.Add(resultStatus);
