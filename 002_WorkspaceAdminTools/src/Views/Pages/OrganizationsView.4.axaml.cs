@@ -462,6 +462,7 @@ public partial class OrganizationsView : UserControl
             }
         };
 
+        ((StackPanel)((ScrollViewer)dialog.Content!).Content!).Children.Clear();
         // This assignment replaces the content set in the constructor. Only this version contains
         // the button row, so any layout change must be made here.
         dialog.Content = new ScrollViewer
@@ -610,6 +611,7 @@ public partial class OrganizationsView : UserControl
             }
         };
 
+        ((StackPanel)((ScrollViewer)dialog.Content!).Content!).Children.Clear();
         dialog.Content = new ScrollViewer
         {
             Content = new StackPanel
@@ -1177,8 +1179,7 @@ public partial class OrganizationsView : UserControl
                     errorTextBlock.Foreground = Brushes.Firebrick;
                     errorTextBlock.Text = $"The organization was not used because its connector verification test failed: {ex.Message}{Environment.NewLine}{Environment.NewLine}Choose Cancel to correct the connector, or Configure Anyway to edit without a successful connector test. Configure Anyway does not bypass WAT organization authorization, credential security, or local configuration validation.";
                     errorTextBlock.IsVisible = true;
-                    // The edit dialog is closed before the Configure Anyway prompt is shown.
-                    dialog.Close(false);
+                    // The edit dialog stays open while the Configure Anyway prompt is shown.
                     bool configureAnyway = await ShowConfigureAnywayConfirmationAsync(dialog, updated.DisplayName);
                     if (!configureAnyway)
                     {
