@@ -46,6 +46,7 @@ public partial class OrganizationsView : UserControl
             NotificationRouting = organization.NotificationRouting.Clone(),
             JoinSource = organization.JoinSource,
             IsEditable = organization.IsEditable,
+            ConnectorType = organization.ConnectorType,
 
             Google = organization.Google is null
                 ? null
@@ -769,6 +770,7 @@ public partial class OrganizationsView : UserControl
             }
 
             var connectorType = selected.ConnectorType;
+            updated.ConnectorType = connectorType;
 
             // Only the chosen connector's fields are written. The other connector's cloned section
             // stays as loaded and is saved along with the rest.
