@@ -657,6 +657,7 @@ public partial class OrganizationsView : UserControl
                 parentBox,
             },
         });
+        Avalonia.Controls.Grid.SetColumn(parentBox, 2);
         if (initialOuTopLevelRequiredMessage is not null)
         {
             panel.Children.Add(new WorkspaceAdminTools.UI.Views.Controls.StackablePanel
