@@ -819,6 +819,17 @@ public partial class OrganizationsView : UserControl
                         gamConfigurationFolderTextBox,
                         gamSectionComboBox);
 
+                    // A blank folder field on a bundle-backed profile keeps the imported bundle.
+                    var keptManagedBundle =
+                        managedBundleImported &&
+                        string.IsNullOrWhiteSpace(gamConfigurationFolderTextBox.Text);
+
+                    if (keptManagedBundle)
+                    {
+                        editedGam.ManagedConfigurationBundlePath =
+                            originalManagedGamConfigurationBundlePath;
+                    }
+
                     // Null text from either box is saved as an empty string, and surrounding
                     // spaces are trimmed.
                     selectedDocument.Name =
@@ -902,7 +913,7 @@ public partial class OrganizationsView : UserControl
                     // project binding and any imported-deployment reference so
                     // the saved profile reflects the edited paths.
                     if (gamExecutableChanged ||
-                        !string.Equals(
+                        !keptManagedBundle && !string.Equals(
                             currentGam.ConfigurationDirectory?.Trim() ?? string.Empty,
                             editedGam.ConfigurationDirectory?.Trim() ?? string.Empty,
                             StringComparison.OrdinalIgnoreCase))
