@@ -139,9 +139,9 @@ public partial class OrganizationsView
         Action updateMoveToolbar = () =>
         {
             // moveToolbar is assigned later, so this guard lets the action run before the grid
-            // exists; the toolbar shows only in edit mode with at least one row selected.
+            // exists; the toolbar shows whenever edit mode is on.
             if (moveToolbar is not null)
-                moveToolbar.IsVisible = editing && (memberList.SelectedItems?.Count ?? 0) > 0;
+                moveToolbar.IsVisible = editing;
         };
         // Emails come from the row Tag, deduplicated ignoring case; when SelectedItems is null the
         // result is an empty array.
