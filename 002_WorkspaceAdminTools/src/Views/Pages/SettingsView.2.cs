@@ -468,6 +468,7 @@ public partial class SettingsView : UserControl
 
             // The dialog closes with true before the export starts. The export itself is not
             // awaited, so this handler returns at once.
+            var exportPassword = passwordBox.Text;
             dialog.Close(true);
 
             // Passing SelectedIndex == 1 carries the credential choice. It relies on the item
@@ -477,7 +478,7 @@ public partial class SettingsView : UserControl
                 mainViewModel,
                 selectedOrganizations,
                 exportModeComboBox.SelectedIndex == 1,
-                passwordBox.Text,
+                exportPassword,
                 selectedRecipients,
                 selectedKeyDelivery);
         };
