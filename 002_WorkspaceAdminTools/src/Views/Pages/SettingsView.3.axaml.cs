@@ -302,7 +302,7 @@ public partial class SettingsView : UserControl
         var generatedPasswordTextBox = new TextBox
         {
             Text = string.Empty,
-            PasswordChar = '●',
+            PasswordChar = '\0',
             Padding = new Thickness(10, 8),
             IsReadOnly = true,
             IsVisible = false
@@ -333,7 +333,7 @@ public partial class SettingsView : UserControl
         generatePasswordButton.Click += (_, _) =>
         {
             // Fills both entry boxes with the same value so the match check passes, and shows it
-            // in a read-only box so it can be copied. It stays masked by the password character.
+            // in a read-only box so it can be read and copied. It is shown unmasked.
             string password = DeploymentPasswordValidator.GenerateSecurePassword(16);
 
             passwordBox.Text = password;
