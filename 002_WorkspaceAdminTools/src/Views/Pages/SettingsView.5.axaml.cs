@@ -226,6 +226,10 @@ public partial class SettingsView : UserControl
                         FontWeight = FontWeight.SemiBold,
                         Margin = new Avalonia.Thickness(0, 4, 0, 0)
                     });
+                    if (includedItemsList.Parent is ContentControl previousItemsHost)
+                    {
+                        previousItemsHost.Content = null;
+                    }
                     packageDetailsPanel.Children.Add(new ScrollViewer
                     {
                         Height = 230,
