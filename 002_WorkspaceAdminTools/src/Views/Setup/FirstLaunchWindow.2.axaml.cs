@@ -290,7 +290,7 @@ public partial class FirstLaunchWindow : Window
                 Watermark = state.NotificationAddress,
             };
             var saveSendAsButton = new Button { Content = "Save sending configuration" };
-            // Stays disabled here; nothing in this method turns it on.
+            // Disabled until the sending configuration is saved.
             var verifySendAsButton = new Button { Content = "Verify Send-As", IsEnabled = false };
             var testRecipientBox = new TextBox
             {
@@ -340,6 +340,7 @@ public partial class FirstLaunchWindow : Window
                 // A local save is written to the audit trail as "Started", not as a completed
                 // configuration.
                 AppendNotificationConfigurationAudit(state, "Started", "Notification sending configuration saved locally", false);
+                verifySendAsButton.IsEnabled = true;
                 status.Text = state.ProvisionedGroup?.Success == true
                     ? "Notification sending configuration saved. Complete Send-As verification and a test delivery before enabling real notifications."
                     : "Save the notification access group first, then configure sending.";
