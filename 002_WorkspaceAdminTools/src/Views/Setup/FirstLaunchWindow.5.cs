@@ -283,6 +283,6 @@ public partial class FirstLaunchWindow : Window
         // Cancelling returns an empty array, the same result as having nothing to import.
         cancelButton.Click += (_, _) => dialog.Close(Array.Empty<string>());
         var selectedDomains = await dialog.ShowDialog<string[]>(this);
-        return selectedDomains;
+        return selectedDomains ?? Array.Empty<string>();
     }
 }
