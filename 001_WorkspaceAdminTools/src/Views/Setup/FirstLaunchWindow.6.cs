@@ -82,6 +82,8 @@ public partial class FirstLaunchWindow : Window
                 cloudEmail);
             if (authorized is null)
             {
+                DeleteTemporaryImportDirectory(extractedPackageDirectory);
+                extractedPackageDirectory = null;
                 statusText.Text = "Import was canceled before restoring organizations.";
                 statusText.Foreground = Brush.Parse("#667085");
                 importButton.IsEnabled = true;
@@ -144,6 +146,8 @@ public partial class FirstLaunchWindow : Window
         {
             // Any failure leaves the window open and usable again, and shows the same message in
             // the status text and in a notification.
+            DeleteTemporaryImportDirectory(extractedPackageDirectory);
+            extractedPackageDirectory = null;
             statusText.Text = exception.Message;
             statusText.Foreground = Brushes.Firebrick;
             importButton.IsEnabled = true;

@@ -132,6 +132,7 @@ public partial class FirstLaunchWindow : Window
                 }
                 catch (Exception)
                 {
+                    DeleteTemporaryImportDirectory(importDirectory);
                     return false;
                 }
             });

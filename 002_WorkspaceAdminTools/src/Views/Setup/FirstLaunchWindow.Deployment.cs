@@ -76,6 +76,8 @@ namespace WorkspaceAdminTools.Views.Setup
                     cloudOrganizationDomains);
                 if (selectedOrganizationDomains is null)
                 {
+                    DeleteTemporaryImportDirectory(extractedPackageDirectory);
+                    extractedPackageDirectory = null;
                     statusText.Text = "Import was canceled before restoring organizations.";
                     statusText.Foreground = Avalonia.Media.Brush.Parse("#667085");
                     importButton.IsEnabled = true;
@@ -123,6 +125,12 @@ namespace WorkspaceAdminTools.Views.Setup
             }
             catch (Exception exception)
             {
+                if (extractedPackageDirectory is not null)
+                {
+                    DeleteTemporaryImportDirectory(extractedPackageDirectory);
+                    extractedPackageDirectory = null;
+                }
+
                 statusText.Text = exception.Message;
                 statusText.Foreground = Avalonia.Media.Brushes.Firebrick;
                 importButton.IsEnabled = true;
