@@ -10,11 +10,9 @@ public partial class MainViewModel : ViewModelBase
 {
     private string? ResolveCloudOrganizationId(OrganizationProfile organization)
     {
-        // Read the field once so the null check and the search use the same session.
-        var cloudSession = _cloudSession;
         // Domains match ignoring surrounding spaces, a leading '@' and case, so "@Example.com "
         // equals "example.com"; the first match wins, and null means no session or no match.
-        return cloudSession?.Organizations
+        return _cloudSession?.Organizations
             .FirstOrDefault(cloud => string.Equals(
                 cloud.PrimaryDomain.Trim().TrimStart('@'),
                 organization.Domain.Trim().TrimStart('@'),

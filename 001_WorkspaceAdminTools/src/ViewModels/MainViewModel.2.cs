@@ -18,7 +18,6 @@ using WorkspaceAdminTools.Services.Organizations;
 using WorkspaceAdminTools.Services.History;
 using WorkspaceAdminTools.Services.Security;
 using WorkspaceAdminTools.Services.Updates;
-using WorkspaceCloudOrganization = WorkspaceAdminTools.Models.Organizations.OrganizationProfile;
 
 namespace WorkspaceAdminTools.ViewModels;
 
@@ -68,7 +67,7 @@ public partial class MainViewModel : ViewModelBase
     private readonly OrganizationDiagnosticsService _welcomeDiagnostics = new();
     private readonly GamEnvironmentDiscoveryService _gamEnvironmentDiscovery = new();
 
-    public ObservableCollection<WorkspaceCloudOrganization> Organizations { get; } = [];
+    public ObservableCollection<WorkspaceAdminTools.Models.Organizations.OrganizationProfile> Organizations { get; } = [];
     public ObservableCollection<OrganizationSelectorItem> OrganizationChoices { get; } = [];
     [ObservableProperty] private string _applicationTitle = "Workspace Admin Tools";
     [ObservableProperty] private string _brandingTitle = "Workspace Admin Tools";

@@ -377,9 +377,9 @@ public IReadOnlyList<OrganizationProfile> GetOwnedOrganizationsForDeploymentExpo
     {
         get
         {
-            var organization = _cloudSession;
+            var session = _cloudSession;
 
-            if (organization is null)
+            if (session is null)
                 return 15;
 
             // Each organization's timeout is kept only if it lies between 2 and 30 minutes,
@@ -387,7 +387,7 @@ public IReadOnlyList<OrganizationProfile> GetOwnedOrganizationsForDeploymentExpo
             // 15 and 20, so the result is 10. For 20 and 45 the result is 15, because the
             // out-of-range value still pulls the minimum down. No session or no organizations
             // gives 15.
-            return organization.Organizations
+            return session.Organizations
                 .Select(o => o.InactivityTimeoutMinutes >= 2
                         && o.InactivityTimeoutMinutes <= 30
                     ? o.InactivityTimeoutMinutes
@@ -401,14 +401,14 @@ public IReadOnlyList<OrganizationProfile> GetOwnedOrganizationsForDeploymentExpo
     {
         get
         {
-            var organization = _cloudSession;
+            var session = _cloudSession;
 
-            if (organization is null)
+            if (session is null)
                 return false;
 
             // True only when some organization has an in-range timeout other than 15. Out-of-range
             // values fall back to 15, so they never count as custom.
-            return organization.Organizations.Any(o =>
+            return session.Organizations.Any(o =>
                 o.InactivityTimeoutMinutes >= 2 &&
                 o.InactivityTimeoutMinutes <= 30 &&
                 o.InactivityTimeoutMinutes != 15);

@@ -295,12 +295,12 @@ public partial class MainViewModel : ViewModelBase
             // report a reassignment that never happened.
             var organization = CurrentMembership ?? throw new InvalidOperationException("No organization is selected.");
             var client = new WorkspaceAuditApiClient(_googleIdentityService);
-            var etag = await client.GetOrganizationalUnitGovernanceAsync(organization.OrganizationId);
+            var records = await client.GetOrganizationalUnitGovernanceAsync(organization.OrganizationId);
             var selected = emails.ToHashSet(StringComparer.OrdinalIgnoreCase);
             // Each record is upserted one at a time. If a later upsert fails, the earlier records
             // are already saved, so a failure partway can leave a user removed from the old group
             // but not yet added to the new one.
-            foreach (var record in etag)
+            foreach (var record in records)
             {
                 var isTarget = string.Equals(record.OrganizationalUnitPath, target.OrganizationalUnitPath, StringComparison.OrdinalIgnoreCase);
                 var retained = record.MemberEmails.Where(x => !selected.Contains(x)).ToList();

@@ -118,8 +118,7 @@ public partial class MainViewModel : ViewModelBase
             _calendar.ShowResourceCalendars = _settings.ShowResourceCalendars;
             IsSidebarVisible = _settings.IsNavigationSidebarVisible;
             StartupInitializationMessage = "Loading organizations...";
-            var snapshot = _organizationContext.Current;
-            ApplyOrganizationContext(snapshot);
+            ApplyOrganizationContext(_organizationContext.Current);
             NavigateToRoleDefault();
             ShowOrganizationEntryGateIfNeeded();
             StartupInitializationMessage = "Preparing Workspace Admin Tools...";

@@ -83,7 +83,7 @@ public partial class MainWindow : Window
             // Suppression is saved only when the box is checked and OK is pressed. Closing the
             // window any other way shows the notice again on the next check.
             if (suppress.IsChecked == true)
-                SavePolicyNoticeState(new PolicyNoticeState { Signature = signature, SuppressUntilUtc = DateTime.UtcNow.AddDays(30) });
+                SavePolicyNoticeState(new PolicyNoticeState { Signature = signature, SuppressUntilUtc = DateTime.UtcNow.AddDays(PolicyNoticeSuppressionDays) });
             dialog.Close();
         };
         await dialog.ShowDialog(this);
