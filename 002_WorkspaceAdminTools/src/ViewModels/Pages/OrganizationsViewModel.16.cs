@@ -45,8 +45,8 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
                     // Demo profiles are cloned so edits on this page never change the shared catalog
                     // entries.
                     this.Organizations.Clear();
-                    foreach (OrganizationProfile outward in DemoOrganizationCatalog.GetProfiles())
-                        this.Organizations.Add(outward.Clone());
+                    foreach (OrganizationProfile profile in DemoOrganizationCatalog.GetProfiles())
+                        this.Organizations.Add(profile.Clone());
                     // Disabled is derived by subtraction, e.g. 5 profiles with 3 enabled gives 2
                     // disabled.
                     this.EnabledOrganizationCount = this.Organizations.Count(item => item.IsEnabled);

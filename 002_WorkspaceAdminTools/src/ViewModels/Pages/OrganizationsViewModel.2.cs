@@ -21,11 +21,11 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
     {
         // Each command starts its own organization view scope. Every await goes through the scope,
         // so the command stops as soon as the selected organization changes.
-        var this__orgScope =
+        var orgScope =
             BeginOrganizationViewOperation();
         try
         {
-            this__orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
             if (!CanChangeGenericIds) return;
             // Demo mode takes over before any organization or client check, so it works with no
             // cloud client. Its errors are reported here, not by the later catch.
@@ -34,7 +34,7 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
             {
                 try
                 {
-                    await this__orgScope.Await(
+                    await orgScope.Await(
                         DemoSaveGenericIdAsync());
                     return;
                 }
@@ -66,7 +66,7 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
             try
             {
                 IsAccountGovernanceBusy = true;
-                var id = await this__orgScope.Await<string>(
+                var id = await orgScope.Await<string>(
                     ResolveSelectedCloudOrganizationIdAsync());
                 var accountEmail = GenericIdEmail.Trim();
                 // Suspension only runs when the status changes to Deactivated. Saving a record
@@ -84,7 +84,7 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
                         GenericIdPageStatus = "Generic ID could not be deactivated: no active organization.";
                         return;
                     }
-                    if (!await this__orgScope.Await(DialogService.ConfirmHighImpactAsync(
+                    if (!await orgScope.Await(DialogService.ConfirmHighImpactAsync(
                         "Suspend Generic ID?",
                         activeOrganization.DisplayName,
                         accountEmail,
@@ -94,13 +94,13 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
                     // The directory account is suspended before the record is saved. If the
                     // suspension fails, the method returns and the record keeps its previous
                     // status, so it never shows Deactivated for an account that can still sign in.
-                    var suspendOutcome = await this__orgScope.Await(_accountGovernanceBulkAdminService.SetSuspendedAsync(
+                    var suspendOutcome = await orgScope.Await(_accountGovernanceBulkAdminService.SetSuspendedAsync(
                         activeOrganization,
                         accountEmail,
                         suspended: true));
                     if (!suspendOutcome.Success)
                     {
-                        await this__orgScope.Await(DialogService.ShowAsync(
+                        await orgScope.Await(DialogService.ShowAsync(
                             "Suspend Failed",
                             suspendOutcome.StandardError));
                         GenericIdPageStatus = "Generic ID was not changed because the Google Workspace account could not be suspended.";
@@ -129,7 +129,7 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
                         return;
                     }
 
-                    if (!await this__orgScope.Await(DialogService.ConfirmHighImpactAsync(
+                    if (!await orgScope.Await(DialogService.ConfirmHighImpactAsync(
                         "Delete Generic ID?",
                         activeOrganization.DisplayName,
                         accountEmail,
@@ -142,19 +142,19 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
                     // Deleted only after that succeeds. A failed delete leaves the record at its
                     // earlier status. This branch returns before the upsert below, so other edits
                     // made in the editor together with the switch to Deleted are not saved.
-                    var deleteOutcome = await this__orgScope.Await(_accountGovernanceBulkAdminService.DeleteUserAsync(
+                    var deleteOutcome = await orgScope.Await(_accountGovernanceBulkAdminService.DeleteUserAsync(
                         activeOrganization,
                         accountEmail));
                     if (!deleteOutcome.Success)
                     {
-                        await this__orgScope.Await(DialogService.ShowAsync("Delete Failed", deleteOutcome.StandardError));
+                        await orgScope.Await(DialogService.ShowAsync("Delete Failed", deleteOutcome.StandardError));
                         GenericIdPageStatus = "Generic ID was not marked Deleted because the Google Workspace account could not be deleted.";
                         return;
                     }
 
                     // The governance call keeps a read-only Deleted record for audit, as the
                     // confirmation text tells the user.
-                    await this__orgScope.Await(_organizationLicensingClient.DeleteGenericIdAsync(id, accountEmail));
+                    await orgScope.Await(_organizationLicensingClient.DeleteGenericIdAsync(id, accountEmail));
                     NotificationService.ShowSuccess(
                         "Generic ID deleted",
                         accountEmail);
@@ -163,7 +163,7 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
                     IsGenericIdEditorOpen = false;
                     SelectedGenericId = null;
                     ClearGenericIdEditor();
-                    await this__orgScope.Await(RefreshGenericIdsAsync());
+                    await orgScope.Await(RefreshGenericIdsAsync());
                     return;
                 }
                 // The old group is read from the saved selection, not from the editor, so the sync
@@ -171,7 +171,7 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
                 // record, the old group is empty and nothing is removed.
                 var oldManagementGroupId = SelectedGenericId?.ManagementGroupId ?? "";
                 var newManagementGroupId = ResolveManagementGroupId(GenericIdManagementGroup);
-                await this__orgScope.Await(
+                await orgScope.Await(
                     _organizationLicensingClient.UpsertGenericIdAsync(id, new()
                     {
                         Email = accountEmail,
@@ -186,7 +186,7 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
                     }));
                 // Group membership is synced only after the record upsert succeeds. If the upsert
                 // throws, the units stay unchanged.
-                await this__orgScope.Await(SyncAccountManagementGroupMembershipAsync(
+                await orgScope.Await(SyncAccountManagementGroupMembershipAsync(
                     id,
                     accountEmail,
                     oldManagementGroupId,
@@ -195,7 +195,7 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
                 IsGenericIdEditorOpen = false;
                 SelectedGenericId = null;
                 ClearGenericIdEditor();
-                await this__orgScope.Await(RefreshGenericIdsAsync());
+                await orgScope.Await(RefreshGenericIdsAsync());
             }
             catch (Exception ex) when (!(ex is WorkspaceAdminTools.Services.Organizations.StaleOrganizationViewException))
             {
@@ -208,7 +208,7 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
                 // The busy flag is cleared only while this operation is still current. A stale
                 // operation must not clear the flag that a newer operation for the current
                 // organization has set.
-                if (this__orgScope.IsCurrent) IsAccountGovernanceBusy = false;
+                if (orgScope.IsCurrent) IsAccountGovernanceBusy = false;
             }
         }
 
@@ -224,11 +224,11 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
         string oldManagementGroupId,
         string newManagementGroupId)
     {
-        var this__orgScope =
+        var orgScope =
             BeginOrganizationViewOperation();
         try
         {
-            this__orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
             // An empty account email makes the method return without touching any unit or
             // reloading the units.
             if (_organizationLicensingClient is null || string.IsNullOrWhiteSpace(accountEmail)) return;
@@ -260,7 +260,7 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
                 // cause no network call.
                 if (changed)
                 {
-                    await this__orgScope.Await(
+                    await orgScope.Await(
                         _organizationLicensingClient.UpsertOrganizationalUnitGovernanceAsync(
                             organizationId,
                             unit));
@@ -268,7 +268,7 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
             }
             // Units are reloaded at the end, so the local lists match what was stored even if only
             // some upserts were made.
-            await this__orgScope.Await(
+            await orgScope.Await(
                 RefreshOrganizationalUnitsAsync());
         }
 
@@ -281,18 +281,18 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
     [RelayCommand]
     private async Task RequestGenericIdEarlyReviewAsync()
     {
-        var this__orgScope =
+        var orgScope =
             BeginOrganizationViewOperation();
         try
         {
-            this__orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
             if (!CanChangeGenericIds) return;
             if (WorkspaceAdminTools.Services.Demo.DemoModeRuntime.IsActive)
 
             {
                 try
                 {
-                    await this__orgScope.Await(
+                    await orgScope.Await(
                         DemoRequestGenericReviewAsync());
                     return;
                 }
@@ -317,14 +317,14 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
             try
             {
                 IsAccountGovernanceBusy = true;
-                var id = await this__orgScope.Await<string>(
+                var id = await orgScope.Await<string>(
                     ResolveSelectedCloudOrganizationIdAsync());
                 // Every stored field is copied from the loaded row and only Status is overridden.
                 // Any field left out of this object would be sent without its value. Targets are
                 // written one at a time, so a failure part way leaves the earlier ones already
                 // marked Review Due.
                 foreach (var target in targets)
-                    await this__orgScope.Await(_organizationLicensingClient.UpsertGenericIdAsync(id, new CloudGenericIdGovernance
+                    await orgScope.Await(_organizationLicensingClient.UpsertGenericIdAsync(id, new CloudGenericIdGovernance
                     {
                         WatId = target.WatId,
                         Email = target.Email,
@@ -341,7 +341,7 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
                         Notes = target.Notes,
                     }));
                 NotificationService.ShowSuccess("Early review requested", $"{targets.Length:N0} Generic ID(s) marked Review Due.");
-                await this__orgScope.Await(RefreshGenericIdsAsync());
+                await orgScope.Await(RefreshGenericIdsAsync());
             }
             catch (Exception ex) when (!(ex is WorkspaceAdminTools.Services.Organizations.StaleOrganizationViewException))
             {
@@ -349,7 +349,7 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
             }
             finally
             {
-                if (this__orgScope.IsCurrent) IsAccountGovernanceBusy = false;
+                if (orgScope.IsCurrent) IsAccountGovernanceBusy = false;
             }
         }
 
@@ -362,18 +362,18 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
     [RelayCommand]
     private async Task DeleteGenericIdAsync()
     {
-        var this__orgScope =
+        var orgScope =
             BeginOrganizationViewOperation();
         try
         {
-            this__orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
             if (!CanChangeGenericIds) return;
             if (WorkspaceAdminTools.Services.Demo.DemoModeRuntime.IsActive)
 
             {
                 try
                 {
-                    await this__orgScope.Await(
+                    await orgScope.Await(
                         DemoDeleteGenericIdAsync());
                     return;
                 }
@@ -386,16 +386,16 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
             if (SelectedGenericId is null || _organizationLicensingClient is null) return;
             try
             {
-                var id = await this__orgScope.Await<string>(
+                var id = await orgScope.Await<string>(
                     ResolveSelectedCloudOrganizationIdAsync());
                 var email = SelectedGenericId.Email;
                 // This only marks the governance record deleted. Unlike choosing Deleted in the
                 // editor, it does not touch the Workspace account.
-                await this__orgScope.Await(_organizationLicensingClient.DeleteGenericIdAsync(id, email));
+                await orgScope.Await(_organizationLicensingClient.DeleteGenericIdAsync(id, email));
                 NotificationService.ShowSuccess("Generic ID marked deleted", $"Governance history for {email} was retained.");
                 SelectedGenericId = null;
                 IsGenericIdEditorOpen = false;
-                await this__orgScope.Await(RefreshGenericIdsAsync());
+                await orgScope.Await(RefreshGenericIdsAsync());
             }
             catch (Exception ex) when (!(ex is WorkspaceAdminTools.Services.Organizations.StaleOrganizationViewException))
             {
@@ -412,15 +412,15 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
     [RelayCommand]
     public async Task RefreshFreelancersAsync()
     {
-        var this__orgScope =
+        var orgScope =
             BeginOrganizationViewOperation();
         try
         {
-            this__orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
             if (WorkspaceAdminTools.Services.Demo.DemoModeRuntime.IsActive)
 
             {
-                await this__orgScope.Await(
+                await orgScope.Await(
                     DemoRefreshFreelancersAsync());
                 return;
             }
@@ -437,27 +437,27 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
             try
             {
                 IsAccountGovernanceBusy = true;
-                var id = await this__orgScope.Await<string>(
+                var id = await orgScope.Await<string>(
                     ResolveSelectedCloudOrganizationIdAsync());
                 // Suggestions are loaded before the freelancer rows, so each row's group display
                 // name can be resolved as it is added.
-                await this__orgScope.Await(RefreshAccountGovernanceSuggestionsAsync());
+                await orgScope.Await(RefreshAccountGovernanceSuggestionsAsync());
                 // The list is cleared only after the organization id resolves. A failure before
                 // that point leaves the previous rows visible.
                 Freelancers.Clear();
-                foreach (var freelancer in await this__orgScope.Await(
+                foreach (var freelancer in await orgScope.Await(
                     _organizationLicensingClient.GetFreelancersAsync(id)))
                 {
                     freelancer.ManagementGroupDisplayName =
                         ManagementGroupEditorValue(freelancer.ManagementGroupId);
                     Freelancers.Add(freelancer);
                 }
-                var settings = await this__orgScope.Await(
+                var settings = await orgScope.Await(
                     _organizationLicensingClient.GetAccountGovernanceSettingsAsync(id));
                 // The stored PMO list is shown joined with ", ", which SavePmoAsync splits again.
                 PmoEmails = string.Join(", ", settings.PmoEmails);
                 LifecycleReminderPreview.Clear();
-                foreach (var reminder in await this__orgScope.Await(
+                foreach (var reminder in await orgScope.Await(
                     _organizationLicensingClient.GetLifecycleReminderPreviewAsync(id)))
                     LifecycleReminderPreview.Add(reminder);
                 FreelancerPageStatus = $"Loaded {Freelancers.Count:N0} Freelancers.";
@@ -469,7 +469,7 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
             }
             finally
             {
-                if (this__orgScope.IsCurrent) IsAccountGovernanceBusy = false;
+                if (orgScope.IsCurrent) IsAccountGovernanceBusy = false;
             }
         }
 
@@ -482,18 +482,18 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
     [RelayCommand]
     public async Task SaveFreelancerAsync()
     {
-        var this__orgScope =
+        var orgScope =
             BeginOrganizationViewOperation();
         try
         {
-            this__orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
             if (!CanChangeFreelancers) return;
             if (WorkspaceAdminTools.Services.Demo.DemoModeRuntime.IsActive)
 
             {
                 try
                 {
-                    await this__orgScope.Await(
+                    await orgScope.Await(
                         DemoSaveFreelancerAsync());
                     return;
                 }
@@ -526,12 +526,12 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
             try
             {
                 IsAccountGovernanceBusy = true;
-                var id = await this__orgScope.Await<string>(
+                var id = await orgScope.Await<string>(
                     ResolveSelectedCloudOrganizationIdAsync());
                 var accountEmail = FreelancerEmail.Trim();
                 var oldManagementGroupId = SelectedFreelancer?.ManagementGroupId ?? "";
                 var newManagementGroupId = ResolveManagementGroupId(FreelancerManagementGroup);
-                await this__orgScope.Await(
+                await orgScope.Await(
                     _organizationLicensingClient.UpsertFreelancerAsync(id, new()
                     {
                         Email = accountEmail,
@@ -544,7 +544,7 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
                         Status = FreelancerStatus,
                         Notes = FreelancerNotes,
                     }));
-                await this__orgScope.Await(SyncAccountManagementGroupMembershipAsync(
+                await orgScope.Await(SyncAccountManagementGroupMembershipAsync(
                     id,
                     accountEmail,
                     oldManagementGroupId,
@@ -555,7 +555,7 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
                 ClearFreelancerEditor();
                 // The freelancer list is reloaded through the public command, which starts its own
                 // scope and reloads the PMO contacts and reminders as well.
-                await this__orgScope.Await(RefreshFreelancersAsync());
+                await orgScope.Await(RefreshFreelancersAsync());
             }
             catch (Exception ex) when (!(ex is WorkspaceAdminTools.Services.Organizations.StaleOrganizationViewException))
             {
@@ -564,7 +564,7 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
             }
             finally
             {
-                if (this__orgScope.IsCurrent) IsAccountGovernanceBusy = false;
+                if (orgScope.IsCurrent) IsAccountGovernanceBusy = false;
             }
         }
 
@@ -577,18 +577,18 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
     [RelayCommand]
     private async Task RequestFreelancerEarlyReviewAsync()
     {
-        var this__orgScope =
+        var orgScope =
             BeginOrganizationViewOperation();
         try
         {
-            this__orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
             if (!CanChangeFreelancers) return;
             if (WorkspaceAdminTools.Services.Demo.DemoModeRuntime.IsActive)
 
             {
                 try
                 {
-                    await this__orgScope.Await(
+                    await orgScope.Await(
                         DemoRequestFreelancerReviewAsync());
                     return;
                 }
@@ -611,14 +611,14 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
             try
             {
                 IsAccountGovernanceBusy = true;
-                var id = await this__orgScope.Await<string>(
+                var id = await orgScope.Await<string>(
                     ResolveSelectedCloudOrganizationIdAsync());
                 // Every stored field is copied from the loaded row and only Status is overridden.
                 // Any field left out of this object would be sent without its value. Targets are
                 // written one at a time, so a failure part way leaves the earlier ones already
                 // marked Review Due.
                 foreach (var target in targets)
-                    await this__orgScope.Await(_organizationLicensingClient.UpsertFreelancerAsync(id, new CloudFreelancerGovernance
+                    await orgScope.Await(_organizationLicensingClient.UpsertFreelancerAsync(id, new CloudFreelancerGovernance
                     {
                         WatId = target.WatId,
                         Email = target.Email,
@@ -633,7 +633,7 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
                         Notes = target.Notes,
                     }));
                 NotificationService.ShowSuccess("Early review requested", $"{targets.Length:N0} Freelancer(s) marked Review Due.");
-                await this__orgScope.Await(RefreshFreelancersAsync());
+                await orgScope.Await(RefreshFreelancersAsync());
             }
             catch (Exception ex) when (!(ex is WorkspaceAdminTools.Services.Organizations.StaleOrganizationViewException))
             {
@@ -641,7 +641,7 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
             }
             finally
             {
-                if (this__orgScope.IsCurrent) IsAccountGovernanceBusy = false;
+                if (orgScope.IsCurrent) IsAccountGovernanceBusy = false;
             }
         }
 
@@ -654,18 +654,18 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
     [RelayCommand]
     private async Task SavePmoAsync()
     {
-        var this__orgScope =
+        var orgScope =
             BeginOrganizationViewOperation();
         try
         {
-            this__orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
             if (!CanChangeFreelancers) return;
             if (WorkspaceAdminTools.Services.Demo.DemoModeRuntime.IsActive)
 
             {
                 try
                 {
-                    await this__orgScope.Await(
+                    await orgScope.Await(
                         DemoSavePmoAsync());
                     return;
                 }
@@ -678,7 +678,7 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
             if (SelectedOrganization is null || _organizationLicensingClient is null) return;
             try
             {
-                var id = await this__orgScope.Await<string>(
+                var id = await orgScope.Await<string>(
                     ResolveSelectedCloudOrganizationIdAsync());
                 var values = (PmoEmails ?? "")
                     .Split([',', ';', '\n', '\r'], StringSplitOptions.RemoveEmptyEntries)
@@ -686,7 +686,7 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
                     .Where(x => x.Length > 0)
                     .Distinct(StringComparer.OrdinalIgnoreCase)
                     .ToList();
-                await this__orgScope.Await(_organizationLicensingClient.UpdateAccountGovernanceSettingsAsync(
+                await orgScope.Await(_organizationLicensingClient.UpdateAccountGovernanceSettingsAsync(
                     id,
                     new CloudAccountGovernanceSettings { PmoEmails = values }));
                 NotificationService.ShowSuccess("PMO contacts saved", $"{values.Count} recipient(s)");
@@ -706,18 +706,18 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
     [RelayCommand]
     private async Task DeleteFreelancerAsync()
     {
-        var this__orgScope =
+        var orgScope =
             BeginOrganizationViewOperation();
         try
         {
-            this__orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
             if (!CanChangeFreelancers) return;
             if (WorkspaceAdminTools.Services.Demo.DemoModeRuntime.IsActive)
 
             {
                 try
                 {
-                    await this__orgScope.Await(
+                    await orgScope.Await(
                         DemoDeleteFreelancerAsync());
                     return;
                 }
@@ -730,16 +730,16 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
             if (SelectedFreelancer is null || _organizationLicensingClient is null) return;
             try
             {
-                var id = await this__orgScope.Await<string>(
+                var id = await orgScope.Await<string>(
                     ResolveSelectedCloudOrganizationIdAsync());
                 var email = SelectedFreelancer.Email;
                 // This only marks the governance record deleted and does not touch the Workspace
                 // account.
-                await this__orgScope.Await(_organizationLicensingClient.DeleteFreelancerAsync(id, email));
+                await orgScope.Await(_organizationLicensingClient.DeleteFreelancerAsync(id, email));
                 NotificationService.ShowSuccess("Freelancer marked deleted", $"Governance history for {email} was retained.");
                 SelectedFreelancer = null;
                 IsFreelancerEditorOpen = false;
-                await this__orgScope.Await(RefreshFreelancersAsync());
+                await orgScope.Await(RefreshFreelancersAsync());
             }
             catch (Exception ex) when (!(ex is WorkspaceAdminTools.Services.Organizations.StaleOrganizationViewException))
             {

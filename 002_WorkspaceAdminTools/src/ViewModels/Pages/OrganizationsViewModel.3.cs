@@ -81,25 +81,25 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
     [RelayCommand]
     public async Task RefreshAccountActionCenterAsync()
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-        __orgScope.ThrowIfStale();
+        orgScope.ThrowIfStale();
         if (DemoModeRuntime.IsActive)
         {
             DemoRefreshActionCenter();
-            await __orgScope.Await(Task.CompletedTask);
+            await orgScope.Await(Task.CompletedTask);
             return;
         }
         if (SelectedOrganization is null || _organizationLicensingClient is null) return;
         try
         {
             IsAccountGovernanceBusy = true;
-            var organizationId = await __orgScope.Await(ResolveSelectedCloudOrganizationIdAsync());
+            var organizationId = await orgScope.Await(ResolveSelectedCloudOrganizationIdAsync());
             // Delegation review actions load before the action center items, and a failure here
             // skips the rest of the refresh.
-            await __orgScope.Await(RefreshDelegationReviewActionsAsync(organizationId));
-            var actionItems = await __orgScope.Await(_organizationLicensingClient.GetAccountActionCenterAsync(organizationId));
+            await orgScope.Await(RefreshDelegationReviewActionsAsync(organizationId));
+            var actionItems = await orgScope.Await(_organizationLicensingClient.GetAccountActionCenterAsync(organizationId));
             AccountActionItems.Clear();
             foreach (var item in actionItems) AccountActionItems.Add(item);
             // The counts and filtered views are computed from AccountActionItems, so they are
@@ -107,7 +107,7 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
             OnPropertyChanged(nameof(NeedsActionItems)); OnPropertyChanged(nameof(UpcomingActionItems));
             OnPropertyChanged(nameof(NeedsActionCount)); OnPropertyChanged(nameof(UpcomingActionCount));
             OnPropertyChanged(nameof(PendingDeactivationCount)); OnPropertyChanged(nameof(DueSoonAccountCount)); OnPropertyChanged(nameof(ReviewDueAccountCount));
-            var automationRequests = await __orgScope.Await(_organizationLicensingClient.GetCoreAutomationRequestsAsync(organizationId));
+            var automationRequests = await orgScope.Await(_organizationLicensingClient.GetCoreAutomationRequestsAsync(organizationId));
             CoreAutomationApprovals.Clear();
             // Pending approvals are listed soonest first by effective time, and requested time is
             // used when no effective time is set.
@@ -130,7 +130,7 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
         {
             NotificationService.ShowError("Action Center could not be refreshed", exception.Message);
         }
-        finally { if (__orgScope.IsCurrent) { IsAccountGovernanceBusy = false; } }
+        finally { if (orgScope.IsCurrent) { IsAccountGovernanceBusy = false; } }
         }
         catch (StaleOrganizationViewException) { /* A newer organization or tenant view owns this result. */ }
     }
@@ -246,17 +246,17 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
     [RelayCommand]
     private async Task RetrySelectedManagementGroupSync()
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-        __orgScope.ThrowIfStale();
+        orgScope.ThrowIfStale();
         if (SelectedOrganizationalUnit is null) { OuStatus = "Select a Management Group to retry."; return; }
         if (_cloudOrganizations is not WorkspaceAuditApiClient client) { OuStatus = "WAT cloud services are unavailable."; return; }
         // The success message is set before the reload, so a failed reload replaces it with the
         // retry failure text even though the retry itself was sent.
-        try { IsOuBusy = true; var organizationId = await __orgScope.Await(ResolveSelectedCloudOrganizationIdAsync()); await __orgScope.Await(client.RetryManagementGroupGoogleOperationsAsync(organizationId, SelectedOrganizationalUnit.ManagementGroupId)); OuStatus = "Failed Google membership operations were returned to the WAT execution queue."; await __orgScope.Await(RefreshOrganizationalUnitsAsync()); }
+        try { IsOuBusy = true; var organizationId = await orgScope.Await(ResolveSelectedCloudOrganizationIdAsync()); await orgScope.Await(client.RetryManagementGroupGoogleOperationsAsync(organizationId, SelectedOrganizationalUnit.ManagementGroupId)); OuStatus = "Failed Google membership operations were returned to the WAT execution queue."; await orgScope.Await(RefreshOrganizationalUnitsAsync()); }
         catch (Exception exception) when (exception is not StaleOrganizationViewException) { OuStatus = "Retry failed: " + exception.Message; }
-        finally { if (__orgScope.IsCurrent) { IsOuBusy = false; } }
+        finally { if (orgScope.IsCurrent) { IsOuBusy = false; } }
         }
         catch (StaleOrganizationViewException) { /* A newer organization or tenant view owns this result. */ }
     }
@@ -280,10 +280,10 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
     [RelayCommand]
     private async Task SyncUsersToCore()
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-        __orgScope.ThrowIfStale();
+        orgScope.ThrowIfStale();
         // This guard stops a second publish from starting while one is still running.
         if (IsBusy)
             return;
@@ -307,7 +307,7 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
 		{
             IsBusy = true;
         StatusText = $"Loading {selected.DisplayName} users for directory publication…";
-        var cloudOrganizations = await __orgScope.Await(client.GetOrganizationsAsync());
+        var cloudOrganizations = await orgScope.Await(client.GetOrganizationsAsync());
         // Domains are compared case-insensitively after trimming whitespace and a leading '@', so
         // "@Example.com " matches "example.com".
         var cloudOrganization = cloudOrganizations.FirstOrDefault(
@@ -322,8 +322,8 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
             throw new InvalidOperationException("The selected local organization is not available in the WAT cloud session.");
         }
         var userAdminService = new UserAdminService();
-        var users = await __orgScope.Await(userAdminService.GetUsersAsync(selected, requiredPermission: OrganizationPermission.ManageOrganization));
-        var result = await __orgScope.Await(client.SyncCoreDirectoryUsersAsync(
+        var users = await orgScope.Await(userAdminService.GetUsersAsync(selected, requiredPermission: OrganizationPermission.ManageOrganization));
+        var result = await orgScope.Await(client.SyncCoreDirectoryUsersAsync(
             cloudOrganization.OrganizationId,
             users));
 
@@ -345,7 +345,7 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
         }
         finally
         {
-            if (__orgScope.IsCurrent) { IsBusy = false; }
+            if (orgScope.IsCurrent) { IsBusy = false; }
         }
         }
         catch (StaleOrganizationViewException) { /* A newer organization or tenant view owns this result. */ }

@@ -36,10 +36,10 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
         // moves on, ThrowIfStale and Await raise StaleOrganizationViewException, and the catch
         // below swallows it, so results meant for an outdated view are dropped instead of being
         // applied.
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-            __orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
             var organization = SelectedOrganization ?? throw new InvalidOperationException("Select an organization first.");
 
             if (!_isCloudOwner(organization))
@@ -56,7 +56,7 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
                     "Cloud organization services are unavailable.");
             }
 
-            var organizations = await __orgScope.Await(client.GetOrganizationsAsync(cancellationToken));
+            var organizations = await orgScope.Await(client.GetOrganizationsAsync(cancellationToken));
             // Domains match after trimming whitespace and a leading '@', ignoring case. For
             // example, " @Example.com" matches "example.com". The first match wins.
             var cloudOrganization =
@@ -77,7 +77,7 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
                     "The selected organization is not available in the cloud session.");
             }
 
-            return await __orgScope.Await(client.RepairOrganizationProvisioningAsync(
+            return await orgScope.Await(client.RepairOrganizationProvisioningAsync(
                 cloudOrganization.OrganizationId,
                 cancellationToken));
         }
@@ -91,10 +91,10 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
 
     public async Task ConfigureOrganizationAsync(OrganizationProfile organization)
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-            __orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
             ArgumentNullException.ThrowIfNull(organization);
             // In demo isolation the domain must pass the demo gate, and the cloud is never contacted.
             // An existing profile is matched by id or by exact domain, without trimming.
@@ -117,7 +117,7 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
                 await RefreshAsync();
                 return;
             }
-            var document = await __orgScope.Await(_organizationService.LoadAsync());
+            var document = await orgScope.Await(_organizationService.LoadAsync());
 
             // An existing profile matches on either domain or name, compared trimmed and ignoring
             // case. A match on either one turns this call into an update of the first match.
@@ -129,7 +129,7 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
             {
                 // With no existing profile this becomes an add, which runs its own validation and
                 // cloud checks.
-                await __orgScope.Await(AddOrganizationAsync(organization));
+                await orgScope.Await(AddOrganizationAsync(organization));
                 return;
             }
 
@@ -147,7 +147,7 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
             if (_cloudOrganizations is not null)
             {
                 var cloudOrganizations =
-                    await __orgScope.Await(_cloudOrganizations
+                    await orgScope.Await(_cloudOrganizations
                         .GetOrganizationsAsync());
 
                 var available =
@@ -169,11 +169,11 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
                 // local save.
                 if (_refreshCloudSession is not null)
                 {
-                    await __orgScope.Await(_refreshCloudSession());
+                    await orgScope.Await(_refreshCloudSession());
                 }
             }
-            await __orgScope.Await(_organizationService.UpdateAsync(organization));
-            await __orgScope.Await(RefreshAsync());
+            await orgScope.Await(_organizationService.UpdateAsync(organization));
+            await orgScope.Await(RefreshAsync());
         }
         catch (StaleOrganizationViewException)
         {
@@ -199,10 +199,10 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
     public async Task AddOrganizationAsync(
         OrganizationProfile organization)
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-            __orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
             ArgumentNullException.ThrowIfNull(organization);
             if (DemoIsolationGate.IsActive)
             {
@@ -214,7 +214,7 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
                 return;
             }
 
-            await __orgScope.Await(
+            await orgScope.Await(
                 _organizationService
                     .ValidateAddAsync(
                         organization));
@@ -223,7 +223,7 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
             if (_cloudOrganizations is not null)
             {
                 var cloudOrganizations =
-                    await __orgScope.Await(_cloudOrganizations.GetOrganizationsAsync());
+                    await orgScope.Await(_cloudOrganizations.GetOrganizationsAsync());
 
                 var available =
                     cloudOrganizations.Any(item =>
@@ -239,7 +239,7 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
                     // keeps a stale-view exception from being wrapped as a recovery error.
                     try
                     {
-                        await __orgScope.Await(
+                        await orgScope.Await(
                             _cloudOrganizations.CreateOrganizationAsync(
                                 organization.DisplayName,
                                 organization.Domain));
@@ -259,14 +259,14 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
 
                 if (_refreshCloudSession is not null)
                 {
-                    await __orgScope.Await(_refreshCloudSession());
+                    await orgScope.Await(_refreshCloudSession());
                 }
             }
 
             // The local profile is added only after the cloud organization exists or was created.
             // A cloud failure therefore leaves no local entry behind.
-            await __orgScope.Await(_organizationService.AddAsync(organization));
-            await __orgScope.Await(RefreshAsync());
+            await orgScope.Await(_organizationService.AddAsync(organization));
+            await orgScope.Await(RefreshAsync());
         }
         catch (StaleOrganizationViewException)
         {
@@ -334,17 +334,17 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
 
     private async Task RefreshGovernanceAfterOrganizationSelectionAsync()
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
             // Give a governance load that is already running a short time to finish
             // before loading the current section.
-            __orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
             // Waits at most 40 × 50 ms = 2 s for an earlier governance load. After that it loads
             // anyway.
             for (var attempt = 0; attempt < 40 && IsGovernanceSectionLoading; attempt++)
             {
-                await __orgScope.Await(Task.Delay(50));
+                await orgScope.Await(Task.Delay(50));
             }
 
             // Only the generic IDs and freelancers sections depend on the selected organization
@@ -352,7 +352,7 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
             if (SelectedOrganization is not null &&
                 (IsGenericIdsSection || IsFreelancersSection))
             {
-                await __orgScope.Await(LoadCurrentGovernanceSectionAsync());
+                await orgScope.Await(LoadCurrentGovernanceSectionAsync());
             }
         }
         catch (StaleOrganizationViewException)
@@ -409,10 +409,10 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
     [RelayCommand]
     private async Task ToggleSelectedOrganization()
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-            __orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
             if (SelectedOrganization is null)
             {
                 StatusText = "Select an organization first.";
@@ -429,7 +429,7 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
             if (_cloudOrganizations is not null &&
                 _isCloudOwner(SelectedOrganization))
             {
-                await __orgScope.Await(
+                await orgScope.Await(
                     SetOrganizationDisabledForAllAsync(
                         SelectedOrganization,
                         !SelectedOrganization.DisabledForAll,
@@ -439,12 +439,12 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
             }
 
             updated.IsEnabled = !updated.IsEnabled;
-            await __orgScope.Await(_organizationService.UpdateAsync(updated));
-            await __orgScope.Await(_history.RecordAsync(updated.IsEnabled ?
+            await orgScope.Await(_organizationService.UpdateAsync(updated));
+            await orgScope.Await(_history.RecordAsync(updated.IsEnabled ?
                     "Enable Organization Configuration" :
                     "Disable Organization Configuration",
                 updated, updated.Domain, null, LocalConfigurationResult()));
-            await __orgScope.Await(RefreshAsync());
+            await orgScope.Await(RefreshAsync());
 
             // RefreshAsync rebuilds Organizations, so the selection is found again by Id to point
             // at the new instance.
@@ -473,17 +473,17 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
     [RelayCommand]
     private async Task SetSelectedAsDefaultSource()
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-            __orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
             if (SelectedOrganization is null)
             {
                 StatusText = "Select an organization first.";
                 return;
             }
 
-            var document = await __orgScope.Await(_organizationService.LoadAsync());
+            var document = await orgScope.Await(_organizationService.LoadAsync());
             Guid defaultDestinationId;
             // A missing or unparsable stored destination becomes Guid.Empty. If it is empty or
             // equals the new source, the first other enabled organization is used instead, so
@@ -506,10 +506,10 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
                 destinationId = alternate.Id;
             }
 
-            await __orgScope.Await(_organizationService.SetDefaultsAsync(SelectedOrganization.Id, destinationId));
-            await __orgScope.Await(_history.RecordAsync("Set Default Source Organization",
+            await orgScope.Await(_organizationService.SetDefaultsAsync(SelectedOrganization.Id, destinationId));
+            await orgScope.Await(_history.RecordAsync("Set Default Source Organization",
                 SelectedOrganization, SelectedOrganization.Domain, null, LocalConfigurationResult()));
-            await __orgScope.Await(RefreshDefaultSelectionStateAsync());
+            await orgScope.Await(RefreshDefaultSelectionStateAsync());
             StatusText = $"{SelectedOrganization.DisplayName} is now the default source organization.";
         }
         catch (StaleOrganizationViewException)
@@ -520,17 +520,17 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
     [RelayCommand]
     private async Task SetSelectedAsDefaultDestination()
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-            __orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
             if (SelectedOrganization is null)
             {
                 StatusText = "Select an organization first.";
                 return;
             }
 
-            var document = await __orgScope.Await(_organizationService.LoadAsync());
+            var document = await orgScope.Await(_organizationService.LoadAsync());
             Guid defaultSourceId;
             // This mirrors the source case: an unusable or identical stored source is replaced by
             // the first other enabled organization.
@@ -551,10 +551,10 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
                 sourceId = alternate.Id;
             }
 
-            await __orgScope.Await(_organizationService.SetDefaultsAsync(sourceId, SelectedOrganization.Id));
-            await __orgScope.Await(_history.RecordAsync("Set Default Destination Organization",
+            await orgScope.Await(_organizationService.SetDefaultsAsync(sourceId, SelectedOrganization.Id));
+            await orgScope.Await(_history.RecordAsync("Set Default Destination Organization",
                 SelectedOrganization, SelectedOrganization.Domain, null, LocalConfigurationResult()));
-            await __orgScope.Await(RefreshDefaultSelectionStateAsync());
+            await orgScope.Await(RefreshDefaultSelectionStateAsync());
             StatusText = $"{SelectedOrganization.DisplayName} is now the default destination organization.";
         }
         catch (StaleOrganizationViewException)
@@ -565,15 +565,15 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
     public async Task<bool> TestOrganizationAsync(
         OrganizationProfile organization)
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-            __orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
             ArgumentNullException.ThrowIfNull(organization);
             // Testing works on the selection, so the organization passed in becomes selected as a
             // side effect.
             SelectedOrganization = organization;
-            await __orgScope.Await(TestSelectedOrganization());
+            await orgScope.Await(TestSelectedOrganization());
 
             // Success is read from the status text. It counts only if the text is "Connected" or
             // starts with "Passed", ignoring case.
@@ -606,10 +606,10 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
     [RelayCommand]
     private async Task TestSelectedOrganization()
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-            __orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
         var organization = SelectedOrganization;
         if (organization is null)
         {
@@ -690,14 +690,14 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
 
             // The null-forgiving operator assumes a diagnostics service was supplied whenever a
             // connector reports that it supports testing.
-            var diagnostics = await __orgScope.Await(_diagnosticsService!.RunAsync(
+            var diagnostics = await orgScope.Await(_diagnosticsService!.RunAsync(
                 organization,
                 (message, result) => Dispatcher.UIThread.Post(GuardOrganizationCallback(() =>
                 {
                     // Progress from a superseded scope is ignored. Stored progress is still
                     // updated when another organization is selected. Only the visible fields wait
                     // until it is selected again.
-                    if (!__orgScope.IsCurrent)
+                    if (!orgScope.IsCurrent)
                     {
                         return;
                     }
@@ -712,7 +712,7 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
 
             // Final results replace the visible rows only if this organization is still selected.
             // The stored state below is saved either way.
-            await __orgScope.Await(Dispatcher.UIThread.InvokeAsync(GuardOrganizationCallback(() =>
+            await orgScope.Await(Dispatcher.UIThread.InvokeAsync(GuardOrganizationCallback(() =>
             {
                 if (SelectedOrganization?.Id != organization.Id)
                 {
@@ -768,7 +768,7 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
         {
             // The flag is cleared only while this scope is current, because a newer operation may
             // own it.
-            if (__orgScope.IsCurrent)
+            if (orgScope.IsCurrent)
             {
                 IsTestingConnection = false;
             }

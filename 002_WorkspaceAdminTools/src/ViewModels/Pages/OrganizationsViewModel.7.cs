@@ -20,12 +20,12 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
 {
     private async Task DemoSaveFreelancerAsync()
     {
-        OrganizationViewOperation __orgScope = BeginOrganizationViewOperation();
+        OrganizationViewOperation orgScope = BeginOrganizationViewOperation();
         try
         {
             // A superseded operation throws here, and the outer catch swallows it, so an older
             // request exits without touching the current view.
-            __orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
         DemoModeRuntime.EnsureOrganizationWriteAllowed();
         // All three required values are checked before any demo state is touched, so a rejected
         // save leaves DemoState unchanged.
@@ -54,16 +54,16 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
         SelectedFreelancer = null;
         ClearFreelancerEditor();
         NotificationService.ShowSuccess("Freelancer saved", entry.Email + " (simulated)");
-        await __orgScope.Await(DemoRefreshFreelancersAsync());
+        await orgScope.Await(DemoRefreshFreelancersAsync());
         }
         catch (WorkspaceAdminTools.Services.Organizations.StaleOrganizationViewException) { }
     }
     private async Task DemoDeleteFreelancerAsync()
     {
-        OrganizationViewOperation __orgScope = BeginOrganizationViewOperation();
+        OrganizationViewOperation orgScope = BeginOrganizationViewOperation();
         try
         {
-            __orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
         DemoModeRuntime.EnsureOrganizationWriteAllowed();
         // With nothing selected, the delete does nothing and shows no message.
         if (SelectedFreelancer is null) return;
@@ -74,7 +74,7 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
         foreach (var group in DemoState.ManagementGroups) group.MemberEmails.RemoveAll(x => string.Equals(x, email, StringComparison.OrdinalIgnoreCase));
         SelectedFreelancer = null;
         NotificationService.ShowSuccess("Freelancer removed", "Simulated only.");
-        await __orgScope.Await(DemoRefreshFreelancersAsync());
+        await orgScope.Await(DemoRefreshFreelancersAsync());
         }
         catch (WorkspaceAdminTools.Services.Organizations.StaleOrganizationViewException) { }
     }
@@ -183,13 +183,13 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
     [RelayCommand]
     public async Task RefreshOrganizationalUnitsAsync()
     {
-        OrganizationViewOperation __orgScope = BeginOrganizationViewOperation();
+        OrganizationViewOperation orgScope = BeginOrganizationViewOperation();
         try
         {
-            __orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
         if (DemoModeRuntime.IsActive)
         {
-            await __orgScope.Await(DemoRefreshManagementGroupsAsync());
+            await orgScope.Await(DemoRefreshManagementGroupsAsync());
             return;
         }
         if (SelectedOrganization is null) { OuStatus = "Management Groups could not be loaded: Select an organization first."; return; }
@@ -197,9 +197,9 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
         // The full result goes into _allManagementGroups first, and DecorateManagementGroups
         // rebuilds the bound collection from it once the names are set, so no row is built
         // before its name. Both are cleared first, so a repeated load never duplicates rows.
-        try { IsOuBusy = true; OuStatus = "Loading Management Groups…"; var organizationId = await __orgScope.Await(ResolveSelectedCloudOrganizationIdAsync()); var items = await __orgScope.Await(_organizationLicensingClient.GetOrganizationalUnitGovernanceAsync(organizationId)); _allManagementGroups.Clear(); _allManagementGroups.AddRange(items); OrganizationalUnits.Clear(); DecorateManagementGroups(); OuStatus = $"Loaded {OrganizationalUnits.Count:N0} Management Groups."; }
+        try { IsOuBusy = true; OuStatus = "Loading Management Groups…"; var organizationId = await orgScope.Await(ResolveSelectedCloudOrganizationIdAsync()); var items = await orgScope.Await(_organizationLicensingClient.GetOrganizationalUnitGovernanceAsync(organizationId)); _allManagementGroups.Clear(); _allManagementGroups.AddRange(items); OrganizationalUnits.Clear(); DecorateManagementGroups(); OuStatus = $"Loaded {OrganizationalUnits.Count:N0} Management Groups."; }
         catch (Exception error) when (error is not WorkspaceAdminTools.Services.Organizations.StaleOrganizationViewException) { OuStatus = "Management Groups could not be loaded: " + error.Message; }
-        finally { if (__orgScope.IsCurrent) { IsOuBusy = false; OnPropertyChanged(nameof(CanEditOuGovernance)); } }
+        finally { if (orgScope.IsCurrent) { IsOuBusy = false; OnPropertyChanged(nameof(CanEditOuGovernance)); } }
         }
         catch (WorkspaceAdminTools.Services.Organizations.StaleOrganizationViewException) { }
     }
@@ -207,17 +207,17 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
     [RelayCommand]
     public async Task SaveOrganizationalUnitAsync()
     {
-        OrganizationViewOperation __orgScope = BeginOrganizationViewOperation();
+        OrganizationViewOperation orgScope = BeginOrganizationViewOperation();
         try
         {
-            __orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
         // Prevents a second save from starting while a load or save still holds the busy flag.
         if (IsOuBusy) return;
         if (DemoModeRuntime.IsActive)
         {
-            try { IsOuBusy = true; await __orgScope.Await(DemoSaveManagementGroupAsync()); }
+            try { IsOuBusy = true; await orgScope.Await(DemoSaveManagementGroupAsync()); }
             catch (Exception error) when (error is not WorkspaceAdminTools.Services.Organizations.StaleOrganizationViewException) { OuStatus = "Management Group could not be saved: " + error.Message; NotificationService.ShowError("Management Group could not be saved", error.Message); }
-            finally { if (__orgScope.IsCurrent) { IsOuBusy = false; OnPropertyChanged(nameof(CanEditOuGovernance)); } }
+            finally { if (orgScope.IsCurrent) { IsOuBusy = false; OnPropertyChanged(nameof(CanEditOuGovernance)); } }
             return;
         }
         if (SelectedOrganization is null) { OuStatus = "Management Group was not saved: Select an organization first."; NotificationService.ShowError("Management Group not saved", OuStatus); return; }
@@ -231,7 +231,7 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
         try
         {
             IsOuBusy = true; OuStatus = "Validating Management Group...";
-            var id = await __orgScope.Await(ResolveSelectedCloudOrganizationIdAsync());
+            var id = await orgScope.Await(ResolveSelectedCloudOrganizationIdAsync());
             var memberEmails = ParseManagementGroupEmails(OuMemberEmails);
             // The parent is checked against the group's own id, or against no id for a new group.
             // This happens before the slower tenant user lookup.
@@ -243,7 +243,7 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
             if (memberEmails.Count > 0)
             {
                 OuStatus = $"Validating {memberEmails.Count:N0} Management Group member(s) against the selected tenant...";
-                var tenantUsers = await __orgScope.Await(_managementGroupUserAdminService.GetUsersAsync(SelectedOrganization, OrganizationPermission.ManageOrganization));
+                var tenantUsers = await orgScope.Await(_managementGroupUserAdminService.GetUsersAsync(SelectedOrganization, OrganizationPermission.ManageOrganization));
                 // Tenant users without an email are ignored. Matching is case-insensitive, so
                 // "Bob@X" satisfies "bob@x".
                 var knownEmails = tenantUsers.Select(x => (x.Email ?? "").Trim()).Where(x => x.Length > 0).ToHashSet(StringComparer.OrdinalIgnoreCase);
@@ -275,8 +275,8 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
                 DefaultGoogleGroupEmails = ParseManagementGroupEmails(OuGoogleGroupEmails),
                 CoreOrganizationUnitId = SelectedOrganizationalUnit?.CoreOrganizationUnitId ?? ""
             };
-            await __orgScope.Await(_organizationLicensingClient.UpsertOrganizationalUnitGovernanceAsync(id, value));
-            await __orgScope.Await(RefreshOrganizationalUnitsAsync());
+            await orgScope.Await(_organizationLicensingClient.UpsertOrganizationalUnitGovernanceAsync(id, value));
+            await orgScope.Await(RefreshOrganizationalUnitsAsync());
             // A new group has no ManagementGroupId until the server assigns one, so the reload
             // also matches on path. The path is kept unchanged on rename, so it still identifies
             // the group that was just saved.
@@ -292,24 +292,24 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
             NotificationService.ShowSuccess("Management Group saved", displayName);
         }
         catch (Exception error) when (error is not WorkspaceAdminTools.Services.Organizations.StaleOrganizationViewException) { OuStatus = "Management Group could not be saved: " + error.Message; NotificationService.ShowError("Management Group could not be saved", error.Message); }
-        finally { if (__orgScope.IsCurrent) { IsOuBusy = false; OnPropertyChanged(nameof(CanEditOuGovernance)); } }
+        finally { if (orgScope.IsCurrent) { IsOuBusy = false; OnPropertyChanged(nameof(CanEditOuGovernance)); } }
         }
         catch (WorkspaceAdminTools.Services.Organizations.StaleOrganizationViewException) { }
     }
 
     public async Task ApplyManagementGroupMemberMovesAsync(IReadOnlyDictionary<string, List<string>> pendingMoves)
     {
-        OrganizationViewOperation __orgScope = BeginOrganizationViewOperation();
+        OrganizationViewOperation orgScope = BeginOrganizationViewOperation();
         try
         {
-            __orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
         if (DemoModeRuntime.IsActive)
         {
             // In demo mode an empty move set returns before any status or notification change.
             if (pendingMoves.Count == 0) return;
             // Demo failures are reported the same way as real ones, but IsOuBusy is never set on
             // this path.
-            try { await __orgScope.Await(DemoApplyManagementGroupMovesAsync(pendingMoves)); } catch (Exception error) when (error is not WorkspaceAdminTools.Services.Organizations.StaleOrganizationViewException) { OuStatus = "Management Group members could not be moved: " + error.Message; NotificationService.ShowError("Management Group members not moved", error.Message); }
+            try { await orgScope.Await(DemoApplyManagementGroupMovesAsync(pendingMoves)); } catch (Exception error) when (error is not WorkspaceAdminTools.Services.Organizations.StaleOrganizationViewException) { OuStatus = "Management Group members could not be moved: " + error.Message; NotificationService.ShowError("Management Group members not moved", error.Message); }
             return;
         }
         // Outside demo mode, missing prerequisites return silently, without a status message.
@@ -320,8 +320,8 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
         try
         {
             IsOuBusy = true; OuStatus = "Moving Management Group members...";
-            var organizationId = await __orgScope.Await(ResolveSelectedCloudOrganizationIdAsync());
-            var currentGroups = await __orgScope.Await(_organizationLicensingClient.GetOrganizationalUnitGovernanceAsync(organizationId));
+            var organizationId = await orgScope.Await(ResolveSelectedCloudOrganizationIdAsync());
+            var currentGroups = await orgScope.Await(_organizationLicensingClient.GetOrganizationalUnitGovernanceAsync(organizationId));
             var groups = currentGroups.ToList();
             var movedCount = 0;
             foreach (var move in pendingMoves)
@@ -345,13 +345,13 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
                 }
                 // The target is upserted once per move entry even when nothing was added. Groups
                 // saved before a later failure stay saved, because there is no rollback.
-                await __orgScope.Await(_organizationLicensingClient.UpsertOrganizationalUnitGovernanceAsync(organizationId, target));
+                await orgScope.Await(_organizationLicensingClient.UpsertOrganizationalUnitGovernanceAsync(organizationId, target));
             }
             NotificationService.ShowSuccess("Management Group members moved", $"Moved {movedCount:N0} member(s).");
-            await __orgScope.Await(RefreshOrganizationalUnitsAsync());
+            await orgScope.Await(RefreshOrganizationalUnitsAsync());
         }
         catch (Exception error) when (error is not WorkspaceAdminTools.Services.Organizations.StaleOrganizationViewException) { OuStatus = "Management Group members could not be moved: " + error.Message; NotificationService.ShowError("Management Group members not moved", error.Message); }
-        finally { if (__orgScope.IsCurrent) { IsOuBusy = false; OnPropertyChanged(nameof(CanEditOuGovernance)); } }
+        finally { if (orgScope.IsCurrent) { IsOuBusy = false; OnPropertyChanged(nameof(CanEditOuGovernance)); } }
         }
         catch (WorkspaceAdminTools.Services.Organizations.StaleOrganizationViewException) { }
     }

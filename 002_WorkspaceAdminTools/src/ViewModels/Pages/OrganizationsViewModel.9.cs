@@ -44,10 +44,10 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
         // that a selection change ends the operation with StaleOrganizationViewException, which
         // the outer catch swallows. Any state written after that would belong to a different
         // organization.
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-        __orgScope.ThrowIfStale();
+        orgScope.ThrowIfStale();
         // A second click while another notification operation is running is ignored rather than
         // queued.
         if (_cloudOrganizations is null || SelectedOrganization is null || IsNotificationManagementBusy)
@@ -58,13 +58,13 @@ return;
         try
         {
             IsNotificationManagementBusy = true;
-            var cloud = await __orgScope.Await(GetSelectedCloudOrganizationAsync());
+            var cloud = await orgScope.Await(GetSelectedCloudOrganizationAsync());
             if (cloud is null)
             {
                 throw new InvalidOperationException("The selected cloud organization could not be resolved.");
             }
 
-            var updated = await __orgScope.Await(_cloudOrganizations.VerifyNotificationSendAsAsync(
+            var updated = await orgScope.Await(_cloudOrganizations.VerifyNotificationSendAsAsync(
                 cloud.OrganizationId));
             ApplyNotificationDeliveryState(updated);
             NotificationManagementStatus = updated.NotificationLastTestResult;
@@ -81,7 +81,7 @@ return;
         {
             // The busy flag is cleared only while the view is current. A stale operation must not
             // unlock the commands of an operation started later for another organization.
-            if (__orgScope.IsCurrent)
+            if (orgScope.IsCurrent)
             {
             IsNotificationManagementBusy = false;
             NotifyNotificationCommandState();
@@ -109,10 +109,10 @@ return;
             return;
         }
 
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-        __orgScope.ThrowIfStale();
+        orgScope.ThrowIfStale();
         if (_cloudOrganizations == null) {
             return;
         }
@@ -134,13 +134,13 @@ return;
         {
             IsNotificationManagementBusy = true;
 
-            var cloud = await __orgScope.Await(GetSelectedCloudOrganizationAsync()
+            var cloud = await orgScope.Await(GetSelectedCloudOrganizationAsync()
 );
             if (cloud == null) {
                 throw new InvalidOperationException("The selected cloud organization could not be resolved.");
             }
 
-            var updated = await __orgScope.Await(_cloudOrganizations.UpdateNotificationEmailPreferenceAsync(
+            var updated = await orgScope.Await(_cloudOrganizations.UpdateNotificationEmailPreferenceAsync(
                 cloud.OrganizationId,
                 requestedValue));
 
@@ -158,14 +158,14 @@ return;
             NotificationManagementStatus = "Unable to update email notification preference: " + exception.Message;
             // After a failed update, the server state is reloaded so the toggle goes back to what
             // is actually stored instead of keeping the rejected value.
-            await __orgScope.Await(RefreshNotificationDeliveryAsync());
+            await orgScope.Await(RefreshNotificationDeliveryAsync());
         }
         finally
         {
             // Unlike the other two commands, this one does not raise the command-state
             // notifications here. The refresh in the failure path and
             // ApplyNotificationDeliveryState on success raise them instead.
-            if (__orgScope.IsCurrent)
+            if (orgScope.IsCurrent)
             {
             IsNotificationManagementBusy = false;
 }
@@ -221,10 +221,10 @@ return;
             await Task.CompletedTask;
             return;
         }
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-        __orgScope.ThrowIfStale();
+        orgScope.ThrowIfStale();
         if (_cloudOrganizations is null || SelectedOrganization is null || IsNotificationManagementBusy)
 {
 return;
@@ -233,13 +233,13 @@ return;
         try
         {
             IsNotificationManagementBusy = true;
-            var cloud = await __orgScope.Await(GetSelectedCloudOrganizationAsync());
+            var cloud = await orgScope.Await(GetSelectedCloudOrganizationAsync());
             if (cloud is null)
             {
                 throw new InvalidOperationException("The selected cloud organization could not be resolved.");
             }
 
-            var updated = await __orgScope.Await(_cloudOrganizations.TestNotificationDeliveryAsync(
+            var updated = await orgScope.Await(_cloudOrganizations.TestNotificationDeliveryAsync(
                 cloud.OrganizationId,
                 NotificationTestRecipient.Trim()));
             ApplyNotificationDeliveryState(updated);
@@ -255,7 +255,7 @@ return;
         }
         finally
         {
-            if (__orgScope.IsCurrent)
+            if (orgScope.IsCurrent)
             {
             IsNotificationManagementBusy = false;
             NotifyNotificationCommandState();
@@ -319,11 +319,11 @@ return;
 
     public async System.Threading.Tasks.Task RefreshNotificationEditorAsync()
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-        __orgScope.ThrowIfStale();
-        await __orgScope.Await(RefreshNotificationDeliveryAsync());
+        orgScope.ThrowIfStale();
+        await orgScope.Await(RefreshNotificationDeliveryAsync());
         }
         catch (StaleOrganizationViewException)
         {
@@ -333,11 +333,11 @@ return;
     [RelayCommand]
     private async Task RefreshNotificationGoogleStatusFromUiAsync()
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-        __orgScope.ThrowIfStale();
-        await __orgScope.Await(RefreshNotificationGoogleStatusAsync());
+        orgScope.ThrowIfStale();
+        await orgScope.Await(RefreshNotificationGoogleStatusAsync());
         }
         catch (StaleOrganizationViewException)
         {
@@ -346,11 +346,11 @@ return;
 
     public async System.Threading.Tasks.Task ConfigureNotificationAddressFromEditorAsync()
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-        __orgScope.ThrowIfStale();
-        await __orgScope.Await(ConfigureNotificationAddressAsync());
+        orgScope.ThrowIfStale();
+        await orgScope.Await(ConfigureNotificationAddressAsync());
         }
         catch (StaleOrganizationViewException)
         {
@@ -359,11 +359,11 @@ return;
 
     public async System.Threading.Tasks.Task SaveNotificationSendAsFromEditorAsync()
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-        __orgScope.ThrowIfStale();
-        await __orgScope.Await(SaveNotificationSendAsAsync());
+        orgScope.ThrowIfStale();
+        await orgScope.Await(SaveNotificationSendAsAsync());
         }
         catch (StaleOrganizationViewException)
         {
@@ -372,11 +372,11 @@ return;
 
     public async System.Threading.Tasks.Task VerifyNotificationSendAsFromEditorAsync()
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-        __orgScope.ThrowIfStale();
-        await __orgScope.Await(VerifyNotificationSendAsAsync());
+        orgScope.ThrowIfStale();
+        await orgScope.Await(VerifyNotificationSendAsAsync());
         }
         catch (StaleOrganizationViewException)
         {
@@ -385,11 +385,11 @@ return;
 
     public async System.Threading.Tasks.Task TestNotificationDeliveryFromEditorAsync()
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-        __orgScope.ThrowIfStale();
-        await __orgScope.Await(TestNotificationDeliveryAsync());
+        orgScope.ThrowIfStale();
+        await orgScope.Await(TestNotificationDeliveryAsync());
         }
         catch (StaleOrganizationViewException)
         {
@@ -398,19 +398,19 @@ return;
 
     public async System.Threading.Tasks.Task<IReadOnlyList<CloudNotificationTemplate>?> GetNotificationTemplatesForEditorAsync()
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-        __orgScope.ThrowIfStale();
+        orgScope.ThrowIfStale();
         if (_cloudOrganizations == null) {
             throw new InvalidOperationException("Cloud organization service is unavailable.");
         }
-        var cloud = await __orgScope.Await(GetSelectedCloudOrganizationAsync()
+        var cloud = await orgScope.Await(GetSelectedCloudOrganizationAsync()
         );
         if (cloud == null) {
             throw new InvalidOperationException("The selected cloud organization could not be resolved.");
         }
-        return await __orgScope.Await(_cloudOrganizations.GetNotificationTemplatesAsync(cloud.OrganizationId));
+        return await orgScope.Await(_cloudOrganizations.GetNotificationTemplatesAsync(cloud.OrganizationId));
         }
         catch (StaleOrganizationViewException)
         {
@@ -424,19 +424,19 @@ return;
     /// </summary>
     public async System.Threading.Tasks.Task<CloudNotificationTemplate?> SaveNotificationTemplateFromEditorAsync(string templateKey, string subject, string body)
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-        __orgScope.ThrowIfStale();
+        orgScope.ThrowIfStale();
         if (_cloudOrganizations == null) {
             throw new InvalidOperationException("Cloud organization service is unavailable.");
         }
-        var cloud = await __orgScope.Await(GetSelectedCloudOrganizationAsync()
+        var cloud = await orgScope.Await(GetSelectedCloudOrganizationAsync()
         );
         if (cloud == null) {
             throw new InvalidOperationException("The selected cloud organization could not be resolved.");
         }
-        return await __orgScope.Await(_cloudOrganizations.UpdateNotificationTemplateAsync(cloud.OrganizationId, templateKey, subject, body));
+        return await orgScope.Await(_cloudOrganizations.UpdateNotificationTemplateAsync(cloud.OrganizationId, templateKey, subject, body));
         }
         catch (StaleOrganizationViewException)
         {
@@ -446,19 +446,19 @@ return;
 
     public async System.Threading.Tasks.Task<CloudNotificationTemplateTestResult?> TestNotificationTemplateFromEditorAsync(string templateKey, string subject, string body)
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-        __orgScope.ThrowIfStale();
+        orgScope.ThrowIfStale();
         if (_cloudOrganizations == null) {
             throw new InvalidOperationException("Cloud organization service is unavailable.");
         }
-        var cloud = await __orgScope.Await(GetSelectedCloudOrganizationAsync()
+        var cloud = await orgScope.Await(GetSelectedCloudOrganizationAsync()
         );
         if (cloud == null) {
             throw new InvalidOperationException("The selected cloud organization could not be resolved.");
         }
-        return await __orgScope.Await(_cloudOrganizations.TestNotificationTemplateAsync(cloud.OrganizationId, templateKey, subject, body));
+        return await orgScope.Await(_cloudOrganizations.TestNotificationTemplateAsync(cloud.OrganizationId, templateKey, subject, body));
         }
         catch (StaleOrganizationViewException)
         {
@@ -468,19 +468,19 @@ return;
 
     public async System.Threading.Tasks.Task ResetNotificationTemplateFromEditorAsync(string templateKey)
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-        __orgScope.ThrowIfStale();
+        orgScope.ThrowIfStale();
         if (_cloudOrganizations == null) {
             throw new InvalidOperationException("Cloud organization service is unavailable.");
         }
-        var cloud = await __orgScope.Await(GetSelectedCloudOrganizationAsync()
+        var cloud = await orgScope.Await(GetSelectedCloudOrganizationAsync()
         );
         if (cloud == null) {
             throw new InvalidOperationException("The selected cloud organization could not be resolved.");
         }
-        await __orgScope.Await(_cloudOrganizations.ResetNotificationTemplateAsync(cloud.OrganizationId, templateKey));
+        await orgScope.Await(_cloudOrganizations.ResetNotificationTemplateAsync(cloud.OrganizationId, templateKey));
         }
         catch (StaleOrganizationViewException)
         {
@@ -489,10 +489,10 @@ return;
 
     public async System.Threading.Tasks.Task SaveNotificationRecipientsAsync(System.Collections.Generic.IEnumerable<string> recipients)
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-        __orgScope.ThrowIfStale();
+        orgScope.ThrowIfStale();
         if (_cloudOrganizations == null || SelectedOrganization is null)
         {
             return;
@@ -509,7 +509,7 @@ return;
 throw new InvalidOperationException("Add at least one notification recipient.");
 }
 
-        var cloud = await __orgScope.Await(GetSelectedCloudOrganizationAsync());
+        var cloud = await orgScope.Await(GetSelectedCloudOrganizationAsync());
         if (cloud == null)
 {
 throw new InvalidOperationException("The selected cloud organization could not be resolved.");
@@ -522,7 +522,7 @@ throw new InvalidOperationException("The selected cloud organization could not b
 throw new InvalidOperationException("Configure the notification Group or alias first.");
 }
 
-        var updated = await __orgScope.Await(_cloudOrganizations.UpdateNotificationConfigurationAsync(
+        var updated = await orgScope.Await(_cloudOrganizations.UpdateNotificationConfigurationAsync(
             cloud.OrganizationId,
             cloud.NotificationAddress,
             cloud.NotificationAddressType,
@@ -617,10 +617,10 @@ NotificationRecipients.Add(entry);
 
     public async System.Threading.Tasks.Task LoadCurrentGovernanceSectionAsync()
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-        __orgScope.ThrowIfStale();
+        orgScope.ThrowIfStale();
         // Re-entry while a load is running is dropped. The flag is reset in the finally block only
         // if the view is still current.
         if (IsGovernanceSectionLoading)
@@ -634,14 +634,14 @@ return;
             if (IsCoreIntegrationSection)
             {
                 GovernanceLoadingText = "Loading Core integration groups...";
-                await __orgScope.Await(RefreshCoreScope());
+                await orgScope.Await(RefreshCoreScope());
                 return;
             }
 
             if (IsOrganizationalUnitsSection)
             {
                 GovernanceLoadingText = "Loading Management Groups...";
-                await __orgScope.Await(RefreshOrganizationalUnitsAsync());
+                await orgScope.Await(RefreshOrganizationalUnitsAsync());
                 return;
             }
 
@@ -650,21 +650,21 @@ return;
                 GovernanceLoadingText = "Loading Generic IDs...";
                 // Generic IDs and Freelancers load the Management Groups first. Presumably their
                 // records reference those groups, so the order is kept.
-                await __orgScope.Await(RefreshOrganizationalUnitsAsync());
-                await __orgScope.Await(RefreshGenericIdsAsync());
+                await orgScope.Await(RefreshOrganizationalUnitsAsync());
+                await orgScope.Await(RefreshGenericIdsAsync());
                 return;
             }
 
             if (IsFreelancersSection)
             {
                 GovernanceLoadingText = "Loading Freelancers...";
-                await __orgScope.Await(RefreshOrganizationalUnitsAsync());
-                await __orgScope.Await(RefreshFreelancersAsync());
+                await orgScope.Await(RefreshOrganizationalUnitsAsync());
+                await orgScope.Await(RefreshFreelancersAsync());
             }
         }
         finally
         {
-            if (__orgScope.IsCurrent)
+            if (orgScope.IsCurrent)
             {
             IsGovernanceSectionLoading = false;
             GovernanceLoadingText = "";
@@ -711,10 +711,10 @@ return;
 
     public async System.Threading.Tasks.Task RefreshNotificationsSectionAsync()
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-        __orgScope.ThrowIfStale();
+        orgScope.ThrowIfStale();
         if (!IsNotificationsSection)
         {
             return;
@@ -724,7 +724,7 @@ return;
         // because that load may still leave it empty.
         if (SelectedOrganization is null)
 {
-await __orgScope.Await(RefreshAsync());
+await orgScope.Await(RefreshAsync());
 }
 
         if (SelectedOrganization is null || !CanAccessOwnerOrganizationSections)
@@ -732,7 +732,7 @@ await __orgScope.Await(RefreshAsync());
 return;
 }
 
-        await __orgScope.Await(RefreshNotificationDeliveryAsync());
+        await orgScope.Await(RefreshNotificationDeliveryAsync());
         }
         catch (StaleOrganizationViewException)
         {
@@ -759,10 +759,10 @@ return;
     [RelayCommand]
     private async Task OpenLicenseInquiry(string? inquiryContext)
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-        __orgScope.ThrowIfStale();
+        orgScope.ThrowIfStale();
         if (!CanAccessOwnerOrganizationSections || SelectedOrganization is null)
 {
 return;
@@ -781,7 +781,7 @@ return;
         // fields are still reset, but nothing is shown.
         if (ShowLicenseInquiryDialogAsync is not null)
 {
-await __orgScope.Await(ShowLicenseInquiryDialogAsync());
+await orgScope.Await(ShowLicenseInquiryDialogAsync());
 }
 
         }
