@@ -241,15 +241,15 @@ public partial class OrganizationsView : UserControl
         };
 
     /// <summary>
-    /// The card layouts built in code (XamlClosure_20) become the item templates of the page lists.
+    /// The card layouts built in code (ItemTemplateBuilders) become the item templates of the page lists.
     /// </summary>
     void ConfigureItemTemplates()
     {
-        DelegationReviewList.ItemTemplate = CodeBuiltTemplate(XamlClosure_20.BuildMailboxDelegationRow);
-        AccountActionItemsList.ItemTemplate = CodeBuiltTemplate(XamlClosure_20.Build_12);
-        ActionCenterMentionsList.ItemTemplate = CodeBuiltTemplate(XamlClosure_20.Build_13);
-        CoreAutomationApprovalsList.ItemTemplate = CodeBuiltTemplate(XamlClosure_20.BuildPendingOperationCard);
-        FailedCoreAutomationList.ItemTemplate = CodeBuiltTemplate(XamlClosure_20.BuildFailedOperationCard);
+        DelegationReviewList.ItemTemplate = CodeBuiltTemplate(ItemTemplateBuilders.BuildMailboxDelegationRow);
+        AccountActionItemsList.ItemTemplate = CodeBuiltTemplate(ItemTemplateBuilders.BuildAccountActionItemCard);
+        ActionCenterMentionsList.ItemTemplate = CodeBuiltTemplate(ItemTemplateBuilders.BuildActionCenterMentionCard);
+        CoreAutomationApprovalsList.ItemTemplate = CodeBuiltTemplate(ItemTemplateBuilders.BuildPendingOperationCard);
+        FailedCoreAutomationList.ItemTemplate = CodeBuiltTemplate(ItemTemplateBuilders.BuildFailedOperationCard);
     }
 
     static Avalonia.Controls.Templates.FuncDataTemplate<object> CodeBuiltTemplate(Func<IServiceProvider, object> build) =>

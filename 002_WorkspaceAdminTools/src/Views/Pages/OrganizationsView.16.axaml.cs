@@ -19,7 +19,7 @@ namespace WorkspaceAdminTools.Views.Pages;
 
 public partial class OrganizationsView : UserControl
 {
-    private partial class XamlClosure_20
+    private partial class ItemTemplateBuilders
     {
         /// <summary>
         /// Builds one delegation row: details on the left in the star column, the review button in

@@ -10,14 +10,14 @@ namespace WorkspaceAdminTools.Views.Pages;
 
 public partial class OrganizationsView : UserControl
 {
-    private partial class XamlClosure_20
+    private partial class ItemTemplateBuilders
     {
         /// <summary>
         /// Builds one follow-up card in code; every binding is a path resolved against the card's
         /// DataContext, so a renamed view-model property leaves that part empty rather than
         /// failing.
         /// </summary>
-        public static object Build_12(IServiceProvider serviceProvider)
+        public static object BuildAccountActionItemCard(IServiceProvider serviceProvider)
         {
             var card = new Border
             {

@@ -68,9 +68,9 @@ public partial class OrganizationsView
             var label = string.IsNullOrWhiteSpace(x.DisplayName) ? x.Path : x.DisplayName + " — " + x.Path;
             // Duplicate labels get a numeric suffix starting at 2, so two units both labelled
             // "Staff — /a" become "Staff — /a" and "Staff — /a (2)", keeping every id reachable.
-            int u = 1;
-            var u1 = label;
-            while (parentMap.ContainsKey(label)) label = u1 + " (" + ++u + ")";
+            int suffix = 1;
+            var baseLabel = label;
+            while (parentMap.ContainsKey(label)) label = baseLabel + " (" + ++suffix + ")";
             parentMap[label] = x.Id;
         }
         parent.ItemsSource = parentMap.Keys.ToList();

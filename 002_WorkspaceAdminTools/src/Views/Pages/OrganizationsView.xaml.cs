@@ -9,14 +9,14 @@ namespace WorkspaceAdminTools.Views.Pages
 {
     public partial class OrganizationsView : UserControl
     {
-        private partial class XamlClosure_20
+        private partial class ItemTemplateBuilders
         {
             /// <summary>
             /// Builds one activity-feed card. All bindings are resolved by name against the entry's
             /// DataContext at runtime, so renaming a property gives no compile error and just
             /// leaves that field blank.
             /// </summary>
-            public static object Build_13(IServiceProvider serviceProvider)
+            public static object BuildActionCenterMentionCard(IServiceProvider serviceProvider)
             {
                 var entryBorder = new Border();
                 entryBorder.Bind(Border.BackgroundProperty, new Binding("ActionCenterBackground"));
