@@ -144,8 +144,7 @@ public partial class FirstLaunchWindow : Window
             _recoveryStatusText = result.Message;
             // The session is reloaded after redemption so that organizations the recovery made
             // reachable show up in the suggestions and lists.
-            var session = await client.GetSessionAsync();
-            _setupCloudSession = session;
+            _setupCloudSession = await client.GetSessionAsync();
             RenderCurrentStep();
         }
         catch (CloudAccessDeniedException)

@@ -71,9 +71,8 @@ namespace WorkspaceAdminTools.Views.Setup
                 _setupCloudSession = session;
                 ConfigureSetupOrganizationContext();
                 await _organizationContext.RefreshAsync();
-                var pendingRecovery =
+                _pendingEmergencyRecovery =
                     await client.GetPendingEmergencyRecoveryAsync();
-                _pendingEmergencyRecovery = pendingRecovery;
 
                 // Signed-in state is set only after the session, context refresh and pending
                 // recovery have all succeeded; any failure before this leaves it false.
@@ -147,18 +146,14 @@ namespace WorkspaceAdminTools.Views.Setup
                         "Pending",
                         StringComparison.OrdinalIgnoreCase))
                 {
-                    var pendingRecovery =
+                    _pendingEmergencyRecovery =
                         await client.GetPendingEmergencyRecoveryAsync();
-
-                    _pendingEmergencyRecovery = pendingRecovery;
                 }
                 else
                 {
                     _pendingEmergencyRecovery = null;
 
-                    var session = await client.GetSessionAsync();
-
-                    _setupCloudSession = session;
+                    _setupCloudSession = await client.GetSessionAsync();
                 }
 
                 RenderCurrentStep();

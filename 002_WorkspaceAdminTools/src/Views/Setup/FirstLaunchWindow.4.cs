@@ -17,7 +17,7 @@ public partial class FirstLaunchWindow
 
         try
         {
-            var client = new WorkspaceAuditApiClient(_setupIdentity!);
+            var client = new WorkspaceAuditApiClient(_setupIdentity);
             _pendingEmergencyRecovery = await client.GetPendingEmergencyRecoveryAsync();
 
             if (_pendingEmergencyRecovery is null)
@@ -94,8 +94,7 @@ public partial class FirstLaunchWindow
 
     private async Task<string?> SelectDeploymentPackageAsync(TextBox packagePathTextBox, TextBlock statusText, string? selectedPackagePath)
     {
-        var provider = StorageProvider;
-        var files = await provider.OpenFilePickerAsync(new FilePickerOpenOptions
+        var files = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
         {
             Title = "Select WorkspaceAdminTools Deployment Package",
             AllowMultiple = false,

@@ -19,11 +19,11 @@ public partial class FirstLaunchWindow : Window
     {
         try
         {
-            var trimmed = notificationAddressBox.Text?.Trim() ?? string.Empty;
-            var termsAcknowledgedBy = securityEmailBox.Text?.Trim() ?? string.Empty;
+            var notificationAddress = notificationAddressBox.Text?.Trim() ?? string.Empty;
+            var securityEmail = securityEmailBox.Text?.Trim() ?? string.Empty;
             // This is only a minimal shape check: non-blank and containing '@'. The service calls
             // do any real validation.
-            if (string.IsNullOrWhiteSpace(trimmed) || !trimmed.Contains('@'))
+            if (string.IsNullOrWhiteSpace(notificationAddress) || !notificationAddress.Contains('@'))
             {
                 status.Foreground = Brushes.Firebrick;
                 status.Text = "Enter a valid notification address.";
@@ -46,8 +46,8 @@ public partial class FirstLaunchWindow : Window
             status.Text = "Provisioning notification address...";
             var groups = new WorkspaceAdminTools.Services.Admin.GroupAdminService();
             var operation = state.UseAlias
-                ? await groups.ChangeAliasAsync(selectedOrganization.organization, state.BackingGroup, trimmed, true)
-                : await groups.CreateGroupAsync(selectedOrganization.organization, trimmed,
+                ? await groups.ChangeAliasAsync(selectedOrganization.organization, state.BackingGroup, notificationAddress, true)
+                : await groups.CreateGroupAsync(selectedOrganization.organization, notificationAddress,
                     "Workspace Admin Tools Notifications",
                     "Organization notification address for Workspace Admin Tools.");
             // The action's own result is not trusted as proof; the address counts as provisioned
@@ -57,14 +57,14 @@ public partial class FirstLaunchWindow : Window
             {
                 var aliases = await groups.ListAliasesAsync(selectedOrganization.organization, state.BackingGroup);
                 provisioned = aliases.Item2.Success && aliases.Item1.Any(item =>
-                    string.Equals(item.Alias, trimmed, StringComparison.OrdinalIgnoreCase));
+                    string.Equals(item.Alias, notificationAddress, StringComparison.OrdinalIgnoreCase));
             }
             else
             {
                 var workspaceGroups = await groups.ListGroupsAsync(selectedOrganization.organization,
                     OrganizationPermission.GroupsView);
                 provisioned = workspaceGroups.Item2.Success && workspaceGroups.Item1.Any(item =>
-                    string.Equals(item.Email, trimmed, StringComparison.OrdinalIgnoreCase));
+                    string.Equals(item.Email, notificationAddress, StringComparison.OrdinalIgnoreCase));
             }
 
             // When verification fails, a successful operation still gets its own message, so a
@@ -87,19 +87,18 @@ public partial class FirstLaunchWindow : Window
                 string.Equals(item.PrimaryDomain, selectedOrganization.organization.Domain, StringComparison.OrdinalIgnoreCase))
                 ?? throw new InvalidOperationException("The cloud organization could not be resolved.");
             // The cloud record stores the backing group as the target for an alias and the address
-            // itself for a plain group, along with the security email given as the terms
-            // acknowledger.
+            // itself for a plain group, along with the security email.
             await new WorkspaceAuditApiClient(_setupIdentity).UpdateNotificationConfigurationAsync(
                 cloudOrganization.OrganizationId,
-                trimmed,
+                notificationAddress,
                 state.UseAlias ? "GroupAlias" : "Group",
-                state.UseAlias ? state.BackingGroup : trimmed,
-                termsAcknowledgedBy,
+                state.UseAlias ? state.BackingGroup : notificationAddress,
+                securityEmail,
                 "Verified");
             // Local state changes only after the cloud update returns, so an exception there
             // leaves Verified false.
-            state.NotificationAddress = trimmed;
-            state.SecurityNotificationEmail = termsAcknowledgedBy;
+            state.NotificationAddress = notificationAddress;
+            state.SecurityNotificationEmail = securityEmail;
             state.Verified = true;
             state.StatusText = "Notification address verified. Cloud email delivery is not configured yet.";
             status.Foreground = Brush.Parse("#166534");
