@@ -300,7 +300,7 @@ namespace WorkspaceAdminTools.Views.Pages
                                                 new ItemsControl
                                                 {
                                                     [!ItemsControl.ItemsSourceProperty] = new Binding("QueuedJobs"),
-                                                    ItemTemplate = new FuncDataTemplate<GmailArchiveQueueRow>((_, _) => (Control)ArchiveLayoutBuilder.BuildLayout(null!)),
+                                                    ItemTemplate = new FuncDataTemplate<GmailArchiveQueueRow>((_, _) => ArchiveLayoutBuilder.BuildQueuedJobCard()),
                                                 },
                                             }
                                         }
@@ -427,7 +427,7 @@ namespace WorkspaceAdminTools.Views.Pages
                                     {
                                         [!ItemsControl.ItemsSourceProperty] = new Binding("PreviewLabels"),
                                         [!Visual.IsVisibleProperty] = new Binding("HasPreview"),
-                                        ItemTemplate = new FuncDataTemplate<GmailArchiveLabel>((_, _) => (Control)ArchiveLayoutBuilder.BuildContent(null!)),
+                                        ItemTemplate = new FuncDataTemplate<GmailArchiveLabel>((_, _) => ArchiveLayoutBuilder.BuildLabelRow()),
                                     },
                                 }
                             }

@@ -18,7 +18,7 @@ public partial class GmailArchiveView : UserControl
         /// Builds one queue card. None of the bindings below set a source, so they resolve against
         /// the DataContext the card inherits, which must be the job item.
         /// </summary>
-        public static object BuildLayout(IServiceProvider serviceProvider)
+        public static Control BuildQueuedJobCard()
         {
             // The bottom margin spaces out cards stacked in the queue.
             var card = new Border

@@ -14,7 +14,7 @@ namespace WorkspaceAdminTools.Views.Pages
     {
         private partial class ArchiveLayoutBuilder
         {
-            public static object BuildContent(IServiceProvider serviceProvider)
+            public static Control BuildLabelRow()
             {
                 // One list row: name left, count right.
                 var grid = new Grid
