@@ -125,14 +125,12 @@ public sealed class GroupAdminService
 
     public async Task<AdministrativeOperationResult> CreateGroupAsync(OrganizationProfile organization, string email, string name, string description)
     {
-        var result = await ChangeGroupAsync(organization, create: true, email, name, description);
-        return result;
+        return await ChangeGroupAsync(organization, create: true, email, name, description);
     }
 
     public async Task<AdministrativeOperationResult> UpdateGroupAsync(OrganizationProfile organization, string email, string name, string description)
     {
-        var result = await ChangeGroupAsync(organization, create: false, email, name, description);
-        return result;
+        return await ChangeGroupAsync(organization, create: false, email, name, description);
     }
 
     public async Task<AdministrativeOperationResult> DeleteGroupAsync(OrganizationProfile organization, string email)

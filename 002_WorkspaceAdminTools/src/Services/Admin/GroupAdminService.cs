@@ -574,9 +574,9 @@ public sealed class GroupAdminService
         }
 
         // The GAM path asks only for the columns that ParseGroupsCsv reads.
-        var result2 = await _gam.RunAsync(organization, new[] { "print", "groups", "fields", "email,name,description,directmemberscount" }, requiredPermission: requiredPermission);
-        WorkspaceGroup[] groups2 = result2.Success ? ParseGroupsCsv(result2.StandardOutput) : Array.Empty<WorkspaceGroup>();
-        return (groups2, result2);
+        var gamResult = await _gam.RunAsync(organization, new[] { "print", "groups", "fields", "email,name,description,directmemberscount" }, requiredPermission: requiredPermission);
+        WorkspaceGroup[] gamGroups = gamResult.Success ? ParseGroupsCsv(gamResult.StandardOutput) : Array.Empty<WorkspaceGroup>();
+        return (gamGroups, gamResult);
     }
 
     /// <summary>
