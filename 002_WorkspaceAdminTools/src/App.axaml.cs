@@ -69,9 +69,7 @@ public partial class App : Application
 
     public override void OnFrameworkInitializationCompleted()
     {
-        var lifetime = ApplicationLifetime;
-
-        if (lifetime is IClassicDesktopStyleApplicationLifetime desktop)
+        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
             // After one minute of running UI, startup is reported as healthy to the watchdog; a
             // crash before then leaves that mark unset.

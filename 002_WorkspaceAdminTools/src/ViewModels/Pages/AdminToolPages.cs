@@ -41,8 +41,8 @@ public sealed partial class GroupBulkMembershipViewModel : ViewModelBase
     private readonly GroupAdminService _service = new();
     private readonly IUserAdminService _users =
         new UserAdminService(
-            (ConnectorManager?)null,
-            (GoogleDirectoryApiClient?)null
+            null,
+            null
         );
     private readonly OrganizationContextService _context = OrganizationContextService.Instance;
     private readonly List<BulkChoice> _allGroups = [];
@@ -68,13 +68,13 @@ public sealed partial class GroupBulkMembershipViewModel : ViewModelBase
     partial void OnUserSearchChanged(string value) => ApplyFilters();
     private async Task LoadAsync()
     {
-        OrganizationViewOperation __orgScope = BeginOrganizationViewOperation();
+        OrganizationViewOperation orgScope = BeginOrganizationViewOperation();
         try
         {
             // Clearing happens before the organization and permission checks, so a missing
             // organization or missing permission leaves empty lists rather than another
             // organization's data.
-            __orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
             _allGroups.Clear();
             _allUsers.Clear();
             Groups.Clear();
@@ -110,7 +110,7 @@ public sealed partial class GroupBulkMembershipViewModel : ViewModelBase
             }
 
             (IReadOnlyList<WorkspaceGroup> groups, AdministrativeOperationResult _) =
-                await __orgScope.Await(_service.ListGroupsAsync(
+                await orgScope.Await(_service.ListGroupsAsync(
                     org,
                     OrganizationPermission
                         .GroupMembershipView
@@ -129,7 +129,7 @@ public sealed partial class GroupBulkMembershipViewModel : ViewModelBase
             try
             {
                 IReadOnlyList<WorkspaceAdminTools.Core.Models.DirectoryUser> users =
-                    await __orgScope.Await(
+                    await orgScope.Await(
                         _users.GetUsersAsync(org, OrganizationPermission.GroupMembershipView)
                     );
 
@@ -152,7 +152,7 @@ public sealed partial class GroupBulkMembershipViewModel : ViewModelBase
         {
             // A failure is only reported while this load still belongs to the current organization
             // view.
-            if (__orgScope.IsCurrent)
+            if (orgScope.IsCurrent)
             {
                 Status = "Groups could not be loaded. Retry by reopening this page. " +
                          ex.Message;
@@ -174,20 +174,20 @@ public sealed partial class GroupBulkMembershipViewModel : ViewModelBase
     [RelayCommand] private Task RemoveSelected() { return RunAsync(false); }
     private async Task RunAsync(bool add)
     {
-        OrganizationViewOperation __orgScope = BeginOrganizationViewOperation();
+        OrganizationViewOperation orgScope = BeginOrganizationViewOperation();
         try
         {
-            __orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
             var org = _context.Current.ActiveOrganization;
             // Selection is read from the full lists, not the filtered ones, so items hidden by the
             // search text stay selected and are still changed.
             var groups = _allGroups.Where(x => x.IsSelected).ToArray();
             var users = _allUsers.Where(x => x.IsSelected).ToArray();
-            if (org == null || groups.Length == 0 || users.Length == 0) { await __orgScope.Await(DialogService.ShowAsync("Selections Required", "Check at least one group and one user.")); return; }
+            if (org == null || groups.Length == 0 || users.Length == 0) { await orgScope.Await(DialogService.ShowAsync("Selections Required", "Check at least one group and one user.")); return; }
             // Total commands shown in the confirmation and in the final status, e.g. 3 users × 4
             // groups gives 12 commands.
             int commands = groups.Length * users.Length;
-            if (!await __orgScope.Await(
+            if (!await orgScope.Await(
                     DialogService.ConfirmHighImpactAsync(
                         add
                             ? "Add Bulk Memberships?"
@@ -304,7 +304,7 @@ public sealed partial class GroupBulkMembershipViewModel : ViewModelBase
                 foreach (var group in groups) foreach (var user in users)
                     {
                         // The selected role applies only to adds; removal ignores it.
-                        var result = add ? await __orgScope.Await(_service.AddMemberAsync(org, group.Value, user.Value, SelectedRole)) : await __orgScope.Await(_service.RemoveMemberAsync(org, group.Value, user.Value));
+                        var result = add ? await orgScope.Await(_service.AddMemberAsync(org, group.Value, user.Value, SelectedRole)) : await orgScope.Await(_service.RemoveMemberAsync(org, group.Value, user.Value));
                         Results.Add(new GroupBulkResult(group.Value, user.Value, add ? "Add" : "Remove", result.Success ? "Passed" : "Failed", result.StandardError));
                         if (result.Success) success++;
                     }
@@ -314,7 +314,7 @@ public sealed partial class GroupBulkMembershipViewModel : ViewModelBase
             {
                 // A stale run leaves the busy flag to the organization reset, which clears it for
                 // the new view.
-                if (__orgScope.IsCurrent)
+                if (orgScope.IsCurrent)
                 {
                     IsBusy = false;
                 }

@@ -187,7 +187,7 @@ namespace WorkspaceAdminTools.ViewModels.Pages
                             // endpoint has no such account.
                             notFound=user.Result.ExitCode==404;
                             // Only the status is used; the response is disposed straight away.
-                            user.Item1?.Dispose();
+                            user.Response?.Dispose();
                         }
                         else isUser=(await operation.Await(new Services.Connectors.GamCommandRunner().RunAsync(org,new[]{"info","user",email}))).Success;
                         // "Not found" needs both the group lookup and the Directory API user

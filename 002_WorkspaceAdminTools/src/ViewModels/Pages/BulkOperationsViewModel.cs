@@ -26,12 +26,12 @@ public sealed partial class BulkOperationsViewModel : ViewModelBase
     private void Initialize() { _context.ContextChanged += (_, _) => _ = Load(); _ = Load(); }
     private async Task Load()
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
             // Stale-scope exceptions escape the inner catches and are swallowed by the outer one,
             // so a superseded load writes no status.
-            __orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
         // Lists are cleared before the organization and permission checks, so a previous
         // organization's users never stay visible when access is missing.
         _all.Clear(); Users.Clear();
@@ -41,7 +41,7 @@ public sealed partial class BulkOperationsViewModel : ViewModelBase
         if (organization is null || !OrganizationPermissionService.HasActivePermission(OrganizationPermission.BulkExecute)) return;
         try
         {
-            var directoryUsers = await __orgScope.Await(_users.GetUsersAsync(organization, OrganizationPermission.BulkExecute));
+            var directoryUsers = await orgScope.Await(_users.GetUsersAsync(organization, OrganizationPermission.BulkExecute));
 
             var genericByEmail = new Dictionary<string, CloudGenericIdGovernance>(System.StringComparer.OrdinalIgnoreCase);
             var freelancerByEmail = new Dictionary<string, CloudFreelancerGovernance>(System.StringComparer.OrdinalIgnoreCase);
@@ -50,7 +50,7 @@ public sealed partial class BulkOperationsViewModel : ViewModelBase
             if (_organizationLicensingClient is not null)
                 try
                 {
-                    var cloudOrganizations = await __orgScope.Await(_organizationLicensingClient.GetOrganizationsAsync());
+                    var cloudOrganizations = await orgScope.Await(_organizationLicensingClient.GetOrganizationsAsync());
                     // Domains match after trimming whitespace and a leading '@', ignoring case, so
                     // " @Example.com" matches "example.com". Only the first matching cloud
                     // organization is used.
@@ -59,9 +59,9 @@ public sealed partial class BulkOperationsViewModel : ViewModelBase
                             System.StringComparison.OrdinalIgnoreCase));
                     if (cloudOrganization is not null && !string.IsNullOrWhiteSpace(cloudOrganization.OrganizationId))
                     {
-                        foreach (var generic in await __orgScope.Await(_organizationLicensingClient.GetGenericIdsAsync(cloudOrganization.OrganizationId)))
+                        foreach (var generic in await orgScope.Await(_organizationLicensingClient.GetGenericIdsAsync(cloudOrganization.OrganizationId)))
                             if (!string.IsNullOrWhiteSpace(generic.Email)) genericByEmail[generic.Email.Trim()] = generic;
-                        foreach (var freelancer in await __orgScope.Await(_organizationLicensingClient.GetFreelancersAsync(cloudOrganization.OrganizationId)))
+                        foreach (var freelancer in await orgScope.Await(_organizationLicensingClient.GetFreelancersAsync(cloudOrganization.OrganizationId)))
                             if (!string.IsNullOrWhiteSpace(freelancer.Email)) freelancerByEmail[freelancer.Email.Trim()] = freelancer;
                     }
                 }
@@ -110,18 +110,18 @@ public sealed partial class BulkOperationsViewModel : ViewModelBase
     [RelayCommand]
     private async Task Run()
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-            __orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
         // Selection is read from _all, not Users, so selected users hidden by the current search
         // are still included.
         var organization = _context.Current.ActiveOrganization; var users = _all.Where(x => x.IsSelected).ToArray();
-        if (organization is null || users.Length == 0) { await __orgScope.Await(DialogService.ShowAsync("Users Required", "Select at least one user.")); return; }
-        if (NeedsTarget && Target.Trim().Length == 0) { await __orgScope.Await(DialogService.ShowAsync("Target Required", IsCalendar ? "Enter the user, group, or domain receiving Calendar access." : "Enter the delegate email address.")); return; }
+        if (organization is null || users.Length == 0) { await orgScope.Await(DialogService.ShowAsync("Users Required", "Select at least one user.")); return; }
+        if (NeedsTarget && Target.Trim().Length == 0) { await orgScope.Await(DialogService.ShowAsync("Target Required", IsCalendar ? "Enter the user, group, or domain receiving Calendar access." : "Enter the delegate email address.")); return; }
         // Nothing runs unless the operator confirms. The dialog shows the organization, the user
         // count and the target.
-        if (!await __orgScope.Await(DialogService.ConfirmHighImpactAsync("Run Bulk Operation?", organization.DisplayName, $"{users.Length:N0} selected user(s)", SelectedOperation + ". Target: " + (NeedsTarget ? Target : "—") + ". Each resulting command will be separately audited.", "Run", "Bulk operations may change multiple Google Workspace accounts. Verify the organization, user count, operation, and target before continuing."))) return;
+        if (!await orgScope.Await(DialogService.ConfirmHighImpactAsync("Run Bulk Operation?", organization.DisplayName, $"{users.Length:N0} selected user(s)", SelectedOperation + ". Target: " + (NeedsTarget ? Target : "—") + ". Each resulting command will be separately audited.", "Run", "Bulk operations may change multiple Google Workspace accounts. Verify the organization, user count, operation, and target before continuing."))) return;
         Results.Clear(); IsBusy = true; var passed = 0;
         try
         {
@@ -131,7 +131,7 @@ public sealed partial class BulkOperationsViewModel : ViewModelBase
             {
                 var user = users[i]; Status = $"Running {SelectedOperation} for {user.Value} ({i + 1} of {users.Length})…";
                 AdministrativeOperationResult result;
-                try { result = await __orgScope.Await(Execute(organization, user.Value)); }
+                try { result = await orgScope.Await(Execute(organization, user.Value)); }
                 catch (Exception exception) when (exception is not WorkspaceAdminTools.Services.Organizations.StaleOrganizationViewException)
                 { result = new AdministrativeOperationResult(false, -1, "", exception.Message, SelectedOperation, ""); }
                 Results.Add(new BulkAdminResult(user.Value, SelectedOperation, NeedsTarget ? Target : "", result.Success ? "Passed" : "Failed", result.StandardError)); if (result.Success) passed++;
@@ -139,7 +139,7 @@ public sealed partial class BulkOperationsViewModel : ViewModelBase
             // Failed is total minus passed, e.g. 10 selected with 7 passed gives 3 failed.
             Status = $"Completed: {passed:N0} passed, {users.Length - passed:N0} failed.";
         }
-        finally { if (__orgScope.IsCurrent) IsBusy = false; }
+        finally { if (orgScope.IsCurrent) IsBusy = false; }
         }
         catch (WorkspaceAdminTools.Services.Organizations.StaleOrganizationViewException) { }
     }

@@ -491,7 +491,7 @@ public partial class CompareViewModel : ViewModelBase
         // Every command follows the same pattern: capture the view operation, await through it,
         // and swallow StaleOrganizationViewException, so a command overtaken by a selection change
         // ends silently.
-        var __orgScope = BeginOrganizationViewOperation(); try { __orgScope.ThrowIfStale();
+        var orgScope = BeginOrganizationViewOperation(); try { orgScope.ThrowIfStale();
         if (IsBusy)
         {
             return;
@@ -504,16 +504,16 @@ public partial class CompareViewModel : ViewModelBase
             var problems = new List<string>();
             var successes = new List<string>();
 
-            var context = await __orgScope.Await(_organizationContext.RefreshAsync());
+            var context = await orgScope.Await(_organizationContext.RefreshAsync());
 
             foreach (var organization in context.DirectorySyncOrganizations)
             {
                 try
                 {
                     var connector =
-                        await __orgScope.Await(_connectorManager.CreateConnectorAsync(organization));
+                        await orgScope.Await(_connectorManager.CreateConnectorAsync(organization));
 
-                    var result = await __orgScope.Await(connector.TestConnectionAsync());
+                    var result = await orgScope.Await(connector.TestConnectionAsync());
 
                     if (result.State == ConnectionState.Connected)
                     {
@@ -549,7 +549,7 @@ public partial class CompareViewModel : ViewModelBase
 
             if (problems.Count > 0)
             {
-                await __orgScope.Await(DialogService.ShowAsync(
+                await orgScope.Await(DialogService.ShowAsync(
                     "Configuration Issues",
                     string.Join(
                         Environment.NewLine,
@@ -557,7 +557,7 @@ public partial class CompareViewModel : ViewModelBase
                 return;
             }
 
-            await __orgScope.Await(DialogService.ShowAsync(
+            await orgScope.Await(DialogService.ShowAsync(
                 "Configuration Valid",
                 string.Join(
                     Environment.NewLine,
@@ -569,7 +569,7 @@ public partial class CompareViewModel : ViewModelBase
         catch (Exception exception)
         when (exception is not StaleOrganizationViewException)
         {
-            await __orgScope.Await(DialogService.ShowAsync(
+            await orgScope.Await(DialogService.ShowAsync(
                 "Validation Failed",
                 exception.Message));
         }
@@ -577,7 +577,7 @@ public partial class CompareViewModel : ViewModelBase
         {
             // IsBusy is cleared only if this operation is still current. A stale one must not
             // unlock a newer run.
-            if (__orgScope.IsCurrent) { IsBusy = false; }
+            if (orgScope.IsCurrent) { IsBusy = false; }
         }
         } catch (StaleOrganizationViewException) { }
     }
@@ -585,7 +585,7 @@ public partial class CompareViewModel : ViewModelBase
     [RelayCommand]
     private async Task CompareDirectories()
     {
-        var __orgScope = BeginOrganizationViewOperation(); try { __orgScope.ThrowIfStale();
+        var orgScope = BeginOrganizationViewOperation(); try { orgScope.ThrowIfStale();
         if (IsBusy)
         {
             return;
@@ -629,21 +629,21 @@ public partial class CompareViewModel : ViewModelBase
             }
 
             var source =
-                await __orgScope.Await(_connectorManager.CreateConnectorAsync(sourceOrganization));
+                await orgScope.Await(_connectorManager.CreateConnectorAsync(sourceOrganization));
 
             var destination =
-                await __orgScope.Await(_connectorManager.CreateConnectorAsync(destinationOrganization));
+                await orgScope.Await(_connectorManager.CreateConnectorAsync(destinationOrganization));
 
             OperationProgressMessage = "Loading users for " + sourceOrganization.DisplayName + "...";
             OperationProgressItem = "Requesting directory users";
-            var users = await __orgScope.Await(source.GetUsersAsync());
+            var users = await orgScope.Await(source.GetUsersAsync());
             OperationProgressMessage = $"Loaded {users.Count:N0} users from {sourceOrganization.DisplayName}.";
             OperationProgressItem = $"{users.Count:N0} users loaded";
 
             StatusText = "Loading destination shared contacts...";
             OperationProgressMessage = "Loading shared contacts for " + destinationOrganization.DisplayName + "...";
             OperationProgressItem = "Requesting shared contacts";
-            var contacts = await __orgScope.Await(destination.GetSharedContactsAsync());
+            var contacts = await orgScope.Await(destination.GetSharedContactsAsync());
             OperationProgressMessage = $"Loaded {contacts.Count:N0} shared contacts from {destinationOrganization.DisplayName}.";
             OperationProgressItem = $"{contacts.Count:N0} shared contacts loaded";
 
@@ -663,12 +663,12 @@ public partial class CompareViewModel : ViewModelBase
                             : $"Records {Math.Max(1, update.Completed - 19):N0}-{update.Completed:N0} of {update.Total:N0}");
                 }));
 
-            var preview = await __orgScope.Await(_compareService.CompareAsync(users, contacts, sourceOrganization.DisplayName, progress));
+            var preview = await orgScope.Await(_compareService.CompareAsync(users, contacts, sourceOrganization.DisplayName, progress));
             SetPreviewItems(preview);
 
             // Stored calendar states are loaded before the status line. Live permission checks run
             // afterwards without being awaited, so the result table appears first.
-            await __orgScope.Await(LoadCalendarStatesAsync());
+            await orgScope.Await(LoadCalendarStatesAsync());
             _ = RefreshActualCalendarPermissionsAsync(sourceOrganization, destinationOrganization, source);
 
             StatusText =
@@ -681,13 +681,13 @@ public partial class CompareViewModel : ViewModelBase
         {
             StatusText = "Comparison failed.";
 
-            await __orgScope.Await(DialogService.ShowAsync(
+            await orgScope.Await(DialogService.ShowAsync(
                 "Comparison Failed",
                 exception.Message));
         }
         finally
         {
-            if (__orgScope.IsCurrent)
+            if (orgScope.IsCurrent)
             {
                 EndOperationProgress();
                 IsBusy = false;
@@ -738,14 +738,14 @@ public partial class CompareViewModel : ViewModelBase
     [RelayCommand]
     private async Task UpdateCheckedNeverSync()
     {
-        var __orgScope = BeginOrganizationViewOperation(); try { __orgScope.ThrowIfStale();
+        var orgScope = BeginOrganizationViewOperation(); try { orgScope.ThrowIfStale();
         var selected = _allPreviewItems
             .Where(item => item.IsSelected)
             .ToList();
 
         if (selected.Count == 0)
         {
-            await __orgScope.Await(DialogService.ShowAsync(
+            await orgScope.Await(DialogService.ShowAsync(
                 "Nothing Selected",
                 "Check one or more comparison results first."));
             return;
@@ -761,7 +761,7 @@ public partial class CompareViewModel : ViewModelBase
 
             // The stored list is reloaded before editing, and the whole list is saved back, so
             // entries not shown in this comparison are kept.
-            var existingNeverSyncEntries = await __orgScope.Await(_neverSyncService.LoadAsync(CancellationToken.None, false));
+            var existingNeverSyncEntries = await orgScope.Await(_neverSyncService.LoadAsync(CancellationToken.None, false));
             var entries = existingNeverSyncEntries.ToList();
 
             // Removal mode applies only when every checked row is already excluded. A mixed
@@ -772,7 +772,7 @@ public partial class CompareViewModel : ViewModelBase
                 EndOperationProgress();
                 progressStarted = false;
 
-                if (!await __orgScope.Await(DialogService.ConfirmAsync(
+                if (!await orgScope.Await(DialogService.ConfirmAsync(
                     "Remove from Never Sync?",
                     $"Are you sure you want to remove {selected.Count:N0} selected address(es) " +
                     "from the Never Sync list?",
@@ -795,17 +795,17 @@ public partial class CompareViewModel : ViewModelBase
 
                 OperationProgressMessage = "Saving Never Sync changes to Directory Sync organizations...";
                 OperationProgressItem = $"{removed:N0} removal(s)";
-                await __orgScope.Await(_neverSyncService.SaveAsync(entries, CancellationToken.None));
+                await orgScope.Await(_neverSyncService.SaveAsync(entries, CancellationToken.None));
 
                 OperationProgressMessage = "Refreshing comparison with the updated Never Sync list...";
                 OperationProgressItem = "Recalculating visible results";
                 // The comparison is re-run from cached data rather than reloaded from the
                 // connectors, so the new exclusions show without another fetch.
-                await __orgScope.Await(RefreshComparisonFromCacheAsync());
+                await orgScope.Await(RefreshComparisonFromCacheAsync());
 
                 EndOperationProgress();
                 progressStarted = false;
-                await __orgScope.Await(DialogService.ShowAsync(
+                await orgScope.Await(DialogService.ShowAsync(
                     "Never Sync Updated",
                     $"Removed {removed:N0} address(es) from Never Sync."));
 
@@ -821,7 +821,7 @@ public partial class CompareViewModel : ViewModelBase
             {
                 EndOperationProgress();
                 progressStarted = false;
-                await __orgScope.Await(DialogService.ShowAsync(
+                await orgScope.Await(DialogService.ShowAsync(
                     "No Changes",
                     "Every checked address is already excluded."));
                 return;
@@ -830,7 +830,7 @@ public partial class CompareViewModel : ViewModelBase
             EndOperationProgress();
             progressStarted = false;
 
-            var reason = await __orgScope.Await(
+            var reason = await orgScope.Await(
                 DialogService.PromptForNeverSyncReasonAsync(itemsToAdd.Count));
 
             if (reason is null)
@@ -838,7 +838,7 @@ public partial class CompareViewModel : ViewModelBase
                 return;
             }
 
-            if (!await __orgScope.Await(DialogService.ConfirmAsync(
+            if (!await orgScope.Await(DialogService.ConfirmAsync(
                 "Add to Never Sync?",
                 $"Are you sure you want to exclude {itemsToAdd.Count:N0} selected address(es) " +
                 "from synchronization?",
@@ -883,22 +883,22 @@ public partial class CompareViewModel : ViewModelBase
 
             OperationProgressMessage = "Saving Never Sync changes to Directory Sync organizations...";
             OperationProgressItem = $"{added:N0} new exclusion(s)";
-            await __orgScope.Await(
+            await orgScope.Await(
                 _neverSyncService.SaveAsync(entries, CancellationToken.None));
 
             OperationProgressMessage = "Refreshing comparison with the updated Never Sync list...";
             OperationProgressItem = "Recalculating visible results";
-            await __orgScope.Await(RefreshComparisonFromCacheAsync());
+            await orgScope.Await(RefreshComparisonFromCacheAsync());
 
             EndOperationProgress();
             progressStarted = false;
-            await __orgScope.Await(DialogService.ShowAsync(
+            await orgScope.Await(DialogService.ShowAsync(
                 "Never Sync Updated",
                 $"Added {added:N0} address(es) to Never Sync."));
         }
         finally
         {
-            if (__orgScope.IsCurrent && progressStarted)
+            if (orgScope.IsCurrent && progressStarted)
             {
                 EndOperationProgress();
             }
@@ -908,7 +908,7 @@ public partial class CompareViewModel : ViewModelBase
 
     private async Task RefreshComparisonFromCacheAsync()
     {
-        var __orgScope = BeginOrganizationViewOperation(); try { __orgScope.ThrowIfStale();
+        var orgScope = BeginOrganizationViewOperation(); try { orgScope.ThrowIfStale();
         // With no cached source users there is nothing to recompare, so the page returns to its
         // empty state.
         if (_lastSourceUsers.Count == 0)
@@ -918,7 +918,7 @@ public partial class CompareViewModel : ViewModelBase
         }
 
         var preview =
-            await __orgScope.Await(_compareService.CompareAsync(
+            await orgScope.Await(_compareService.CompareAsync(
                 _lastSourceUsers,
                 _lastDestinationContacts,
                 SelectedSourceOrganization?.DisplayName
@@ -1302,7 +1302,7 @@ public partial class CompareViewModel : ViewModelBase
 
     private async Task RefreshCalendarSettingAsync()
     {
-        var __orgScope = BeginOrganizationViewOperation(); try { __orgScope.ThrowIfStale();
+        var orgScope = BeginOrganizationViewOperation(); try { orgScope.ThrowIfStale();
         var source = SelectedSourceOrganization;
         var destination = SelectedDestinationOrganization;
 
@@ -1330,13 +1330,13 @@ public partial class CompareViewModel : ViewModelBase
             // both organizations to be non-null.
             CalendarFreeBusyEnabled =
                 CanUseCalendarFreeBusy &&
-                await __orgScope.Await(_organizationService.IsCalendarFreeBusyEnabledAsync(source!.Id, destination!.Id));
+                await orgScope.Await(_organizationService.IsCalendarFreeBusyEnabledAsync(source!.Id, destination!.Id));
         }
         finally
         {
             // The flag is cleared only by the current operation. A stale one leaves it to the
             // newer load that now owns it.
-            if (__orgScope.IsCurrent) { _loadingCalendarSetting = false; }
+            if (orgScope.IsCurrent) { _loadingCalendarSetting = false; }
         }
         } catch (StaleOrganizationViewException) { }
     }
@@ -1363,7 +1363,7 @@ public partial class CompareViewModel : ViewModelBase
 
     private async Task SaveCalendarSettingAsync(bool enabled)
     {
-        var __orgScope = BeginOrganizationViewOperation(); try { __orgScope.ThrowIfStale();
+        var orgScope = BeginOrganizationViewOperation(); try { orgScope.ThrowIfStale();
         var source = SelectedSourceOrganization;
         var destination = SelectedDestinationOrganization;
 
@@ -1374,7 +1374,7 @@ public partial class CompareViewModel : ViewModelBase
             return;
         }
 
-        await __orgScope.Await(_organizationService.SetCalendarFreeBusyEnabledAsync(
+        await orgScope.Await(_organizationService.SetCalendarFreeBusyEnabledAsync(
             source.Id,
             destination.Id,
             enabled && CanUseCalendarFreeBusy));
@@ -1383,7 +1383,7 @@ public partial class CompareViewModel : ViewModelBase
 
     private async Task LoadCalendarStatesAsync()
     {
-        var __orgScope = BeginOrganizationViewOperation(); try { __orgScope.ThrowIfStale();
+        var orgScope = BeginOrganizationViewOperation(); try { orgScope.ThrowIfStale();
         var source = SelectedSourceOrganization;
         var destination = SelectedDestinationOrganization;
 
@@ -1395,7 +1395,7 @@ public partial class CompareViewModel : ViewModelBase
         foreach (var item in _allPreviewItems)
         {
             var state =
-                await __orgScope.Await(_historyService.GetCalendarStateAsync(
+                await orgScope.Await(_historyService.GetCalendarStateAsync(
                     source.Id,
                     item.Email,
                     destination.Id));
@@ -1414,7 +1414,7 @@ public partial class CompareViewModel : ViewModelBase
         OrganizationProfile destinationOrganization,
         IOrganizationConnector sourceConnector)
     {
-        var __orgScope = BeginOrganizationViewOperation(); try { __orgScope.ThrowIfStale();
+        var orgScope = BeginOrganizationViewOperation(); try { orgScope.ThrowIfStale();
         try
         {
             // When the source connector cannot manage calendar ACLs, every row gets a final label
@@ -1463,7 +1463,7 @@ public partial class CompareViewModel : ViewModelBase
                             // The access check is made against the destination organization's
                             // domain, not against individual destination users.
                             var result =
-                                await __orgScope.Await(calendarConnector.GetFreeBusyAccessAsync(
+                                await orgScope.Await(calendarConnector.GetFreeBusyAccessAsync(
                                     item.Email,
                                     destinationOrganization.Domain));
 
@@ -1488,7 +1488,7 @@ public partial class CompareViewModel : ViewModelBase
                     .ToArray();
 
                 var checkResults =
-                    await __orgScope.Await(Task.WhenAll(checks));
+                    await orgScope.Await(Task.WhenAll(checks));
 
                 foreach (var (item, result) in checkResults)
                 {
@@ -1533,7 +1533,7 @@ public partial class CompareViewModel : ViewModelBase
         IReadOnlyList<SyncPreviewItem> selected,
         SharedContactWriteResult contactResult)
     {
-        var __orgScope = BeginOrganizationViewOperation(); try { __orgScope.ThrowIfStale();
+        var orgScope = BeginOrganizationViewOperation(); try { orgScope.ThrowIfStale();
         // Returns an empty list when nothing is applied or calendar ACLs are unsupported, and null
         // only when the view became stale mid-run.
         var results = new List<CalendarFreeBusyResult>();
@@ -1601,7 +1601,7 @@ public partial class CompareViewModel : ViewModelBase
                         // calls in a batch share no per-call state.
                         var service = new CalendarFreeBusySyncService(_historyService);
 
-                        var result = await __orgScope.Await(service.ApplyAsync(
+                        var result = await orgScope.Await(service.ApplyAsync(
                             sourceOrganization,
                             destinationOrganization,
                             calendarConnector,
@@ -1642,7 +1642,7 @@ public partial class CompareViewModel : ViewModelBase
                 })
                 .ToArray();
 
-            var operationResults = await __orgScope.Await(Task.WhenAll(operations));
+            var operationResults = await orgScope.Await(Task.WhenAll(operations));
 
             // Results are applied in batch order after each WhenAll, so progress moves in steps of
             // up to four.
@@ -1669,7 +1669,7 @@ public partial class CompareViewModel : ViewModelBase
     [RelayCommand]
     private async Task RetrySelectedCalendarFreeBusy()
     {
-        var __orgScope = BeginOrganizationViewOperation(); try { __orgScope.ThrowIfStale();
+        var orgScope = BeginOrganizationViewOperation(); try { orgScope.ThrowIfStale();
         var item = SelectedPreviewItem;
         var source = SelectedSourceOrganization;
         var destination = SelectedDestinationOrganization;
@@ -1680,12 +1680,12 @@ public partial class CompareViewModel : ViewModelBase
         }
 
         var sourceConnector =
-            await __orgScope.Await(_connectorManager.CreateConnectorAsync(source));
+            await orgScope.Await(_connectorManager.CreateConnectorAsync(source));
 
         if (sourceConnector is not ICalendarSharingConnector calendarConnector ||
             !calendarConnector.SupportsCalendarAcl)
         {
-            await __orgScope.Await(DialogService.ShowAsync(
+            await orgScope.Await(DialogService.ShowAsync(
                 "Calendar Free/Busy Unsupported",
                 CalendarFreeBusyCapabilityMessage));
             return;
@@ -1702,7 +1702,7 @@ public partial class CompareViewModel : ViewModelBase
             var service =
                 new CalendarFreeBusySyncService(_historyService);
 
-            var results = await __orgScope.Await(service.ApplyAsync(
+            var results = await orgScope.Await(service.ApplyAsync(
                     source,
                     destination,
                     calendarConnector,
@@ -1743,7 +1743,7 @@ public partial class CompareViewModel : ViewModelBase
         item.CalendarFreeBusyError =
             result.Error;
 
-        await __orgScope.Await(DialogService.ShowAsync(
+        await orgScope.Await(DialogService.ShowAsync(
             result.IsSuccess
                 ? "Calendar Free/Busy Updated"
                 : "Calendar Free/Busy Failed",
@@ -1756,10 +1756,10 @@ public partial class CompareViewModel : ViewModelBase
     [RelayCommand]
     private async Task ExportPreview()
     {
-        var __orgScope = BeginOrganizationViewOperation(); try { __orgScope.ThrowIfStale();
+        var orgScope = BeginOrganizationViewOperation(); try { orgScope.ThrowIfStale();
         if (PreviewItems.Count == 0)
         {
-            await __orgScope.Await(DialogService.ShowAsync(
+            await orgScope.Await(DialogService.ShowAsync(
                 "Nothing to Export",
                 "Run a comparison first."));
             return;
@@ -1769,7 +1769,7 @@ public partial class CompareViewModel : ViewModelBase
         if (WorkspaceAdminTools.Services.Demo.DemoIsolationGate.IsActive)
         {
             var simulatedFileName = $"Compare-{DateTime.Now:yyyyMMdd-HHmmss}.csv";
-            await __orgScope.Await(DialogService.ShowAsync(
+            await orgScope.Await(DialogService.ShowAsync(
                 "Export Complete — Demo",
                 $"Simulated export of {PreviewItems.Count:N0} row(s).\n\n" +
                 $"Displayed location: /Demo Exports/Directory Sync/{simulatedFileName}\n\n" +
@@ -1840,16 +1840,16 @@ public partial class CompareViewModel : ViewModelBase
                         Csv(item.ExcludedReason)));
             }
 
-            await __orgScope.Await(File.WriteAllTextAsync(filePath, builder.ToString(), CancellationToken.None));
+            await orgScope.Await(File.WriteAllTextAsync(filePath, builder.ToString(), CancellationToken.None));
 
-            await __orgScope.Await(DialogService.ShowAsync(
+            await orgScope.Await(DialogService.ShowAsync(
                 "Export Complete",
                 $"Saved {PreviewItems.Count:N0} row(s) to:\n{filePath}"));
         }
         catch (Exception exception)
         when (exception is not StaleOrganizationViewException)
         {
-            await __orgScope.Await(DialogService.ShowAsync(
+            await orgScope.Await(DialogService.ShowAsync(
                 "Export Failed",
                 exception.Message));
         }

@@ -1462,7 +1462,7 @@ public partial class ContactsViewModel : ViewModelBase
                                 // The ACL call may already have succeeded here. The contact is
                                 // still counted as failed because the local record no longer
                                 // matches the remote permission.
-                                failures.Add($"{contactResult.Item1.Email}: Calendar ACL returned {result.Status}, but local tracking failed: {ex.Message}");
+                                failures.Add($"{contactResult.contact.Email}: Calendar ACL returned {result.Status}, but local tracking failed: {ex.Message}");
                                 failed++;
                                 continue;
                             }
@@ -1474,13 +1474,13 @@ public partial class ContactsViewModel : ViewModelBase
                         {
                             failed++;
                             var message = string.IsNullOrWhiteSpace(result.Error) ? result.Message : result.Error;
-                            failures.Add($"{contactResult.Item1.Email}: {message}");
+                            failures.Add($"{contactResult.contact.Email}: {message}");
                         }
                     }
                     // Progress advances once per contact, not once per state, so it ends at
                     // selected.Count.
                     processed++;
-                    ReportOperationProgress(processed, selected.Count, contactResult.Item1.Email);
+                    ReportOperationProgress(processed, selected.Count, contactResult.contact.Email);
                 }
             }
 

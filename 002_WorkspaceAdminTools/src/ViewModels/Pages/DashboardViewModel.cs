@@ -152,10 +152,10 @@ public sealed partial class DashboardViewModel : ViewModelBase
         // while an await is pending, the scope turns stale and throws
         // StaleOrganizationViewException. The outer catch swallows it, so results for the old
         // organization are never written to the page.
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-            __orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
             // This guards against overlapping refreshes, such as the ContextChanged handler firing
             // while a manual refresh is running. The second call simply returns instead of
             // queuing.
@@ -172,7 +172,7 @@ public sealed partial class DashboardViewModel : ViewModelBase
                 // Otherwise the current snapshot is used as-is, so a refresh here does not re-read
                 // organization data.
                 var snapshot = _context.Current.EnabledOrganizations.Count == 0
-                    ? await __orgScope.Await(_context.RefreshAsync())
+                    ? await orgScope.Await(_context.RefreshAsync())
                     : _context.Current;
 
                 var organization = snapshot.ActiveOrganization;
@@ -190,11 +190,11 @@ public sealed partial class DashboardViewModel : ViewModelBase
                 // The connection card therefore fills in even if history or Core loading fails
                 // later.
                 ApplyDiagnostics(organization);
-                await __orgScope.Await(ApplyHistoryAsync(organization));
+                await orgScope.Await(ApplyHistoryAsync(organization));
 
                 // Core health runs after history. An exception from history is caught below and
                 // skips this step, leaving the Core properties at their previous values.
-                await __orgScope.Await(ApplyCoreWatHealthAsync(organization));
+                await orgScope.Await(ApplyCoreWatHealthAsync(organization));
                 }
             catch (Exception exception) when (exception is not StaleOrganizationViewException)
             {
@@ -205,7 +205,7 @@ public sealed partial class DashboardViewModel : ViewModelBase
                 // IsBusy is cleared only if this scope is still current. A stale run must not
                 // clear the flag of the newer run that replaced it. ResetOrganizationBusyState
                 // clears it on a switch instead.
-                if (__orgScope.IsCurrent)
+                if (orgScope.IsCurrent)
                 {
                     IsBusy = false;
                 }
@@ -218,10 +218,10 @@ public sealed partial class DashboardViewModel : ViewModelBase
 
     private async Task ApplyCoreWatHealthAsync(OrganizationProfile organization)
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-            __orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
         // The permission check comes before any client is created, so users without Core access
         // never trigger a network request.
         if (!CanReadCoreConnection())
@@ -237,7 +237,7 @@ public sealed partial class DashboardViewModel : ViewModelBase
         {
             var identity = new Services.Identity.GoogleIdentityService();
             var cloud = new Services.Cloud.WorkspaceAuditApiClient(identity);
-            var status = await __orgScope.Await(cloud.GetCoreConnectionStatusAsync(organization.Id.ToString("D")));
+            var status = await orgScope.Await(cloud.GetCoreConnectionStatusAsync(organization.Id.ToString("D")));
             if (!status.Connected)
             {
                 CoreWatHealth = "Disconnected";
@@ -256,7 +256,7 @@ public sealed partial class DashboardViewModel : ViewModelBase
             {
                 // The pending count shown is the count of what this call returns, with 50 passed
                 // as the second argument.
-                var pending = await __orgScope.Await(cloud.GetPendingManagementGroupGoogleOperationsAsync(organization.Id.ToString("D"), 50));
+                var pending = await orgScope.Await(cloud.GetPendingManagementGroupGoogleOperationsAsync(organization.Id.ToString("D"), 50));
                 PendingCoreActivities = pending.Count;
                 CoreWatHealth = pending.Count == 0 ? "Healthy" : "Pending";
                 CoreWatHealthDetail = pending.Count == 0
@@ -338,10 +338,10 @@ public sealed partial class DashboardViewModel : ViewModelBase
 
     private async Task ApplyHistoryAsync(OrganizationProfile organization)
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-            __orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
         if (DemoModeRuntime.IsActive)
         {
             var history = DemoModeRuntime.ForOrganization(organization.Domain).History.OrderByDescending(item => item.Timestamp).ToArray();
@@ -390,7 +390,7 @@ public sealed partial class DashboardViewModel : ViewModelBase
             return;
         }
 
-        var page = await __orgScope.Await(CloudAuditHistoryService.CreateConfigured().GetHistoryPageForDomainAsync(
+        var page = await orgScope.Await(CloudAuditHistoryService.CreateConfigured().GetHistoryPageForDomainAsync(
             organization.Domain,
             new CloudAuditQuery { Limit = 100 }));
         // Records with no OccurredUtc, meaning the default DateTime, sort by ServerReceivedUtc
@@ -431,7 +431,7 @@ public sealed partial class DashboardViewModel : ViewModelBase
         {
             var timestamp = latest.OccurredUtc == default ? latest.ServerReceivedUtc : latest.OccurredUtc;
             var result = string.IsNullOrWhiteSpace(latest.Result) ? "Recorded" : latest.Result;
-            var target = await __orgScope.Await(ResolveAuditTargetAsync(organization.Id, latest.Target));
+            var target = await orgScope.Await(ResolveAuditTargetAsync(organization.Id, latest.Target));
             RecentActivity = $"{HumanizeAuditAction(latest.Action)} · {target}\n{result} on {timestamp.ToLocalTime():g}";
         }
 

@@ -166,12 +166,12 @@ namespace WorkspaceAdminTools.ViewModels.Pages
             // Each async operation takes its own organization scope; if the organization changes
             // while the dialog is open, the stale exception turns the result into false instead of
             // a grant.
-            var __orgScope = BeginOrganizationViewOperation();
+            var orgScope = BeginOrganizationViewOperation();
             try
             {
-                __orgScope.ThrowIfStale();
+                orgScope.ThrowIfStale();
                 if (Has(permission)) return true;
-                await __orgScope.Await(DialogService.ShowAsync("Permission Required", "You do not have permission to use " + taskName + " for this organization."));
+                await orgScope.Await(DialogService.ShowAsync("Permission Required", "You do not have permission to use " + taskName + " for this organization."));
                 return false;
             }
             catch (StaleOrganizationViewException) { return false; }
@@ -239,10 +239,10 @@ namespace WorkspaceAdminTools.ViewModels.Pages
 
         private async Task LoadContext(OrganizationContextSnapshot snapshot)
         {
-            var __orgScope = BeginOrganizationViewOperation();
+            var orgScope = BeginOrganizationViewOperation();
             try
             {
-                __orgScope.ThrowIfStale();
+                orgScope.ThrowIfStale();
                 var org = snapshot.ActiveOrganization;
                 // With no active organization the key is empty, so two consecutive "no
                 // organization" snapshots count as the same context and skip the reset.
@@ -262,7 +262,7 @@ namespace WorkspaceAdminTools.ViewModels.Pages
                 if (org is null) return;
                 try
                 {
-                    var users = await __orgScope.Await(_users.GetUsersAsync(org, OrganizationPermission.DriveFilesView));
+                    var users = await orgScope.Await(_users.GetUsersAsync(org, OrganizationPermission.DriveFilesView));
                     // Users without an email are dropped, and users whose trimmed emails differ
                     // only by case are merged, keeping the first one returned by the service.
                     foreach (var user in users.Where(x => !string.IsNullOrWhiteSpace(x.Email)).GroupBy(x => x.Email.Trim(), StringComparer.OrdinalIgnoreCase).Select(g => g.First()))
@@ -306,14 +306,14 @@ namespace WorkspaceAdminTools.ViewModels.Pages
 
         public async void ApplyUserSuggestion(DriveUserSuggestion suggestion)
         {
-            var __orgScope = BeginOrganizationViewOperation();
+            var orgScope = BeginOrganizationViewOperation();
             try
             {
-                __orgScope.ThrowIfStale();
+                orgScope.ThrowIfStale();
                 UserEmail = suggestion.Email;
                 IsUserSuggestionOpen = false;
                 if (IsUserDrive)
-                    await __orgScope.Await(LoadSource());
+                    await orgScope.Await(LoadSource());
             }
             catch (StaleOrganizationViewException) { }
         }
@@ -373,14 +373,14 @@ namespace WorkspaceAdminTools.ViewModels.Pages
 
         [RelayCommand] private async Task LoadSource()
         {
-            var __orgScope = BeginOrganizationViewOperation();
+            var orgScope = BeginOrganizationViewOperation();
             try
             {
-                __orgScope.ThrowIfStale();
+                orgScope.ThrowIfStale();
                 var org = _context.Current.ActiveOrganization; if (org is null) return;
                 // The permission is checked again at run time because the command may be invoked
                 // after the role changed since the buttons were last refreshed.
-                if (!await __orgScope.Await(RequireAsync(IsUserDrive ? OrganizationPermission.DriveFilesView : OrganizationPermission.SharedDrivesView, IsUserDrive ? "Drive files" : "Shared Drives"))) return;
+                if (!await orgScope.Await(RequireAsync(IsUserDrive ? OrganizationPermission.DriveFilesView : OrganizationPermission.SharedDrivesView, IsUserDrive ? "Drive files" : "Shared Drives"))) return;
                 if (IsUserDrive)
                 {
                     if (string.IsNullOrWhiteSpace(UserEmail)) { StatusText = "Select or enter a user before opening User Drive."; return; }
@@ -389,9 +389,9 @@ namespace WorkspaceAdminTools.ViewModels.Pages
                     // discarding any earlier trail.
                     _currentFolderId = "root"; Breadcrumbs.Clear(); Breadcrumbs.Add(new DriveBreadcrumb("root", "My Drive"));
                     SetCurrentBreadcrumb(Breadcrumbs[^1]);
-                    await __orgScope.Await(LoadCurrentFolder());
+                    await orgScope.Await(LoadCurrentFolder());
                 }
-                else await __orgScope.Await(Run(async () => { var (drives, result) = await __orgScope.Await(_service.ListSharedDrivesAsync(org, UserEmail.Trim(), SharedDriveSearch)); Details(result); SharedDrives.Clear(); foreach (var d in drives) SharedDrives.Add(d); IsShowingSharedDriveSearchResults = result.Success; HasDriveLocation = result.Success; ResultCountText = result.Success ? $"{drives.Count:N0} Shared Drive(s)" : "0 Shared Drives"; StatusText = result.Success ? "Search results are shown below. Double-click a Shared Drive or select it and choose Open." : "Shared Drives could not be loaded."; }));
+                else await orgScope.Await(Run(async () => { var (drives, result) = await orgScope.Await(_service.ListSharedDrivesAsync(org, UserEmail.Trim(), SharedDriveSearch)); Details(result); SharedDrives.Clear(); foreach (var d in drives) SharedDrives.Add(d); IsShowingSharedDriveSearchResults = result.Success; HasDriveLocation = result.Success; ResultCountText = result.Success ? $"{drives.Count:N0} Shared Drive(s)" : "0 Shared Drives"; StatusText = result.Success ? "Search results are shown below. Double-click a Shared Drive or select it and choose Open." : "Shared Drives could not be loaded."; }));
             }
             catch (StaleOrganizationViewException) { }
         }
@@ -406,12 +406,12 @@ namespace WorkspaceAdminTools.ViewModels.Pages
 
         [RelayCommand] private async Task OpenSharedDrive()
         {
-            var __orgScope = BeginOrganizationViewOperation();
+            var orgScope = BeginOrganizationViewOperation();
             try
             {
-                __orgScope.ThrowIfStale();
+                orgScope.ThrowIfStale();
                 var org = _context.Current.ActiveOrganization; if (org is null || SelectedSharedDrive is null) { StatusText = "Select a Shared Drive first."; return; }
-                if (!await __orgScope.Await(RequireAsync(OrganizationPermission.SharedDrivesView, "Shared Drives"))) return;
+                if (!await orgScope.Await(RequireAsync(OrganizationPermission.SharedDrivesView, "Shared Drives"))) return;
                 // Only a GAM organization with no user filter resolves to an empty identity,
                 // because the Google API path falls back to the administrator email.
                 if (string.IsNullOrWhiteSpace(ResolveOperationUser(org))) { StatusText = "GAM requires a user identity to browse Shared Drive contents. Search can be performed without one; choose a user filter before opening the drive."; return; }
@@ -420,17 +420,17 @@ namespace WorkspaceAdminTools.ViewModels.Pages
                 // breadcrumb trail with that drive alone.
                 _currentFolderId = SelectedSharedDrive.Id; Breadcrumbs.Clear(); Breadcrumbs.Add(new DriveBreadcrumb(SelectedSharedDrive.Id, SelectedSharedDrive.Name));
                 SetCurrentBreadcrumb(Breadcrumbs[^1]);
-                await __orgScope.Await(LoadCurrentFolder());
+                await orgScope.Await(LoadCurrentFolder());
             }
             catch (StaleOrganizationViewException) { }
         }
 
         [RelayCommand] private async Task OpenSelected()
         {
-            var __orgScope = BeginOrganizationViewOperation();
+            var orgScope = BeginOrganizationViewOperation();
             try
             {
-                __orgScope.ThrowIfStale();
+                orgScope.ThrowIfStale();
                 var item = SelectedItem; if (item is null || !item.IsFolder) return;
                 // The name filter belongs to the folder being left, so it is cleared before
                 // descending.
@@ -439,17 +439,17 @@ namespace WorkspaceAdminTools.ViewModels.Pages
                 // earlier crumb is chosen.
                 _currentFolderId = item.Id; Breadcrumbs.Add(new DriveBreadcrumb(item.Id, item.Name));
                 SetCurrentBreadcrumb(Breadcrumbs[^1]);
-                await __orgScope.Await(LoadCurrentFolder());
+                await orgScope.Await(LoadCurrentFolder());
             }
             catch (StaleOrganizationViewException) { }
         }
 
         [RelayCommand] private async Task NavigateBreadcrumb(DriveBreadcrumb breadcrumb)
         {
-            var __orgScope = BeginOrganizationViewOperation();
+            var orgScope = BeginOrganizationViewOperation();
             try
             {
-                __orgScope.ThrowIfStale();
+                orgScope.ThrowIfStale();
                 // Navigation is refused while any operation or search is running, so the folder id
                 // cannot change under an operation that is still in flight.
                 if (breadcrumb is null || IsBusy || IsSearchRunning) return;
@@ -458,7 +458,7 @@ namespace WorkspaceAdminTools.ViewModels.Pages
                 ItemNameFilter = string.Empty;
                 // The folder is loaded first and the later crumbs are removed afterwards; the
                 // trail is trimmed only once the load has returned.
-                _currentFolderId = breadcrumb.Id; await __orgScope.Await(LoadCurrentFolder());
+                _currentFolderId = breadcrumb.Id; await orgScope.Await(LoadCurrentFolder());
                 while (Breadcrumbs.Count > index + 1) Breadcrumbs.RemoveAt(Breadcrumbs.Count - 1);
                 SetCurrentBreadcrumb(breadcrumb);
             }
@@ -467,25 +467,25 @@ namespace WorkspaceAdminTools.ViewModels.Pages
 
         [RelayCommand] private async Task RefreshFolder()
         {
-            var __orgScope = BeginOrganizationViewOperation();
+            var orgScope = BeginOrganizationViewOperation();
             try
             {
-                __orgScope.ThrowIfStale();
-                await __orgScope.Await(LoadCurrentFolder());
+                orgScope.ThrowIfStale();
+                await orgScope.Await(LoadCurrentFolder());
             }
             catch (StaleOrganizationViewException) { }
         }
 
         private async Task LoadCurrentFolder()
         {
-            var __orgScope = BeginOrganizationViewOperation();
+            var orgScope = BeginOrganizationViewOperation();
             try
             {
-                __orgScope.ThrowIfStale();
+                orgScope.ThrowIfStale();
                 var org = _context.Current.ActiveOrganization; if (org is null) return;
                 // Callers such as RefreshFolder and SetTrash reach this method without their own
                 // view check, so the source permission is enforced here.
-                if (!await __orgScope.Await(RequireAsync(IsUserDrive ? OrganizationPermission.DriveFilesView : OrganizationPermission.SharedDrivesView, IsUserDrive ? "Drive files" : "Shared Drives"))) return;
+                if (!await orgScope.Await(RequireAsync(IsUserDrive ? OrganizationPermission.DriveFilesView : OrganizationPermission.SharedDrivesView, IsUserDrive ? "Drive files" : "Shared Drives"))) return;
                 ItemNameFilter = string.Empty;
                 var operationUser = ResolveOperationUser(org);
                 // A user drive clears the list and the selection before the identity check, while
@@ -497,7 +497,7 @@ namespace WorkspaceAdminTools.ViewModels.Pages
                 if (string.IsNullOrWhiteSpace(operationUser)) { StatusText = "Choose a user identity before browsing this Shared Drive with GAM."; return; }
                 // _allFolderItems keeps the complete listing so that ClearItemSearch can restore
                 // it after a descendant search has replaced Items.
-                await __orgScope.Await(Run(async () => { var (children, result) = await __orgScope.Await(_service.ListFolderChildrenAsync(org, operationUser, _currentFolderId, IsSharedDrive ? SelectedSharedDrive?.Id : null, IncludeTrashed, IsUserDrive)); Details(result); HasDriveLocation = result.Success; _allFolderItems.Clear(); _allFolderItems.AddRange(children); ShowCurrentFolderItems(); _selectedItems.Clear(); SelectedItem = null; StatusText = result.Success ? $"{children.Count:N0} item(s) in this folder." : "Folder contents could not be loaded."; }));
+                await orgScope.Await(Run(async () => { var (children, result) = await orgScope.Await(_service.ListFolderChildrenAsync(org, operationUser, _currentFolderId, IsSharedDrive ? SelectedSharedDrive?.Id : null, IncludeTrashed, IsUserDrive)); Details(result); HasDriveLocation = result.Success; _allFolderItems.Clear(); _allFolderItems.AddRange(children); ShowCurrentFolderItems(); _selectedItems.Clear(); SelectedItem = null; StatusText = result.Success ? $"{children.Count:N0} item(s) in this folder." : "Folder contents could not be loaded."; }));
             }
             catch (StaleOrganizationViewException) { }
         }
@@ -505,15 +505,15 @@ namespace WorkspaceAdminTools.ViewModels.Pages
         [RelayCommand]
         private async Task QuickFind()
         {
-            var __orgScope = BeginOrganizationViewOperation();
+            var orgScope = BeginOrganizationViewOperation();
             try
             {
-                __orgScope.ThrowIfStale();
+                orgScope.ThrowIfStale();
                 // Quick Find replaces the whole view, so it does not start while another operation
                 // or search is still running.
                 if (IsBusy || IsSearchRunning) return;
                 var org = _context.Current.ActiveOrganization;
-                if (org is null || !await __orgScope.Await(RequireAsync(OrganizationPermission.DriveFilesView, "Drive files"))) return;
+                if (org is null || !await orgScope.Await(RequireAsync(OrganizationPermission.DriveFilesView, "Drive files"))) return;
                 var user = QuickOwnerEmail.Trim();
                 if (!MailAddress.TryCreate(user, out var mail) || mail.Address != user)
                 {
@@ -532,18 +532,18 @@ namespace WorkspaceAdminTools.ViewModels.Pages
                     StatusText = "Use either the file ID / link or the file name, not both.";
                     return;
                 }
-                await __orgScope.Await(Run(async () =>
+                await orgScope.Await(Run(async () =>
                 {
                     _selectedItems.Clear(); SelectedItem = null; Permissions.Clear(); StatusText = "Finding files directly…";
                     IReadOnlyList<WorkspaceDriveBrowserItem> items;
                     AdministrativeOperationResult result;
                     if (!string.IsNullOrWhiteSpace(QuickFileId))
                     {
-                        (items, result) = await __orgScope.Await(_service.FindFileAsync(org, user, QuickFileId));
+                        (items, result) = await orgScope.Await(_service.FindFileAsync(org, user, QuickFileId));
                     }
                     else
                     {
-                        (var files, result) = await __orgScope.Await(_service.ListFilesAsync(org, user, QuickFileName, IncludeTrashed));
+                        (var files, result) = await orgScope.Await(_service.ListFilesAsync(org, user, QuickFileName, IncludeTrashed));
                         // A name search returns plain file records, which are wrapped as browser
                         // items with "Unknown" in the last two fields because this path does not
                         // provide those values.
@@ -581,14 +581,14 @@ namespace WorkspaceAdminTools.ViewModels.Pages
 
         [RelayCommand] private async Task SearchItems()
         {
-            var __orgScope = BeginOrganizationViewOperation();
+            var orgScope = BeginOrganizationViewOperation();
             try
             {
-                __orgScope.ThrowIfStale();
+                orgScope.ThrowIfStale();
                 var org = _context.Current.ActiveOrganization;
                 var query = (ItemNameFilter ?? string.Empty).Trim();
                 if (org is null) return;
-                if (!await __orgScope.Await(RequireAsync(IsUserDrive ? OrganizationPermission.DriveFilesView : OrganizationPermission.SharedDrivesView, IsUserDrive ? "Drive files" : "Shared Drives"))) return;
+                if (!await orgScope.Await(RequireAsync(IsUserDrive ? OrganizationPermission.DriveFilesView : OrganizationPermission.SharedDrivesView, IsUserDrive ? "Drive files" : "Shared Drives"))) return;
                 // Descendant search walks every subfolder, so it needs at least two characters,
                 // matching the threshold used for user suggestions.
                 if (query.Length < 2) { StatusText = "Enter at least two characters to search this folder and its lower levels."; return; }
@@ -611,8 +611,8 @@ namespace WorkspaceAdminTools.ViewModels.Pages
                     SearchProgressText = $"Searching for ‘{query}’...";
                     StatusText = "Search started. Matches will appear as they are found.";
                     Func<DriveAdminService.DriveSearchProgress, CancellationToken, Task> reportProgress =
-                        (progress, token) => __orgScope.IsCurrent ? ReportSearchProgressAsync(progress, token) : Task.CompletedTask;
-                    var (items, result, limited) = await __orgScope.Await(_service.SearchDescendantsAsync(org, operationUser, _currentFolderId, IsSharedDrive ? SelectedSharedDrive?.Id : null, query, IncludeTrashed, IsUserDrive, reportProgress, cancellation.Token));
+                        (progress, token) => orgScope.IsCurrent ? ReportSearchProgressAsync(progress, token) : Task.CompletedTask;
+                    var (items, result, limited) = await orgScope.Await(_service.SearchDescendantsAsync(org, operationUser, _currentFolderId, IsSharedDrive ? SelectedSharedDrive?.Id : null, query, IncludeTrashed, IsUserDrive, reportProgress, cancellation.Token));
                     Details(result);
                     ResultCountText = $"{items.Count:N0} matching item(s)";
                     StatusText = limited ? $"Found {items.Count:N0} matches below the current folder. Search limits were reached; narrow the name." : $"Found {items.Count:N0} matches in the current folder and lower levels.";
@@ -633,7 +633,7 @@ namespace WorkspaceAdminTools.ViewModels.Pages
                     // scope is stale, the organization reset has already cleared the other fields,
                     // and this search must not overwrite state that belongs to the new organization.
                     if (ReferenceEquals(_searchCancellation, cancellation)) _searchCancellation = null;
-                    if (__orgScope.IsCurrent)
+                    if (orgScope.IsCurrent)
                     {
                         IsSearchRunning = false; SearchProgressText = string.Empty;
                     }
@@ -644,15 +644,15 @@ namespace WorkspaceAdminTools.ViewModels.Pages
 
         private async Task ReportSearchProgressAsync(DriveAdminService.DriveSearchProgress progress, CancellationToken cancellationToken)
         {
-            var __orgScope = BeginOrganizationViewOperation();
+            var orgScope = BeginOrganizationViewOperation();
             try
             {
-                __orgScope.ThrowIfStale();
+                orgScope.ThrowIfStale();
                 cancellationToken.ThrowIfCancellationRequested();
                 // Progress is reported from the service's context, so the collection updates are
                 // marshalled to the UI thread and guarded against an organization switch that
                 // happens in between.
-                await __orgScope.Await(Dispatcher.UIThread.InvokeAsync(GuardOrganizationCallback(() =>
+                await orgScope.Await(Dispatcher.UIThread.InvokeAsync(GuardOrganizationCallback(() =>
                 {
                     foreach (var item in progress.NewMatches) Items.Add(item);
                     ResultCountText = $"{Items.Count:N0} matching item(s)";
@@ -694,54 +694,54 @@ namespace WorkspaceAdminTools.ViewModels.Pages
 
         [RelayCommand] private async Task LoadPermissions()
         {
-            var __orgScope = BeginOrganizationViewOperation();
+            var orgScope = BeginOrganizationViewOperation();
             try
             {
-                __orgScope.ThrowIfStale();
-                await __orgScope.Await(LoadPermissionsAndAccessState());
+                orgScope.ThrowIfStale();
+                await orgScope.Await(LoadPermissionsAndAccessState());
             }
             catch (StaleOrganizationViewException) { }
         }
 
         [RelayCommand] private async Task EditSelected()
         {
-            var __orgScope = BeginOrganizationViewOperation();
+            var orgScope = BeginOrganizationViewOperation();
             try
             {
-                __orgScope.ThrowIfStale();
+                orgScope.ThrowIfStale();
                 if (SelectedItem is null) return;
                 if (!CanViewPermissions && !CanViewLimitedAccess)
                 {
-                    await __orgScope.Await(DialogService.ShowAsync("Permission Required", "You do not have permission to inspect Drive permissions or Limited Access."));
+                    await orgScope.Await(DialogService.ShowAsync("Permission Required", "You do not have permission to inspect Drive permissions or Limited Access."));
                     return;
                 }
                 // The dialog opens only after both the permissions and the access state have
                 // loaded successfully, so it never shows an empty or stale list.
-                if (await __orgScope.Await(LoadPermissionsAndAccessState()) && ShowPermissionsDialogAsync is not null) await __orgScope.Await(ShowPermissionsDialogAsync());
+                if (await orgScope.Await(LoadPermissionsAndAccessState()) && ShowPermissionsDialogAsync is not null) await orgScope.Await(ShowPermissionsDialogAsync());
             }
             catch (StaleOrganizationViewException) { }
         }
 
         private async Task<bool> LoadPermissionsAndAccessState()
         {
-            var __orgScope = BeginOrganizationViewOperation();
+            var orgScope = BeginOrganizationViewOperation();
             try
             {
-                __orgScope.ThrowIfStale();
+                orgScope.ThrowIfStale();
                 // The operation user is resolved the same way as for browsing, so an identity that
                 // could list the item is also used to read its permissions.
                 var org = _context.Current.ActiveOrganization; if (org is null || SelectedItem is null) return false;
                 var operationUser = ResolveOperationUser(org);
                 if (string.IsNullOrWhiteSpace(operationUser)) { StatusText = "Choose a user identity before loading permissions for this GAM Shared Drive."; return false; }
                 var succeeded = false;
-                await __orgScope.Await(Run(async () =>
+                await orgScope.Await(Run(async () =>
                 {
                     Permissions.Clear();
                     // Without DrivePermissionsView, the list stays empty and only the Limited
                     // Access state may be loaded.
                     if (CanViewPermissions)
                     {
-                        var (permissions, result) = await __orgScope.Await(_service.ListPermissionsAsync(org, operationUser, SelectedItem.Id, IsUserDrive));
+                        var (permissions, result) = await orgScope.Await(_service.ListPermissionsAsync(org, operationUser, SelectedItem.Id, IsUserDrive));
                         Details(result);
                         foreach (var permission in permissions) Permissions.Add(permission);
                         // On a list failure the method returns before succeeded is set, so
@@ -756,7 +756,7 @@ namespace WorkspaceAdminTools.ViewModels.Pages
                     // API connector.
                     if (CanViewLimitedAccess && IsGoogleApiOrganization && SelectedItem.IsFolder)
                     {
-                        var accessState = await __orgScope.Await(_service.GetItemAccessStateAsync(org, operationUser, SelectedItem.Id, IsUserDrive));
+                        var accessState = await orgScope.Await(_service.GetItemAccessStateAsync(org, operationUser, SelectedItem.Id, IsUserDrive));
                         SelectedAccessState = accessState;
                     }
                     // Restricted sharing can be judged only from the permission list, so without
@@ -835,13 +835,13 @@ namespace WorkspaceAdminTools.ViewModels.Pages
 
         [RelayCommand] private async Task AddPermission()
         {
-            var __orgScope = BeginOrganizationViewOperation();
+            var orgScope = BeginOrganizationViewOperation();
             try
             {
-                __orgScope.ThrowIfStale();
+                orgScope.ThrowIfStale();
                 // Both the source view permission and the change permission are required, so a
                 // role that can change permissions but not view the source cannot act on it.
-                if (!await __orgScope.Await(RequireSelectedDriveSourceAsync()) || !await __orgScope.Await(RequireAsync(OrganizationPermission.DrivePermissionsChange, "Drive permission changes"))) return;
+                if (!await orgScope.Await(RequireSelectedDriveSourceAsync()) || !await orgScope.Await(RequireAsync(OrganizationPermission.DrivePermissionsChange, "Drive permission changes"))) return;
                 var org = _context.Current.ActiveOrganization; var permissionValue = PermissionEmail.Trim();
                 var anyoneSelected = string.Equals(PermissionType, "anyone", StringComparison.OrdinalIgnoreCase);
                 // An "anyone" grant needs no target value; every other type needs a non-empty
@@ -849,19 +849,19 @@ namespace WorkspaceAdminTools.ViewModels.Pages
                 if (org is null || SelectedItem is null || !anyoneSelected && permissionValue.Length == 0) return;
                 // A domain grant takes a bare domain name; a value containing "@" is treated as an
                 // email entered in the wrong field.
-                if (string.Equals(PermissionType, "domain", StringComparison.OrdinalIgnoreCase) && permissionValue.Contains('@')) { await __orgScope.Await(DialogService.ShowAsync("Enter a domain", "Use a bare domain such as example.com, not an email address.")); return; }
+                if (string.Equals(PermissionType, "domain", StringComparison.OrdinalIgnoreCase) && permissionValue.Contains('@')) { await orgScope.Await(DialogService.ShowAsync("Enter a domain", "Use a bare domain such as example.com, not an email address.")); return; }
                 var target = anyoneSelected ? "anyone" : permissionValue;
                 // The confirmation names the target as "anyone" when that type is chosen, because
                 // the email field may still hold an unrelated value.
-                if (!await __orgScope.Await(DialogService.ConfirmHighImpactAsync("Add Drive Permission?", org.DisplayName, SelectedItem.Name, $"Grant {PermissionRole} access to {target}.", "Add"))) return;
-                await __orgScope.Await(Run(async () =>
+                if (!await orgScope.Await(DialogService.ConfirmHighImpactAsync("Add Drive Permission?", org.DisplayName, SelectedItem.Name, $"Grant {PermissionRole} access to {target}.", "Add"))) return;
+                await orgScope.Await(Run(async () =>
                 {
-                    var r = await __orgScope.Await(_service.AddPermissionAsync(org, ResolveOperationUser(org), SelectedItem.Id, PermissionType, permissionValue, PermissionRole, false, IsUserDrive, SelectedItem.Name)); Details(r);
+                    var r = await orgScope.Await(_service.AddPermissionAsync(org, ResolveOperationUser(org), SelectedItem.Id, PermissionType, permissionValue, PermissionRole, false, IsUserDrive, SelectedItem.Name)); Details(r);
                     StatusText = PermissionResultMessage(r, "Permission added.");
-                    if (!r.Success) { await __orgScope.Await(DialogService.ShowAsync("Could not add Drive permission", StatusText)); return; }
+                    if (!r.Success) { await orgScope.Await(DialogService.ShowAsync("Could not add Drive permission", StatusText)); return; }
                     // PermissionEmail is cleared only after a successful grant, so a failed
                     // attempt can be retried without retyping.
-                    if (r.Success) { PermissionEmail = string.Empty; await __orgScope.Await(LoadPermissionsAndAccessState()); StatusText = "Permission added."; }
+                    if (r.Success) { PermissionEmail = string.Empty; await orgScope.Await(LoadPermissionsAndAccessState()); StatusText = "Permission added."; }
                 }));
             }
             catch (StaleOrganizationViewException) { }
@@ -869,21 +869,21 @@ namespace WorkspaceAdminTools.ViewModels.Pages
 
         [RelayCommand] private async Task UpdatePermission()
         {
-            var __orgScope = BeginOrganizationViewOperation();
+            var orgScope = BeginOrganizationViewOperation();
             try
             {
-                __orgScope.ThrowIfStale();
-                if (!await __orgScope.Await(RequireSelectedDriveSourceAsync()) || !await __orgScope.Await(RequireAsync(OrganizationPermission.DrivePermissionsChange, "Drive permission changes"))) return;
+                orgScope.ThrowIfStale();
+                if (!await orgScope.Await(RequireSelectedDriveSourceAsync()) || !await orgScope.Await(RequireAsync(OrganizationPermission.DrivePermissionsChange, "Drive permission changes"))) return;
                 var org = _context.Current.ActiveOrganization; if (org is null || SelectedItem is null || SelectedPermission is null) return;
                 // The confirmation shows the old and new role; PermissionRole is the value
                 // currently in the editor, not the selected permission's role.
-                if (!await __orgScope.Await(DialogService.ConfirmHighImpactAsync("Update Drive Permission?", org.DisplayName, SelectedPermission.Email, $"Change permission from {SelectedPermission.Role} to {PermissionRole}.", "Update"))) return;
-                await __orgScope.Await(Run(async () =>
+                if (!await orgScope.Await(DialogService.ConfirmHighImpactAsync("Update Drive Permission?", org.DisplayName, SelectedPermission.Email, $"Change permission from {SelectedPermission.Role} to {PermissionRole}.", "Update"))) return;
+                await orgScope.Await(Run(async () =>
                 {
-                    var r = await __orgScope.Await(_service.UpdatePermissionAsync(org, ResolveOperationUser(org), SelectedItem.Id, SelectedPermission, PermissionRole, IsUserDrive, SelectedItem.Name)); Details(r);
+                    var r = await orgScope.Await(_service.UpdatePermissionAsync(org, ResolveOperationUser(org), SelectedItem.Id, SelectedPermission, PermissionRole, IsUserDrive, SelectedItem.Name)); Details(r);
                     StatusText = PermissionResultMessage(r, "Permission updated.");
-                    if (!r.Success) { await __orgScope.Await(DialogService.ShowAsync("Could not update Drive permission", StatusText)); return; }
-                    if (r.Success) { await __orgScope.Await(LoadPermissionsAndAccessState()); StatusText = "Permission updated."; }
+                    if (!r.Success) { await orgScope.Await(DialogService.ShowAsync("Could not update Drive permission", StatusText)); return; }
+                    if (r.Success) { await orgScope.Await(LoadPermissionsAndAccessState()); StatusText = "Permission updated."; }
                 }));
             }
             catch (StaleOrganizationViewException) { }
@@ -891,19 +891,19 @@ namespace WorkspaceAdminTools.ViewModels.Pages
 
         [RelayCommand] private async Task RemovePermission()
         {
-            var __orgScope = BeginOrganizationViewOperation();
+            var orgScope = BeginOrganizationViewOperation();
             try
             {
-                __orgScope.ThrowIfStale();
-                if (!await __orgScope.Await(RequireSelectedDriveSourceAsync()) || !await __orgScope.Await(RequireAsync(OrganizationPermission.DrivePermissionsChange, "Drive permission changes"))) return;
+                orgScope.ThrowIfStale();
+                if (!await orgScope.Await(RequireSelectedDriveSourceAsync()) || !await orgScope.Await(RequireAsync(OrganizationPermission.DrivePermissionsChange, "Drive permission changes"))) return;
                 var org = _context.Current.ActiveOrganization; if (org is null || SelectedItem is null || SelectedPermission is null) return;
-                if (!await __orgScope.Await(DialogService.ConfirmHighImpactAsync("Remove Drive Permission?", org.DisplayName, SelectedPermission.Email, $"Remove the {SelectedPermission.Role} permission from {SelectedItem.Name}.", "Remove"))) return;
-                await __orgScope.Await(Run(async () =>
+                if (!await orgScope.Await(DialogService.ConfirmHighImpactAsync("Remove Drive Permission?", org.DisplayName, SelectedPermission.Email, $"Remove the {SelectedPermission.Role} permission from {SelectedItem.Name}.", "Remove"))) return;
+                await orgScope.Await(Run(async () =>
                 {
-                    var r = await __orgScope.Await(_service.RemovePermissionAsync(org, ResolveOperationUser(org), SelectedItem.Id, SelectedPermission, IsUserDrive, SelectedItem.Name)); Details(r);
+                    var r = await orgScope.Await(_service.RemovePermissionAsync(org, ResolveOperationUser(org), SelectedItem.Id, SelectedPermission, IsUserDrive, SelectedItem.Name)); Details(r);
                     StatusText = PermissionResultMessage(r, "Permission removed.");
-                    if (!r.Success) { await __orgScope.Await(DialogService.ShowAsync("Could not remove Drive permission", StatusText)); return; }
-                    if (r.Success) { await __orgScope.Await(LoadPermissionsAndAccessState()); StatusText = "Permission removed."; }
+                    if (!r.Success) { await orgScope.Await(DialogService.ShowAsync("Could not remove Drive permission", StatusText)); return; }
+                    if (r.Success) { await orgScope.Await(LoadPermissionsAndAccessState()); StatusText = "Permission removed."; }
                 }));
             }
             catch (StaleOrganizationViewException) { }
@@ -911,40 +911,40 @@ namespace WorkspaceAdminTools.ViewModels.Pages
 
         [RelayCommand] private async Task TransferOwnership()
         {
-            var __orgScope = BeginOrganizationViewOperation();
+            var orgScope = BeginOrganizationViewOperation();
             try
             {
-                __orgScope.ThrowIfStale();
-                if (!await __orgScope.Await(RequireSelectedDriveSourceAsync()) || !await __orgScope.Await(RequireAsync(OrganizationPermission.DrivePermissionsChange, "Drive ownership transfers"))) return;
+                orgScope.ThrowIfStale();
+                if (!await orgScope.Await(RequireSelectedDriveSourceAsync()) || !await orgScope.Await(RequireAsync(OrganizationPermission.DrivePermissionsChange, "Drive ownership transfers"))) return;
                 var org = _context.Current.ActiveOrganization;
                 // Ownership transfer is refused on Shared Drives, where it is also hidden by
                 // CanTransferOwnership.
                 if (org is null || SelectedItem is null || PermissionEmail.Trim().Length == 0 || IsSharedDrive) return;
-                if (!await __orgScope.Await(DialogService.ConfirmHighImpactAsync("Transfer File Ownership?", org.DisplayName, SelectedItem.Name, "Transfer ownership to " + PermissionEmail.Trim() + ".", "Transfer", "Ownership transfer can change the current owner's access and cannot be silently reversed."))) return;
-                await __orgScope.Await(Run(async () =>
+                if (!await orgScope.Await(DialogService.ConfirmHighImpactAsync("Transfer File Ownership?", org.DisplayName, SelectedItem.Name, "Transfer ownership to " + PermissionEmail.Trim() + ".", "Transfer", "Ownership transfer can change the current owner's access and cannot be silently reversed."))) return;
+                await orgScope.Await(Run(async () =>
                 {
                     // Transfer reuses AddPermissionAsync with the "owner" role and the transfer
                     // flag set to true.
-                    var r = await __orgScope.Await(_service.AddPermissionAsync(org, ResolveOperationUser(org), SelectedItem.Id, "user", PermissionEmail.Trim(), "owner", true, IsUserDrive, SelectedItem.Name)); Details(r);
+                    var r = await orgScope.Await(_service.AddPermissionAsync(org, ResolveOperationUser(org), SelectedItem.Id, "user", PermissionEmail.Trim(), "owner", true, IsUserDrive, SelectedItem.Name)); Details(r);
                     StatusText = PermissionResultMessage(r, "Ownership transferred.");
-                    if (!r.Success) { await __orgScope.Await(DialogService.ShowAsync("Could not transfer Drive ownership", StatusText)); return; }
-                    if (r.Success) { await __orgScope.Await(LoadPermissionsAndAccessState()); StatusText = "Ownership transferred."; }
+                    if (!r.Success) { await orgScope.Await(DialogService.ShowAsync("Could not transfer Drive ownership", StatusText)); return; }
+                    if (r.Success) { await orgScope.Await(LoadPermissionsAndAccessState()); StatusText = "Ownership transferred."; }
                 }));
             }
             catch (StaleOrganizationViewException) { }
         }
         [RelayCommand] private async Task SetRestricted()
         {
-            var __orgScope = BeginOrganizationViewOperation();
+            var orgScope = BeginOrganizationViewOperation();
             try
             {
-                __orgScope.ThrowIfStale();
+                orgScope.ThrowIfStale();
                 // Requires DriveRestrictSharing in addition to source viewing;
                 // DrivePermissionsChange is not checked for this action.
-                if (!await __orgScope.Await(RequireSelectedDriveSourceAsync()) || !await __orgScope.Await(RequireAsync(OrganizationPermission.DriveRestrictSharing, "Restricted sharing"))) return;
+                if (!await orgScope.Await(RequireSelectedDriveSourceAsync()) || !await orgScope.Await(RequireAsync(OrganizationPermission.DriveRestrictSharing, "Restricted sharing"))) return;
                 var org = _context.Current.ActiveOrganization; if (org is null || SelectedItem is null) return;
-                if (!await __orgScope.Await(DialogService.ConfirmHighImpactAsync("Set Sharing to Restricted?", org.DisplayName, SelectedItem.Name, "Removes domain and anyone permissions. Direct user/group permissions remain.", "Set Restricted"))) return;
-                await __orgScope.Await(Run(async () => { var r = await __orgScope.Await(_service.SetRestrictedAsync(org, ResolveOperationUser(org), SelectedItem.Id, IsUserDrive, SelectedItem.Name)); Details(r); if (r.Success) { WorkspaceAdminTools.Services.Notifications.NotificationService.ShowSuccess("Restricted sharing applied", SelectedItem.Name); await __orgScope.Await(LoadPermissionsAndAccessState()); } }));
+                if (!await orgScope.Await(DialogService.ConfirmHighImpactAsync("Set Sharing to Restricted?", org.DisplayName, SelectedItem.Name, "Removes domain and anyone permissions. Direct user/group permissions remain.", "Set Restricted"))) return;
+                await orgScope.Await(Run(async () => { var r = await orgScope.Await(_service.SetRestrictedAsync(org, ResolveOperationUser(org), SelectedItem.Id, IsUserDrive, SelectedItem.Name)); Details(r); if (r.Success) { WorkspaceAdminTools.Services.Notifications.NotificationService.ShowSuccess("Restricted sharing applied", SelectedItem.Name); await orgScope.Await(LoadPermissionsAndAccessState()); } }));
             }
             catch (StaleOrganizationViewException) { }
         }
@@ -958,11 +958,11 @@ namespace WorkspaceAdminTools.ViewModels.Pages
 
         [RelayCommand] private async Task SetLimitedAccessSelected()
         {
-            var __orgScope = BeginOrganizationViewOperation();
+            var orgScope = BeginOrganizationViewOperation();
             try
             {
-                __orgScope.ThrowIfStale();
-                if (!await __orgScope.Await(RequireSelectedDriveSourceAsync()) || !await __orgScope.Await(RequireAsync(OrganizationPermission.DriveLimitedAccessChange, "Limited Access changes"))) return;
+                orgScope.ThrowIfStale();
+                if (!await orgScope.Await(RequireSelectedDriveSourceAsync()) || !await orgScope.Await(RequireAsync(OrganizationPermission.DriveLimitedAccessChange, "Limited Access changes"))) return;
                 var org = _context.Current.ActiveOrganization;
                 // Only folders are acted on; selected files are silently left out of both the
                 // count and the request.
@@ -970,9 +970,9 @@ namespace WorkspaceAdminTools.ViewModels.Pages
                 if (org is null || !IsGoogleApiOrganization || folders.Length == 0) return;
                 // This change is applied only to the selected folders; descendants keep their own
                 // setting, unlike RemoveLimitedAccessRecursive.
-                if (!await __orgScope.Await(DialogService.ConfirmHighImpactAsync("Enable Limited Access?", org.DisplayName, $"{folders.Length:N0} selected folder(s)", "Enables Limited Access on the selected folders only. Descendants are not changed.", "Enable Limited Access"))) return;
-                await __orgScope.Await(Run(async () => {
-                    var result = await __orgScope.Await(_service.SetLimitedAccessForSelectedFoldersAsync(org, ResolveOperationUser(org), folders.Select(item => item.Id), true));
+                if (!await orgScope.Await(DialogService.ConfirmHighImpactAsync("Enable Limited Access?", org.DisplayName, $"{folders.Length:N0} selected folder(s)", "Enables Limited Access on the selected folders only. Descendants are not changed.", "Enable Limited Access"))) return;
+                await orgScope.Await(Run(async () => {
+                    var result = await orgScope.Await(_service.SetLimitedAccessForSelectedFoldersAsync(org, ResolveOperationUser(org), folders.Select(item => item.Id), true));
                     StatusText = result.Message;
                     if (result.Success) WorkspaceAdminTools.Services.Notifications.NotificationService.ShowSuccess("Limited Access enabled", result.Message);
                 }));
@@ -982,19 +982,19 @@ namespace WorkspaceAdminTools.ViewModels.Pages
 
         [RelayCommand] private async Task RemoveLimitedAccessRecursive()
         {
-            var __orgScope = BeginOrganizationViewOperation();
+            var orgScope = BeginOrganizationViewOperation();
             try
             {
-                __orgScope.ThrowIfStale();
-                if (!await __orgScope.Await(RequireSelectedDriveSourceAsync()) || !await __orgScope.Await(RequireAsync(OrganizationPermission.DriveLimitedAccessChange, "Limited Access changes"))) return;
+                orgScope.ThrowIfStale();
+                if (!await orgScope.Await(RequireSelectedDriveSourceAsync()) || !await orgScope.Await(RequireAsync(OrganizationPermission.DriveLimitedAccessChange, "Limited Access changes"))) return;
                 var org = _context.Current.ActiveOrganization;
                 var folders = _selectedItems.Where(item => item.IsFolder).ToArray();
                 if (org is null || !IsGoogleApiOrganization || folders.Length == 0) return;
                 // Removal walks every descendant folder, so one confirmation can reopen inherited
                 // access across a large tree.
-                if (!await __orgScope.Await(DialogService.ConfirmHighImpactAsync("Remove Limited Access Recursively?", org.DisplayName, $"{folders.Length:N0} selected root folder(s)", "Re-enables inherited permissions on each selected folder and every descendant folder.", "Remove Limited Access", "This can broaden access to many folders."))) return;
-                await __orgScope.Await(Run(async () => {
-                    var result = await __orgScope.Await(_service.RemoveLimitedAccessRecursivelyAsync(org, ResolveOperationUser(org), folders.Select(item => item.Id)));
+                if (!await orgScope.Await(DialogService.ConfirmHighImpactAsync("Remove Limited Access Recursively?", org.DisplayName, $"{folders.Length:N0} selected root folder(s)", "Re-enables inherited permissions on each selected folder and every descendant folder.", "Remove Limited Access", "This can broaden access to many folders."))) return;
+                await orgScope.Await(Run(async () => {
+                    var result = await orgScope.Await(_service.RemoveLimitedAccessRecursivelyAsync(org, ResolveOperationUser(org), folders.Select(item => item.Id)));
                     StatusText = result.Message;
                     if (result.Success) WorkspaceAdminTools.Services.Notifications.NotificationService.ShowSuccess("Limited Access removed", result.Message);
                 }));
@@ -1006,28 +1006,28 @@ namespace WorkspaceAdminTools.ViewModels.Pages
         /// <summary>
         /// Trash and restore share SetTrash and differ only in the flag.
         /// </summary>
-        [RelayCommand] private async Task TrashSelected() { var __orgScope = BeginOrganizationViewOperation(); try { __orgScope.ThrowIfStale(); await __orgScope.Await(SetTrash(true)); } catch (StaleOrganizationViewException) { } }
-        [RelayCommand] private async Task RestoreSelected() { var __orgScope = BeginOrganizationViewOperation(); try { __orgScope.ThrowIfStale(); await __orgScope.Await(SetTrash(false)); } catch (StaleOrganizationViewException) { } }
+        [RelayCommand] private async Task TrashSelected() { var orgScope = BeginOrganizationViewOperation(); try { orgScope.ThrowIfStale(); await orgScope.Await(SetTrash(true)); } catch (StaleOrganizationViewException) { } }
+        [RelayCommand] private async Task RestoreSelected() { var orgScope = BeginOrganizationViewOperation(); try { orgScope.ThrowIfStale(); await orgScope.Await(SetTrash(false)); } catch (StaleOrganizationViewException) { } }
         private async Task SetTrash(bool trashed)
         {
-            var __orgScope = BeginOrganizationViewOperation();
+            var orgScope = BeginOrganizationViewOperation();
             try
             {
-                __orgScope.ThrowIfStale();
-                if (!await __orgScope.Await(RequireAsync(OrganizationPermission.DriveFilesChange, "Drive file changes"))) return;
+                orgScope.ThrowIfStale();
+                if (!await orgScope.Await(RequireAsync(OrganizationPermission.DriveFilesChange, "Drive file changes"))) return;
                 var org = _context.Current.ActiveOrganization; if (org is null || SelectedItem is null) return;
                 // On success the folder is reloaded so that the item's trashed state and
                 // visibility reflect IncludeTrashed.
-                await __orgScope.Await(Run(async () => { var r = await __orgScope.Await(_service.SetTrashedAsync(org, ResolveOperationUser(org), SelectedItem.Id, trashed, IsUserDrive, string.Empty)); Details(r); if (r.Success) await __orgScope.Await(LoadCurrentFolder()); }));
+                await orgScope.Await(Run(async () => { var r = await orgScope.Await(_service.SetTrashedAsync(org, ResolveOperationUser(org), SelectedItem.Id, trashed, IsUserDrive, string.Empty)); Details(r); if (r.Success) await orgScope.Await(LoadCurrentFolder()); }));
             }
             catch (StaleOrganizationViewException) { }
         }
         public async Task RenameSelectedItemAsync(string newName)
         {
-            var __orgScope = BeginOrganizationViewOperation();
+            var orgScope = BeginOrganizationViewOperation();
             try
             {
-                __orgScope.ThrowIfStale();
+                orgScope.ThrowIfStale();
                 var org = _context.Current.ActiveOrganization;
                 // CanRenameSelectedItem is checked here because this method is public and called
                 // from outside the command system.
@@ -1041,54 +1041,54 @@ namespace WorkspaceAdminTools.ViewModels.Pages
                 IsSearchRunning = true;
                 try
                 {
-                    var result = await __orgScope.Await(_service.RenameItemAsync(org, ResolveOperationUser(org), SelectedItem.Id, cleanName, SelectedItem.Name));
+                    var result = await orgScope.Await(_service.RenameItemAsync(org, ResolveOperationUser(org), SelectedItem.Id, cleanName, SelectedItem.Name));
                     StatusText = result.Success ? "Renamed to " + cleanName + "." : "Rename failed.";
-                    if (result.Success) await __orgScope.Await(RefreshFolder());
+                    if (result.Success) await orgScope.Await(RefreshFolder());
                 }
-                finally { if (__orgScope.IsCurrent) IsSearchRunning = false; }
+                finally { if (orgScope.IsCurrent) IsSearchRunning = false; }
             }
             catch (StaleOrganizationViewException) { }
         }
 
         [RelayCommand] private async Task CreateSharedDrive()
         {
-            var __orgScope = BeginOrganizationViewOperation();
+            var orgScope = BeginOrganizationViewOperation();
             try
             {
-                __orgScope.ThrowIfStale();
-                if (!await __orgScope.Await(RequireAsync(OrganizationPermission.SharedDrivesChange, "Shared Drive changes"))) return;
+                orgScope.ThrowIfStale();
+                if (!await orgScope.Await(RequireAsync(OrganizationPermission.SharedDrivesChange, "Shared Drive changes"))) return;
                 var org = _context.Current.ActiveOrganization; if (org is null || SharedDriveName.Trim().Length == 0) return;
                 // On success LoadSource searches again so that the new drive appears in the
                 // results.
-                await __orgScope.Await(Run(async () => { var r = await __orgScope.Await(_service.CreateSharedDriveAsync(org, ResolveOperationUser(org), SharedDriveName.Trim())); Details(r); if (r.Success) await __orgScope.Await(LoadSource()); }));
+                await orgScope.Await(Run(async () => { var r = await orgScope.Await(_service.CreateSharedDriveAsync(org, ResolveOperationUser(org), SharedDriveName.Trim())); Details(r); if (r.Success) await orgScope.Await(LoadSource()); }));
             }
             catch (StaleOrganizationViewException) { }
         }
 
         [RelayCommand] private async Task RenameSharedDrive()
         {
-            var __orgScope = BeginOrganizationViewOperation();
+            var orgScope = BeginOrganizationViewOperation();
             try
             {
-                __orgScope.ThrowIfStale();
-                if (!await __orgScope.Await(RequireAsync(OrganizationPermission.SharedDrivesChange, "Shared Drive changes"))) return;
+                orgScope.ThrowIfStale();
+                if (!await orgScope.Await(RequireAsync(OrganizationPermission.SharedDrivesChange, "Shared Drive changes"))) return;
                 var org = _context.Current.ActiveOrganization; if (org is null || SelectedSharedDrive is null || SharedDriveName.Trim().Length == 0) return;
-                await __orgScope.Await(Run(async () => { var r = await __orgScope.Await(_service.RenameSharedDriveAsync(org, ResolveOperationUser(org), SelectedSharedDrive.Id, SharedDriveName.Trim(), SelectedSharedDrive.Name)); Details(r); if (r.Success) await __orgScope.Await(LoadSource()); }));
+                await orgScope.Await(Run(async () => { var r = await orgScope.Await(_service.RenameSharedDriveAsync(org, ResolveOperationUser(org), SelectedSharedDrive.Id, SharedDriveName.Trim(), SelectedSharedDrive.Name)); Details(r); if (r.Success) await orgScope.Await(LoadSource()); }));
             }
             catch (StaleOrganizationViewException) { }
         }
 
         [RelayCommand] private async Task DeleteSharedDrive()
         {
-            var __orgScope = BeginOrganizationViewOperation();
+            var orgScope = BeginOrganizationViewOperation();
             try
             {
-                __orgScope.ThrowIfStale();
-                if (!await __orgScope.Await(RequireAsync(OrganizationPermission.SharedDrivesChange, "Shared Drive changes"))) return;
+                orgScope.ThrowIfStale();
+                if (!await orgScope.Await(RequireAsync(OrganizationPermission.SharedDrivesChange, "Shared Drive changes"))) return;
                 var org = _context.Current.ActiveOrganization; if (org is null || SelectedSharedDrive is null) return;
                 // The selection is cleared before reloading so that the deleted drive cannot be
                 // opened or renamed from stale state.
-                await __orgScope.Await(Run(async () => { var r = await __orgScope.Await(_service.DeleteSharedDriveAsync(org, ResolveOperationUser(org), SelectedSharedDrive.Id, SelectedSharedDrive.Name)); Details(r); if (r.Success) { SelectedSharedDrive = null; await __orgScope.Await(LoadSource()); } }));
+                await orgScope.Await(Run(async () => { var r = await orgScope.Await(_service.DeleteSharedDriveAsync(org, ResolveOperationUser(org), SelectedSharedDrive.Id, SelectedSharedDrive.Name)); Details(r); if (r.Success) { SelectedSharedDrive = null; await orgScope.Await(LoadSource()); } }));
             }
             catch (StaleOrganizationViewException) { }
         }
@@ -1096,16 +1096,16 @@ namespace WorkspaceAdminTools.ViewModels.Pages
         private static readonly AsyncLocal<bool> InRun = new();
         private async Task Run(Func<Task> action)
         {
-            var __orgScope = BeginOrganizationViewOperation();
+            var orgScope = BeginOrganizationViewOperation();
             try
             {
-                __orgScope.ThrowIfStale();
+                orgScope.ThrowIfStale();
                 // A second operation started while one is running is ignored without a message;
                 // a reload that the running operation itself makes runs within it.
-                if (IsBusy) { if (InRun.Value) await __orgScope.Await(action()); return; }
-                try { IsBusy = true; InRun.Value = true; await __orgScope.Await(action()); }
+                if (IsBusy) { if (InRun.Value) await orgScope.Await(action()); return; }
+                try { IsBusy = true; InRun.Value = true; await orgScope.Await(action()); }
                 catch (Exception ex) when (ex is not StaleOrganizationViewException) { StatusText = "Drive operation failed: " + ex.Message; }
-                finally { if (__orgScope.IsCurrent) IsBusy = false; }
+                finally { if (orgScope.IsCurrent) IsBusy = false; }
             }
             catch (StaleOrganizationViewException) { }
         }

@@ -281,13 +281,13 @@ public sealed partial class GmailForwardingViewModel : GmailViewModel
             string? selectedEmail = SelectedForwardingAddress?.Email;
             var result = await scope.Await(
                 _forwarding.ListAsync(organization, ResolveUserEmail()));
-            // Item1 holds the parsed addresses and Item2 the raw command result. The list is
-            // filled from Item1 even when Item2 reports a failure.
-            ForwardingTechnicalDetails = result.Item2.StandardError.Length > 0
-                ? result.Item2.StandardError
-                : result.Item2.CommandPreview;
+            // Addresses holds the parsed addresses and Result the raw command result. The list is
+            // filled from Addresses even when Result reports a failure.
+            ForwardingTechnicalDetails = result.Result.StandardError.Length > 0
+                ? result.Result.StandardError
+                : result.Result.CommandPreview;
             ForwardingAddresses.Clear();
-            foreach (GmailForwardingAddress address in result.Item1)
+            foreach (GmailForwardingAddress address in result.Addresses)
             {
                 ForwardingAddresses.Add(address);
             }
@@ -301,9 +301,9 @@ public sealed partial class GmailForwardingViewModel : GmailViewModel
             // The summary is refreshed even when the list call failed, so it always matches
             // whatever rows are now shown.
             UpdateSummary();
-            if (!result.Item2.Success)
+            if (!result.Result.Success)
             {
-                await scope.Await(DialogService.ShowAsync("Forwarding Failed", result.Item2.StandardError));
+                await scope.Await(DialogService.ShowAsync("Forwarding Failed", result.Result.StandardError));
                 return;
             }
 

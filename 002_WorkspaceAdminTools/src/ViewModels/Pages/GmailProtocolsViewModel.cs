@@ -36,18 +36,18 @@ public sealed partial class GmailProtocolsViewModel : GmailViewModel
     {
         // The scope ties this load to the current organization; if it changes mid-call, Await
         // throws and the catch drops the late result.
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-        __orgScope.ThrowIfStale();
+        orgScope.ThrowIfStale();
         var profile = WorkspaceAdminTools.Services.Organizations.OrganizationContextService.Instance.Current.ActiveOrganization;
         // Without an active organization or a user there is nothing to query, so the form keeps
         // its values.
         if (profile is null || ResolveUserEmail().Length == 0) return;
-        var settings = await __orgScope.Await(_service.GetProtocolsAsync(profile, ResolveUserEmail()));
+        var settings = await orgScope.Await(_service.GetProtocolsAsync(profile, ResolveUserEmail()));
         // On failure the form is left as it was and the error text is shown.
-        if (!settings.Item2.Success) { await __orgScope.Await(DialogService.ShowAsync("Could not Load POP / IMAP", settings.Item2.StandardError)); return; }
-        PopAccessWindow = settings.Item1.PopAccessWindow; PopDisposition = settings.Item1.PopDisposition; ImapEnabled = settings.Item1.ImapEnabled; ImapAutoExpunge = settings.Item1.ImapAutoExpunge; ImapExpungeBehavior = settings.Item1.ImapExpungeBehavior;
+        if (!settings.Result.Success) { await orgScope.Await(DialogService.ShowAsync("Could not Load POP / IMAP", settings.Result.StandardError)); return; }
+        PopAccessWindow = settings.Settings.PopAccessWindow; PopDisposition = settings.Settings.PopDisposition; ImapEnabled = settings.Settings.ImapEnabled; ImapAutoExpunge = settings.Settings.ImapAutoExpunge; ImapExpungeBehavior = settings.Settings.ImapExpungeBehavior;
         }
         catch (StaleOrganizationViewException) { }
     }
@@ -57,19 +57,19 @@ public sealed partial class GmailProtocolsViewModel : GmailViewModel
     /// </summary>
     [RelayCommand] private async Task ApplySettings()
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-        __orgScope.ThrowIfStale();
-        if (!await __orgScope.Await(RequireTaskPermissionAsync(OrganizationPermission.GmailProtocolsChange, "Gmail POP / IMAP"))) return;
+        orgScope.ThrowIfStale();
+        if (!await orgScope.Await(RequireTaskPermissionAsync(OrganizationPermission.GmailProtocolsChange, "Gmail POP / IMAP"))) return;
         var profile = WorkspaceAdminTools.Services.Organizations.OrganizationContextService.Instance.Current.ActiveOrganization;
         if (profile is null || ResolveUserEmail().Length == 0) return;
         // The confirmation names only the POP window and IMAP state; disposition and expunge
         // choices are sent without being listed.
-        if (!await __orgScope.Await(DialogService.ConfirmHighImpactAsync("Apply POP / IMAP Settings?", profile.DisplayName, ResolveUserEmail(), $"Updates Gmail protocol access. POP: {PopAccessWindow}. IMAP: {(ImapEnabled ? "Enabled" : "Disabled")}.", "Apply"))) return;
-        var result = await __orgScope.Await(_service.ApplyProtocolsAsync(profile, ResolveUserEmail(), new GmailProtocolSettings { PopAccessWindow = PopAccessWindow, PopDisposition = PopDisposition, ImapEnabled = ImapEnabled, ImapAutoExpunge = ImapAutoExpunge, ImapExpungeBehavior = ImapExpungeBehavior }));
+        if (!await orgScope.Await(DialogService.ConfirmHighImpactAsync("Apply POP / IMAP Settings?", profile.DisplayName, ResolveUserEmail(), $"Updates Gmail protocol access. POP: {PopAccessWindow}. IMAP: {(ImapEnabled ? "Enabled" : "Disabled")}.", "Apply"))) return;
+        var result = await orgScope.Await(_service.ApplyProtocolsAsync(profile, ResolveUserEmail(), new GmailProtocolSettings { PopAccessWindow = PopAccessWindow, PopDisposition = PopDisposition, ImapEnabled = ImapEnabled, ImapAutoExpunge = ImapAutoExpunge, ImapExpungeBehavior = ImapExpungeBehavior }));
         // On success nothing is reloaded; the form keeps the values just sent.
-        if (!result.Success) { await __orgScope.Await(DialogService.ShowAsync("POP / IMAP Update Failed", result.StandardError)); return; }
+        if (!result.Success) { await orgScope.Await(DialogService.ShowAsync("POP / IMAP Update Failed", result.StandardError)); return; }
         }
         catch (StaleOrganizationViewException) { }
     }

@@ -55,25 +55,25 @@ public sealed partial class GmailSendAsViewModel : GmailViewModel
             await Task.CompletedTask;
             return;
         }
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
             // Every command opens its own organization scope and routes each await through it, so
             // a result that arrives after the active organization changes throws
             // StaleOrganizationViewException and is dropped instead of written into the new
             // organization's view.
-            __orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
         var org = OrganizationContextService.Instance.Current.ActiveOrganization;
         if (org is null || !IsSupported || string.IsNullOrWhiteSpace(UserEmail))
         {
-            await __orgScope.Await(DialogService.ShowAsync("Send-As Unavailable", AvailabilityMessage));
+            await orgScope.Await(DialogService.ShowAsync("Send-As Unavailable", AvailabilityMessage));
             return;
         }
 
         // Captured before the await and the clear, since clearing the list can reset the bound
         // selection.
         var selectedEmail = SelectedAlias?.Email;
-        var (items, result) = await __orgScope.Await(_service.ListAsync(org, ResolveUserEmail()));
+        var (items, result) = await orgScope.Await(_service.ListAsync(org, ResolveUserEmail()));
         // Shows stderr when there is any, and otherwise the command preview, so the details pane
         // always reflects the last call. The same rule is used after add and remove.
         SendAsTechnicalDetails = result.StandardError.Length > 0 ? result.StandardError : result.CommandPreview;
@@ -82,7 +82,7 @@ public sealed partial class GmailSendAsViewModel : GmailViewModel
         // Restores the earlier selection by address, compared case-insensitively, because the list
         // was rebuilt with new item instances; if the alias is gone, the selection becomes null.
         SelectedAlias = string.IsNullOrWhiteSpace(selectedEmail) ? null : Aliases.FirstOrDefault(item => string.Equals(item.Email, selectedEmail, StringComparison.OrdinalIgnoreCase));
-        if (!result.Success) await __orgScope.Await(DialogService.ShowAsync("Send-As Failed", result.StandardError));
+        if (!result.Success) await orgScope.Await(DialogService.ShowAsync("Send-As Failed", result.StandardError));
     }
         catch (StaleOrganizationViewException) { }
     }
@@ -108,18 +108,18 @@ public sealed partial class GmailSendAsViewModel : GmailViewModel
     [RelayCommand]
     private async Task AddAlias()
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-            __orgScope.ThrowIfStale();
-        if (!await __orgScope.Await(RequireTaskPermissionAsync(WorkspaceAdminTools.Services.Authorization.OrganizationPermission.GmailSendAsChange, "Gmail Send-As")))
+            orgScope.ThrowIfStale();
+        if (!await orgScope.Await(RequireTaskPermissionAsync(WorkspaceAdminTools.Services.Authorization.OrganizationPermission.GmailSendAsChange, "Gmail Send-As")))
         {
             return;
         }
 
         // The permission check belongs to the command, while AddAsync only validates input,
         // confirms and calls the service.
-        await __orgScope.Await(AddAsync());
+        await orgScope.Await(AddAsync());
     }
         catch (StaleOrganizationViewException) { }
     }
@@ -127,11 +127,11 @@ public sealed partial class GmailSendAsViewModel : GmailViewModel
     [RelayCommand]
     private async Task RemoveSelectedAlias()
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-            __orgScope.ThrowIfStale();
-        if (!await __orgScope.Await(RequireTaskPermissionAsync(WorkspaceAdminTools.Services.Authorization.OrganizationPermission.GmailSendAsChange, "Gmail Send-As")))
+            orgScope.ThrowIfStale();
+        if (!await orgScope.Await(RequireTaskPermissionAsync(WorkspaceAdminTools.Services.Authorization.OrganizationPermission.GmailSendAsChange, "Gmail Send-As")))
         {
             return;
         }
@@ -144,7 +144,7 @@ public sealed partial class GmailSendAsViewModel : GmailViewModel
         }
 
         // The email is read now, so a later change of selection cannot redirect the removal.
-        await __orgScope.Await(RemoveAsync(SelectedAlias.Email));
+        await orgScope.Await(RemoveAsync(SelectedAlias.Email));
     }
         catch (StaleOrganizationViewException) { }
     }
@@ -190,24 +190,24 @@ public sealed partial class GmailSendAsViewModel : GmailViewModel
             await ViewAliases();
             return;
         }
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-            __orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
         var org = OrganizationContextService.Instance.Current.ActiveOrganization;
         if (org is null || !IsSupported)
         {
-            await __orgScope.Await(DialogService.ShowAsync("Send-As Unavailable", AvailabilityMessage));
+            await orgScope.Await(DialogService.ShowAsync("Send-As Unavailable", AvailabilityMessage));
             return;
         }
 
         if (string.IsNullOrWhiteSpace(UserEmail) || string.IsNullOrWhiteSpace(AliasEmail))
         {
-            await __orgScope.Await(DialogService.ShowAsync("Email Required", "Enter the user and Send-As email addresses."));
+            await orgScope.Await(DialogService.ShowAsync("Email Required", "Enter the user and Send-As email addresses."));
             return;
         }
 
-        var confirmed = await __orgScope.Await(DialogService.ConfirmHighImpactAsync(
+        var confirmed = await orgScope.Await(DialogService.ConfirmHighImpactAsync(
             "Add Send-As Alias?",
             org.DisplayName,
             ResolveUserEmail(),
@@ -218,11 +218,11 @@ public sealed partial class GmailSendAsViewModel : GmailViewModel
             return;
         }
 
-        var result = await __orgScope.Await(_service.AddAsync(org, ResolveUserEmail(), AliasEmail.Trim(), DisplayName.Trim()));
+        var result = await orgScope.Await(_service.AddAsync(org, ResolveUserEmail(), AliasEmail.Trim(), DisplayName.Trim()));
         SendAsTechnicalDetails = result.StandardError.Length > 0 ? result.StandardError : result.CommandPreview;
         if (!result.Success)
         {
-            await __orgScope.Await(DialogService.ShowAsync("Send-As Failed", result.StandardError));
+            await orgScope.Await(DialogService.ShowAsync("Send-As Failed", result.StandardError));
             return;
         }
 
@@ -232,7 +232,7 @@ public sealed partial class GmailSendAsViewModel : GmailViewModel
         NotificationService.ShowSuccess("Send-As updated", "The alias was added. It may require verification.");
         // Reloads from the service and does not insert locally, so the list shows what the service
         // actually stored.
-        await __orgScope.Await(ViewAliases());
+        await orgScope.Await(ViewAliases());
     }
         catch (StaleOrganizationViewException) { }
     }
@@ -256,14 +256,14 @@ public sealed partial class GmailSendAsViewModel : GmailViewModel
             await ViewAliases();
             return;
         }
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-            __orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
         var org = OrganizationContextService.Instance.Current.ActiveOrganization;
         if (org is null || !IsSupported)
         {
-            await __orgScope.Await(DialogService.ShowAsync("Send-As Unavailable", AvailabilityMessage));
+            await orgScope.Await(DialogService.ShowAsync("Send-As Unavailable", AvailabilityMessage));
             return;
         }
 
@@ -274,7 +274,7 @@ public sealed partial class GmailSendAsViewModel : GmailViewModel
             return;
         }
 
-        var confirmed = await __orgScope.Await(DialogService.ConfirmHighImpactAsync(
+        var confirmed = await orgScope.Await(DialogService.ConfirmHighImpactAsync(
             "Remove Send-As Alias?",
             org.DisplayName,
             ResolveUserEmail(),
@@ -285,11 +285,11 @@ public sealed partial class GmailSendAsViewModel : GmailViewModel
             return;
         }
 
-        var result = await __orgScope.Await(_service.RemoveAsync(org, ResolveUserEmail(), aliasEmail));
+        var result = await orgScope.Await(_service.RemoveAsync(org, ResolveUserEmail(), aliasEmail));
         SendAsTechnicalDetails = result.StandardError.Length > 0 ? result.StandardError : result.CommandPreview;
         if (!result.Success)
         {
-            await __orgScope.Await(DialogService.ShowAsync("Send-As Failed", result.StandardError));
+            await orgScope.Await(DialogService.ShowAsync("Send-As Failed", result.StandardError));
             return;
         }
 
@@ -297,7 +297,7 @@ public sealed partial class GmailSendAsViewModel : GmailViewModel
         // the removed address.
         SelectedAlias = null;
         NotificationService.ShowSuccess("Send-As updated", "The alias was removed.");
-        await __orgScope.Await(ViewAliases());
+        await orgScope.Await(ViewAliases());
     }
         catch (StaleOrganizationViewException) { }
     }

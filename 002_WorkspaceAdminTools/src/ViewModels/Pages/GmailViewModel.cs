@@ -143,10 +143,10 @@ public partial class GmailViewModel : ViewModelBase
         // This uses the base operation rather than the selection-scoped one, because this method
         // clears UserEmail itself. That bumps the mailbox version, which would otherwise mark this
         // same operation stale halfway through.
-        var __orgScope = base.BeginOrganizationViewOperation();
+        var orgScope = base.BeginOrganizationViewOperation();
         try
         {
-            __orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
             if (DemoIsolationGate.IsActive) DemoWorkspaceFeatureState.EnsureRuntime();
             if (DemoModeRuntime.IsActive)
             {
@@ -157,7 +157,7 @@ public partial class GmailViewModel : ViewModelBase
                 Delegates.Clear(); SelectedDelegate = null; IsAddDelegateEditorVisible = false; _directoryUsers.Clear(); UserSuggestions.Clear(); DelegateSuggestions.Clear(); UserEmail = ""; DelegateEmail = ""; ResetVacationEditor();
                 foreach (var user in demoState.Users.Where(user => !string.IsNullOrWhiteSpace(user.Email))) _directoryUsers.Add(user);
                 FilterSuggestions(string.Empty, UserSuggestions); FilterSuggestions(string.Empty, DelegateSuggestions);
-                IsSupported = true; ShowOrganizationDetailsLink = false; AvailabilityMessage = "Demo Mode — Gmail changes are simulated locally."; AvailabilityBackground = "#FFF3CD"; AvailabilityBorder = "#FFE08A"; AvailabilityForeground = "#6B4F00"; await __orgScope.Await(Task.CompletedTask); return;
+                IsSupported = true; ShowOrganizationDetailsLink = false; AvailabilityMessage = "Demo Mode — Gmail changes are simulated locally."; AvailabilityBackground = "#FFF3CD"; AvailabilityBorder = "#FFE08A"; AvailabilityForeground = "#6B4F00"; await orgScope.Await(Task.CompletedTask); return;
             }
 
             var organization = snapshot.ActiveOrganization; OrganizationName = organization?.DisplayName ?? "No organization selected";
@@ -190,7 +190,7 @@ public partial class GmailViewModel : ViewModelBase
 
             if (IsDirectoryLookupActive)
             {
-                await __orgScope.Await(EnsureDirectorySuggestionsAsync());
+                await orgScope.Await(EnsureDirectorySuggestionsAsync());
             }
         }
         catch (StaleOrganizationViewException)
@@ -341,8 +341,8 @@ public partial class GmailViewModel : ViewModelBase
     [RelayCommand]
     private async Task ViewDelegates()
     {
-        var __orgScope = BeginOrganizationViewOperation();
-        try { __orgScope.ThrowIfStale(); await __orgScope.Await(ExecuteReadAsync()); } catch (StaleOrganizationViewException) { }
+        var orgScope = BeginOrganizationViewOperation();
+        try { orgScope.ThrowIfStale(); await orgScope.Await(ExecuteReadAsync()); } catch (StaleOrganizationViewException) { }
     }
 
     [RelayCommand] private void Back() => BackAction?.Invoke();
@@ -351,8 +351,8 @@ public partial class GmailViewModel : ViewModelBase
     [RelayCommand]
     private async Task AddDelegate()
     {
-        var __orgScope = BeginOrganizationViewOperation();
-        try { __orgScope.ThrowIfStale(); await __orgScope.Await(ExecuteChangeAsync(true)); } catch (StaleOrganizationViewException) { }
+        var orgScope = BeginOrganizationViewOperation();
+        try { orgScope.ThrowIfStale(); await orgScope.Await(ExecuteChangeAsync(true)); } catch (StaleOrganizationViewException) { }
     }
 
     [RelayCommand]
@@ -374,43 +374,43 @@ public partial class GmailViewModel : ViewModelBase
     [RelayCommand]
     private async Task RemoveSelectedDelegate()
     {
-        var __orgScope = BeginOrganizationViewOperation();
-        try { __orgScope.ThrowIfStale(); if (SelectedDelegate is null) return;
-            await __orgScope.Await(ExecuteChangeAsync(false, SelectedDelegate.Email)); } catch (StaleOrganizationViewException) { }
+        var orgScope = BeginOrganizationViewOperation();
+        try { orgScope.ThrowIfStale(); if (SelectedDelegate is null) return;
+            await orgScope.Await(ExecuteChangeAsync(false, SelectedDelegate.Email)); } catch (StaleOrganizationViewException) { }
     }
 
     [RelayCommand]
     private async Task ViewVacationSettings()
     {
-        var __orgScope = BeginOrganizationViewOperation();
-        try { __orgScope.ThrowIfStale(); await __orgScope.Await(ExecuteVacationReadAsync(true)); } catch (StaleOrganizationViewException) { }
+        var orgScope = BeginOrganizationViewOperation();
+        try { orgScope.ThrowIfStale(); await orgScope.Await(ExecuteVacationReadAsync(true)); } catch (StaleOrganizationViewException) { }
     }
 
     [RelayCommand]
     private async Task ApplyVacation()
     {
-        var __orgScope = BeginOrganizationViewOperation();
-        try { __orgScope.ThrowIfStale(); await __orgScope.Await(ExecuteVacationChangeAsync(false)); } catch (StaleOrganizationViewException) { }
+        var orgScope = BeginOrganizationViewOperation();
+        try { orgScope.ThrowIfStale(); await orgScope.Await(ExecuteVacationChangeAsync(false)); } catch (StaleOrganizationViewException) { }
     }
 
     [RelayCommand]
     private async Task DisableVacation()
     {
-        var __orgScope = BeginOrganizationViewOperation();
-        try { __orgScope.ThrowIfStale(); await __orgScope.Await(ExecuteVacationChangeAsync(true)); } catch (StaleOrganizationViewException) { }
+        var orgScope = BeginOrganizationViewOperation();
+        try { orgScope.ThrowIfStale(); await orgScope.Await(ExecuteVacationChangeAsync(true)); } catch (StaleOrganizationViewException) { }
     }
 
     private async Task ExecuteReadAsync()
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-            __orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
             if (DemoIsolationGate.IsActive) DemoWorkspaceFeatureState.EnsureRuntime();
             if (DemoModeRuntime.IsActive)
             {
                 var demoUser = ResolveUserEmail();
-                if (demoUser.Length == 0) { await __orgScope.Await(DialogService.ShowAsync("Email Required", "Enter a user email address.")); return; }
+                if (demoUser.Length == 0) { await orgScope.Await(DialogService.ShowAsync("Email Required", "Enter a user email address.")); return; }
                 try
                 {
                     IsBusy = true;
@@ -424,7 +424,7 @@ public partial class GmailViewModel : ViewModelBase
                     TechnicalDetails = "Demo Mode — no Gmail API or GAM command was executed.";
                     NotificationService.ShowSuccess("Delegates loaded", $"Found {Delegates.Count} simulated delegate(s) for {demoUser}.");
                 }
-                finally { if (__orgScope.IsCurrent) IsBusy = false; }
+                finally { if (orgScope.IsCurrent) IsBusy = false; }
                 return;
             }
 
@@ -435,9 +435,9 @@ public partial class GmailViewModel : ViewModelBase
             {
                 var user = ResolveUserEmail();
                 UserEmail = user;
-                __orgScope = BeginOrganizationViewOperation();
+                orgScope = BeginOrganizationViewOperation();
                 IsBusy = true;
-                var (delegates, response) = await __orgScope.Await(_delegation.GetDelegatesAsync(organization!, user));
+                var (delegates, response) = await orgScope.Await(_delegation.GetDelegatesAsync(organization!, user));
                 TechnicalDetails = FormatDetails(response);
                 SelectedDelegate = null;
 
@@ -446,10 +446,10 @@ public partial class GmailViewModel : ViewModelBase
                 // Server lifecycle data is merged only after a successful Gmail read. On failure,
                 // the list keeps whatever delegates the connector returned, without governance.
                 if (response.Success)
-                    await __orgScope.Await(RefreshDelegationLifecycleAsync(user));
+                    await orgScope.Await(RefreshDelegationLifecycleAsync(user));
                 if (!response.Success)
                 {
-                    await __orgScope.Await(ShowFailureAsync("Could not view delegates.", response));
+                    await orgScope.Await(ShowFailureAsync("Could not view delegates.", response));
                     return;
                 }
 
@@ -457,20 +457,20 @@ public partial class GmailViewModel : ViewModelBase
             }
             catch (Exception exception) when (exception is not StaleOrganizationViewException)
             {
-                await __orgScope.Await(DialogService.ShowAsync("Could not View Delegates", exception.Message));
+                await orgScope.Await(DialogService.ShowAsync("Could not View Delegates", exception.Message));
             }
-            finally { if (__orgScope.IsCurrent) IsBusy = false; }
+            finally { if (orgScope.IsCurrent) IsBusy = false; }
         }
         catch (StaleOrganizationViewException) { return; }
     }
 
-    private async Task ExecuteChangeAsync(bool @add, string? selectedDelegateEmail = null)
+    private async Task ExecuteChangeAsync(bool add, string? selectedDelegateEmail = null)
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-            __orgScope.ThrowIfStale();
-            if (!await __orgScope.Await(ViewModelBase.RequireTaskPermissionAsync(OrganizationPermission.GmailDelegationChange, "Gmail delegation")))
+            orgScope.ThrowIfStale();
+            if (!await orgScope.Await(ViewModelBase.RequireTaskPermissionAsync(OrganizationPermission.GmailDelegationChange, "Gmail delegation")))
             {
                 return;
             }
@@ -479,17 +479,17 @@ public partial class GmailViewModel : ViewModelBase
             {
                 var demoUser = ResolveUserEmail();
                 // Add takes the typed delegate; remove takes the address of the selected row.
-                var demoDelegateEmail = (@add ? ResolveDelegateEmail() : selectedDelegateEmail)?.Trim() ?? string.Empty;
+                var demoDelegateEmail = (add ? ResolveDelegateEmail() : selectedDelegateEmail)?.Trim() ?? string.Empty;
                 if (demoUser.Length == 0 || demoDelegateEmail.Length == 0)
                 {
-                    await __orgScope.Await(DialogService.ShowAsync("Email Required", "Enter a user and delegate email address.")); return;
+                    await orgScope.Await(DialogService.ShowAsync("Email Required", "Enter a user and delegate email address.")); return;
                 }
 
                 try
                 {
                     DemoModeRuntime.EnsureOrganizationWriteAllowed();
                     var demoAction = add ? "Add Gmail Delegate" : "Remove Gmail Delegate";
-                    if (!await __orgScope.Await(DialogService.ConfirmHighImpactAsync(demoAction, OrganizationName, demoUser, add ? $"Simulates granting {demoDelegateEmail} delegated access." : $"Simulates removing {demoDelegateEmail}'s delegated access.", add ? "Add Delegate" : "Remove Delegate", "Demo Mode — no Gmail API or GAM command will be executed.")))
+                    if (!await orgScope.Await(DialogService.ConfirmHighImpactAsync(demoAction, OrganizationName, demoUser, add ? $"Simulates granting {demoDelegateEmail} delegated access." : $"Simulates removing {demoDelegateEmail}'s delegated access.", add ? "Add Delegate" : "Remove Delegate", "Demo Mode — no Gmail API or GAM command will be executed.")))
                     {
                         return;
                     }
@@ -533,19 +533,19 @@ public partial class GmailViewModel : ViewModelBase
                     NotificationService.ShowSuccess(demoAction, $"{demoDelegateEmail} was {(add ? "added" : "removed")} (simulated).");
                     // The simulated list is read back so the view reflects the demo state after
                     // the change.
-                    await __orgScope.Await(ExecuteReadAsync());
+                    await orgScope.Await(ExecuteReadAsync());
                 }
-                catch (Exception exception) when (exception is not StaleOrganizationViewException) { await __orgScope.Await(DialogService.ShowAsync("Gmail Delegation Demo", exception.Message)); }
+                catch (Exception exception) when (exception is not StaleOrganizationViewException) { await orgScope.Await(DialogService.ShowAsync("Gmail Delegation Demo", exception.Message)); }
                 return;
             }
 
             var organization = _context.Current.ActiveOrganization;
             if (!Validate(organization, false)) return;
             var userEmail = ResolveUserEmail();
-            var delegateEmail = (@add ? ResolveDelegateEmail() : selectedDelegateEmail)?.Trim() ?? string.Empty;
+            var delegateEmail = (add ? ResolveDelegateEmail() : selectedDelegateEmail)?.Trim() ?? string.Empty;
             if (string.IsNullOrWhiteSpace(delegateEmail))
             {
-                await __orgScope.Await(DialogService.ShowAsync(@add ? "Delegate Required" : "Select a Delegate", @add ? "Enter the delegate email address." : "Select a delegate in the results before removing it.")); return;
+                await orgScope.Await(DialogService.ShowAsync(add ? "Delegate Required" : "Select a Delegate", add ? "Enter the delegate email address." : "Select a delegate in the results before removing it.")); return;
             }
             // The lifecycle fields are read now, before the confirmation dialog and the network
             // call, so the policy saved matches what the dialog showed.
@@ -555,7 +555,7 @@ public partial class GmailViewModel : ViewModelBase
             var removedPolicyDraft = Delegates.FirstOrDefault(d=>d.Email.Equals(delegateEmail,StringComparison.OrdinalIgnoreCase))?.Governance;
             // The add path rejects review intervals outside 1–365 days before anything is sent.
             // Remove ignores the field.
-            if(@add && (DelegateReviewFrequencyDays<1 || DelegateReviewFrequencyDays>365)) { await DialogService.ShowAsync("Review frequency required","Choose a review interval between 1 and 365 days."); return; }
+            if(add && (DelegateReviewFrequencyDays<1 || DelegateReviewFrequencyDays>365)) { await DialogService.ShowAsync("Review frequency required","Choose a review interval between 1 and 365 days."); return; }
             var action = add ? "Add Gmail Delegate" : "Remove Gmail Delegate";
             // For the Google API connector, the preview is built here as a REST method and path.
             // Other connectors describe their own command. On remove, the path ends with the
@@ -564,37 +564,37 @@ public partial class GmailViewModel : ViewModelBase
                 ? (add ? _delegation.GetAddPreview(userEmail, delegateEmail) : _delegation.GetRemovePreview(userEmail, delegateEmail))
                 : $"{(add ? "POST" : "DELETE")} Gmail API users/{userEmail}/settings/delegates/{(add ? "" : delegateEmail)}";
 
-            if (!await __orgScope.Await(DialogService.ConfirmHighImpactAsync(action, organization.DisplayName, userEmail, @add ? $"Grants {delegateEmail} delegated Gmail access to this mailbox. Review every {lifecycleDraft.ReviewFrequencyDays} days. Expiry: {lifecycleDraft.ExpiresUtc?.ToLocalTime().ToString("g") ?? "None"}. Expiry flags access for admin review and removal." : $"Removes {delegateEmail}'s delegated Gmail access from this mailbox.", @add ? "Add Delegate" : "Remove Delegate", $"Connector: {organization.ConnectorDisplayName}. Operation preview: {preview}"))) return;
+            if (!await orgScope.Await(DialogService.ConfirmHighImpactAsync(action, organization.DisplayName, userEmail, add ? $"Grants {delegateEmail} delegated Gmail access to this mailbox. Review every {lifecycleDraft.ReviewFrequencyDays} days. Expiry: {lifecycleDraft.ExpiresUtc?.ToLocalTime().ToString("g") ?? "None"}. Expiry flags access for admin review and removal." : $"Removes {delegateEmail}'s delegated Gmail access from this mailbox.", add ? "Add Delegate" : "Remove Delegate", $"Connector: {organization.ConnectorDisplayName}. Operation preview: {preview}"))) return;
 
             try
             {
                 IsBusy = true;
                 AdministrativeOperationResult result;
-                if (@add)
-                    result = await __orgScope.Await(_delegation.AddDelegateAsync(organization, userEmail, delegateEmail));
+                if (add)
+                    result = await orgScope.Await(_delegation.AddDelegateAsync(organization, userEmail, delegateEmail));
                 else
-                    result = await __orgScope.Await(_delegation.RemoveDelegateAsync(organization, userEmail, delegateEmail));
+                    result = await orgScope.Await(_delegation.RemoveDelegateAsync(organization, userEmail, delegateEmail));
 
                 TechnicalDetails = FormatDetails(result);
-                if (!result.Success) { await __orgScope.Await(ShowFailureAsync($"Could not {(@add ? "add" : "remove")} delegate.", result)); return; }
+                if (!result.Success) { await orgScope.Await(ShowFailureAsync($"Could not {(add ? "add" : "remove")} delegate.", result)); return; }
                 string? policyWarning = null;
                 // A failed policy save does not undo the Gmail grant. The grant stands, and the
                 // failure is kept as a warning to show after the reload.
-                if(@add && _delegationGovernanceClient is not null) try { await __orgScope.Await(_delegationGovernanceClient.SaveDelegationPolicyAsync(LifecycleOrg(),lifecycleDraft)); } catch(Exception warning) when(warning is not StaleOrganizationViewException) { policyWarning = $"Gmail delegation was granted, but expiry and review tracking could not be saved: {warning.Message}"; }
+                if(add && _delegationGovernanceClient is not null) try { await orgScope.Await(_delegationGovernanceClient.SaveDelegationPolicyAsync(LifecycleOrg(),lifecycleDraft)); } catch(Exception warning) when(warning is not StaleOrganizationViewException) { policyWarning = $"Gmail delegation was granted, but expiry and review tracking could not be saved: {warning.Message}"; }
                 // On remove, the last known policy is marked "Removed" on the server. This only
                 // happens when one existed before the change. A failure here is reported in the
                 // status line and does not fail the removal.
-                if(!@add && _delegationGovernanceClient is not null && removedPolicyDraft is not null) { var removed=removedPolicyDraft; try { await __orgScope.Await(_delegationGovernanceClient.SaveDelegationPolicyAsync(LifecycleOrg(),removed,"Removed")); } catch(Exception removalWarning) when(removalWarning is not StaleOrganizationViewException) { DelegationLifecycleStatus=$"Gmail access was removed, but server tracking could not be updated: {removalWarning.Message}"; } }
-                NotificationService.ShowSuccess(action, $"{delegateEmail} was {(@add ? "added to" : "removed from")} {userEmail}.");
-                if (@add) { DelegateEmail = ""; IsAddDelegateEditorVisible = false; } else { SelectedDelegate = null; }
-                await __orgScope.Await(ExecuteReadAsync());
+                if(!add && _delegationGovernanceClient is not null && removedPolicyDraft is not null) { var removed=removedPolicyDraft; try { await orgScope.Await(_delegationGovernanceClient.SaveDelegationPolicyAsync(LifecycleOrg(),removed,"Removed")); } catch(Exception removalWarning) when(removalWarning is not StaleOrganizationViewException) { DelegationLifecycleStatus=$"Gmail access was removed, but server tracking could not be updated: {removalWarning.Message}"; } }
+                NotificationService.ShowSuccess(action, $"{delegateEmail} was {(add ? "added to" : "removed from")} {userEmail}.");
+                if (add) { DelegateEmail = ""; IsAddDelegateEditorVisible = false; } else { SelectedDelegate = null; }
+                await orgScope.Await(ExecuteReadAsync());
                 // The warning is applied after ExecuteReadAsync, because the reload refreshes
                 // lifecycle data and rewrites DelegationLifecycleStatus. Setting it earlier would
                 // be overwritten.
-                if(policyWarning is not null) { DelegationLifecycleStatus=policyWarning; await __orgScope.Await(DialogService.ShowAsync("Delegation granted — tracking needs attention",policyWarning)); }
+                if(policyWarning is not null) { DelegationLifecycleStatus=policyWarning; await orgScope.Await(DialogService.ShowAsync("Delegation granted — tracking needs attention",policyWarning)); }
             }
-            catch (Exception exception) when (exception is not StaleOrganizationViewException) { await __orgScope.Await(DialogService.ShowAsync($"{action} Failed", exception.Message)); }
-            finally { if (__orgScope.IsCurrent) IsBusy = false; }
+            catch (Exception exception) when (exception is not StaleOrganizationViewException) { await orgScope.Await(DialogService.ShowAsync($"{action} Failed", exception.Message)); }
+            finally { if (orgScope.IsCurrent) IsBusy = false; }
         }
         catch (StaleOrganizationViewException) { return; }
     }
@@ -650,15 +650,15 @@ public partial class GmailViewModel : ViewModelBase
 
     private async Task ExecuteVacationReadAsync(bool showSuccessNotification)
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-            __orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
             if (DemoIsolationGate.IsActive) DemoWorkspaceFeatureState.EnsureRuntime();
             if (DemoModeRuntime.IsActive)
             {
                 var demoUser = ResolveUserEmail();
-                if (demoUser.Length == 0) { await __orgScope.Await(DialogService.ShowAsync("Email Required", "Enter a user email address.")); return; }
+                if (demoUser.Length == 0) { await orgScope.Await(DialogService.ShowAsync("Email Required", "Enter a user email address.")); return; }
                 try
                 {
                     IsBusy = true;
@@ -674,7 +674,7 @@ public partial class GmailViewModel : ViewModelBase
                     VacationLoadStatus = AutoReplyEnabled ? "Current demo status: Enabled" : "Current demo status: Disabled";
                     if (showSuccessNotification) NotificationService.ShowSuccess("Vacation settings loaded", $"Loaded simulated settings for {demoUser}.");
                 }
-                finally { if (__orgScope.IsCurrent) IsBusy = false; }
+                finally { if (orgScope.IsCurrent) IsBusy = false; }
                 return;
             }
 
@@ -684,15 +684,15 @@ public partial class GmailViewModel : ViewModelBase
             {
                 var user = ResolveUserEmail();
                 UserEmail = user;
-                __orgScope = BeginOrganizationViewOperation();
+                orgScope = BeginOrganizationViewOperation();
                 IsBusy = true;
                 VacationLoadStatus = "Loading current auto-reply settings…";
-                var (settings, response) = await __orgScope.Await(_vacation.GetAsync(organization!, user));
+                var (settings, response) = await orgScope.Await(_vacation.GetAsync(organization!, user));
                 VacationTechnicalDetails = FormatDetails(response);
                 if (!response.Success)
                 {
                     VacationLoadStatus = "Current settings could not be loaded.";
-                    await __orgScope.Await(ShowVacationFailureAsync("Could not view vacation settings.", response));
+                    await orgScope.Await(ShowVacationFailureAsync("Could not view vacation settings.", response));
                     return;
                 }
 
@@ -710,30 +710,30 @@ public partial class GmailViewModel : ViewModelBase
             catch (Exception exception) when (exception is not StaleOrganizationViewException)
             {
                 VacationLoadStatus = "Current settings could not be loaded.";
-                await __orgScope.Await(DialogService.ShowAsync("Could not View Vacation Settings", exception.Message));
+                await orgScope.Await(DialogService.ShowAsync("Could not View Vacation Settings", exception.Message));
             }
-            finally { if (__orgScope.IsCurrent) IsBusy = false; }
+            finally { if (orgScope.IsCurrent) IsBusy = false; }
         }
         catch (StaleOrganizationViewException) { return; }
     }
 
     private async Task ExecuteVacationChangeAsync(bool disable)
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-            __orgScope.ThrowIfStale();
-            if (!await __orgScope.Await(ViewModelBase.RequireTaskPermissionAsync(OrganizationPermission.GmailVacationChange, "Gmail vacation responders"))) return;
+            orgScope.ThrowIfStale();
+            if (!await orgScope.Await(ViewModelBase.RequireTaskPermissionAsync(OrganizationPermission.GmailVacationChange, "Gmail vacation responders"))) return;
             if (DemoIsolationGate.IsActive) DemoWorkspaceFeatureState.EnsureRuntime();
             if (DemoModeRuntime.IsActive)
             {
                 var demoUser = ResolveUserEmail();
-                if (demoUser.Length == 0) { await __orgScope.Await(DialogService.ShowAsync("Email Required", "Enter a user email address.")); return; }
+                if (demoUser.Length == 0) { await orgScope.Await(DialogService.ShowAsync("Email Required", "Enter a user email address.")); return; }
                 try
                 {
                     DemoModeRuntime.EnsureOrganizationWriteAllowed();
                     var demoAction = disable ? "Disable Auto Reply" : "Apply Auto Reply";
-                    if (!await __orgScope.Await(DialogService.ConfirmHighImpactAsync(demoAction, OrganizationName, demoUser, disable ? "Simulates disabling the vacation responder." : "Simulates applying the configured vacation responder.", disable ? "Disable" : "Apply", "Demo Mode — no Gmail API or GAM command will be executed."))) return;
+                    if (!await orgScope.Await(DialogService.ConfirmHighImpactAsync(demoAction, OrganizationName, demoUser, disable ? "Simulates disabling the vacation responder." : "Simulates applying the configured vacation responder.", disable ? "Disable" : "Apply", "Demo Mode — no Gmail API or GAM command will be executed."))) return;
                     var state = DemoModeRuntime.Current;
                     // Disabling keeps the edited fields but stores Enabled as false, so the
                     // simulated settings read back as disabled.
@@ -746,15 +746,15 @@ public partial class GmailViewModel : ViewModelBase
                     state.History.Insert(0, new Models.History.AdministrativeHistoryRecord { EventId = $"DEMO-HIST-{Guid.NewGuid().ToString("N")[..8].ToUpperInvariant()}", Timestamp = DateTimeOffset.Now, Organization = OrganizationName, ActorDisplayName = $"Demo {DemoModeRuntime.Role}", ActorEmail = "demo.admin@demo.invalid", Action = demoAction, Target = demoUser, Summary = "Vacation responder updated (simulated).", Connector = "Gmail", Success = true });
                     VacationTechnicalDetails = "Demo Mode — simulated successfully; no connector call occurred.";
                     NotificationService.ShowSuccess(demoAction, $"{demoUser} updated (simulated).");
-                    await __orgScope.Await(ExecuteVacationReadAsync(false));
+                    await orgScope.Await(ExecuteVacationReadAsync(false));
                 }
-                catch (Exception exception) when (exception is not StaleOrganizationViewException) { await __orgScope.Await(DialogService.ShowAsync("Vacation Responder Demo", exception.Message)); }
+                catch (Exception exception) when (exception is not StaleOrganizationViewException) { await orgScope.Await(DialogService.ShowAsync("Vacation Responder Demo", exception.Message)); }
                 return;
             }
             var organization = _context.Current.ActiveOrganization;
             if (!Validate(organization, false)) return;
             var action = disable ? "Disable Auto Reply" : "Apply Auto Reply";
-            if (!await __orgScope.Await(DialogService.ConfirmHighImpactAsync(action, organization!.DisplayName, ResolveUserEmail(), disable ? "Disables the Gmail vacation auto-reply for this mailbox." : $"Applies the configured Gmail vacation auto-reply. Enabled: {(AutoReplyEnabled ? "Yes" : "No")}. Subject: {VacationSubject}.", disable ? "Disable" : "Apply"))) return;
+            if (!await orgScope.Await(DialogService.ConfirmHighImpactAsync(action, organization!.DisplayName, ResolveUserEmail(), disable ? "Disables the Gmail vacation auto-reply for this mailbox." : $"Applies the configured Gmail vacation auto-reply. Enabled: {(AutoReplyEnabled ? "Yes" : "No")}. Subject: {VacationSubject}.", disable ? "Disable" : "Apply"))) return;
 
             try
             {
@@ -762,22 +762,22 @@ public partial class GmailViewModel : ViewModelBase
                 // Both branches use the resolved address, not the raw field, so display-name input
                 // reaches the connector as an email.
                 var result = disable
-                    ? await __orgScope.Await(_vacation.DisableAsync(organization!, ResolveUserEmail()))
-                    : await __orgScope.Await(_vacation.ApplyAsync(organization!, ResolveUserEmail(), new()
+                    ? await orgScope.Await(_vacation.DisableAsync(organization!, ResolveUserEmail()))
+                    : await orgScope.Await(_vacation.ApplyAsync(organization!, ResolveUserEmail(), new()
                     {
                         Enabled = AutoReplyEnabled, StartDate = StartDate, EndDate = EndDate,
                         Subject = VacationSubject, Message = VacationMessage, ContactsOnly = ContactsOnly, DomainOnly = DomainOnly
                     }));
 
                 VacationTechnicalDetails = FormatDetails(result);
-                if (!result.Success) { await __orgScope.Await(ShowVacationFailureAsync($"Could not {action.ToLowerInvariant()}.", result)); return; }
+                if (!result.Success) { await orgScope.Await(ShowVacationFailureAsync($"Could not {action.ToLowerInvariant()}.", result)); return; }
                 NotificationService.ShowSuccess(action, $"Vacation responder settings were updated for {ResolveUserEmail()}.");
                 // The settings are reloaded after a successful change, so the editor shows what
                 // the service actually stored.
-                await __orgScope.Await(ExecuteVacationReadAsync(false));
+                await orgScope.Await(ExecuteVacationReadAsync(false));
             }
-            catch (Exception exception) when (exception is not StaleOrganizationViewException) { await __orgScope.Await(DialogService.ShowAsync($"{action} Failed", exception.Message)); }
-            finally { if (__orgScope.IsCurrent) IsBusy = false; }
+            catch (Exception exception) when (exception is not StaleOrganizationViewException) { await orgScope.Await(DialogService.ShowAsync($"{action} Failed", exception.Message)); }
+            finally { if (orgScope.IsCurrent) IsBusy = false; }
         }
         catch (StaleOrganizationViewException) { return; }
     }

@@ -151,10 +151,10 @@ public sealed partial class GroupSettingsViewModel : ViewModelBase
     [RelayCommand]
     private async Task LoadSettings()
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-        __orgScope.ThrowIfStale();
+        orgScope.ThrowIfStale();
         if (DemoIsolationGate.IsActive)
         {
             DemoWorkspaceFeatureState.EnsureRuntime();
@@ -176,8 +176,8 @@ public sealed partial class GroupSettingsViewModel : ViewModelBase
         if (org is null || !_allGroups.Any(group => group.Equals(SelectedGroup, StringComparison.OrdinalIgnoreCase))) return;
         // The displayed settings change only when the fetch succeeds; on failure the previous
         // values stay and HasLoadedSettings remains false.
-        try { IsBusy = true; HasLoadedSettings = false; var (settings, result) = await __orgScope.Await(_service.GetSettingsAsync(org, SelectedGroup)); TechnicalDetails = result.StandardError.Length > 0 ? result.StandardError : result.CommandPreview; if (!result.Success) { await __orgScope.Await(DialogService.ShowAsync("Could not Load Group Settings", result.StandardError)); return; } WhoCanJoin = settings.WhoCanJoin; WhoCanPostMessage = settings.WhoCanPostMessage; WhoCanViewGroup = settings.WhoCanViewGroup; WhoCanViewMembership = settings.WhoCanViewMembership; AllowExternalMembers = settings.AllowExternalMembers; HasLoadedSettings = true; }
-        finally { if (__orgScope.IsCurrent) IsBusy = false; }
+        try { IsBusy = true; HasLoadedSettings = false; var (settings, result) = await orgScope.Await(_service.GetSettingsAsync(org, SelectedGroup)); TechnicalDetails = result.StandardError.Length > 0 ? result.StandardError : result.CommandPreview; if (!result.Success) { await orgScope.Await(DialogService.ShowAsync("Could not Load Group Settings", result.StandardError)); return; } WhoCanJoin = settings.WhoCanJoin; WhoCanPostMessage = settings.WhoCanPostMessage; WhoCanViewGroup = settings.WhoCanViewGroup; WhoCanViewMembership = settings.WhoCanViewMembership; AllowExternalMembers = settings.AllowExternalMembers; HasLoadedSettings = true; }
+        finally { if (orgScope.IsCurrent) IsBusy = false; }
         }
         catch (StaleOrganizationViewException)
         {
@@ -187,13 +187,13 @@ public sealed partial class GroupSettingsViewModel : ViewModelBase
     [RelayCommand]
     private async Task ApplySettings()
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-        __orgScope.ThrowIfStale();
+        orgScope.ThrowIfStale();
         // Change permission is checked on each apply, separately from the view permission that
         // allowed the list to load.
-        if (!await __orgScope.Await(RequireTaskPermissionAsync(OrganizationPermission.GroupSettingsChange, "group settings"))) return;
+        if (!await orgScope.Await(RequireTaskPermissionAsync(OrganizationPermission.GroupSettingsChange, "group settings"))) return;
         if (DemoIsolationGate.IsActive)
         {
             DemoWorkspaceFeatureState.EnsureRuntime();
@@ -219,7 +219,7 @@ public sealed partial class GroupSettingsViewModel : ViewModelBase
         // The group is captured before the confirmation dialog so the update, verification and the
         // name the user confirmed all refer to the same group.
         var selectedGroup = SelectedGroup;
-        if (!await __orgScope.Await(DialogService.ConfirmHighImpactAsync(
+        if (!await orgScope.Await(DialogService.ConfirmHighImpactAsync(
                 "Apply Group Settings?",
                 org.DisplayName,
                 selectedGroup,
@@ -229,18 +229,18 @@ public sealed partial class GroupSettingsViewModel : ViewModelBase
         try
         {
         var settings = new WorkspaceGroupSettings { WhoCanJoin = WhoCanJoin, WhoCanPostMessage = WhoCanPostMessage, WhoCanViewGroup = WhoCanViewGroup, WhoCanViewMembership = WhoCanViewMembership, AllowExternalMembers = AllowExternalMembers };
-        var result = await __orgScope.Await(_service.UpdateSettingsAsync(org, selectedGroup, settings));
+        var result = await orgScope.Await(_service.UpdateSettingsAsync(org, selectedGroup, settings));
         TechnicalDetails = result.StandardError.Length > 0 ? result.StandardError : result.CommandPreview;
-        if (!result.Success) { await __orgScope.Await(DialogService.ShowAsync("Group Settings Update Failed", result.StandardError)); return; }
+        if (!result.Success) { await orgScope.Await(DialogService.ShowAsync("Group Settings Update Failed", result.StandardError)); return; }
         // After a successful update the settings are read back, and only the reloaded values are
         // shown, so the form reflects what was actually stored.
-        var (verifiedSettings, verification) = await __orgScope.Await(_service.GetSettingsAsync(org, selectedGroup));
+        var (verifiedSettings, verification) = await orgScope.Await(_service.GetSettingsAsync(org, selectedGroup));
         if (!verification.Success)
         {
             // If the read-back fails the form still holds the submitted values, so
             // HasLoadedSettings is cleared to mark them as unverified.
             HasLoadedSettings = false;
-            await __orgScope.Await(DialogService.ShowAsync("Group Settings Verification Failed", "Google accepted the update request, but WAT could not reload and verify the saved settings.\n\n" + verification.StandardError));
+            await orgScope.Await(DialogService.ShowAsync("Group Settings Verification Failed", "Google accepted the update request, but WAT could not reload and verify the saved settings.\n\n" + verification.StandardError));
             return;
         }
         WhoCanJoin = verifiedSettings.WhoCanJoin;
@@ -251,7 +251,7 @@ public sealed partial class GroupSettingsViewModel : ViewModelBase
         HasLoadedSettings = true;
         NotificationService.ShowSuccess("Group settings updated and verified", SelectedGroup);
         }
-        finally { if (__orgScope.IsCurrent) IsBusy = false; }
+        finally { if (orgScope.IsCurrent) IsBusy = false; }
         }
         catch (StaleOrganizationViewException)
         {

@@ -153,10 +153,10 @@ public sealed partial class OrganizationMembersViewModel : ViewModelBase
         // Every operation opens a scope tied to the organization shown when it started. Each await
         // goes through this scope, so work that finishes after a switch stops instead of writing
         // into the new organization's view.
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-            __orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
             var membership = _membership();
             if (membership is null) return;
             try
@@ -171,9 +171,9 @@ public sealed partial class OrganizationMembersViewModel : ViewModelBase
                 // Both requests already run at this point. Awaiting them together means a failure
                 // in either one is seen before anything is shown. The two awaits that follow only
                 // read results that are already complete.
-                await __orgScope.Await(Task.WhenAll(membersTask, invitationsTask));
-                var members = await __orgScope.Await(membersTask);
-                var invitations = await __orgScope.Await(invitationsTask);
+                await orgScope.Await(Task.WhenAll(membersTask, invitationsTask));
+                var members = await orgScope.Await(membersTask);
+                var invitations = await orgScope.Await(invitationsTask);
                 // Both lists are replaced only after both requests succeed, so a failed load
                 // leaves the previous lists on screen.
                 Members.Clear(); foreach (var item in members) Members.Add(item);
@@ -182,11 +182,11 @@ public sealed partial class OrganizationMembersViewModel : ViewModelBase
                 // longer in the refreshed lists. This also triggers a reload of the
                 // task-permission editor for "no selection".
                 SelectedMember = null; SelectedInvitation = null;
-                await __orgScope.Await(RefreshRecoveryStatusAsync(client, membership.OrganizationId));
+                await orgScope.Await(RefreshRecoveryStatusAsync(client, membership.OrganizationId));
                 // The session is read again, so the timeout and feature limits come from the
                 // service's current state and not from the membership object held since the
                 // session was last refreshed.
-                var currentMembership = (await __orgScope.Await(client.GetSessionAsync())).Organizations.FirstOrDefault(organization => string.Equals(organization.OrganizationId, membership.OrganizationId, StringComparison.OrdinalIgnoreCase));
+                var currentMembership = (await orgScope.Await(client.GetSessionAsync())).Organizations.FirstOrDefault(organization => string.Equals(organization.OrganizationId, membership.OrganizationId, StringComparison.OrdinalIgnoreCase));
                 var timeoutMinutes = currentMembership?.InactivityTimeoutMinutes;
                 // A value that is missing or outside 2..30 falls back to 15, so the selector
                 // always holds one of InactivityTimeoutOptions. For example, 45 or null shows 15.
@@ -200,19 +200,19 @@ public sealed partial class OrganizationMembersViewModel : ViewModelBase
             }
             catch (WorkspaceAdminTools.Services.Cloud.CloudAccessDeniedException)
             {
-                await __orgScope.Await(HandleAccessChangedAsync());
+                await orgScope.Await(HandleAccessChangedAsync());
                 return;
             }
             catch (Exception exception) when (exception is not StaleOrganizationViewException)
             {
-                await __orgScope.Await(DialogService.ShowAsync("Could not load organization members", exception.Message));
+                await orgScope.Await(DialogService.ShowAsync("Could not load organization members", exception.Message));
                 return;
             }
             finally
             {
                 // Only the operation that is still current clears the busy flag. A stale operation
                 // must not clear a flag set by the operation for the newly selected organization.
-                if (__orgScope.IsCurrent)
+                if (orgScope.IsCurrent)
                 {
                     IsBusy = false;
                 }
@@ -309,10 +309,10 @@ public sealed partial class OrganizationMembersViewModel : ViewModelBase
     [RelayCommand]
     private async Task SaveOrganizationFeaturesAsync()
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-            __orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
             var membership = _membership();
             if (membership is null || !CanManageOrganizationFeatures) return;
             // The saved set holds every view and write permission of each disabled row, without
@@ -323,28 +323,28 @@ public sealed partial class OrganizationMembersViewModel : ViewModelBase
             try
             {
                 IsOrganizationFeatureBusy = true;
-                await __orgScope.Await(new WorkspaceAdminTools.Services.Cloud.WorkspaceAuditApiClient(_identity).UpdateOrganizationFeatureControlsAsync(membership.OrganizationId, disabled));
+                await orgScope.Await(new WorkspaceAdminTools.Services.Cloud.WorkspaceAuditApiClient(_identity).UpdateOrganizationFeatureControlsAsync(membership.OrganizationId, disabled));
                 // The local membership is updated at once, so the page reflects the saved limits
                 // even before the session refresh below returns.
                 membership.DisabledTaskPermissions = disabled.ToList();
                 HasOrganizationFeatureChanges = false;
                 OrganizationFeatureStatus = "Organization-wide feature controls saved.";
-                await __orgScope.Await(_refreshSession());
+                await orgScope.Await(_refreshSession());
             }
             catch (WorkspaceAdminTools.Services.Cloud.CloudAccessDeniedException)
             {
-                await __orgScope.Await(HandleAccessChangedAsync());
+                await orgScope.Await(HandleAccessChangedAsync());
                 return;
             }
             catch (Exception exception) when (exception is not StaleOrganizationViewException)
             {
                 OrganizationFeatureStatus = "Organization-wide feature controls were not saved.";
-                await __orgScope.Await(DialogService.ShowAsync("Could not save feature controls", exception.Message));
+                await orgScope.Await(DialogService.ShowAsync("Could not save feature controls", exception.Message));
                 return;
             }
             finally
             {
-                if (__orgScope.IsCurrent)
+                if (orgScope.IsCurrent)
                 {
                     IsOrganizationFeatureBusy = false;
                 }
@@ -355,21 +355,21 @@ public sealed partial class OrganizationMembersViewModel : ViewModelBase
 
     public async Task RefreshForOrganizationChangeAsync()
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-            __orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
             try
             {
                 IsBusy = true;
                 // RefreshAsync opens its own scope and sets and clears IsBusy itself. This outer
                 // scope keeps the page busy across the whole call and clears the flag only if this
                 // operation is still current.
-                await __orgScope.Await(RefreshAsync());
+                await orgScope.Await(RefreshAsync());
             }
             finally
             {
-                if (__orgScope.IsCurrent)
+                if (orgScope.IsCurrent)
                 {
                     IsBusy = false;
                 }
@@ -381,14 +381,14 @@ public sealed partial class OrganizationMembersViewModel : ViewModelBase
     [RelayCommand]
     private async Task SaveInactivityTimeoutAsync()
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-            __orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
             var membership = _membership();
             if (membership is null || !CanManageInactivityTimeout)
             {
-                await __orgScope.Await(DialogService.ShowAsync("Owner access required", "Only an active organization Owner can change the inactivity timeout."));
+                await orgScope.Await(DialogService.ShowAsync("Owner access required", "Only an active organization Owner can change the inactivity timeout."));
                 return;
             }
 
@@ -396,7 +396,7 @@ public sealed partial class OrganizationMembersViewModel : ViewModelBase
             // bound property can hold another value.
             if (InactivityTimeoutMinutes is < 2 or > 30)
             {
-                await __orgScope.Await(DialogService.ShowAsync("Invalid inactivity timeout", "Choose an inactivity timeout between 2 and 30 minutes."));
+                await orgScope.Await(DialogService.ShowAsync("Invalid inactivity timeout", "Choose an inactivity timeout between 2 and 30 minutes."));
                 return;
             }
 
@@ -404,8 +404,8 @@ public sealed partial class OrganizationMembersViewModel : ViewModelBase
             {
                 IsBusy = true;
                 var client = new WorkspaceAdminTools.Services.Cloud.WorkspaceAuditApiClient(_identity);
-                await __orgScope.Await(client.UpdateInactivityTimeoutAsync(membership.OrganizationId, InactivityTimeoutMinutes));
-                await __orgScope.Await(_refreshSession());
+                await orgScope.Await(client.UpdateInactivityTimeoutAsync(membership.OrganizationId, InactivityTimeoutMinutes));
+                await orgScope.Await(_refreshSession());
                 // The status text is rebuilt only after the save and the session refresh both
                 // succeed. A failure keeps the previous text.
                 InactivityTimeoutStatus = InactivityTimeoutMinutes == 15
@@ -414,17 +414,17 @@ public sealed partial class OrganizationMembersViewModel : ViewModelBase
             }
             catch (WorkspaceAdminTools.Services.Cloud.CloudAccessDeniedException)
             {
-                await __orgScope.Await(HandleAccessChangedAsync());
+                await orgScope.Await(HandleAccessChangedAsync());
                 return;
             }
             catch (Exception exception) when (exception is not StaleOrganizationViewException)
             {
-                await __orgScope.Await(DialogService.ShowAsync("Could not update inactivity timeout", exception.Message));
+                await orgScope.Await(DialogService.ShowAsync("Could not update inactivity timeout", exception.Message));
                 return;
             }
             finally
             {
-                if (__orgScope.IsCurrent)
+                if (orgScope.IsCurrent)
                 {
                     IsBusy = false;
                 }
@@ -436,41 +436,41 @@ public sealed partial class OrganizationMembersViewModel : ViewModelBase
     [RelayCommand]
     private async Task GenerateRecoveryCodesAsync()
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-            __orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
             var membership = _membership();
             if (membership is null || !CanGenerateRecoveryCodes) return;
             // Confirm while still on this organization tab so returning to another organization
             // behind the dialog cannot change the mutation target.
-            if (!await __orgScope.Await(DialogService.ConfirmHighImpactAsync("Generate organization recovery code?", membership.DisplayName, "Organization recovery access", "Generates one new recovery code and immediately invalidates any existing active recovery code.", "Generate / regenerate", "The code can be used for Owner recovery and emergency domain recovery. It is shown once and should be stored securely outside the current Owner account."))) return;
+            if (!await orgScope.Await(DialogService.ConfirmHighImpactAsync("Generate organization recovery code?", membership.DisplayName, "Organization recovery access", "Generates one new recovery code and immediately invalidates any existing active recovery code.", "Generate / regenerate", "The code can be used for Owner recovery and emergency domain recovery. It is shown once and should be stored securely outside the current Owner account."))) return;
             try
             {
                 IsBusy = true;
                 var client = new WorkspaceAdminTools.Services.Cloud.WorkspaceAuditApiClient(_identity);
-                var result = await __orgScope.Await(client.CreateRecoveryCodesAsync(membership.OrganizationId));
+                var result = await orgScope.Await(client.CreateRecoveryCodesAsync(membership.OrganizationId));
                 // Only the first code returned is shown. An empty result leaves the field empty,
                 // which also hides HasGeneratedRecoveryCodes.
                 GeneratedRecoveryCodes = result.RecoveryCodes.FirstOrDefault() ?? string.Empty;
                 RecoveryCodeNotice = $"{result.Notice} Expires {result.ExpiresUtc.ToLocalTime():g}.";
                 // The summary is reloaded so the active-code count reflects the new code and the
                 // invalidated old one.
-                await __orgScope.Await(RefreshRecoveryStatusAsync(client, membership.OrganizationId));
+                await orgScope.Await(RefreshRecoveryStatusAsync(client, membership.OrganizationId));
             }
             catch (WorkspaceAdminTools.Services.Cloud.CloudAccessDeniedException)
             {
-                await __orgScope.Await(HandleAccessChangedAsync());
+                await orgScope.Await(HandleAccessChangedAsync());
                 return;
             }
             catch (Exception exception) when (exception is not StaleOrganizationViewException)
             {
-                await __orgScope.Await(DialogService.ShowAsync("Recovery-code creation failed", exception.Message));
+                await orgScope.Await(DialogService.ShowAsync("Recovery-code creation failed", exception.Message));
                 return;
             }
             finally
             {
-                if (__orgScope.IsCurrent)
+                if (orgScope.IsCurrent)
                 {
                     IsBusy = false;
                 }
@@ -482,37 +482,37 @@ public sealed partial class OrganizationMembersViewModel : ViewModelBase
     [RelayCommand]
     private async Task RevokeRecoveryCodesAsync()
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-            __orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
             var membership = _membership();
             if (membership is null) return;
-            if (!await __orgScope.Await(DialogService.ConfirmHighImpactAsync("Revoke active recovery code?", membership.DisplayName, "Active organization recovery code", "The active recovery code will immediately stop working. Historical recovery records remain.", "Revoke code"))) return;
+            if (!await orgScope.Await(DialogService.ConfirmHighImpactAsync("Revoke active recovery code?", membership.DisplayName, "Active organization recovery code", "The active recovery code will immediately stop working. Historical recovery records remain.", "Revoke code"))) return;
             try
             {
                 IsBusy = true;
                 var client = new WorkspaceAdminTools.Services.Cloud.WorkspaceAuditApiClient(_identity);
-                var revoked = await __orgScope.Await(client.RevokeRecoveryCodesAsync(membership.OrganizationId));
+                var revoked = await orgScope.Await(client.RevokeRecoveryCodesAsync(membership.OrganizationId));
                 // The displayed code is cleared as soon as revocation succeeds, even when no
                 // active code existed.
                 ClearSensitiveRecoveryCodes();
-                await __orgScope.Await(RefreshRecoveryStatusAsync(client, membership.OrganizationId));
-                await __orgScope.Await(DialogService.ShowAsync("Recovery code revoked", revoked > 0 ? "The active organization recovery code was revoked." : "No active organization recovery code existed."));
+                await orgScope.Await(RefreshRecoveryStatusAsync(client, membership.OrganizationId));
+                await orgScope.Await(DialogService.ShowAsync("Recovery code revoked", revoked > 0 ? "The active organization recovery code was revoked." : "No active organization recovery code existed."));
             }
             catch (WorkspaceAdminTools.Services.Cloud.CloudAccessDeniedException)
             {
-                await __orgScope.Await(HandleAccessChangedAsync());
+                await orgScope.Await(HandleAccessChangedAsync());
                 return;
             }
             catch (Exception exception) when (exception is not StaleOrganizationViewException)
             {
-                await __orgScope.Await(DialogService.ShowAsync("Recovery-code revocation failed", exception.Message));
+                await orgScope.Await(DialogService.ShowAsync("Recovery-code revocation failed", exception.Message));
                 return;
             }
             finally
             {
-                if (__orgScope.IsCurrent)
+                if (orgScope.IsCurrent)
                 {
                     IsBusy = false;
                 }
@@ -523,11 +523,11 @@ public sealed partial class OrganizationMembersViewModel : ViewModelBase
 
     private async Task RefreshRecoveryStatusAsync(WorkspaceAdminTools.Services.Cloud.WorkspaceAuditApiClient client, string organizationId)
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-            __orgScope.ThrowIfStale();
-            var status = await __orgScope.Await(client.GetRecoveryStatusAsync(organizationId));
+            orgScope.ThrowIfStale();
+            var status = await orgScope.Await(client.GetRecoveryStatusAsync(organizationId));
             RecoverySummary = $"Active Owners: {status.ActiveOwnerCount} · Privileged members: {status.ActivePrivilegedMemberCount} · Active recovery codes: {status.ActiveRecoveryCodeCount}";
             RecoveryRecommendation = status.Recommendation;
         }
@@ -543,10 +543,10 @@ public sealed partial class OrganizationMembersViewModel : ViewModelBase
     [RelayCommand]
     private async Task InviteAsync()
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-            __orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
             var membership = _membership();
             // Blank input is ignored. The address is trimmed and then compared case-insensitively
             // against members and pending invitations.
@@ -557,10 +557,10 @@ public sealed partial class OrganizationMembersViewModel : ViewModelBase
             {
                 if (existingMember.IsActive)
                 {
-                    await __orgScope.Await(DialogService.ShowAsync("Admin user already has access", existingMember.Email + " already has active access to this organization."));
+                    await orgScope.Await(DialogService.ShowAsync("Admin user already has access", existingMember.Email + " already has active access to this organization."));
                     return;
                 }
-                if (!await __orgScope.Await(DialogService.ConfirmHighImpactAsync("Restore admin access?", membership.DisplayName, existingMember.Email, "Restores this previously deactivated admin user's access instead of creating a new invitation.", "Restore access", "You will choose the permission level before access is restored.")))
+                if (!await orgScope.Await(DialogService.ConfirmHighImpactAsync("Restore admin access?", membership.DisplayName, existingMember.Email, "Restores this previously deactivated admin user's access instead of creating a new invitation.", "Restore access", "You will choose the permission level before access is restored.")))
                 {
                     return;
                 }
@@ -569,27 +569,27 @@ public sealed partial class OrganizationMembersViewModel : ViewModelBase
                 // this member, so the selection must be set first because RestoreAccessAsync reads
                 // SelectedMember.
                 SelectedMember = existingMember;
-                await __orgScope.Await(RestoreAccessAsync());
+                await orgScope.Await(RestoreAccessAsync());
                 return;
             }
             var existingInvitation = Invitations.FirstOrDefault(invitation => !invitation.Accepted && !invitation.Revoked && string.Equals(invitation.Email, email, StringComparison.OrdinalIgnoreCase));
             if (existingInvitation is not null)
             {
-                await __orgScope.Await(DialogService.ShowAsync("Invitation already pending", "An invitation for " + existingInvitation.Email + " is already pending."));
+                await orgScope.Await(DialogService.ShowAsync("Invitation already pending", "An invitation for " + existingInvitation.Email + " is already pending."));
                 return;
             }
             try
             {
-                await __orgScope.Await(new WorkspaceAdminTools.Services.Cloud.WorkspaceAuditApiClient(_identity).CreateInvitationAsync(membership.OrganizationId, email, SelectedRole));
+                await orgScope.Await(new WorkspaceAdminTools.Services.Cloud.WorkspaceAuditApiClient(_identity).CreateInvitationAsync(membership.OrganizationId, email, SelectedRole));
                 // Identity Map sharing is best effort. Its failure only raises a warning, because
                 // the invitation has already been created.
                 try
                 {
-                    var profile = (await __orgScope.Await(new WorkspaceAdminTools.Services.Organizations.OrganizationProfileService().GetOrganizationsAsync(true)))
+                    var profile = (await orgScope.Await(new WorkspaceAdminTools.Services.Organizations.OrganizationProfileService().GetOrganizationsAsync(true)))
                         .FirstOrDefault(item => string.Equals(item.Domain.Trim().TrimEnd('.'), membership.PrimaryDomain.Trim().TrimEnd('.'), StringComparison.OrdinalIgnoreCase));
                     if (profile is not null)
                     {
-                        await __orgScope.Await(WatIdentityMapService.Current.GrantGoogleSheetReaderAsync(profile, email));
+                        await orgScope.Await(WatIdentityMapService.Current.GrantGoogleSheetReaderAsync(profile, email));
                     }
                 }
                 catch (Exception ex) when (ex is not StaleOrganizationViewException)
@@ -600,16 +600,16 @@ public sealed partial class OrganizationMembersViewModel : ViewModelBase
                         TimeSpan.FromSeconds(12));
                 }
                 InviteEmail = "";
-                await __orgScope.Await(RefreshAsync());
+                await orgScope.Await(RefreshAsync());
             }
             catch (WorkspaceAdminTools.Services.Cloud.CloudAccessDeniedException)
             {
-                await __orgScope.Await(HandleAccessChangedAsync());
+                await orgScope.Await(HandleAccessChangedAsync());
                 return;
             }
             catch (Exception exception) when (exception is not StaleOrganizationViewException)
             {
-                await __orgScope.Await(DialogService.ShowAsync("Invitation failed", exception.Message));
+                await orgScope.Await(DialogService.ShowAsync("Invitation failed", exception.Message));
                 return;
             }
         }
@@ -619,13 +619,13 @@ public sealed partial class OrganizationMembersViewModel : ViewModelBase
     [RelayCommand]
     private async Task ChangeRoleAsync()
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-            __orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
             var membership = _membership();
             if (membership is null || SelectedMember is null) return;
-            if (!await __orgScope.Await(DialogService.ConfirmHighImpactAsync("Change admin user role?", membership.DisplayName, SelectedMember.Email, $"Change permission level from {SelectedMember.Role} to {SelectedMemberRole}.", "Change role")))
+            if (!await orgScope.Await(DialogService.ConfirmHighImpactAsync("Change admin user role?", membership.DisplayName, SelectedMember.Email, $"Change permission level from {SelectedMember.Role} to {SelectedMemberRole}.", "Change role")))
                 return;
             try
             {
@@ -634,26 +634,26 @@ public sealed partial class OrganizationMembersViewModel : ViewModelBase
                 // The email and the former role are captured before the refresh, because the
                 // refresh replaces the list and clears SelectedMember.
                 var affectedEmail = SelectedMember.Email;
-                await __orgScope.Await(new WorkspaceAdminTools.Services.Cloud.WorkspaceAuditApiClient(_identity).ChangeRoleAsync(membership.OrganizationId, SelectedMember.UserId, SelectedMemberRole));
+                await orgScope.Await(new WorkspaceAdminTools.Services.Cloud.WorkspaceAuditApiClient(_identity).ChangeRoleAsync(membership.OrganizationId, SelectedMember.UserId, SelectedMemberRole));
                 // The session is refreshed before the list, so that if the current user changed
                 // their own role, the Owner checks read the new role.
-                await __orgScope.Await(_refreshSession());
-                await __orgScope.Await(RefreshAsync());
+                await orgScope.Await(_refreshSession());
+                await orgScope.Await(RefreshAsync());
                 if (ownerAccessReduced)
                 {
                     // This runs after the refresh, so the check for whether the current user is
                     // still an Owner sees the updated role.
-                    await __orgScope.Await(SuggestRecoveryCodeRotationAsync(affectedEmail + " is no longer an Owner."));
+                    await orgScope.Await(SuggestRecoveryCodeRotationAsync(affectedEmail + " is no longer an Owner."));
                 }
             }
             catch (WorkspaceAdminTools.Services.Cloud.CloudAccessDeniedException)
             {
-                await __orgScope.Await(HandleAccessChangedAsync());
+                await orgScope.Await(HandleAccessChangedAsync());
                 return;
             }
             catch (Exception exception) when (exception is not StaleOrganizationViewException)
             {
-                await __orgScope.Await(DialogService.ShowAsync("Role change failed", exception.Message));
+                await orgScope.Await(DialogService.ShowAsync("Role change failed", exception.Message));
                 return;
             }
         }
@@ -663,39 +663,39 @@ public sealed partial class OrganizationMembersViewModel : ViewModelBase
     [RelayCommand]
     private async Task DeactivateMemberAsync()
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-            __orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
             var membership = _membership();
             if (membership is null || !CanDeactivateMember || SelectedMember is null) return;
-            if (!await __orgScope.Await(DialogService.ConfirmHighImpactAsync("Deactivate admin user?", membership.DisplayName, SelectedMember.Email, "Immediately removes this user's access to this organization. The user remains in the Admin Users list as inactive.", "Deactivate")))
+            if (!await orgScope.Await(DialogService.ConfirmHighImpactAsync("Deactivate admin user?", membership.DisplayName, SelectedMember.Email, "Immediately removes this user's access to this organization. The user remains in the Admin Users list as inactive.", "Deactivate")))
                 return;
             try
             {
                 // The role and email are taken before the removal and refresh clear the selection.
                 var deactivatingOwner = string.Equals(SelectedMember.Role, "Owner", StringComparison.OrdinalIgnoreCase);
                 var affectedEmail = SelectedMember.Email;
-                await __orgScope.Await(new WorkspaceAdminTools.Services.Cloud.WorkspaceAuditApiClient(_identity).RemoveMemberAsync(membership.OrganizationId, SelectedMember.UserId));
+                await orgScope.Await(new WorkspaceAdminTools.Services.Cloud.WorkspaceAuditApiClient(_identity).RemoveMemberAsync(membership.OrganizationId, SelectedMember.UserId));
                 // Identity Map access is updated only after the service change succeeds.
                 // TryUpdateIdentityMapAccessAsync catches its own errors, so a sharing failure
                 // cannot hide that success.
-                await __orgScope.Await(TryUpdateIdentityMapAccessAsync(membership, affectedEmail, grant: false));
-                await __orgScope.Await(_refreshSession());
-                await __orgScope.Await(RefreshAsync());
+                await orgScope.Await(TryUpdateIdentityMapAccessAsync(membership, affectedEmail, grant: false));
+                await orgScope.Await(_refreshSession());
+                await orgScope.Await(RefreshAsync());
                 if (deactivatingOwner)
                 {
-                    await __orgScope.Await(SuggestRecoveryCodeRotationAsync(affectedEmail + " was deactivated as an Owner."));
+                    await orgScope.Await(SuggestRecoveryCodeRotationAsync(affectedEmail + " was deactivated as an Owner."));
                 }
             }
             catch (WorkspaceAdminTools.Services.Cloud.CloudAccessDeniedException)
             {
-                await __orgScope.Await(HandleAccessChangedAsync());
+                await orgScope.Await(HandleAccessChangedAsync());
                 return;
             }
             catch (Exception exception) when (exception is not StaleOrganizationViewException)
             {
-                await __orgScope.Await(DialogService.ShowAsync("Member deactivation failed", exception.Message));
+                await orgScope.Await(DialogService.ShowAsync("Member deactivation failed", exception.Message));
                 return;
             }
         }
@@ -705,16 +705,16 @@ public sealed partial class OrganizationMembersViewModel : ViewModelBase
     [RelayCommand]
     private async Task RestoreAccessAsync()
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-            __orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
             var membership = _membership();
             if (membership is null || !CanRestoreAccess || SelectedMember is null) return;
             // The member is held in a local variable because RefreshAsync below clears
             // SelectedMember, and the dialog still needs the email.
             var selectedMember = SelectedMember;
-            var selectedRole = await __orgScope.Await(DialogService.PromptForRestoreAccessRoleAsync(selectedMember.Email, selectedMember.Role, Roles));
+            var selectedRole = await orgScope.Await(DialogService.PromptForRestoreAccessRoleAsync(selectedMember.Email, selectedMember.Role, Roles));
             // Cancelling the role prompt returns null or blank, which stops the restore.
             if (string.IsNullOrWhiteSpace(selectedRole))
             {
@@ -722,22 +722,22 @@ public sealed partial class OrganizationMembersViewModel : ViewModelBase
             }
             try
             {
-                await __orgScope.Await(new WorkspaceAdminTools.Services.Cloud.WorkspaceAuditApiClient(_identity).RestoreMemberAccessAsync(membership.OrganizationId, selectedMember.UserId, selectedRole));
-                await __orgScope.Await(TryUpdateIdentityMapAccessAsync(membership, selectedMember.Email, grant: true));
-                await __orgScope.Await(_refreshSession());
-                await __orgScope.Await(RefreshAsync());
-                await __orgScope.Await(DialogService.ShowAsync(
+                await orgScope.Await(new WorkspaceAdminTools.Services.Cloud.WorkspaceAuditApiClient(_identity).RestoreMemberAccessAsync(membership.OrganizationId, selectedMember.UserId, selectedRole));
+                await orgScope.Await(TryUpdateIdentityMapAccessAsync(membership, selectedMember.Email, grant: true));
+                await orgScope.Await(_refreshSession());
+                await orgScope.Await(RefreshAsync());
+                await orgScope.Await(DialogService.ShowAsync(
                     "Access restored",
                     selectedMember.Email + " can access this organization again.\n\nPermission level: " + selectedRole));
             }
             catch (WorkspaceAdminTools.Services.Cloud.CloudAccessDeniedException)
             {
-                await __orgScope.Await(HandleAccessChangedAsync());
+                await orgScope.Await(HandleAccessChangedAsync());
                 return;
             }
             catch (Exception exception) when (exception is not StaleOrganizationViewException)
             {
-                await __orgScope.Await(DialogService.ShowAsync("Restore access failed", exception.Message));
+                await orgScope.Await(DialogService.ShowAsync("Restore access failed", exception.Message));
                 return;
             }
         }
@@ -747,29 +747,29 @@ public sealed partial class OrganizationMembersViewModel : ViewModelBase
     [RelayCommand]
     private async Task TransferOwnershipAsync()
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-            __orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
             var membership = _membership();
             if (membership is null || !CanTransferOwnership || SelectedMember is null) return;
-            if (!await __orgScope.Await(DialogService.ConfirmHighImpactAsync("Transfer organization ownership?", membership.DisplayName, SelectedMember.Email, "Makes this admin user the Owner and changes your role to Administrator.", "Transfer ownership", "Ownership controls organization administration. Confirm that this is the intended Google account before continuing.")))
+            if (!await orgScope.Await(DialogService.ConfirmHighImpactAsync("Transfer organization ownership?", membership.DisplayName, SelectedMember.Email, "Makes this admin user the Owner and changes your role to Administrator.", "Transfer ownership", "Ownership controls organization administration. Confirm that this is the intended Google account before continuing.")))
                 return;
             try
             {
-                await __orgScope.Await(new WorkspaceAdminTools.Services.Cloud.WorkspaceAuditApiClient(_identity).TransferOwnershipAsync(membership.OrganizationId, SelectedMember.UserId));
-                await __orgScope.Await(_refreshSession());
-                await __orgScope.Await(RefreshAsync());
-                await __orgScope.Await(DialogService.ShowAsync("Consider changing the recovery code", "Ownership was transferred successfully. Because the previous Owner may have had access to the organization recovery code, the new Owner should consider regenerating it. This is optional and no automatic rotation was performed."));
+                await orgScope.Await(new WorkspaceAdminTools.Services.Cloud.WorkspaceAuditApiClient(_identity).TransferOwnershipAsync(membership.OrganizationId, SelectedMember.UserId));
+                await orgScope.Await(_refreshSession());
+                await orgScope.Await(RefreshAsync());
+                await orgScope.Await(DialogService.ShowAsync("Consider changing the recovery code", "Ownership was transferred successfully. Because the previous Owner may have had access to the organization recovery code, the new Owner should consider regenerating it. This is optional and no automatic rotation was performed."));
             }
             catch (WorkspaceAdminTools.Services.Cloud.CloudAccessDeniedException)
             {
-                await __orgScope.Await(HandleAccessChangedAsync());
+                await orgScope.Await(HandleAccessChangedAsync());
                 return;
             }
             catch (Exception exception) when (exception is not StaleOrganizationViewException)
             {
-                await __orgScope.Await(DialogService.ShowAsync("Ownership transfer failed", exception.Message));
+                await orgScope.Await(DialogService.ShowAsync("Ownership transfer failed", exception.Message));
                 return;
             }
         }
@@ -779,30 +779,30 @@ public sealed partial class OrganizationMembersViewModel : ViewModelBase
     [RelayCommand]
     private async Task RevokeInvitationAsync()
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-            __orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
             var membership = _membership();
             if (membership is null || !CanRevokeInvitation || SelectedInvitation is null) return;
             var invitation = SelectedInvitation;
-            if (!await __orgScope.Await(DialogService.ConfirmHighImpactAsync("Revoke pending invitation?", membership.DisplayName, SelectedInvitation.Email, "Revokes the pending " + SelectedInvitation.Role + " invitation so it can no longer be accepted.", "Revoke invitation")))
+            if (!await orgScope.Await(DialogService.ConfirmHighImpactAsync("Revoke pending invitation?", membership.DisplayName, SelectedInvitation.Email, "Revokes the pending " + SelectedInvitation.Role + " invitation so it can no longer be accepted.", "Revoke invitation")))
                 return;
             try
             {
-                await __orgScope.Await(new WorkspaceAdminTools.Services.Cloud.WorkspaceAuditApiClient(_identity).RevokeInvitationAsync(membership.OrganizationId, invitation.InvitationId));
+                await orgScope.Await(new WorkspaceAdminTools.Services.Cloud.WorkspaceAuditApiClient(_identity).RevokeInvitationAsync(membership.OrganizationId, invitation.InvitationId));
                 // This uses the invitation captured at the start, because the selection can change or be cleared meanwhile.
-                await __orgScope.Await(TryUpdateIdentityMapAccessAsync(membership, invitation.Email, grant: false));
-                await __orgScope.Await(RefreshAsync());
+                await orgScope.Await(TryUpdateIdentityMapAccessAsync(membership, invitation.Email, grant: false));
+                await orgScope.Await(RefreshAsync());
             }
             catch (WorkspaceAdminTools.Services.Cloud.CloudAccessDeniedException)
             {
-                await __orgScope.Await(HandleAccessChangedAsync());
+                await orgScope.Await(HandleAccessChangedAsync());
                 return;
             }
             catch (Exception exception) when (exception is not StaleOrganizationViewException)
             {
-                await __orgScope.Await(DialogService.ShowAsync("Invitation revocation failed", exception.Message));
+                await orgScope.Await(DialogService.ShowAsync("Invitation revocation failed", exception.Message));
                 return;
             }
         }
@@ -841,36 +841,36 @@ public sealed partial class OrganizationMembersViewModel : ViewModelBase
 
     private async Task SuggestRecoveryCodeRotationAsync(string reason)
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-            __orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
             var membership = _membership();
             if (membership is null) return;
             // A caller who is not an Owner cannot generate a code, so they only get advice to ask
             // an Owner.
             if (!string.Equals(membership.Role, "Owner", StringComparison.OrdinalIgnoreCase))
             {
-                await __orgScope.Await(DialogService.ShowAsync("Consider changing the recovery code", reason + "\n\nThe organization recovery code is not rotated automatically. Ask a current Owner to regenerate it if the previous Owner may have had access."));
+                await orgScope.Await(DialogService.ShowAsync("Consider changing the recovery code", reason + "\n\nThe organization recovery code is not rotated automatically. Ask a current Owner to regenerate it if the previous Owner may have had access."));
                 return;
             }
-            if (!await __orgScope.Await(DialogService.ConfirmAsync("Consider changing the recovery code", reason + "\n\nIf this person may have had access to the current organization recovery code, consider generating a new one. This is optional and the existing code will remain valid if you keep it.", "Regenerate now")))
+            if (!await orgScope.Await(DialogService.ConfirmAsync("Consider changing the recovery code", reason + "\n\nIf this person may have had access to the current organization recovery code, consider generating a new one. This is optional and the existing code will remain valid if you keep it.", "Regenerate now")))
             {
                 return;
             }
             // Owner access is not checked again here. GenerateRecoveryCodesAsync still asks for
             // its own high-impact confirmation.
-            await __orgScope.Await(GenerateRecoveryCodesAsync());
+            await orgScope.Await(GenerateRecoveryCodesAsync());
         }
         catch (StaleOrganizationViewException) { }
     }
 
     private async Task LoadSelectedMemberTaskPermissionsAsync()
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-            __orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
             var membership = _membership();
             var selected = SelectedMember;
             // All editor state is cleared before any early return. A member who cannot be edited
@@ -897,7 +897,7 @@ public sealed partial class OrganizationMembersViewModel : ViewModelBase
             try
             {
                 IsTaskPermissionBusy = true;
-                var configuration = await __orgScope.Await(new WorkspaceAdminTools.Services.Cloud.WorkspaceAuditApiClient(_identity).GetMemberPermissionsAsync(membership.OrganizationId, selected.UserId));
+                var configuration = await orgScope.Await(new WorkspaceAdminTools.Services.Cloud.WorkspaceAuditApiClient(_identity).GetMemberPermissionsAsync(membership.OrganizationId, selected.UserId));
                 // The member selection may change while permissions are loading. The result is
                 // dropped if it no longer belongs to the selected member, so one member's
                 // permissions never fill another member's editor.
@@ -928,18 +928,18 @@ public sealed partial class OrganizationMembersViewModel : ViewModelBase
             }
             catch (WorkspaceAdminTools.Services.Cloud.CloudAccessDeniedException)
             {
-                await __orgScope.Await(HandleAccessChangedAsync());
+                await orgScope.Await(HandleAccessChangedAsync());
                 return;
             }
             catch (Exception exception) when (exception is not StaleOrganizationViewException)
             {
                 TaskPermissionStatus = "Task permissions could not be loaded.";
-                await __orgScope.Await(DialogService.ShowAsync("Could not load task permissions", exception.Message));
+                await orgScope.Await(DialogService.ShowAsync("Could not load task permissions", exception.Message));
                 return;
             }
             finally
             {
-                if (__orgScope.IsCurrent)
+                if (orgScope.IsCurrent)
                 {
                     IsTaskPermissionBusy = false;
                 }
@@ -957,10 +957,10 @@ public sealed partial class OrganizationMembersViewModel : ViewModelBase
     [RelayCommand]
     private async Task SaveTaskPermissionsAsync()
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-            __orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
             var membership = _membership();
             var selected = SelectedMember;
             if (membership is null || selected is null || !CanSaveTaskPermissions) return;
@@ -1003,7 +1003,7 @@ public sealed partial class OrganizationMembersViewModel : ViewModelBase
                 IsTaskPermissionBusy = true;
                 // The role and revision captured at load are sent back with the changes. This lets
                 // the service compare them with its current state for the same member.
-                var configuration = await __orgScope.Await(new WorkspaceAdminTools.Services.Cloud.WorkspaceAuditApiClient(_identity).UpdateMemberPermissionsAsync(membership.OrganizationId, selected.UserId, _taskPermissionRole, _taskPermissionRevision, changes));
+                var configuration = await orgScope.Await(new WorkspaceAdminTools.Services.Cloud.WorkspaceAuditApiClient(_identity).UpdateMemberPermissionsAsync(membership.OrganizationId, selected.UserId, _taskPermissionRole, _taskPermissionRevision, changes));
                 // The stored revision is replaced with the one the service returns, so a later
                 // save from this editor carries the new revision and not the one read at load.
                 _taskPermissionRevision = configuration.PermissionRevision;
@@ -1012,28 +1012,28 @@ public sealed partial class OrganizationMembersViewModel : ViewModelBase
                 foreach (var choice in TaskPermissionGroups.SelectMany(group => group.Items)) choice.AcceptCurrentValue();
                 HasTaskPermissionChanges = false;
                 TaskPermissionStatus = "Task permissions saved. The new permissions are effective for this organization.";
-                await __orgScope.Await(_refreshSession());
+                await orgScope.Await(_refreshSession());
                 // The busy flag is cleared before the modal confirmation is shown, so the editor
                 // is not left busy while the dialog waits. The finally block clears it again only
                 // if the scope is still current.
                 IsTaskPermissionBusy = false;
-                await __orgScope.Await(DialogService.ShowAsync("Task permissions saved", "The new permissions are effective for this organization."));
+                await orgScope.Await(DialogService.ShowAsync("Task permissions saved", "The new permissions are effective for this organization."));
                 CloseOrganizationTaskPermissionsDialog?.Invoke();
             }
             catch (WorkspaceAdminTools.Services.Cloud.CloudAccessDeniedException)
             {
-                await __orgScope.Await(HandleAccessChangedAsync());
+                await orgScope.Await(HandleAccessChangedAsync());
                 return;
             }
             catch (Exception exception) when (exception is not StaleOrganizationViewException)
             {
                 TaskPermissionStatus = "Task permissions were not saved.";
-                await __orgScope.Await(DialogService.ShowAsync("Could not save task permissions", exception.Message));
+                await orgScope.Await(DialogService.ShowAsync("Could not save task permissions", exception.Message));
                 return;
             }
             finally
             {
-                if (__orgScope.IsCurrent)
+                if (orgScope.IsCurrent)
                 {
                     IsTaskPermissionBusy = false;
                 }
@@ -1081,14 +1081,14 @@ public sealed partial class OrganizationMembersViewModel : ViewModelBase
 
     private async Task HandleAccessChangedAsync()
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-            __orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
             // The task-permission status is cleared before the session refresh that follows a
             // denied call.
             TaskPermissionStatus = string.Empty;
-            await __orgScope.Await(_refreshSession());
+            await orgScope.Await(_refreshSession());
         }
         catch (StaleOrganizationViewException) { }
     }

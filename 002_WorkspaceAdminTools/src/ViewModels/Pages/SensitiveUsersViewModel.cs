@@ -234,13 +234,13 @@ public sealed partial class SensitiveUsersViewModel(
     [RelayCommand]
     public async Task RefreshAsync()
     {
-        // Every awaited call in this method goes through __orgScope.Await, which throws
+        // Every awaited call in this method goes through orgScope.Await, which throws
         // StaleOrganizationViewException when the organization changed meanwhile. The outer catch
         // swallows it so a late result never writes into the view of a different organization.
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
 try
     {
-        __orgScope.ThrowIfStale();
+        orgScope.ThrowIfStale();
 var membership = _membership();
 // The standalone Demo edition (isolation gate active) reads its session through the Demo
 // Sensitive Users service, which checks the Demo role; the in-app demo mode reads the runtime.
@@ -291,7 +291,7 @@ if (DemoModeRuntime.IsActive && WorkspaceAdminTools.Services.Demo.DemoIsolationG
         // IsBusy is cleared only while this scope is still current; a stale operation must not
         // clear the busy flag set by the operation that replaced it. CanSavePolicy is raised once
         // the flag drops, as in the live branch.
-        if (__orgScope.IsCurrent)
+        if (orgScope.IsCurrent)
         {
             IsBusy = false;
             OnPropertyChanged(nameof(CanSavePolicy));
@@ -330,7 +330,7 @@ if (DemoModeRuntime.IsActive)
         // IsBusy is cleared only while this scope is still current; a stale operation must not
         // clear the busy flag set by the operation that replaced it. CanSavePolicy is raised once
         // the flag drops, as in the live branch.
-        if (__orgScope.IsCurrent)
+        if (orgScope.IsCurrent)
         {
             IsBusy = false;
             OnPropertyChanged(nameof(CanSavePolicy));
@@ -367,7 +367,7 @@ try
                 // Entries without an email are dropped and duplicates by trimmed email, ignoring
                 // case, keep their first occurrence. Sorting uses the display name, or the email
                 // when the name is blank, so unnamed accounts still sort in.
-                foreach (var directoryUser in (await __orgScope.Await(_userAdminService.GetUsersAsync(
+                foreach (var directoryUser in (await orgScope.Await(_userAdminService.GetUsersAsync(
                              organization,
                              OrganizationPermission.ViewSensitiveUsersDirectory))).Where(item => !string.IsNullOrWhiteSpace(item.Email))
                              .GroupBy(item => item.Email.Trim(), StringComparer.OrdinalIgnoreCase)
@@ -389,9 +389,9 @@ try
     // failure of either, and the following awaits only read completed results.
     var usersTask = api.GetSensitiveUsersAsync(membership.OrganizationId);
     var policyTask = api.GetSensitiveUserPolicyAsync(membership.OrganizationId);
-    await __orgScope.Await(Task.WhenAll(usersTask, policyTask));
-    var users = await __orgScope.Await(usersTask);
-    var policy = await __orgScope.Await(policyTask);
+    await orgScope.Await(Task.WhenAll(usersTask, policyTask));
+    var users = await orgScope.Await(usersTask);
+    var policy = await orgScope.Await(policyTask);
     ProtectionEnabled = policy.Enabled;
     // Restriction keys are matched case-insensitively; any option whose key is absent from the
     // policy is switched off, overwriting its default.
@@ -403,7 +403,7 @@ try
     var watchdog = SensitiveUserProtectionGuard.CreateConfigured();
     // The snapshot is recorded before the visible list is replaced, so if recording throws the
     // previous list stays on screen and the error dialog is shown.
-    await __orgScope.Await(watchdog.RecordSnapshotAsync(membership.OrganizationId, users, policy));
+    await orgScope.Await(watchdog.RecordSnapshotAsync(membership.OrganizationId, users, policy));
     Users.Clear();
     foreach (var user in users)
         Users.Add(user);
@@ -417,11 +417,11 @@ try
 }
 catch (Exception ex) when (ex is not StaleOrganizationViewException)
 {
-    await __orgScope.Await(DialogService.ShowAsync("Could not load Sensitive Users", ex.Message));
+    await orgScope.Await(DialogService.ShowAsync("Could not load Sensitive Users", ex.Message));
 }
 finally
 {
-    if (__orgScope.IsCurrent)
+    if (orgScope.IsCurrent)
     {
         IsBusy = false;
         // CanSavePolicy has no attribute tying it to IsBusy, so it is raised explicitly once the
@@ -439,11 +439,11 @@ finally
     [RelayCommand]
     private async Task AddAsync()
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
 try
     {
-        __orgScope.ThrowIfStale();
-await __orgScope.Await(AddUserAsync(Email, DisplayName));
+        orgScope.ThrowIfStale();
+await orgScope.Await(AddUserAsync(Email, DisplayName));
     }
     catch (StaleOrganizationViewException)
     {
@@ -457,10 +457,10 @@ await __orgScope.Await(AddUserAsync(Email, DisplayName));
     /// </summary>
     public async Task AddUserAsync(string? email, string? displayName)
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
 try
     {
-        __orgScope.ThrowIfStale();
+        orgScope.ThrowIfStale();
 if (DemoModeRuntime.IsActive)
 {
     var normalized = (email ?? string.Empty).Trim();
@@ -475,7 +475,7 @@ if (DemoModeRuntime.IsActive)
         var match = demo.Users.FirstOrDefault(x => string.Equals(x.Email, normalized, StringComparison.OrdinalIgnoreCase));
         if (match is null)
         {
-            await __orgScope.Await(DialogService.ShowAsync("Could not add Sensitive User", "Select a user from the demo directory."));
+            await orgScope.Await(DialogService.ShowAsync("Could not add Sensitive User", "Select a user from the demo directory."));
             return;
         }
         if (!demo.SensitiveUsers.Any(x => string.Equals(x.Email, normalized, StringComparison.OrdinalIgnoreCase)))
@@ -504,12 +504,12 @@ if (DemoModeRuntime.IsActive)
         }
         Email = "";
         DisplayName = "";
-        await __orgScope.Await(DialogService.ShowAsync("Sensitive User added", normalized + " was added for this demo session only."));
-        await __orgScope.Await(RefreshAsync());
+        await orgScope.Await(DialogService.ShowAsync("Sensitive User added", normalized + " was added for this demo session only."));
+        await orgScope.Await(RefreshAsync());
     }
     catch (Exception ex) when (ex is not StaleOrganizationViewException)
     {
-        await __orgScope.Await(DialogService.ShowAsync("Could not add Sensitive User", ex.Message));
+        await orgScope.Await(DialogService.ShowAsync("Could not add Sensitive User", ex.Message));
     }
     return;
 }
@@ -522,22 +522,22 @@ try
     var api = new WorkspaceAuditApiClient(_identity);
     // The display name is optional and is sent trimmed, or empty when null. The add is recorded
     // with the protection guard only after the service call succeeds.
-    await __orgScope.Await(api.AddSensitiveUserAsync(membership.OrganizationId, normalizedEmail, (displayName ?? string.Empty).Trim()));
+    await orgScope.Await(api.AddSensitiveUserAsync(membership.OrganizationId, normalizedEmail, (displayName ?? string.Empty).Trim()));
     var watchdog = SensitiveUserProtectionGuard.CreateConfigured();
-    await __orgScope.Await(watchdog.RecordAddedAsync(membership.OrganizationId, normalizedEmail));
+    await orgScope.Await(watchdog.RecordAddedAsync(membership.OrganizationId, normalizedEmail));
     // Inputs are cleared only on success; on failure they stay so the user can correct them and
     // retry.
     Email = "";
     DisplayName = "";
-    await __orgScope.Await(RefreshAsync());
+    await orgScope.Await(RefreshAsync());
 }
 catch (Exception ex) when (ex is not StaleOrganizationViewException)
 {
-    await __orgScope.Await(DialogService.ShowAsync("Could not add Sensitive User", ex.Message));
+    await orgScope.Await(DialogService.ShowAsync("Could not add Sensitive User", ex.Message));
 }
 finally
 {
-    if (__orgScope.IsCurrent)
+    if (orgScope.IsCurrent)
     {
         IsBusy = false;
     }
@@ -552,10 +552,10 @@ finally
     [RelayCommand]
     private async Task RemoveAsync()
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
 try
     {
-        __orgScope.ThrowIfStale();
+        orgScope.ThrowIfStale();
 if (DemoModeRuntime.IsActive)
 {
     var selectedDemo = SelectedUser;
@@ -581,12 +581,12 @@ if (DemoModeRuntime.IsActive)
             Connector = "Sensitive Users",
             Success = true
         });
-        await __orgScope.Await(DialogService.ShowAsync("Sensitive User removed", selectedDemo.Email + " was removed for this demo session only."));
-        await __orgScope.Await(RefreshAsync());
+        await orgScope.Await(DialogService.ShowAsync("Sensitive User removed", selectedDemo.Email + " was removed for this demo session only."));
+        await orgScope.Await(RefreshAsync());
     }
     catch (Exception ex) when (ex is not StaleOrganizationViewException)
     {
-        await __orgScope.Await(DialogService.ShowAsync("Could not remove Sensitive User", ex.Message));
+        await orgScope.Await(DialogService.ShowAsync("Could not remove Sensitive User", ex.Message));
     }
     return;
 }
@@ -595,7 +595,7 @@ var selected = SelectedUser;
 // Owner status is checked here as well as through CanRemove, since the command can be invoked
 // directly. The server can still refuse, which surfaces as CloudAccessDeniedException below.
 if (membership is null || selected is null || !IsOwner) return;
-if (!await __orgScope.Await(DialogService.ConfirmHighImpactAsync(
+if (!await orgScope.Await(DialogService.ConfirmHighImpactAsync(
     title: "Remove Sensitive User protection?",
     organization: membership.DisplayName,
     target: string.IsNullOrWhiteSpace(selected.Email) ? "Legacy Sensitive Users record" : selected.Email,
@@ -611,22 +611,22 @@ try
     var api = new WorkspaceAuditApiClient(_identity);
     // The whole selected record is passed, not just its email, while the guard below records
     // removal by email only.
-    await __orgScope.Await(api.RemoveSensitiveUserAsync(membership.OrganizationId, selected));
+    await orgScope.Await(api.RemoveSensitiveUserAsync(membership.OrganizationId, selected));
     var watchdog = SensitiveUserProtectionGuard.CreateConfigured();
-    await __orgScope.Await(watchdog.RecordRemovedAsync(membership.OrganizationId, selected.Email));
-    await __orgScope.Await(RefreshAsync());
+    await orgScope.Await(watchdog.RecordRemovedAsync(membership.OrganizationId, selected.Email));
+    await orgScope.Await(RefreshAsync());
 }
 catch (CloudAccessDeniedException)
 {
-    await __orgScope.Await(DialogService.ShowAsync("Owner access required", "Only an active organization Owner can remove Sensitive User protection."));
+    await orgScope.Await(DialogService.ShowAsync("Owner access required", "Only an active organization Owner can remove Sensitive User protection."));
 }
 catch (Exception ex) when (ex is not StaleOrganizationViewException)
 {
-    await __orgScope.Await(DialogService.ShowAsync("Could not remove Sensitive User", ex.Message));
+    await orgScope.Await(DialogService.ShowAsync("Could not remove Sensitive User", ex.Message));
 }
 finally
 {
-    if (__orgScope.IsCurrent)
+    if (orgScope.IsCurrent)
     {
         IsBusy = false;
     }
@@ -645,10 +645,10 @@ finally
     [RelayCommand]
     private async Task SavePolicyAsync()
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-            __orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
             if (!CanSavePolicy) return;
             var policy = new CloudSensitiveUserPolicy
             {
@@ -660,11 +660,11 @@ finally
                 try
                 {
                     _demoSensitiveUsers.UpdatePolicy(policy);
-                    await __orgScope.Await(RefreshAsync());
+                    await orgScope.Await(RefreshAsync());
                 }
                 catch (Exception ex) when (ex is not StaleOrganizationViewException)
                 {
-                    await __orgScope.Await(DialogService.ShowAsync("Could not save restrictions", ex.Message));
+                    await orgScope.Await(DialogService.ShowAsync("Could not save restrictions", ex.Message));
                 }
                 return;
             }
@@ -674,20 +674,20 @@ finally
             {
                 IsBusy = true;
                 var api = new WorkspaceAuditApiClient(_identity);
-                await __orgScope.Await(api.UpdateSensitiveUserPolicyAsync(membership.OrganizationId, policy));
-                await __orgScope.Await(RefreshAsync());
+                await orgScope.Await(api.UpdateSensitiveUserPolicyAsync(membership.OrganizationId, policy));
+                await orgScope.Await(RefreshAsync());
             }
             catch (CloudAccessDeniedException)
             {
-                await __orgScope.Await(DialogService.ShowAsync("Owner access required", "Only an active organization Owner can change Sensitive Users restrictions."));
+                await orgScope.Await(DialogService.ShowAsync("Owner access required", "Only an active organization Owner can change Sensitive Users restrictions."));
             }
             catch (Exception ex) when (ex is not StaleOrganizationViewException)
             {
-                await __orgScope.Await(DialogService.ShowAsync("Could not save restrictions", ex.Message));
+                await orgScope.Await(DialogService.ShowAsync("Could not save restrictions", ex.Message));
             }
             finally
             {
-                if (__orgScope.IsCurrent)
+                if (orgScope.IsCurrent)
                 {
                     IsBusy = false;
                     OnPropertyChanged(nameof(CanSavePolicy));

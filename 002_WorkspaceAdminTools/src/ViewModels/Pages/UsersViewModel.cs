@@ -141,10 +141,10 @@ public partial class UsersViewModel : ViewModelBase
         // Each command opens an organization-scoped operation; awaiting through the scope throws
         // StaleOrganizationViewException once the active organization changes, and the outer catch
         // swallows it so results from the old organization are dropped silently.
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-            __orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
             var selected = SelectedUser;
             var organization = _organizationContext.Current.ActiveOrganization;
             // Permission is re-checked here as well as on the button, since the command can be
@@ -153,7 +153,7 @@ public partial class UsersViewModel : ViewModelBase
                 return;
 
             var suspend = !selected.Suspended;
-            var confirmed = await __orgScope.Await(DialogService.ConfirmHighImpactAsync(
+            var confirmed = await orgScope.Await(DialogService.ConfirmHighImpactAsync(
                 suspend ? "Suspend User?" : "Restore User?",
                 organization.DisplayName,
                 selected.Email,
@@ -165,10 +165,10 @@ public partial class UsersViewModel : ViewModelBase
             try
             {
                 IsBusy = true;
-                var result = await __orgScope.Await(_bulkAdminService.SetSuspendedAsync(organization, selected.Email, suspend));
+                var result = await orgScope.Await(_bulkAdminService.SetSuspendedAsync(organization, selected.Email, suspend));
                 if (!result.Success)
                 {
-                    await __orgScope.Await(DialogService.ShowAsync(suspend ? "Suspend Failed" : "Restore Failed", result.StandardError));
+                    await orgScope.Await(DialogService.ShowAsync(suspend ? "Suspend Failed" : "Restore Failed", result.StandardError));
                     return;
                 }
                 // The local row is updated only after the service reports success, so a failed
@@ -179,14 +179,14 @@ public partial class UsersViewModel : ViewModelBase
             }
             catch (Exception exception) when (exception is not StaleOrganizationViewException)
             {
-                await __orgScope.Await(DialogService.ShowAsync(suspend ? "Suspend Failed" : "Restore Failed", exception.Message));
+                await orgScope.Await(DialogService.ShowAsync(suspend ? "Suspend Failed" : "Restore Failed", exception.Message));
             }
             finally
             {
                 // IsBusy is released only while the scope is current; after an organization switch
                 // the reset path owns the busy state, and clearing it here could unlock a newer
                 // operation's UI.
-                if (__orgScope.IsCurrent)
+                if (orgScope.IsCurrent)
                 {
                     IsBusy = false;
                     OnPropertyChanged(nameof(CanChangeSelectedAccountStatus));
@@ -221,10 +221,10 @@ public partial class UsersViewModel : ViewModelBase
 
     private async Task LoadUsersAsync(bool forceRefresh)
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-            __orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
             // A second load is ignored while any operation is busy rather than queued, so a
             // refresh pressed during a bulk action does nothing.
             if (IsBusy)
@@ -258,7 +258,7 @@ public partial class UsersViewModel : ViewModelBase
                 }
                 finally
                 {
-                    if (__orgScope.IsCurrent)
+                    if (orgScope.IsCurrent)
                         IsBusy = false;
                 }
                 return;
@@ -271,7 +271,7 @@ public partial class UsersViewModel : ViewModelBase
                 // The organization list is refreshed from the source only when no enabled
                 // organizations are known yet; otherwise the current snapshot is used as is.
                 var context = _organizationContext.Current.EnabledOrganizations.Count == 0
-                    ? await __orgScope.Await(_organizationContext.RefreshAsync())
+                    ? await orgScope.Await(_organizationContext.RefreshAsync())
                     : _organizationContext.Current;
                 var organization = context.ActiveOrganization;
 
@@ -301,11 +301,11 @@ public partial class UsersViewModel : ViewModelBase
 
                 StatusText = $"Loading {organization.DisplayName} users…";
                 // Yielding lets the "Loading" status render before the fetch starts.
-                await __orgScope.Await(Task.Yield());
+                await orgScope.Await(Task.Yield());
                 var connectorTimer = Stopwatch.StartNew();
                 if (forceRefresh)
                     UserAdminService.InvalidateCache(organization.Id);
-                var users = await __orgScope.Await(_userAdminService.GetUsersAsync(organization, OrganizationPermission.UsersView));
+                var users = await orgScope.Await(_userAdminService.GetUsersAsync(organization, OrganizationPermission.UsersView));
                 connectorTimer.Stop();
 
                 var renderTimer = Stopwatch.StartNew();
@@ -314,8 +314,8 @@ public partial class UsersViewModel : ViewModelBase
                 // Management groups must be applied before classification, because
                 // ApplyAccountClassification treats users whose group name is "Not assigned" as
                 // unassigned.
-                await __orgScope.Await(RefreshOrganizationalUnitOptionsAsync());
-                await __orgScope.Await(RefreshAccountClassificationAsync());
+                await orgScope.Await(RefreshOrganizationalUnitOptionsAsync());
+                await orgScope.Await(RefreshAccountClassificationAsync());
                 RefreshDepartmentOptions();
                 ApplyFilter();
                 // The snapshot id and time are set only after a complete load, so a failed or
@@ -343,11 +343,11 @@ public partial class UsersViewModel : ViewModelBase
             catch (Exception exception) when (exception is not StaleOrganizationViewException)
             {
                 StatusText = "User loading failed.";
-                await __orgScope.Await(DialogService.ShowAsync("Unable to Load Users", $"Could not load users for {OrganizationName}.\n\n{exception.Message}"));
+                await orgScope.Await(DialogService.ShowAsync("Unable to Load Users", $"Could not load users for {OrganizationName}.\n\n{exception.Message}"));
             }
             finally
             {
-                if (__orgScope.IsCurrent)
+                if (orgScope.IsCurrent)
                     IsBusy = false;
             }
         }
@@ -359,14 +359,14 @@ public partial class UsersViewModel : ViewModelBase
     [RelayCommand]
     private async Task AddSelectedSensitiveUserAsync()
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-            __orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
             if (SelectedUser is null || AddSensitiveUserAction is null)
                 return;
 
-            await __orgScope.Await(AddSensitiveUserAction.Invoke(SelectedUser));
+            await orgScope.Await(AddSensitiveUserAction.Invoke(SelectedUser));
         }
         catch (StaleOrganizationViewException)
         {
@@ -386,10 +386,10 @@ public partial class UsersViewModel : ViewModelBase
 
     private async Task RefreshOrganizationalUnitOptionsAsync()
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-            __orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
             OrganizationalUnitOptions.Clear();
 
             if (LoadOrganizationalUnitsAction is null)
@@ -397,7 +397,7 @@ public partial class UsersViewModel : ViewModelBase
 
             try
             {
-                var groups = await __orgScope.Await(LoadOrganizationalUnitsAction());
+                var groups = await orgScope.Await(LoadOrganizationalUnitsAction());
                 foreach (var group in groups.OrderBy(x => x.DisplayName, StringComparer.OrdinalIgnoreCase))
                     OrganizationalUnitOptions.Add(group);
 
@@ -442,10 +442,10 @@ public partial class UsersViewModel : ViewModelBase
     [RelayCommand]
     private async Task AddCheckedSensitiveUsersAsync()
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-            __orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
             if (AddSensitiveUserAction is null || !CanBulkAddSensitiveUsers)
                 return;
 
@@ -461,7 +461,7 @@ public partial class UsersViewModel : ViewModelBase
                 {
                     // Users are added one at a time; if one fails the rest are skipped, the
                     // exception escapes the command and no success notice is shown.
-                    await __orgScope.Await(AddSensitiveUserAction.Invoke(user));
+                    await orgScope.Await(AddSensitiveUserAction.Invoke(user));
                     completed++;
                 }
 
@@ -469,7 +469,7 @@ public partial class UsersViewModel : ViewModelBase
             }
             finally
             {
-                if (__orgScope.IsCurrent)
+                if (orgScope.IsCurrent)
                 {
                     IsBusy = false;
                     NotifyBulkSelectionState();
@@ -596,20 +596,20 @@ public partial class UsersViewModel : ViewModelBase
 
     private async Task RefreshAccountClassificationAsync()
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-            __orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
             try
             {
-                var genericIds = LoadGenericIdsAction is null ? Array.Empty<CloudGenericIdGovernance>() : await __orgScope.Await(LoadGenericIdsAction());
-                var freelancers = LoadFreelancersAction is null ? Array.Empty<CloudFreelancerGovernance>() : await __orgScope.Await(LoadFreelancersAction());
+                var genericIds = LoadGenericIdsAction is null ? Array.Empty<CloudGenericIdGovernance>() : await orgScope.Await(LoadGenericIdsAction());
+                var freelancers = LoadFreelancersAction is null ? Array.Empty<CloudFreelancerGovernance>() : await orgScope.Await(LoadFreelancersAction());
                 // Blank emails are dropped so they cannot match anything; comparison ignores case,
                 // matching how the emails are looked up.
                 _genericIdEmails = genericIds.Select(x => x.Email).Where(x => !string.IsNullOrWhiteSpace(x)).ToHashSet(StringComparer.OrdinalIgnoreCase);
                 _freelancerEmails = freelancers.Select(x => x.Email).Where(x => !string.IsNullOrWhiteSpace(x)).ToHashSet(StringComparer.OrdinalIgnoreCase);
                 if (LoadAccountGovernanceSettingsAction is not null)
-                    SetupMode = (await __orgScope.Await(LoadAccountGovernanceSettingsAction())).SetupMode;
+                    SetupMode = (await orgScope.Await(LoadAccountGovernanceSettingsAction())).SetupMode;
                 ApplyAccountClassification();
             }
             catch (Exception exception) when (exception is not StaleOrganizationViewException)
@@ -654,19 +654,19 @@ public partial class UsersViewModel : ViewModelBase
     [RelayCommand]
     private async Task ToggleSetupModeAsync()
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-            __orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
             if (SaveAccountGovernanceSettingsAction is null)
                 return;
 
             var requested = !SetupMode;
             // The stored settings are loaded and changed only in SetupMode, so the save keeps any
             // other settings; SetupMode is flipped locally only after a successful save.
-            var settings = LoadAccountGovernanceSettingsAction is null ? new CloudAccountGovernanceSettings() : await __orgScope.Await(LoadAccountGovernanceSettingsAction());
+            var settings = LoadAccountGovernanceSettingsAction is null ? new CloudAccountGovernanceSettings() : await orgScope.Await(LoadAccountGovernanceSettingsAction());
             settings.SetupMode = requested;
-            await __orgScope.Await(SaveAccountGovernanceSettingsAction(settings));
+            await orgScope.Await(SaveAccountGovernanceSettingsAction(settings));
             SetupMode = requested;
             NotificationService.ShowSuccess(
                 requested ? "Setup Mode enabled" : "Setup Mode disabled",
@@ -680,21 +680,21 @@ public partial class UsersViewModel : ViewModelBase
     [RelayCommand]
     private async Task AssignUnassignedToManagementGroupAsync()
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-            __orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
             if (SelectedUnassignedUser is null || SelectedTargetOrganizationalUnit is null || AssignManagementGroupUsersAction is null)
                 return;
 
             IsBusy = true;
             try
             {
-                await __orgScope.Await(AssignManagementGroupUsersAction(SelectedTargetOrganizationalUnit, new[] { SelectedUnassignedUser.Email }));
+                await orgScope.Await(AssignManagementGroupUsersAction(SelectedTargetOrganizationalUnit, new[] { SelectedUnassignedUser.Email }));
                 // The row is updated locally before the groups are reloaded, so the user leaves
                 // the unassigned list even if the group reload fails and the old names are kept.
                 SelectedUnassignedUser.ManagementGroupName = SelectedTargetOrganizationalUnit.DisplayName;
-                await __orgScope.Await(RefreshOrganizationalUnitOptionsAsync());
+                await orgScope.Await(RefreshOrganizationalUnitOptionsAsync());
                 ApplyAccountClassification();
                 NotificationService.ShowSuccess("Management Group assigned", SelectedUnassignedUser.Email);
             }
@@ -702,7 +702,7 @@ public partial class UsersViewModel : ViewModelBase
             {
                 // IsBusy is set without raising CanClassifySelectedUnassigned, so bindings to that
                 // property are not refreshed here.
-                if (__orgScope.IsCurrent)
+                if (orgScope.IsCurrent)
                     IsBusy = false;
             }
         }
@@ -746,14 +746,14 @@ public partial class UsersViewModel : ViewModelBase
     [RelayCommand]
     private async Task ConfirmManagementGroupPickerAsync()
     {
-        var __orgScope = BeginOrganizationViewOperation();
+        var orgScope = BeginOrganizationViewOperation();
         try
         {
-            __orgScope.ThrowIfStale();
+            orgScope.ThrowIfStale();
             if (!HasCheckedUsers || SelectedTargetOrganizationalUnit is null)
                 return;
 
-            await __orgScope.Await(MoveCheckedUsersToOuAsync());
+            await orgScope.Await(MoveCheckedUsersToOuAsync());
             ShowManagementGroupPicker = false;
         }
         catch (StaleOrganizationViewException)

@@ -43,10 +43,10 @@ public partial class GroupAliasesDialog : Window
         if (_org is null) return;
         var result = await _service.ListAliasesAsync(_org, _group);
         _model.Aliases.Clear();
-        foreach (var alias in result.Item1) _model.Aliases.Add(alias);
-        // The list is replaced even when the call fails, so a failed reload shows whatever Item1
+        foreach (var alias in result.Aliases) _model.Aliases.Add(alias);
+        // The list is replaced even when the call fails, so a failed reload shows whatever Aliases
         // holds, not the previous aliases.
-        if (!result.Item2.Success) await DialogService.ShowAsync("Could not Load Aliases", result.Item2.StandardError);
+        if (!result.Result.Success) await DialogService.ShowAsync("Could not Load Aliases", result.Result.StandardError);
     }
     private async void Add_Click(object? s, RoutedEventArgs e)
     {

@@ -1,4 +1,3 @@
-#pragma warning disable CS0105, CS0108
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 
