@@ -59,8 +59,8 @@ internal sealed class DemoOrganizationConnector
 
     public async Task PushSharedContactsAsync(IReadOnlyList<SharedContact> contacts)
     {
-        // Every contact is sent as an update, so one the update path cannot find is reported as a
-        // failure rather than created.
+        // Every contact is sent as an update; the engine creates one the target does not hold yet,
+        // since it takes the operation from its own lookup.
         var changes = contacts.Select(contact => new SharedContactWriteRequest
         {
             Operation = SharedContactOperation.Update,
