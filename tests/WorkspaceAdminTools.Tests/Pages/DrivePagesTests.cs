@@ -401,4 +401,21 @@ public sealed class DrivePagesTests
 
         Assert.Empty(desk.ShowInViews(desk.Main.ShowDriveCommand));
     }
+
+    [AvaloniaFact]
+    public async Task Picking_an_earlier_folder_in_the_folder_box_trims_the_trail()
+    {
+        var (desk, page) = await OpenSharedDriveAsync();
+        using var _ = desk;
+        Select(page, "F1");
+        await desk.RunAsync(page.OpenSelectedCommand);
+        var box = desk.ShowView(page).GetVisualDescendants().OfType<ComboBox>().Single(c => c.ItemsSource == page.Breadcrumbs);
+        // With the user filter emptied the folder load ends without yielding, as the Demo's loads do.
+        page.UserEmail = string.Empty;
+
+        box.SelectedIndex = 0;
+
+        await desk.WaitUntilAsync(() => page.Breadcrumbs.Count == 1);
+        Assert.Same(page.Breadcrumbs[0], box.SelectedItem);
+    }
 }

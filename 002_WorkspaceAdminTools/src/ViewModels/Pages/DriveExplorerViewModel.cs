@@ -366,9 +366,10 @@ namespace WorkspaceAdminTools.ViewModels.Pages
         {
             // Only a breadcrumb the user picks, and which differs from the folder already shown,
             // triggers navigation; code-driven updates and re-selecting the current crumb are
-            // ignored.
+            // ignored. The navigation is posted so that it runs once the folder box has finished
+            // its own selection change; trimming the trail inside that change makes the box throw.
             if (_updatingCurrentBreadcrumb || value is null || string.Equals(value.Id, _currentFolderId, StringComparison.Ordinal)) return;
-            _ = NavigateBreadcrumb(value);
+            Dispatcher.UIThread.Post(() => _ = NavigateBreadcrumb(value));
         }
 
         [RelayCommand] private async Task LoadSource()
