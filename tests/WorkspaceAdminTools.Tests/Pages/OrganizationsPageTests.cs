@@ -70,6 +70,25 @@ public sealed class OrganizationsPageTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task A_new_management_group_s_parent_is_picked_by_the_name_the_grid_shows()
+    {
+        using var desk = await DemoDesk.OpenAsync();
+        var page = desk.Open<OrganizationsViewModel>(desk.Main.ShowOrganizationManagementGroupsCommand);
+        await desk.WaitUntilAsync(() => page.OrganizationalUnits.Count > 0);
+        var parent = page.OrganizationalUnits.First();
+        var view = desk.ShowView(page);
+
+        DemoDesk.Click(view, "Add Management Group");
+        var owner = (Window)TopLevel.GetTopLevel(view)!;
+        for (var i = 0; i < 100 && owner.OwnedWindows.Count == 0; i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(10); }
+        var editor = owner.OwnedWindows.Single();
+        editor.GetVisualDescendants().OfType<ComboBox>().Single().SelectedItem = parent.DisplayName;
+
+        Assert.Equal(parent.ManagementGroupId, page.OuParentManagementGroupId);
+        editor.Close();
+    }
+
+    [AvaloniaFact]
     public async Task The_page_shows_the_organizations_in_its_grid()
     {
         await new OrganizationProfileService().AddAsync(GoogleApiOrganization("North", "north.example"));

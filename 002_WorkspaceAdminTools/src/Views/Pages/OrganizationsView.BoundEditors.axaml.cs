@@ -61,13 +61,26 @@ public partial class OrganizationsView : UserControl
             await vm.DeleteOrganizationalUnitCommand.ExecuteAsync(null);
             (TopLevel.GetTopLevel(delete) as Window)?.Close();
         };
+        // The parent is picked by the name the grid shows; "(none)" stands for no parent. A repeated
+        // name gets a numeric suffix from 2, so every group stays reachable. The group being edited
+        // is not offered as its own parent.
+        var parentMap = new Dictionary<string, string> { ["(none)"] = "" };
+        foreach (var group in vm.OrganizationalUnits.Where(x => x != vm.SelectedOrganizationalUnit))
+        {
+            var label = group.DisplayName;
+            for (var suffix = 2; parentMap.ContainsKey(label); suffix++) label = group.DisplayName + " (" + suffix + ")";
+            parentMap[label] = group.ManagementGroupId;
+        }
+        var parent = new ComboBox { ItemsSource = parentMap.Keys.ToList(), HorizontalAlignment = HorizontalAlignment.Stretch };
+        parent.SelectedItem = parentMap.FirstOrDefault(x => string.Equals(x.Value, vm.OuParentManagementGroupId, StringComparison.OrdinalIgnoreCase)).Key ?? "(none)";
+        parent.SelectionChanged += (_, _) => { if (parent.SelectedItem is string label) vm.OuParentManagementGroupId = parentMap[label]; };
         var form = new StackPanel
         {
             Spacing = 10,
             Children =
             {
                 CreateField("Management Group name", BoundTextBox(nameof(vm.OuDisplayName))),
-                CreateField("Parent Management Group id", BoundTextBox(nameof(vm.OuParentManagementGroupId))),
+                CreateField("Parent Management Group", parent),
                 CreateField("Group head", BoundTextBox(nameof(vm.OuOwnerEmail))),
                 CreateField("Group administrators", BoundTextBox(nameof(vm.OuAdministratorEmails))),
                 CreateField("Members (one per line)", BoundTextBox(nameof(vm.OuMemberEmails), multiline: true)),
