@@ -376,4 +376,19 @@ public sealed class OrganizationsPageTests : IDisposable
         var texts = owner.OwnedWindows.Single().GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text);
         Assert.Contains("Real WAT cloud requests are disabled while Demo Mode is active.", texts);
     }
+
+    [AvaloniaFact]
+    public async Task A_sending_user_saved_in_the_Demo_shows_on_the_notifications_page()
+    {
+        using var desk = await DemoDesk.OpenAsync();
+        var page = desk.Open<OrganizationsViewModel>(desk.Main.ShowOrganizationNotificationsCommand);
+        var view = desk.ShowView(page);
+        await desk.WaitUntilAsync(() => page.NotificationAddress != "");
+
+        // As the Send-As dialog's Save does.
+        page.NotificationSendingUser = "olivia.chen@demo.example";
+        await desk.RunAsync(page.SaveNotificationSendAsFromEditorAsync());
+
+        Assert.Contains("Sending user: olivia.chen@demo.example", view.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text));
+    }
 }

@@ -307,12 +307,24 @@ public sealed partial class OrganizationsViewModel : ViewModelBase
     partial void OnNotificationSendingUserChanged(string value)
     {
         NotifyNotificationCommandState();
+        NotifyNotificationDisplayState();
     }
 
     partial void OnNotificationSendAsAddressChanged(string value)
     {
         NotifyNotificationCommandState();
+        NotifyNotificationDisplayState();
     }
+
+    partial void OnNotificationAddressChanged(string value) => NotifyNotificationDisplayState();
+
+    partial void OnNotificationAddressTypeChanged(string value) => NotifyNotificationDisplayState();
+
+    partial void OnNotificationBackingGroupChanged(string value) => NotifyNotificationDisplayState();
+
+    partial void OnNotificationSecurityRecipientChanged(string value) => NotifyNotificationDisplayState();
+
+    partial void OnNotificationGoogleStatusChanged(string value) => NotifyNotificationDisplayState();
 
     partial void OnNotificationSendAsStatusChanged(string value)
     {

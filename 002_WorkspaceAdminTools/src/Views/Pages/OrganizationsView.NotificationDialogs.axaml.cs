@@ -98,6 +98,7 @@ public partial class OrganizationsView : UserControl
         var body = new StackPanel { Spacing = 12 };
         body.Children.Add(new TextBlock { Text = repair ? "Choose a specific technician mailbox. WAT will add one lookup group to the existing delivery client, notify the configured Alert Recipients once, and require that same signed-in mailbox to click the delivery link." : "WAT will email the specific signed-in mailbox once using this computer's authorized WAT application. The message provides a link that mailbox must open to complete automatic delivery setup; nothing is sent automatically until that is completed.", Foreground = Brush.Parse("#667085"), TextWrapping = Avalonia.Media.TextWrapping.Wrap });
         body.Children.Add(recipient);
+        body.Children.Add(status);
         var cancel = new Button { Content = "Cancel", Padding = new Thickness(14,10), HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right };
         var send = new Button { Content = repair ? "Send setup request" : "Send test", Padding = new Thickness(18,10), Background = Brushes.Black, Foreground = Brushes.White, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right };
         cancel.Click += (_,_)=>dialog.Close(false);
