@@ -8,6 +8,7 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using WorkspaceAdminTools.Services.Cloud;
+using WorkspaceAdminTools.Services.Demo;
 using WorkspaceAdminTools.Services.Identity;
 using WorkspaceAdminTools.Services.Organizations;
 
@@ -384,7 +385,12 @@ public partial class FirstLaunchWindow : Window
 
             button.Click += async (_, _) =>
             {
-                await OpenOrganizationGovernanceAsync(organization);
+                // In the Demo the page reads and writes the Demo's current organization, so that is the
+                // one being configured while the window is open; the one before is set back after it.
+                var previousDemoOrganization = DemoIsolationGate.IsActive ? DemoModeRuntime.OrganizationKey : null;
+                if (previousDemoOrganization is not null) DemoModeRuntime.SetOrganization(organization.Domain);
+                try { await OpenOrganizationGovernanceAsync(organization); }
+                finally { if (previousDemoOrganization is not null) DemoModeRuntime.SetOrganization(previousDemoOrganization); }
             };
 
             organizationButtons.Children.Add(button);
