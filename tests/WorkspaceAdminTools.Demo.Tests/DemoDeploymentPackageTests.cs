@@ -1,8 +1,11 @@
+using System.Reflection;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
 using WorkspaceAdminTools.Services.Demo;
 using WorkspaceAdminTools.Services.Identity;
 using WorkspaceAdminTools.Services.Organizations;
+using WorkspaceAdminTools.Views.Pages;
 using Xunit;
 
 namespace WorkspaceAdminTools.Demo.Tests;
@@ -38,5 +41,25 @@ public sealed class DemoDeploymentPackageTests
         Assert.Equal(organization.Name, (await profiles.GetOrganizationsAsync(includeDisabled: true)).Single(item => item.Id == organization.Id).Name);
         // Configuration Only leaves the sync password out.
         Assert.True(result.PasswordReentryRequired);
+    }
+
+    // A Demo package carries no notification settings or role permissions, so the import dialog
+    // offers no choice for them that the restore would ignore.
+    [AvaloniaFact]
+    public async Task The_demo_import_dialog_offers_no_choice_the_restore_ignores()
+    {
+        var owner = new Window();
+        owner.Show();
+        var show = typeof(SettingsView).GetMethod("ShowDemoDeploymentImportDialogAsync", BindingFlags.NonPublic | BindingFlags.Static)!;
+        var shown = (Task)show.Invoke(null, ["demo.watbackup", owner])!;
+        var dialog = Assert.Single(owner.OwnedWindows);
+
+        var offered = dialog.GetLogicalDescendants().OfType<CheckBox>().Where(box => box.IsEnabled).Select(box => box.Content as string).ToArray();
+
+        Assert.DoesNotContain("Notification settings and email templates", offered);
+        Assert.DoesNotContain("Role and task permission configuration", offered);
+        dialog.Close();
+        await shown;
+        owner.Close();
     }
 }

@@ -1,4 +1,8 @@
+using System.Reflection;
+using System.Text.Json;
+using WorkspaceAdminTools.Core.Connectors;
 using WorkspaceAdminTools.Models.Admin;
+using WorkspaceAdminTools.Models.Organizations;
 using WorkspaceAdminTools.Services.Admin;
 using WorkspaceAdminTools.Services.Demo;
 using WorkspaceAdminTools.Services.History;
@@ -103,6 +107,31 @@ public sealed class AdminJobTests : IDisposable
         Assert.True(result.Success);
         Assert.Equal((true, "Away"), (settings.Enabled, settings.Subject));
         Assert.Empty(_box.GamCalls);
+    }
+
+    [Fact]
+    public void A_loaded_vacation_end_date_is_saved_back_unchanged()
+    {
+        static object Call(string name, object arg) =>
+            typeof(VacationResponderService).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [arg])!;
+        var end = new DateTimeOffset(new DateTime(2025, 3, 14));
+
+        var saved = JsonSerializer.SerializeToElement(Call("ToApi", new VacationResponderSettings { EndDate = end }));
+        var loaded = (VacationResponderSettings)Call("ParseApi", saved);
+        var savedAgain = JsonSerializer.SerializeToElement(Call("ToApi", loaded));
+
+        Assert.Equal(end.Date, loaded.EndDate?.Date);
+        Assert.Equal(saved.GetProperty("endTime").GetString(), savedAgain.GetProperty("endTime").GetString());
+    }
+
+    [Fact]
+    public async Task A_folder_listing_without_a_shared_drive_id_still_asks_for_shared_drive_items()
+    {
+        var organization = new OrganizationProfile { Domain = "example.com", ConnectorType = ConnectorType.GoogleApi };
+
+        var (_, result) = await new DriveAdminService().ListFolderChildrenAsync(organization, "ann@example.com", "F1");
+
+        Assert.Contains("includeItemsFromAllDrives=true&supportsAllDrives=true", result.CommandPreview);
     }
 
     [Fact]

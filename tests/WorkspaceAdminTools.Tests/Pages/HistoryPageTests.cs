@@ -1,9 +1,13 @@
 using Avalonia.Headless.XUnit;
+using WorkspaceAdminTools.Models.History;
+using WorkspaceAdminTools.Models.Organizations;
 using WorkspaceAdminTools.Services.Audit;
 using WorkspaceAdminTools.Services.Configuration;
 using WorkspaceAdminTools.Services.Demo;
 using WorkspaceAdminTools.Services.History;
 using WorkspaceAdminTools.Services.Identity;
+using WorkspaceAdminTools.Services.Organizations;
+using WorkspaceAdminTools.Tests.Services;
 using WorkspaceAdminTools.ViewModels.Pages;
 using Xunit;
 
@@ -91,5 +95,27 @@ public sealed class HistoryPageTests : IDisposable
 
         Assert.Contains(page.AdministrativeOperations, item => item.Action == "Audit comment added" && item.Summary == "Reviewed, extension approved.");
         Assert.Equal("", page.MentionReplyText);
+    }
+
+    [AvaloniaFact]
+    public async Task A_Calendar_permission_action_of_the_active_organization_shows_on_the_Calendar_tab()
+    {
+        DemoModeRuntime.Reset();
+        using var state = new AppState();
+        // Without a domain the page asks the cloud nothing, which would need a Google session.
+        var organization = new OrganizationProfile { Name = "Calendar " + Guid.NewGuid().ToString("N")[..8] };
+        AppState.SetContext(new OrganizationContextSnapshot { Organizations = [organization], ActiveOrganization = organization });
+        await new SyncHistoryService().SaveCalendarStateAsync(new CalendarSyncState
+        {
+            SourceOrganizationId = organization.Id, SourceOrganizationName = organization.DisplayName, SourceUserEmail = "ana@calendar.example",
+            DestinationOrganizationId = Guid.NewGuid(), DestinationOrganizationName = "Partner", DestinationDomain = "partner.example",
+            LastVerifiedAt = DateTimeOffset.UtcNow, LastResult = "Free/busy shared"
+        });
+
+        var page = CreatePage();
+        while (page.IsBusy) await Task.Delay(10);
+        await page.RefreshAsync();
+
+        Assert.Equal("ana@calendar.example", Assert.Single(page.CalendarActions).SourceUserEmail);
     }
 }

@@ -391,4 +391,25 @@ public sealed class OrganizationsPageTests : IDisposable
 
         Assert.Contains("Sending user: olivia.chen@demo.example", view.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text));
     }
+
+    [AvaloniaFact]
+    public async Task An_edit_the_store_refuses_keeps_the_dialog_open_with_the_reason()
+    {
+        await new OrganizationProfileService().AddAsync(GoogleApiOrganization("North", "north.example"));
+        var page = await LoadedPageAsync();
+        var view = new WorkspaceAdminTools.Views.Pages.OrganizationsView { DataContext = page };
+        var window = new Window { Content = view };
+        window.Show();
+
+        DemoDesk.Click(view, "Edit");
+        for (var i = 0; i < 100 && window.OwnedWindows.Count == 0; i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(10); }
+        var dialog = window.OwnedWindows.Single();
+        dialog.GetVisualDescendants().OfType<TextBox>().First(box => box.Text == "North").Text = "";
+        DemoDesk.Click(dialog, "Save Changes");
+        for (var i = 0; i < 20; i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(10); }
+
+        Assert.True(dialog.IsVisible);
+        Assert.Contains(dialog.GetVisualDescendants().OfType<SelectableTextBlock>(), text => text.IsVisible && text.Text == "Organization name is required.");
+        window.Close();
+    }
 }

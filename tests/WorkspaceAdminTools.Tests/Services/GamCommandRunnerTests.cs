@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using WorkspaceAdminTools.Services.Authorization;
 using WorkspaceAdminTools.Services.Connectors;
 using WorkspaceAdminTools.Services.Demo;
 using Xunit;
@@ -19,6 +20,18 @@ public sealed class GamCommandRunnerTests : IDisposable
 
         Assert.False(result.Success);
         Assert.Equal("GAM command blocked", result.CommandPreview);
+        Assert.Empty(_box.GamCalls);
+    }
+
+    [Fact]
+    public async Task A_change_whose_value_is_a_read_word_still_needs_the_change_permission()
+    {
+        _box.SignIn(permission => permission == OrganizationPermission.CalendarResourcesView);
+
+        var result = await new GamCommandRunner().RunAsync(_box.GamOrganization(), ["update", "resource", "room-1", "name", "Info"]);
+
+        Assert.False(result.Success);
+        Assert.Equal(OrganizationPermission.CalendarResourcesChange, Assert.Single(_box.Asked));
         Assert.Empty(_box.GamCalls);
     }
 

@@ -141,8 +141,10 @@ namespace WorkspaceAdminTools.Services.Admin
                 // "Hidden" in their place.
                 string extraFields = (includeLimitedState ? ",inheritedPermissionsDisabled" : "") + (includePermissionState ? ",permissions(type,domain,emailAddress,role)" : "");
                 // A Shared Drive listing has to name the drive and opt in to all-drives support,
-                // or the API returns only My Drive items.
-                string driveParameters = string.IsNullOrWhiteSpace(sharedDriveId) ? "" : "&corpora=drive&driveId=" + E(sharedDriveId) + "&includeItemsFromAllDrives=true&supportsAllDrives=true";
+                // or the API returns only My Drive items. Without a drive ID the listing still opts
+                // in, so a Shared Drive folder reached without it (as in the recursive removal)
+                // lists its children.
+                string driveParameters = string.IsNullOrWhiteSpace(sharedDriveId) ? "&includeItemsFromAllDrives=true&supportsAllDrives=true" : "&corpora=drive&driveId=" + E(sharedDriveId) + "&includeItemsFromAllDrives=true&supportsAllDrives=true";
                 var collected = new List<WorkspaceDriveBrowserItem>();
                 string pageToken = "";
                 do

@@ -91,9 +91,10 @@ internal static class ConnectorOperationPermissionClassifier
         // Arguments are lowercased and padded with spaces so each keyword matches whole tokens;
         // for example ["print","users"] becomes " print users ".
         string text = " " + string.Join(' ', args).ToLowerInvariant() + " ";
-        // The operation counts as a read if "print", "show" or "info" appears anywhere, not only
-        // as the verb.
-        bool read = text.Contains(" print ", System.StringComparison.Ordinal) || text.Contains(" show ", System.StringComparison.Ordinal) || text.Contains(" info ", System.StringComparison.Ordinal);
+        // The operation counts as a read if its verb is "print", "show" or "info": the first
+        // argument, or the third after a "user <email>" or "calendar <id>" selector.
+        string verb = args.Count > 2 && args[0].ToLowerInvariant() is "user" or "users" or "calendar" ? args[2] : args.Count > 0 ? args[0] : string.Empty;
+        bool read = verb.ToLowerInvariant() is "print" or "show" or "info";
         if (text.Contains(" delegate ", System.StringComparison.Ordinal)) return read ? OrganizationPermission.GmailDelegationView : OrganizationPermission.GmailDelegationChange;
         if (text.Contains(" vacation ", System.StringComparison.Ordinal)) return read ? OrganizationPermission.GmailVacationView : OrganizationPermission.GmailVacationChange;
         // "forward" and "filter" have no trailing space, so they also match longer tokens such as

@@ -1852,7 +1852,7 @@ public partial class OrganizationsView : UserControl
                         "The organization page is not ready. Close this window and try again.");
                 }
 
-                _ = viewModel.UpdateOrganizationAsync(
+                await viewModel.UpdateOrganizationAsync(
                     organization.Id,
                     updated);
 

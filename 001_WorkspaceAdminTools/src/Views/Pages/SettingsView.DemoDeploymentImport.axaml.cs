@@ -16,8 +16,8 @@ public partial class SettingsView : UserControl
 {
     /// <summary>
     /// Shows a modal dialog that restores the chosen parts of a Demo package. Only the profile,
-    /// identity map and identity storage boxes reach the restore call; the other two boxes are
-    /// shown but never read.
+    /// identity map and identity storage boxes reach the restore call; a Demo package holds no
+    /// notification settings or role permissions, so those two boxes stay unchecked and disabled.
     /// </summary>
     private static async Task ShowDemoDeploymentImportDialogAsync(string packagePath, Window owner)
     {
@@ -83,8 +83,8 @@ public partial class SettingsView : UserControl
                         new TextBlock { Text = "The restore applies only to isolated Demo organizations you are authorized to own. Identity entries merge by source identity and retain alternate opaque IDs as aliases.", TextWrapping = TextWrapping.Wrap, Foreground = Brush.Parse("#475467") },
                         new TextBlock { Text = $"Selected Demo package: {Path.GetFileName(packagePath)}", TextWrapping = TextWrapping.Wrap },
                         profiles,
-                        new CheckBox { Content = "Notification settings and email templates", IsChecked = true },
-                        new CheckBox { Content = "Role and task permission configuration", IsChecked = true },
+                        new CheckBox { Content = "Notification settings and email templates", IsChecked = false, IsEnabled = false },
+                        new CheckBox { Content = "Role and task permission configuration", IsChecked = false, IsEnabled = false },
                         identityMaps,
                         identityStorage,
                         new TextBlock { Text = "Management Groups, Sensitive Users, Never Sync, governance, and audit history remain cloud-authoritative and are never packaged or overwritten. Production credentials, tokens, Keychain entries, and production data are never available to this Demo.", TextWrapping = TextWrapping.Wrap, Foreground = Brush.Parse("#B54708") },

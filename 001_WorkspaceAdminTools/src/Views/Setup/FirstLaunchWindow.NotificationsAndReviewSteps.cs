@@ -537,25 +537,24 @@ namespace WorkspaceAdminTools.Views.Setup
                 };
 
                 // Changing the sending account invalidates authorization as well as verification,
-                // because authorization belongs to that account.
+                // because authorization belongs to that account. The notifications checkbox's flag
+                // is left as the user set it, so state and checkbox keep agreeing.
                 sendingUserBox.TextChanged += (_, _) =>
                 {
                     state.SendingUser = sendingUserBox.Text ?? string.Empty;
                     state.AuthorizationCompleted = false;
                     state.SendAsVerified = false;
                     state.DeliveryTestPassed = false;
-                    state.EmailNotificationsEnabled = false;
                     UpdateNotificationDeliveryState();
                 };
 
                 // Changing only the Send-As address keeps the authorization flag but invalidates
-                // verification, the test result and enablement.
+                // verification and the test result.
                 sendAsBox.TextChanged += (_, _) =>
                 {
                     state.SendAsAddress = sendAsBox.Text ?? string.Empty;
                     state.SendAsVerified = false;
                     state.DeliveryTestPassed = false;
-                    state.EmailNotificationsEnabled = false;
                     UpdateNotificationDeliveryState();
                 };
 

@@ -394,10 +394,11 @@ public sealed class DriveAdminService
                 OrganizationPermission.DriveLimitedAccessView);
             var fields = (includeLimitedState ? ",inheritedPermissionsDisabled" : "")
                          + (includePermissionState ? ",permissions(type,domain,emailAddress,role)" : "");
-            // A shared-drive ID switches the query to that drive's corpus. Without these
-            // parameters, children of a shared-drive folder would not be returned.
+            // A shared-drive ID switches the query to that drive's corpus. Without one, items from
+            // all drives are still included, or children of a shared-drive folder reached without
+            // its drive ID (as in the recursive Limited Access removal) would not be returned.
             var driveScope = string.IsNullOrWhiteSpace(sharedDriveId)
-                ? ""
+                ? "&includeItemsFromAllDrives=true&supportsAllDrives=true"
                 : "&corpora=drive&driveId=" + E(sharedDriveId) + "&includeItemsFromAllDrives=true&supportsAllDrives=true";
             var collected = new List<WorkspaceDriveBrowserItem>();
             AdministrativeOperationResult lastResult;

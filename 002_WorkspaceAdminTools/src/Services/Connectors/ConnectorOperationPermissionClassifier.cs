@@ -99,9 +99,10 @@ internal static class ConnectorOperationPermissionClassifier
         // Arguments are lowercased and padded with spaces so each keyword matches as a whole word,
         // e.g. ["print","users"] becomes " print users ".
         string command = " " + string.Join(" ", args).ToLowerInvariant() + " ";
-        // A command is a read if any of print, show or info appears anywhere, regardless of
-        // position.
-        bool view = command.Contains(" print ", StringComparison.Ordinal) || command.Contains(" show ", StringComparison.Ordinal) || command.Contains(" info ", StringComparison.Ordinal);
+        // A command is a read if its verb is print, show or info: the first argument, or the third
+        // after a "user <email>" or "calendar <id>" selector. The same word as a value is no read.
+        string verb = args.Count > 2 && args[0].ToLowerInvariant() is "user" or "users" or "calendar" ? args[2] : args.Count > 0 ? args[0] : string.Empty;
+        bool view = verb.ToLowerInvariant() is "print" or "show" or "info";
         // Rules are ordered; the first keyword found wins, so a command naming both delegate and
         // user is classed as delegation.
         if (command.Contains(" delegate ", StringComparison.Ordinal)) return view ? OrganizationPermission.GmailDelegationView : OrganizationPermission.GmailDelegationChange;

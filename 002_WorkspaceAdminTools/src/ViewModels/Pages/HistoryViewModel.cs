@@ -747,6 +747,7 @@ public sealed partial class HistoryViewModel : ViewModelBase
             AuditIntegrityStatus = verification.Message;
             IsAuditIntegrityValid = verification.IsValid;
 
+            var calendarOperations = await operation.Await(_calendarHistory.LoadCalendarActionsAsync());
             await operation.Await(_organizations.GetOrganizationsAsync(true));
             var diagnostics = _diagnosticStore.Load();
             // The combined list is rebuilt only after the first cloud page has been merged.
@@ -754,6 +755,12 @@ public sealed partial class HistoryViewModel : ViewModelBase
 
 
             _allCalendarActions.Clear();
+            // A Calendar action counts for the organization if it is either the source or the
+            // destination, matched by display name.
+            if (selectedOrganization is not null)
+                _allCalendarActions.AddRange(calendarOperations.Where(item =>
+                    string.Equals(item.SourceOrganizationName, selectedOrganization.DisplayName, StringComparison.OrdinalIgnoreCase)
+                    || string.Equals(item.DestinationOrganizationName, selectedOrganization.DisplayName, StringComparison.OrdinalIgnoreCase)));
             _allConnectionTests.Clear();
             if (selectedOrganization is not null && diagnostics.TryGetValue(selectedOrganization.Id, out var state))
             {

@@ -430,6 +430,7 @@ public partial class SettingsView : UserControl
             }
 
             string? projectId = null;
+            string? packagePassword = null;
 
             // A password is checked only in credential mode with no current project. When a
             // project is selected, its id is carried instead and the password fields are not
@@ -461,9 +462,10 @@ public partial class SettingsView : UserControl
                         return;
                     }
 
-                    // Only hides the message here. The password itself is not put into the export
-                    // options.
+                    // The validated password is carried into the export options to protect the
+                    // package.
                     errorTextBlock.IsVisible = false;
+                    packagePassword = password;
                 }
                 else
                 {
@@ -479,6 +481,7 @@ public partial class SettingsView : UserControl
                     OrganizationIds = selectedOrganizations.Select(org => org.Id),
                     ExportMode = exportMode,
                     ProjectId = projectId,
+                    Password = packagePassword,
                     KeyDelivery = keyDelivery
                 }
             };

@@ -596,9 +596,11 @@ public partial class FirstLaunchWindow : Window
 
     private Control CreateDemoTermsStep()
     {
-        // The terms are fetched again every time this step is rendered, and rendering waits for
-        // the call to finish.
-        WorkspaceAdminTools.Services.Cloud.CloudTermsDocument terms = new WorkspaceAdminTools.Services.Cloud.WorkspaceAuditApiClient(_setupIdentity).GetCurrentTermsAsync().GetAwaiter().GetResult();
+        // The terms are fetched again every time this step is rendered. The fetch is not waited
+        // on, so the step appears at once with placeholder text that is filled when it returns.
+        var title = new TextBlock { Text = "Loading current Terms and Conditions...", FontSize = 18, FontWeight = FontWeight.SemiBold };
+        var body = new TextBlock { Text = "WAT is loading the current terms from the cloud service.", Foreground = Brush.Parse("#475467"), TextWrapping = Avalonia.Media.TextWrapping.Wrap };
+        LoadDemoTermsAsync();
         return CreateStepPanel(
             "Terms and Conditions",
             "An organization Owner must acknowledge the current WAT Terms and Conditions before setup can continue. Demo mode uses this same customer-facing flow, but it does not reflect the current production T&C and sends no owner email.",
@@ -614,13 +616,28 @@ public partial class FirstLaunchWindow : Window
                     Spacing = 10,
                     Children =
                     {
-                        new TextBlock { Text = terms.Title + " · Version " + terms.Version, FontSize = 18, FontWeight = FontWeight.SemiBold },
+                        title,
                         new TextBlock { Text = "Demo disclaimer: this does not reflect the current production Terms and Conditions. No email, cloud acknowledgement, or owner notification is sent from demo.", Foreground = Brush.Parse("#B54708"), FontWeight = FontWeight.SemiBold, TextWrapping = Avalonia.Media.TextWrapping.Wrap },
-                        new TextBlock { Text = terms.Body, Foreground = Brush.Parse("#475467"), TextWrapping = Avalonia.Media.TextWrapping.Wrap },
+                        body,
                         new TextBlock { Text = "Demo acknowledgement: accepted for this walkthrough.", Foreground = Brush.Parse("#166534"), FontWeight = FontWeight.SemiBold, TextWrapping = Avalonia.Media.TextWrapping.Wrap }
                     }
                 }
             });
+
+        async Task LoadDemoTermsAsync()
+        {
+            try
+            {
+                var terms = await new WorkspaceAdminTools.Services.Cloud.WorkspaceAuditApiClient(_setupIdentity).GetCurrentTermsAsync();
+                title.Text = terms.Title + " · Version " + terms.Version;
+                body.Text = terms.Body;
+            }
+            catch (Exception exception)
+            {
+                title.Text = "Terms and Conditions could not be loaded.";
+                body.Text = exception.Message;
+            }
+        }
     }
 
     private void DemoSkipSetupButton_Click(object sender, RoutedEventArgs e)
